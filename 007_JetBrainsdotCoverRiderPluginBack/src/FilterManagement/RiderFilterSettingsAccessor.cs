@@ -1,0 +1,99 @@
+using JetBrains.Application;
+using JetBrains.Application.Components;
+using JetBrains.Application.Settings;
+using JetBrains.Collections;
+using JetBrains.DataFlow;
+using JetBrains.dotCover.Interactive.Core.Filtering.Model.Interface;
+using JetBrains.dotCover.Interactive.Core.FilterManagement.Model;
+using JetBrains.dotCover.Interactive.Core.FilterManagement.Model.Interface;
+using JetBrains.dotCover.Ide.Core.SolutionInfrastructure.Model.Interface;
+using JetBrains.dotCover.Workspace.Contract.Filtering;
+using JetBrains.ProjectModel.DataContext;
+
+namespace JetBrains.dotCover.RiderPlugin.Backend.FilterManagement
+{
+  /// <summary>
+  /// Replaces the default filter settings accessor and reads filters from the settings store.
+  /// </summary>
+  [ShellComponent]
+  public class RiderFilterSettingsAccessor : IFilterSettingsAccessor, IFiltersProvider,
+    IHideImplementation<FilterSettingsAccessor>
+  {
+    private readonly ISettingsStore mySettingsStore;
+    private readonly ISolutionStateTracker mySolutionStateTracker;
+    private readonly IContextBoundSettingsStoreLive myContextBoundSettingsStore;
+    private readonly SettingsIndexedEntry myIncludeCoverageFiltersSettingsEntry;
+    private readonly SettingsIndexedEntry myExcludeCoverageFiltersSettingsEntry;
+    private readonly SettingsIndexedEntry myExcludeAttributeFiltersSettingsEntry;
+
+    public CoverageFilterSet GetCoverageFilters()
+    {
+      var includedCoverageFilters = new System.Collections.Generic.List<CoverageFilter>();
+      var excludedCoverageFilters = new System.Collections.Generic.List<CoverageFilter>();
+
+      foreach (var keyValue in myContextBoundSettingsStore.EnumIndexedValues(myIncludeCoverageFiltersSettingsEntry,
+        null))
+      {
+        var (key, value) = keyValue;
+        // Disabled entries stay stored but are not applied.
+        if (!(bool)value) continue;
+
+        // Entries that fail to parse are skipped silently rather than failing the whole set.
+        if (CoverageFilterSettingsStringParser.TryParse((string)key, out var coverageFilter))
+          includedCoverageFilters.Add(coverageFilter);
+      }
+
+      foreach (var keyValue in myContextBoundSettingsStore.EnumIndexedValues(myExcludeCoverageFiltersSettingsEntry,
+        null))
+      {
+        var (key, value) = keyValue;
+        if (!(bool)value) continue;
+
+        if (CoverageFilterSettingsStringParser.TryParse((string)key, out var coverageFilter))
+          excludedCoverageFilters.Add(coverageFilter);
+      }
+
+      return new CoverageFilterSet(includedCoverageFilters, excludedCoverageFilters, null);
+    }
+
+    public AttributeFilterSet GetAttributeFilters()
+    {
+      var attributeFilters = new System.Collections.Generic.List<AttributeFilter>();
+
+      foreach (var keyValue in myContextBoundSettingsStore.EnumIndexedValues(myExcludeAttributeFiltersSettingsEntry,
+        null))
+      {
+        var (key, value) = keyValue;
+        if (!(bool)value) continue;
+
+        var keyStr = (string)key;
+        // An empty attribute name would form no usable filter, so it is ignored.
+        if (keyStr.Length == 0) continue;
+
+        attributeFilters.Add(new AttributeFilter(keyStr, true));
+      }
+
+      return new AttributeFilterSet(attributeFilters);
+    }
+
+    public void AddExcludeCoverageFilters(CoverageFilter[] filters)
+    {
+      // Writes to the current solution's settings when one is open, otherwise to application-wide
+      // settings.
+      var contextRange = mySolutionStateTracker.Solution != null
+        ? ContextRange.Smart(mySolutionStateTracker.Solution.ToDataContext())
+        : ContextRange.ApplicationWide;
+
+      var contextBoundSettingsStore = mySettingsStore.BindToContextTransient(contextRange);
+      foreach (var filter in filters)
+      {
+        // Each filter is stored as an enabled indexed entry keyed by its settings string; adding
+        // an existing filter just re-enables it.
+        contextBoundSettingsStore.SetIndexedValue(FilteringSettings.ExcludeCoverageFiltersExpression,
+          CoverageFilterSettingsStringParser.ToSettingsString(filter), true);
+      }
+    }
+
+    public ISimpleSignal FilterSettingsChanged { get; }
+  }
+}

@@ -1,0 +1,10 @@
+namespace JetBrains.DotTrace.Ide.Core.Common.Interfaces
+{
+  /// <summary>
+  /// Notifies that a tracked entity was used.
+  /// </summary>
+  public interface IDotTraceEvaluationTrackerFacade 
+  {
+    void FireEntityUsed();
+  }
+}

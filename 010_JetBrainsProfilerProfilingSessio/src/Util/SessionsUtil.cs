@@ -1,0 +1,68 @@
+using System;
+using JetBrains.Application.Progress;
+using JetBrains.Profiler.Snapshot.Storage;
+using JetBrains.Util;
+
+namespace JetBrains.Profiler.ProfilingSessions.Util
+{
+  public static class SessionsUtil
+  {
+    /// <summary>
+    /// Creates a folder named from the local time, adding " (1)", " (2)" and so on until the name
+    /// is free. For example, "dt_210307_020509 (1)".
+    /// </summary>
+    public static FileSystemPath CreateSessionDirectory(FileSystemPath storage)
+    {
+      FileSystemPath sessionFolder;
+      var index = 0;
+      // The "hh" format is a 12-hour clock with no AM/PM marker, so morning and afternoon runs can
+      // produce the same base name; the suffix loop keeps them apart.
+      var folder = "dt_" + string.Format("{0}", DateTime.Now.ToString("yyMMdd_hhmmss"));
+      do
+      {
+        var sufix = index > 0 ? string.Format(" ({0})", index) : "";
+        sessionFolder = storage.Combine(folder + sufix);
+        index++;
+      } while (sessionFolder.ExistsDirectory);
+      sessionFolder.CreateDirectory();
+      return sessionFolder;
+    }
+
+    private const string ArtefactNameTemplate = "dtsn_{0:yyyy-MM-dd_HHmmss}_";
+
+    /// <summary>
+    /// Moves a snapshot into the given store, or into Snapshots under the user's Personal folder
+    /// when no store is given. On failure it returns the original index file and sets succeed to
+    /// false.
+    /// </summary>
+    public static FileSystemPath MoveSnapshotToStore(FileSystemPath indexFile, FileSystemPath artefactsStore, out bool succeed)
+    {
+      var defaultLocationFolder = FileSystemPath.Parse(Environment.GetFolderPath(Environment.SpecialFolder.Personal)).Combine(@"Snapshots");
+      var providedFolder = artefactsStore == null || artefactsStore == FileSystemPath.Empty ? defaultLocationFolder : artefactsStore;
+      if (!providedFolder.ExistsDirectory)
+        providedFolder.CreateDirectory();
+      var destFile =
+        FileSystemDefinition.CreateTemporaryFile(providedFolder, ".tmp", string.Format(ArtefactNameTemplate, DateTime.Now.ToUniversalTime()));
+      try
+      {
+        var progressIndicator = NullProgressIndicator.Create();
+        // Within the same folder the snapshot is moved; otherwise it is copied and then the source
+        // is deleted.
+        if (providedFolder.Equals(indexFile.Directory))
+          JetBrains.Profiler.Snapshot.Storage.SnapshotUtil.Move(progressIndicator, indexFile, destFile);
+        else
+        {
+          JetBrains.Profiler.Snapshot.Storage.SnapshotUtil.Copy(progressIndicator, indexFile, destFile);
+          JetBrains.Profiler.Snapshot.Storage.SnapshotUtil.Delete(progressIndicator, indexFile);
+        }
+      }
+      catch (System.Exception)
+      {
+        succeed = false;
+        return indexFile;
+      }
+      succeed = true;
+      return destFile;
+    }
+  }
+}
