@@ -25,6 +25,6 @@ public class WinFormsApplication : IScheduler
 
   public void Run()
   {
-    Application.Run();
+    System.Windows.Forms.Application.Run();
   }
 }

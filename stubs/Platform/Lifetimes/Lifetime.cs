@@ -1,0 +1,98 @@
+// Stand-in for the IDE platform's lifetimes (JetBrains.Lifetimes)
+using System;
+using System.Collections.Generic;
+
+namespace JetBrains.Lifetimes
+{
+  public class LifetimeDefinition : IDisposable
+  {
+    private readonly List<Action> myActions = new List<Action>();
+    private readonly bool myEternal;
+
+    public LifetimeDefinition() { }
+
+    public LifetimeDefinition(Lifetime parent)
+    {
+      parent.OnTermination(Terminate);
+    }
+
+    private LifetimeDefinition(bool eternal)
+    {
+      myEternal = eternal;
+    }
+
+    internal static readonly LifetimeDefinition Eternal = new LifetimeDefinition(true);
+
+    public Lifetime Lifetime => new Lifetime(this);
+
+    public bool IsAlive { get; private set; } = true;
+
+    public void OnTermination(Action action)
+    {
+      lock (myActions)
+      {
+        if (IsAlive)
+        {
+          myActions.Add(action);
+          return;
+        }
+      }
+      action();
+    }
+
+    public void Terminate()
+    {
+      if (myEternal)
+        return;
+      Action[] actions;
+      lock (myActions)
+      {
+        if (!IsAlive)
+          return;
+        IsAlive = false;
+        actions = myActions.ToArray();
+        myActions.Clear();
+      }
+      for (var i = actions.Length - 1; i >= 0; i--)
+        actions[i]();
+    }
+
+    public void Dispose() => Terminate();
+  }
+
+  public readonly struct Lifetime
+  {
+    private readonly LifetimeDefinition myDefinition;
+
+    internal Lifetime(LifetimeDefinition definition)
+    {
+      myDefinition = definition;
+    }
+
+    private LifetimeDefinition Definition => myDefinition ?? LifetimeDefinition.Eternal;
+
+    public static Lifetime Eternal => new Lifetime(LifetimeDefinition.Eternal);
+
+    public bool IsAlive => Definition.IsAlive;
+
+    public bool IsNotAlive => !IsAlive;
+
+    public void OnTermination(Action action) => Definition.OnTermination(action);
+
+    public void OnTermination(IDisposable disposable) => Definition.OnTermination(disposable.Dispose);
+
+    public void AddAction(Action action) => Definition.OnTermination(action);
+
+    public void AddBracket(Action opening, Action closing)
+    {
+      if (!IsAlive)
+        return;
+      opening();
+      Definition.OnTermination(closing);
+    }
+
+    public LifetimeDefinition CreateNested() => new LifetimeDefinition(this);
+
+    public static LifetimeDefinition Define(Lifetime parent) => new LifetimeDefinition(parent);
+  }
+}

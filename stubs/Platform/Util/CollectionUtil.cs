@@ -1,0 +1,22 @@
+// Stand-in for the IDE platform's collection and string helpers (JetBrains.Util)
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace JetBrains.Util
+{
+  public static class EmptyArray<T>
+  {
+    public static readonly T[] Instance = new T[0];
+  }
+
+  public static class CollectionUtil
+  {
+    public static bool IsEmpty<T>(this IEnumerable<T> items) => !items.Any();
+  }
+
+  public static class StringUtil
+  {
+    public static string[] SplitByNewLine(this string text) => text.Split(new[] {"\r\n", "\n", "\r"}, StringSplitOptions.None);
+  }
+}

@@ -1,0 +1,91 @@
+// Stand-in for the IDE platform's logging (JetBrains.Util.ILogger, Logger)
+using System;
+using System.Diagnostics;
+
+namespace JetBrains.Util
+{
+  public enum LoggingLevel
+  {
+    OFF,
+    FATAL,
+    ERROR,
+    WARN,
+    INFO,
+    VERBOSE,
+    TRACE
+  }
+
+  public interface ILogger
+  {
+    string Category { get; }
+    void Log(LoggingLevel level, string message, Exception exception = null);
+  }
+
+  public class Logger : ILogger
+  {
+    public static LoggingLevel Level = LoggingLevel.WARN;
+
+    private Logger(string category)
+    {
+      Category = category;
+    }
+
+    public string Category { get; }
+
+    public static ILogger GetLogger(Type type) => new Logger(type.FullName);
+
+    public static ILogger GetLogger<T>() => GetLogger(typeof(T));
+
+    public void Log(LoggingLevel level, string message, Exception exception = null)
+    {
+      if (level > Level)
+        return;
+      Console.Error.WriteLine($"{level} [{Category}] {message}{(exception == null ? "" : Environment.NewLine + exception)}");
+    }
+  }
+
+  public static class LoggerEx
+  {
+    public static void Error(this ILogger logger, Exception exception, string message = null) => logger.Log(LoggingLevel.ERROR, message ?? exception.Message, exception);
+    public static void Error(this ILogger logger, string message, Exception exception = null) => logger.Log(LoggingLevel.ERROR, message, exception);
+    public static void Warn(this ILogger logger, Exception exception, string message = null) => logger.Log(LoggingLevel.WARN, message ?? exception.Message, exception);
+    public static void Warn(this ILogger logger, string message, Exception exception = null) => logger.Log(LoggingLevel.WARN, message, exception);
+    public static void Info(this ILogger logger, string message, Exception exception = null) => logger.Log(LoggingLevel.INFO, message, exception);
+    public static void Verbose(this ILogger logger, string message, Exception exception = null) => logger.Log(LoggingLevel.VERBOSE, message, exception);
+    public static void Trace(this ILogger logger, string message, Exception exception = null) => logger.Log(LoggingLevel.TRACE, message, exception);
+  }
+}
+
+namespace JetBrains.Util.Logging
+{
+  public static class LoggerCookieEx
+  {
+    public static IDisposable StopwatchCookie(this ILogger logger, string name = null)
+    {
+      var stopwatch = Stopwatch.StartNew();
+      return new Disposable(() => logger.Trace($"{name ?? "operation"} took {stopwatch.ElapsedMilliseconds} ms"));
+    }
+
+    public static T DoCalculation<T>(this ILogger logger, string name, Func<T> calculation)
+    {
+      using (logger.StopwatchCookie(name))
+        return calculation();
+    }
+
+    private sealed class Disposable : IDisposable
+    {
+      private Action myAction;
+
+      public Disposable(Action action)
+      {
+        myAction = action;
+      }
+
+      public void Dispose()
+      {
+        myAction?.Invoke();
+        myAction = null;
+      }
+    }
+  }
+}
