@@ -38,6 +38,20 @@ namespace Tests.FormsDesigner
     }
 
     [Fact]
+    public void DesignerEndsTheSessionWhenTheFormCannotLoad()
+    {
+      var dir = Mono.NewTempDir();
+      var form = Path.Combine(dir, "form.bin");
+      Assert.Equal(0, Mono.RunSnippet(MakeForm.Replace("System.Windows.Forms.Form", "Missing.Form"), form).ExitCode);
+
+      var (exitCode, output) = Mono.Run("xvfb-run", $"-a mono {Mono.DesignerExe} {form}", dir);
+
+      Assert.Equal(0, exitCode);
+      Assert.NotEmpty(output.Trim());
+      Assert.DoesNotContain(Directory.GetDirectories(dir), d => Path.GetFileName(d).StartsWith("WinFormsDesigner"));
+    }
+
+    [Fact]
     public void DesignerRefusesWrongArgumentCounts()
     {
       var dir = Mono.NewTempDir();

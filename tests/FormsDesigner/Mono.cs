@@ -32,10 +32,13 @@ namespace Tests.FormsDesigner
       startInfo.Environment["TMPDIR"] = tempDir;
       startInfo.Environment["MONO_PATH"] = Path.GetDirectoryName(DesignerExe);
       using var process = Process.Start(startInfo);
+      var output = process.StandardOutput.ReadToEndAsync();
       var error = process.StandardError.ReadToEndAsync();
-      var output = process.StandardOutput.ReadToEnd();
-      Assert.True(process.WaitForExit(120_000), "timed out: " + file + " " + arguments);
-      return (process.ExitCode, output + error.Result);
+      var exited = process.WaitForExit(120_000);
+      if (!exited)
+        process.Kill(true);
+      Assert.True(exited, "timed out: " + file + " " + arguments);
+      return (process.ExitCode, output.Result + error.Result);
     }
   }
 }
