@@ -9,6 +9,7 @@ using JetBrains.Lifetimes;
 using JetBrains.ReSharperAutomationTools.ReSharperHost.MsClrProcessEnumerator.Worker;
 using JetBrains.ReSharperAutomationTools.ReSharperHost.MsClrProcessEnumerator.Worker.BuildScript;
 using JetBrains.Util;
+using JetBrains.Util.Logging;
 using Xunit;
 
 namespace Tests.AutomationTools

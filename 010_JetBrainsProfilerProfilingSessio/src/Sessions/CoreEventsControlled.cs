@@ -82,8 +82,7 @@ namespace JetBrains.Profiler.ProfilingSessions.Sessions
       if (!myTracker.HasActiveSession)
         StartNewSession();
 
-      // Records the process under its CoreGuid, unlike LifetimeControlled, which uses ProcessGuid.
-      myTracker.AddProfiledProcess(coreIdentity.CoreGuid, profileeProcessInfo.Executable);
+      myTracker.AddProfiledProcess(coreIdentity.ProcessGuid, profileeProcessInfo.Executable);
     }
 
     public virtual void OnProfilingFinished(ExitCodeGetter exitCodeGetter)

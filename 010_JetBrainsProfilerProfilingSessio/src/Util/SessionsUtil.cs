@@ -15,9 +15,7 @@ namespace JetBrains.Profiler.ProfilingSessions.Util
     {
       FileSystemPath sessionFolder;
       var index = 0;
-      // The "hh" format is a 12-hour clock with no AM/PM marker, so morning and afternoon runs can
-      // produce the same base name; the suffix loop keeps them apart.
-      var folder = "dt_" + string.Format("{0}", DateTime.Now.ToString("yyMMdd_hhmmss"));
+      var folder = "dt_" + string.Format("{0}", DateTime.Now.ToString("yyMMdd_HHmmss"));
       do
       {
         var sufix = index > 0 ? string.Format(" ({0})", index) : "";

@@ -8,7 +8,7 @@ namespace JetBrains.Util.Concurrency
   {
     public static void STAThread()
     {
-      var thread = Thread.CurrentThread;
+      var thread = System.Threading.Thread.CurrentThread;
       if (thread.GetApartmentState() != ApartmentState.STA && !thread.TrySetApartmentState(ApartmentState.STA))
         throw new InvalidOperationException("The thread must be a single-threaded apartment.");
     }

@@ -1,4 +1,4 @@
-// Stand-in for the IDE platform's logging (JetBrains.Util.ILogger, Logger)
+// Stand-in for the IDE platform's logging (JetBrains.Util.ILogger, JetBrains.Util.Logging.Logger)
 using System;
 using System.Diagnostics;
 
@@ -21,6 +21,20 @@ namespace JetBrains.Util
     void Log(LoggingLevel level, string message, Exception exception = null);
   }
 
+  public static class LoggerEx
+  {
+    public static void Error(this ILogger logger, Exception exception, string message = null) => logger.Log(LoggingLevel.ERROR, message ?? exception.Message, exception);
+    public static void Error(this ILogger logger, string message, Exception exception = null) => logger.Log(LoggingLevel.ERROR, message, exception);
+    public static void Warn(this ILogger logger, Exception exception, string message = null) => logger.Log(LoggingLevel.WARN, message ?? exception.Message, exception);
+    public static void Warn(this ILogger logger, string message, Exception exception = null) => logger.Log(LoggingLevel.WARN, message, exception);
+    public static void Info(this ILogger logger, string message, Exception exception = null) => logger.Log(LoggingLevel.INFO, message, exception);
+    public static void Verbose(this ILogger logger, string message, Exception exception = null) => logger.Log(LoggingLevel.VERBOSE, message, exception);
+    public static void Trace(this ILogger logger, string message, Exception exception = null) => logger.Log(LoggingLevel.TRACE, message, exception);
+  }
+}
+
+namespace JetBrains.Util.Logging
+{
   public class Logger : ILogger
   {
     public static LoggingLevel Level = LoggingLevel.WARN;
@@ -36,6 +50,20 @@ namespace JetBrains.Util
 
     public static ILogger GetLogger<T>() => GetLogger(typeof(T));
 
+    public static void Catch(Action action)
+    {
+      try
+      {
+        action();
+      }
+      catch (Exception e)
+      {
+        GetLogger(typeof(Logger)).Error(e);
+      }
+    }
+
+    public static void LogMessage(LoggingLevel level, string format, params object[] args) => GetLogger(typeof(Logger)).Log(level, string.Format(format, args));
+
     public void Log(LoggingLevel level, string message, Exception exception = null)
     {
       if (level > Level)
@@ -44,20 +72,6 @@ namespace JetBrains.Util
     }
   }
 
-  public static class LoggerEx
-  {
-    public static void Error(this ILogger logger, Exception exception, string message = null) => logger.Log(LoggingLevel.ERROR, message ?? exception.Message, exception);
-    public static void Error(this ILogger logger, string message, Exception exception = null) => logger.Log(LoggingLevel.ERROR, message, exception);
-    public static void Warn(this ILogger logger, Exception exception, string message = null) => logger.Log(LoggingLevel.WARN, message ?? exception.Message, exception);
-    public static void Warn(this ILogger logger, string message, Exception exception = null) => logger.Log(LoggingLevel.WARN, message, exception);
-    public static void Info(this ILogger logger, string message, Exception exception = null) => logger.Log(LoggingLevel.INFO, message, exception);
-    public static void Verbose(this ILogger logger, string message, Exception exception = null) => logger.Log(LoggingLevel.VERBOSE, message, exception);
-    public static void Trace(this ILogger logger, string message, Exception exception = null) => logger.Log(LoggingLevel.TRACE, message, exception);
-  }
-}
-
-namespace JetBrains.Util.Logging
-{
   public static class LoggerCookieEx
   {
     public static IDisposable StopwatchCookie(this ILogger logger, string name = null)

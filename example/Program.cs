@@ -1,0 +1,118 @@
+using System;
+using System.IO;
+using System.Linq;
+using JetBrains.Application.Components;
+using JetBrains.Application.Environment.Components;
+using JetBrains.Application.Settings;
+using JetBrains.Application.Threading;
+using JetBrains.Lifetimes;
+using JetBrains.Profiler.Configuration;
+using JetBrains.Profiler.Host;
+using JetBrains.Profiler.Identities;
+using JetBrains.Profiler.Profile;
+using JetBrains.Profiler.ProfilingSessions.Sessions;
+using JetBrains.Profiler.ProfilingSessions.ShellComponents.Sessions;
+using JetBrains.Profiler.ProfilingSessions.Util;
+using JetBrains.Util;
+
+namespace Example
+{
+  public static class Program
+  {
+    private static readonly SettingsStore ourSettings = new SettingsStore();
+
+    public static int Main(string[] args)
+    {
+      switch (args.FirstOrDefault())
+      {
+        case "sessions" when args.Length == 2:
+          return RunWithStore(args[1], ListSessions);
+        case "profile" when args.Length >= 3:
+          return RunWithStore(args[1], container => Profile(container, args.Skip(2).ToArray()));
+        case "log" when args.Length == 4:
+          return Log(args[1], Convert.ToInt32(args[2], 16), args[3]);
+        case "kinds":
+          foreach (var kind in Enum.GetValues<ApplicationKind>().Where(k => k < ApplicationKind.ASPWebApplication))
+            Console.WriteLine($"{kind}: {ApplicationKindHelper.GetName(kind)}, icons {ApplicationKindHelper.GetIcon(kind, false)}, {ApplicationKindHelper.GetSmallIcon(kind, true)}");
+          return 0;
+        default:
+          Console.Error.WriteLine("usage: sessions <storeFolder> | profile <storeFolder> <snapshotFile>... | log <logFile> <hresultHex> <message> | kinds");
+          return 2;
+      }
+    }
+
+    private static ComponentContainer Start(Lifetime lifetime)
+    {
+      var settingsRoot = FileSystemPath.Parse(Path.Combine(Path.GetTempPath(), "example-settings"));
+      return new ComponentContainer(lifetime, new[] {typeof(IThreading).Assembly, typeof(SessionsCollection).Assembly},
+        ourSettings, new AnyProductSettingsLocation(settingsRoot));
+    }
+
+    private static int RunWithStore(string storeFolder, Action<ComponentContainer> job)
+    {
+      using (var options = new LifetimeDefinition())
+        Start(options.Lifetime).GetComponent<SessionStorage>().SnapshotStorageFolder.Value = FileSystemPath.Parse(storeFolder);
+      using (var shell = new LifetimeDefinition())
+      {
+        var container = Start(shell.Lifetime);
+        container.GetComponent<ShellThreading>().WaitUntilIdle();
+        job(container);
+        container.GetComponent<ShellThreading>().WaitUntilIdle();
+      }
+      return 0;
+    }
+
+    private static void ListSessions(ComponentContainer container)
+    {
+      var storage = container.GetComponent<SessionStorage>();
+      Console.WriteLine("stores: " + string.Join(", ", storage.GetAllStorePaths()));
+      foreach (var session in container.GetComponent<SessionsCollection>().Sessions)
+      {
+        Console.WriteLine($"{session.SessionFolder.Name}: started {DateTimeUtil.DateToString(session.StartSessionTime)}, " +
+                          (session.IsStarted.Value ? "running" : "finished " + DateTimeUtil.DateToString(session.EndSessionTime.Value)) +
+                          $", process {session.ProcessName}, {session.Artifacts.Count} snapshot(s)");
+        foreach (var artefact in session.Artifacts)
+          Console.WriteLine($"  {artefact.Path.Name} {artefact.ProcessName} {artefact.CommandLine} {artefact.Annotation.Value}");
+      }
+    }
+
+    private static void Profile(ComponentContainer container, string[] snapshotFiles)
+    {
+      var threading = container.GetComponent<IThreading>();
+      var errors = new ConsoleErrorsHandler();
+      var folder = container.GetComponent<SessionStorage>().CreateSessionFolder(errors);
+      var controller = new CoreEventsControlled(new CurrentSessionTracker(threading, folder, errors),
+        new ProfileConfiguration("<Configuration><ApplicationKind>StandaloneApp</ApplicationKind></Configuration>"));
+      controller.SessionCreated.Advise(Lifetime.Eternal, s => Console.WriteLine("session created: " + s.SessionFolder));
+      controller.SnapshotDone.Advise(Lifetime.Eternal, p => Console.WriteLine("snapshot: " + p.First.Path));
+      controller.SessionFinished.Advise(Lifetime.Eternal, s => Console.WriteLine("session finished: " + s.SessionIndex));
+      var process = new ProfileeProcessInfo(Environment.ProcessId, "app.exe", "app.exe --run");
+      controller.OnCoreConnected(new CoreIdentity(Guid.NewGuid(), Guid.NewGuid()), process);
+      foreach (var file in snapshotFiles)
+        controller.OnSnapshotDone(new SnapshotDoneEventArgs(FileSystemPath.Parse(file)), process);
+      controller.OnProfilingFinished(() => 0);
+    }
+
+    private static int Log(string logFile, int hResult, string message)
+    {
+      using (var lifetime = new LifetimeDefinition())
+      {
+        var container = Start(lifetime.Lifetime);
+        var threading = container.GetComponent<IThreading>();
+        var logKeeper = new LogKeeper();
+        logKeeper.StreamMessagesToFile(lifetime.Lifetime, threading, FileSystemPath.Parse(logFile));
+        logKeeper.AddMessage(new MessageInfo(hResult, message));
+        container.GetComponent<ShellThreading>().WaitUntilIdle();
+        foreach (var info in logKeeper.Messages)
+          Console.WriteLine(info.Message);
+      }
+      return 0;
+    }
+
+    private class ConsoleErrorsHandler : ISessionErrorsHandler
+    {
+      public void FailedProfile(Exception e) => Console.Error.WriteLine("profiling failed: " + e.Message);
+      public void MoveToStorageFailed(string originalPath) => Console.Error.WriteLine("could not move " + originalPath);
+    }
+  }
+}

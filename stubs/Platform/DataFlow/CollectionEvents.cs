@@ -1,0 +1,146 @@
+// Stand-in for the IDE platform's observable collections (JetBrains.DataFlow.ICollectionEvents, ListEvents)
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using JetBrains.Lifetimes;
+
+namespace JetBrains.DataFlow
+{
+  public enum AddRemove
+  {
+    Add,
+    Remove
+  }
+
+  public class AddRemoveEventArgs<T>
+  {
+    public AddRemoveEventArgs(AddRemove action, T value)
+    {
+      Action = action;
+      Value = value;
+    }
+
+    public AddRemove Action { get; }
+    public T Value { get; }
+  }
+
+  public interface ICollectionEvents<T> : ICollection<T>
+  {
+    ISignal<AddRemoveEventArgs<T>> AddRemove { get; }
+  }
+
+  public class ListEvents<T> : ICollectionEvents<T>
+  {
+    private readonly List<T> myItems = new List<T>();
+
+    public ListEvents(Lifetime lifetime, string name)
+    {
+      AddRemove = new Signal<AddRemoveEventArgs<T>>(lifetime, name + ".AddRemove");
+    }
+
+    public ISignal<AddRemoveEventArgs<T>> AddRemove { get; }
+
+    public int Count
+    {
+      get
+      {
+        lock (myItems)
+          return myItems.Count;
+      }
+    }
+
+    public bool IsReadOnly => false;
+
+    public void Add(T item)
+    {
+      lock (myItems)
+        myItems.Add(item);
+      AddRemove.Fire(new AddRemoveEventArgs<T>(DataFlow.AddRemove.Add, item));
+    }
+
+    public bool Remove(T item)
+    {
+      lock (myItems)
+      {
+        if (!myItems.Remove(item))
+          return false;
+      }
+      AddRemove.Fire(new AddRemoveEventArgs<T>(DataFlow.AddRemove.Remove, item));
+      return true;
+    }
+
+    public void Clear()
+    {
+      foreach (var item in this.ToArray())
+        Remove(item);
+    }
+
+    public bool Contains(T item)
+    {
+      lock (myItems)
+        return myItems.Contains(item);
+    }
+
+    public void CopyTo(T[] array, int arrayIndex)
+    {
+      lock (myItems)
+        myItems.CopyTo(array, arrayIndex);
+    }
+
+    public IEnumerator<T> GetEnumerator()
+    {
+      lock (myItems)
+        return myItems.ToList().GetEnumerator();
+    }
+
+    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+  }
+
+  public static class CollectionEventsEx
+  {
+    public static bool RemoveFirstWhere<T>(this ICollectionEvents<T> collection, Func<T, bool> condition)
+    {
+      foreach (var item in collection.ToArray())
+      {
+        if (condition(item))
+          return collection.Remove(item);
+      }
+      return false;
+    }
+
+    public static void ForEachItemFreeThreaded<T>(this ICollectionEvents<T> collection, Lifetime lifetime, Action<Lifetime, T> handler)
+    {
+      var itemLifetimes = new Dictionary<T, LifetimeDefinition>();
+      collection.AddRemove.Advise(lifetime, args =>
+      {
+        LifetimeDefinition definition;
+        lock (itemLifetimes)
+        {
+          if (args.Action == DataFlow.AddRemove.Add)
+          {
+            definition = lifetime.CreateNested();
+            itemLifetimes[args.Value] = definition;
+          }
+          else if (!itemLifetimes.Remove(args.Value, out definition))
+            return;
+        }
+        if (args.Action == DataFlow.AddRemove.Add)
+          handler(definition.Lifetime, args.Value);
+        else
+          definition.Terminate();
+      });
+      foreach (var item in collection.ToArray())
+      {
+        LifetimeDefinition definition;
+        lock (itemLifetimes)
+        {
+          if (itemLifetimes.ContainsKey(item))
+            continue;
+          itemLifetimes[item] = definition = lifetime.CreateNested();
+        }
+        handler(definition.Lifetime, item);
+      }
+    }
+  }
+}

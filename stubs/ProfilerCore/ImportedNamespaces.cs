@@ -1,0 +1,8 @@
+// Stand-in for profiler core namespaces that the parts import without naming any of their types
+namespace JetBrains.Profiler.Features.Common.Config { internal static class NamespaceAnchor { } }
+namespace JetBrains.Profiler.Features.Controls { internal static class NamespaceAnchor { } }
+namespace JetBrains.Profiler.Features.ExternalProfiler { internal static class NamespaceAnchor { } }
+namespace JetBrains.Profiler.Features.ExternalProfiler.UI { internal static class NamespaceAnchor { } }
+namespace JetBrains.Profiler.Launcher { internal static class NamespaceAnchor { } }
+namespace JetBrains.Profiler.Platform.PathLike { internal static class NamespaceAnchor { } }
+namespace JetBrains.Profiler.ProfilingInstance { internal static class NamespaceAnchor { } }
