@@ -13,6 +13,8 @@ namespace JetBrains.Util
   public static class CollectionUtil
   {
     public static bool IsEmpty<T>(this IEnumerable<T> items) => !items.Any();
+
+    public static IEnumerable<T> Concat<T>(this IEnumerable<T> items, T item) => items.Append(item);
   }
 
   public static class StringUtil
