@@ -25,6 +25,6 @@ public class WinFormsApplication : IScheduler
 
   public void Run()
   {
-    System.Windows.Forms.Application.Run();
+    Application.Run();
   }
 }

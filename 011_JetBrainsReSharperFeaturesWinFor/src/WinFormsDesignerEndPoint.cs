@@ -37,7 +37,7 @@ public class WinFormsDesignerEndPoint : MarshalByRefObject
       if (e.HasSucceeded)
         return;
       var errors = e.Errors.OfType<Exception>().ToList();
-      Console.WriteLine(VsComparabilityProcessor.HasVsRelatedErrors(errors)
+      Console.WriteLine(VsComparabilityProcessor.HasVsRelatedErrors(errors.Select(error => error.GetBaseException()))
         ? VsComparabilityProcessor.ComparabilityProblemMessage
         : string.Join(Environment.NewLine, errors.Select(error => error.Message)));
     };

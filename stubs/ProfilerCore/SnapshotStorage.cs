@@ -33,7 +33,7 @@ namespace JetBrains.Profiler.Snapshot.Storage
         throw new FileNotFoundException("Snapshot index file is missing", indexFile.FullPath);
       var parts = Directory.GetFiles(indexFile.Directory.FullPath, indexFile.Name + ".*")
         .Select(part => part.Substring(indexFile.FullPath.Length));
-      return new[] {""}.Concat(parts).ToList();
+      return new[] {""}.Concat(parts).Distinct().ToList();
     }
   }
 }

@@ -5,6 +5,7 @@ namespace Tests.FormsDesigner
 {
   public class DesignerTests
   {
+    private const string VsComparabilityMessage = "one or more controls are using Visual Studio related assemblies";
     private const string MakeForm =
       "var unit = new CodeCompileUnit(); var ns = new CodeNamespace(\"Sample\"); unit.Namespaces.Add(ns); " +
       "var type = new CodeTypeDeclaration(\"Form1\"); type.BaseTypes.Add(\"System.Windows.Forms.Form\"); ns.Types.Add(type); " +
@@ -49,6 +50,22 @@ namespace Tests.FormsDesigner
       Assert.Equal(0, exitCode);
       Assert.NotEmpty(output.Trim());
       Assert.DoesNotContain(Directory.GetDirectories(dir), d => Path.GetFileName(d).StartsWith("WinFormsDesigner"));
+    }
+
+    [Fact]
+    public void DesignerGivesTheComparabilityMessageForAControlThatNeedsEnvDte()
+    {
+      var dir = Mono.NewTempDir();
+      File.WriteAllText(Path.Combine(dir, "EnvDTE.cs"), "namespace EnvDTE { public class DTE { } }");
+      File.WriteAllText(Path.Combine(dir, "Ctl.cs"), "namespace Ctl { public class DteButton : System.Windows.Forms.Button { public DteButton() { Use(); } void Use() { new EnvDTE.DTE(); } } }");
+      Assert.Equal(0, Mono.Run("sh", $"-c \"cd {dir} && mcs -t:library EnvDTE.cs && mcs -t:library -r:EnvDTE.dll -r:System.Windows.Forms Ctl.cs && rm EnvDTE.dll\"", dir).ExitCode);
+      var form = Path.Combine(dir, "form.bin");
+      Assert.Equal(0, Mono.RunSnippet(MakeForm.Replace("System.Windows.Forms.Button", "Ctl.DteButton, Ctl"), form).ExitCode);
+
+      var (exitCode, output) = Mono.Run("xvfb-run", $"-a sh -c \"MONO_PATH={dir}:$MONO_PATH mono {Mono.DesignerExe} {form}\"", dir);
+
+      Assert.Equal(0, exitCode);
+      Assert.Contains(VsComparabilityMessage, output);
     }
 
     [Fact]

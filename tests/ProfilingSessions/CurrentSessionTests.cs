@@ -19,6 +19,8 @@ namespace Tests.ProfilingSessions
   public class CurrentSessionTests
   {
     private static readonly ProfileConfiguration ourConfig = new ProfileConfiguration("<Run Kind=\"StandaloneApp\" />");
+    private static readonly ProfileConfiguration ourConfigWithItsOwnProcess = new ProfileConfiguration(
+      $"<Run Kind=\"StandaloneApp\"><Process Guid=\"{Guid.NewGuid()}\" Executable=\"target.exe\" /><Modules><Module>filtered.dll</Module></Modules></Run>");
 
     [Fact]
     public void CoreEventsMakeASessionWithItsSnapshots()
@@ -27,7 +29,7 @@ namespace Tests.ProfilingSessions
       using var shell = Shell.WithStore(root, root);
       var errors = new RecordingErrorsHandler();
       var folder = shell.Get<SessionStorage>().CreateSessionFolder(errors);
-      var controller = new CoreEventsControlled(new CurrentSessionTracker(shell.Get<IThreading>(), folder, errors), ourConfig);
+      var controller = new CoreEventsControlled(new CurrentSessionTracker(shell.Get<IThreading>(), folder, errors), ourConfigWithItsOwnProcess);
       IProfilerResultsHandler handler = new DelegateResultHandler(coreConnected: controller.OnCoreConnected,
         snapshotDone: controller.OnSnapshotDone, profilingFinished: controller.OnProfilingFinished);
       var created = 0;
@@ -54,10 +56,11 @@ namespace Tests.ProfilingSessions
       Assert.Equal(new[] {done}, controller.Data.Artifacts);
       var index = new XmlDocument();
       index.Load(controller.Data.SessionIndex.FullPath);
-      Assert.Equal(new[] {processGuid.ToString()}, index.GetElementsByTagName("Process").Cast<XmlElement>().Select(e => e.GetAttribute("Guid")));
+      Assert.Equal(new[] {processGuid.ToString()}, index.DocumentElement.SelectNodes("Process").Cast<XmlElement>().Select(e => e.GetAttribute("Guid")));
       var loaded = SessionData.LoadSession(shell.Get<IThreading>(), folder);
       Assert.False(loaded.IsStarted.Value);
       Assert.Equal("app.exe", loaded.ProcessName);
+      Assert.False(loaded.ContainsModuleFrom(new System.Collections.Generic.HashSet<string> {"filtered.dll"}));
       Assert.Equal("StandaloneApp", ((XmlElement) loaded.Configuration.Xml).GetAttribute("Kind"));
       Assert.Equal(new[] {"app.exe -x"}, loaded.Artifacts.Select(a => a.CommandLine));
     }

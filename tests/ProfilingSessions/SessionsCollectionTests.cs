@@ -3,6 +3,7 @@ using System.Linq;
 using JetBrains.Lifetimes;
 using JetBrains.Profiler.ProfilingSessions.Sessions;
 using JetBrains.Profiler.ProfilingSessions.ShellComponents.Sessions;
+using JetBrains.Profiler.ProfilingSessions.Util;
 using Xunit;
 
 namespace Tests.ProfilingSessions
@@ -47,6 +48,23 @@ namespace Tests.ProfilingSessions
       shell.OnMainThread(() => collection.FinishSession(open));
       Assert.False(collection.HasRegisteredSession.Value);
       Assert.Equal(1, unregistered);
+    }
+
+    [Fact]
+    public void ASessionStartedInTheStoreIsListedOnceWhenRegistered()
+    {
+      var store = Shell.NewFolder();
+      using var shell = Shell.WithStore(Shell.NewFolder(), store);
+      var collection = shell.Get<SessionsCollection>();
+      for (var run = 0; run < 2; run++)
+      {
+        var folder = SessionsUtil.CreateSessionDirectory(store);
+        var session = SessionData.CreateSession(shell.Threading, folder, null);
+        Assert.True(Shell.WaitFor(() => collection.Sessions.Any(s => s.SessionFolder == folder)));
+        shell.OnMainThread(() => collection.RegisterSession(session));
+        Assert.Contains(session, collection.Sessions);
+      }
+      Assert.Equal(2, collection.Sessions.Count);
     }
 
     [Fact]

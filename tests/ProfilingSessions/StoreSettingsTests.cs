@@ -59,6 +59,19 @@ namespace Tests.ProfilingSessions
     }
 
     [Fact]
+    public void ASnapshotMovedWithinItsFolderTakesItsPartsAlong()
+    {
+      var folder = Shell.NewFolder();
+      var snapshot = folder.Combine("saved.dtp");
+      File.WriteAllText(snapshot.FullPath, "index");
+      File.WriteAllText(snapshot.FullPath + ".0000", "data");
+      var moved = SessionsUtil.MoveSnapshotToStore(snapshot, folder, out var succeed);
+      Assert.True(succeed);
+      Assert.Equal("data", File.ReadAllText(moved.FullPath + ".0000"));
+      Assert.Equal(new[] {moved.FullPath, moved.FullPath + ".0000"}, Directory.GetFiles(folder.FullPath).OrderBy(f => f));
+    }
+
+    [Fact]
     public void AFailedMoveKeepsTheSnapshotWhereItIs()
     {
       var missing = Shell.NewFolder().Combine("gone.dtp");

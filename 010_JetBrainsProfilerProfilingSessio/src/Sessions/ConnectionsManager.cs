@@ -92,6 +92,7 @@ namespace JetBrains.Profiler.ProfilingSessions.Sessions
       {
         OnCoreStateChanged(perfCore, perfCore.MeasureState.Value, MeasureCoreHostProfileStates.INACTIVE);
       }
+      myCoreLifetimes[perfCore].Terminate();
 
       myThreading.ExecuteOrQueue("CoreRemoved", Executed);
     }

@@ -187,17 +187,17 @@ namespace JetBrains.Profiler.ProfilingSessions.Sessions
     private void ApplyIndex(XmlElement root)
     {
       myProcesses.Clear();
-      foreach (XmlElement process in root.GetElementsByTagName(SessionXmlWriter.Process))
+      foreach (XmlElement process in root.SelectNodes(SessionXmlWriter.Process))
       {
         if (Guid.TryParse(process.GetAttribute("Guid"), out var guid))
           myProcesses.Add(Pair.Of(guid, process.GetAttribute("Executable")));
       }
       myModules.Clear();
-      foreach (XmlElement module in root.GetElementsByTagName(SessionXmlNodeConstants.Module))
+      foreach (XmlElement module in root.SelectNodes(SessionXmlNodeConstants.Modules + "/" + SessionXmlNodeConstants.Module))
         myModules.Add(module.InnerText);
 
       var listed = new List<Artefact>();
-      foreach (XmlElement snapshot in root.GetElementsByTagName(SessionXmlWriter.Snapshot))
+      foreach (XmlElement snapshot in root.SelectNodes(SessionXmlWriter.Snapshot))
       {
         var path = SessionFolder.Combine(snapshot.GetAttribute("File"));
         if (!path.ExistsFile)

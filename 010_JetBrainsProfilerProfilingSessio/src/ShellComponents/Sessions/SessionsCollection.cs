@@ -103,14 +103,16 @@ namespace JetBrains.Profiler.ProfilingSessions.ShellComponents.Sessions {
     }
 
     /// <summary>
-    /// Must run on the main thread. Registering the same folder twice throws from Dictionary.Add,
-    /// but OnRegister still fires and the flag is still refreshed because both sit in finally.
+    /// Must run on the main thread. The session takes the place of one loaded from the same folder.
+    /// Registering the same folder twice throws from Dictionary.Add, but OnRegister still fires and
+    /// the flag is still refreshed because both sit in finally.
     /// </summary>
     public void RegisterSession(SessionData session) {
       myThreading.AssertMainThread();
 
       try {
         myOpenedSessions.Add(session.SessionFolder, session);
+        mySessions.RemoveFirstWhere(s => s.SessionFolder == session.SessionFolder);
         mySessions.Add(session);
       }
       finally {
