@@ -31,12 +31,24 @@ namespace Example
           return RunWithStore(args[1], container => Profile(container, args.Skip(2).ToArray()));
         case "log" when args.Length == 4:
           return Log(args[1], Convert.ToInt32(args[2], 16), args[3]);
+        case "snapshots" when args.Length >= 4:
+          return RunWithStore(args[1], container => ProfilerIde.Snapshots(container, args[2], args.Skip(3).ToArray()));
+        case "solution-sessions" when args.Length >= 3:
+          return RunWithStore(args[1], container => ProfilerIde.SolutionSessions(container, args.Skip(2).ToArray()));
+        case "filter-by-solution" when args.Length == 3:
+          return RunWithStore(Directory.CreateTempSubdirectory().FullName, container => ProfilerIde.FilterBySolution(container, args[1], bool.Parse(args[2])));
+        case "navigate" when args.Length >= 2:
+          return RunWithStore(Directory.CreateTempSubdirectory().FullName, container => ProfilerIde.Navigate(container, args[1], args.Skip(2).ToArray()));
+        case "locate" when args.Length >= 2:
+          return RunWithStore(Directory.CreateTempSubdirectory().FullName, container => ProfilerIde.Locate(container, args[1], args.Skip(2).ToArray()));
         case "kinds":
           foreach (var kind in Enum.GetValues<ApplicationKind>().Where(k => k < ApplicationKind.ASPWebApplication))
             Console.WriteLine($"{kind}: {ApplicationKindHelper.GetName(kind)}, icons {ApplicationKindHelper.GetIcon(kind, false)}, {ApplicationKindHelper.GetSmallIcon(kind, true)}");
           return 0;
         default:
-          Console.Error.WriteLine("usage: sessions <storeFolder> | profile <storeFolder> <snapshotFile>... | log <logFile> <hresultHex> <message> | kinds");
+          Console.Error.WriteLine("usage: sessions <storeFolder> | profile <storeFolder> <snapshotFile>... | log <logFile> <hresultHex> <message> | kinds\n" +
+                                  "  | snapshots <storeFolder> open|export|delete|copy-path|activate <snapshotName>... | solution-sessions <storeFolder> <outputAssembly>...\n" +
+                                  "  | filter-by-solution <solutionFile> true|false | navigate <Type.Member> [<Type.Member>=<file>:<offset>]... | locate <Type.Member> [<Type.Member>]...");
           return 2;
       }
     }
@@ -44,7 +56,7 @@ namespace Example
     private static ComponentContainer Start(Lifetime lifetime)
     {
       var settingsRoot = FileSystemPath.Parse(Path.Combine(Path.GetTempPath(), "example-settings"));
-      return new ComponentContainer(lifetime, new[] {typeof(IThreading).Assembly, typeof(SessionsCollection).Assembly},
+      return new ComponentContainer(lifetime, new[] {typeof(IThreading).Assembly, typeof(SessionsCollection).Assembly, typeof(JetBrains.DotTrace.Ide.Core.Common.Interfaces.ISessionRemover).Assembly},
         ourSettings, new AnyProductSettingsLocation(settingsRoot));
     }
 
@@ -82,7 +94,7 @@ namespace Example
       var errors = new ConsoleErrorsHandler();
       var folder = container.GetComponent<SessionStorage>().CreateSessionFolder(errors);
       var controller = new CoreEventsControlled(new CurrentSessionTracker(threading, folder, errors),
-        new ProfileConfiguration("<Configuration><ApplicationKind>StandaloneApp</ApplicationKind></Configuration>"));
+        new ProfileConfiguration("<Run Kind=\"StandaloneApp\" />"));
       controller.SessionCreated.Advise(Lifetime.Eternal, s => Console.WriteLine("session created: " + s.SessionFolder));
       controller.SnapshotDone.Advise(Lifetime.Eternal, p => Console.WriteLine("snapshot: " + p.First.Path));
       controller.SessionFinished.Advise(Lifetime.Eternal, s => Console.WriteLine("session finished: " + s.SessionIndex));

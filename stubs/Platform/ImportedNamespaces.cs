@@ -1,5 +1,10 @@
 // Stand-in for IDE platform namespaces that the parts import without naming any of their types
+namespace JetBrains.Application.CommandProcessing { internal static class NamespaceAnchor { } }
 namespace JetBrains.Application.Environment.Helpers { internal static class NamespaceAnchor { } }
+namespace JetBrains.Application.Settings.Storage.DefaultBody { internal static class NamespaceAnchor { } }
+namespace JetBrains.Application.UI.ActionsRevised { internal static class NamespaceAnchor { } }
+namespace JetBrains.Application.UI.ActionsRevised.Loader { internal static class NamespaceAnchor { } }
+namespace JetBrains.Application.UI.Components.Theming { internal static class NamespaceAnchor { } }
 namespace JetBrains.Application.UI.Options { internal static class NamespaceAnchor { } }
 namespace JetBrains.Application.UI.PersistentMap { internal static class NamespaceAnchor { } }
 namespace JetBrains.Collections { internal static class NamespaceAnchor { } }
@@ -8,6 +13,7 @@ namespace JetBrains.Diagnostics { internal static class NamespaceAnchor { } }
 namespace JetBrains.Platform.RdFramework { internal static class NamespaceAnchor { } }
 namespace JetBrains.Platform.RdFramework.Util { internal static class NamespaceAnchor { } }
 namespace JetBrains.Platform.Windows.RoboBase { internal static class NamespaceAnchor { } }
+namespace JetBrains.Threading { internal static class NamespaceAnchor { } }
 namespace JetBrains.UI { internal static class NamespaceAnchor { } }
 namespace JetBrains.UI.Tooltips { internal static class NamespaceAnchor { } }
 namespace JetBrains.Util.Collections { internal static class NamespaceAnchor { } }

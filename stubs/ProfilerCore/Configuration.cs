@@ -48,3 +48,10 @@ namespace JetBrains.Profiler
     public IEnumerable<ApplicationOption> Discriminants { get; }
   }
 }
+
+namespace JetBrains.Profiler.Configuration.Argument
+{
+  public interface IArgument
+  {
+  }
+}

@@ -5,9 +5,11 @@ using JetBrains.Application.Components;
 using JetBrains.Application.Environment.Components;
 using JetBrains.Application.Settings;
 using JetBrains.Application.Threading;
+using JetBrains.DotTrace.Ide.Core.Common.Interfaces;
 using JetBrains.Lifetimes;
 using JetBrains.Profiler.ProfilingSessions.Sessions;
 using JetBrains.Profiler.ProfilingSessions.ShellComponents.Sessions;
+using JetBrains.ProjectModel;
 using JetBrains.Util;
 
 namespace Tests.ProfilingSessions
@@ -19,7 +21,7 @@ namespace Tests.ProfilingSessions
     public Shell(FileSystemPath root, SettingsStore settings = null)
     {
       Settings = settings ?? new SettingsStore();
-      Container = new ComponentContainer(myLifetime.Lifetime, new[] {typeof(IThreading).Assembly, typeof(SessionData).Assembly},
+      Container = new ComponentContainer(myLifetime.Lifetime, new[] {typeof(IThreading).Assembly, typeof(SessionData).Assembly, typeof(ISessionRemover).Assembly},
         Settings, new AnyProductSettingsLocation(root.Combine("settings")));
       Threading = Container.GetComponent<ShellThreading>();
       Threading.WaitUntilIdle();
@@ -39,6 +41,9 @@ namespace Tests.ProfilingSessions
     }
 
     public T Get<T>() => Container.GetComponent<T>();
+
+    public ComponentContainer OpenSolution(ISolution solution, Lifetime? lifetime = null) =>
+      Container.CreateChild(lifetime ?? Lifetime, typeof(SolutionComponentAttribute), solution);
 
     public void OnMainThread(Action action)
     {

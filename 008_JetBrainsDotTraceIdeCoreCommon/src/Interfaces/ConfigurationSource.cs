@@ -7,6 +7,8 @@ namespace JetBrains.DotTrace.Ide.Core.Common.Interfaces
   {
     CustomApplication,
     StartupProject,
-    Tests
+    Tests,
+    Source,
+    Default
   }
 }

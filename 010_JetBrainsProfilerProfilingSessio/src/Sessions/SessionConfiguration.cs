@@ -1,3 +1,4 @@
+using System;
 using System.Xml;
 using JetBrains.Annotations;
 
@@ -15,5 +16,11 @@ namespace JetBrains.Profiler.ProfilingSessions.Sessions
 
     [CanBeNull]
     public XmlNode Xml { get; }
+
+    /// <summary>
+    /// The kind named by the configuration's Kind attribute; Obsolete when it names none.
+    /// </summary>
+    public ApplicationKind ApplicationKind =>
+      Enum.TryParse((Xml as XmlElement)?.GetAttribute("Kind"), out ApplicationKind kind) ? kind : ApplicationKind.Obsolete;
   }
 }

@@ -10,7 +10,12 @@ namespace JetBrains.Application
 namespace JetBrains.Application.BuildScript.Application.Zones
 {
   [AttributeUsage(AttributeTargets.Class, Inherited = false)]
-  public class ZoneMarkerAttribute : Attribute { }
+  public class ZoneMarkerAttribute : Attribute
+  {
+    public ZoneMarkerAttribute() { }
+
+    public ZoneMarkerAttribute(Type zone) { }
+  }
 
   public interface IZone { }
 

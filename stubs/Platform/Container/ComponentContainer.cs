@@ -1,4 +1,4 @@
-// Stand-in for the IDE platform's component container that creates shell components (JetBrains.Application.Components)
+// Stand-in for the IDE platform's component container that creates shell, solution and snapshot components (JetBrains.Application.Components)
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,24 +10,46 @@ namespace JetBrains.Application.Components
   public class ComponentContainer
   {
     private readonly Lifetime myLifetime;
+    private readonly ComponentContainer myParent;
+    private readonly Assembly[] myAssemblies;
     private readonly List<object> myComponents = new List<object>();
     private readonly List<Type> myTypes;
     private readonly HashSet<Type> myCreating = new HashSet<Type>();
 
     public ComponentContainer(Lifetime lifetime, IEnumerable<Assembly> assemblies, params object[] hostComponents)
+      : this(lifetime, null, typeof(ShellComponentAttribute), assemblies, hostComponents)
+    {
+    }
+
+    protected ComponentContainer(Lifetime lifetime, ComponentContainer parent, Type level, IEnumerable<Assembly> assemblies, object[] hostComponents)
     {
       myLifetime = lifetime;
+      myParent = parent;
+      myAssemblies = assemblies.Distinct().ToArray();
+      myComponents.Add(this);
       myComponents.AddRange(hostComponents);
-      myTypes = assemblies.Distinct()
+      myTypes = myAssemblies
         .SelectMany(assembly => assembly.GetTypes())
-        .Where(type => type.IsClass && !type.IsAbstract && type.IsDefined(typeof(ShellComponentAttribute), false))
+        .Where(type => type.IsClass && !type.IsAbstract && type.IsDefined(level, false))
         .Where(type => !hostComponents.Any(type.IsInstanceOfType))
         .ToList();
       foreach (var type in myTypes)
         GetOrCreate(type);
     }
 
+    public Lifetime Lifetime => myLifetime;
+
+    public Assembly[] Assemblies => myAssemblies;
+
+    /// <summary>
+    /// Creates the components of a lower level (solution, snapshot) with this container's components as their dependencies.
+    /// </summary>
+    public ComponentContainer CreateChild(Lifetime lifetime, Type level, params object[] hostComponents) =>
+      new ComponentContainer(lifetime, this, level, myAssemblies, hostComponents);
+
     public T GetComponent<T>() => (T) Resolve(typeof(T));
+
+    public T TryGetComponent<T>() where T : class => AllOf(typeof(T)).FirstOrDefault() as T ?? myParent?.TryGetComponent<T>();
 
     private object GetOrCreate(Type type)
     {
@@ -54,12 +76,14 @@ namespace JetBrains.Application.Components
       if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(IEnumerable<>))
       {
         var itemType = type.GetGenericArguments()[0];
-        var items = AllOf(itemType).ToArray();
+        var items = AllOf(itemType).Concat(myParent == null ? new object[0] : (IEnumerable<object>) myParent.Resolve(type)).ToArray();
         var array = Array.CreateInstance(itemType, items.Length);
         items.CopyTo(array, 0);
         return array;
       }
       var found = AllOf(type).ToList();
+      if (found.Count == 0 && myParent != null)
+        return myParent.Resolve(type);
       if (found.Count != 1)
         throw new InvalidOperationException($"{found.Count} components of type {type}");
       return found[0];

@@ -30,13 +30,27 @@ namespace JetBrains.DataFlow
     ISignal<AddRemoveEventArgs<T>> AddRemove { get; }
   }
 
-  public class ListEvents<T> : ICollectionEvents<T>
+  public interface IListEvents<T> : ICollectionEvents<T>
+  {
+  }
+
+  public class ListEvents<T> : IListEvents<T>
   {
     private readonly List<T> myItems = new List<T>();
 
     public ListEvents(Lifetime lifetime, string name)
     {
-      AddRemove = new Signal<AddRemoveEventArgs<T>>(lifetime, name + ".AddRemove");
+      AddRemove = new AddRemoveSignal(lifetime, name + ".AddRemove", this);
+    }
+
+    internal class AddRemoveSignal : Signal<AddRemoveEventArgs<T>>
+    {
+      public AddRemoveSignal(Lifetime lifetime, string name, ListEvents<T> collection) : base(lifetime, name)
+      {
+        Collection = collection;
+      }
+
+      public ListEvents<T> Collection { get; }
     }
 
     public ISignal<AddRemoveEventArgs<T>> AddRemove { get; }
@@ -99,6 +113,50 @@ namespace JetBrains.DataFlow
 
   public static class CollectionEventsEx
   {
+    /// <summary>
+    /// Calls the handler for the items already in the collection, then for each one added.
+    /// </summary>
+    public static void Advise_Add<T>(this ISignal<AddRemoveEventArgs<T>> signal, Lifetime lifetime, Action<AddRemoveEventArgs<T>> handler)
+    {
+      signal.Advise(lifetime, args =>
+      {
+        if (args.Action == DataFlow.AddRemove.Add)
+          handler(args);
+      });
+      if (signal is ListEvents<T>.AddRemoveSignal { Collection: var collection })
+        foreach (var item in collection.ToArray())
+          handler(new AddRemoveEventArgs<T>(DataFlow.AddRemove.Add, item));
+    }
+
+    public static void Advise_Remove<T>(this ISignal<AddRemoveEventArgs<T>> signal, Lifetime lifetime, Action<AddRemoveEventArgs<T>> handler) =>
+      signal.Advise(lifetime, args =>
+      {
+        if (args.Action == DataFlow.AddRemove.Remove)
+          handler(args);
+      });
+
+    public static void View<T>(this ICollectionEvents<T> collection, Lifetime lifetime, Action<T> onAdd, Action<T> onRemove)
+    {
+      collection.AddRemove.Advise_Add(lifetime, args => onAdd(args.Value));
+      collection.AddRemove.Advise_Remove(lifetime, args => onRemove(args.Value));
+    }
+
+    /// <summary>
+    /// The items of the inner collections of all items, following both levels while the lifetime lasts.
+    /// </summary>
+    public static ICollectionEvents<TResult> SelectMany<TSource, TResult>(this ICollectionEvents<TSource> collection, Lifetime lifetime, Func<TSource, ICollectionEvents<TResult>> selector)
+    {
+      var result = new ListEvents<TResult>(lifetime, "SelectMany");
+      collection.ForEachItemFreeThreaded(lifetime, (itemLifetime, item) =>
+        selector(item).View(itemLifetime, inner => result.Add(inner), inner => result.Remove(inner)));
+      collection.AddRemove.Advise_Remove(lifetime, args =>
+      {
+        foreach (var inner in selector(args.Value).ToArray())
+          result.Remove(inner);
+      });
+      return result;
+    }
+
     public static bool RemoveFirstWhere<T>(this ICollectionEvents<T> collection, Func<T, bool> condition)
     {
       foreach (var item in collection.ToArray())

@@ -94,5 +94,11 @@ namespace JetBrains.Lifetimes
     public LifetimeDefinition CreateNested() => new LifetimeDefinition(this);
 
     public static LifetimeDefinition Define(Lifetime parent) => new LifetimeDefinition(parent);
+
+    public static T Using<T>(Func<Lifetime, T> action)
+    {
+      using (var definition = new LifetimeDefinition())
+        return action(definition.Lifetime);
+    }
   }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the IDE platform's settings store, settings keys and entries (JetBrains.Application.Settings)
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
 
@@ -51,14 +52,55 @@ namespace JetBrains.Application.Settings
   public interface ISettingsStore
   {
     IContextBoundSettingsStore BindToContextTransient(ContextRange range);
+    IContextBoundSettingsStore BindToMountPoints(IEnumerable<ISettingsStorageMountPoint> mountPoints);
   }
 
+  public interface ISettingsStorageMountPoint
+  {
+    string Id { get; }
+  }
+
+  public class SettingsStorageMountPoint : ISettingsStorageMountPoint
+  {
+    public SettingsStorageMountPoint(string id)
+    {
+      Id = id;
+    }
+
+    public string Id { get; }
+  }
+
+  /// <summary>
+  /// Keeps what is written, application-wide or in the layer of one mount point.
+  /// </summary>
   [ShellComponent]
   public class SettingsStore : ISettingsStore, IContextBoundSettingsStore
   {
-    private readonly Dictionary<string, object> myValues = new Dictionary<string, object>();
+    private readonly Dictionary<string, object> myValues;
+    private readonly Dictionary<string, Dictionary<string, object>> myMountPointValues;
+
+    public SettingsStore() : this(new Dictionary<string, object>(), new Dictionary<string, Dictionary<string, object>>())
+    {
+    }
+
+    private SettingsStore(Dictionary<string, object> values, Dictionary<string, Dictionary<string, object>> mountPointValues)
+    {
+      myValues = values;
+      myMountPointValues = mountPointValues;
+    }
 
     public IContextBoundSettingsStore BindToContextTransient(ContextRange range) => this;
+
+    public IContextBoundSettingsStore BindToMountPoints(IEnumerable<ISettingsStorageMountPoint> mountPoints)
+    {
+      var id = mountPoints.First().Id;
+      lock (myMountPointValues)
+      {
+        if (!myMountPointValues.TryGetValue(id, out var values))
+          myMountPointValues[id] = values = new Dictionary<string, object>();
+        return new SettingsStore(values, myMountPointValues);
+      }
+    }
 
     public TValue GetValue<TKey, TValue>(Expression<Func<TKey, TValue>> entry)
     {

@@ -17,6 +17,7 @@ namespace JetBrains.Application.Threading
     void AssertMainThread();
     void ExecuteOrQueue(string name, Action action);
     void ExecuteOrQueue(Lifetime lifetime, string name, Action action);
+    void Queue(Lifetime lifetime, string name, Action action);
   }
 
   [ShellComponent]
@@ -71,6 +72,16 @@ namespace JetBrains.Application.Threading
       });
     }
 
+    public void Queue(Lifetime lifetime, string name, Action action)
+    {
+      if (!myQueue.IsAddingCompleted)
+        myQueue.TryAdd(() =>
+        {
+          if (lifetime.IsAlive)
+            action();
+        });
+    }
+
     private void Run()
     {
       foreach (var action in myQueue.GetConsumingEnumerable())
@@ -94,6 +105,7 @@ namespace JetBrains.Application.Threading.Tasks
   {
     Task Create(Lifetime lifetime, Action action);
     void Start(Task task);
+    Task Queue(Lifetime lifetime, Action action, JetBrains.Util.Threading.Tasks.TaskPriority priority);
   }
 
   public class TaskHost : ITaskHost
@@ -113,6 +125,13 @@ namespace JetBrains.Application.Threading.Tasks
       task.Start(TaskScheduler.Default);
     }
 
+    public Task Queue(Lifetime lifetime, Action action, JetBrains.Util.Threading.Tasks.TaskPriority priority)
+    {
+      var task = Create(lifetime, action);
+      Start(task);
+      return task;
+    }
+
     public void WaitAll()
     {
       Task[] started;
@@ -120,5 +139,14 @@ namespace JetBrains.Application.Threading.Tasks
         started = myStarted.ToArray();
       Task.WaitAll(started, TimeSpan.FromSeconds(10));
     }
+  }
+}
+
+namespace JetBrains.Util.Threading.Tasks
+{
+  public enum TaskPriority
+  {
+    Default,
+    SynchronousUserAction
   }
 }

@@ -93,6 +93,8 @@ namespace JetBrains.Util
   public static class FileSystemPathEx
   {
     public static bool IsValidAndExistFile(this FileSystemPath path) => path != null && !path.IsEmpty && path.ExistsFile;
+
+    public static bool IsNullOrEmpty(this FileSystemPath path) => path == null || path.IsEmpty;
   }
 
   public class RelativePath : IEquatable<RelativePath>
