@@ -41,6 +41,18 @@ namespace Example
           return RunWithStore(Directory.CreateTempSubdirectory().FullName, container => ProfilerIde.Navigate(container, args[1], args.Skip(2).ToArray()));
         case "locate" when args.Length >= 2:
           return RunWithStore(Directory.CreateTempSubdirectory().FullName, container => ProfilerIde.Locate(container, args[1], args.Skip(2).ToArray()));
+        case "profile-request" when args.Length >= 3:
+          return RunWithStore(Directory.CreateTempSubdirectory().FullName, container => ProfilerIdePlugin.ProfileRequest(container, args[1], args[2], args.Skip(3).ToArray()));
+        case "unity-request" when args.Length == 3:
+          return RunWithStore(Directory.CreateTempSubdirectory().FullName, container => ProfilerIdePlugin.UnityRequest(container, args[1], int.Parse(args[2])));
+        case "attach-list":
+          return RunWithStore(Directory.CreateTempSubdirectory().FullName, ProfilerIdePlugin.AttachList);
+        case "attach" when args.Length == 2:
+          return RunWithStore(Directory.CreateTempSubdirectory().FullName, container => ProfilerIdePlugin.Attach(container, int.Parse(args[1])));
+        case "snapshot-list" when args.Length >= 3:
+          return RunWithStore(args[1], container => ProfilerIdePlugin.SnapshotList(container, int.Parse(args[2]), args.Skip(3).ToArray()));
+        case "actions":
+          return RunWithStore(Directory.CreateTempSubdirectory().FullName, ProfilerIdePlugin.Actions);
         case "kinds":
           foreach (var kind in Enum.GetValues<ApplicationKind>().Where(k => k < ApplicationKind.ASPWebApplication))
             Console.WriteLine($"{kind}: {ApplicationKindHelper.GetName(kind)}, icons {ApplicationKindHelper.GetIcon(kind, false)}, {ApplicationKindHelper.GetSmallIcon(kind, true)}");
@@ -48,7 +60,9 @@ namespace Example
         default:
           Console.Error.WriteLine("usage: sessions <storeFolder> | profile <storeFolder> <snapshotFile>... | log <logFile> <hresultHex> <message> | kinds\n" +
                                   "  | snapshots <storeFolder> open|export|delete|copy-path|activate <snapshotName>... | solution-sessions <storeFolder> <outputAssembly>...\n" +
-                                  "  | filter-by-solution <solutionFile> true|false | navigate <Type.Member> [<Type.Member>=<file>:<offset>]... | locate <Type.Member> [<Type.Member>]...");
+                                  "  | filter-by-solution <solutionFile> true|false | navigate <Type.Member> [<Type.Member>=<file>:<offset>]... | locate <Type.Member> [<Type.Member>]...\n" +
+                                  "  | profile-request standalone|core|mono|unity|iis <path> [<argument>|--env=<name>=<value>]... | unity-request <version> <editorPid>\n" +
+                                  "  | attach-list | attach <pid> | snapshot-list <storeFolder> <sortColumn> [<selectedId>]... | actions");
           return 2;
       }
     }
@@ -56,7 +70,8 @@ namespace Example
     private static ComponentContainer Start(Lifetime lifetime)
     {
       var settingsRoot = FileSystemPath.Parse(Path.Combine(Path.GetTempPath(), "example-settings"));
-      return new ComponentContainer(lifetime, new[] {typeof(IThreading).Assembly, typeof(SessionsCollection).Assembly, typeof(JetBrains.DotTrace.Ide.Core.Common.Interfaces.ISessionRemover).Assembly},
+      return new ComponentContainer(lifetime, new[] {typeof(IThreading).Assembly, typeof(SessionsCollection).Assembly, typeof(JetBrains.DotTrace.Ide.Core.Common.Interfaces.ISessionRemover).Assembly,
+        typeof(JetBrains.DotTrace.Ide.Rider.RiderHostUI).Assembly},
         ourSettings, new AnyProductSettingsLocation(settingsRoot));
     }
 

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using JetBrains.Annotations;
 using JetBrains.Application.DataContext;
 using JetBrains.Diagnostics;
 using JetBrains.DotTrace.Ide.Rider.SnapshotComponents.Local.Features;

@@ -21,7 +21,8 @@ namespace Tests.ProfilingSessions
     public Shell(FileSystemPath root, SettingsStore settings = null)
     {
       Settings = settings ?? new SettingsStore();
-      Container = new ComponentContainer(myLifetime.Lifetime, new[] {typeof(IThreading).Assembly, typeof(SessionData).Assembly, typeof(ISessionRemover).Assembly},
+      Container = new ComponentContainer(myLifetime.Lifetime, new[] {typeof(IThreading).Assembly, typeof(SessionData).Assembly, typeof(ISessionRemover).Assembly,
+          typeof(JetBrains.DotTrace.Ide.Rider.RiderHostUI).Assembly},
         Settings, new AnyProductSettingsLocation(root.Combine("settings")));
       Threading = Container.GetComponent<ShellThreading>();
       Threading.WaitUntilIdle();

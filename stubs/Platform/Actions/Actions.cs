@@ -22,6 +22,29 @@ namespace JetBrains.Application.DataContext
     public override string ToString() => Name;
   }
 
+  public interface IDataRule
+  {
+    object Constant { get; }
+    object Value { get; }
+  }
+
+  public static class DefaultDataRules
+  {
+    public static IDataRule CreateDataRule<T>(DataConstant<T> constant, T value) => new DataRule(constant, value);
+
+    private class DataRule : IDataRule
+    {
+      public DataRule(object constant, object value)
+      {
+        Constant = constant;
+        Value = value;
+      }
+
+      public object Constant { get; }
+      public object Value { get; }
+    }
+  }
+
   public interface IDataContext
   {
     T GetData<T>(DataConstant<T> constant);
@@ -45,6 +68,13 @@ namespace JetBrains.Application.DataContext
     public DataContext With<T>(DataConstant<T> constant, T value)
     {
       myData[constant] = value;
+      return this;
+    }
+
+    public DataContext With(IEnumerable<IDataRule> rules)
+    {
+      foreach (var rule in rules)
+        myData[rule.Constant] = rule.Value;
       return this;
     }
 

@@ -135,6 +135,19 @@ namespace JetBrains.DataFlow
           handler(args);
       });
 
+    /// <summary>
+    /// Keeps the target holding the items of the source while the lifetime lasts; they leave the target when it ends.
+    /// </summary>
+    public static void BridgeInto<T>(this ICollectionEvents<T> source, Lifetime lifetime, ICollectionEvents<T> target)
+    {
+      source.View(lifetime, item => target.Add(item), item => target.Remove(item));
+      lifetime.OnTermination(() =>
+      {
+        foreach (var item in source.ToArray())
+          target.Remove(item);
+      });
+    }
+
     public static void View<T>(this ICollectionEvents<T> collection, Lifetime lifetime, Action<T> onAdd, Action<T> onRemove)
     {
       collection.AddRemove.Advise_Add(lifetime, args => onAdd(args.Value));

@@ -91,6 +91,8 @@ namespace JetBrains.Lifetimes
       Definition.OnTermination(closing);
     }
 
+    public void Bracket(Action opening, Action closing) => AddBracket(opening, closing);
+
     public LifetimeDefinition CreateNested() => new LifetimeDefinition(this);
 
     public static LifetimeDefinition Define(Lifetime parent) => new LifetimeDefinition(parent);

@@ -1,7 +1,8 @@
-// Stand-in for the IDE platform's threading: the main thread, its queue and background tasks (JetBrains.Application.Threading)
+// Stand-in for the IDE platform's threading: the main thread, its queue, background tasks and grouping events (JetBrains.Application.Threading, JetBrains.Threading)
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using JetBrains.Application.Threading.Tasks;
@@ -18,10 +19,16 @@ namespace JetBrains.Application.Threading
     void ExecuteOrQueue(string name, Action action);
     void ExecuteOrQueue(Lifetime lifetime, string name, Action action);
     void Queue(Lifetime lifetime, string name, Action action);
+    IDispatcher Dispatcher { get; }
+  }
+
+  public interface IDispatcher
+  {
+    void Invoke(string name, Action action, JetBrains.Util.Threading.Tasks.TaskPriority priority);
   }
 
   [ShellComponent]
-  public class ShellThreading : IThreading
+  public class ShellThreading : IThreading, IDispatcher
   {
     private static readonly ILogger ourLogger = Logger.GetLogger(typeof(ShellThreading));
     private readonly BlockingCollection<Action> myQueue = new BlockingCollection<Action>();
@@ -36,6 +43,33 @@ namespace JetBrains.Application.Threading
     }
 
     public ITaskHost Tasks { get; }
+
+    public IDispatcher Dispatcher => this;
+
+    /// <summary>
+    /// Runs the action on the main thread and returns when it is done.
+    /// </summary>
+    public void Invoke(string name, Action action, JetBrains.Util.Threading.Tasks.TaskPriority priority)
+    {
+      if (IsMainThread)
+      {
+        action();
+        return;
+      }
+      Exception error = null;
+      using (var done = new ManualResetEventSlim())
+      {
+        ExecuteOrQueue(name, () =>
+        {
+          try { action(); }
+          catch (Exception e) { error = e; }
+          finally { done.Set(); }
+        });
+        done.Wait();
+      }
+      if (error != null)
+        throw error;
+    }
 
     public bool IsMainThread => Thread.CurrentThread == myMainThread;
 
@@ -148,5 +182,125 @@ namespace JetBrains.Util.Threading.Tasks
   {
     Default,
     SynchronousUserAction
+  }
+}
+
+namespace JetBrains.Threading
+{
+  using JetBrains.Application.Threading;
+
+  public enum Rgc
+  {
+    Invariant
+  }
+
+  /// <summary>
+  /// Fires its outgoing handlers on the main thread once no incoming event has come for the given delay.
+  /// </summary>
+  public class GroupingEvent
+  {
+    private readonly IThreading myThreading;
+    private readonly Lifetime myLifetime;
+    private readonly string myName;
+    private readonly Timer myTimer;
+    private readonly TimeSpan myDelay;
+
+    public GroupingEvent(IThreading threading, Lifetime lifetime, string name, TimeSpan delay)
+    {
+      myThreading = threading;
+      myLifetime = lifetime;
+      myName = name;
+      myDelay = delay;
+      myTimer = new Timer(_ => myThreading.ExecuteOrQueue(myLifetime, myName, () => Outgoing?.Invoke()));
+      lifetime.OnTermination(myTimer);
+    }
+
+    public event Action Outgoing;
+
+    public void FireIncoming()
+    {
+      if (myLifetime.IsAlive)
+        myTimer.Change(myDelay, Timeout.InfiniteTimeSpan);
+    }
+  }
+
+  public class GroupingEventHost
+  {
+    private readonly IThreading myThreading;
+
+    public GroupingEventHost(IThreading threading)
+    {
+      myThreading = threading;
+    }
+
+    public GroupingEvent CreateEvent(Lifetime lifetime, string name, TimeSpan delay) => new GroupingEvent(myThreading, lifetime, name, delay);
+  }
+
+  /// <summary>
+  /// Queues additions and removals and applies them to the target collection together when the grouping event fires.
+  /// </summary>
+  public class GroupingEventForCollection<T>
+  {
+    private readonly List<Action<IList<T>>> myPending = new List<Action<IList<T>>>();
+    private readonly GroupingEvent myEvent;
+
+    public GroupingEventForCollection(Lifetime lifetime, Func<Lifetime, GroupingEvent> createEvent)
+    {
+      myEvent = createEvent(lifetime);
+      myEvent.Outgoing += Flush;
+    }
+
+    public IList<T> TargetCollection { get; set; }
+
+    public Action AfterOutgoingEvent { get; set; }
+
+    public void EnqueueAdd(T item) => Enqueue(target => target.Add(item));
+
+    public void EnqueueRemoveAll(Predicate<T> match) => Enqueue(target =>
+    {
+      foreach (var item in target.Where(item => match(item)).ToList())
+        target.Remove(item);
+    });
+
+    private void Enqueue(Action<IList<T>> change)
+    {
+      lock (myPending)
+        myPending.Add(change);
+      myEvent.FireIncoming();
+    }
+
+    private void Flush()
+    {
+      Action<IList<T>>[] changes;
+      lock (myPending)
+      {
+        changes = myPending.ToArray();
+        myPending.Clear();
+      }
+      foreach (var change in changes)
+        change(TargetCollection);
+      AfterOutgoingEvent?.Invoke();
+    }
+  }
+}
+
+namespace JetBrains.Application.Threading
+{
+  using JetBrains.Threading;
+
+  public interface IShellLocks
+  {
+    IDictionary<Rgc, GroupingEventHost> GroupingEvents { get; }
+  }
+
+  [ShellComponent]
+  public class ShellLocks : IShellLocks
+  {
+    public ShellLocks(IThreading threading)
+    {
+      GroupingEvents = new Dictionary<Rgc, GroupingEventHost> {{Rgc.Invariant, new GroupingEventHost(threading)}};
+    }
+
+    public IDictionary<Rgc, GroupingEventHost> GroupingEvents { get; }
   }
 }

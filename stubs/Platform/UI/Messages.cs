@@ -20,6 +20,12 @@ namespace JetBrains.Util
       Console.WriteLine($"[{caption}] error: {message}");
     }
 
+    public static void ShowInfo(string message, string caption)
+    {
+      Shown.Add(message);
+      Console.WriteLine($"[{caption}] {message}");
+    }
+
     public static bool ShowYesNo(string message, string caption)
     {
       Shown.Add(message);

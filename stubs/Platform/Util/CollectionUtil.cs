@@ -19,6 +19,45 @@ namespace JetBrains.Util
     public static IEnumerable<T> EmptyIfNull<T>(this IEnumerable<T> items) => items ?? Enumerable.Empty<T>();
 
     public static JetHashSet<T> ToJetHashSet<T>(this IEnumerable<T> items) => new JetHashSet<T>(items);
+
+    public static bool IsNullOrEmpty<T>(this ICollection<T> items) => items == null || items.Count == 0;
+
+    public static bool IsNullOrEmpty(this string text) => string.IsNullOrEmpty(text);
+
+    public static IEnumerable<TResult> SelectNotNull<T, TResult>(this IEnumerable<T> items, Func<T, TResult> selector) where TResult : class =>
+      items.Select(selector).Where(result => result != null);
+
+    public static List<T> AsList<T>(this IEnumerable<T> items) => items as List<T> ?? items.ToList();
+
+    public static string PrintToString<T>(this IEnumerable<T> items) => items == null ? "null" : "[" + string.Join(", ", items) + "]";
+  }
+
+  public static class EmptyList<T>
+  {
+    public static readonly List<T> Instance = new List<T>();
+  }
+
+  /// <summary>
+  /// A major.minor version.
+  /// </summary>
+  public class Version2 : IComparable<Version2>
+  {
+    public Version2(uint major, uint minor)
+    {
+      Major = major;
+      Minor = minor;
+    }
+
+    public uint Major { get; }
+    public uint Minor { get; }
+
+    public int CompareTo(Version2 other) => Major != other.Major ? Major.CompareTo(other.Major) : Minor.CompareTo(other.Minor);
+
+    public static bool operator <(Version2 a, Version2 b) => a.CompareTo(b) < 0;
+
+    public static bool operator >(Version2 a, Version2 b) => a.CompareTo(b) > 0;
+
+    public override string ToString() => Major + "." + Minor;
   }
 
   public class JetHashSet<T> : HashSet<T>

@@ -30,6 +30,10 @@ namespace JetBrains.Util
     public static void Info(this ILogger logger, string message, Exception exception = null) => logger.Log(LoggingLevel.INFO, message, exception);
     public static void Verbose(this ILogger logger, string message, Exception exception = null) => logger.Log(LoggingLevel.VERBOSE, message, exception);
     public static void Trace(this ILogger logger, string message, Exception exception = null) => logger.Log(LoggingLevel.TRACE, message, exception);
+    public static void Info(this ILogger logger, string format, params object[] args) => logger.Log(LoggingLevel.INFO, string.Format(format, args));
+    public static void Trace(this ILogger logger, string format, params object[] args) => logger.Log(LoggingLevel.TRACE, string.Format(format, args));
+    public static bool IsTraceEnabled(this ILogger logger) => Logging.Logger.Level >= LoggingLevel.TRACE;
+    public static void LogExceptionSilently(this ILogger logger, Exception exception) => logger.Log(LoggingLevel.VERBOSE, exception.Message, exception);
   }
 }
 
@@ -101,5 +105,30 @@ namespace JetBrains.Util.Logging
         myAction = null;
       }
     }
+  }
+}
+
+namespace JetBrains.Diagnostics
+{
+  using JetBrains.Util;
+
+  public class TraceLog
+  {
+    private readonly ILogger myLogger;
+
+    public TraceLog(ILogger logger)
+    {
+      myLogger = logger;
+    }
+
+    public void Log(string message) => myLogger.Log(LoggingLevel.TRACE, message);
+  }
+
+  public static class TraceLogEx
+  {
+    /// <summary>
+    /// Null unless tracing is on, so a message is built only when it is written.
+    /// </summary>
+    public static TraceLog Trace(this ILogger logger) => logger.IsTraceEnabled() ? new TraceLog(logger) : null;
   }
 }

@@ -126,12 +126,10 @@ namespace JetBrains.DotTrace.Ide.Rider.SolutionComponents.Local.Controller
     private string GetUnityExePath(int pid)
     {
       var process = Process.GetProcessById(pid);
-      myLogger.Info("Unity editor process path: '" +  process.StartInfo.FileName  + "', mainModule path: '" + process.MainModule.FileName  + "'");
-      // StartInfo.FileName is empty for processes not started by this instance, so the main module
-      // path is the fallback.
-      var path = process.StartInfo.FileName;
-      if (path.IsNullOrEmpty())
-        path = process.MainModule.FileName;
+      // StartInfo is known only for processes started by this instance, so the path is the main
+      // module's.
+      var path = process.MainModule.FileName;
+      myLogger.Info("Unity editor process path: '" + path + "'");
       return path;
     }
 

@@ -1,0 +1,18 @@
+using System;
+using JetBrains.Profiler;
+
+namespace JetBrains.DotTrace.Ide.Rider.SolutionComponents.Local.Controller
+{
+  public partial class RiderDotTraceProcessesForAttach
+  {
+    /// <summary>
+    /// Reads back the "Type/Version" parts that GetActiveProcessesList writes; an empty version
+    /// gives null.
+    /// </summary>
+    private static void DecodeClrType(string[] version, out RuntimeType runtimeType, out Version runtimeVersion)
+    {
+      runtimeType = (RuntimeType) Enum.Parse(typeof(RuntimeType), version[0]);
+      runtimeVersion = version.Length > 1 && Version.TryParse(version[1], out var parsed) ? parsed : null;
+    }
+  }
+}
