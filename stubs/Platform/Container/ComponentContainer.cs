@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using JetBrains.Application.Catalogs;
 using JetBrains.Lifetimes;
 
 namespace JetBrains.Application.Components
@@ -10,11 +11,12 @@ namespace JetBrains.Application.Components
   public class ComponentContainer
   {
     private readonly Lifetime myLifetime;
-    private readonly ComponentContainer myParent;
-    private readonly Assembly[] myAssemblies;
+    private ComponentContainer myParent;
+    private Assembly[] myAssemblies = new Assembly[0];
     private readonly List<object> myComponents = new List<object>();
-    private readonly List<Type> myTypes;
+    private readonly List<Type> myTypes = new List<Type>();
     private readonly HashSet<Type> myCreating = new HashSet<Type>();
+    private Lifetime? myComponentsLifetime;
 
     public ComponentContainer(Lifetime lifetime, IEnumerable<Assembly> assemblies, params object[] hostComponents)
       : this(lifetime, null, typeof(ShellComponentAttribute), assemblies, hostComponents)
@@ -22,24 +24,63 @@ namespace JetBrains.Application.Components
     }
 
     protected ComponentContainer(Lifetime lifetime, ComponentContainer parent, Type level, IEnumerable<Assembly> assemblies, object[] hostComponents)
+      : this(lifetime, level.Name)
+    {
+      if (parent != null)
+        ChainTo(parent);
+      foreach (var component in hostComponents)
+        Register(component);
+      RegisterCatalog(level, new PartCatalogSet(assemblies));
+      Compose();
+    }
+
+    /// <summary>
+    /// An empty container; register its catalog, parent and instances, then compose it.
+    /// </summary>
+    public ComponentContainer(Lifetime lifetime, string name)
     {
       myLifetime = lifetime;
-      myParent = parent;
-      myAssemblies = assemblies.Distinct().ToArray();
       myComponents.Add(this);
-      myComponents.AddRange(hostComponents);
-      myTypes = myAssemblies
-        .SelectMany(assembly => assembly.GetTypes())
-        .Where(type => type.IsClass && !type.IsAbstract && type.IsDefined(level, false))
-        .Where(type => !hostComponents.Any(type.IsInstanceOfType))
-        .ToList();
-      foreach (var type in myTypes)
-        GetOrCreate(type);
     }
 
     public Lifetime Lifetime => myLifetime;
 
     public Assembly[] Assemblies => myAssemblies;
+
+    public void RegisterCatalog<TAttribute>(IPartCatalogSet catalogs) where TAttribute : Attribute => RegisterCatalog(typeof(TAttribute), catalogs);
+
+    private void RegisterCatalog(Type level, IPartCatalogSet catalogs)
+    {
+      myAssemblies = myAssemblies.Concat(catalogs.Assemblies).Distinct().ToArray();
+      myTypes.AddRange(catalogs.Assemblies.Distinct()
+        .SelectMany(assembly => assembly.GetTypes())
+        .Where(type => type.IsClass && !type.IsAbstract && type.IsDefined(level, false)));
+    }
+
+    public void ChainTo(ComponentContainer parent)
+    {
+      myParent = parent;
+      if (myAssemblies.Length == 0)
+        myAssemblies = parent.Assemblies;
+    }
+
+    /// <summary>
+    /// Adds a ready instance; a registered lifetime is the one the composed components are bound to.
+    /// </summary>
+    public void Register(object component)
+    {
+      if (component is Lifetime lifetime)
+        myComponentsLifetime = lifetime;
+      else
+        myComponents.Add(component);
+    }
+
+    public void Compose()
+    {
+      myTypes.RemoveAll(type => myComponents.Skip(1).Any(type.IsInstanceOfType));
+      foreach (var type in myTypes.ToList())
+        GetOrCreate(type);
+    }
 
     /// <summary>
     /// Creates the components of a lower level (solution, snapshot) with this container's components as their dependencies.
@@ -59,7 +100,7 @@ namespace JetBrains.Application.Components
       if (!myCreating.Add(type))
         throw new InvalidOperationException("Circular component dependency on " + type);
       var constructor = type.GetConstructors().OrderByDescending(c => c.GetParameters().Length).First();
-      var componentLifetime = myLifetime.CreateNested();
+      var componentLifetime = (myComponentsLifetime ?? myLifetime).CreateNested();
       var arguments = constructor.GetParameters()
         .Select(p => p.ParameterType == typeof(Lifetime) ? componentLifetime.Lifetime : Resolve(p.ParameterType))
         .ToArray();
@@ -95,5 +136,42 @@ namespace JetBrains.Application.Components
         GetOrCreate(candidate);
       return myComponents.Where(type.IsInstanceOfType).ToList();
     }
+
+    private class PartCatalogSet : IPartCatalogSet
+    {
+      public PartCatalogSet(IEnumerable<Assembly> assemblies)
+      {
+        Assemblies = assemblies.ToArray();
+      }
+
+      public IEnumerable<Assembly> Assemblies { get; }
+    }
+  }
+}
+
+namespace JetBrains.Application.Catalogs
+{
+  public interface IPartCatalogSet
+  {
+    IEnumerable<Assembly> Assemblies { get; }
+  }
+}
+
+namespace JetBrains.Application.Environment
+{
+  using JetBrains.Application.Components;
+
+  /// <summary>
+  /// The assemblies whose parts the shell was composed from.
+  /// </summary>
+  [ShellComponent]
+  public class ShellPartCatalogSet : IPartCatalogSet
+  {
+    public ShellPartCatalogSet(ComponentContainer shell)
+    {
+      Assemblies = shell.Assemblies;
+    }
+
+    public IEnumerable<Assembly> Assemblies { get; }
   }
 }

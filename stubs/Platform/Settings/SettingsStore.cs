@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
+using JetBrains.DataFlow;
+using JetBrains.Lifetimes;
 
 namespace JetBrains.Application.Settings
 {
@@ -41,17 +43,68 @@ namespace JetBrains.Application.Settings
     ApplicationWide
   }
 
+  /// <summary>
+  /// A settings key, or one of its entries, by name.
+  /// </summary>
+  public abstract class SettingsSchemaItem
+  {
+    protected SettingsSchemaItem(string name)
+    {
+      Name = name;
+    }
+
+    public string Name { get; }
+
+    public bool Covers(string entryName) => entryName == Name || entryName.StartsWith(Name + ".");
+  }
+
+  public class SettingsKey : SettingsSchemaItem
+  {
+    public SettingsKey(string name) : base(name) { }
+  }
+
+  public class SettingsEntry : SettingsSchemaItem
+  {
+    public SettingsEntry(string name) : base(name) { }
+  }
+
+  public class SettingsIndexedEntry : SettingsSchemaItem
+  {
+    public SettingsIndexedEntry(string name) : base(name) { }
+  }
+
+  public class SettingsSchema
+  {
+    public SettingsKey GetKey<TKey>() => new SettingsKey(typeof(TKey).FullName);
+
+    public SettingsEntry GetScalarEntry<TKey, TValue>(Expression<Func<TKey, TValue>> entry) => new SettingsEntry(SettingsStore.NameOf(entry.Body));
+
+    public SettingsIndexedEntry GetIndexedEntry<TKey, TIndex, TValue>(Expression<Func<TKey, IIndexedEntry<TIndex, TValue>>> entry) =>
+      new SettingsIndexedEntry(SettingsStore.NameOf(entry.Body));
+  }
+
   public interface IContextBoundSettingsStore
   {
+    SettingsSchema Schema { get; }
     TValue GetValue<TKey, TValue>(Expression<Func<TKey, TValue>> entry);
     void SetValue<TKey, TValue>(Expression<Func<TKey, TValue>> entry, TValue value);
+    void ResetValue<TKey, TValue>(Expression<Func<TKey, TValue>> entry);
     TValue GetIndexedValue<TKey, TIndex, TValue>(Expression<Func<TKey, IIndexedEntry<TIndex, TValue>>> entry, TIndex index);
     void SetIndexedValue<TKey, TIndex, TValue>(Expression<Func<TKey, IIndexedEntry<TIndex, TValue>>> entry, TIndex index, TValue value);
+    IDictionary<object, object> EnumIndexedValues(SettingsIndexedEntry entry);
+    IProperty<TValue> GetValueProperty<TKey, TValue>(Lifetime lifetime, Expression<Func<TKey, TValue>> entry);
+    void AdviseChange(Lifetime lifetime, SettingsSchemaItem item, Action onChange);
+  }
+
+  public interface IContextBoundSettingsStoreLive : IContextBoundSettingsStore
+  {
   }
 
   public interface ISettingsStore
   {
+    SettingsSchema Schema { get; }
     IContextBoundSettingsStore BindToContextTransient(ContextRange range);
+    IContextBoundSettingsStoreLive BindToContextLive(Lifetime lifetime, ContextRange range);
     IContextBoundSettingsStore BindToMountPoints(IEnumerable<ISettingsStorageMountPoint> mountPoints);
   }
 
@@ -71,43 +124,47 @@ namespace JetBrains.Application.Settings
   }
 
   /// <summary>
-  /// Keeps what is written, application-wide or in the layer of one mount point.
+  /// Keeps what is written, application-wide or in the layer of one mount point, and tells who advised a change.
   /// </summary>
   [ShellComponent]
-  public class SettingsStore : ISettingsStore, IContextBoundSettingsStore
+  public class SettingsStore : ISettingsStore, IContextBoundSettingsStoreLive
   {
-    private readonly Dictionary<string, object> myValues;
-    private readonly Dictionary<string, Dictionary<string, object>> myMountPointValues;
+    private readonly Layer myLayer;
+    private readonly Dictionary<string, Layer> myMountPointLayers;
 
-    public SettingsStore() : this(new Dictionary<string, object>(), new Dictionary<string, Dictionary<string, object>>())
+    public SettingsStore() : this(new Layer(), new Dictionary<string, Layer>())
     {
     }
 
-    private SettingsStore(Dictionary<string, object> values, Dictionary<string, Dictionary<string, object>> mountPointValues)
+    private SettingsStore(Layer layer, Dictionary<string, Layer> mountPointLayers)
     {
-      myValues = values;
-      myMountPointValues = mountPointValues;
+      myLayer = layer;
+      myMountPointLayers = mountPointLayers;
     }
+
+    public SettingsSchema Schema { get; } = new SettingsSchema();
 
     public IContextBoundSettingsStore BindToContextTransient(ContextRange range) => this;
+
+    public IContextBoundSettingsStoreLive BindToContextLive(Lifetime lifetime, ContextRange range) => this;
 
     public IContextBoundSettingsStore BindToMountPoints(IEnumerable<ISettingsStorageMountPoint> mountPoints)
     {
       var id = mountPoints.First().Id;
-      lock (myMountPointValues)
+      lock (myMountPointLayers)
       {
-        if (!myMountPointValues.TryGetValue(id, out var values))
-          myMountPointValues[id] = values = new Dictionary<string, object>();
-        return new SettingsStore(values, myMountPointValues);
+        if (!myMountPointLayers.TryGetValue(id, out var layer))
+          myMountPointLayers[id] = layer = new Layer();
+        return new SettingsStore(layer, myMountPointLayers);
       }
     }
 
     public TValue GetValue<TKey, TValue>(Expression<Func<TKey, TValue>> entry)
     {
       var member = GetMember(entry.Body);
-      lock (myValues)
+      lock (myLayer)
       {
-        if (myValues.TryGetValue(NameOf(member, null), out var value))
+        if (myLayer.Values.TryGetValue(NameOf(entry.Body), out var value))
           return (TValue) value;
       }
       var defaultValue = member.GetCustomAttribute<SettingsEntryAttribute>()?.DefaultValue;
@@ -116,26 +173,85 @@ namespace JetBrains.Application.Settings
 
     public void SetValue<TKey, TValue>(Expression<Func<TKey, TValue>> entry, TValue value)
     {
-      lock (myValues)
-        myValues[NameOf(GetMember(entry.Body), null)] = value;
+      var name = NameOf(entry.Body);
+      lock (myLayer)
+        myLayer.Values[name] = value;
+      myLayer.Changed.Fire(name);
+    }
+
+    public void ResetValue<TKey, TValue>(Expression<Func<TKey, TValue>> entry)
+    {
+      var name = NameOf(entry.Body);
+      lock (myLayer)
+        myLayer.Values.Remove(name);
+      myLayer.Changed.Fire(name);
     }
 
     public TValue GetIndexedValue<TKey, TIndex, TValue>(Expression<Func<TKey, IIndexedEntry<TIndex, TValue>>> entry, TIndex index)
     {
-      lock (myValues)
-        return myValues.TryGetValue(NameOf(GetMember(entry.Body), index), out var value) ? (TValue) value : default;
+      lock (myLayer)
+        return myLayer.Indexed.TryGetValue(NameOf(entry.Body), out var values) && values.TryGetValue(index, out var value) ? (TValue) value : default;
     }
 
     public void SetIndexedValue<TKey, TIndex, TValue>(Expression<Func<TKey, IIndexedEntry<TIndex, TValue>>> entry, TIndex index, TValue value)
     {
-      lock (myValues)
-        myValues[NameOf(GetMember(entry.Body), index)] = value;
+      var name = NameOf(entry.Body);
+      lock (myLayer)
+      {
+        if (!myLayer.Indexed.TryGetValue(name, out var values))
+          myLayer.Indexed[name] = values = new Dictionary<object, object>();
+        values[index] = value;
+      }
+      myLayer.Changed.Fire(name);
     }
+
+    public IDictionary<object, object> EnumIndexedValues(SettingsIndexedEntry entry)
+    {
+      lock (myLayer)
+        return myLayer.Indexed.TryGetValue(entry.Name, out var values) ? new Dictionary<object, object>(values) : new Dictionary<object, object>();
+    }
+
+    /// <summary>
+    /// A property that follows the entry and writes what it is set to back to it.
+    /// </summary>
+    public IProperty<TValue> GetValueProperty<TKey, TValue>(Lifetime lifetime, Expression<Func<TKey, TValue>> entry)
+    {
+      var name = NameOf(entry.Body);
+      var property = new Property<TValue>(lifetime, name, GetValue(entry));
+      myLayer.Changed.Advise(lifetime, changed =>
+      {
+        if (changed == name)
+          property.Value = GetValue(entry);
+      });
+      property.Change.Advise(lifetime, args =>
+      {
+        if (args.HasNew && !EqualityComparer<TValue>.Default.Equals(GetValue(entry), args.New))
+          SetValue(entry, args.New);
+      });
+      return property;
+    }
+
+    public void AdviseChange(Lifetime lifetime, SettingsSchemaItem item, Action onChange) =>
+      myLayer.Changed.Advise(lifetime, changed =>
+      {
+        if (item.Covers(changed))
+          onChange();
+      });
 
     private static MemberInfo GetMember(Expression body) =>
       (body as MemberExpression)?.Member ?? throw new ArgumentException("A settings entry must be a field or property of the settings key");
 
-    private static string NameOf(MemberInfo member, object index) =>
-      member.DeclaringType?.FullName + "." + member.Name + (index == null ? "" : "[" + index + "]");
+    internal static string NameOf(Expression body)
+    {
+      var member = GetMember(body);
+      return member.DeclaringType?.FullName + "." + member.Name;
+    }
+
+    private class Layer
+    {
+      public readonly Dictionary<string, object> Values = new Dictionary<string, object>();
+      public readonly Dictionary<string, Dictionary<object, object>> Indexed = new Dictionary<string, Dictionary<object, object>>();
+      public readonly Signal<string> Changed = new Signal<string>("SettingsStore.Changed");
+    }
   }
 }
