@@ -53,6 +53,12 @@ namespace Example
           return RunWithStore(args[1], container => ProfilerIdePlugin.SnapshotList(container, int.Parse(args[2]), args.Skip(3).ToArray()));
         case "actions":
           return RunWithStore(Directory.CreateTempSubdirectory().FullName, ProfilerIdePlugin.Actions);
+        case "filters" when args.Length == 3 && args[2] == "list":
+          return Coverage.Filters(args[1], args[2], null);
+        case "filters" when args.Length == 4 && args[2] == "add-exclude":
+          return Coverage.Filters(args[1], args[2], args[3]);
+        case "report" when args.Length == 3:
+          return Coverage.Report(args[1], args[2]);
         case "kinds":
           foreach (var kind in Enum.GetValues<ApplicationKind>().Where(k => k < ApplicationKind.ASPWebApplication))
             Console.WriteLine($"{kind}: {ApplicationKindHelper.GetName(kind)}, icons {ApplicationKindHelper.GetIcon(kind, false)}, {ApplicationKindHelper.GetSmallIcon(kind, true)}");
@@ -62,7 +68,8 @@ namespace Example
                                   "  | snapshots <storeFolder> open|export|delete|copy-path|activate <snapshotName>... | solution-sessions <storeFolder> <outputAssembly>...\n" +
                                   "  | filter-by-solution <solutionFile> true|false | navigate <Type.Member> [<Type.Member>=<file>:<offset>]... | locate <Type.Member> [<Type.Member>]...\n" +
                                   "  | profile-request standalone|core|mono|unity|iis <path> [<argument>|--env=<name>=<value>]... | unity-request <version> <editorPid>\n" +
-                                  "  | attach-list | attach <pid> | snapshot-list <storeFolder> <sortColumn> [<selectedId>]... | actions");
+                                  "  | attach-list | attach <pid> | snapshot-list <storeFolder> <sortColumn> [<selectedId>]... | actions\n" +
+                                  "  | filters <settingsFile> list|add-exclude <module;version;class;function> | report html|json|xml|ndepend <outFile>");
           return 2;
       }
     }

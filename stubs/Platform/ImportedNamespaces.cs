@@ -1,6 +1,9 @@
 // Stand-in for IDE platform namespaces that the parts import without naming any of their types
 namespace JetBrains.Application.CommandProcessing { internal static class NamespaceAnchor { } }
+namespace JetBrains.Application.Env { internal static class NamespaceAnchor { } }
 namespace JetBrains.Application.Environment.Helpers { internal static class NamespaceAnchor { } }
+namespace JetBrains.Application.Extensibility { internal static class NamespaceAnchor { } }
+namespace JetBrains.Application.FuncExtensions { internal static class NamespaceAnchor { } }
 namespace JetBrains.Application.Settings.NullSettings { internal static class NamespaceAnchor { } }
 namespace JetBrains.Application.Settings.Storage.DefaultBody { internal static class NamespaceAnchor { } }
 namespace JetBrains.Application.UI.ActionsRevised { internal static class NamespaceAnchor { } }
@@ -11,7 +14,6 @@ namespace JetBrains.Application.UI.Options { internal static class NamespaceAnch
 namespace JetBrains.Application.UI.PersistentMap { internal static class NamespaceAnchor { } }
 namespace JetBrains.Application.UI.SolutionsWindow { internal static class NamespaceAnchor { } }
 namespace JetBrains.Application.UI.TreeView { internal static class NamespaceAnchor { } }
-namespace JetBrains.Collections { internal static class NamespaceAnchor { } }
 namespace JetBrains.Common.Util { internal static class NamespaceAnchor { } }
 namespace JetBrains.Core.PathArgument.Constructor { internal static class NamespaceAnchor { } }
 namespace JetBrains.Diagnostics { internal static class NamespaceAnchor { } }
@@ -37,4 +39,5 @@ namespace JetBrains.Util.Concurrency.Thread { internal static class NamespaceAnc
 namespace JetBrains.Util.Conditions { internal static class NamespaceAnchor { } }
 namespace JetBrains.Util.Extension { internal static class NamespaceAnchor { } }
 namespace JetBrains.Util.PersistentMap { internal static class NamespaceAnchor { } }
+namespace JetBrains.Util.Reflection { internal static class NamespaceAnchor { } }
 namespace JetBrains.Util.dataStructures { internal static class NamespaceAnchor { } }

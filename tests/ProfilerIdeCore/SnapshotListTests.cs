@@ -22,7 +22,7 @@ namespace Tests.ProfilerIdeCore
   {
     internal static IArtefact[] StoreWithSnapshots(Shell shell, FileSystemPath store, int count)
     {
-      var folder = store.Combine("dt_261201_100000");
+      var folder = Shell.NewFolder().Combine("dt_261201_100000");
       folder.CreateDirectory();
       var session = SessionData.CreateSession(shell.Threading, folder, null);
       for (var i = 0; i < count; i++)
@@ -32,6 +32,7 @@ namespace Tests.ProfilerIdeCore
         session.AddSnapshot(folder.Combine($"s{i}.dtp"), "app.exe");
       }
       session.Finish();
+      Directory.Move(folder.FullPath, store.Combine(folder.Name).FullPath);
       Assert.True(Shell.WaitFor(() => shell.Get<SessionsCollection>().Sessions.Sum(s => s.Artifacts.Count) == count));
       return shell.Get<SessionsCollection>().Sessions.SelectMany(s => s.Artifacts).OrderBy(a => a.Path.Name).ToArray<IArtefact>();
     }

@@ -18,13 +18,14 @@ namespace Tests.ProfilerIdeCore
   {
     private static SessionData Session(Shell shell, FileSystemPath store, string name, string process, string kind)
     {
-      var folder = store.Combine(name);
+      var folder = Shell.NewFolder().Combine(name);
       folder.CreateDirectory();
       var document = new System.Xml.XmlDocument();
       document.LoadXml($"<Run Kind=\"{kind}\" />");
       var session = SessionData.CreateSession(shell.Threading, folder, document.DocumentElement);
       session.AddProfiledProcess(System.Guid.NewGuid(), process);
       session.Finish();
+      System.IO.Directory.Move(folder.FullPath, store.Combine(name).FullPath);
       return session;
     }
 

@@ -20,7 +20,7 @@ namespace Tests.ProfilerIdePlugin
   {
     private static void Session(Shell shell, FileSystemPath store, string name, params (string File, int Size)[] snapshots)
     {
-      var folder = store.Combine(name);
+      var folder = Shell.NewFolder().Combine(name);
       folder.CreateDirectory();
       var session = SessionData.CreateSession(shell.Threading, folder, null);
       foreach (var (file, size) in snapshots)
@@ -29,6 +29,7 @@ namespace Tests.ProfilerIdePlugin
         session.AddSnapshot(folder.Combine(file), "/bin/App.exe");
       }
       session.Finish();
+      Directory.Move(folder.FullPath, store.Combine(folder.Name).FullPath);
     }
 
     [Fact]

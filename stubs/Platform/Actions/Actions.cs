@@ -178,14 +178,21 @@ namespace JetBrains.Application.UI.Components
   }
 
   /// <summary>
-  /// Answers where to save a file: the suggested name in the chosen folder, or null when no folder is chosen.
+  /// Answers where to save a file: the suggested name in the folder the user chooses, or null when
+  /// no folder is chosen (the dialog is cancelled). Keeps the folder it was opened in.
   /// </summary>
   [ShellComponent]
   public class FileSaveDialog
   {
     public FileSystemPath Folder { get; set; }
 
-    public FileSystemPath ChooseFile(string suggestedName) => Folder?.Combine(suggestedName);
+    public string OpenedIn { get; private set; }
+
+    public FileSystemPath ChooseFile(string suggestedName, string initialDirectory = null)
+    {
+      OpenedIn = initialDirectory;
+      return Folder?.Combine(suggestedName);
+    }
   }
 
   [ShellComponent]

@@ -24,4 +24,7 @@ namespace JetBrains.Annotations
 
   [AttributeUsage(AttributeTargets.All)]
   public sealed class UsedImplicitlyAttribute : Attribute { }
+
+  [AttributeUsage(AttributeTargets.All)]
+  public sealed class MeansImplicitUseAttribute : Attribute { }
 }

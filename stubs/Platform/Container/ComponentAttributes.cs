@@ -34,3 +34,13 @@ namespace JetBrains.Application.Components
     public T Value { get; }
   }
 }
+
+namespace JetBrains.Application.Parts
+{
+  /// <summary>
+  /// Marks a class as a part that a container composes.
+  /// </summary>
+  public abstract class PartAttribute : Attribute { }
+
+  public abstract class ComponentAttribute : PartAttribute { }
+}

@@ -1,4 +1,4 @@
-// Stand-in for the IDE platform's component container that creates shell, solution and snapshot components (JetBrains.Application.Components)
+// Stand-in for the IDE platform's component container that creates shell, solution and snapshot components, each with its lifetime and logger (JetBrains.Application.Components)
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -102,7 +102,8 @@ namespace JetBrains.Application.Components
       var constructor = type.GetConstructors().OrderByDescending(c => c.GetParameters().Length).First();
       var componentLifetime = (myComponentsLifetime ?? myLifetime).CreateNested();
       var arguments = constructor.GetParameters()
-        .Select(p => p.ParameterType == typeof(Lifetime) ? componentLifetime.Lifetime : Resolve(p.ParameterType))
+        .Select(p => p.ParameterType == typeof(Lifetime) ? componentLifetime.Lifetime :
+          p.ParameterType == typeof(JetBrains.Util.ILogger) ? JetBrains.Util.Logging.Logger.GetLogger(type) : Resolve(p.ParameterType))
         .ToArray();
       var component = constructor.Invoke(arguments);
       if (component is IDisposable disposable)

@@ -134,6 +134,8 @@ namespace JetBrains.DataFlow
 
   public static class SignalEx
   {
+    public static void Advise<T>(this ISignal<T> source, Lifetime lifetime, Action handler) => source.Advise(lifetime, _ => handler());
+
     public static void Advise_HasNew<T>(this ISignal<PropertyChangedEventArgs<T>> source, Lifetime lifetime, Action<PropertyChangedEventArgs<T>> handler)
     {
       source.Advise(lifetime, args =>
@@ -142,5 +144,126 @@ namespace JetBrains.DataFlow
           handler(args);
       });
     }
+  }
+}
+
+namespace JetBrains.DataFlow
+{
+  public interface ISimpleSignal
+  {
+    void Advise(Lifetime lifetime, Action handler);
+    void Fire();
+  }
+
+  public class SimpleSignal : ISimpleSignal
+  {
+    private readonly Signal<bool> mySignal;
+
+    public SimpleSignal(Lifetime lifetime, string name)
+    {
+      mySignal = new Signal<bool>(lifetime, name);
+    }
+
+    public void Advise(Lifetime lifetime, Action handler) => mySignal.Advise(lifetime, _ => handler());
+
+    public void Fire() => mySignal.Fire(true);
+  }
+
+  /// <summary>
+  /// A property that never has a value.
+  /// </summary>
+  public class NullProperty<T> : IProperty<T>
+  {
+    public static readonly NullProperty<T> Instance = new NullProperty<T>();
+
+    public T Value
+    {
+      get => default;
+      set { }
+    }
+
+    public ISignal<PropertyChangedEventArgs<T>> Change { get; } = new Signal<PropertyChangedEventArgs<T>>("NullProperty.Change");
+  }
+
+  public static class PropertyEx
+  {
+    public static void SetValue<T>(this IProperty<T> property, T value) => property.Value = value;
+
+    /// <summary>
+    /// Calls the handler with the current value and each new one, with a lifetime that ends when the value changes.
+    /// </summary>
+    public static void ForEachValue<T>(this IProperty<T> property, Lifetime lifetime, Action<Lifetime, T> handler)
+    {
+      LifetimeDefinition current = null;
+      lifetime.OnTermination(() => current?.Terminate());
+      handler((current = lifetime.CreateNested()).Lifetime, property.Value);
+      property.Change.Advise_NoAcknowledgement(lifetime, () =>
+      {
+        current.Terminate();
+        handler((current = lifetime.CreateNested()).Lifetime, property.Value);
+      });
+    }
+
+    public static void FlowInto<T>(this IProperty<T> source, Lifetime lifetime, IProperty<T> target) =>
+      source.Change.Advise_HasNew(lifetime, args => target.Value = args.New);
+
+    /// <summary>
+    /// Calls the handler on each later change, not for the value the signal has now.
+    /// </summary>
+    public static void Advise_NoAcknowledgement<T>(this ISignal<PropertyChangedEventArgs<T>> signal, Lifetime lifetime, Action handler)
+    {
+      var acknowledged = false;
+      signal.Advise(lifetime, _ =>
+      {
+        if (acknowledged)
+          handler();
+      });
+      acknowledged = true;
+    }
+  }
+
+  public static class PropertyBinding
+  {
+    /// <summary>
+    /// Keeps the two properties equal through the conversions, starting from the source's value.
+    /// </summary>
+    public static void CreateBidirectional<TSource, TTarget>(Lifetime lifetime, IProperty<TSource> source, IProperty<TTarget> target,
+      Func<TSource, TTarget> toTarget, Func<TTarget, TSource> toSource)
+    {
+      var updating = false;
+      void Guarded(Action action)
+      {
+        if (updating)
+          return;
+        updating = true;
+        try { action(); }
+        finally { updating = false; }
+      }
+      source.Change.Advise(lifetime, args => Guarded(() => target.Value = toTarget(args.New)));
+      target.Change.Advise_NoAcknowledgement(lifetime, () => Guarded(() => source.Value = toSource(target.Value)));
+    }
+  }
+}
+
+namespace JetBrains.DataFlow.StandardPreconditions
+{
+  /// <summary>
+  /// Names the owner that fires a signal it exposes.
+  /// </summary>
+  public class ReadonlyToken
+  {
+    public ReadonlyToken(string name)
+    {
+      Name = name;
+    }
+
+    public string Name { get; }
+  }
+
+  public static class ReadonlyEx
+  {
+    public static ISimpleSignal EnsureReadonly(this ISimpleSignal signal, Lifetime lifetime, ReadonlyToken token) => signal;
+
+    public static void Fire(this ISimpleSignal signal, bool value, ReadonlyToken token) => signal.Fire();
   }
 }

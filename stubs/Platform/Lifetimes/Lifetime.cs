@@ -104,3 +104,25 @@ namespace JetBrains.Lifetimes
     }
   }
 }
+
+namespace JetBrains.Lifetimes
+{
+  /// <summary>
+  /// A lifetime nested in another that ends when it is disposed.
+  /// </summary>
+  public class TransientLifetime : IDisposable
+  {
+    private readonly LifetimeDefinition myDefinition;
+
+    public TransientLifetime(Lifetime parent)
+    {
+      myDefinition = parent.CreateNested();
+    }
+
+    public Lifetime Lifetime => myDefinition.Lifetime;
+
+    public static implicit operator Lifetime(TransientLifetime lifetime) => lifetime.Lifetime;
+
+    public void Dispose() => myDefinition.Terminate();
+  }
+}

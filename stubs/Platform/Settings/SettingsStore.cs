@@ -125,6 +125,7 @@ namespace JetBrains.Application.Settings
 
   /// <summary>
   /// Keeps what is written, application-wide or in the layer of one mount point, and tells who advised a change.
+  /// Given a file, it reads the application-wide values from it and writes them back on each change.
   /// </summary>
   [ShellComponent]
   public class SettingsStore : ISettingsStore, IContextBoundSettingsStoreLive
@@ -133,6 +134,10 @@ namespace JetBrains.Application.Settings
     private readonly Dictionary<string, Layer> myMountPointLayers;
 
     public SettingsStore() : this(new Layer(), new Dictionary<string, Layer>())
+    {
+    }
+
+    public SettingsStore(JetBrains.Util.FileSystemPath file) : this(Layer.Load(file), new Dictionary<string, Layer>())
     {
     }
 
@@ -165,7 +170,7 @@ namespace JetBrains.Application.Settings
       lock (myLayer)
       {
         if (myLayer.Values.TryGetValue(NameOf(entry.Body), out var value))
-          return (TValue) value;
+          return value is string text && typeof(TValue) != typeof(string) ? (TValue) Convert.ChangeType(text, typeof(TValue), System.Globalization.CultureInfo.InvariantCulture) : (TValue) value;
       }
       var defaultValue = member.GetCustomAttribute<SettingsEntryAttribute>()?.DefaultValue;
       return defaultValue == null ? default : (TValue) Convert.ChangeType(defaultValue, typeof(TValue));
@@ -183,7 +188,10 @@ namespace JetBrains.Application.Settings
     {
       var name = NameOf(entry.Body);
       lock (myLayer)
+      {
         myLayer.Values.Remove(name);
+        myLayer.Indexed.Remove(name);
+      }
       myLayer.Changed.Fire(name);
     }
 
@@ -252,6 +260,35 @@ namespace JetBrains.Application.Settings
       public readonly Dictionary<string, object> Values = new Dictionary<string, object>();
       public readonly Dictionary<string, Dictionary<object, object>> Indexed = new Dictionary<string, Dictionary<object, object>>();
       public readonly Signal<string> Changed = new Signal<string>("SettingsStore.Changed");
+
+      /// <summary>
+      /// The values of the file, as text: each is converted to its entry's type when read.
+      /// </summary>
+      public static Layer Load(JetBrains.Util.FileSystemPath file)
+      {
+        var layer = new Layer();
+        if (file.ExistsFile)
+        {
+          foreach (var entry in System.Xml.Linq.XDocument.Load(file.FullPath).Root.Elements("Entry"))
+            layer.Values[(string) entry.Attribute("Key")] = (string) entry.Attribute("Value");
+        }
+        layer.Changed.Advise(Lifetime.Eternal, _ =>
+        {
+          lock (layer)
+            new System.Xml.Linq.XDocument(new System.Xml.Linq.XElement("Settings", layer.Values.Select(pair =>
+              new System.Xml.Linq.XElement("Entry", new System.Xml.Linq.XAttribute("Key", pair.Key),
+                new System.Xml.Linq.XAttribute("Value", Convert.ToString(pair.Value, System.Globalization.CultureInfo.InvariantCulture)))))).Save(file.FullPath);
+        });
+        return layer;
+      }
     }
+  }
+}
+
+namespace JetBrains.Application.Settings.WellKnownRootKeys
+{
+  [SettingsKey(typeof(object), "Environment settings")]
+  public class EnvironmentSettings
+  {
   }
 }

@@ -24,7 +24,7 @@ namespace JetBrains.Application.Threading
 
   public interface IDispatcher
   {
-    void Invoke(string name, Action action, JetBrains.Util.Threading.Tasks.TaskPriority priority);
+    void Invoke(string name, Action action, JetBrains.Util.Threading.Tasks.TaskPriority priority = JetBrains.Util.Threading.Tasks.TaskPriority.Default);
   }
 
   [ShellComponent]
@@ -36,7 +36,7 @@ namespace JetBrains.Application.Threading
 
     public ShellThreading(Lifetime lifetime)
     {
-      Tasks = new TaskHost();
+      Tasks = new TaskHost(this);
       myMainThread = new Thread(Run) {Name = "Main", IsBackground = true};
       myMainThread.Start();
       lifetime.OnTermination(myQueue.CompleteAdding);
@@ -49,9 +49,9 @@ namespace JetBrains.Application.Threading
     /// <summary>
     /// Runs the action on the main thread and returns when it is done.
     /// </summary>
-    public void Invoke(string name, Action action, JetBrains.Util.Threading.Tasks.TaskPriority priority)
+    public void Invoke(string name, Action action, JetBrains.Util.Threading.Tasks.TaskPriority priority = JetBrains.Util.Threading.Tasks.TaskPriority.Default)
     {
-      if (IsMainThread)
+      if (IsMainThread || myQueue.IsAddingCompleted)
       {
         action();
         return;
@@ -140,11 +140,40 @@ namespace JetBrains.Application.Threading.Tasks
     Task Create(Lifetime lifetime, Action action);
     void Start(Task task);
     Task Queue(Lifetime lifetime, Action action, JetBrains.Util.Threading.Tasks.TaskPriority priority);
+    Task StartNew(Lifetime lifetime, Scheduling scheduling, Action action);
+  }
+
+  public enum Scheduling
+  {
+    FreeThreaded,
+    MainGuard
   }
 
   public class TaskHost : ITaskHost
   {
     private readonly List<Task> myStarted = new List<Task>();
+    private readonly IThreading myThreading;
+
+    public TaskHost(IThreading threading = null)
+    {
+      myThreading = threading;
+    }
+
+    /// <summary>
+    /// Runs the action on a worker thread, or queues it to the main thread for MainGuard.
+    /// </summary>
+    public Task StartNew(Lifetime lifetime, Scheduling scheduling, Action action)
+    {
+      if (scheduling == Scheduling.FreeThreaded)
+        return Queue(lifetime, action, JetBrains.Util.Threading.Tasks.TaskPriority.Default);
+      var done = new TaskCompletionSource();
+      myThreading.ExecuteOrQueue(lifetime, "TaskHost.StartNew", () =>
+      {
+        action();
+        done.SetResult();
+      });
+      return done.Task;
+    }
 
     public Task Create(Lifetime lifetime, Action action) => new Task(() =>
     {

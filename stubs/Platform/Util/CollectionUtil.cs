@@ -10,6 +10,11 @@ namespace JetBrains.Util
     public static readonly T[] Instance = new T[0];
   }
 
+  public static class EmptyArray
+  {
+    public static T[] GetInstance<T>() => EmptyArray<T>.Instance;
+  }
+
   public static class CollectionUtil
   {
     public static bool IsEmpty<T>(this IEnumerable<T> items) => !items.Any();
@@ -29,12 +34,24 @@ namespace JetBrains.Util
 
     public static List<T> AsList<T>(this IEnumerable<T> items) => items as List<T> ?? items.ToList();
 
+    public static HashSet<T> ToSet<T>(this IEnumerable<T> items) => new HashSet<T>(items);
+
+    public static void AddRange<T>(this ISet<T> set, IEnumerable<T> items)
+    {
+      foreach (var item in items)
+        set.Add(item);
+    }
+
+    public static string AggregateString<T>(this IEnumerable<T> items, string separator) => string.Join(separator, items);
+
     public static string PrintToString<T>(this IEnumerable<T> items) => items == null ? "null" : "[" + string.Join(", ", items) + "]";
   }
 
   public static class EmptyList<T>
   {
     public static readonly List<T> Instance = new List<T>();
+    public static IList<T> InstanceList => Instance;
+    public static IEnumerable<T> Enumerable => Instance;
   }
 
   /// <summary>
@@ -65,8 +82,15 @@ namespace JetBrains.Util
     public JetHashSet(IEnumerable<T> items) : base(items) { }
   }
 
+  public static class GuidEx
+  {
+    public static string ToUpperCurlyString(this Guid guid) => guid.ToString("B").ToUpperInvariant();
+  }
+
   public static class StringUtil
   {
+    public static bool IsNullOrEmpty(string text) => string.IsNullOrEmpty(text);
+
     public static string[] SplitByNewLine(this string text) => text.Split(new[] {"\r\n", "\n", "\r"}, StringSplitOptions.None);
   }
 }
@@ -76,5 +100,22 @@ namespace JetBrains.Util.Special
   public static class SpecialEx
   {
     public static bool IsAnyOf<T>(this T value, params T[] candidates) => candidates.Contains(value);
+  }
+}
+
+namespace JetBrains.Collections
+{
+  using JetBrains.Lifetimes;
+
+  public static class DictionaryLifetimeEx
+  {
+    /// <summary>
+    /// Adds the entry for as long as the lifetime lasts.
+    /// </summary>
+    public static void Add<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, Lifetime lifetime, TKey key, TValue value) =>
+      lifetime.AddBracket(() => dictionary.Add(key, value), () => dictionary.Remove(key));
+
+    public static TValue GetValueSafe<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue) =>
+      key != null && dictionary.TryGetValue(key, out var value) ? value : defaultValue;
   }
 }

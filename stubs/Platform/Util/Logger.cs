@@ -66,6 +66,18 @@ namespace JetBrains.Util.Logging
       }
     }
 
+    public static void CatchIgnore(Action action)
+    {
+      try
+      {
+        action();
+      }
+      catch (Exception e)
+      {
+        GetLogger(typeof(Logger)).Log(LoggingLevel.VERBOSE, e.Message, e);
+      }
+    }
+
     public static void LogMessage(LoggingLevel level, string format, params object[] args) => GetLogger(typeof(Logger)).Log(level, string.Format(format, args));
 
     public void Log(LoggingLevel level, string message, Exception exception = null)

@@ -59,10 +59,10 @@ namespace JetBrains.dotCover.Interactive.Core.FilterManagement.Model
 
     public virtual void AddExcludeCoverageFilters(CoverageFilter[] filters)
     {
-      // When Solution is among the available scopes, new filters go to Session_Project; otherwise
+      // When SolutionLocal is among the available scopes, new filters go to SolutionLocal; otherwise
       // they go to Solution.
-      var scope = myPerScopeFilterSettingsAccessor.GetAvailableScopes().Contains(FilterScope.Solution)
-        ? FilterScope.Session_Project
+      var scope = myPerScopeFilterSettingsAccessor.GetAvailableScopes().Contains(FilterScope.SolutionLocal)
+        ? FilterScope.SolutionLocal
         : FilterScope.Solution;
       CoverageFilterSet prevFilters;
       // A failed lookup is treated as no previous filters, and a new set is built from the new

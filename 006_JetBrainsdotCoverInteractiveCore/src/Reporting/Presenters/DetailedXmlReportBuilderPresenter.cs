@@ -1,13 +1,13 @@
 using JetBrains.Annotations;
 using JetBrains.dotCover.Interactive.Core.Reporting.Presenters.Interface;
 using JetBrains.dotCover.Interactive.Core.SnapshotCore.WorkspacePresentation;
+using JetBrains.dotCover.Workspace.Contract.Infrastructure;
 using JetBrains.dotCover.Workspace.Contract.Reporting;
 
 namespace JetBrains.dotCover.Interactive.Core.Reporting.Presenters
 {
   /// <summary>
-  /// Presenter for the detailed XML export. It offers a format name and extension but no Build of
-  /// its own here; the builder and strategy are only stored.
+  /// Presenter for the detailed XML export.
   /// </summary>
   [SnapshotPresentationComponent]
   internal class DetailedXmlReportBuilderPresenter : IDetailedXmlReportBuilderPresenter
@@ -27,6 +27,16 @@ namespace JetBrains.dotCover.Interactive.Core.Reporting.Presenters
     public string PresentableFormatName => "Detailed XML";
 
     public string DefaultExtension => ".xml";
+
+    public void Build()
+    {
+      myStrategy.PerformBuild(this, BuildReport);
+    }
+
+    private void BuildReport(string fileName, bool includeEnvironmentSpecificInfo, ProgressId progressId)
+    {
+      myBuilder.BuildReport(fileName, includeEnvironmentSpecificInfo, progressId);
+    }
 
     #endregion
   }

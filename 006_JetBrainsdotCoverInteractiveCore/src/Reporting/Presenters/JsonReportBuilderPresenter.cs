@@ -2,13 +2,13 @@ using System;
 using JetBrains.Annotations;
 using JetBrains.dotCover.Interactive.Core.Reporting.Presenters.Interface;
 using JetBrains.dotCover.Interactive.Core.SnapshotCore.WorkspacePresentation;
+using JetBrains.dotCover.Workspace.Contract.Infrastructure;
 using JetBrains.dotCover.Workspace.Contract.Reporting;
 
 namespace JetBrains.dotCover.Interactive.Core.Reporting.Presenters
 {
     /// <summary>
-    /// Presenter for the JSON export. It offers only a format name and extension; the builder and
-    /// strategy are stored but not used here.
+    /// Presenter for the JSON export.
     /// </summary>
     [SnapshotPresentationComponent]
     internal class JsonReportBuilderPresenter : IJsonReportBuilderPresenter
@@ -28,6 +28,16 @@ namespace JetBrains.dotCover.Interactive.Core.Reporting.Presenters
         public string PresentableFormatName => "JSON";
 
         public string DefaultExtension => ".json";
+
+        public void Build()
+        {
+            myStrategy.PerformBuild(this, BuildReport);
+        }
+
+        private void BuildReport(string fileName, bool includeEnvironmentSpecificInfo, ProgressId progressId)
+        {
+            myBuilder.BuildReport(fileName, includeEnvironmentSpecificInfo, progressId);
+        }
 
         #endregion
     }

@@ -2,6 +2,7 @@ using System;
 using JetBrains.Annotations;
 using JetBrains.dotCover.Interactive.Core.Reporting.Presenters.Interface;
 using JetBrains.dotCover.Interactive.Core.SnapshotCore.WorkspacePresentation;
+using JetBrains.dotCover.Workspace.Contract.Infrastructure;
 using JetBrains.dotCover.Workspace.Contract.Reporting;
 
 namespace JetBrains.dotCover.Interactive.Core.Reporting.Presenters
@@ -28,6 +29,16 @@ namespace JetBrains.dotCover.Interactive.Core.Reporting.Presenters
     public string PresentableFormatName => "XML for NDepend";
 
     public string DefaultExtension => ".xml";
+
+    public void Build()
+    {
+      myStrategy.PerformBuild(this, BuildReport);
+    }
+
+    private void BuildReport(string fileName, bool includeEnvironmentSpecificInfo, ProgressId progressId)
+    {
+      myBuilder.BuildReport(fileName, includeEnvironmentSpecificInfo, progressId);
+    }
 
     #endregion
   }

@@ -1,11 +1,12 @@
 namespace JetBrains.dotCover.Interactive.Core.FilterManagement.Model.Interface
 {
   /// <summary>
-  /// Two levels at which filters are stored: Global and Solution.
+  /// Levels at which filters are stored: Global, Solution and the solution's local settings.
   /// </summary>
   public enum FilterScope
   {
     Global,
     Solution,
+    SolutionLocal,
   }
 }
