@@ -53,7 +53,7 @@ namespace JetBrains.dotCover.Interactive.Core.SnapshotCore.WorkspacePresentation
       Lifetime lifetime,
       ILightContainer parentContainer,
       IEnumerable<object> componentsToInject)
-      where TAttribute : Application.Parts.PartAttribute
+      where TAttribute : JetBrains.Application.Parts.PartAttribute
     {
       var shellBasedParentContainer = parentContainer as ShellBasedContainer;
       if (shellBasedParentContainer == null)
