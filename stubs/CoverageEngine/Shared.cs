@@ -58,10 +58,18 @@ namespace JetBrains.dotCover.Shared.Logging
 {
   public static class AggregatedExceptionLogEx
   {
-    public static void LogAggregatedException(this ILogger logger, AggregateException exception)
+    /// <summary>
+    /// Logs each error the exception holds; cancellations only when asked to.
+    /// </summary>
+    public static void LogAggregatedException(this ILogger logger, AggregateException exception, bool logCancellation = true)
     {
+      if (exception == null)
+        return;
       foreach (var inner in exception.Flatten().InnerExceptions)
-        logger.Error(inner);
+      {
+        if (logCancellation || !(inner is OperationCanceledException))
+          logger.Error(inner);
+      }
     }
   }
 

@@ -69,12 +69,14 @@ namespace JetBrains.dotCover.Workspace
     private readonly ComponentContainer myContainer;
     private LifetimeDefinition mySnapshotLifetime;
 
-    public Workspace(Lifetime lifetime, ComponentContainer shell, string name)
+    public Workspace(Lifetime lifetime, ComponentContainer shell, string name, params object[] contextComponents)
     {
       Lifetime = lifetime;
       myContainer = new ComponentContainer(lifetime, "Workspace " + name);
       myContainer.ChainTo(shell);
       myContainer.Register(this);
+      foreach (var component in contextComponents)
+        myContainer.Register(component);
       myContainer.Register(new WorkspaceId(Guid.NewGuid()));
       myContainer.Register(new WorkspacePresentableNameManager(name));
       myContainer.RegisterCatalog<WorkspaceComponentAttribute>(shell.GetComponent<IPartCatalogSet>());
@@ -131,9 +133,9 @@ namespace JetBrains.dotCover.ClientCore.Workspaces.Model.Interface
 
     public IEnumerable<IWorkspace> Workspaces => myWorkspaces.ToList();
 
-    public Workspace CreateWorkspace(Lifetime lifetime, string name)
+    public Workspace CreateWorkspace(Lifetime lifetime, string name, params object[] contextComponents)
     {
-      var workspace = new Workspace(lifetime, myShell, name);
+      var workspace = new Workspace(lifetime, myShell, name, contextComponents.Length == 0 ? new object[] {new WorkspaceContext(false)} : contextComponents);
       lifetime.AddBracket(() => myWorkspaces.Add(workspace), () => myWorkspaces.Remove(workspace));
       return workspace;
     }

@@ -36,10 +36,15 @@ namespace JetBrains.IDE.UI
 namespace JetBrains.IDE.UI.Extensions
 {
   using JetBrains.DotTrace.Ide.Rider;
+  using JetBrains.Rd.Base;
   using JetBrains.IDE.UI;
 
   public static class BeControls
   {
+    public static BeGrid GetGrid(GridOrientation orientation, params (BeControl Control, BeSizingType Sizing)[] children) => new BeGrid(children.Select(child => child.Control));
+
+    public static BeLabel GetRichText(string text, System.Drawing.FontStyle style) => new BeLabel(text, null);
+
     public static BeIndefiniteProgress GetIndefiniteProgress() => new BeIndefiniteProgress();
 
     public static BeIcon GetIcon(IconId icon, IIconHost iconHost) => new BeIcon(iconHost.Transform(icon));
@@ -50,6 +55,109 @@ namespace JetBrains.IDE.UI.Extensions
   public static class BeCreationExtensions
   {
     public static BeLabel GetBeLabel(string text, BeIcon icon) => new BeLabel(text, icon);
+
+    public static BeLabel GetBeLabel(string text) => new BeLabel(text, null);
+
+    public static BeControl WithMargin(this BeControl control, BeMargins margins) => control;
+
+    public static BeDialog InDialog(this BeControl content, string title, string id) => new BeDialog(content, title, id);
+
+    public static BeCheckBox GetBeCheckBox(this JetBrains.DataFlow.IProperty<bool> property, Lifetime lifetime, string text)
+    {
+      var checkBox = new BeCheckBox(text);
+      checkBox.IsChecked.Value = property.Value;
+      checkBox.IsChecked.Advise(lifetime, value => property.Value = value);
+      return checkBox;
+    }
+  }
+
+  public enum GridOrientation
+  {
+    Horizontal,
+    Vertical
+  }
+
+  public enum BeSizingType
+  {
+    Auto,
+    Fill
+  }
+
+  public class BeMargins
+  {
+    public static BeMargins Create(int left, int top, int right, int bottom) => new BeMargins();
+  }
+
+  public class BeGrid : BeControl
+  {
+    public BeGrid(IEnumerable<BeControl> children) => Children = children.ToList();
+    public IList<BeControl> Children { get; }
+  }
+
+  public class BeCheckBox : BeControl
+  {
+    public BeCheckBox(string text) => Text = text;
+    public string Text { get; }
+    public RdProperty<bool> IsChecked { get; } = new RdProperty<bool>(false);
+  }
+
+  /// <summary>
+  /// A dialog with its content, an OK button's action and a footer.
+  /// </summary>
+  public class BeDialog : BeControl
+  {
+    public BeDialog(BeControl content, string title, string id)
+    {
+      Content = content;
+      Title = title;
+      Id = id;
+    }
+
+    public BeControl Content { get; }
+    public string Title { get; }
+    public string Id { get; }
+    public Action OkAction { get; private set; }
+    public BeControl Footer { get; private set; }
+
+    public BeDialog WithOkButton(Lifetime lifetime, Action ok)
+    {
+      OkAction = ok;
+      return this;
+    }
+
+    public BeDialog WithCustomFooter(BeControl footer)
+    {
+      Footer = footer;
+      return this;
+    }
+  }
+
+  public interface IDialogHost
+  {
+    void Show(Func<Lifetime, BeControl> createDialog, Lifetime lifetime, Action onDisposed);
+  }
+
+  /// <summary>
+  /// Shows each dialog and closes it at once with the answer a caller set: OK runs the dialog's OK action, or it is cancelled.
+  /// </summary>
+  [ShellComponent]
+  public class DialogHost : IDialogHost
+  {
+    public bool AnswerOk { get; set; }
+
+    public List<BeDialog> Shown { get; } = new List<BeDialog>();
+
+    public void Show(Func<Lifetime, BeControl> createDialog, Lifetime lifetime, Action onDisposed)
+    {
+      using (var dialogLifetime = lifetime.CreateNested())
+      {
+        var dialog = (BeDialog) createDialog(dialogLifetime.Lifetime);
+        Shown.Add(dialog);
+        if (AnswerOk)
+          dialog.OkAction?.Invoke();
+      }
+      onDisposed();
+    }
   }
 
   public static class ViewToModelMapEx

@@ -7,6 +7,7 @@ using JetBrains.dotCover.Interactive.Core.FilterManagement.Model.Interface;
 using JetBrains.dotCover.Workspace;
 using JetBrains.dotCover.Workspace.Contract.CoverageTree;
 using JetBrains.Lifetimes;
+using JetBrains.ProjectModel;
 using JetBrains.Util;
 using JetBrains.Util.Dotnet.TargetFrameworkIds;
 
@@ -25,7 +26,8 @@ namespace Tests.CoverageInteractiveCore
       var components = new object[hostComponents.Length + 1];
       components[0] = Settings;
       hostComponents.CopyTo(components, 1);
-      Container = new ComponentContainer(myLifetime.Lifetime, new[] {typeof(IThreading).Assembly, typeof(FilterScope).Assembly}, components);
+      Container = new ComponentContainer(myLifetime.Lifetime, new[] {typeof(IThreading).Assembly, typeof(FilterScope).Assembly,
+        typeof(JetBrains.dotCover.Ide.Core.Highlighting.HighlighterIds).Assembly}, components);
       Threading = Container.GetComponent<ShellThreading>();
     }
 
@@ -35,6 +37,9 @@ namespace Tests.CoverageInteractiveCore
     public Lifetime Lifetime => myLifetime.Lifetime;
 
     public T Get<T>() => Container.GetComponent<T>();
+
+    public ComponentContainer OpenSolution(Solution solution, Lifetime? lifetime = null) =>
+      Container.CreateChild(lifetime ?? Lifetime, typeof(SolutionComponentAttribute), solution);
 
     /// <summary>
     /// Module App.dll, namespace App with types Worker (Run, Stop, the auto property Name) and Helper (Help), built for two frameworks.
@@ -57,6 +62,6 @@ namespace Tests.CoverageInteractiveCore
       return workspace;
     }
 
-    public void Dispose() => myLifetime.Terminate();
+    public void Dispose() => Threading.Dispatcher.Invoke("CoverageShell.Dispose", myLifetime.Terminate);
   }
 }

@@ -1,5 +1,6 @@
 using JetBrains.Application.BuildScript.Application.Zones;
 using JetBrains.ReSharper.Psi.CSharp;
+using JetBrains.DotCover.ClientCore.Zones;
 using JetBrains.dotCover.DataAccess.Zones;
 using JetBrains.dotCover.Feature.Services.Zones;
 using JetBrains.dotCover.Interactive.Core.Zones;

@@ -150,6 +150,11 @@ namespace JetBrains.Application.UI.ActionsRevised.Menu
     public ShortcutManager.ShortcutScope ShortcutScope { get; set; }
   }
 
+  /// <summary>
+  /// An action whose update runs on the main thread.
+  /// </summary>
+  public interface INeedMainThreadToUpdateAction { }
+
   public interface IExecutableAction : IAction
   {
     bool Update(IDataContext context, ActionPresentation presentation, DelegateUpdate nextUpdate);

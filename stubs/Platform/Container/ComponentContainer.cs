@@ -8,7 +8,13 @@ using JetBrains.Lifetimes;
 
 namespace JetBrains.Application.Components
 {
-  public class ComponentContainer
+  public interface IComponentContainer
+  {
+    T GetComponent<T>();
+    T TryGetComponent<T>() where T : class;
+  }
+
+  public class ComponentContainer : IComponentContainer
   {
     private readonly Lifetime myLifetime;
     private ComponentContainer myParent;
@@ -73,11 +79,22 @@ namespace JetBrains.Application.Components
         myComponentsLifetime = lifetime;
       else
         myComponents.Add(component);
+      if (component is IContainerOwner owner)
+        owner.Container = this;
     }
 
+    /// <summary>
+    /// Adds a type to create with the others.
+    /// </summary>
+    public void Register<T>() => myTypes.Add(typeof(T));
+
+    /// <summary>
+    /// Creates the registered types; a type that another one derives from is hidden by it.
+    /// </summary>
     public void Compose()
     {
       myTypes.RemoveAll(type => myComponents.Skip(1).Any(type.IsInstanceOfType));
+      myTypes.RemoveAll(type => myTypes.Any(other => other != type && type.IsAssignableFrom(other)));
       foreach (var type in myTypes.ToList())
         GetOrCreate(type);
     }
@@ -147,6 +164,17 @@ namespace JetBrains.Application.Components
 
       public IEnumerable<Assembly> Assemblies { get; }
     }
+  }
+}
+
+namespace JetBrains.Application.Components
+{
+  /// <summary>
+  /// An object that is given the container it is registered in (a solution gets its solution container).
+  /// </summary>
+  public interface IContainerOwner
+  {
+    ComponentContainer Container { set; }
   }
 }
 

@@ -34,7 +34,7 @@ namespace JetBrains.DataFlow
   {
   }
 
-  public class ListEvents<T> : IListEvents<T>
+  public class ListEvents<T> : IListEvents<T>, IViewable<T>, IReadonlyListEvents<T>, IList<T>
   {
     private readonly List<T> myItems = new List<T>();
 
@@ -42,6 +42,54 @@ namespace JetBrains.DataFlow
     {
       AddRemove = new AddRemoveSignal(lifetime, name + ".AddRemove", this);
     }
+
+    public ListEvents(Lifetime lifetime, string name, IEnumerable<T> items) : this(lifetime, name)
+    {
+      myItems.AddRange(items);
+    }
+
+    public T this[int index]
+    {
+      get
+      {
+        lock (myItems)
+          return myItems[index];
+      }
+      set
+      {
+        RemoveAt(index);
+        Insert(index, value);
+      }
+    }
+
+    public int IndexOf(T item)
+    {
+      lock (myItems)
+        return myItems.IndexOf(item);
+    }
+
+    public void Insert(int index, T item)
+    {
+      lock (myItems)
+        myItems.Insert(index, item);
+      AddRemove.Fire(new AddRemoveEventArgs<T>(DataFlow.AddRemove.Add, item));
+    }
+
+    public void RemoveAt(int index)
+    {
+      T item;
+      lock (myItems)
+      {
+        item = myItems[index];
+        myItems.RemoveAt(index);
+      }
+      AddRemove.Fire(new AddRemoveEventArgs<T>(DataFlow.AddRemove.Remove, item));
+    }
+
+    /// <summary>
+    /// Calls the handler for each item, now and when added, with a lifetime that ends when it is removed.
+    /// </summary>
+    public void View(Lifetime lifetime, Action<Lifetime, T> handler) => this.ForEachItemFreeThreaded(lifetime, handler);
 
     internal class AddRemoveSignal : Signal<AddRemoveEventArgs<T>>
     {

@@ -134,6 +134,9 @@ namespace JetBrains.DataFlow
 
   public static class SignalEx
   {
+    public static void Advise_HasNew<T>(this ISignal<PropertyChangedEventArgs<T>> source, Lifetime lifetime, Action handler) =>
+      source.Advise_HasNew(lifetime, _ => handler());
+
     public static void Advise<T>(this ISignal<T> source, Lifetime lifetime, Action handler) => source.Advise(lifetime, _ => handler());
 
     public static void Advise_HasNew<T>(this ISignal<PropertyChangedEventArgs<T>> source, Lifetime lifetime, Action<PropertyChangedEventArgs<T>> handler)
@@ -188,6 +191,12 @@ namespace JetBrains.DataFlow
   public static class PropertyEx
   {
     public static void SetValue<T>(this IProperty<T> property, T value) => property.Value = value;
+
+    /// <summary>
+    /// Sets the value for as long as the lifetime lasts; it becomes the default when the lifetime ends.
+    /// </summary>
+    public static void SetValue<T>(this IProperty<T> property, Lifetime lifetime, T value) =>
+      lifetime.AddBracket(() => property.Value = value, () => property.Value = default);
 
     /// <summary>
     /// Calls the handler with the current value and each new one, with a lifetime that ends when the value changes.
@@ -263,6 +272,10 @@ namespace JetBrains.DataFlow.StandardPreconditions
   public static class ReadonlyEx
   {
     public static ISimpleSignal EnsureReadonly(this ISimpleSignal signal, Lifetime lifetime, ReadonlyToken token) => signal;
+
+    public static ISignal<T> EnsureReadonly<T>(this ISignal<T> signal, Lifetime lifetime, ReadonlyToken token) => signal;
+
+    public static void Fire<T>(this ISignal<T> signal, T value, ReadonlyToken token) => signal.Fire(value);
 
     public static void Fire(this ISimpleSignal signal, bool value, ReadonlyToken token) => signal.Fire();
   }

@@ -45,6 +45,18 @@ namespace JetBrains.Application.changes
     }
 
     public IList<FileSystemChangeDelta> Deltas { get; }
+
+    public void VisitDeltasRecursively(Action<FileSystemChangeDelta> visit)
+    {
+      void Visit(FileSystemChangeDelta delta)
+      {
+        visit(delta);
+        foreach (var child in delta.Children)
+          Visit(child);
+      }
+      foreach (var delta in Deltas)
+        Visit(delta);
+    }
   }
 }
 
@@ -65,6 +77,15 @@ namespace JetBrains.Application.FileSystemTracker
     FileSystemTrackerRequestCookie AdviseDirectoryChanges(FileSystemPath directory, bool recursive);
     FileSystemTrackerRequestCookie AdviseDirectoryChanges(Lifetime lifetime, FileSystemPath directory, bool recursive);
     void UnadviseChanges(FileSystemTrackerRequestCookie cookie);
+    void RegisterPrioritySink(Lifetime lifetime, Action<FileSystemChange> sink, int priority);
+  }
+}
+
+namespace JetBrains.Application.FileSystemTracker.Handling
+{
+  public static class HandlingPriority
+  {
+    public const int STATES_CAPTURER = 100;
   }
 }
 
@@ -113,6 +134,11 @@ namespace JetBrains.Common.FileSystemTracker
       lifetime.OnTermination(() => UnadviseChanges(cookie));
       return cookie;
     }
+
+    /// <summary>
+    /// The sink gets every change the tracker reports.
+    /// </summary>
+    public void RegisterPrioritySink(Lifetime lifetime, Action<FileSystemChange> sink, int priority) => Changed.Advise(lifetime, sink);
 
     public void UnadviseChanges(FileSystemTrackerRequestCookie cookie)
     {

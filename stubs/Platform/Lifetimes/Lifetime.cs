@@ -97,6 +97,14 @@ namespace JetBrains.Lifetimes
 
     public static LifetimeDefinition Define(Lifetime parent) => new LifetimeDefinition(parent);
 
+    public static LifetimeDefinition Define() => new LifetimeDefinition();
+
+    public T AddDispose<T>(T disposable) where T : IDisposable
+    {
+      OnTermination(disposable.Dispose);
+      return disposable;
+    }
+
     public static T Using<T>(Func<Lifetime, T> action)
     {
       using (var definition = new LifetimeDefinition())

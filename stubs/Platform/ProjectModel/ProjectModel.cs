@@ -6,6 +6,7 @@ using JetBrains.Application.BuildScript.Application.Zones;
 using JetBrains.Application.Settings;
 using JetBrains.ReSharper.Psi;
 using JetBrains.Util;
+using JetBrains.Util.Dotnet.TargetFrameworkIds;
 
 namespace JetBrains.ProjectModel
 {
@@ -20,6 +21,16 @@ namespace JetBrains.ProjectModel
     IEnumerable<FileSystemPath> GetOutputFilePaths();
     bool IsWebProject();
     bool IsWebApplication();
+    IEnumerable<TargetFrameworkId> TargetFrameworkIds { get; }
+    string GetOutputAssemblyName(TargetFrameworkId targetFrameworkId);
+    bool IsValid();
+    bool IsProjectFromUserView();
+  }
+
+  public interface IProjectFile
+  {
+    FileSystemPath Location { get; }
+    IProject GetProject();
   }
 
   public interface ISolution
@@ -27,8 +38,12 @@ namespace JetBrains.ProjectModel
     FileSystemPath SolutionFilePath { get; }
     IEnumerable<IProject> GetAllProjects();
     IList<IDeclaredElement> DeclaredElements { get; }
+    T GetComponent<T>();
   }
 
+  /// <summary>
+  /// A project with its output assemblies, one for each target framework it builds for.
+  /// </summary>
   public class Project : IProject
   {
     private readonly FileSystemPath[] myOutputs;
@@ -42,12 +57,36 @@ namespace JetBrains.ProjectModel
     }
 
     public string Name { get; }
+    public IList<TargetFrameworkId> TargetFrameworks { get; } = new List<TargetFrameworkId>();
     public IEnumerable<FileSystemPath> GetOutputFilePaths() => myOutputs;
     public bool IsWebProject() => myIsWeb;
     public bool IsWebApplication() => myIsWeb;
+    public IEnumerable<TargetFrameworkId> TargetFrameworkIds => TargetFrameworks;
+    public bool IsValid() => true;
+    public bool IsProjectFromUserView() => true;
+
+    public string GetOutputAssemblyName(TargetFrameworkId targetFrameworkId)
+    {
+      var index = TargetFrameworks.IndexOf(targetFrameworkId);
+      return myOutputs.Length == 0 ? Name : myOutputs[Math.Max(0, Math.Min(index, myOutputs.Length - 1))].NameWithoutExtension;
+    }
   }
 
-  public class Solution : ISolution
+  public class ProjectFile : IProjectFile
+  {
+    private readonly IProject myProject;
+
+    public ProjectFile(IProject project, FileSystemPath location)
+    {
+      myProject = project;
+      Location = location;
+    }
+
+    public FileSystemPath Location { get; }
+    public IProject GetProject() => myProject;
+  }
+
+  public class Solution : ISolution, JetBrains.Application.Components.IContainerOwner
   {
     private readonly List<IProject> myProjects;
 
@@ -59,16 +98,46 @@ namespace JetBrains.ProjectModel
     }
 
     public FileSystemPath SolutionFilePath { get; }
+    public JetBrains.Application.Components.ComponentContainer Container { get; set; }
     public IEnumerable<IProject> GetAllProjects() => myProjects;
+    public JetBrains.DataFlow.Signal<IProject> ProjectAdded { get; } = new JetBrains.DataFlow.Signal<IProject>("Solution.ProjectAdded");
+    public JetBrains.DataFlow.Signal<IProject> ProjectRemoved { get; } = new JetBrains.DataFlow.Signal<IProject>("Solution.ProjectRemoved");
+
+    public void AddProject(IProject project)
+    {
+      myProjects.Add(project);
+      ProjectAdded.Fire(project);
+    }
+
+    public void RemoveProject(IProject project)
+    {
+      myProjects.Remove(project);
+      ProjectRemoved.Fire(project);
+    }
+    public T GetComponent<T>() => Container.GetComponent<T>();
     public IList<IDeclaredElement> DeclaredElements { get; }
   }
 }
 
 namespace JetBrains.ProjectModel.Interfaces
 {
+  using JetBrains.DataFlow;
+  using JetBrains.Lifetimes;
+
+  /// <summary>
+  /// The target framework each project is currently shown for: its first one.
+  /// </summary>
   [SolutionComponent]
   public class ProjectContext
   {
+    public ProjectContext(Lifetime lifetime)
+    {
+      ContextChanged = new SimpleSignal(lifetime, "ProjectContext.ContextChanged");
+    }
+
+    public ISimpleSignal ContextChanged { get; }
+
+    public TargetFrameworkId GetCurrentTargetFrameworkId(IProject project) => project.TargetFrameworkIds.FirstOrDefault();
   }
 }
 

@@ -167,12 +167,25 @@ namespace JetBrains.ReSharper.Feature.Services.Menu
 
 namespace JetBrains.ReSharper.Feature.Services.Navigation.ContextNavigation
 {
+  public enum NavigationActionGroup
+  {
+    Important,
+    Other
+  }
+
+  [AttributeUsage(AttributeTargets.Class)]
+  public class ContextNavigationProviderAttribute : Attribute { }
+
   public class ContextNavigation
   {
     public ContextNavigation(string title, Action execute)
     {
       Title = title;
       Execute = execute;
+    }
+
+    public ContextNavigation(string title, string icon, NavigationActionGroup group, Action execute) : this(title, execute)
+    {
     }
 
     public string Title { get; }

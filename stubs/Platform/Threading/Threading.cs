@@ -20,10 +20,13 @@ namespace JetBrains.Application.Threading
     void ExecuteOrQueue(Lifetime lifetime, string name, Action action);
     void Queue(Lifetime lifetime, string name, Action action);
     IDispatcher Dispatcher { get; }
+    JetBrains.Threading.GroupingEvent CreateGroupingEvent(Lifetime lifetime, string name, TimeSpan delay, Action action);
   }
 
   public interface IDispatcher
   {
+    void AssertAccess();
+
     void Invoke(string name, Action action, JetBrains.Util.Threading.Tasks.TaskPriority priority = JetBrains.Util.Threading.Tasks.TaskPriority.Default);
   }
 
@@ -45,6 +48,15 @@ namespace JetBrains.Application.Threading
     public ITaskHost Tasks { get; }
 
     public IDispatcher Dispatcher => this;
+
+    public void AssertAccess() => AssertMainThread();
+
+    public JetBrains.Threading.GroupingEvent CreateGroupingEvent(Lifetime lifetime, string name, TimeSpan delay, Action action)
+    {
+      var groupingEvent = new JetBrains.Threading.GroupingEvent(this, lifetime, name, delay);
+      groupingEvent.Outgoing += action;
+      return groupingEvent;
+    }
 
     /// <summary>
     /// Runs the action on the main thread and returns when it is done.
@@ -118,6 +130,7 @@ namespace JetBrains.Application.Threading
 
     private void Run()
     {
+      SynchronizationContext.SetSynchronizationContext(new MainThreadSynchronizationContext(this));
       foreach (var action in myQueue.GetConsumingEnumerable())
       {
         try
@@ -133,6 +146,45 @@ namespace JetBrains.Application.Threading
   }
 }
 
+namespace JetBrains.Application.Threading
+{
+  /// <summary>
+  /// Posts to the main thread's queue, as the IDE's main thread does.
+  /// </summary>
+  public class MainThreadSynchronizationContext : SynchronizationContext
+  {
+    private readonly IThreading myThreading;
+
+    public MainThreadSynchronizationContext(IThreading threading)
+    {
+      myThreading = threading;
+    }
+
+    public override void Post(SendOrPostCallback callback, object state) => myThreading.ExecuteOrQueue("SynchronizationContext.Post", () => callback(state));
+
+    public override void Send(SendOrPostCallback callback, object state) => myThreading.Dispatcher.Invoke("SynchronizationContext.Send", () => callback(state));
+  }
+
+  /// <summary>
+  /// Runs tasks on the main thread.
+  /// </summary>
+  public class MainThreadTaskScheduler : TaskScheduler
+  {
+    private readonly IThreading myThreading;
+
+    public MainThreadTaskScheduler(IThreading threading)
+    {
+      myThreading = threading;
+    }
+
+    protected override void QueueTask(Task task) => myThreading.ExecuteOrQueue("MainThreadTaskScheduler", () => TryExecuteTask(task));
+
+    protected override bool TryExecuteTaskInline(Task task, bool taskWasPreviouslyQueued) => false;
+
+    protected override IEnumerable<Task> GetScheduledTasks() => Enumerable.Empty<Task>();
+  }
+}
+
 namespace JetBrains.Application.Threading.Tasks
 {
   public interface ITaskHost
@@ -141,11 +193,15 @@ namespace JetBrains.Application.Threading.Tasks
     void Start(Task task);
     Task Queue(Lifetime lifetime, Action action, JetBrains.Util.Threading.Tasks.TaskPriority priority);
     Task StartNew(Lifetime lifetime, Scheduling scheduling, Action action);
+    Task<T> StartNew<T>(Lifetime lifetime, Scheduling scheduling, Func<T> function);
+    TaskScheduler GuardedMainThreadScheduler { get; }
+    TaskScheduler Scheduler { get; }
   }
 
   public enum Scheduling
   {
     FreeThreaded,
+    FairThreadPool,
     MainGuard
   }
 
@@ -162,18 +218,30 @@ namespace JetBrains.Application.Threading.Tasks
     /// <summary>
     /// Runs the action on a worker thread, or queues it to the main thread for MainGuard.
     /// </summary>
-    public Task StartNew(Lifetime lifetime, Scheduling scheduling, Action action)
+    public Task StartNew(Lifetime lifetime, Scheduling scheduling, Action action) => StartNew(lifetime, scheduling, () =>
     {
-      if (scheduling == Scheduling.FreeThreaded)
-        return Queue(lifetime, action, JetBrains.Util.Threading.Tasks.TaskPriority.Default);
-      var done = new TaskCompletionSource();
-      myThreading.ExecuteOrQueue(lifetime, "TaskHost.StartNew", () =>
-      {
-        action();
-        done.SetResult();
-      });
-      return done.Task;
+      action();
+      return true;
+    });
+
+    /// <summary>
+    /// Runs the function on a worker thread, or on the main thread for MainGuard; ended lifetimes cancel it.
+    /// </summary>
+    public Task<T> StartNew<T>(Lifetime lifetime, Scheduling scheduling, Func<T> function)
+    {
+      var task = new Task<T>(() => lifetime.IsAlive ? function() : throw new OperationCanceledException());
+      if (scheduling == Scheduling.MainGuard)
+        task.Start(GuardedMainThreadScheduler);
+      else
+        Start(task);
+      return task;
     }
+
+    public TaskScheduler GuardedMainThreadScheduler => myMainThreadScheduler ??= new MainThreadTaskScheduler(myThreading);
+
+    public TaskScheduler Scheduler => TaskScheduler.Default;
+
+    private TaskScheduler myMainThreadScheduler;
 
     public Task Create(Lifetime lifetime, Action action) => new Task(() =>
     {
@@ -240,7 +308,12 @@ namespace JetBrains.Threading
       myLifetime = lifetime;
       myName = name;
       myDelay = delay;
-      myTimer = new Timer(_ => myThreading.ExecuteOrQueue(myLifetime, myName, () => Outgoing?.Invoke()));
+      myTimer = new Timer(_ =>
+      {
+        lock (myTimer)
+          myPending = false;
+        myThreading.ExecuteOrQueue(myLifetime, myName, () => Outgoing?.Invoke());
+      });
       lifetime.OnTermination(myTimer);
     }
 
@@ -249,8 +322,26 @@ namespace JetBrains.Threading
     public void FireIncoming()
     {
       if (myLifetime.IsAlive)
-        myTimer.Change(myDelay, Timeout.InfiniteTimeSpan);
+        lock (myTimer)
+        {
+          myPending = true;
+          myTimer.Change(myDelay, Timeout.InfiniteTimeSpan);
+        }
     }
+
+    /// <summary>
+    /// Starts the delay unless one runs already.
+    /// </summary>
+    public void FireIncomingDontProlongate()
+    {
+      lock (myTimer)
+      {
+        if (!myPending)
+          FireIncoming();
+      }
+    }
+
+    private bool myPending;
   }
 
   public class GroupingEventHost
@@ -320,16 +411,50 @@ namespace JetBrains.Application.Threading
   public interface IShellLocks
   {
     IDictionary<Rgc, GroupingEventHost> GroupingEvents { get; }
+    ITaskHost Tasks { get; }
+    ReentrancyGuard ReentrancyGuard { get; }
+    IDisposable UsingReadLock();
+    void ExecuteOrQueueWhenNotGuarded(Lifetime lifetime, string name, Action action);
   }
 
+  /// <summary>
+  /// The main thread, its tasks and the code model's read lock.
+  /// </summary>
   [ShellComponent]
   public class ShellLocks : IShellLocks
   {
+    private readonly IThreading myThreading;
+
     public ShellLocks(IThreading threading)
     {
+      myThreading = threading;
       GroupingEvents = new Dictionary<Rgc, GroupingEventHost> {{Rgc.Invariant, new GroupingEventHost(threading)}};
+      ReentrancyGuard = new ReentrancyGuard(threading);
     }
 
     public IDictionary<Rgc, GroupingEventHost> GroupingEvents { get; }
+    public ITaskHost Tasks => myThreading.Tasks;
+    public ReentrancyGuard ReentrancyGuard { get; }
+
+    public IDisposable UsingReadLock() => JetBrains.ReSharper.Resources.Shell.ReadLockCookie.Create();
+
+    public void ExecuteOrQueueWhenNotGuarded(Lifetime lifetime, string name, Action action) => myThreading.ExecuteOrQueue(lifetime, name, action);
+  }
+}
+
+namespace JetBrains.Application.Threading
+{
+  using JetBrains.Threading;
+
+  public class ReentrancyGuard
+  {
+    private readonly IThreading myThreading;
+
+    public ReentrancyGuard(IThreading threading)
+    {
+      myThreading = threading;
+    }
+
+    public void AssertGuarded() => myThreading.AssertMainThread();
   }
 }

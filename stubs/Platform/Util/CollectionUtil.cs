@@ -42,6 +42,12 @@ namespace JetBrains.Util
         set.Add(item);
     }
 
+    public static void RemoveRange<T>(this ISet<T> set, IEnumerable<T> items)
+    {
+      foreach (var item in items)
+        set.Remove(item);
+    }
+
     public static string AggregateString<T>(this IEnumerable<T> items, string separator) => string.Join(separator, items);
 
     public static string PrintToString<T>(this IEnumerable<T> items) => items == null ? "null" : "[" + string.Join(", ", items) + "]";
@@ -79,6 +85,8 @@ namespace JetBrains.Util
 
   public class JetHashSet<T> : HashSet<T>
   {
+    public JetHashSet() { }
+
     public JetHashSet(IEnumerable<T> items) : base(items) { }
   }
 
@@ -90,6 +98,8 @@ namespace JetBrains.Util
   public static class StringUtil
   {
     public static bool IsNullOrEmpty(string text) => string.IsNullOrEmpty(text);
+
+    public static string Join(IEnumerable<string> items, string separator) => string.Join(separator, items);
 
     public static string[] SplitByNewLine(this string text) => text.Split(new[] {"\r\n", "\n", "\r"}, StringSplitOptions.None);
   }

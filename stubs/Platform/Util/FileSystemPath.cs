@@ -95,6 +95,12 @@ namespace JetBrains.Util
     public static bool IsValidAndExistFile(this FileSystemPath path) => path != null && !path.IsEmpty && path.ExistsFile;
 
     public static bool IsNullOrEmpty(this FileSystemPath path) => path == null || path.IsEmpty;
+
+    public static T ReadStream<T>(this FileSystemPath path, Func<Stream, T> read)
+    {
+      using (var stream = File.OpenRead(path.FullPath))
+        return read(stream);
+    }
   }
 
   public class RelativePath : IEquatable<RelativePath>

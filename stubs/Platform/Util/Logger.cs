@@ -31,6 +31,8 @@ namespace JetBrains.Util
     public static void Verbose(this ILogger logger, string message, Exception exception = null) => logger.Log(LoggingLevel.VERBOSE, message, exception);
     public static void Trace(this ILogger logger, string message, Exception exception = null) => logger.Log(LoggingLevel.TRACE, message, exception);
     public static void Info(this ILogger logger, string format, params object[] args) => logger.Log(LoggingLevel.INFO, string.Format(format, args));
+    public static void Verbose(this ILogger logger, string format, params object[] args) => logger.Log(LoggingLevel.VERBOSE, string.Format(format, args));
+    public static void Error(this ILogger logger, string format, params object[] args) => logger.Log(LoggingLevel.ERROR, string.Format(format, args));
     public static void Trace(this ILogger logger, string format, params object[] args) => logger.Log(LoggingLevel.TRACE, string.Format(format, args));
     public static bool IsTraceEnabled(this ILogger logger) => Logging.Logger.Level >= LoggingLevel.TRACE;
     public static void LogExceptionSilently(this ILogger logger, Exception exception) => logger.Log(LoggingLevel.VERBOSE, exception.Message, exception);

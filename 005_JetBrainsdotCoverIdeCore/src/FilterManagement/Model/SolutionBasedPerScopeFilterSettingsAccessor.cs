@@ -24,7 +24,7 @@ namespace JetBrains.dotCover.Ide.Core.FilterManagement.Model
   /// <summary>
   /// Filter XML stored per solution; an empty string is the default for both entries.
   /// </summary>
-  [SettingsKey(typeof(Missing), "Solution-based coverage and attribute filters' settings")]
+  [SettingsKey(typeof(JetBrains.Application.Settings.WellKnownRootKeys.EnvironmentSettings), "Solution-based coverage and attribute filters' settings")]
   public class FilterSettingsManagerSettings
   {
     [SettingsEntry("", "Coverage filters")]

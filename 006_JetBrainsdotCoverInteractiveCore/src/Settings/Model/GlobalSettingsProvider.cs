@@ -14,13 +14,23 @@ namespace JetBrains.dotCover.Interactive.Core.Settings.Model
   /// The application-wide settings of the settings store.
   /// </summary>
   [ShellComponent]
-  public class GlobalSettingsProvider : IGlobalSettingsProvider
+  public class GlobalSettingsProvider : ContextBoundSettingsProvider, IGlobalSettingsProvider
+  {
+    public GlobalSettingsProvider(ISettingsStore settingsStore) : base(settingsStore.BindToContextTransient(ContextRange.ApplicationWide))
+    {
+    }
+  }
+
+  /// <summary>
+  /// The settings of one context of the settings store.
+  /// </summary>
+  public abstract class ContextBoundSettingsProvider : ISettingsProvider
   {
     private readonly IContextBoundSettingsStore mySettingsStore;
 
-    public GlobalSettingsProvider(ISettingsStore settingsStore)
+    protected ContextBoundSettingsProvider(IContextBoundSettingsStore settingsStore)
     {
-      mySettingsStore = settingsStore.BindToContextTransient(ContextRange.ApplicationWide);
+      mySettingsStore = settingsStore;
     }
 
     public TEntryValue GetValue<TKeyClass, TEntryValue>(Expression<Func<TKeyClass, TEntryValue>> getterExpression) =>

@@ -5,7 +5,7 @@ namespace JetBrains.dotCover.Ide.Core.Highlighting.Model.Interface
     /// <summary>
     /// Stored under the environment settings root, so these values are not per solution.
     /// </summary>
-    [SettingsKey(typeof(WellKnownRootKeys.EnvironmentSettings), "Coverage Highlighting")]
+    [SettingsKey(typeof(JetBrains.Application.Settings.WellKnownRootKeys.EnvironmentSettings), "Coverage Highlighting")]
     public class HighlightingSettings
     {
         [SettingsEntry(true, "HighlightingEnabled")] public readonly bool HighlightingEnabled;

@@ -6,6 +6,7 @@ using JetBrains.Application.Threading.Tasks;
 using JetBrains.DataFlow;
 using JetBrains.dotCover.ClientCore.Workspaces.Model.Interface;
 using JetBrains.dotCover.Ide.Core.UnitTesting.Model.Interface.SolutionCoverage;
+using JetBrains.dotCover.Ide.Core.Workspaces.Model;
 using JetBrains.dotCover.Ide.Core.Workspaces.Model.Interface;
 using JetBrains.dotCover.Workspace;
 using JetBrains.Lifetimes;

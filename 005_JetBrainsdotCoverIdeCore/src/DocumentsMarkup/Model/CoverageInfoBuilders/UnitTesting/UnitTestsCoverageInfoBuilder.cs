@@ -6,6 +6,7 @@ using JetBrains.Application.BuildScript.Application.Zones;
 using JetBrains.Application.Threading;
 using JetBrains.Application.Threading.Tasks;
 using JetBrains.dotCover.ClientCore.Workspaces.Model.Interface;
+using JetBrains.DotCover.ClientCore.Zones;
 using JetBrains.dotCover.Ide.Core.DocumentsMarkup.Model.CoverageInfoBuilders.Simple;
 using JetBrains.dotCover.Ide.Core.DocumentsMarkup.Model.StatementRangesBuilders;
 using JetBrains.dotCover.Shared.Logging;

@@ -1,0 +1,456 @@
+// Stand-in for the IDE's unit-test framework and solution builder: sessions, elements, results, launches and their stages, host providers and controllers, build requests (JetBrains.ReSharper.UnitTestFramework.*, JetBrains.ReSharper.TaskRunnerFramework, JetBrains.ProjectModel.Features.SolutionBuilders)
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using JetBrains.Application;
+using JetBrains.Application.Components;
+using JetBrains.DataFlow;
+using JetBrains.Lifetimes;
+using JetBrains.ProjectModel;
+using JetBrains.ReSharper.TaskRunnerFramework;
+using JetBrains.ReSharper.UnitTestFramework.ContinuousTesting;
+using JetBrains.ReSharper.UnitTestFramework.Launch;
+using JetBrains.ReSharper.UnitTestFramework.Session;
+using JetBrains.Util;
+
+namespace JetBrains.ReSharper.TaskRunnerFramework
+{
+  public class UnitTestPersistentElementId : IEquatable<UnitTestPersistentElementId>
+  {
+    public UnitTestPersistentElementId(string id)
+    {
+      Id = id;
+    }
+
+    public string Id { get; }
+
+    public bool Equals(UnitTestPersistentElementId other) => other is not null && Id == other.Id;
+    public override bool Equals(object obj) => Equals(obj as UnitTestPersistentElementId);
+    public override int GetHashCode() => Id.GetHashCode();
+    public override string ToString() => Id;
+  }
+
+  public interface IPreparedProcess
+  {
+  }
+}
+
+namespace JetBrains.ReSharper.UnitTestFramework
+{
+  public class UnitTestElementId
+  {
+    public UnitTestElementId(UnitTestPersistentElementId persistentId, IProject project)
+    {
+      PersistentId = persistentId;
+      Project = project;
+    }
+
+    public UnitTestPersistentElementId PersistentId { get; }
+    public IProject Project { get; }
+  }
+
+  public interface IUnitTestElement
+  {
+    UnitTestElementId Id { get; }
+    string ShortName { get; }
+    IEnumerable<IUnitTestElement> Children { get; }
+  }
+
+  /// <summary>
+  /// A test or a group of tests of a project.
+  /// </summary>
+  public class UnitTestElement : IUnitTestElement
+  {
+    public UnitTestElement(string id, IProject project, params IUnitTestElement[] children)
+    {
+      Id = new UnitTestElementId(new UnitTestPersistentElementId(id), project);
+      ShortName = id.Split('.').Last();
+      Children = children;
+    }
+
+    public UnitTestElementId Id { get; }
+    public string ShortName { get; }
+    public IEnumerable<IUnitTestElement> Children { get; }
+
+    public override string ToString() => Id.PersistentId.Id;
+  }
+
+  public interface IUnitTestRunStrategy { }
+
+  public interface IMsTestMetroStrategy : IUnitTestRunStrategy { }
+
+  public enum UnitTestResultStatus
+  {
+    Unknown,
+    Success,
+    Failed,
+    Outdated
+  }
+
+  public interface IUnitTestResultManager
+  {
+    void MarkOutdated(IUnitTestElement element);
+    UnitTestResultStatus GetResult(IUnitTestElement element);
+  }
+
+  /// <summary>
+  /// The results of the tests: what each run gave, and which are outdated since.
+  /// </summary>
+  [SolutionComponent]
+  public class UnitTestResultManager : IUnitTestResultManager
+  {
+    private readonly Dictionary<IUnitTestElement, UnitTestResultStatus> myResults = new Dictionary<IUnitTestElement, UnitTestResultStatus>();
+
+    public void SetResult(IUnitTestElement element, UnitTestResultStatus status) => myResults[element] = status;
+
+    public void MarkOutdated(IUnitTestElement element) => myResults[element] = UnitTestResultStatus.Outdated;
+
+    public UnitTestResultStatus GetResult(IUnitTestElement element) => myResults.TryGetValue(element, out var status) ? status : UnitTestResultStatus.Unknown;
+  }
+
+  public interface IUnitTestElementManager
+  {
+    IEnumerable<IUnitTestElement> GetElementsByPersistentIds(IEnumerable<UnitTestPersistentElementId> ids);
+  }
+
+  /// <summary>
+  /// The tests of the solution, found by their ids.
+  /// </summary>
+  [SolutionComponent]
+  public class UnitTestElementManager : IUnitTestElementManager
+  {
+    public List<IUnitTestElement> Elements { get; } = new List<IUnitTestElement>();
+
+    public IEnumerable<IUnitTestElement> GetElementsByPersistentIds(IEnumerable<UnitTestPersistentElementId> ids)
+    {
+      var wanted = ids.ToHashSet();
+      return Elements.SelectMany(element => Flatten(element)).Where(element => wanted.Contains(element.Id.PersistentId)).ToList();
+    }
+
+    private static IEnumerable<IUnitTestElement> Flatten(IUnitTestElement element) => new[] {element}.Concat(element.Children.SelectMany(Flatten));
+  }
+
+  public interface IUnitTestSessionRepository
+  {
+    ISignal<IUnitTestSession> SessionCreated { get; }
+  }
+
+  [SolutionComponent]
+  public class UnitTestSessionRepository : IUnitTestSessionRepository
+  {
+    public UnitTestSessionRepository(Lifetime lifetime)
+    {
+      SessionCreated = new Signal<IUnitTestSession>(lifetime, "UnitTestSessionRepository.SessionCreated");
+    }
+
+    public List<IUnitTestSession> Sessions { get; } = new List<IUnitTestSession>();
+
+    public ISignal<IUnitTestSession> SessionCreated { get; }
+
+    public void Add(IUnitTestSession session)
+    {
+      Sessions.Add(session);
+      SessionCreated.Fire(session);
+    }
+  }
+
+  public enum HostProviderAvailability
+  {
+    Available,
+    Nonexistent
+  }
+
+  public interface IHostProvider
+  {
+    string ID { get; }
+    HostProviderAvailability GetAvailability();
+    HostProviderAvailability GetAvailability(IUnitTestElement element);
+    bool SuppressBuild();
+    ITaskRunnerHostController CreateHostController(IUnitTestLaunch launch);
+  }
+}
+
+namespace JetBrains.ReSharper.UnitTestFramework.ContinuousTesting
+{
+  public class ContinuousTestingMode
+  {
+    public ContinuousTestingMode(string id, string presentableName)
+    {
+      Id = id;
+      PresentableName = presentableName;
+    }
+
+    public static readonly ContinuousTestingMode Off = new ContinuousTestingMode("Off", "Off");
+
+    public string Id { get; }
+    public string PresentableName { get; }
+
+    public override string ToString() => PresentableName;
+  }
+}
+
+namespace JetBrains.ReSharper.UnitTestFramework.Session
+{
+  public interface IUnitTestSession
+  {
+    Lifetime Lifetime { get; }
+    IProperty<string> Name { get; }
+    IEnumerable<IUnitTestElement> Elements { get; }
+    IProperty<bool> ContinuousTestingIsOn { get; }
+    IProperty<ContinuousTestingMode> ContinuousTestingMode { get; }
+    IProperty<bool> IsIdle { get; }
+    IProperty<IUnitTestLaunch> Launch { get; }
+  }
+
+  public class UnitTestSession : IUnitTestSession
+  {
+    public UnitTestSession(Lifetime lifetime, string name, params IUnitTestElement[] elements)
+    {
+      Lifetime = lifetime;
+      Name = new Property<string>(lifetime, "UnitTestSession.Name", name);
+      Elements = elements;
+    }
+
+    public Lifetime Lifetime { get; }
+    public IProperty<string> Name { get; }
+    public IEnumerable<IUnitTestElement> Elements { get; }
+    public IProperty<bool> ContinuousTestingIsOn { get; } = new Property<bool>("UnitTestSession.ContinuousTestingIsOn") {Value = false};
+    public IProperty<ContinuousTestingMode> ContinuousTestingMode { get; } = new Property<ContinuousTestingMode>("UnitTestSession.ContinuousTestingMode") {Value = ContinuousTesting.ContinuousTestingMode.Off};
+    public IProperty<bool> IsIdle { get; } = new Property<bool>("UnitTestSession.IsIdle") {Value = true};
+    public IProperty<IUnitTestLaunch> Launch { get; } = new Property<IUnitTestLaunch>("UnitTestSession.Launch");
+  }
+
+}
+
+namespace JetBrains.ReSharper.UnitTestFramework.Launch
+{
+  public interface IUnitTestRun
+  {
+    IUnitTestRunStrategy RunStrategy { get; }
+  }
+
+  public class ClientControllerInfo
+  {
+  }
+
+  public interface ITaskRunnerHostController
+  {
+    string HostId { get; }
+    void SupplementContainer(ComponentContainer container);
+    Type[] GetSupplementaryContainerAttributeTypes();
+    Task AfterLaunchStarted();
+    Task BeforeLaunchFinished();
+    ClientControllerInfo GetClientControllerInfo(IUnitTestRun run);
+    Task PrepareForRun(IUnitTestRun run);
+    Task CleanupAfterRun(IUnitTestRun run);
+    void Cancel(IUnitTestRun run);
+    void Abort(IUnitTestRun run);
+    IPreparedProcess StartProcess(ProcessStartInfo startInfo, IUnitTestRun run, ILogger logger);
+  }
+
+  public enum ShadowCopyOption
+  {
+    None,
+    Internal,
+    External
+  }
+
+  public class TestRunnerSettings
+  {
+    public IProperty<ShadowCopyOption> ShadowCopy { get; } = new Property<ShadowCopyOption>("TestRunner.ShadowCopy") {Value = ShadowCopyOption.Internal};
+  }
+
+  public class LaunchSettings
+  {
+    public TestRunnerSettings TestRunner { get; } = new TestRunnerSettings();
+  }
+
+  public interface IUnitTestLaunch
+  {
+    LaunchSettings Settings { get; }
+    void Abort();
+  }
+
+  public class UnitTestLaunch : IUnitTestLaunch
+  {
+    public LaunchSettings Settings { get; } = new LaunchSettings();
+    public bool Aborted { get; private set; }
+    public void Abort() => Aborted = true;
+  }
+}
+
+namespace JetBrains.ReSharper.UnitTestFramework.Launch
+{
+  using JetBrains.ReSharper.UnitTestFramework.Session;
+
+  /// <summary>
+  /// Launches tests of a session with a host provider; keeps each launch it was asked for.
+  /// </summary>
+  [SolutionComponent]
+  public class UnitTestLaunchManager
+  {
+    public List<(IUnitTestSession Session, IUnitTestElement[] Elements, string HostProviderId)> Launched { get; } = new List<(IUnitTestSession, IUnitTestElement[], string)>();
+
+    public void Launch(IUnitTestSession session, IEnumerable<IUnitTestElement> elements, string hostProviderId) =>
+      Launched.Add((session, elements.ToArray(), hostProviderId));
+  }
+}
+
+namespace JetBrains.ReSharper.UnitTestFramework.Launch.Stages
+{
+  public interface IUnitTestLaunchStage
+  {
+    Task Run(CancellationToken cancellationToken);
+  }
+
+  /// <summary>
+  /// A stage of a launch that has nothing to do in this host.
+  /// </summary>
+  public abstract class UnitTestLaunchStage : IUnitTestLaunchStage
+  {
+    public virtual Task Run(CancellationToken cancellationToken) => Task.CompletedTask;
+  }
+
+  public class RefreshProjectPropertiesStage : UnitTestLaunchStage { }
+  public class DiscoveryStage : UnitTestLaunchStage { }
+  public class BuildPipelineStage : UnitTestLaunchStage { }
+  public class ApplyRulesStage : UnitTestLaunchStage { }
+  public class RunTestsStage : UnitTestLaunchStage { }
+  public class FinishLaunchStage : UnitTestLaunchStage { }
+
+  /// <summary>
+  /// The stages of a launch, in order, from the launch's container.
+  /// </summary>
+  public class DefaultUnitTestLaunchStagesProvider
+  {
+    private readonly IComponentContainer myContainer;
+
+    public DefaultUnitTestLaunchStagesProvider(IComponentContainer container)
+    {
+      myContainer = container;
+    }
+
+    public virtual IEnumerable<IUnitTestLaunchStage> GetStages(IUnitTestLaunch launch)
+    {
+      yield return myContainer.GetComponent<RefreshProjectPropertiesStage>();
+      yield return myContainer.GetComponent<DiscoveryStage>();
+      yield return myContainer.GetComponent<BuildPipelineStage>();
+      yield return myContainer.GetComponent<ApplyRulesStage>();
+      yield return myContainer.GetComponent<RunTestsStage>();
+      yield return myContainer.GetComponent<FinishLaunchStage>();
+    }
+  }
+}
+
+namespace JetBrains.ReSharper.UnitTestFramework.Strategy
+{
+  public class TaskRunnerRuntimeEnvironment
+  {
+    public TaskRunnerRuntimeEnvironment(string targetFramework)
+    {
+      TargetFramework = targetFramework;
+    }
+
+    public string TargetFramework { get; }
+  }
+}
+
+namespace JetBrains.ReSharper.UnitTestFramework.Elements { internal static class NamespaceAnchor { } }
+
+namespace JetBrains.ProjectModel.Features.SolutionBuilders
+{
+  public enum BuildSessionTarget
+  {
+    Build,
+    Rebuild
+  }
+
+  public enum SolutionBuilderRequestSilentMode
+  {
+    Report,
+    Silent
+  }
+
+  public class SolutionBuilderRequestAdvancedSettings
+  {
+  }
+
+  /// <summary>
+  /// A build of some projects, or of the whole solution when none are named; it runs until the builder finishes or aborts it.
+  /// </summary>
+  public class SolutionBuilderRequest
+  {
+    private readonly LifetimeDefinition myLifetime;
+    private readonly List<Action<SolutionBuilderRequest>> myContinuations = new List<Action<SolutionBuilderRequest>>();
+
+    public SolutionBuilderRequest(Lifetime parent, IProject[] projects)
+    {
+      myLifetime = parent.CreateNested();
+      Projects = projects;
+    }
+
+    public IProject[] Projects { get; }
+    public Lifetime Lifetime => myLifetime.Lifetime;
+    public bool IsRunning { get; internal set; }
+    public bool IsAborted { get; private set; }
+
+    public void Abort()
+    {
+      IsAborted = true;
+      Finish();
+    }
+
+    public void ContinueWith(Lifetime lifetime, Action<SolutionBuilderRequest> continuation)
+    {
+      if (!IsRunning && myLifetime.IsAlive == false)
+        continuation(this);
+      else
+        lifetime.AddBracket(() => myContinuations.Add(continuation), () => myContinuations.Remove(continuation));
+    }
+
+    public void Finish()
+    {
+      IsRunning = false;
+      foreach (var continuation in myContinuations.ToArray())
+        continuation(this);
+      myLifetime.Terminate();
+    }
+  }
+
+  public interface ISolutionBuilder
+  {
+    SolutionBuilderRequest TryGetCurrentRunningRequest();
+    SolutionBuilderRequest CreateBuildRequest(BuildSessionTarget target, IProject[] projects, SolutionBuilderRequestSilentMode silentMode, SolutionBuilderRequestAdvancedSettings settings);
+    void ExecuteBuildRequest(SolutionBuilderRequest request);
+  }
+
+  /// <summary>
+  /// Runs one build request at a time; keeps each it was asked to run.
+  /// </summary>
+  [SolutionComponent]
+  public class SolutionBuilder : ISolutionBuilder
+  {
+    private readonly Lifetime myLifetime;
+
+    public SolutionBuilder(Lifetime lifetime)
+    {
+      myLifetime = lifetime;
+    }
+
+    public List<SolutionBuilderRequest> Executed { get; } = new List<SolutionBuilderRequest>();
+
+    public SolutionBuilderRequest TryGetCurrentRunningRequest() => Executed.LastOrDefault(request => request.IsRunning);
+
+    public SolutionBuilderRequest CreateBuildRequest(BuildSessionTarget target, IProject[] projects, SolutionBuilderRequestSilentMode silentMode, SolutionBuilderRequestAdvancedSettings settings) =>
+      new SolutionBuilderRequest(myLifetime, projects);
+
+    public void ExecuteBuildRequest(SolutionBuilderRequest request)
+    {
+      request.IsRunning = true;
+      Executed.Add(request);
+    }
+  }
+}
