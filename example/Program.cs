@@ -59,6 +59,12 @@ namespace Example
           return Coverage.Filters(args[1], args[2], args[3]);
         case "report" when args.Length == 3:
           return Coverage.Report(args[1], args[2]);
+        case "ranges" when args.Length == 5:
+          return CoverageIde.Ranges(args[1], int.Parse(args[2]), int.Parse(args[3]), args[4]);
+        case "tooltip" when args.Length >= 3:
+          return CoverageIde.Tooltip(int.Parse(args[1]), int.Parse(args[2]), args.Length == 4 && args[3] == "changed");
+        case "solution-filters" when args.Length == 4:
+          return CoverageIde.SolutionFilters(args[1], args[2], args[3]);
         case "kinds":
           foreach (var kind in Enum.GetValues<ApplicationKind>().Where(k => k < ApplicationKind.ASPWebApplication))
             Console.WriteLine($"{kind}: {ApplicationKindHelper.GetName(kind)}, icons {ApplicationKindHelper.GetIcon(kind, false)}, {ApplicationKindHelper.GetSmallIcon(kind, true)}");
@@ -69,7 +75,9 @@ namespace Example
                                   "  | filter-by-solution <solutionFile> true|false | navigate <Type.Member> [<Type.Member>=<file>:<offset>]... | locate <Type.Member> [<Type.Member>]...\n" +
                                   "  | profile-request standalone|core|mono|unity|iis <path> [<argument>|--env=<name>=<value>]... | unity-request <version> <editorPid>\n" +
                                   "  | attach-list | attach <pid> | snapshot-list <storeFolder> <sortColumn> [<selectedId>]... | actions\n" +
-                                  "  | filters <settingsFile> list|add-exclude <module;version;class;function> | report html|json|xml|ndepend <outFile>");
+                                  "  | filters <settingsFile> list|add-exclude <module;version;class;function> | report html|json|xml|ndepend <outFile>\n" +
+                                  "  | ranges <sourceFile> <offset> <removeLength> <insertText> | tooltip <covered> <uncovered> [changed]\n" +
+                                  "  | solution-filters <solutionFile> <settingsFile> <module;version;class;function>");
           return 2;
       }
     }

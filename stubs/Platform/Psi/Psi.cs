@@ -174,7 +174,7 @@ namespace JetBrains.ReSharper.Feature.Services.Navigation.ContextNavigation
   }
 
   [AttributeUsage(AttributeTargets.Class)]
-  public class ContextNavigationProviderAttribute : Attribute { }
+  public class ContextNavigationProviderAttribute : JetBrains.Application.ShellComponentAttribute { }
 
   public class ContextNavigation
   {

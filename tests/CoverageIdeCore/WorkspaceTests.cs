@@ -1,0 +1,172 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using JetBrains.Application.DataContext;
+using JetBrains.Application.UI.Actions;
+using JetBrains.Application.UI.ActionsRevised.Menu;
+using JetBrains.Common.Util.Navigation;
+using JetBrains.DocumentModel;
+using JetBrains.DocumentModel.DataContext;
+using JetBrains.dotCover.ClientCore.Workspaces.Model.Interface;
+using JetBrains.dotCover.Ide.Core.Navigation.Actions;
+using JetBrains.dotCover.Ide.Core.Navigation.Model;
+using JetBrains.dotCover.Ide.Core.UnitTesting.Model.Interface;
+using JetBrains.dotCover.Ide.Core.UnitTesting.Model.Interface.SolutionCoverage;
+using JetBrains.dotCover.Ide.Core.Workspaces.Model.Interface;
+using JetBrains.dotCover.Interactive.Core.CoverageTree.Presenters.Interface;
+using JetBrains.dotCover.Interactive.Core.SnapshotCore.WorkspacePresentation.Interface;
+using JetBrains.dotCover.Workspace;
+using JetBrains.dotCover.Workspace.Contract.CoverageTree;
+using JetBrains.dotCover.Workspace.Contract.DocumentsMarkup;
+using JetBrains.dotCover.Workspace.Contract.SolutionBasedCoverageTree;
+using JetBrains.dotCover.Workspace.Contract.SourceCodeMapping;
+using JetBrains.Lifetimes;
+using JetBrains.ProjectModel;
+using JetBrains.Util;
+using Tests.CoverageInteractiveCore;
+using Xunit;
+
+namespace Tests.CoverageIdeCore
+{
+  public class WorkspaceTests
+  {
+    private static void WaitFor(Func<bool> condition)
+    {
+      for (var i = 0; i < 200 && !condition(); i++)
+        Thread.Sleep(25);
+      Assert.True(condition());
+    }
+
+    private static async Task<IWorkspace> Bind(ISolutionCoverageWorkspaceController controller, IWorkspaceFactory factory, Lifetime lifetime)
+    {
+      var bound = new TaskCompletionSource<IWorkspace>();
+      controller.BoundToWorkspace.Advise(lifetime, workspace => bound.TrySetResult(workspace));
+      await controller.BindToWorkspaceAsync(factory);
+      return await bound.Task.WaitAsync(TimeSpan.FromSeconds(10));
+    }
+
+    private class FailingFactory : IWorkspaceFactory
+    {
+      public bool CreateWorkspace(object[] contextComponents, out LifetimeDefinition storageLifetimeDefinition, out IWorkspace workspace)
+      {
+        storageLifetimeDefinition = null;
+        workspace = null;
+        return false;
+      }
+    }
+
+    [Fact]
+    public async Task TheSolutionsWorkspaceIsBoundPublishedAndClosedWithTheSolution()
+    {
+      using var shell = new CoverageShell();
+      var opened = new LifetimeDefinition(shell.Lifetime);
+      var app = new Project("App", false, FileSystemPath.Parse("/o/App.dll"));
+      var solution = shell.OpenSolution(new Solution(FileSystemPath.Parse("/s/A.sln"), new IProject[] {app}), opened.Lifetime);
+      var controller = solution.GetComponent<ISolutionCoverageWorkspaceController>();
+      var active = solution.GetComponent<IActiveWorkspaceTracker>().ActiveWorkspace;
+      var factory = shell.Get<SolutionCoverageWorkspaceFactory>();
+
+      var workspace = await Bind(controller, factory, shell.Lifetime);
+      Assert.Same(workspace, active.Value);
+      Assert.True(workspace.GetComponent<IWorkspaceContext>().IsSolutionCoverageWorkspace());
+      Assert.True(controller.TryExecuteWithWorkspace(_ => { }));
+
+      // The solution's structure rebuilds the coverage tree of a snapshot loaded into it.
+      var snapshot = ((Workspace) workspace).LoadSnapshot(CoverageShell.SampleTree());
+      var tree = (SolutionBasedCoverageTreeBuilder) snapshot.GetComponent<ISolutionBasedCoverageTreeBuilder>();
+      WaitFor(() => tree.Rebuilds == 1);
+      Assert.Equal(new[] {"App"}, tree.Projects.Select(p => p.OutputAssemblies.Single().AssemblyName));
+
+      await controller.CloseWorkspaceAsync();
+      Assert.False(workspace.Lifetime.IsAlive);
+      Assert.Null(active.Value);
+      Assert.False(controller.TryExecuteWithWorkspace(_ => { }));
+
+      var second = await Bind(controller, factory, shell.Lifetime);
+      shell.Threading.Dispatcher.Invoke("close", opened.Terminate);
+      Assert.False(second.Lifetime.IsAlive);
+    }
+
+    [Fact]
+    public async Task ABindingClosedBeforeItEndsOrFailedLeavesNoWorkspace()
+    {
+      using var shell = new CoverageShell();
+      var solution = shell.OpenSolution(new Solution(FileSystemPath.Parse("/s/A.sln"), new IProject[0]));
+      var controller = solution.GetComponent<ISolutionCoverageWorkspaceController>();
+      var notifications = solution.GetComponent<ISolutionCoverageNotificationsSink>().Notifications;
+      var registry = shell.Get<WorkspacesRegistry>();
+      var bound = new List<IWorkspace>();
+      controller.BoundToWorkspace.Advise(shell.Lifetime, bound.Add);
+
+      var binding = controller.BindToWorkspaceAsync(shell.Get<SolutionCoverageWorkspaceFactory>());
+      await controller.CloseWorkspaceAsync();
+      await binding;
+      WaitFor(() => !registry.Workspaces.Any());
+      Assert.Empty(bound);
+
+      await controller.BindToWorkspaceAsync(new FailingFactory());
+      WaitFor(() => notifications.Any());
+      Assert.Equal((NotificationType.Error, "Failed to create external storage for coverage results"), (notifications.Single().First, notifications.Single().Second));
+      Assert.Empty(bound);
+    }
+
+    [Fact]
+    public async Task TheCaretsStatementIsSelectedInTheCoverageTree()
+    {
+      using var shell = new CoverageShell();
+      var project = new Project("App", false);
+      var solution = shell.OpenSolution(new Solution(FileSystemPath.Parse("/s/A.sln"), new IProject[] {project}));
+      var workspace = await Bind(solution.GetComponent<ISolutionCoverageWorkspaceController>(), shell.Get<SolutionCoverageWorkspaceFactory>(), shell.Lifetime);
+      var presentation = shell.Get<IWorkspacePresentationFactory>().CreatePresentation(shell.Lifetime, workspace, new object[0]);
+      var snapshot = ((Workspace) workspace).LoadSnapshot(CoverageShell.SampleTree());
+      ((DocumentStatementsProvider) snapshot.GetComponent<IDocumentStatementsProvider>()).Documents["/src/Worker.cs"] = new List<DocumentStatement>
+      {
+        new DocumentStatement(new StatementId("Run", 0), new PdbRange(1, 1, 2, 1), true, new CoverageNodeId(5),
+          new DocumentStatement(new StatementId("Run", 1), new PdbRange(1, 5, 1, 9), true, new CoverageNodeId(7)))
+      };
+      var selected = new List<CoverageNodeId>();
+      presentation.TryGetComponent<ICoverageNodesSelector>().SelectCoverageNodeRequested.Advise(shell.Lifetime, selected.Add);
+      var document = new Document("void Run() {}\n}\n", new ProjectFile(project, FileSystemPath.Parse("/src/Worker.cs")));
+      IDataContext Caret(int offset) => new DataContext(solution).With(DocumentModelDataConstants.EDITOR_CONTEXT, new DocumentEditorContext(new DocumentOffset(document, offset)));
+      var action = new OpenInCoverageTreeAction();
+
+      Assert.True(action.Update(Caret(1), new ActionPresentation(), () => false));
+      action.Execute(Caret(1), () => { });
+      action.Execute(Caret(5), () => { });
+      Assert.Equal(new[] {new CoverageNodeId(5), new CoverageNodeId(7)}, selected);
+      Assert.False(action.Update(Caret(15), new ActionPresentation(), () => false));
+      Assert.False(action.Update(new DataContext(solution), new ActionPresentation(), () => false));
+    }
+
+    [Fact]
+    public void SourceCodeLocationsBecomeNavigationTargets()
+    {
+      var type = new SourceCodeInfo("App", "net8.0", "N", new[] {"A", "B"}).ToNavigationInfoContainer();
+      Assert.IsType<NavigationInfoContainer.Type>(type);
+      Assert.Equal("N.A+B", type.TypeInfo.GetFullyQualifiedTypeName());
+      Assert.True(type.TypeInfo.TryGetPlatformID(out var framework) && framework.UniqueString == "net8.0");
+      Assert.False(new SourceCodeInfo("", "", "", new[] {"A"}).ToNavigationInfoContainer().TypeInfo.TryGetAssemblyName(out _));
+
+      var property = Assert.IsType<NavigationInfoContainer.PropertyOrEvent>(new SourceCodeInfo("App", null, null, new[] {"A"}, "Name").ToNavigationInfoContainer());
+      Assert.Equal(("A", "Name"), (property.TypeInfo.GetFullyQualifiedTypeName(), property.MemberName));
+
+      var method = Assert.IsType<NavigationInfoContainer.Method>(new SourceCodeInfo("App", null, "N", new[] {"A"}, "Run", "()").ToNavigationInfoContainer());
+      Assert.True(method.Info.TryGetMethodSignature(out var signature, out _) && signature == "()");
+
+      var nested = Assert.IsType<NavigationInfoContainer.NestedFunction>(new SourceCodeInfo("App", null, "N", new[] {"A"}, "Run", "()", null,
+        new[] {new NestedFunctionInfo(0, null, "(int)"), new NestedFunctionInfo(null, "Local", "(string)")}).ToNavigationInfoContainer());
+      Assert.True(nested.Info.TryGetNestedFunctionsPath(out var path));
+      Assert.Equal(0, Assert.IsType<LambdaPathItem>(path.First()).Index);
+      Assert.Equal("Local", Assert.IsType<LocalFunctionPathItem>(path.Last()).ShortName);
+      Assert.Equal("(string)", nested.Info.GetSignature());
+      Assert.Equal("Run", nested.Info.GetParentMethodNavigationInfo().GetShortTypeMemberName());
+
+      var invalid = (NavigationInfoContainer.NestedFunction) new SourceCodeInfo("App", null, "N", new[] {"A"}, "Run", "()", null,
+        new[] {new NestedFunctionInfo(1, "Both", "()")}).ToNavigationInfoContainer();
+      invalid.Info.TryGetNestedFunctionsPath(out var invalidPath);
+      Assert.Throws<Exception>(() => invalidPath.ToList());
+    }
+  }
+}
