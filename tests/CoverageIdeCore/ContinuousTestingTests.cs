@@ -13,6 +13,7 @@ using JetBrains.dotCover.Ide.Core.UnitTesting.Model;
 using JetBrains.dotCover.Ide.Core.UnitTesting.Model.ContinuousTesting.HostProvider;
 using JetBrains.dotCover.Ide.Core.UnitTesting.Model.ContinuousTesting.HostProvider.LaunchStages;
 using JetBrains.dotCover.Ide.Core.UnitTesting.Model.ContinuousTesting.HostProvider.LaunchStages.Build;
+using JetBrains.dotCover.Ide.Core.UnitTesting.Model.HostProvider;
 using JetBrains.dotCover.Ide.Core.UnitTesting.Model.ContinuousTesting.PsiBasedAffectedTestsDetection;
 using JetBrains.dotCover.Ide.Core.UnitTesting.Model.Interface;
 using JetBrains.dotCover.Ide.Core.UnitTesting.Model.Interface.ContinuousTesting;
@@ -129,6 +130,59 @@ namespace Tests.CoverageIdeCore
       var second = Configure();
       Assert.False(second.UseNgenImages);
       Assert.Equal(new[] {"Tests"}, second.CoverageFilters.ExcludeFilters.Select(f => f.ModuleMask));
+    }
+
+    [Fact]
+    public async Task TheBuildOfContinuousTestingPicksItsProjectsWaitsForARunningBuildAndStartsOnce()
+    {
+      using var shell = new CoverageShell();
+      var (tests, app, other) = (new Project("Tests", false, FileSystemPath.Parse("/o/Tests.dll")), new Project("App", false, FileSystemPath.Parse("/o/App.dll")),
+        new Project("Other", false, FileSystemPath.Parse("/o/Other.dll")));
+      foreach (var project in new[] {tests, app, other})
+        project.TargetFrameworks.Add(JetBrains.Util.Dotnet.TargetFrameworkIds.TargetFrameworkId.Create("net8.0"));
+      var solution = shell.OpenSolution(new Solution(FileSystemPath.Parse("/s/A.sln"), new IProject[] {tests, app, other}));
+      var session = new UnitTestSession(shell.Lifetime, "S", new UnitTestElement("T1", tests));
+      var builder = solution.GetComponent<SolutionBuilder>();
+      var ownBuilds = solution.GetComponent<IContinuousTestingOwnBuildsRegistry>();
+      shell.Threading.Dispatcher.Invoke("exclude", () => shell.Get<JetBrains.dotCover.Interactive.Core.FilterManagement.Model.Interface.IFilterSettingsAccessor>()
+        .AddExcludeCoverageFilters(new[] {new JetBrains.dotCover.Workspace.Contract.Filtering.CoverageFilter("Oth*")}));
+      BuildStarter Starter() => new BuildStarter(shell.Lifetime, solution.GetComponent<ISolution>(), new IUnitTestSession[] {session},
+        solution.GetComponent<IUnitTestingFiltersProvider>(), builder, new SolutionBuilderRequestAdvancedSettings(), ownBuilds,
+        new IContinuousTestingBuildHelper[0], solution.GetComponent<ISolutionCoverageMissingCoverageInfoTracker>(), shell.Settings, shell.Get<JetBrains.Application.Threading.IShellLocks>(), null);
+      Task<IProject[]> Build(BuildStarter starter) => starter.GetOrCreateStartBuildTask().ContinueWith(t =>
+      {
+        t.Result.Finish();
+        return t.Result.Projects;
+      });
+
+      // Without coverage info and without a covering session only the test projects are built.
+      Assert.Equal(new[] {tests}, await Build(Starter()));
+      session.ContinuousTestingMode.Value = DotCoverContinuousTestingModes.CoverNewAndOutdated;
+      Assert.Equal(new[] {"App", "Tests"}, (await Build(Starter())).Select(p => p.Name).OrderBy(n => n));
+      shell.Settings.SetValue((ContinuousTestingSettings s) => s.BuildMode, ContinuousTestingBuildMode.TestProjects);
+      Assert.Equal(new[] {tests}, await Build(Starter()));
+
+      shell.Settings.SetValue((ContinuousTestingSettings s) => s.BuildMode, ContinuousTestingBuildMode.WholeSolution);
+      var running = builder.CreateBuildRequest(BuildSessionTarget.Build, null, SolutionBuilderRequestSilentMode.Silent, new SolutionBuilderRequestAdvancedSettings());
+      builder.ExecuteBuildRequest(running);
+      var starter = Starter();
+      var started = starter.GetOrCreateStartBuildTask();
+      Thread.Sleep(100);
+      Assert.False(started.IsCompleted);
+      running.Finish();
+      var own = await started.WaitAsync(TimeSpan.FromSeconds(10));
+      Assert.Null(own.Projects);
+      Assert.Same(started, starter.GetOrCreateStartBuildTask());
+      Assert.True(ownBuilds.IsOwnBuild(own) && !ownBuilds.IsOwnBuild(running));
+      Assert.Equal(new[] {running, own}, builder.Executed.Skip(builder.Executed.Count - 2));
+
+      // A launch cancelled while its build runs aborts that build.
+      using var cancellation = new CancellationTokenSource();
+      var stage = new BuildingContinuousTestingBuildStage(new UnitTestLaunch(), starter, builder, shell.Threading);
+      var waiting = stage.Run(cancellation.Token);
+      cancellation.Cancel();
+      await Assert.ThrowsAsync<OperationCanceledException>(() => waiting.WaitAsync(TimeSpan.FromSeconds(10)));
+      Assert.True(own.IsAborted);
     }
 
     private class Strategy : IMsTestMetroStrategy { }
