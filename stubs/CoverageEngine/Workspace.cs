@@ -114,7 +114,7 @@ namespace JetBrains.dotCover.ClientCore.Workspaces.Model.Interface
 
   public interface IWorkspacesRegistry
   {
-    IEnumerable<IWorkspace> Workspaces { get; }
+    ListEvents<IWorkspace> Workspaces { get; }
   }
 
   /// <summary>
@@ -124,19 +124,19 @@ namespace JetBrains.dotCover.ClientCore.Workspaces.Model.Interface
   public class WorkspacesRegistry : IWorkspacesRegistry
   {
     private readonly ComponentContainer myShell;
-    private readonly List<IWorkspace> myWorkspaces = new List<IWorkspace>();
 
-    public WorkspacesRegistry(ComponentContainer shell)
+    public WorkspacesRegistry(Lifetime lifetime, ComponentContainer shell)
     {
       myShell = shell;
+      Workspaces = new ListEvents<IWorkspace>(lifetime, "WorkspacesRegistry.Workspaces");
     }
 
-    public IEnumerable<IWorkspace> Workspaces => myWorkspaces.ToList();
+    public ListEvents<IWorkspace> Workspaces { get; }
 
     public Workspace CreateWorkspace(Lifetime lifetime, string name, params object[] contextComponents)
     {
       var workspace = new Workspace(lifetime, myShell, name, contextComponents.Length == 0 ? new object[] {new WorkspaceContext(false)} : contextComponents);
-      lifetime.AddBracket(() => myWorkspaces.Add(workspace), () => myWorkspaces.Remove(workspace));
+      lifetime.AddBracket(() => Workspaces.Add(workspace), () => Workspaces.Remove(workspace));
       return workspace;
     }
   }

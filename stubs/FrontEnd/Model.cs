@@ -173,6 +173,7 @@ namespace JetBrains.Rider.Model
   public class RdSolution
   {
     public DotTraceHost DotTraceHost { get; } = new DotTraceHost();
+    public DotCoverModel DotCoverModel { get; } = new DotCoverModel();
   }
 
   public static class DotTraceHostEx

@@ -13,16 +13,30 @@ namespace JetBrains.Core
 
 namespace JetBrains.Rd.Tasks
 {
+  /// <summary>
+  /// The answer of a call: a result, an error, or a task that gives one later.
+  /// </summary>
   public class RdTask<T>
   {
-    private RdTask(T result)
+    private RdTask(System.Threading.Tasks.Task<T> task)
     {
-      Result = result;
+      Task = task;
     }
 
-    public T Result { get; }
+    public System.Threading.Tasks.Task<T> Task { get; }
 
-    public static RdTask<T> Successful(T result) => new RdTask<T>(result);
+    public T Result => Task.Result;
+
+    public static RdTask<T> Successful(T result) => new RdTask<T>(System.Threading.Tasks.Task.FromResult(result));
+
+    public static RdTask<T> Faulted(Exception error) => new RdTask<T>(System.Threading.Tasks.Task.FromException<T>(error));
+
+    public static RdTask<T> From(System.Threading.Tasks.Task<T> task) => new RdTask<T>(task);
+  }
+
+  public static class RdTaskEx
+  {
+    public static RdTask<T> ToRdTask<T>(this System.Threading.Tasks.Task<T> task) => RdTask<T>.From(task);
   }
 }
 
@@ -110,6 +124,8 @@ namespace JetBrains.Rd.Base
     private Func<Lifetime, TRequest, RdTask<TResponse>> myHandler;
 
     public void Set(Func<Lifetime, TRequest, RdTask<TResponse>> handler) => myHandler = handler;
+
+    public void Set(Func<TRequest, TResponse> handler) => myHandler = (_, request) => RdTask<TResponse>.Successful(handler(request));
 
     public RdTask<TResponse> Start(TRequest request)
     {

@@ -50,6 +50,19 @@ namespace JetBrains.ReSharper.UnitTestFramework
 
     public UnitTestPersistentElementId PersistentId { get; }
     public IProject Project { get; }
+
+    public static explicit operator string(UnitTestElementId id) => id.PersistentId.Id;
+
+    /// <summary>
+    /// The id with its project: the same test built in two projects has two ids.
+    /// </summary>
+    public override string ToString() => (Project?.Name ?? "") + "::" + PersistentId.Id;
+  }
+
+  public class UnitTestNamespace
+  {
+    public UnitTestNamespace(string qualifiedName) => QualifiedName = qualifiedName;
+    public string QualifiedName { get; }
   }
 
   public interface IUnitTestElement
@@ -75,7 +88,56 @@ namespace JetBrains.ReSharper.UnitTestFramework
     public string ShortName { get; }
     public IEnumerable<IUnitTestElement> Children { get; }
 
+    public UnitTestNamespace GetNamespace() => new UnitTestNamespace(Id.PersistentId.Id.Contains('.') ? Id.PersistentId.Id.Substring(0, Id.PersistentId.Id.LastIndexOf('.')) : "");
+
+    public string GetPresentation(IUnitTestElement parent, bool full) => ShortName;
+
     public override string ToString() => Id.PersistentId.Id;
+  }
+
+  public static class UnitTestElementEx
+  {
+    public static UnitTestNamespace GetNamespace(this IUnitTestElement element) => ((UnitTestElement) element).GetNamespace();
+    public static string GetPresentation(this IUnitTestElement element, IUnitTestElement parent, bool full) => ((UnitTestElement) element).GetPresentation(parent, full);
+  }
+
+  [Flags]
+  public enum UnitTestStatus
+  {
+    Unknown = 0,
+    Success = 1,
+    Failed = 2
+  }
+
+  public static class UnitTestStatusEx
+  {
+    public static UnitTestResultStatus GetResultStatus(this UnitTestStatus status) =>
+      status.HasFlag(UnitTestStatus.Failed) ? UnitTestResultStatus.Failed : status.HasFlag(UnitTestStatus.Success) ? UnitTestResultStatus.Success : UnitTestResultStatus.Unknown;
+  }
+
+  /// <summary>
+  /// What the last run of a test gave, and whether the code changed since.
+  /// </summary>
+  public class UnitTestResult
+  {
+    public UnitTestResult(UnitTestStatus status, bool outdated, string shortMessage)
+    {
+      Status = status;
+      Outdated = outdated;
+      ShortMessage = shortMessage;
+    }
+
+    public UnitTestStatus Status { get; }
+    public bool Outdated { get; }
+    public string ShortMessage { get; }
+  }
+
+  /// <summary>
+  /// The read lock of the test model.
+  /// </summary>
+  public static class UT
+  {
+    public static IDisposable ReadLock() => JetBrains.ReSharper.Resources.Shell.ReadLockCookie.Create();
   }
 
   public interface IUnitTestRunStrategy { }
@@ -94,6 +156,7 @@ namespace JetBrains.ReSharper.UnitTestFramework
   {
     void MarkOutdated(IUnitTestElement element);
     UnitTestResultStatus GetResult(IUnitTestElement element);
+    UnitTestResult GetResult(IUnitTestElement element, JetBrains.ReSharper.UnitTestFramework.Session.IUnitTestSession session);
   }
 
   /// <summary>
@@ -102,13 +165,39 @@ namespace JetBrains.ReSharper.UnitTestFramework
   [SolutionComponent]
   public class UnitTestResultManager : IUnitTestResultManager
   {
-    private readonly Dictionary<IUnitTestElement, UnitTestResultStatus> myResults = new Dictionary<IUnitTestElement, UnitTestResultStatus>();
+    private readonly Dictionary<IUnitTestElement, (UnitTestResultStatus Status, string Message)> myResults = new Dictionary<IUnitTestElement, (UnitTestResultStatus, string)>();
+    private readonly HashSet<IUnitTestElement> myOutdated = new HashSet<IUnitTestElement>();
 
-    public void SetResult(IUnitTestElement element, UnitTestResultStatus status) => myResults[element] = status;
+    public void SetResult(IUnitTestElement element, UnitTestResultStatus status, string message = null)
+    {
+      lock (myResults)
+      {
+        myResults[element] = (status, message);
+        myOutdated.Remove(element);
+      }
+    }
 
-    public void MarkOutdated(IUnitTestElement element) => myResults[element] = UnitTestResultStatus.Outdated;
+    public void MarkOutdated(IUnitTestElement element)
+    {
+      lock (myResults)
+        myOutdated.Add(element);
+    }
 
-    public UnitTestResultStatus GetResult(IUnitTestElement element) => myResults.TryGetValue(element, out var status) ? status : UnitTestResultStatus.Unknown;
+    public UnitTestResultStatus GetResult(IUnitTestElement element)
+    {
+      lock (myResults)
+        return myOutdated.Contains(element) ? UnitTestResultStatus.Outdated : myResults.TryGetValue(element, out var result) ? result.Status : UnitTestResultStatus.Unknown;
+    }
+
+    public UnitTestResult GetResult(IUnitTestElement element, JetBrains.ReSharper.UnitTestFramework.Session.IUnitTestSession session)
+    {
+      lock (myResults)
+      {
+        var (status, message) = myResults.TryGetValue(element, out var result) ? result : (UnitTestResultStatus.Unknown, null);
+        return new UnitTestResult(status == UnitTestResultStatus.Failed ? UnitTestStatus.Failed : status == UnitTestResultStatus.Success ? UnitTestStatus.Success : UnitTestStatus.Unknown,
+          myOutdated.Contains(element), message);
+      }
+    }
   }
 
   public interface IUnitTestElementManager
@@ -196,6 +285,7 @@ namespace JetBrains.ReSharper.UnitTestFramework.Session
 {
   public interface IUnitTestSession
   {
+    string Id { get; }
     Lifetime Lifetime { get; }
     IProperty<string> Name { get; }
     IEnumerable<IUnitTestElement> Elements { get; }
@@ -211,12 +301,14 @@ namespace JetBrains.ReSharper.UnitTestFramework.Session
     {
       Lifetime = lifetime;
       Name = new Property<string>(lifetime, "UnitTestSession.Name", name);
-      Elements = elements;
+      Elements = new System.Collections.ObjectModel.ObservableCollection<IUnitTestElement>(elements);
     }
 
+    public string Id => Name.Value;
     public Lifetime Lifetime { get; }
     public IProperty<string> Name { get; }
-    public IEnumerable<IUnitTestElement> Elements { get; }
+    public System.Collections.ObjectModel.ObservableCollection<IUnitTestElement> Elements { get; }
+    IEnumerable<IUnitTestElement> IUnitTestSession.Elements => Elements;
     public IProperty<bool> ContinuousTestingIsOn { get; } = new Property<bool>("UnitTestSession.ContinuousTestingIsOn") {Value = false};
     public IProperty<ContinuousTestingMode> ContinuousTestingMode { get; } = new Property<ContinuousTestingMode>("UnitTestSession.ContinuousTestingMode") {Value = ContinuousTesting.ContinuousTestingMode.Off};
     public IProperty<bool> IsIdle { get; } = new Property<bool>("UnitTestSession.IsIdle") {Value = true};

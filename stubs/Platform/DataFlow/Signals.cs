@@ -1,13 +1,24 @@
-// Stand-in for the IDE platform's data flow signals and properties (JetBrains.DataFlow)
+// Stand-in for the IDE platform's data flow signals, sources and properties (JetBrains.DataFlow, JetBrains.Collections.Viewable.ISource)
 using System;
 using System.Collections.Generic;
 using JetBrains.Lifetimes;
 
-namespace JetBrains.DataFlow
+namespace JetBrains.Collections.Viewable
 {
-  public interface ISignal<T>
+  /// <summary>
+  /// What can be advised for its values.
+  /// </summary>
+  public interface ISource<out T>
   {
     void Advise(Lifetime lifetime, Action<T> handler);
+  }
+}
+
+namespace JetBrains.DataFlow
+{
+  public interface ISignal<T> : JetBrains.Collections.Viewable.ISource<T>
+  {
+    new void Advise(Lifetime lifetime, Action<T> handler);
     void Fire(T value);
   }
 

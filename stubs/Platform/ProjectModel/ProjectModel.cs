@@ -190,3 +190,22 @@ namespace JetBrains.ProjectModel.Settings.Storages
     public ISettingsStorageMountPoint MountPoint { get; }
   }
 }
+
+namespace JetBrains.ProjectModel.DataContext
+{
+  using JetBrains.Application.DataContext;
+
+  public static class ProjectModelDataConstants
+  {
+    public static readonly DataConstant<ISolution> SOLUTION = new DataConstant<ISolution>("SOLUTION");
+  }
+
+  public static class SolutionDataContextEx
+  {
+    /// <summary>
+    /// A data context over the solution's components that holds the solution.
+    /// </summary>
+    public static IDataContext ToDataContext(this ISolution solution) =>
+      new JetBrains.Application.DataContext.DataContext(((Solution) solution).Container).With(ProjectModelDataConstants.SOLUTION, solution);
+  }
+}

@@ -38,9 +38,31 @@ namespace JetBrains.Application.Settings
 
   public interface IIndexedEntry<TIndex, TValue> { }
 
-  public enum ContextRange
+  /// <summary>
+  /// Which layers a bound store reads and writes: the application-wide one, or over it the layer of the solution that a data context holds.
+  /// A range given as a function is asked again on each use.
+  /// </summary>
+  public class ContextRange
   {
-    ApplicationWide
+    private readonly Func<JetBrains.Application.DataContext.IDataContext> myDataContext;
+
+    private ContextRange(Func<JetBrains.Application.DataContext.IDataContext> dataContext) => myDataContext = dataContext;
+
+    public static readonly ContextRange ApplicationWide = new ContextRange(() => null);
+
+    public static ContextRange Smart(JetBrains.Application.DataContext.IDataContext dataContext) => new ContextRange(() => dataContext);
+
+    public static ContextRange Smart(Func<JetBrains.Application.DataContext.IDataContext> dataContext) => new ContextRange(dataContext);
+
+    internal bool IsLive => this != ApplicationWide;
+
+    internal JetBrains.ProjectModel.ISolution Solution => myDataContext()?.GetData(JetBrains.ProjectModel.DataContext.ProjectModelDataConstants.SOLUTION);
+  }
+
+  public interface ISettingsSchema
+  {
+    void RegisterDefaults(JetBrains.Application.Settings.Implementation.HaveDefaultSettings defaults);
+    IContextBoundSettingsStore BindToMountPoints(IEnumerable<ISettingsStorageMountPoint> mountPoints);
   }
 
   /// <summary>
@@ -92,6 +114,7 @@ namespace JetBrains.Application.Settings
     TValue GetIndexedValue<TKey, TIndex, TValue>(Expression<Func<TKey, IIndexedEntry<TIndex, TValue>>> entry, TIndex index);
     void SetIndexedValue<TKey, TIndex, TValue>(Expression<Func<TKey, IIndexedEntry<TIndex, TValue>>> entry, TIndex index, TValue value);
     IDictionary<object, object> EnumIndexedValues(SettingsIndexedEntry entry);
+    IDictionary<object, object> EnumIndexedValues(SettingsIndexedEntry entry, IDictionary<SettingsKey, object> keyIndices);
     IProperty<TValue> GetValueProperty<TKey, TValue>(Lifetime lifetime, Expression<Func<TKey, TValue>> entry);
     void AdviseChange(Lifetime lifetime, SettingsSchemaItem item, Action onChange);
   }
@@ -128,40 +151,84 @@ namespace JetBrains.Application.Settings
   /// Given a file, it reads the application-wide values from it and writes them back on each change.
   /// </summary>
   [ShellComponent]
-  public class SettingsStore : ISettingsStore, IContextBoundSettingsStoreLive
+  public class SettingsStore : ISettingsStore, IContextBoundSettingsStoreLive, ISettingsSchema
   {
     private readonly Layer myLayer;
-    private readonly Dictionary<string, Layer> myMountPointLayers;
+    private readonly Family myFamily;
+    private readonly SettingsStore myFallback;
 
-    public SettingsStore() : this(new Layer(), new Dictionary<string, Layer>())
+    public SettingsStore() : this(new Layer())
     {
     }
 
-    public SettingsStore(JetBrains.Util.FileSystemPath file) : this(Layer.Load(file), new Dictionary<string, Layer>())
+    public SettingsStore(JetBrains.Util.FileSystemPath file) : this(Layer.Load(file))
     {
     }
 
-    private SettingsStore(Layer layer, Dictionary<string, Layer> mountPointLayers)
+    private SettingsStore(Layer layer)
     {
       myLayer = layer;
-      myMountPointLayers = mountPointLayers;
+      myFamily = new Family();
+      myFallback = myFamily.Defaults = new SettingsStore(myFamily.MountPointLayers[DefaultsMountPoint.Id] = new Layer(), myFamily, null);
     }
+
+    private SettingsStore(Layer layer, Family family, SettingsStore fallback)
+    {
+      myLayer = layer;
+      myFamily = family;
+      myFallback = fallback;
+    }
+
+    /// <summary>
+    /// The layer that the default settings providers fill, under the application-wide one.
+    /// </summary>
+    public static readonly ISettingsStorageMountPoint DefaultsMountPoint = new SettingsStorageMountPoint("Defaults");
 
     public SettingsSchema Schema { get; } = new SettingsSchema();
 
-    public IContextBoundSettingsStore BindToContextTransient(ContextRange range) => this;
+    private SettingsStore Root => myFallback == null || myFallback == myFamily.Defaults ? this : myFallback.Root;
 
-    public IContextBoundSettingsStoreLive BindToContextLive(Lifetime lifetime, ContextRange range) => this;
-
-    public IContextBoundSettingsStore BindToMountPoints(IEnumerable<ISettingsStorageMountPoint> mountPoints)
+    public IContextBoundSettingsStore BindToContextTransient(ContextRange range)
     {
-      var id = mountPoints.First().Id;
-      lock (myMountPointLayers)
+      var solution = range.Solution;
+      return solution == null ? Root : Root.BindToMountPoint(solution.SolutionFilePath.FullPath + ".DotSettings", Root);
+    }
+
+    public IContextBoundSettingsStoreLive BindToContextLive(Lifetime lifetime, ContextRange range) => range.IsLive ? new LiveStore(this, range) : Root;
+
+    public IContextBoundSettingsStore BindToMountPoints(IEnumerable<ISettingsStorageMountPoint> mountPoints) => BindToMountPoint(mountPoints.First().Id, null);
+
+    private SettingsStore BindToMountPoint(string id, SettingsStore fallback)
+    {
+      lock (myFamily.MountPointLayers)
       {
-        if (!myMountPointLayers.TryGetValue(id, out var layer))
-          myMountPointLayers[id] = layer = new Layer();
-        return new SettingsStore(layer, myMountPointLayers);
+        if (id == DefaultsMountPoint.Id)
+          return myFamily.Defaults;
+        if (!myFamily.MountPointLayers.TryGetValue(id, out var layer))
+          myFamily.MountPointLayers[id] = layer = new Layer();
+        return new SettingsStore(layer, myFamily, fallback);
       }
+    }
+
+    public void RegisterDefaults(JetBrains.Application.Settings.Implementation.HaveDefaultSettings defaults)
+    {
+      lock (myFamily.PendingDefaults)
+        myFamily.PendingDefaults.Add(defaults);
+    }
+
+    /// <summary>
+    /// The default settings providers fill their layer when a value is first read after they were created.
+    /// </summary>
+    private void ApplyDefaults()
+    {
+      List<JetBrains.Application.Settings.Implementation.HaveDefaultSettings> pending;
+      lock (myFamily.PendingDefaults)
+      {
+        pending = myFamily.PendingDefaults.ToList();
+        myFamily.PendingDefaults.Clear();
+      }
+      foreach (var defaults in pending)
+        defaults.InitDefaultSettings(DefaultsMountPoint);
     }
 
     public TValue GetValue<TKey, TValue>(Expression<Func<TKey, TValue>> entry)
@@ -172,6 +239,8 @@ namespace JetBrains.Application.Settings
         if (myLayer.Values.TryGetValue(NameOf(entry.Body), out var value))
           return value is string text && typeof(TValue) != typeof(string) ? (TValue) Convert.ChangeType(text, typeof(TValue), System.Globalization.CultureInfo.InvariantCulture) : (TValue) value;
       }
+      if (myFallback != null)
+        return myFallback.GetValue(entry);
       var defaultValue = member.GetCustomAttribute<SettingsEntryAttribute>()?.DefaultValue;
       return defaultValue == null ? default : (TValue) Convert.ChangeType(defaultValue, typeof(TValue));
     }
@@ -181,7 +250,17 @@ namespace JetBrains.Application.Settings
       var name = NameOf(entry.Body);
       lock (myLayer)
         myLayer.Values[name] = value;
+      FireChanged(name);
+    }
+
+    /// <summary>
+    /// A change of a solution's layer is told to those who listen to the application-wide one too.
+    /// </summary>
+    private void FireChanged(string name)
+    {
       myLayer.Changed.Fire(name);
+      if (myFallback != null && myFallback != myFamily.Defaults)
+        myFallback.myLayer.Changed.Fire(name);
     }
 
     public void ResetValue<TKey, TValue>(Expression<Func<TKey, TValue>> entry)
@@ -192,14 +271,11 @@ namespace JetBrains.Application.Settings
         myLayer.Values.Remove(name);
         myLayer.Indexed.Remove(name);
       }
-      myLayer.Changed.Fire(name);
+      FireChanged(name);
     }
 
-    public TValue GetIndexedValue<TKey, TIndex, TValue>(Expression<Func<TKey, IIndexedEntry<TIndex, TValue>>> entry, TIndex index)
-    {
-      lock (myLayer)
-        return myLayer.Indexed.TryGetValue(NameOf(entry.Body), out var values) && values.TryGetValue(index, out var value) ? (TValue) value : default;
-    }
+    public TValue GetIndexedValue<TKey, TIndex, TValue>(Expression<Func<TKey, IIndexedEntry<TIndex, TValue>>> entry, TIndex index) =>
+      EnumIndexedValues(new SettingsIndexedEntry(NameOf(entry.Body))).TryGetValue(index, out var value) ? (TValue) value : default;
 
     public void SetIndexedValue<TKey, TIndex, TValue>(Expression<Func<TKey, IIndexedEntry<TIndex, TValue>>> entry, TIndex index, TValue value)
     {
@@ -210,14 +286,27 @@ namespace JetBrains.Application.Settings
           myLayer.Indexed[name] = values = new Dictionary<object, object>();
         values[index] = value;
       }
-      myLayer.Changed.Fire(name);
+      FireChanged(name);
     }
 
+    /// <summary>
+    /// The entry's values of this layer over those of the layers under it.
+    /// </summary>
     public IDictionary<object, object> EnumIndexedValues(SettingsIndexedEntry entry)
     {
+      if (myFallback == null)
+        ApplyDefaults();
+      var result = myFallback?.EnumIndexedValues(entry) ?? new Dictionary<object, object>();
       lock (myLayer)
-        return myLayer.Indexed.TryGetValue(entry.Name, out var values) ? new Dictionary<object, object>(values) : new Dictionary<object, object>();
+      {
+        if (myLayer.Indexed.TryGetValue(entry.Name, out var values))
+          foreach (var pair in values)
+            result[pair.Key] = pair.Value;
+      }
+      return result;
     }
+
+    public IDictionary<object, object> EnumIndexedValues(SettingsIndexedEntry entry, IDictionary<SettingsKey, object> keyIndices) => EnumIndexedValues(entry);
 
     /// <summary>
     /// A property that follows the entry and writes what it is set to back to it.
@@ -255,6 +344,41 @@ namespace JetBrains.Application.Settings
       return member.DeclaringType?.FullName + "." + member.Name;
     }
 
+    private class Family
+    {
+      public readonly Dictionary<string, Layer> MountPointLayers = new Dictionary<string, Layer>();
+      public readonly List<JetBrains.Application.Settings.Implementation.HaveDefaultSettings> PendingDefaults = new List<JetBrains.Application.Settings.Implementation.HaveDefaultSettings>();
+      public SettingsStore Defaults;
+    }
+
+    /// <summary>
+    /// A store bound to a range that is asked again on each use.
+    /// </summary>
+    private class LiveStore : IContextBoundSettingsStoreLive
+    {
+      private readonly SettingsStore myStore;
+      private readonly ContextRange myRange;
+
+      public LiveStore(SettingsStore store, ContextRange range)
+      {
+        myStore = store;
+        myRange = range;
+      }
+
+      private IContextBoundSettingsStore Current => myStore.BindToContextTransient(myRange);
+
+      public SettingsSchema Schema => myStore.Schema;
+      public TValue GetValue<TKey, TValue>(Expression<Func<TKey, TValue>> entry) => Current.GetValue(entry);
+      public void SetValue<TKey, TValue>(Expression<Func<TKey, TValue>> entry, TValue value) => Current.SetValue(entry, value);
+      public void ResetValue<TKey, TValue>(Expression<Func<TKey, TValue>> entry) => Current.ResetValue(entry);
+      public TValue GetIndexedValue<TKey, TIndex, TValue>(Expression<Func<TKey, IIndexedEntry<TIndex, TValue>>> entry, TIndex index) => Current.GetIndexedValue(entry, index);
+      public void SetIndexedValue<TKey, TIndex, TValue>(Expression<Func<TKey, IIndexedEntry<TIndex, TValue>>> entry, TIndex index, TValue value) => Current.SetIndexedValue(entry, index, value);
+      public IDictionary<object, object> EnumIndexedValues(SettingsIndexedEntry entry) => Current.EnumIndexedValues(entry);
+      public IDictionary<object, object> EnumIndexedValues(SettingsIndexedEntry entry, IDictionary<SettingsKey, object> keyIndices) => Current.EnumIndexedValues(entry);
+      public IProperty<TValue> GetValueProperty<TKey, TValue>(Lifetime lifetime, Expression<Func<TKey, TValue>> entry) => myStore.Root.GetValueProperty(lifetime, entry);
+      public void AdviseChange(Lifetime lifetime, SettingsSchemaItem item, Action onChange) => myStore.Root.AdviseChange(lifetime, item, onChange);
+    }
+
     private class Layer
     {
       public readonly Dictionary<string, object> Values = new Dictionary<string, object>();
@@ -290,5 +414,39 @@ namespace JetBrains.Application.Settings.WellKnownRootKeys
   [SettingsKey(typeof(object), "Environment settings")]
   public class EnvironmentSettings
   {
+  }
+}
+
+namespace JetBrains.Application.Settings.Implementation
+{
+  /// <summary>
+  /// Marks a provider of default settings; the container creates it with the shell.
+  /// </summary>
+  [AttributeUsage(AttributeTargets.Class)]
+  public class DefaultSettingsAttribute : ShellComponentAttribute
+  {
+    public DefaultSettingsAttribute(Type settingsKey) => SettingsKey = settingsKey;
+    public Type SettingsKey { get; }
+  }
+
+  /// <summary>
+  /// Fills the defaults layer of the settings with its values.
+  /// </summary>
+  public abstract class HaveDefaultSettings
+  {
+    private readonly ISettingsSchema mySchema;
+
+    protected HaveDefaultSettings(ISettingsSchema settingsSchema, JetBrains.Util.ILogger logger)
+    {
+      mySchema = settingsSchema;
+      settingsSchema.RegisterDefaults(this);
+    }
+
+    public abstract string Name { get; }
+
+    public abstract void InitDefaultSettings(ISettingsStorageMountPoint mountPoint);
+
+    protected void SetIndexedValue<TKey, TIndex, TValue>(ISettingsStorageMountPoint mountPoint, Expression<Func<TKey, IIndexedEntry<TIndex, TValue>>> entry, TIndex index, TValue value) =>
+      mySchema.BindToMountPoints(new[] {mountPoint}).SetIndexedValue(entry, index, value);
   }
 }

@@ -314,7 +314,10 @@ namespace JetBrains.Util
     }
 
   }
+}
 
+namespace JetBrains.Util.Threading
+{
   public class SynchronizedLifetime
   {
     private readonly Lifetime myLifetime;
@@ -337,14 +340,45 @@ namespace JetBrains.Util
         return true;
       }
     }
+
+    /// <summary>
+    /// The function's result, or the default when the lifetime has ended.
+    /// </summary>
+    public T ExecuteIfNotTerminated<T>(Func<T> function)
+    {
+      var result = default(T);
+      ExecuteIfNotTerminated(() => { result = function(); });
+      return result;
+    }
   }
 }
 
-namespace JetBrains.Util.Threading
+namespace JetBrains.Util.DataStructures
 {
-  public class SynchronizedLifetime : JetBrains.Util.SynchronizedLifetime
+  /// <summary>
+  /// A hash set that may be filled and read from several threads.
+  /// </summary>
+  public class ChunkHashSet<T>
   {
-    public SynchronizedLifetime(Lifetime lifetime) : base(lifetime) { }
+    private readonly System.Collections.Generic.HashSet<T> mySet = new System.Collections.Generic.HashSet<T>();
+
+    public bool Contains(T item)
+    {
+      lock (mySet)
+        return mySet.Contains(item);
+    }
+
+    public void AddRange(System.Collections.Generic.IEnumerable<T> items)
+    {
+      lock (mySet)
+        mySet.UnionWith(items);
+    }
+
+    public void Clear()
+    {
+      lock (mySet)
+        mySet.Clear();
+    }
   }
 }
 
