@@ -27,8 +27,12 @@ namespace JetBrains.IDE.UI
     public IconModel Transform(IconId icon) => new IconModel(icon?.Name ?? "");
   }
 
+}
+
+namespace JetBrains.ReSharper.Host.Platform.Icons
+{
   [ShellComponent]
-  public class IconHost : IconHostBase
+  public class IconHost : JetBrains.IDE.UI.IconHostBase
   {
   }
 }
@@ -42,6 +46,8 @@ namespace JetBrains.IDE.UI.Extensions
   public static class BeControls
   {
     public static BeGrid GetGrid(GridOrientation orientation, params (BeControl Control, BeSizingType Sizing)[] children) => new BeGrid(children.Select(child => child.Control));
+
+    public static BeGrid GetAutoGrid(GridOrientation orientation, params BeControl[] children) => new BeGrid(children);
 
     public static BeLabel GetRichText(string text, System.Drawing.FontStyle style) => new BeLabel(text, null);
 
@@ -74,13 +80,17 @@ namespace JetBrains.IDE.UI.Extensions
   public enum GridOrientation
   {
     Horizontal,
-    Vertical
+    Vertical,
+    horizontal = Horizontal,
+    vertical = Vertical
   }
 
   public enum BeSizingType
   {
     Auto,
-    Fill
+    Fill,
+    auto = Auto,
+    fill = Fill
   }
 
   public class BeMargins
@@ -92,6 +102,12 @@ namespace JetBrains.IDE.UI.Extensions
   {
     public BeGrid(IEnumerable<BeControl> children) => Children = children.ToList();
     public IList<BeControl> Children { get; }
+
+    public BeGrid AddElement(BeControl control)
+    {
+      Children.Add(control);
+      return this;
+    }
   }
 
   public class BeCheckBox : BeControl
@@ -137,6 +153,11 @@ namespace JetBrains.IDE.UI.Extensions
     void Show(Func<Lifetime, BeControl> createDialog, Lifetime lifetime, Action onDisposed);
   }
 
+  public static class DialogHostEx
+  {
+    public static void Show(this IDialogHost host, Func<Lifetime, BeControl> createDialog) => host.Show(createDialog, Lifetime.Eternal, () => { });
+  }
+
   /// <summary>
   /// Shows each dialog and closes it at once with the answer a caller set: OK runs the dialog's OK action, or it is cancelled.
   /// </summary>
@@ -144,6 +165,11 @@ namespace JetBrains.IDE.UI.Extensions
   public class DialogHost : IDialogHost
   {
     public bool AnswerOk { get; set; }
+
+    /// <summary>
+    /// What the user types into a dialog before answering.
+    /// </summary>
+    public Action<BeDialog> Fill { get; set; }
 
     public List<BeDialog> Shown { get; } = new List<BeDialog>();
 
@@ -153,6 +179,7 @@ namespace JetBrains.IDE.UI.Extensions
       {
         var dialog = (BeDialog) createDialog(dialogLifetime.Lifetime);
         Shown.Add(dialog);
+        Fill?.Invoke(dialog);
         if (AnswerOk)
           dialog.OkAction?.Invoke();
       }

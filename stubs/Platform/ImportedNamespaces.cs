@@ -31,8 +31,10 @@ namespace JetBrains.RdFramework { internal static class NamespaceAnchor { } }
 namespace JetBrains.ReSharper.Feature.Services.Zones { internal static class NamespaceAnchor { } }
 namespace JetBrains.ReSharper.Host.Features.Zones { internal static class NamespaceAnchor { } }
 namespace JetBrains.ReSharper.Host.Platform.Descriptions { internal static class NamespaceAnchor { } }
-namespace JetBrains.ReSharper.Host.Platform.Icons { internal static class NamespaceAnchor { } }
 namespace JetBrains.ReSharper.Host.UI { internal static class NamespaceAnchor { } }
+namespace JetBrains.ReSharper.Host.Features.Services { internal static class NamespaceAnchor { } }
+namespace JetBrains.Common.Util.Tasks { internal static class NamespaceAnchor { } }
+namespace JetBrains.Application.Changes { internal static class NamespaceAnchor { } }
 namespace JetBrains.ReSharper.TaskRunnerFramework.Zones { internal static class NamespaceAnchor { } }
 namespace JetBrains.Threading { internal static class NamespaceAnchor { } }
 namespace JetBrains.UI { internal static class NamespaceAnchor { } }

@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Reflection;
 using JetBrains.Application.Components;
 using JetBrains.Application.Settings;
 using JetBrains.Application.Threading;
@@ -20,14 +22,21 @@ namespace Tests.CoverageInteractiveCore
   {
     private readonly LifetimeDefinition myLifetime = new LifetimeDefinition();
 
-    public CoverageShell(SettingsStore settings = null, params object[] hostComponents)
+    public CoverageShell(SettingsStore settings = null, params object[] hostComponents) : this(new Assembly[0], settings, hostComponents)
+    {
+    }
+
+    /// <summary>
+    /// The shell with further parts loaded into it.
+    /// </summary>
+    public CoverageShell(Assembly[] parts, SettingsStore settings, params object[] hostComponents)
     {
       Settings = settings ?? new SettingsStore();
       var components = new object[hostComponents.Length + 1];
       components[0] = Settings;
       hostComponents.CopyTo(components, 1);
       Container = new ComponentContainer(myLifetime.Lifetime, new[] {typeof(IThreading).Assembly, typeof(FilterScope).Assembly,
-        typeof(JetBrains.dotCover.Ide.Core.Highlighting.HighlighterIds).Assembly}, components);
+        typeof(JetBrains.dotCover.Ide.Core.Highlighting.HighlighterIds).Assembly}.Concat(parts), components);
       Threading = Container.GetComponent<ShellThreading>();
     }
 

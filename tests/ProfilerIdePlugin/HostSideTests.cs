@@ -6,6 +6,7 @@ using JetBrains.DotTrace.Ide.Rider;
 using JetBrains.DotTrace.Ide.Rider.Settings;
 using JetBrains.DotTrace.Ide.Rider.SolutionComponents.Local;
 using JetBrains.IDE.UI;
+using JetBrains.ReSharper.Host.Platform.Icons;
 using JetBrains.ReSharper.Host.Features;
 using JetBrains.Rider.Model.UIAutomation;
 using JetBrains.Util;

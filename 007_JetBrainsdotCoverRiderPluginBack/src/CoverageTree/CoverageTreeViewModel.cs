@@ -47,6 +47,45 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.CoverageTree
         [NotNull] private readonly ChunkHashSet<CoverageNodeId> myChildrenAcceptedByParentSet;
         private int mySearchInProgressCounter;
 
+        public CoverageTreeViewModel(Lifetime lifetime,
+            [NotNull] ICoverageTreeStructureProvider treeStructureProvider,
+            [NotNull] ICoverageDetailsProvider coverageDetailsProvider,
+            [NotNull] ICoverageTreeQuickSearchPresenter coverageTreeQuickSearchPresenter,
+            [NotNull] ICoverageTreeNavigationService coverageTreeNavigationService,
+            [NotNull] ICoverageNodeIconProvider coverageNodeIconProvider,
+            [NotNull] IconHost iconHost,
+            [NotNull] IShellLocks shellLocks,
+            [NotNull] ICoverageNodesSelector coverageNodesSelector)
+        {
+            myLifetime = lifetime;
+            myTreeStructureProvider = treeStructureProvider;
+            myCoverageDetailsProvider = coverageDetailsProvider;
+            myCoverageTreeQuickSearchPresenter = coverageTreeQuickSearchPresenter;
+            myCoverageTreeNavigationService = coverageTreeNavigationService;
+            myCoverageNodeIconProvider = coverageNodeIconProvider;
+            myIconHost = iconHost;
+            myShellLocks = shellLocks;
+            mySynchronizedLifetime = new SynchronizedLifetime(lifetime);
+            mySelect = new Signal<List<CoverageNodeId>>(lifetime, "CoverageTreeViewModel.Select");
+            myChildrenAcceptedByParentSet = new ChunkHashSet<CoverageNodeId>();
+
+            CoverageTreeStructureChanged = new SimpleSignal(lifetime, "CoverageTreeViewModel.CoverageTreeStructureChanged");
+            CoverageDetailsChanged = new SimpleSignal(lifetime, "CoverageTreeViewModel.CoverageDetailsChanged");
+            SearchQuery = new Property<string>(lifetime, "CoverageTreeViewModel.SearchQuery", string.Empty);
+            SearchInProgress = new Property<bool>(lifetime, "CoverageTreeViewModel.SearchInProgress", false);
+            SearchIsFinished = new Signal<bool>(lifetime, "CoverageTreeViewModel.SearchIsFinished");
+
+            treeStructureProvider.StructureChanged.Advise(lifetime, OnCoverageTreeStructureChanged);
+            coverageDetailsProvider.DetailsChanged.Advise(lifetime, CoverageDetailsChanged.Fire);
+            coverageNodesSelector.SelectCoverageNodeRequested.Advise(lifetime, SelectNode);
+
+            // Each new query waits for the tree's search delay and is dropped when a newer one comes first.
+            var searchLifetimes = new SequentialLifetimes(lifetime);
+            SearchQuery.Change.Advise_NoAcknowledgement(lifetime, () => searchLifetimes.Next(searchLifetime =>
+                GetSearchWaitTime(searchLifetime).ContinueWith(t => myShellLocks.Tasks.StartNew(searchLifetime, Scheduling.MainGuard, OnSearchQueryUpdated),
+                    searchLifetime, TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.Default)));
+        }
+
         [ItemNotNull]
         public Task<RdDotCoverCoverageNode> GetRoot(Lifetime lifetime)
         {
@@ -71,9 +110,9 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.CoverageTree
         [ItemNotNull]
         public Task<bool> HasChildren(Lifetime lifetime, [NotNull] CoverageNodeId nodeId)
         {
-            // When the presenter reports no matching children, true is returned without reading
-            // the tree, so the node stays expandable and GetChildren does the filtering.
-            if (!myCoverageTreeQuickSearchPresenter.NodeHasQuickSearchMatchingChildren(nodeId))
+            // A node with matching descendants has children without reading the tree; any other
+            // node is asked of the tree.
+            if (myCoverageTreeQuickSearchPresenter.NodeHasQuickSearchMatchingChildren(nodeId))
                 return Task.FromResult(true);
 
             return myShellLocks.Tasks.StartNew(lifetime, Scheduling.FreeThreaded, () =>

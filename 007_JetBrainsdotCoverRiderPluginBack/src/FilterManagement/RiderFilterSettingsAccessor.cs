@@ -8,6 +8,7 @@ using JetBrains.dotCover.Interactive.Core.FilterManagement.Model;
 using JetBrains.dotCover.Interactive.Core.FilterManagement.Model.Interface;
 using JetBrains.dotCover.Ide.Core.SolutionInfrastructure.Model.Interface;
 using JetBrains.dotCover.Workspace.Contract.Filtering;
+using JetBrains.Lifetimes;
 using JetBrains.ProjectModel.DataContext;
 
 namespace JetBrains.dotCover.RiderPlugin.Backend.FilterManagement
@@ -25,6 +26,22 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.FilterManagement
     private readonly SettingsIndexedEntry myIncludeCoverageFiltersSettingsEntry;
     private readonly SettingsIndexedEntry myExcludeCoverageFiltersSettingsEntry;
     private readonly SettingsIndexedEntry myExcludeAttributeFiltersSettingsEntry;
+
+    public RiderFilterSettingsAccessor(Lifetime lifetime, ISettingsStore settingsStore, ISolutionStateTracker solutionStateTracker)
+    {
+      mySettingsStore = settingsStore;
+      mySolutionStateTracker = solutionStateTracker;
+      // Bound live, so the solution's layer is read over the others while a solution is open.
+      myContextBoundSettingsStore = settingsStore.BindToContextLive(lifetime,
+        ContextRange.Smart(() => solutionStateTracker.Solution?.ToDataContext()));
+      myIncludeCoverageFiltersSettingsEntry = settingsStore.Schema.GetIndexedEntry(FilteringSettings.IncludeCoverageFiltersExpression);
+      myExcludeCoverageFiltersSettingsEntry = settingsStore.Schema.GetIndexedEntry(FilteringSettings.ExcludeCoverageFiltersExpression);
+      myExcludeAttributeFiltersSettingsEntry = settingsStore.Schema.GetIndexedEntry(FilteringSettings.ExcludeAttributeFiltersExpression);
+
+      FilterSettingsChanged = new SimpleSignal(lifetime, "RiderFilterSettingsAccessor.FilterSettingsChanged");
+      foreach (var entry in new[] {myIncludeCoverageFiltersSettingsEntry, myExcludeCoverageFiltersSettingsEntry, myExcludeAttributeFiltersSettingsEntry})
+        myContextBoundSettingsStore.AdviseChange(lifetime, entry, FilterSettingsChanged.Fire);
+    }
 
     public CoverageFilterSet GetCoverageFilters()
     {

@@ -94,7 +94,7 @@ namespace JetBrains.Application.Components
     public void Compose()
     {
       myTypes.RemoveAll(type => myComponents.Skip(1).Any(type.IsInstanceOfType));
-      myTypes.RemoveAll(type => myTypes.Any(other => other != type && type.IsAssignableFrom(other)));
+      myTypes.RemoveAll(type => myTypes.Any(other => other != type && (type.IsAssignableFrom(other) || typeof(IHideImplementation<>).MakeGenericType(type).IsAssignableFrom(other))));
       foreach (var type in myTypes.ToList())
         GetOrCreate(type);
     }
@@ -203,4 +203,12 @@ namespace JetBrains.Application.Environment
 
     public IEnumerable<Assembly> Assemblies { get; }
   }
+}
+
+namespace JetBrains.Application.Components
+{
+  /// <summary>
+  /// A component that stands in place of the given one, which is then not created.
+  /// </summary>
+  public interface IHideImplementation<T> { }
 }

@@ -228,10 +228,16 @@ namespace JetBrains.DataFlow
       return false;
     }
 
-    public static void ForEachItemFreeThreaded<T>(this ICollectionEvents<T> collection, Lifetime lifetime, Action<Lifetime, T> handler)
+    public static void ForEachItem<T>(this IReadonlyCollectionEvents<T> collection, Lifetime lifetime, Action<Lifetime, T> handler) =>
+      ForEachItem(collection.AddRemove, collection, lifetime, handler);
+
+    public static void ForEachItemFreeThreaded<T>(this ICollectionEvents<T> collection, Lifetime lifetime, Action<Lifetime, T> handler) =>
+      ForEachItem(collection.AddRemove, collection, lifetime, handler);
+
+    private static void ForEachItem<T>(ISignal<AddRemoveEventArgs<T>> addRemove, IEnumerable<T> collection, Lifetime lifetime, Action<Lifetime, T> handler)
     {
       var itemLifetimes = new Dictionary<T, LifetimeDefinition>();
-      collection.AddRemove.Advise(lifetime, args =>
+      addRemove.Advise(lifetime, args =>
       {
         LifetimeDefinition definition;
         lock (itemLifetimes)

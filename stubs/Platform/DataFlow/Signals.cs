@@ -224,6 +224,24 @@ namespace JetBrains.DataFlow
       });
     }
 
+    public static void ForEachValue_NotNull<T>(this IProperty<T> property, Lifetime lifetime, Action<Lifetime, T> handler) where T : class =>
+      property.ForEachValue(lifetime, (valueLifetime, value) =>
+      {
+        if (value != null)
+          handler(valueLifetime, value);
+      });
+
+    public static void WhenNotNull<T>(this IProperty<T> property, Lifetime lifetime, Action<Lifetime, T> handler) where T : class => property.ForEachValue_NotNull(lifetime, handler);
+
+    /// <summary>
+    /// The target takes the source's value when the grouping event goes off after the source's changes.
+    /// </summary>
+    public static void FlowIntoViaGroupingEvent<T>(this IProperty<T> source, Lifetime lifetime, IProperty<T> target, JetBrains.Threading.GroupingEvent groupingEvent)
+    {
+      source.Change.Advise_NoAcknowledgement(lifetime, groupingEvent.FireIncoming);
+      groupingEvent.Outgoing.Advise(lifetime, () => target.Value = source.Value);
+    }
+
     public static void FlowInto<T>(this IProperty<T> source, Lifetime lifetime, IProperty<T> target) =>
       source.Change.Advise_HasNew(lifetime, args => target.Value = args.New);
 

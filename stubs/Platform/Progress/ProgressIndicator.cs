@@ -80,6 +80,7 @@ namespace JetBrains.Application.UI.Utils
 
     public int Start { get; }
     public int Length { get; }
+    public int Count => Length;
   }
 }
 

@@ -12,6 +12,22 @@ using JetBrains.Util.Logging;
 
 namespace JetBrains.Application.Threading
 {
+  public static class ThreadingEx
+  {
+    /// <summary>
+    /// Runs the action on the main thread after the delay, unless the lifetime has ended by then.
+    /// </summary>
+    public static void QueueAt(this IThreading threading, Lifetime lifetime, string name, TimeSpan delay, Action action) =>
+      Task.Delay(delay).ContinueWith(_ => threading.ExecuteOrQueue(lifetime, name, action));
+  }
+
+  public enum Scheduling
+  {
+    FreeThreaded,
+    FairThreadPool,
+    MainGuard
+  }
+
   public interface IThreading
   {
     ITaskHost Tasks { get; }
@@ -54,7 +70,8 @@ namespace JetBrains.Application.Threading
     public JetBrains.Threading.GroupingEvent CreateGroupingEvent(Lifetime lifetime, string name, TimeSpan delay, Action action)
     {
       var groupingEvent = new JetBrains.Threading.GroupingEvent(this, lifetime, name, delay);
-      groupingEvent.Outgoing += action;
+      if (action != null)
+        groupingEvent.Outgoing.Advise(lifetime, action);
       return groupingEvent;
     }
 
@@ -195,14 +212,8 @@ namespace JetBrains.Application.Threading.Tasks
     Task StartNew(Lifetime lifetime, Scheduling scheduling, Action action);
     Task<T> StartNew<T>(Lifetime lifetime, Scheduling scheduling, Func<T> function);
     TaskScheduler GuardedMainThreadScheduler { get; }
+    TaskScheduler UnguardedMainThreadScheduler { get; }
     TaskScheduler Scheduler { get; }
-  }
-
-  public enum Scheduling
-  {
-    FreeThreaded,
-    FairThreadPool,
-    MainGuard
   }
 
   public class TaskHost : ITaskHost
@@ -238,6 +249,8 @@ namespace JetBrains.Application.Threading.Tasks
     }
 
     public TaskScheduler GuardedMainThreadScheduler => myMainThreadScheduler ??= new MainThreadTaskScheduler(myThreading);
+
+    public TaskScheduler UnguardedMainThreadScheduler => GuardedMainThreadScheduler;
 
     public TaskScheduler Scheduler => TaskScheduler.Default;
 
@@ -312,12 +325,12 @@ namespace JetBrains.Threading
       {
         lock (myTimer)
           myPending = false;
-        myThreading.ExecuteOrQueue(myLifetime, myName, () => Outgoing?.Invoke());
+        myThreading.ExecuteOrQueue(myLifetime, myName, Outgoing.Fire);
       });
       lifetime.OnTermination(myTimer);
     }
 
-    public event Action Outgoing;
+    public JetBrains.DataFlow.SimpleSignal Outgoing { get; } = new JetBrains.DataFlow.SimpleSignal(JetBrains.Lifetimes.Lifetime.Eternal, "GroupingEvent.Outgoing");
 
     public void FireIncoming()
     {
@@ -367,7 +380,7 @@ namespace JetBrains.Threading
     public GroupingEventForCollection(Lifetime lifetime, Func<Lifetime, GroupingEvent> createEvent)
     {
       myEvent = createEvent(lifetime);
-      myEvent.Outgoing += Flush;
+      myEvent.Outgoing.Advise(Lifetime.Eternal, Flush);
     }
 
     public IList<T> TargetCollection { get; set; }
@@ -415,6 +428,8 @@ namespace JetBrains.Application.Threading
     ReentrancyGuard ReentrancyGuard { get; }
     IDisposable UsingReadLock();
     void ExecuteOrQueueWhenNotGuarded(Lifetime lifetime, string name, Action action);
+    IDispatcher Dispatcher { get; }
+    JetBrains.Threading.GroupingEvent CreateGroupingEvent(Lifetime lifetime, string name, TimeSpan delay, Action action);
   }
 
   /// <summary>
@@ -439,6 +454,10 @@ namespace JetBrains.Application.Threading
     public IDisposable UsingReadLock() => JetBrains.ReSharper.Resources.Shell.ReadLockCookie.Create();
 
     public void ExecuteOrQueueWhenNotGuarded(Lifetime lifetime, string name, Action action) => myThreading.ExecuteOrQueue(lifetime, name, action);
+
+    public IDispatcher Dispatcher => myThreading.Dispatcher;
+
+    public JetBrains.Threading.GroupingEvent CreateGroupingEvent(Lifetime lifetime, string name, TimeSpan delay, Action action) => myThreading.CreateGroupingEvent(lifetime, name, delay, action);
   }
 }
 

@@ -113,8 +113,19 @@ namespace JetBrains.Application.UI.Controls.JetPopupMenu
 
 namespace JetBrains.Application.UI.PopupLayout
 {
+  public abstract class PopupWindowContext
+  {
+  }
+
   public class PopupWindowContextSource
   {
+    public PopupWindowContextSource()
+    {
+    }
+
+    public PopupWindowContextSource(Func<JetBrains.Lifetimes.Lifetime, PopupWindowContext> create) => Create = create;
+
+    public Func<JetBrains.Lifetimes.Lifetime, PopupWindowContext> Create { get; }
   }
 
   public interface IMainWindowPopupWindowContext

@@ -19,7 +19,15 @@ namespace JetBrains.Util
   {
     public static bool IsEmpty<T>(this IEnumerable<T> items) => !items.Any();
 
-    public static IEnumerable<T> Concat<T>(this IEnumerable<T> items, T item) => items.Append(item);
+    public static IEnumerable<T> Concat<T>(this IEnumerable<T> items, params T[] more) => System.Linq.Enumerable.Concat(items, more);
+
+    public static ICollection<T> AsCollection<T>(this IEnumerable<T> items) => items as ICollection<T> ?? items.ToList();
+
+    /// <summary>
+    /// The items and, depth first, all that the function gives under each of them; a null gives nothing.
+    /// </summary>
+    public static IEnumerable<T> Traverse<T>(this IEnumerable<T> items, Func<T, IEnumerable<T>> children) =>
+      items.SelectMany(item => new[] {item}.Concat(children(item) is { } under ? under.Traverse(children) : Enumerable.Empty<T>()));
 
     public static IEnumerable<T> EmptyIfNull<T>(this IEnumerable<T> items) => items ?? Enumerable.Empty<T>();
 

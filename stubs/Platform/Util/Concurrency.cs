@@ -20,6 +20,11 @@ namespace JetBrains.Util.Concurrency
     IDisposable Using();
   }
 
+  public static class SyncExtensions
+  {
+    public static IDisposable Using(ISync sync) => sync.Using();
+  }
+
   public class ReadWriteLock
   {
     private readonly ReaderWriterLockSlim myLock = new ReaderWriterLockSlim(LockRecursionPolicy.SupportsRecursion);
@@ -411,6 +416,16 @@ namespace JetBrains.dotCover.Shared.Tasks
           throw new OperationCanceledException();
         return continuation(t.Result);
       }, CancellationToken.None, TaskContinuationOptions.None, scheduler);
+
+    /// <summary>
+    /// Continues on the scheduler unless the lifetime has ended by then.
+    /// </summary>
+    public static Task ContinueWith<T>(this Task<T> task, Action<Task<T>> continuation, Lifetime lifetime, TaskContinuationOptions options, TaskScheduler scheduler) =>
+      task.ContinueWith(t =>
+      {
+        if (lifetime.IsAlive)
+          continuation(t);
+      }, CancellationToken.None, options, scheduler);
 
     public static void FlowInto<T>(this Task<T> task, TaskCompletionSource<T> target, TaskScheduler scheduler) =>
       task.ContinueWith(t =>

@@ -1,4 +1,4 @@
-using JetBrains.Application.Threading.Tasks;
+using JetBrains.Application.Threading;
 using JetBrains.dotCover.Ide.Core.SolutionInfrastructure.Model.Interface;
 using JetBrains.Lifetimes;
 

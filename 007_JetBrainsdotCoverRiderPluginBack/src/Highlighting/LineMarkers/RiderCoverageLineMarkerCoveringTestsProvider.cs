@@ -160,7 +160,7 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.Highlighting.LineMarkers
                     // Several statement tasks write to this dictionary concurrently.
                     lock (loadedTestsById)
                     {
-                      loadedTestsById[(string) element.Id] = new RdDotCoverCoveringTest(element.Id.ToString(),
+                      loadedTestsById[element.Id.ToString()] = new RdDotCoverCoveringTest(element.Id.ToString(),
                         element.GetNamespace().QualifiedName,
                         element.GetPresentation(null, false),
                         session.Id,
