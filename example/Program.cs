@@ -65,6 +65,10 @@ namespace Example
           return CoverageIde.Tooltip(int.Parse(args[1]), int.Parse(args[2]), args.Length == 4 && args[3] == "changed");
         case "solution-filters" when args.Length == 4:
           return CoverageIde.SolutionFilters(args[1], args[2], args[3]);
+        case "tree":
+          return CoverageIdePlugin.Tree(args.ElementAtOrDefault(1));
+        case "filter-texts" when args.Length >= 2:
+          return CoverageIdePlugin.FilterTexts(args.Skip(1).ToArray());
         case "kinds":
           foreach (var kind in Enum.GetValues<ApplicationKind>().Where(k => k < ApplicationKind.ASPWebApplication))
             Console.WriteLine($"{kind}: {ApplicationKindHelper.GetName(kind)}, icons {ApplicationKindHelper.GetIcon(kind, false)}, {ApplicationKindHelper.GetSmallIcon(kind, true)}");
@@ -77,7 +81,8 @@ namespace Example
                                   "  | attach-list | attach <pid> | snapshot-list <storeFolder> <sortColumn> [<selectedId>]... | actions\n" +
                                   "  | filters <settingsFile> list|add-exclude <module;version;class;function> | report html|json|xml|ndepend <outFile>\n" +
                                   "  | ranges <sourceFile> <offset> <removeLength> <insertText> | tooltip <covered> <uncovered> [changed]\n" +
-                                  "  | solution-filters <solutionFile> <settingsFile> <module;version;class;function>");
+                                  "  | solution-filters <solutionFile> <settingsFile> <module;version;class;function>\n" +
+                                  "  | tree [<search>] | filter-texts <module;version;class;function>...");
           return 2;
       }
     }
