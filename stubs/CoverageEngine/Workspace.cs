@@ -266,7 +266,10 @@ namespace JetBrains.dotCover.Workspace.Snapshot
 
     public WorkspaceSignal GetStructureChangedSignalId() => myStructureChanged;
 
-    public CoverageNode GetNode(CoverageNodeId id) => Root.SelfAndDescendants().FirstOrDefault(node => node.Id == id);
+    private Dictionary<CoverageNodeId, CoverageNode> myNodes;
+
+    public CoverageNode GetNode(CoverageNodeId id) =>
+      (myNodes ??= Root.SelfAndDescendants().ToDictionary(node => node.Id)).TryGetValue(id, out var node) ? node : null;
 
     public void FireStructureChanged() => myStructureChanged.Fire();
   }

@@ -57,5 +57,23 @@ namespace Tests.CoverageIdePlugin
       Assert.True(await tree.HasChildren(shell.Lifetime, new CoverageNodeId(3)));
       Assert.False(await tree.HasChildren(shell.Lifetime, new CoverageNodeId(9)));
     }
+
+    [Fact]
+    public async Task ALargeTreeWaitsLongerBeforeItIsSearched()
+    {
+      using var shell = PluginShell.Create();
+      var workspace = shell.Get<JetBrains.dotCover.ClientCore.Workspaces.Model.Interface.WorkspacesRegistry>().CreateWorkspace(shell.Lifetime, "Large");
+      var presentation = shell.Get<IWorkspacePresentationFactory>().CreatePresentation(shell.Lifetime, workspace, new object[0]);
+      workspace.LoadSnapshot(new CoverageNode(1, CoverageNodeKind.Root, "All", 0, 60000,
+        Enumerable.Range(2, 60000).Select(id => new CoverageNode(id, CoverageNodeKind.Module, "M" + id, 0, 1)).ToArray()));
+      var search = (ICoverageTreeSearchViewModel) presentation.GetComponent<ICoverageTreeViewModel>();
+      var finished = new TaskCompletionSource<bool>();
+      search.SearchIsFinished.Advise(shell.Lifetime, found => finished.TrySetResult(found));
+
+      var watch = System.Diagnostics.Stopwatch.StartNew();
+      search.SearchQuery.Value = "M60001";
+      Assert.True(await finished.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+      Assert.True(watch.ElapsedMilliseconds >= 500, watch.ElapsedMilliseconds + " ms");
+    }
   }
 }

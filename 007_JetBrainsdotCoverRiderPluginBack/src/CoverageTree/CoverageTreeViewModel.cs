@@ -82,7 +82,8 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.CoverageTree
             // Each new query waits for the tree's search delay and is dropped when a newer one comes first.
             var searchLifetimes = new SequentialLifetimes(lifetime);
             SearchQuery.Change.Advise_NoAcknowledgement(lifetime, () => searchLifetimes.Next(searchLifetime =>
-                GetSearchWaitTime(searchLifetime).ContinueWith(t => myShellLocks.Tasks.StartNew(searchLifetime, Scheduling.MainGuard, OnSearchQueryUpdated),
+                GetSearchWaitTime(searchLifetime).ContinueWith(t => Task.Delay(t.Result, searchLifetime.ToCancellationToken())
+                        .ContinueWith(_ => myShellLocks.Tasks.StartNew(searchLifetime, Scheduling.MainGuard, OnSearchQueryUpdated), TaskContinuationOptions.OnlyOnRanToCompletion),
                     searchLifetime, TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.Default)));
         }
 
