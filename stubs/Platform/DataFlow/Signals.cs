@@ -26,6 +26,10 @@ namespace JetBrains.DataFlow
   {
     private readonly List<Action<T>> myHandlers = new List<Action<T>>();
 
+    public Signal()
+    {
+    }
+
     public Signal(string name)
     {
     }

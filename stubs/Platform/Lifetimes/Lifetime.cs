@@ -77,6 +77,12 @@ namespace JetBrains.Lifetimes
 
     public bool IsNotAlive => !IsAlive;
 
+    public void ThrowIfNotAlive()
+    {
+      if (IsNotAlive)
+        throw new OperationCanceledException("The lifetime has ended");
+    }
+
     public void OnTermination(Action action) => Definition.OnTermination(action);
 
     public void OnTermination(IDisposable disposable) => Definition.OnTermination(disposable.Dispose);

@@ -37,6 +37,15 @@ namespace JetBrains.Util
 
     public static bool IsNullOrEmpty(this string text) => string.IsNullOrEmpty(text);
 
+    public static bool IsNullOrWhitespace(this string text) => string.IsNullOrWhiteSpace(text);
+
+    public static T FirstNotNull<T>(this IEnumerable<T> items) where T : class => items.FirstOrDefault(item => item != null);
+
+    /// <summary>
+    /// The items with distinct keys, the first of each kept.
+    /// </summary>
+    public static IEnumerable<T> Distinct<T, TKey>(this IEnumerable<T> items, Func<T, TKey> key) => items.DistinctBy(key);
+
     public static IEnumerable<TResult> SelectNotNull<T, TResult>(this IEnumerable<T> items, Func<T, TResult> selector) where TResult : class =>
       items.Select(selector).Where(result => result != null);
 

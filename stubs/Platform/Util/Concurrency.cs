@@ -358,6 +358,39 @@ namespace JetBrains.Util.Threading
   }
 }
 
+namespace JetBrains.Util.DataStructures.Caches
+{
+  /// <summary>
+  /// Values made once per key and kept until the lifetime they were made with ends.
+  /// </summary>
+  public class LifetimeAwareCache<TKey, TValue> where TValue : class
+  {
+    private readonly Lifetime myLifetime;
+    private readonly System.Collections.Generic.Dictionary<TKey, TValue> myValues = new System.Collections.Generic.Dictionary<TKey, TValue>();
+
+    public LifetimeAwareCache(Lifetime lifetime) => myLifetime = lifetime;
+
+    public TValue GetOrCreate(Lifetime lifetime, TKey key, Func<Lifetime, TKey, TValue> create)
+    {
+      lock (myValues)
+      {
+        if (myValues.TryGetValue(key, out var value))
+          return value;
+        var definition = myLifetime.CreateNested();
+        lifetime.OnTermination(definition.Terminate);
+        var valueLifetime = definition.Lifetime;
+        value = create(valueLifetime, key);
+        if (value != null)
+        {
+          myValues[key] = value;
+          valueLifetime.OnTermination(() => { lock (myValues) myValues.Remove(key); });
+        }
+        return value;
+      }
+    }
+  }
+}
+
 namespace JetBrains.Util.DataStructures
 {
   /// <summary>

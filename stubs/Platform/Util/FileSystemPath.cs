@@ -94,6 +94,8 @@ namespace JetBrains.Util
   {
     public static bool IsValidAndExistFile(this FileSystemPath path) => path != null && !path.IsEmpty && path.ExistsFile;
 
+    public static System.IO.Stream OpenFileForReading(this FileSystemPath path) => System.IO.File.OpenRead(path.FullPath);
+
     public static bool IsNullOrEmpty(this FileSystemPath path) => path == null || path.IsEmpty;
 
     public static T ReadStream<T>(this FileSystemPath path, Func<Stream, T> read)

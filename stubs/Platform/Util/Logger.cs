@@ -24,6 +24,22 @@ namespace JetBrains.Util
   public static class LoggerEx
   {
     public static void Error(this ILogger logger, Exception exception, string message = null) => logger.Log(LoggingLevel.ERROR, message ?? exception.Message, exception);
+
+    /// <summary>
+    /// The function's result, or the default when it throws; the error is logged.
+    /// </summary>
+    public static T Catch<T>(this ILogger logger, Func<T> function)
+    {
+      try
+      {
+        return function();
+      }
+      catch (Exception e)
+      {
+        logger.Error(e);
+        return default;
+      }
+    }
     public static void Error(this ILogger logger, string message, Exception exception = null) => logger.Log(LoggingLevel.ERROR, message, exception);
     public static void Warn(this ILogger logger, Exception exception, string message = null) => logger.Log(LoggingLevel.WARN, message ?? exception.Message, exception);
     public static void Warn(this ILogger logger, string message, Exception exception = null) => logger.Log(LoggingLevel.WARN, message, exception);

@@ -5,6 +5,7 @@ namespace JetBrains.Util.Logging
 {
   public static class LoggerCatchEx
   {
+
     public static T CatchSilent<T>(this ILogger logger, Func<T> function)
     {
       try

@@ -1,0 +1,117 @@
+using System.Collections.Generic;
+using System.Linq;
+using Debugger.Common.EnC;
+using Debugger.Common.PathResolution;
+using JetBrains.Annotations;
+using JetBrains.Metadata.Debug.Pdb.PdbDefinition;
+using JetBrains.Metadata.Utils;
+using Microsoft.DiaSymReader;
+
+namespace Debugger.Common.ManagedSymbols
+{
+  public enum SymbolsType
+  {
+    Pdb,
+    PdbPortable
+  }
+
+  /// <summary>
+  /// The symbols of a module: its documents and the methods by token.
+  /// </summary>
+  public interface IManagedSymbolReader
+  {
+    SymbolsType SymbolsType { get; }
+    [CanBeNull] IManagedSymbolMethod GetMethod(uint token);
+    [CanBeNull] IManagedSymbolDocument GetDocument([NotNull] ISymbolUrl url);
+    [CanBeNull] IManagedSymbolDocument GetDocument([NotNull] IUserDebugPath userPath);
+    IReadOnlyList<IManagedSymbolDocument> GetDocuments();
+    IPathResolutionManager PathResolutionManager { get; }
+    [CanBeNull] T TryGetUnmanagedReader<T>() where T : class, ISymUnmanagedReader;
+    bool TryUpdateReader([NotNull] EnCDelta enCDelta);
+  }
+
+  public interface IManagedSymbolDocument
+  {
+    ISymbolUrl Url { get; }
+    IReadOnlyList<IManagedSymbolMethod> GetMethods();
+  }
+
+  public interface IManagedSymbolMethod
+  {
+    uint Token { get; }
+    IReadOnlyList<IManagedSymbolDocument> Documents { get; }
+    IReadOnlyList<IManagedSequencePoint> SequencePoints { get; }
+    IManagedLocalScope RootScope { get; }
+    [CanBeNull] StateMachineHoistedLocalScopesData StateMachineHoistedLocalScopes { get; }
+    [CanBeNull] AsyncMethodSteppingInformationData AsyncMethodSteppingInformation { get; }
+    uint? KickoffMethod { get; }
+  }
+
+  public interface IManagedSequencePoint
+  {
+    int StartLine { get; }
+    int EndLine { get; }
+    int StartColumn { get; }
+    int EndColumn { get; }
+    int Offset { get; }
+    bool IsHidden { get; }
+    IManagedSymbolDocument Document { get; }
+  }
+
+  /// <summary>
+  /// A sequence point whose place a subclass gives.
+  /// </summary>
+  public abstract class ManagedSequencePoint : IManagedSequencePoint
+  {
+    public abstract int StartLine { get; }
+    public abstract int EndLine { get; }
+    public abstract int StartColumn { get; }
+    public abstract int EndColumn { get; }
+    public abstract int Offset { get; }
+    public abstract bool IsHidden { get; }
+    public abstract IManagedSymbolDocument Document { get; }
+
+    public override string ToString() => IsHidden ? $"IL_{Offset:X4}: hidden" : $"IL_{Offset:X4}: ({StartLine}, {StartColumn}) - ({EndLine}, {EndColumn})";
+  }
+
+  public interface IManagedLocalVariable
+  {
+    string Name { get; }
+    int SlotIndex { get; }
+  }
+
+  public interface IManagedConstant
+  {
+    string Name { get; }
+    object Value { get; }
+  }
+
+  /// <summary>
+  /// A lexical scope of a method: its IL range, locals, constants and the scopes inside it.
+  /// </summary>
+  public interface IManagedLocalScope
+  {
+    int StartOffset { get; }
+    int EndOffset { get; }
+    IReadOnlyList<IManagedLocalVariable> Locals { get; }
+    IReadOnlyList<IManagedConstant> Constants { get; }
+    IReadOnlyList<IManagedLocalScope> Children { get; }
+  }
+
+  /// <summary>
+  /// A using or alias of a scope: the type it names, by token or by name.
+  /// </summary>
+  public interface IManagedImport
+  {
+    MetadataToken TargetTypeToken { get; }
+    [CanBeNull] string TargetTypeString { get; }
+  }
+
+  public static class ManagedSymbolsUtil
+  {
+    public static IEnumerable<IManagedSequencePoint> GetNonHiddenSequencePoints(this IManagedSymbolMethod method) =>
+      method.SequencePoints.Where(point => !point.IsHidden);
+
+    public static string GetPresentation(IManagedSymbolMethod method) => $"Method 0x{method.Token:X8}";
+  }
+}
