@@ -255,8 +255,9 @@ namespace Debugger.Common.ManagedSymbols.UnmangedSymbols
     /// <returns></returns>
     internal SymManagedDocument GetManagedDocument(ISymUnmanagedDocument document)
     {
-      // GetName is called on document before the null check below, so that check cannot help a
-      // null argument.
+      // A document the symbols do not hold gives none.
+      if (document == null)
+        return null;
       var url = document.GetName();
       return myNameToDocuments.GetOrAdd(url, _ => document == null ? null : new SymManagedDocument(document, this));
     }
