@@ -69,6 +69,14 @@ namespace Example
           return CoverageIdePlugin.Tree(args.ElementAtOrDefault(1));
         case "filter-texts" when args.Length >= 2:
           return CoverageIdePlugin.FilterTexts(args.Skip(1).ToArray());
+        case "target" when args.Length == 2:
+          return DebuggerCommon.Target(args[1]);
+        case "symbols" when args.Length == 4:
+          return DebuggerCommon.Symbols(args[1], args[2], args[3]);
+        case "mvid" when args.Length == 2:
+          return DebuggerCommon.Mvid(args[1]);
+        case "pathmap" when args.Length == 2:
+          return DebuggerCommon.PathMapOf(args[1]);
         case "kinds":
           foreach (var kind in Enum.GetValues<ApplicationKind>().Where(k => k < ApplicationKind.ASPWebApplication))
             Console.WriteLine($"{kind}: {ApplicationKindHelper.GetName(kind)}, icons {ApplicationKindHelper.GetIcon(kind, false)}, {ApplicationKindHelper.GetSmallIcon(kind, true)}");
@@ -82,7 +90,8 @@ namespace Example
                                   "  | filters <settingsFile> list|add-exclude <module;version;class;function> | report html|json|xml|ndepend <outFile>\n" +
                                   "  | ranges <sourceFile> <offset> <removeLength> <insertText> | tooltip <covered> <uncovered> [changed]\n" +
                                   "  | solution-filters <solutionFile> <settingsFile> <module;version;class;function>\n" +
-                                  "  | tree [<search>] | filter-texts <module;version;class;function>...");
+                                  "  | tree [<search>] | filter-texts <module;version;class;function>...\n" +
+                                  "  | target <folder> | symbols <dll> <type> <method> | mvid <dll> | pathmap <from>=<to>");
           return 2;
       }
     }

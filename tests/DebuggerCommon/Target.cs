@@ -42,7 +42,7 @@ namespace Target
       var folder = Directory.CreateTempSubdirectory().FullName;
       var dll = Path.Combine(folder, name + ".dll");
       var compilation = CSharpCompilation.Create(name, new[] {CSharpSyntaxTree.ParseText(source, path: Path.Combine(folder, "Worker.cs"), encoding: System.Text.Encoding.UTF8)},
-        Basic.References(), new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary, optimizationLevel: OptimizationLevel.Debug));
+        References(), new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary, optimizationLevel: OptimizationLevel.Debug));
       using (var peStream = File.Create(dll))
       using (var pdbStream = File.Create(Path.ChangeExtension(dll, ".pdb")))
       {
@@ -53,12 +53,9 @@ namespace Target
       return dll;
     }
 
-    private static class Basic
-    {
-      public static MetadataReference[] References() =>
-        ((string) System.AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")).Split(Path.PathSeparator)
-        .Where(path => Path.GetFileName(path) is "System.Runtime.dll" or "System.Private.CoreLib.dll" or "System.Threading.Tasks.dll")
-        .Select(path => (MetadataReference) MetadataReference.CreateFromFile(path)).ToArray();
-    }
+    public static MetadataReference[] References() =>
+      ((string) System.AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")).Split(Path.PathSeparator)
+      .Where(path => Path.GetFileName(path) is "System.Runtime.dll" or "System.Private.CoreLib.dll" or "System.Threading.Tasks.dll")
+      .Select(path => (MetadataReference) MetadataReference.CreateFromFile(path)).ToArray();
   }
 }
