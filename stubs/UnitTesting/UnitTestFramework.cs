@@ -88,17 +88,21 @@ namespace JetBrains.ReSharper.UnitTestFramework
     public string ShortName { get; }
     public IEnumerable<IUnitTestElement> Children { get; }
 
-    public UnitTestNamespace GetNamespace() => new UnitTestNamespace(Id.PersistentId.Id.Contains('.') ? Id.PersistentId.Id.Substring(0, Id.PersistentId.Id.LastIndexOf('.')) : "");
-
-    public string GetPresentation(IUnitTestElement parent, bool full) => ShortName;
-
     public override string ToString() => Id.PersistentId.Id;
   }
 
   public static class UnitTestElementEx
   {
-    public static UnitTestNamespace GetNamespace(this IUnitTestElement element) => ((UnitTestElement) element).GetNamespace();
-    public static string GetPresentation(this IUnitTestElement element, IUnitTestElement parent, bool full) => ((UnitTestElement) element).GetPresentation(parent, full);
+    /// <summary>
+    /// The id up to its last dot.
+    /// </summary>
+    public static UnitTestNamespace GetNamespace(this IUnitTestElement element)
+    {
+      var id = element.Id.PersistentId.Id;
+      return new UnitTestNamespace(id.Contains('.') ? id.Substring(0, id.LastIndexOf('.')) : "");
+    }
+
+    public static string GetPresentation(this IUnitTestElement element, IUnitTestElement parent, bool full) => element.ShortName;
   }
 
   [Flags]

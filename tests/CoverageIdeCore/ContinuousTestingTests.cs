@@ -34,6 +34,7 @@ using JetBrains.ReSharper.UnitTestFramework.Launch.Stages;
 using JetBrains.ReSharper.UnitTestFramework.Session;
 using JetBrains.Util;
 using Tests.CoverageInteractiveCore;
+using Tests.ProfilingSessions;
 using Xunit;
 
 namespace Tests.CoverageIdeCore
@@ -41,13 +42,6 @@ namespace Tests.CoverageIdeCore
   [Collection(nameof(MessageBox))]
   public class ContinuousTestingTests
   {
-    private static void WaitFor(Func<bool> condition)
-    {
-      for (var i = 0; i < 200 && !condition(); i++)
-        Thread.Sleep(25);
-      Assert.True(condition());
-    }
-
     /// <summary>
     /// A solution with tests T1 (with the case T1a) and T2, whose coverage workspace holds a snapshot where T1 covers Worker.Run.
     /// </summary>
@@ -57,11 +51,7 @@ namespace Tests.CoverageIdeCore
       var solution = shell.OpenSolution(new Solution(FileSystemPath.Parse("/s/A.sln"), new IProject[] {project}));
       var (t1, t2) = (new UnitTestElement("T1", project, new UnitTestElement("T1.T1a", project)), new UnitTestElement("T2", project));
       solution.GetComponent<UnitTestElementManager>().Elements.AddRange(new[] {t1, t2});
-      var controller = solution.GetComponent<ISolutionCoverageWorkspaceController>();
-      var bound = new TaskCompletionSource<IWorkspace>();
-      controller.BoundToWorkspace.Advise(shell.Lifetime, workspace => bound.TrySetResult(workspace));
-      await controller.BindToWorkspaceAsync(shell.Get<SolutionCoverageWorkspaceFactory>());
-      var snapshot = ((Workspace) await bound.Task.WaitAsync(TimeSpan.FromSeconds(10))).LoadSnapshot(CoverageShell.SampleTree());
+      var snapshot = (await shell.BindSolutionWorkspace(solution)).LoadSnapshot(CoverageShell.SampleTree());
       ((CoverageTreeReverseCoverageProvider) snapshot.GetComponent<ICoverageTreeReverseCoverageProvider>()).CoveringTests[new CoverageNodeId(5)] =
         new List<UnitTestSessionTestId> {new UnitTestSessionTestId("S", t1.Id.PersistentId)};
       return (solution, t1, t2);
@@ -76,7 +66,7 @@ namespace Tests.CoverageIdeCore
 
       solution.GetComponent<PsiChangesNotifier>().OnPsiChanged(new PsiChange(new[] {new SourceCodeInfo("App", null, "App", new[] {"Worker"}, "Run", "()")}, null));
 
-      WaitFor(() => results.GetResult(t1.Children.Single()) == UnitTestResultStatus.Outdated);
+      Assert.True(Shell.WaitFor(() => results.GetResult(t1.Children.Single()) == UnitTestResultStatus.Outdated));
       Assert.Equal(UnitTestResultStatus.Outdated, results.GetResult(t1));
       Assert.Equal(UnitTestResultStatus.Unknown, results.GetResult(t2));
     }
@@ -95,7 +85,7 @@ namespace Tests.CoverageIdeCore
       session.ContinuousTestingMode.Value = DotCoverContinuousTestingModes.CoverNewAndOutdated;
       session.ContinuousTestingIsOn.Value = true;
 
-      WaitFor(() => launches.Count == 1);
+      Assert.True(Shell.WaitFor(() => launches.Count == 1));
       Assert.StartsWith("Coverage info for some tests in session 'S' is absent or outdated. Without this info", questions.Single());
       Assert.Equal(new IUnitTestElement[] {t2}, launches.Single().Elements);
       Assert.Equal(CoverageHostProviderConstants.ProviderId, launches.Single().HostProviderId);

@@ -28,19 +28,17 @@ namespace Tests.CoverageIdeCore
       Assert.Throws<System.ApplicationException>(() => scopes.SetCoverageFiltersForScope(FilterScope.SolutionLocal, new CoverageFilterSet(new CoverageFilter[0], new CoverageFilter[0])));
 
       var opened = new JetBrains.Lifetimes.LifetimeDefinition(shell.Lifetime);
-      {
-        var solution = shell.OpenSolution(Sample(), opened.Lifetime);
-        Assert.Contains(FilterScope.SolutionLocal, scopes.GetAvailableScopes());
-        shell.Threading.Dispatcher.Invoke("exclude", () => shell.Get<IFilterSettingsAccessor>().AddExcludeCoverageFilters(new[] {new CoverageFilter("App", "*", "App.Gen*", "*")}));
+      var solution = shell.OpenSolution(Sample(), opened.Lifetime);
+      Assert.Contains(FilterScope.SolutionLocal, scopes.GetAvailableScopes());
+      shell.Threading.Dispatcher.Invoke("exclude", () => shell.Get<IFilterSettingsAccessor>().AddExcludeCoverageFilters(new[] {new CoverageFilter("App", "*", "App.Gen*", "*")}));
 
-        Assert.True(scopes.TryGetCoverageFiltersForScope(FilterScope.SolutionLocal, out var local));
-        Assert.Equal(new[] {"App;*;App.Gen*;*"}, local.ExcludeFilters.Select(f => f.ToString()));
-        Assert.False(scopes.TryGetCoverageFiltersForScope(FilterScope.Solution, out _));
-        Assert.Contains("ClassMask=\"App.Gen*\"", solution.GetComponent<ISharedSolutionSettingsProvider>().GetValue((JetBrains.dotCover.Ide.Core.FilterManagement.Model.FilterSettingsManagerSettings s) => s.CoverageFilterXml));
-        CoverageFilterSet merged = null;
-        shell.Threading.Dispatcher.Invoke("read", () => merged = shell.Get<IFilterSettingsAccessor>().GetCoverageFilters());
-        Assert.Equal(new[] {"App;*;App.Gen*;*"}, merged.ExcludeFilters.Select(f => f.ToString()));
-      }
+      Assert.True(scopes.TryGetCoverageFiltersForScope(FilterScope.SolutionLocal, out var local));
+      Assert.Equal(new[] {"App;*;App.Gen*;*"}, local.ExcludeFilters.Select(f => f.ToString()));
+      Assert.False(scopes.TryGetCoverageFiltersForScope(FilterScope.Solution, out _));
+      Assert.Contains("ClassMask=\"App.Gen*\"", solution.GetComponent<ISharedSolutionSettingsProvider>().GetValue((JetBrains.dotCover.Ide.Core.FilterManagement.Model.FilterSettingsManagerSettings s) => s.CoverageFilterXml));
+      CoverageFilterSet merged = null;
+      shell.Threading.Dispatcher.Invoke("read", () => merged = shell.Get<IFilterSettingsAccessor>().GetCoverageFilters());
+      Assert.Equal(new[] {"App;*;App.Gen*;*"}, merged.ExcludeFilters.Select(f => f.ToString()));
       shell.Threading.Dispatcher.Invoke("close", opened.Terminate);
       Assert.False(scopes.TryGetCoverageFiltersForScope(FilterScope.SolutionLocal, out _));
 

@@ -26,6 +26,7 @@ using JetBrains.ReSharper.UnitTestFramework;
 using JetBrains.Util;
 using JetBrains.Util.Dotnet.TargetFrameworkIds;
 using Tests.CoverageInteractiveCore;
+using Tests.ProfilingSessions;
 using Xunit;
 
 namespace Tests.CoverageIdeCore
@@ -148,8 +149,7 @@ namespace Tests.CoverageIdeCore
       File.WriteAllText(other, "other");
       File.WriteAllText(file.FullPath, "class A {}");
       var expected = new DocumentChecksum(HashAlgorithms.Sha1, SHA1.HashData("class A {}"u8.ToArray()));
-      for (var i = 0; i < 100 && !saved.ToArray().Any(args => args.Checksum.Equals(expected)); i++)
-        Thread.Sleep(50);
+      Shell.WaitFor(() => { lock (saved) return saved.Any(args => args.Checksum.Equals(expected)); });
 
       lock (saved)
       {

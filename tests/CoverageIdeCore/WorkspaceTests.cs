@@ -26,27 +26,13 @@ using JetBrains.Lifetimes;
 using JetBrains.ProjectModel;
 using JetBrains.Util;
 using Tests.CoverageInteractiveCore;
+using Tests.ProfilingSessions;
 using Xunit;
 
 namespace Tests.CoverageIdeCore
 {
   public class WorkspaceTests
   {
-    private static void WaitFor(Func<bool> condition)
-    {
-      for (var i = 0; i < 200 && !condition(); i++)
-        Thread.Sleep(25);
-      Assert.True(condition());
-    }
-
-    private static async Task<IWorkspace> Bind(ISolutionCoverageWorkspaceController controller, IWorkspaceFactory factory, Lifetime lifetime)
-    {
-      var bound = new TaskCompletionSource<IWorkspace>();
-      controller.BoundToWorkspace.Advise(lifetime, workspace => bound.TrySetResult(workspace));
-      await controller.BindToWorkspaceAsync(factory);
-      return await bound.Task.WaitAsync(TimeSpan.FromSeconds(10));
-    }
-
     private class FailingFactory : IWorkspaceFactory
     {
       public bool CreateWorkspace(object[] contextComponents, out LifetimeDefinition storageLifetimeDefinition, out IWorkspace workspace)
@@ -66,17 +52,16 @@ namespace Tests.CoverageIdeCore
       var solution = shell.OpenSolution(new Solution(FileSystemPath.Parse("/s/A.sln"), new IProject[] {app}), opened.Lifetime);
       var controller = solution.GetComponent<ISolutionCoverageWorkspaceController>();
       var active = solution.GetComponent<IActiveWorkspaceTracker>().ActiveWorkspace;
-      var factory = shell.Get<SolutionCoverageWorkspaceFactory>();
 
-      var workspace = await Bind(controller, factory, shell.Lifetime);
+      var workspace = await shell.BindSolutionWorkspace(solution);
       Assert.Same(workspace, active.Value);
       Assert.True(workspace.GetComponent<IWorkspaceContext>().IsSolutionCoverageWorkspace());
       Assert.True(controller.TryExecuteWithWorkspace(_ => { }));
 
       // The solution's structure rebuilds the coverage tree of a snapshot loaded into it.
-      var snapshot = ((Workspace) workspace).LoadSnapshot(CoverageShell.SampleTree());
+      var snapshot = workspace.LoadSnapshot(CoverageShell.SampleTree());
       var tree = (SolutionBasedCoverageTreeBuilder) snapshot.GetComponent<ISolutionBasedCoverageTreeBuilder>();
-      WaitFor(() => tree.Rebuilds == 1);
+      Assert.True(Shell.WaitFor(() => tree.Rebuilds == 1));
       Assert.Equal(new[] {"App"}, tree.Projects.Select(p => p.OutputAssemblies.Single().AssemblyName));
 
       await controller.CloseWorkspaceAsync();
@@ -84,7 +69,7 @@ namespace Tests.CoverageIdeCore
       Assert.Null(active.Value);
       Assert.False(controller.TryExecuteWithWorkspace(_ => { }));
 
-      var second = await Bind(controller, factory, shell.Lifetime);
+      var second = await shell.BindSolutionWorkspace(solution);
       shell.Threading.Dispatcher.Invoke("close", opened.Terminate);
       Assert.False(second.Lifetime.IsAlive);
     }
@@ -103,11 +88,11 @@ namespace Tests.CoverageIdeCore
       var binding = controller.BindToWorkspaceAsync(shell.Get<SolutionCoverageWorkspaceFactory>());
       await controller.CloseWorkspaceAsync();
       await binding;
-      WaitFor(() => !registry.Workspaces.Any());
+      Assert.True(Shell.WaitFor(() => !registry.Workspaces.Any()));
       Assert.Empty(bound);
 
       await controller.BindToWorkspaceAsync(new FailingFactory());
-      WaitFor(() => notifications.Any());
+      Assert.True(Shell.WaitFor(() => notifications.Any()));
       Assert.Equal((NotificationType.Error, "Failed to create external storage for coverage results"), (notifications.Single().First, notifications.Single().Second));
       Assert.Empty(bound);
     }
@@ -118,9 +103,9 @@ namespace Tests.CoverageIdeCore
       using var shell = new CoverageShell();
       var project = new Project("App", false);
       var solution = shell.OpenSolution(new Solution(FileSystemPath.Parse("/s/A.sln"), new IProject[] {project}));
-      var workspace = await Bind(solution.GetComponent<ISolutionCoverageWorkspaceController>(), shell.Get<SolutionCoverageWorkspaceFactory>(), shell.Lifetime);
+      var workspace = await shell.BindSolutionWorkspace(solution);
       var presentation = shell.Get<IWorkspacePresentationFactory>().CreatePresentation(shell.Lifetime, workspace, new object[0]);
-      var snapshot = ((Workspace) workspace).LoadSnapshot(CoverageShell.SampleTree());
+      var snapshot = workspace.LoadSnapshot(CoverageShell.SampleTree());
       ((DocumentStatementsProvider) snapshot.GetComponent<IDocumentStatementsProvider>()).Documents["/src/Worker.cs"] = new List<DocumentStatement>
       {
         new DocumentStatement(new StatementId("Run", 0), new PdbRange(1, 1, 2, 1), true, new CoverageNodeId(5),

@@ -17,19 +17,13 @@ using JetBrains.ReSharper.UnitTestFramework.Session;
 using JetBrains.Rider.Model;
 using JetBrains.Util;
 using Tests.CoverageInteractiveCore;
+using Tests.ProfilingSessions;
 using Xunit;
 
 namespace Tests.CoverageIdePlugin
 {
   public class SolutionCoverageBrowserTests
   {
-    private static void WaitFor(Func<bool> condition)
-    {
-      for (var i = 0; i < 200 && !condition(); i++)
-        Thread.Sleep(25);
-      Assert.True(condition());
-    }
-
     [Fact]
     public async Task TheBrowserShowsTheSolutionsWorkspaceSavesItsSnapshotAndCountsForTheChosenTests()
     {
@@ -43,11 +37,7 @@ namespace Tests.CoverageIdePlugin
       dialogs.Answer = FileSystemPath.Parse(file);
       Assert.Equal("External storage not found", Save());
 
-      var controller = solution.GetComponent<ISolutionCoverageWorkspaceController>();
-      var bound = new TaskCompletionSource<IWorkspace>();
-      controller.BoundToWorkspace.Advise(shell.Lifetime, workspace => bound.TrySetResult(workspace));
-      await controller.BindToWorkspaceAsync(shell.Get<SolutionCoverageWorkspaceFactory>());
-      var workspace = (Workspace) await bound.Task.WaitAsync(TimeSpan.FromSeconds(10));
+      var workspace = await shell.BindSolutionWorkspace(solution);
       Assert.Equal(workspace.GetComponent<WorkspaceId>().ToString(), browser.WorkspaceId.Value);
       Assert.Equal("Snapshot is not open", Save());
 
@@ -74,10 +64,10 @@ namespace Tests.CoverageIdePlugin
       OnMain(() => browser.StatisticsType.Value = RdDotCoverCoverageTreeStatisticsType.Session);
       Assert.Equal("Session S", groups.ActiveGroup);
       OnMain(() => browser.StatisticsType.Value = RdDotCoverCoverageTreeStatisticsType.SelectedTests);
-      WaitFor(() => groups.ActiveElements != null);
+      Assert.True(Shell.WaitFor(() => groups.ActiveElements != null));
       Assert.Empty(groups.ActiveElements);
       OnMain(() => session.RdSession.TreeDescriptor.SelectedNodes.Value = new System.Collections.Generic.List<int> {1});
-      WaitFor(() => groups.ActiveElements?.Length == 2);
+      Assert.True(Shell.WaitFor(() => groups.ActiveElements?.Length == 2));
       Assert.Equal("Selected in S", groups.ActiveGroup);
       Assert.Equal(new[] {"Fixture.T1", "Fixture.T2"}, groups.ActiveElements.Select(id => id.Id));
     }

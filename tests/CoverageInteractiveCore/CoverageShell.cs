@@ -64,6 +64,18 @@ namespace Tests.CoverageInteractiveCore
             new CoverageNode(8, CoverageNodeKind.Type, "Helper", 1, 4,
               new CoverageNode(9, CoverageNodeKind.Member, "Help", 1, 4) {TargetFramework = TargetFrameworkId.Create("net8.0")}))));
 
+    /// <summary>
+    /// Binds the solution's coverage workspace as the IDE does and waits until it is published.
+    /// </summary>
+    public async System.Threading.Tasks.Task<Workspace> BindSolutionWorkspace(ComponentContainer solution)
+    {
+      var controller = solution.GetComponent<JetBrains.dotCover.Ide.Core.UnitTesting.Model.Interface.SolutionCoverage.ISolutionCoverageWorkspaceController>();
+      var bound = new System.Threading.Tasks.TaskCompletionSource<IWorkspace>();
+      controller.BoundToWorkspace.Advise(Lifetime, workspace => bound.TrySetResult(workspace));
+      await controller.BindToWorkspaceAsync(Get<SolutionCoverageWorkspaceFactory>());
+      return (Workspace) await bound.Task.WaitAsync(TimeSpan.FromSeconds(10));
+    }
+
     public Workspace OpenWorkspace()
     {
       var workspace = Get<WorkspacesRegistry>().CreateWorkspace(Lifetime, "Sample");
