@@ -1,4 +1,4 @@
-// Stand-in for the IDE platform's metadata library (JetBrains.Metadata.*): a small reader on System.Reflection.Metadata over real assembly files (types by token and name, method bodies),
+// Stand-in for the IDE platform's metadata library (JetBrains.Metadata.*): a small reader on System.Reflection.Metadata over real assembly files (types by token and name, method bodies, references resolved),
 // Edit and Continue deltas kept in order with the generation and ids read from each, and the debug information types the symbol readers fill
 using System;
 using System.Collections.Generic;
@@ -8,11 +8,15 @@ using System.Reflection.Metadata;
 using System.Reflection.Metadata.Ecma335;
 using System.Reflection.PortableExecutable;
 using JetBrains.Metadata.Access;
+using JetBrains.Metadata.IL;
 using JetBrains.Metadata.Reader.API;
+using JetBrains.Metadata.Reader.Impl;
 using JetBrains.Metadata.Utils;
+using AssemblyNameInfo = JetBrains.Metadata.Utils.AssemblyNameInfo;
+using MethodSpecification = JetBrains.Metadata.Reader.API.MethodSpecification;
 using JetBrains.Util;
 
-namespace JetBrains.Metadata.Utils
+namespace JetBrains.Metadata.Access
 {
   /// <summary>
   /// A metadata token: the table in the high byte, the row below.
@@ -26,6 +30,8 @@ namespace JetBrains.Metadata.Utils
     public bool IsTypeDef => Value >> 24 == 0x02;
     public bool IsTypeRef => Value >> 24 == 0x01;
     public bool IsTypeSpec => Value >> 24 == 0x1B;
+
+    public static explicit operator MetadataToken(int value) => new MetadataToken((uint) value);
 
     public bool Equals(MetadataToken other) => Value == other.Value;
     public override bool Equals(object obj) => obj is MetadataToken other && Equals(other);
@@ -90,22 +96,6 @@ namespace JetBrains.Util
       BaseStream.CopyTo(copy);
       return copy.ToArray();
     }
-  }
-}
-
-namespace JetBrains.Metadata.IL
-{
-  public class Instruction
-  {
-    public Instruction(int offset, ILOpCode opCode)
-    {
-      Offset = offset;
-      OpCode = opCode;
-    }
-
-    public int Offset { get; }
-    public ILOpCode OpCode { get; }
-    public override string ToString() => $"IL_{Offset:X4}: {OpCode}";
   }
 }
 
@@ -182,6 +172,7 @@ namespace JetBrains.Metadata.Reader.API
   public interface IMetadataType
   {
     string FullyQualifiedName { get; }
+    string FullName { get; }
     MetadataToken Token { get; }
   }
 
@@ -189,12 +180,17 @@ namespace JetBrains.Metadata.Reader.API
   {
     public static readonly NullType Instance = new NullType();
     public string FullyQualifiedName => "<null>";
+    public string FullName => FullyQualifiedName;
     public MetadataToken Token => default;
   }
 
   public interface IMetadataTypeInfo
   {
-    IMetadataType ToClassType();
+    IMetadataClassType ToClassType();
+    IMetadataMethod[] GetMethods();
+    IMetadataField[] GetFields();
+    IMetadataTypeParameter[] TypeParameters { get; }
+    AssemblyNameInfo DeclaringAssemblyName { get; }
   }
 
   public interface IMetadataAssemblyInternals
@@ -202,6 +198,7 @@ namespace JetBrains.Metadata.Reader.API
     IMetadataType GetTypeFromToken(MetadataToken token);
     IMetadataTypeInfo GetTypeInfoFromToken(MetadataToken token);
     IMetadataType GetTypeFromQualifiedName(string qualifiedName, bool searchReferences);
+    MethodSpecification GetMethodFromToken(MetadataToken token);
   }
 
   public interface IImageBodyReader : IDisposable
@@ -210,6 +207,11 @@ namespace JetBrains.Metadata.Reader.API
     /// The IL of a method's body, or null when the method has none.
     /// </summary>
     byte[] GetMethodBody(MetadataToken methodToken);
+
+    /// <summary>
+    /// A method's body decoded, or null when the method has none.
+    /// </summary>
+    IMethodBody GetMethodBody(IMetadataMethod method);
   }
 
   public interface IMetadataAssembly
@@ -220,17 +222,14 @@ namespace JetBrains.Metadata.Reader.API
     IMetadataAssembly ApplyDelta(ILReaderMetadataAccess delta);
     IImageBodyReader CreateImageBodyReader();
   }
-}
-
-namespace JetBrains.Metadata.Reader.Impl
-{
-  using JetBrains.Metadata.Access.ILReader;
 
   /// <summary>
-  /// Loads the metadata of assembly files.
+  /// Loads the metadata of assembly files, and of the assemblies they reference.
   /// </summary>
-  public static class MetadataLoader
+  public class MetadataLoader
   {
+    private static readonly Dictionary<string, MetadataAssembly> ourResolved = new Dictionary<string, MetadataAssembly>();
+
     public static IMetadataAssembly LoadFrom(FileSystemPath file)
     {
       using var stream = File.OpenRead(file.FullPath);
@@ -238,7 +237,31 @@ namespace JetBrains.Metadata.Reader.Impl
     }
 
     public static IMetadataAssembly Load(byte[] image) => new MetadataAssembly(new MetadataAccess(new MemoryStream(image)), null);
+
+    internal static IMetadataType CoreType(string fullName) => Open(typeof(object).Assembly.Location).FindType(fullName).ToClassType();
+
+    /// <summary>
+    /// An assembly by its name: from the referencing assembly's folder, else as this process loaded it, else from the runtime's folder.
+    /// </summary>
+    internal static MetadataAssembly Resolve(string name, string folder)
+    {
+      var loaded = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(assembly => !assembly.IsDynamic && assembly.GetName().Name == name && assembly.Location.Length > 0);
+      var candidates = new[] {folder == null ? null : Path.Combine(folder, name + ".dll"), loaded?.Location, Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location), name + ".dll")};
+      var path = candidates.FirstOrDefault(File.Exists);
+      return path == null ? null : Open(path);
+    }
+
+    private static MetadataAssembly Open(string path)
+    {
+      lock (ourResolved)
+        return ourResolved.TryGetValue(path, out var assembly) ? assembly : ourResolved[path] = (MetadataAssembly) LoadFrom(FileSystemPath.Parse(path));
+    }
   }
+}
+
+namespace JetBrains.Metadata.Reader.Impl
+{
+  using JetBrains.Metadata.Access.ILReader;
 
   /// <summary>
   /// An assembly's metadata: its first generation, and the deltas applied since, kept in order.
@@ -270,66 +293,192 @@ namespace JetBrains.Metadata.Reader.Impl
 
     public IImageBodyReader CreateImageBodyReader() => new ImageBodyReader(this, File.OpenRead(Location.FullPath));
 
-    private MetadataReader Reader => myBase.Reader;
+    private readonly Dictionary<TypeDefinitionHandle, MetadataTypeInfo> myTypes = new Dictionary<TypeDefinitionHandle, MetadataTypeInfo>();
+    private readonly Dictionary<AssemblyReferenceHandle, MetadataAssembly> myReferences = new Dictionary<AssemblyReferenceHandle, MetadataAssembly>();
+    private Dictionary<string, TypeDefinitionHandle> myTypesByName;
+    private Dictionary<string, EntityHandle> myExportedTypes;
+    private TypeProvider myProvider;
+
+    internal MetadataReader Reader => myBase.Reader;
+    internal TypeProvider Provider => myProvider ??= new TypeProvider(this);
+    internal Guid Mvid => Reader.GetGuid(Reader.GetModuleDefinition().Mvid);
 
     public IMetadataType GetTypeFromToken(MetadataToken token)
     {
       var handle = MetadataTokens.EntityHandle((int) token.Value);
-      switch (handle.Kind)
+      return handle.Kind switch
       {
-        case HandleKind.TypeDefinition:
-          var definition = Reader.GetTypeDefinition((TypeDefinitionHandle) handle);
-          return new MetadataType(FullName(definition), token);
+        HandleKind.TypeDefinition or HandleKind.TypeSpecification => DecodeType(handle, default),
+        HandleKind.TypeReference => Resolve((TypeReferenceHandle) handle)?.ToClassType() ?? (IMetadataType) NullType.Instance,
+        _ => null
+      };
+    }
+
+    public IMetadataTypeInfo GetTypeInfoFromToken(MetadataToken token)
+    {
+      var handle = MetadataTokens.EntityHandle((int) token.Value);
+      return handle.Kind switch
+      {
+        HandleKind.TypeDefinition => GetTypeInfo((TypeDefinitionHandle) handle),
+        HandleKind.TypeReference => Resolve((TypeReferenceHandle) handle),
+        _ => null
+      };
+    }
+
+    public IMetadataType GetTypeFromQualifiedName(string qualifiedName, bool searchReferences) => FindType(qualifiedName)?.ToClassType() ?? (IMetadataType) NullType.Instance;
+
+    public MethodSpecification GetMethodFromToken(MetadataToken token)
+    {
+      var handle = MetadataTokens.EntityHandle((int) token.Value);
+      var isMethod = handle.Kind is HandleKind.MethodDefinition or HandleKind.MethodSpecification ||
+                     handle.Kind == HandleKind.MemberReference && Reader.GetMemberReference((MemberReferenceHandle) handle).GetKind() == MemberReferenceKind.Method;
+      return isMethod ? GetMethodInstantiation(handle, default).MethodSpecification : null;
+    }
+
+    internal MetadataTypeInfo GetTypeInfo(TypeDefinitionHandle handle)
+    {
+      lock (myTypes)
+        return myTypes.TryGetValue(handle, out var info) ? info : myTypes[handle] = new MetadataTypeInfo(this, handle, FullName(Reader.GetTypeDefinition(handle)));
+    }
+
+    /// <summary>
+    /// A type this assembly defines, or forwards to the assembly that does.
+    /// </summary>
+    internal MetadataTypeInfo FindType(string fullName)
+    {
+      myTypesByName ??= Reader.TypeDefinitions.GroupBy(handle => FullName(Reader.GetTypeDefinition(handle))).ToDictionary(group => group.Key, group => group.First());
+      myExportedTypes ??= Reader.ExportedTypes.Select(Reader.GetExportedType).GroupBy(ExportedName).ToDictionary(group => group.Key, group => ExportedScope(group.First()));
+      if (myTypesByName.TryGetValue(fullName, out var handle))
+        return GetTypeInfo(handle);
+      return myExportedTypes.TryGetValue(fullName, out var scope) && scope.Kind == HandleKind.AssemblyReference ? Referenced((AssemblyReferenceHandle) scope)?.FindType(fullName) : null;
+    }
+
+    internal MetadataTypeInfo Resolve(TypeReferenceHandle handle)
+    {
+      var reference = Reader.GetTypeReference(handle);
+      switch (reference.ResolutionScope.Kind)
+      {
         case HandleKind.TypeReference:
-          var reference = Reader.GetTypeReference((TypeReferenceHandle) handle);
-          var name = (reference.Namespace.IsNil ? "" : Reader.GetString(reference.Namespace) + ".") + Reader.GetString(reference.Name);
-          return GetTypeFromQualifiedName(name, false);
+          var declaring = Resolve((TypeReferenceHandle) reference.ResolutionScope);
+          return declaring?.Assembly.FindType(declaring.FullyQualifiedName + "+" + Reader.GetString(reference.Name));
+        case HandleKind.AssemblyReference:
+          return Referenced((AssemblyReferenceHandle) reference.ResolutionScope)?.FindType(Name(reference.Namespace, reference.Name));
         default:
-          return null;
+          return FindType(Name(reference.Namespace, reference.Name));
       }
     }
 
-    public IMetadataTypeInfo GetTypeInfoFromToken(MetadataToken token) => new TypeInfo(GetTypeFromToken(token));
-
-    public IMetadataType GetTypeFromQualifiedName(string qualifiedName, bool searchReferences)
+    private MetadataAssembly Referenced(AssemblyReferenceHandle handle)
     {
-      foreach (var handle in Reader.TypeDefinitions)
+      lock (myReferences)
+        return myReferences.TryGetValue(handle, out var assembly) ? assembly
+          : myReferences[handle] = MetadataLoader.Resolve(Reader.GetString(Reader.GetAssemblyReference(handle).Name), Location?.Directory.FullPath);
+    }
+
+    internal IMetadataType DecodeType(EntityHandle handle, GenericContext context) => handle.Kind switch
+    {
+      HandleKind.TypeDefinition => new ClassType(GetTypeInfo((TypeDefinitionHandle) handle), new IMetadataType[0]),
+      HandleKind.TypeReference => Resolve((TypeReferenceHandle) handle) is {} info ? new ClassType(info, new IMetadataType[0]) :
+                                  throw new InvalidOperationException($"Cannot resolve type reference 0x{MetadataTokens.GetToken(handle):X8} of {Location}"),
+      _ => Reader.GetTypeSpecification((TypeSpecificationHandle) handle).DecodeSignature(Provider, context)
+    };
+
+    internal MethodInstantiation GetMethodInstantiation(EntityHandle handle, GenericContext context)
+    {
+      if (handle.Kind != HandleKind.MethodSpecification)
+        return new MethodInstantiation(GetMethodSpecification(handle, context), new IMetadataType[0]);
+      var specification = Reader.GetMethodSpecification((MethodSpecificationHandle) handle);
+      return new MethodInstantiation(GetMethodSpecification(specification.Method, context), specification.DecodeSignature(Provider, context).ToArray());
+    }
+
+    /// <summary>
+    /// The method a definition or a member reference names, on the type the reference names it on; a member reference is
+    /// matched to the definition by name and signature.
+    /// </summary>
+    internal MethodSpecification GetMethodSpecification(EntityHandle handle, GenericContext context)
+    {
+      if (handle.Kind == HandleKind.MethodDefinition)
+        return new MethodSpecification(GetMethod((MethodDefinitionHandle) handle), new IMetadataType[0]);
+      var reference = Reader.GetMemberReference((MemberReferenceHandle) handle);
+      var name = Reader.GetString(reference.Name);
+      if (reference.Parent.Kind == HandleKind.MethodDefinition)
       {
-        var definition = Reader.GetTypeDefinition(handle);
-        if (FullName(definition) == qualifiedName)
-          return new MetadataType(qualifiedName, new MetadataToken((uint) MetadataTokens.GetToken(handle)));
+        var varargSignature = reference.DecodeMethodSignature(Provider, context);
+        return new MethodSpecification(GetMethod((MethodDefinitionHandle) reference.Parent), varargSignature.ParameterTypes.Skip(varargSignature.RequiredParameterCount).ToArray());
       }
-      return NullType.Instance;
-    }
-
-    private string FullName(TypeDefinition definition)
-    {
-      var name = Reader.GetString(definition.Name);
-      var declaring = definition.GetDeclaringType();
-      if (!declaring.IsNil)
-        return FullName(Reader.GetTypeDefinition(declaring)) + "+" + name;
-      return definition.Namespace.IsNil || Reader.GetString(definition.Namespace).Length == 0 ? name : Reader.GetString(definition.Namespace) + "." + name;
-    }
-
-    private class MetadataType : IMetadataType
-    {
-      public MetadataType(string fullyQualifiedName, MetadataToken token)
+      var owner = DecodeType(reference.Parent, context);
+      if (owner is IMetadataArrayType)
       {
-        FullyQualifiedName = fullyQualifiedName;
-        Token = token;
+        var array = (MetadataTypeInfo) ((IMetadataClassType) MetadataLoader.CoreType("System.Array")).Type;
+        return new MethodSpecification(new ArrayMethod(array, name, new MethodSignature(reference.DecodeMethodSignature(Provider, context))), new IMetadataType[0]);
       }
-
-      public string FullyQualifiedName { get; }
-      public MetadataToken Token { get; }
-      public override string ToString() => FullyQualifiedName;
+      var ownerType = (IMetadataClassType) owner;
+      foreach (var method in ownerType.Type.GetMethods().Where(method => method.Name == name))
+      {
+        var signature = reference.DecodeMethodSignature(Provider, new GenericContext(ownerType.Type.TypeParameters, method.TypeParameters));
+        if (new MethodSignature(signature).Equals(method.Signature))
+          return new MethodSpecification(method, ownerType, signature.ParameterTypes.Skip(signature.RequiredParameterCount).ToArray());
+      }
+      throw new InvalidOperationException($"Cannot resolve method {owner}.{name}");
     }
 
-    private class TypeInfo : IMetadataTypeInfo
+    private FieldSpecification GetFieldSpecification(EntityHandle handle, GenericContext context)
     {
-      private readonly IMetadataType myType;
-      public TypeInfo(IMetadataType type) => myType = type;
-      public IMetadataType ToClassType() => myType;
+      if (handle.Kind == HandleKind.FieldDefinition)
+      {
+        var definition = Reader.GetFieldDefinition((FieldDefinitionHandle) handle);
+        var declaring = GetTypeInfo(definition.GetDeclaringType());
+        return new FieldSpecification(declaring.GetFields().First(field => ((MetadataField) field).Handle == (FieldDefinitionHandle) handle), declaring.ToClassType());
+      }
+      var reference = Reader.GetMemberReference((MemberReferenceHandle) handle);
+      var owner = (IMetadataClassType) DecodeType(reference.Parent, context);
+      var name = Reader.GetString(reference.Name);
+      return new FieldSpecification(owner.Type.GetFields().FirstOrDefault(field => field.Name == name) ?? throw new InvalidOperationException($"Cannot resolve field {owner}.{name}"), owner);
     }
+
+    private MetadataMethod GetMethod(MethodDefinitionHandle handle) =>
+      (MetadataMethod) GetTypeInfo(Reader.GetMethodDefinition(handle).GetDeclaringType()).GetMethods().First(method => ((MetadataMethod) method).Handle == handle);
+
+    /// <summary>
+    /// An IL operand's token as the string, type, field specification or method instantiation it names.
+    /// </summary>
+    private object ResolveOperand(int token, GenericContext context)
+    {
+      if (token >> 24 == 0x70)
+        return Reader.GetUserString(MetadataTokens.UserStringHandle(token & 0x00FFFFFF));
+      var handle = MetadataTokens.EntityHandle(token);
+      return handle.Kind switch
+      {
+        HandleKind.TypeDefinition or HandleKind.TypeReference or HandleKind.TypeSpecification => DecodeType(handle, context),
+        HandleKind.FieldDefinition => GetFieldSpecification(handle, context),
+        HandleKind.MemberReference when Reader.GetMemberReference((MemberReferenceHandle) handle).GetKind() == MemberReferenceKind.Field => GetFieldSpecification(handle, context),
+        HandleKind.MethodDefinition or HandleKind.MemberReference or HandleKind.MethodSpecification => GetMethodInstantiation(handle, context),
+        _ => (object) new MetadataToken((uint) token)
+      };
+    }
+
+    internal IMethodBody ReadBody(MethodBodyBlock body, MetadataMethod method)
+    {
+      var context = method.Context;
+      var locals = body.LocalSignature.IsNil ? new IMetadataType[0] : Reader.GetStandaloneSignature(body.LocalSignature).DecodeLocalSignature(Provider, context).ToArray();
+      return new MethodBody(Instruction.Decode(body.GetILReader(), token => ResolveOperand(token, context)),
+        locals.Select(type => (IMetadataLocalVariable) new MetadataParameter(type)).ToArray(), body.MaxStack);
+    }
+
+    internal IMetadataTypeParameter[] TypeParameters(GenericParameterHandleCollection parameters, object owner, bool isMethod) => parameters
+      .Select(handle => Reader.GetGenericParameter(handle)).Select(parameter => (IMetadataTypeParameter) new MetadataTypeParameter(owner, isMethod, parameter.Index, Reader.GetString(parameter.Name))).ToArray();
+
+    private string FullName(TypeDefinition definition) => definition.GetDeclaringType().IsNil ? Name(definition.Namespace, definition.Name)
+      : FullName(Reader.GetTypeDefinition(definition.GetDeclaringType())) + "+" + Reader.GetString(definition.Name);
+
+    private string Name(StringHandle @namespace, StringHandle name) =>
+      @namespace.IsNil || Reader.GetString(@namespace).Length == 0 ? Reader.GetString(name) : Reader.GetString(@namespace) + "." + Reader.GetString(name);
+
+    private string ExportedName(ExportedType type) => type.Implementation.Kind == HandleKind.ExportedType
+      ? ExportedName(Reader.GetExportedType((ExportedTypeHandle) type.Implementation)) + "+" + Reader.GetString(type.Name) : Name(type.Namespace, type.Name);
+
+    private EntityHandle ExportedScope(ExportedType type) =>
+      type.Implementation.Kind == HandleKind.ExportedType ? ExportedScope(Reader.GetExportedType((ExportedTypeHandle) type.Implementation)) : type.Implementation;
 
     /// <summary>
     /// A generation after the first: the base's metadata with the deltas up to this one.
@@ -377,6 +526,15 @@ namespace JetBrains.Metadata.Reader.Impl
         throw new ObjectDisposedException(nameof(ImageBodyReader));
       var method = myAssembly.MetadataAccess.Reader.GetMethodDefinition(MetadataTokens.MethodDefinitionHandle((int) (methodToken.Value & 0x00FFFFFF)));
       return method.RelativeVirtualAddress == 0 ? null : myPeReader.GetMethodBody(method.RelativeVirtualAddress).GetILBytes();
+    }
+
+    public IMethodBody GetMethodBody(IMetadataMethod method)
+    {
+      if (IsDisposed)
+        throw new ObjectDisposedException(nameof(ImageBodyReader));
+      var definition = (MetadataMethod) method;
+      var address = definition.Handle.IsNil ? 0 : definition.Definition.RelativeVirtualAddress;
+      return address == 0 ? null : definition.Assembly.ReadBody(myPeReader.GetMethodBody(address), definition);
     }
 
     public void Dispose()

@@ -12,7 +12,7 @@ using JetBrains.Lifetimes;
 using JetBrains.Metadata.IL;
 using JetBrains.Metadata.Reader.API;
 using JetBrains.Metadata.Reader.Impl;
-using JetBrains.Metadata.Utils;
+using JetBrains.Metadata.Access;
 using JetBrains.Util;
 using Microsoft.DiaSymReader;
 using Xunit;

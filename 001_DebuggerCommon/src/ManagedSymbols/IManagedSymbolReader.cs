@@ -4,7 +4,7 @@ using Debugger.Common.EnC;
 using Debugger.Common.PathResolution;
 using JetBrains.Annotations;
 using JetBrains.Metadata.Debug.Pdb.PdbDefinition;
-using JetBrains.Metadata.Utils;
+using JetBrains.Metadata.Access;
 using Microsoft.DiaSymReader;
 
 namespace Debugger.Common.ManagedSymbols
