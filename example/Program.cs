@@ -77,6 +77,12 @@ namespace Example
           return DebuggerCommon.Mvid(args[1]);
         case "pathmap" when args.Length == 2:
           return DebuggerCommon.PathMapOf(args[1]);
+        case "arithmetic" when args.Length >= 3:
+          return Debugging.Arithmetic(args[1], args.Skip(2).ToArray());
+        case "attributes" when args.Length == 3:
+          return Debugging.Attributes(args[1], args[2]);
+        case "nearest-path" when args.Length == 3:
+          return Debugging.NearestPath(args[1], args[2]);
         case "kinds":
           foreach (var kind in Enum.GetValues<ApplicationKind>().Where(k => k < ApplicationKind.ASPWebApplication))
             Console.WriteLine($"{kind}: {ApplicationKindHelper.GetName(kind)}, icons {ApplicationKindHelper.GetIcon(kind, false)}, {ApplicationKindHelper.GetSmallIcon(kind, true)}");
@@ -91,7 +97,8 @@ namespace Example
                                   "  | ranges <sourceFile> <offset> <removeLength> <insertText> | tooltip <covered> <uncovered> [changed]\n" +
                                   "  | solution-filters <solutionFile> <settingsFile> <module;version;class;function>\n" +
                                   "  | tree [<search>] | filter-texts <module;version;class;function>...\n" +
-                                  "  | target <folder> | symbols <dll> <type> <method> | mvid <dll> | pathmap <from>=<to>");
+                                  "  | target <folder> | symbols <dll> <type> <method> | mvid <dll> | pathmap <from>=<to>\n" +
+                                  "  | arithmetic <opcode> <value>... | attributes <dll> <type> | nearest-path <directory> <path>");
           return 2;
       }
     }

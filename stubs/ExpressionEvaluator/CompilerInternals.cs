@@ -48,6 +48,12 @@ namespace Microsoft.CodeAnalysis
           : argument).ToList();
     }
 
+    extension(AssemblyIdentity)
+    {
+      public static AssemblyIdentity FromAssemblyReference(AssemblyName reference) =>
+        (AssemblyIdentity) typeof(AssemblyIdentity).GetMethod(nameof(FromAssemblyReference), BindingFlags.Static | BindingFlags.NonPublic, new[] {typeof(AssemblyName)}).Invoke(null, new object[] {reference});
+    }
+
     extension(ModuleMetadata metadata)
     {
       public PEModule Module => new PEModule(Get(metadata, "Module"));

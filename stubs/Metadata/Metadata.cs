@@ -189,6 +189,8 @@ namespace JetBrains.Metadata.Reader.API
     IMetadataClassType ToClassType();
     IMetadataMethod[] GetMethods();
     IMetadataField[] GetFields();
+    IMetadataProperty[] GetProperties();
+    IMetadataCustomAttribute[] CustomAttributes { get; }
     IMetadataTypeParameter[] TypeParameters { get; }
     AssemblyNameInfo DeclaringAssemblyName { get; }
   }
@@ -221,6 +223,7 @@ namespace JetBrains.Metadata.Reader.API
     IMetadataAssemblyInternals Internals { get; }
     IMetadataAssembly ApplyDelta(ILReaderMetadataAccess delta);
     IImageBodyReader CreateImageBodyReader();
+    Guid Mvid { get; }
   }
 
   /// <summary>
@@ -266,7 +269,7 @@ namespace JetBrains.Metadata.Reader.Impl
   /// <summary>
   /// An assembly's metadata: its first generation, and the deltas applied since, kept in order.
   /// </summary>
-  public class MetadataAssembly : IMetadataAssembly, IMetadataAssemblyInternals
+  public partial class MetadataAssembly : IMetadataAssembly, IMetadataAssemblyInternals
   {
     private readonly MetadataAccess myBase;
 
@@ -280,6 +283,7 @@ namespace JetBrains.Metadata.Reader.Impl
     public IEncMetadataAccess MetadataAccess { get; }
     public FileSystemPath Location { get; }
     public IMetadataAssemblyInternals Internals => this;
+    public Guid Mvid => Reader.GetGuid(Reader.GetModuleDefinition().Mvid);
 
     public IMetadataAssembly ApplyDelta(ILReaderMetadataAccess delta) =>
       new MetadataAssembly(new Generation(myBase, MetadataAccess.Deltas.Append(delta).ToList(), delta), Location == null ? null : Location);
@@ -301,7 +305,6 @@ namespace JetBrains.Metadata.Reader.Impl
 
     internal MetadataReader Reader => myBase.Reader;
     internal TypeProvider Provider => myProvider ??= new TypeProvider(this);
-    internal Guid Mvid => Reader.GetGuid(Reader.GetModuleDefinition().Mvid);
 
     public IMetadataType GetTypeFromToken(MetadataToken token)
     {

@@ -46,6 +46,36 @@ namespace JetBrains.Metadata.Reader.API
   public interface IMetadataField
   {
     string Name { get; }
+    IMetadataTypeInfo DeclaringType { get; }
+    IMetadataType Type { get; }
+    bool IsStatic { get; }
+    bool IsPublic { get; }
+
+    /// <summary>
+    /// The constant of a literal field, null for others.
+    /// </summary>
+    object ConstantValue { get; }
+
+    IMetadataCustomAttribute[] CustomAttributes { get; }
+  }
+
+  public interface IMetadataProperty
+  {
+    string Name { get; }
+    IMetadataTypeInfo DeclaringType { get; }
+    IMetadataMethod Getter { get; }
+    IMetadataCustomAttribute[] CustomAttributes { get; }
+  }
+
+  /// <summary>
+  /// An attribute applied to an entity: its constructor, its arguments and its named properties; a System.Type argument is an
+  /// IMetadataType, an array argument an object[].
+  /// </summary>
+  public interface IMetadataCustomAttribute
+  {
+    IMetadataMethod UsedConstructor { get; }
+    object[] ConstructorArguments { get; }
+    (string Name, object Value)[] InitializedProperties { get; }
   }
 
   public interface IMetadataParameter
@@ -71,6 +101,8 @@ namespace JetBrains.Metadata.Reader.API
     bool IsVirtual { get; }
     bool IsAbstract { get; }
     bool IsNewSlot { get; }
+    bool IsPublic { get; }
+    IMetadataCustomAttribute[] CustomAttributes { get; }
     IMetadataTypeParameter[] TypeParameters { get; }
     MethodSignature Signature { get; }
     IMetadataParameter[] Parameters { get; }
@@ -381,6 +413,10 @@ namespace JetBrains.Metadata.Reader.Impl
 
     public IMetadataType BaseType => Assembly == null || Definition.BaseType.IsNil ? null : Assembly.DecodeType(Definition.BaseType, Context);
 
+    public IMetadataProperty[] GetProperties() => Assembly == null ? new IMetadataProperty[0] : Definition.GetProperties().Select(handle => (IMetadataProperty) new MetadataProperty(this, handle)).ToArray();
+
+    public IMetadataCustomAttribute[] CustomAttributes => Assembly == null ? new IMetadataCustomAttribute[0] : Assembly.CustomAttributes(Definition.GetCustomAttributes());
+
     public IEnumerable<IMetadataType> Interfaces => Assembly == null ? new IMetadataType[0] :
       Definition.GetInterfaceImplementations().Select(handle => Assembly.DecodeType(Assembly.Reader.GetInterfaceImplementation(handle).Interface, Context));
 
@@ -434,6 +470,8 @@ namespace JetBrains.Metadata.Reader.Impl
     public bool IsVirtual => (myAttributes & MethodAttributes.Virtual) != 0;
     public bool IsAbstract => (myAttributes & MethodAttributes.Abstract) != 0;
     public bool IsNewSlot => (myAttributes & MethodAttributes.VtableLayoutMask) == MethodAttributes.NewSlot;
+    public bool IsPublic => (myAttributes & MethodAttributes.MemberAccessMask) == MethodAttributes.Public;
+    public IMetadataCustomAttribute[] CustomAttributes => Handle.IsNil ? new IMetadataCustomAttribute[0] : Assembly.CustomAttributes(Definition.GetCustomAttributes());
 
     public IMetadataTypeParameter[] TypeParameters => myTypeParameters ??= Handle.IsNil ? new IMetadataTypeParameter[0] : Assembly.TypeParameters(Definition.GetGenericParameters(), this, true);
     public MethodSignature Signature => mySignature ??= new MethodSignature(Definition.DecodeSignature(Assembly.Provider, Context));
@@ -457,17 +495,24 @@ namespace JetBrains.Metadata.Reader.Impl
   {
     public MetadataField(MetadataTypeInfo declaringType, FieldDefinitionHandle handle)
     {
-      DeclaringType = declaringType;
+      Owner = declaringType;
       Handle = handle;
       Name = declaringType.Assembly.Reader.GetString(declaringType.Assembly.Reader.GetFieldDefinition(handle).Name);
     }
 
-    public MetadataTypeInfo DeclaringType { get; }
+    public IMetadataTypeInfo DeclaringType => Owner;
+    private MetadataTypeInfo Owner { get; }
     public FieldDefinitionHandle Handle { get; }
     public string Name { get; }
+    private FieldDefinition Definition => Owner.Assembly.Reader.GetFieldDefinition(Handle);
+    public IMetadataType Type => Definition.DecodeSignature(Owner.Assembly.Provider, new GenericContext(Owner.TypeParameters, null));
+    public bool IsStatic => (Definition.Attributes & FieldAttributes.Static) != 0;
+    public bool IsPublic => (Definition.Attributes & FieldAttributes.FieldAccessMask) == FieldAttributes.Public;
+    public object ConstantValue => Definition.GetDefaultValue() is { IsNil: false } handle ? Owner.Assembly.ConstantValue(handle) : null;
+    public IMetadataCustomAttribute[] CustomAttributes => Owner.Assembly.CustomAttributes(Definition.GetCustomAttributes());
 
-    public override bool Equals(object obj) => obj is MetadataField other && DeclaringType.Equals(other.DeclaringType) && Handle == other.Handle;
-    public override int GetHashCode() => HashCode.Combine(DeclaringType, Handle);
+    public override bool Equals(object obj) => obj is MetadataField other && Owner.Equals(other.Owner) && Handle == other.Handle;
+    public override int GetHashCode() => HashCode.Combine(Owner, Handle);
     public override string ToString() => $"{DeclaringType}.{Name}";
   }
 

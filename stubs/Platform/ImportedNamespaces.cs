@@ -50,3 +50,4 @@ namespace JetBrains.Util.Extension { internal static class NamespaceAnchor { } }
 namespace JetBrains.Util.PersistentMap { internal static class NamespaceAnchor { } }
 namespace JetBrains.Util.Reflection { internal static class NamespaceAnchor { } }
 namespace JetBrains.Util.dataStructures { internal static class NamespaceAnchor { } }
+namespace JetBrains.Collections.Synchronized { internal static class NamespaceAnchor { } }

@@ -111,6 +111,8 @@ namespace Tests.DebuggerCommon
     {
       public MetadataToken TargetTypeToken { get; init; }
       public string TargetTypeString { get; init; }
+      public string TargetNamespace => null;
+      public string Alias => null;
     }
 
     [Fact]

@@ -45,6 +45,7 @@ namespace Debugger.Common.ManagedSymbols
     [CanBeNull] StateMachineHoistedLocalScopesData StateMachineHoistedLocalScopes { get; }
     [CanBeNull] AsyncMethodSteppingInformationData AsyncMethodSteppingInformation { get; }
     uint? KickoffMethod { get; }
+    IReadOnlyList<IManagedImport> GetImports();
   }
 
   public interface IManagedSequencePoint
@@ -99,12 +100,14 @@ namespace Debugger.Common.ManagedSymbols
   }
 
   /// <summary>
-  /// A using or alias of a scope: the type it names, by token or by name.
+  /// A using or alias of a scope: the type it names, by token or by name, or the namespace it names.
   /// </summary>
   public interface IManagedImport
   {
     MetadataToken TargetTypeToken { get; }
     [CanBeNull] string TargetTypeString { get; }
+    [CanBeNull] string TargetNamespace { get; }
+    [CanBeNull] string Alias { get; }
   }
 
   public static class ManagedSymbolsUtil

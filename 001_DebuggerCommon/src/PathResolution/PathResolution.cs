@@ -11,6 +11,8 @@ namespace Debugger.Common.PathResolution
   {
     public ShortName([NotNull] string path) => Name = Path.GetFileName(path.Replace('\\', '/'));
 
+    public static ShortName Create([NotNull] string path) => new ShortName(path);
+
     public string Name { get; }
 
     public bool Equals(ShortName other) => string.Equals(Name, other.Name, StringComparison.OrdinalIgnoreCase);

@@ -149,6 +149,8 @@ namespace JetBrains.DataFlow
 
   public static class SignalEx
   {
+    public static void Fire(this ISignal<JetBrains.Core.Unit> signal) => signal.Fire(JetBrains.Core.Unit.Instance);
+
     public static void Advise_HasNew<T>(this ISignal<PropertyChangedEventArgs<T>> source, Lifetime lifetime, Action handler) =>
       source.Advise_HasNew(lifetime, _ => handler());
 

@@ -27,6 +27,26 @@ namespace JetBrains.Lifetimes
 
     public bool IsAlive { get; private set; } = true;
 
+    private System.Threading.CancellationTokenSource myCancellation;
+
+    internal System.Threading.CancellationToken ToCancellationToken()
+    {
+      if (myEternal)
+        return System.Threading.CancellationToken.None;
+      lock (myActions)
+      {
+        if (myCancellation == null)
+        {
+          myCancellation = new System.Threading.CancellationTokenSource();
+          if (IsAlive)
+            myActions.Add(myCancellation.Cancel);
+          else
+            myCancellation.Cancel();
+        }
+        return myCancellation.Token;
+      }
+    }
+
     public void OnTermination(Action action)
     {
       lock (myActions)
@@ -74,6 +94,8 @@ namespace JetBrains.Lifetimes
     public static Lifetime Eternal => new Lifetime(LifetimeDefinition.Eternal);
 
     public bool IsAlive => Definition.IsAlive;
+
+    public static implicit operator System.Threading.CancellationToken(Lifetime lifetime) => lifetime.Definition.ToCancellationToken();
 
     public bool IsNotAlive => !IsAlive;
 

@@ -10,6 +10,16 @@ namespace JetBrains.Util
     public static readonly T[] Instance = new T[0];
   }
 
+  public static class StringEx
+  {
+    public static string FormatEx(string format, params object[] args) => string.Format(System.Globalization.CultureInfo.InvariantCulture, format, args);
+  }
+
+  public static class StackTraceUtil
+  {
+    public static string CaptureStackTrace() => System.Environment.StackTrace;
+  }
+
   public static class EmptyArray
   {
     public static T[] GetInstance<T>() => EmptyArray<T>.Instance;
@@ -34,6 +44,23 @@ namespace JetBrains.Util
     public static JetHashSet<T> ToJetHashSet<T>(this IEnumerable<T> items) => new JetHashSet<T>(items);
 
     public static bool IsNullOrEmpty<T>(this ICollection<T> items) => items == null || items.Count == 0;
+
+    public static bool IsNullOrEmpty<T>(this IEnumerable<T> items) => items == null || !items.Any();
+
+    public static JetHashSet<T> ToJetHashSet<T>(this IEnumerable<T> items, IEqualityComparer<T> comparer) => new JetHashSet<T>(items, comparer);
+
+    public static IReadOnlyList<T> ToIReadOnlyList<T>(this IEnumerable<T> items) => items as IReadOnlyList<T> ?? items.ToList();
+
+    public static IEnumerable<T> WhereNotNull<T>(this IEnumerable<T> items) where T : class => items.Where(item => item != null);
+
+    public static IOrderedEnumerable<T> OrderBy<T>(this IEnumerable<T> items, IComparer<T> comparer) => items.OrderBy(item => item, comparer);
+
+    public static IEnumerable<T> Union<T>(this IEnumerable<T> items, T item) => items.Union(new[] {item});
+
+    public static TValue TryGetValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key) where TValue : class =>
+      dictionary.TryGetValue(key, out var value) ? value : null;
+
+    public static System.Text.StringBuilder AppendLine(this System.Text.StringBuilder builder, string format, params object[] args) => builder.AppendFormat(format, args).AppendLine();
 
     public static bool IsNullOrEmpty(this string text) => string.IsNullOrEmpty(text);
 
@@ -105,6 +132,8 @@ namespace JetBrains.Util
     public JetHashSet() { }
 
     public JetHashSet(IEnumerable<T> items) : base(items) { }
+
+    public JetHashSet(IEnumerable<T> items, IEqualityComparer<T> comparer) : base(items, comparer) { }
   }
 
   public static class GuidEx

@@ -15,6 +15,33 @@ namespace JetBrains.Annotations
 
 namespace JetBrains.Util.Concurrency
 {
+  public static class ReaderWriterLockSlimEx
+  {
+    public static IDisposable UsingReadLock(this ReaderWriterLockSlim rwLock)
+    {
+      rwLock.EnterReadLock();
+      return new Releaser(rwLock.ExitReadLock);
+    }
+
+    public static IDisposable UsingWriteLock(this ReaderWriterLockSlim rwLock)
+    {
+      rwLock.EnterWriteLock();
+      return new Releaser(rwLock.ExitWriteLock);
+    }
+
+    private sealed class Releaser : IDisposable
+    {
+      private readonly Action myRelease;
+
+      public Releaser(Action release)
+      {
+        myRelease = release;
+      }
+
+      public void Dispose() => myRelease();
+    }
+  }
+
   public interface ISync
   {
     IDisposable Using();
@@ -139,6 +166,17 @@ namespace JetBrains.Util
     }
 
     public void RemoveKey(TKey key) => myMap.Remove(key);
+
+    public void Remove(TKey key, TValue value)
+    {
+      if (myMap.TryGetValue(key, out var values) && values.Remove(value) && values.Count == 0)
+        myMap.Remove(key);
+    }
+
+    /// <summary>
+    /// A copy of the key's values; empty for an unknown key.
+    /// </summary>
+    public ISet<TValue> GetValuesSafe(TKey key) => myMap.TryGetValue(key, out var values) ? new HashSet<TValue>(values) : new HashSet<TValue>();
 
     public ICollection<TValue> Values => myMap.Values.SelectMany(values => values).ToList();
   }
@@ -417,6 +455,41 @@ namespace JetBrains.Util.DataStructures
       lock (mySet)
         mySet.Clear();
     }
+  }
+
+  /// <summary>
+  /// Keys to lists of values, in the order the keys were first added.
+  /// </summary>
+  public class CompactOneToListMap<TKey, TValue> : System.Collections.Generic.IEnumerable<System.Collections.Generic.KeyValuePair<TKey, System.Collections.Generic.IList<TValue>>>
+  {
+    private readonly System.Collections.Generic.Dictionary<TKey, System.Collections.Generic.IList<TValue>> myMap;
+    private readonly System.Collections.Generic.List<TKey> myKeys = new System.Collections.Generic.List<TKey>();
+
+    public CompactOneToListMap(System.Collections.Generic.IEqualityComparer<TKey> comparer = null)
+    {
+      myMap = new System.Collections.Generic.Dictionary<TKey, System.Collections.Generic.IList<TValue>>(comparer);
+    }
+
+    public System.Collections.Generic.IList<TValue> this[TKey key] => myMap.TryGetValue(key, out var values) ? values : new TValue[0];
+
+    public bool ContainsKey(TKey key) => myMap.ContainsKey(key);
+
+    public void AddValue(TKey key, TValue value)
+    {
+      if (!myMap.TryGetValue(key, out var values))
+      {
+        myMap[key] = values = new System.Collections.Generic.List<TValue>();
+        myKeys.Add(key);
+      }
+      values.Add(value);
+    }
+
+    public System.Collections.Generic.IEnumerable<TValue> AllValues => System.Linq.Enumerable.SelectMany(myKeys, key => myMap[key]);
+
+    public System.Collections.Generic.IEnumerator<System.Collections.Generic.KeyValuePair<TKey, System.Collections.Generic.IList<TValue>>> GetEnumerator() =>
+      System.Linq.Enumerable.Select(myKeys, key => new System.Collections.Generic.KeyValuePair<TKey, System.Collections.Generic.IList<TValue>>(key, myMap[key])).GetEnumerator();
+
+    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
   }
 }
 

@@ -98,6 +98,11 @@ namespace JetBrains.Util
 
     public static bool IsNullOrEmpty(this FileSystemPath path) => path == null || path.IsEmpty;
 
+    /// <summary>
+    /// The path relative to the prefix, which is one of its parents (or itself).
+    /// </summary>
+    public static RelativePath RemovePrefix(this FileSystemPath path, FileSystemPath prefix) => RelativePath.Parse(path.FullPath.Substring(prefix.FullPath.Length));
+
     public static T ReadStream<T>(this FileSystemPath path, Func<Stream, T> read)
     {
       using (var stream = File.OpenRead(path.FullPath))

@@ -15,6 +15,15 @@ namespace JetBrains.Util
     TRACE
   }
 
+  /// <summary>
+  /// Where an exception came from: the program's own code or what it reads from outside.
+  /// </summary>
+  public enum ExceptionOrigin
+  {
+    Algorithmic,
+    OuterWorld
+  }
+
   public interface ILogger
   {
     string Category { get; }
@@ -51,6 +60,7 @@ namespace JetBrains.Util
     public static void Error(this ILogger logger, string format, params object[] args) => logger.Log(LoggingLevel.ERROR, string.Format(format, args));
     public static void Trace(this ILogger logger, string format, params object[] args) => logger.Log(LoggingLevel.TRACE, string.Format(format, args));
     public static bool IsTraceEnabled(this ILogger logger) => Logging.Logger.Level >= LoggingLevel.TRACE;
+    public static void Warn(this ILogger logger, Exception exception, ExceptionOrigin origin, string message) => logger.Log(LoggingLevel.WARN, $"{message} ({origin})", exception);
     public static void LogExceptionSilently(this ILogger logger, Exception exception) => logger.Log(LoggingLevel.VERBOSE, exception.Message, exception);
   }
 }
@@ -108,6 +118,11 @@ namespace JetBrains.Util.Logging
 
   public static class LoggerCookieEx
   {
+    /// <summary>
+    /// The logger to write verbose messages and their timings to.
+    /// </summary>
+    public static ILogger Verbose(this ILogger logger) => logger;
+
     public static IDisposable StopwatchCookie(this ILogger logger, string name = null)
     {
       var stopwatch = Stopwatch.StartNew();
@@ -152,6 +167,13 @@ namespace JetBrains.Diagnostics
     }
 
     public void Log(string message) => myLogger.Log(LoggingLevel.TRACE, message);
+  }
+
+  public static class Assertion
+  {
+    public static void Fail(string message) => throw new InvalidOperationException(message);
+
+    public static T NotNull<T>(T value) where T : class => value ?? throw new InvalidOperationException("The value is null");
   }
 
   public static class TraceLogEx

@@ -77,6 +77,25 @@ namespace Debugger.Common.ManagedSymbols.UnmangedSymbols
 
     public IManagedLocalScope RootScope => myRootScope ?? (myRootScope = new SymManagedScope(myMethod.GetRootScope(), this));
 
+    /// <summary>
+    /// The namespaces the root scope uses; a Windows PDB marks a using with a leading 'U'.
+    /// </summary>
+    public IReadOnlyList<IManagedImport> GetImports() => myMethod.GetRootScope().GetNamespaces()
+      .Select(ns => ns.GetName()).Select(name => (IManagedImport) new NamespaceImport(name.StartsWith("U") ? name.Substring(1) : name)).ToList();
+
+    private class NamespaceImport : IManagedImport
+    {
+      public NamespaceImport(string targetNamespace)
+      {
+        TargetNamespace = targetNamespace;
+      }
+
+      public MetadataToken TargetTypeToken => default;
+      public string TargetTypeString => null;
+      public string TargetNamespace { get; }
+      public string Alias => null;
+    }
+
     public StateMachineHoistedLocalScopesData StateMachineHoistedLocalScopes
     {
       get

@@ -107,12 +107,10 @@ namespace MetadataLite.JetMetadataLite
               displayAttribute.Type = type;
               break;
             case "Target":
-              // Unlike the type proxy converter, this Target arrives as a full metadata type and
-              // is converted to the lite form first.
-              if (!(propertyInitialization.Value.Value is IMetadataType newTarget))
+              if (!(propertyInitialization.Value.Value is IMetadataTypeLite newTarget))
                 continue;
 
-              displayAttribute.Target = new MetadataLiteTypeWrapper(JetMetadataToLite.ToLite(newTarget));
+              displayAttribute.Target = new MetadataLiteTypeWrapper(newTarget);
               break;
             case "TargetTypeName" when (propertyInitialization.Value.Value is string newTargetName):
               displayAttribute.TargetTypeName = newTargetName;

@@ -20,20 +20,20 @@ namespace Mono.Debugging.Client
       if (metadataType is IMetadataArrayType arrayType)
       {
         IMetadataType elementType = arrayType;
-        int rank = 0;
-        // For example, int[][] unwraps to int with rank 2, and the loop below rebuilds it with two
-        // MakeArrayType calls.
+        var ranks = new List<int>();
+        // For example, int[][] unwraps to int with ranks 1 and 1, and int[,] to int with rank 2; the
+        // loop below rebuilds them from the innermost array out.
         while (elementType is IMetadataArrayType elType)
         { 
           elementType = elType.ElementType;
-          rank++;
+          ranks.Add(elType.Rank);
         }
 
         elementType = elementType.SubstituteGenericArguments(substitution);
         var elementTypeObject = debuggingHelper.GetTypeObject(stackFrame, elementType);
         var arrayObject = elementTypeObject;
-        for (int i = 0; i < rank; i++)
-          arrayObject = debuggingHelper.MakeArrayType(stackFrame, arrayObject);
+        for (int i = ranks.Count - 1; i >= 0; i--)
+          arrayObject = debuggingHelper.MakeArrayType(stackFrame, arrayObject, ranks[i]);
         return arrayObject;
       }
       return debuggingHelper.GetTypeObject(stackFrame, metadataType.SubstituteGenericArguments(substitution));

@@ -12,6 +12,7 @@ namespace Mono.Debugging.Client
     public static T WithCustomNotificationsMode<T>(this IDebuggerSession session, bool enabledNotifications,
       [InstantHandle] Func<T> action)
     {
+      var previous = session.IsCustomNotificationEnabled;
       session.SetEnableCustomNotification(enabledNotifications);
 
       try
@@ -20,9 +21,7 @@ namespace Mono.Debugging.Client
       }
       finally
       {
-        // Writes the opposite of the requested mode, not the mode held before the call, so the
-        // prior state is not restored when it already matched.
-        session.SetEnableCustomNotification(!enabledNotifications);
+        session.SetEnableCustomNotification(previous);
       }
     }
 

@@ -507,7 +507,7 @@ namespace Mono.Debugging.Evaluation.NewGen.Compilation
 
 			var identities = extraAssemblyInfos
 				.Select(x => x.AssemblyNameInfo)
-				.Select(x => new AssemblyIdentity(x.Name, x.Version, x.Culture, x.GetPublicKey()?.ToImmutableArray() ?? default(ImmutableArray<byte>), x.IsRetargetable))
+				.Select(x => new AssemblyIdentity(x.Name, x.Version, x.Culture, x.GetPublicKey()?.ToImmutableArray() ?? default(ImmutableArray<byte>), x.GetPublicKey()?.Length > 8, x.IsRetargetable))
 				.ToJetHashSet(AssemblyIdentityEqualityComparer.Instance);
 
 			return metadataReferences

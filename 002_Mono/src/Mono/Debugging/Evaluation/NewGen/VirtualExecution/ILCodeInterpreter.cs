@@ -1601,6 +1601,8 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
                 PushValueAddress(new SyntheticVariable(synthetic.Item1, name, synthetic.Item2));
                 break;
               }
+            default:
+              return false;
           }
 
           return true;

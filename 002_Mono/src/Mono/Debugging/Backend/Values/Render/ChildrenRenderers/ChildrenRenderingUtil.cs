@@ -262,7 +262,7 @@ namespace Mono.Debugging.Backend.Values.Render.ChildrenRenderers
         if (!valueRole.ValueReference.HasFrame())
           yield break;
         var frame = valueRole.ValueReference.OriginatingFrame;
-        var references = CollectStaticMembers(reifiedType, options.FlattenHierarchy, frame, token);
+        var references = CollectStaticMembers<TValue>(reifiedType, options.FlattenHierarchy, frame, token);
         // The group is left out when the type has no static members.
         if (references.Any())
         {
@@ -319,7 +319,7 @@ namespace Mono.Debugging.Backend.Values.Render.ChildrenRenderers
     /// Visits the type and then each base in turn, so the first entry under each name always comes
     /// from the most derived type.
     /// </summary>
-    public static IReadOnlyList<IValueReference<TValue>> CollectMembersByOverridingRules<TValue>(IObjectValueRole<TValue> valueRole, CancellationToken token = default)
+    public static IReadOnlyList<IValueReference<TValue>> CollectMembersByOverridingRules<TValue>(this IObjectValueRole<TValue> valueRole, CancellationToken token = default)
       where TValue : class
     {
       var finalMembers = new List<IValueReference<TValue>>();

@@ -74,6 +74,8 @@ namespace Mono.Debugging.Backend.Values.Render.ChildrenRenderers
 
 
       var proxyValue = CreateProxyInstance(proxyType, valueRole.ValueReference, ValueServices, Invocator, Logger);
+      if (proxyValue == null)
+        yield break;
       // Non-public members are turned off for the proxy's own children, so only its public surface
       // is listed.
       foreach (var valueEntity in proxyValue.GetChildren(options.WithOverridden(opts =>
@@ -120,7 +122,7 @@ namespace Mono.Debugging.Backend.Values.Render.ChildrenRenderers
       if (ctor == null)
       {
         logger.Trace($"Cannot find constructor on proxy type {proxyType.FullName}");
-        // Null is returned here, and GetChildren then calls into that result without checking it.
+        // Null is returned here, and GetChildren then shows no children for the proxy.
         return null;
       }
 

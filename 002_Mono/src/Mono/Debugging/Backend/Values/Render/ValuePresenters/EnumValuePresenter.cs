@@ -23,9 +23,8 @@ namespace Mono.Debugging.Backend.Values.Render.ValuePresenters
     {
       var enumElements = instanceType.GetEnumElements();
       var enumValue = valueRole.GetEnumValue(options);
-      // Widened to long so members of any underlying type compare alike; a ulong value above
-      // long.MaxValue would overflow here.
-      var longEnumValue = Convert.ToInt64(enumValue);
+      // Widened to long so members of any underlying type compare alike; a ulong keeps its bits.
+      var longEnumValue = enumValue is ulong unsignedValue ? unchecked((long) unsignedValue) : Convert.ToInt64(enumValue);
       var remainder = longEnumValue;
 
       // Checked by full attribute name, so only the standard FlagsAttribute counts.
@@ -34,7 +33,7 @@ namespace Mono.Debugging.Backend.Values.Render.ValuePresenters
 
       foreach (var (enumMemberName, enumMemberValue) in enumElements)
       {
-        var longElementValue = Convert.ToInt64(enumMemberValue);
+        var longElementValue = enumMemberValue is ulong unsignedElement ? unchecked((long) unsignedElement) : Convert.ToInt64(enumMemberValue);
 
         // An exact match wins even on a flags type, so a member that is itself a combination shows
         // as that single name.
@@ -49,15 +48,13 @@ namespace Mono.Debugging.Backend.Values.Render.ValuePresenters
         }
 
         // Zero members are skipped, otherwise a None member would match every value.
+        // The bits of a matched member are cleared, so what stays was set in the value but belongs
+        // to no matched member.
         if (longElementValue != 0 && (longElementValue & longEnumValue) == longElementValue)
         {
           matchingEnumNames.Add(enumMemberName);
+          remainder &= ~longElementValue;
         }
-
-        // Bits of every member are cleared, matched or not; since a member's bits are cleared only
-        // when they are not all set in the value, what stays was set in the value but belongs to
-        // no member.
-        remainder &= ~longElementValue;
       }
 
       if (hasFlags)

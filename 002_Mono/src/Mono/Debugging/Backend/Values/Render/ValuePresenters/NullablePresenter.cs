@@ -18,7 +18,7 @@ namespace Mono.Debugging.Backend.Values.Render.ValuePresenters
   public class NullablePresenter<TValue>: ValuePresenterBase<TValue, IObjectValueRole<TValue>> where TValue: class
   {
     [Injected]
-    protected ILogger Logger { get; }
+    protected ILogger Logger { get; set; }
 
     public override IValuePresentation PresentValue(IObjectValueRole<TValue> valueRole, IMetadataTypeLite instanceType, IPresentationOptions options, IUserDataHolder dataHolder, CancellationToken token)
     {

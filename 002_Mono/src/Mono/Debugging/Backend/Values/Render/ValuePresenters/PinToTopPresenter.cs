@@ -105,7 +105,7 @@ namespace Mono.Debugging.Backend.Values.Render.ValuePresenters
         var presentationsArray = ComputePinToTopPresentationImpl(referencesToPresentList, options, token, ValueServices, out var truncated);
 
         var result = SimplePresentation.Create(presentationsArray, ValueResultKind.Success,
-          truncated ? ValueFlags.EllipsizedValue : ValueFlags.None | ValueFlags.IsDefaultTypePresentation, instanceType);
+          (truncated ? ValueFlags.EllipsizedValue : ValueFlags.None) | ValueFlags.IsDefaultTypePresentation, instanceType);
 
         if (valueId > 0)
         {

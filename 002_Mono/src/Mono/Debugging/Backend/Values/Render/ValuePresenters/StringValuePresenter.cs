@@ -18,8 +18,7 @@ namespace Mono.Debugging.Backend.Values.Render.ValuePresenters
     public override IValuePresentation PresentValue(IStringValueRole valueRole, IMetadataTypeLite instanceType, IPresentationOptions options, IUserDataHolder dataHolder, CancellationToken token)
     {
       var (value, isTruncated) = valueRole.GetStringValue(options);
-      // By precedence IsDefaultTypePresentation is set only when the string was not truncated.
-      return SimplePresentation.CreateSuccess(ValuePresentationPart.String(value.EscapeStringIfNeeded(options)), ValueFlags.IsPrimitive | ValueFlags.CanEdit | (isTruncated ? ValueFlags.EllipsizedValue : ValueFlags.None | ValueFlags.IsDefaultTypePresentation), instanceType, value);
+      return SimplePresentation.CreateSuccess(ValuePresentationPart.String(value.EscapeStringIfNeeded(options)), ValueFlags.IsPrimitive | ValueFlags.CanEdit | (isTruncated ? ValueFlags.EllipsizedValue : ValueFlags.None) | ValueFlags.IsDefaultTypePresentation, instanceType, value);
     }
   }
 }

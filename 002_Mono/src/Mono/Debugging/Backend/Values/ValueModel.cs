@@ -1,0 +1,212 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using JetBrains.Annotations;
+using JetBrains.Util;
+using MetadataLite.API;
+using MetadataLite.Services;
+using Mono.Debugging.Autofac;
+using Mono.Debugging.Backend.Values.Render.ChildrenRenderers;
+using Mono.Debugging.Backend.Values.ValueReferences;
+using Mono.Debugging.Backend.Values.ValueRoles;
+using Mono.Debugging.Client.CallStacks;
+using Mono.Debugging.Client.Values;
+using Mono.Debugging.Client.Values.Render;
+using TypeSystem;
+
+namespace Mono.Debugging.Backend.Values
+{
+  /// <summary>
+  /// The value services of a session: how references get their roles, how values are made, shown and expanded.
+  /// </summary>
+  public interface IValueServicesFacade<TValue> where TValue : class
+  {
+    IValueRoleFactory<TValue> RoleFactory { get; }
+    IValueFactory<TValue> ValueFactory { get; }
+    IReadOnlyList<IValuePresenter<TValue>> Presenters { get; }
+    IReadOnlyList<IChildrenRenderer<TValue>> ChildrenRenderers { get; }
+  }
+
+  [DebuggerSessionComponent]
+  public class ValueServicesFacade<TValue> : IValueServicesFacade<TValue> where TValue : class
+  {
+    public ValueServicesFacade(IValueRoleFactory<TValue> roleFactory, IValueFactory<TValue> valueFactory,
+      IEnumerable<IValuePresenter<TValue>> presenters, IEnumerable<IChildrenRenderer<TValue>> childrenRenderers)
+    {
+      RoleFactory = roleFactory;
+      ValueFactory = valueFactory;
+      Presenters = presenters.OrderByDescending(presenter => presenter.Priority).ToList();
+      ChildrenRenderers = childrenRenderers.OrderByDescending(renderer => renderer.Priority).ToList();
+    }
+
+    public IValueRoleFactory<TValue> RoleFactory { get; }
+    public IValueFactory<TValue> ValueFactory { get; }
+    public IReadOnlyList<IValuePresenter<TValue>> Presenters { get; }
+    public IReadOnlyList<IChildrenRenderer<TValue>> ChildrenRenderers { get; }
+  }
+
+  /// <summary>
+  /// Shows a role of a value; null declines it for the next presenter.
+  /// </summary>
+  public interface IValuePresenter<TValue> where TValue : class
+  {
+    int Priority { get; }
+    bool IsApplicable(IValueRole role, IMetadataTypeLite instanceType, IPresentationOptions options, IUserDataHolder dataHolder);
+    [CanBeNull] IValuePresentation PresentValue(IValueRole role, IMetadataTypeLite instanceType, IPresentationOptions options, IUserDataHolder dataHolder, CancellationToken token);
+  }
+
+  public interface IChildrenRenderer<TValue> where TValue : class
+  {
+    int Priority { get; }
+    bool IsApplicable(IValueRole role, IMetadataTypeLite instanceType, IPresentationOptions options, IUserDataHolder dataHolder);
+    IEnumerable<IValueEntity> GetChildren(IValueRole role, IMetadataTypeLite instanceType, IPresentationOptions options, IUserDataHolder dataHolder, CancellationToken token);
+  }
+
+  /// <summary>
+  /// A value read through a reference: shown by the first presenter that takes its role, expanded by the first children
+  /// renderer that takes it, or as an object's members.
+  /// </summary>
+  public class ReferenceBasedValue<TValue> : IValue<TValue> where TValue : class
+  {
+    [ThreadStatic] private static IUserDataHolder ourPresentationData;
+
+    private readonly IValueReference<TValue> myReference;
+    private readonly IValueServicesFacade<TValue> myServices;
+
+    public ReferenceBasedValue(IValueReference<TValue> reference, IValueServicesFacade<TValue> services)
+    {
+      myReference = reference;
+      myServices = services;
+    }
+
+    public IValueRole GetPrimaryRole(IValueFetchOptions options) => myReference.GetPrimaryRole(options);
+
+    public KeyPresentation GetKeyPresentation(IPresentationOptions options, CancellationToken token = default) => new KeyPresentation(myReference.DefaultName);
+
+    public IValuePresentation GetValuePresentation(IPresentationOptions options, CancellationToken token = default)
+    {
+      var role = GetPrimaryRole(options);
+      var outer = ourPresentationData;
+      var dataHolder = ourPresentationData ??= new UserDataHolder();
+      try
+      {
+        foreach (var presenter in myServices.Presenters)
+        {
+          token.ThrowIfCancellationRequested();
+          if (presenter.IsApplicable(role, role.Type, options, dataHolder) && presenter.PresentValue(role, role.Type, options, dataHolder, token) is { } presentation)
+            return presentation;
+        }
+      }
+      finally
+      {
+        ourPresentationData = outer;
+      }
+      throw new InvalidOperationException($"No presenter for {myReference.DefaultName}");
+    }
+
+    public IEnumerable<IValueEntity> GetChildren(IPresentationOptions options, CancellationToken token = default)
+    {
+      var role = GetPrimaryRole(options);
+      var dataHolder = new UserDataHolder();
+      var renderer = myServices.ChildrenRenderers.FirstOrDefault(candidate => candidate.IsApplicable(role, role.Type, options, dataHolder));
+      if (renderer != null)
+        return renderer.GetChildren(role, role.Type, options, dataHolder, token);
+      if (role is IObjectValueRole<TValue> objectRole)
+        return options.FlattenHierarchy
+          ? ChildrenRenderingUtil.EnumerateMembersFlat(objectRole, options, token, myServices)
+          : ChildrenRenderingUtil.EnumerateMembersWithBaseNode(objectRole, options, token, myServices);
+      return EmptyList<IValueEntity>.Instance;
+    }
+
+    public override string ToString() => myReference.DefaultName;
+  }
+}
+
+namespace Mono.Debugging.Backend.Values.ValueRoles
+{
+  /// <summary>
+  /// A way to look at a value: as an object, a primitive, a string, an array, a pointer, null or void.
+  /// </summary>
+  public interface IValueRole
+  {
+    IMetadataTypeLite Type { get; }
+  }
+
+  public interface IValueRole<TValue> : IValueRole where TValue : class
+  {
+    IValueReference<TValue> ValueReference { get; }
+    IReifiedType ReifiedType { get; }
+  }
+
+  public interface IObjectValueRole : IValueRole
+  {
+    [CanBeNull] IValueReference GetInstancePropertyReference(string name, bool shouldBeIterable = true);
+    [CanBeNull] IValueReference GetInstanceMethodInvocationReference(Func<IMetadataMethodLite, bool> selector);
+  }
+
+  public interface IObjectValueRole<TValue> : IObjectValueRole, IValueRole<TValue> where TValue : class
+  {
+    [CanBeNull] IObjectValueRole<TValue> Base { get; }
+    long UniqueId { get; }
+    object GetEnumValue(IValueFetchOptions options);
+    IEnumerable<InstancePropertyValueReference<TValue>> GetInstancePropertyReferences(Func<IMetadataPropertyLite, bool> filter);
+    IEnumerable<IValueReference<TValue>> GetInstanceFieldReferences(Func<IMetadataFieldLite, bool> filter);
+    IValueReference<TValue> GetInstanceMethodInvocationReference(IMetadataMethodLite method, IValueReference<TValue>[] arguments);
+  }
+
+  public interface IPrimitiveValueRole : IValueRole
+  {
+    object GetPrimitive();
+  }
+
+  public interface IStringValueRole : IValueRole
+  {
+    int Length { get; }
+    string GetString();
+    string GetSubstring(int start, int length);
+  }
+
+  public interface IArrayValueRole<TValue> : IValueRole<TValue> where TValue : class
+  {
+    void SetElement(TValue value, int[] indices);
+  }
+
+  public interface IPointerLikeValueRole<TValue> : IValueRole<TValue> where TValue : class
+  {
+    long Address { get; }
+    bool IsManagedPointer { get; }
+  }
+
+  public abstract class NullReferenceRole : IValueRole
+  {
+    protected NullReferenceRole(IMetadataTypeLite type)
+    {
+      Type = type;
+    }
+
+    public IMetadataTypeLite Type { get; }
+  }
+
+  public class NullReferenceRole<TValue> : NullReferenceRole, IValueRole<TValue> where TValue : class
+  {
+    public NullReferenceRole(IValueReference<TValue> reference, IMetadataTypeLite type, IReifiedType reifiedType) : base(type)
+    {
+      ValueReference = reference;
+      ReifiedType = reifiedType;
+    }
+
+    public IValueReference<TValue> ValueReference { get; }
+    public IReifiedType ReifiedType { get; }
+  }
+
+  public class VoidValueRole : IValueRole
+  {
+    public VoidValueRole(IMetadataTypeLite type)
+    {
+      Type = type;
+    }
+
+    public IMetadataTypeLite Type { get; }
+  }
+}
