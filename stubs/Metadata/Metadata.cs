@@ -239,7 +239,7 @@ namespace JetBrains.Metadata.Reader.API
       return new MetadataAssembly(new MetadataAccess(stream), file);
     }
 
-    public static IMetadataAssembly Load(byte[] image) => new MetadataAssembly(new MetadataAccess(new MemoryStream(image)), null);
+    public static IMetadataAssembly Load(byte[] image) => new MetadataAssembly(new MetadataAccess(new MemoryStream(image)), null) {Image = image};
 
     internal static IMetadataType CoreType(string fullName) => Open(typeof(object).Assembly.Location).FindType(fullName).ToClassType();
 
@@ -295,7 +295,12 @@ namespace JetBrains.Metadata.Reader.Impl
       Location = location;
     }
 
-    public IImageBodyReader CreateImageBodyReader() => new ImageBodyReader(this, File.OpenRead(Location.FullPath));
+    /// <summary>
+    /// The image of an assembly loaded from memory.
+    /// </summary>
+    internal byte[] Image { get; init; }
+
+    public IImageBodyReader CreateImageBodyReader() => new ImageBodyReader(this, Image != null ? new MemoryStream(Image) : File.OpenRead(Location.FullPath));
 
     private readonly Dictionary<TypeDefinitionHandle, MetadataTypeInfo> myTypes = new Dictionary<TypeDefinitionHandle, MetadataTypeInfo>();
     private readonly Dictionary<AssemblyReferenceHandle, MetadataAssembly> myReferences = new Dictionary<AssemblyReferenceHandle, MetadataAssembly>();

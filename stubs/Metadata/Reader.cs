@@ -280,6 +280,11 @@ namespace JetBrains.Metadata.Reader.API
     public static bool IsComObject(this IMetadataType type) => ((Info(type)?.Attributes ?? 0) & TypeAttributes.Import) != 0;
     public static bool IsReferenceType(this IMetadataType type) => type is IMetadataReferenceType;
 
+    /// <summary>
+    /// The array of the element type: a vector for rank 1.
+    /// </summary>
+    public static IMetadataArrayType MakeArrayType(this IMetadataType elementType, int rank) => new ArrayType(elementType, rank, new int[0]);
+
     public static IMetadataType UnwrapFromReferenceType(this IMetadataType type, out bool isReference)
     {
       isReference = type is IMetadataReferenceType;

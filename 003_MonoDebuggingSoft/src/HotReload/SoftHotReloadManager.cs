@@ -161,9 +161,10 @@ public class SoftHotReloadManager : HotReloadManagerBase<SoftEvaluationContext, 
     }
     catch (Exception e)
     {
-      // An exception from Create is logged and the method still returns true, so the injection is
-      // treated as done and is not retried.
+      // An exception from Create is logged and the breakpoint is not taken as handled, so hot
+      // reload is not reported as started.
       Logger.Error(e, "Failed to create initialize HotReloadAgent");
+      return false;
     }
 
     return true;
@@ -199,9 +200,9 @@ public class SoftHotReloadManager : HotReloadManagerBase<SoftEvaluationContext, 
         var actualParameters = method.GetParameters().Select(x => x.ParameterType.FullName).ToJetHashSet();
         // This is true when an expected parameter type is missing from the method, so overloads
         // that lack one are skipped. Extra parameters and parameter order are not checked.
-        var parametersMatch = parameters.Any(x => !actualParameters.Contains(x));
+        var parametersMismatch = parameters.Any(x => !actualParameters.Contains(x));
 
-        if (parametersMatch)
+        if (parametersMismatch)
         {
           var expectedParameters = parameters.Join(", ");
           var actual = actualParameters.Join(", ");

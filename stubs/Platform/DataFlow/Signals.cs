@@ -149,6 +149,19 @@ namespace JetBrains.DataFlow
 
   public static class SignalEx
   {
+    /// <summary>
+    /// Calls the handler on each value until it returns true or the lifetime ends.
+    /// </summary>
+    public static void AdviseUntil<T>(this ISignal<T> signal, Lifetime lifetime, Func<T, bool> handler)
+    {
+      var definition = lifetime.CreateNested();
+      signal.Advise(definition.Lifetime, value =>
+      {
+        if (handler(value))
+          definition.Terminate();
+      });
+    }
+
     public static void Fire(this ISignal<JetBrains.Core.Unit> signal) => signal.Fire(JetBrains.Core.Unit.Instance);
 
     public static void Advise_HasNew<T>(this ISignal<PropertyChangedEventArgs<T>> source, Lifetime lifetime, Action handler) =>

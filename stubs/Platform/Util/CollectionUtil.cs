@@ -51,6 +51,8 @@ namespace JetBrains.Util
 
     public static IReadOnlyList<T> ToIReadOnlyList<T>(this IEnumerable<T> items) => items as IReadOnlyList<T> ?? items.ToList();
 
+    public static T[] WrapInArray<T>(this T item) => new[] {item};
+
     public static IEnumerable<T> WhereNotNull<T>(this IEnumerable<T> items) where T : class => items.Where(item => item != null);
 
     public static IOrderedEnumerable<T> OrderBy<T>(this IEnumerable<T> items, IComparer<T> comparer) => items.OrderBy(item => item, comparer);

@@ -42,17 +42,17 @@ public class SoftRuntimeHandlesManager : RuntimeHandlesManager<Value>
     if (requiresRelease && TryReleaseById(stackFrame, objectId))
       Logger.Trace()?.Log("Object with the same id has already been added, we have released it");
 
-    // Value types, primitives and null get no handle and return false; any release under the same
+    // Null, value types and primitives get no handle and return false; any release under the same
     // id has already happened by then.
-    if (value.Type.IsValueType || value.Type.IsPrimitive)
-    {
-      Logger.Trace()?.Log("Allocating handle is not required, because we are processing value type");
-      return false;
-    }
-
     if (value.IsNull())
     {
       Logger.Trace()?.Log("Don't have to to get handle from null");
+      return false;
+    }
+
+    if (value.Type.IsValueType || value.Type.IsPrimitive)
+    {
+      Logger.Trace()?.Log("Allocating handle is not required, because we are processing value type");
       return false;
     }
 
@@ -64,7 +64,7 @@ public class SoftRuntimeHandlesManager : RuntimeHandlesManager<Value>
       if (handle is not PrimitiveValue primitiveHandle)
         throw new InvalidOperationException("Primitive handle  type expected");
 
-      var v = (long)primitiveHandle.Value;
+      var v = primitiveHandle.Value is IntPtr pointer ? pointer.ToInt64() : Convert.ToInt64(primitiveHandle.Value);
       HandleAddresses.Add(v);
 
       if (requiresRelease)

@@ -86,7 +86,7 @@ namespace Mono.Debugging.Client
   public interface ISymbolToUserPathResolver
   {
     int Priority { get; }
-    [CanBeNull] string TryResolve(Debugger.Common.PathResolution.ISymbolUrl url);
+    [CanBeNull] string TryResolve(global::Debugger.Common.PathResolution.ISymbolUrl url);
   }
 
   /// <summary>
@@ -98,5 +98,6 @@ namespace Mono.Debugging.Client
     TValue MakeArrayType(IStackFrame frame, TValue elementTypeObject, int rank);
     TValue GCHandleAllocAddress(IStackFrame frame, TValue value);
     TValue GCHandleFreeByAddress(IStackFrame frame, TValue address);
+    void LoadAssemblyFromLocation(IStackFrame frame, string location);
   }
 }

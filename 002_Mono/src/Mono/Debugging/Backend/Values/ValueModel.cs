@@ -67,10 +67,8 @@ namespace Mono.Debugging.Backend.Values
   /// A value read through a reference: shown by the first presenter that takes its role, expanded by the first children
   /// renderer that takes it, or as an object's members.
   /// </summary>
-  public class ReferenceBasedValue<TValue> : IValue<TValue> where TValue : class
+  public class ReferenceBasedValue<TValue> : Evaluation.NewGen.ClrValueBase, IValue<TValue> where TValue : class
   {
-    [ThreadStatic] private static IUserDataHolder ourPresentationData;
-
     private readonly IValueReference<TValue> myReference;
     private readonly IValueServicesFacade<TValue> myServices;
 
@@ -82,30 +80,21 @@ namespace Mono.Debugging.Backend.Values
 
     public IValueRole GetPrimaryRole(IValueFetchOptions options) => myReference.GetPrimaryRole(options);
 
-    public KeyPresentation GetKeyPresentation(IPresentationOptions options, CancellationToken token = default) => new KeyPresentation(myReference.DefaultName);
+    public override KeyPresentation GetKeyPresentation(IPresentationOptions options, CancellationToken token = default) => new KeyPresentation(myReference.DefaultName);
 
-    public IValuePresentation GetValuePresentation(IPresentationOptions options, CancellationToken token = default)
+    protected override IValuePresentation Present(IPresentationOptions options, IUserDataHolder dataHolder, CancellationToken token)
     {
       var role = GetPrimaryRole(options);
-      var outer = ourPresentationData;
-      var dataHolder = ourPresentationData ??= new UserDataHolder();
-      try
+      foreach (var presenter in myServices.Presenters)
       {
-        foreach (var presenter in myServices.Presenters)
-        {
-          token.ThrowIfCancellationRequested();
-          if (presenter.IsApplicable(role, role.Type, options, dataHolder) && presenter.PresentValue(role, role.Type, options, dataHolder, token) is { } presentation)
-            return presentation;
-        }
-      }
-      finally
-      {
-        ourPresentationData = outer;
+        token.ThrowIfCancellationRequested();
+        if (presenter.IsApplicable(role, role.Type, options, dataHolder) && presenter.PresentValue(role, role.Type, options, dataHolder, token) is { } presentation)
+          return presentation;
       }
       throw new InvalidOperationException($"No presenter for {myReference.DefaultName}");
     }
 
-    public IEnumerable<IValueEntity> GetChildren(IPresentationOptions options, CancellationToken token = default)
+    public override IEnumerable<IValueEntity> GetChildren(IPresentationOptions options, CancellationToken token = default)
     {
       var role = GetPrimaryRole(options);
       var dataHolder = new UserDataHolder();
@@ -120,6 +109,35 @@ namespace Mono.Debugging.Backend.Values
     }
 
     public override string ToString() => myReference.DefaultName;
+  }
+}
+
+namespace Mono.Debugging.Evaluation.NewGen
+{
+  /// <summary>
+  /// A value of the debuggee as the values tree shows it; the presentations made while one is shown share one data holder, so that a
+  /// presenter can see what the presentations around it are doing.
+  /// </summary>
+  public abstract class ClrValueBase : IValue
+  {
+    [ThreadStatic] private static IUserDataHolder ourPresentationData;
+
+    public abstract IEnumerable<IValueEntity> GetChildren(IPresentationOptions options, CancellationToken token = default);
+    public abstract KeyPresentation GetKeyPresentation(IPresentationOptions options, CancellationToken token = default);
+    protected abstract IValuePresentation Present(IPresentationOptions options, IUserDataHolder dataHolder, CancellationToken token);
+
+    public IValuePresentation GetValuePresentation(IPresentationOptions options, CancellationToken token = default)
+    {
+      var outer = ourPresentationData;
+      try
+      {
+        return Present(options, ourPresentationData ??= new UserDataHolder(), token);
+      }
+      finally
+      {
+        ourPresentationData = outer;
+      }
+    }
   }
 }
 
@@ -208,5 +226,22 @@ namespace Mono.Debugging.Backend.Values.ValueRoles
     }
 
     public IMetadataTypeLite Type { get; }
+  }
+}
+
+namespace Mono.Debugging.Backend.Values
+{
+  /// <summary>
+  /// The back end's values in an evaluation context: made from host values, and methods called on them.
+  /// </summary>
+  public interface IObjectValueAdaptor<TContext, TType, TValue> where TValue : class
+  {
+    TValue CreateValue(TContext context, object value);
+    IInvocator<TContext, TType, TValue> Invocator { get; }
+  }
+
+  public interface IInvocator<TContext, TType, TValue> where TValue : class
+  {
+    System.Threading.Tasks.Task<TValue> InvokeStaticMethod(TContext context, TType type, string methodName, params TValue[] arguments);
   }
 }

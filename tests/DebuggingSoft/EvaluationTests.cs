@@ -1,0 +1,78 @@
+using System;
+using Mono.Debugger.Soft;
+using Mono.Debugging.Evaluation;
+using Xunit;
+
+namespace Tests.DebuggingSoft
+{
+  public class EvaluationTests
+  {
+    private const string Source = @"namespace Target
+{
+  public class Shape
+  {
+    public int Size = 3;
+    public string Name { get; set; } = ""box"";
+    public int Area(int scale) => Size * Size * scale;
+    public static T Echo<T>(T value) => value;
+  }
+
+  public class Worker
+  {
+    private int myCount = 5;
+    public int Count => myCount * 2;
+
+    public int Compute(int a, int b, Shape shape, int[] items, object boxed, int? maybe)
+    {
+      var local = a * 10;
+      return local + b;
+    }
+  }
+}
+";
+
+    private static object Evaluate(Debuggee debuggee, string expression)
+    {
+      var (value, error) = debuggee.Evaluate(expression);
+      Assert.Null(error);
+      return value switch
+      {
+        PrimitiveValue primitive => primitive.Value,
+        StringMirror text => text.Value,
+        _ => value
+      };
+    }
+
+    [Fact]
+    public void ExpressionsOverTheFramesArgumentsLocalsAndThisRunInTheDebuggee()
+    {
+      using var debuggee = new Debuggee(Source, "Evaluated");
+      var worker = Activator.CreateInstance(debuggee.Assembly.GetType("Target.Worker"));
+      var shape = Activator.CreateInstance(debuggee.Assembly.GetType("Target.Shape"));
+      debuggee.Stop("Target.Worker", "Compute", worker, new object[] {4, 7, shape, new[] {10, 20, 30}, 41, 8}, 40);
+
+      Assert.Equal(48, Evaluate(debuggee, "local + a * 2"));
+      Assert.Equal(15, Evaluate(debuggee, "myCount + Count"));
+      Assert.Equal(18, Evaluate(debuggee, "shape.Area(2)"));
+      Assert.Equal("box!", Evaluate(debuggee, "shape.Name + \"!\""));
+      Assert.Equal(20, Evaluate(debuggee, "items[1]"));
+      Assert.Equal(42, Evaluate(debuggee, "(int) boxed + 1"));
+      Assert.Equal("x", Evaluate(debuggee, "Shape.Echo<string>(\"x\")"));
+      Assert.Equal(8, Evaluate(debuggee, "maybe.HasValue ? maybe.Value : -1"));
+      Assert.Equal(true, Evaluate(debuggee, "a < b && shape != null"));
+    }
+
+    [Fact]
+    public void ACompileErrorAndAnExceptionOfTheDebuggeeAreTheResult()
+    {
+      using var debuggee = new Debuggee(Source, "Failing");
+      debuggee.Stop("Target.Worker", "Compute", Activator.CreateInstance(debuggee.Assembly.GetType("Target.Worker")), new object[] {4, 7, null, null, null, null}, 40);
+
+      Assert.Contains("nosuch", debuggee.Evaluate("nosuch + 1").Error.ErrorMessage);
+      var divided = Assert.Throws<ExpectedInterpreterException>(() => debuggee.Evaluate("a / (b - b)"));
+      Assert.IsType<DivideByZeroException>(divided.Exception);
+      var thrown = Assert.Throws<ExpectedInterpreterException>(() => debuggee.Evaluate("shape.Area(1)"));
+      Assert.IsType<NullReferenceException>(thrown.Exception);
+    }
+  }
+}
