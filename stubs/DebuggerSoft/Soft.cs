@@ -76,7 +76,7 @@ namespace Mono.Debugger.Soft
 
     internal AppDomainMirror(VirtualMachine vm) : base(vm)
     {
-      VoidValue = new PrimitiveValue(typeof(void), this);
+      VoidValue = new PrimitiveValue(null, this, typeof(void));
     }
 
     public Value VoidValue { get; }

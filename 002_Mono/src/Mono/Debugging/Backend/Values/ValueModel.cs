@@ -101,6 +101,8 @@ namespace Mono.Debugging.Backend.Values
       var renderer = myServices.ChildrenRenderers.FirstOrDefault(candidate => candidate.IsApplicable(role, role.Type, options, dataHolder));
       if (renderer != null)
         return renderer.GetChildren(role, role.Type, options, dataHolder, token);
+      if (role is IArrayValueRole<TValue> arrayRole)
+        return arrayRole.GetElementReferences().Select(element => (IValueEntity) element.ToValue(myServices));
       if (role is IObjectValueRole<TValue> objectRole)
         return options.FlattenHierarchy
           ? ChildrenRenderingUtil.EnumerateMembersFlat(objectRole, options, token, myServices)
@@ -188,6 +190,11 @@ namespace Mono.Debugging.Backend.Values.ValueRoles
   public interface IArrayValueRole<TValue> : IValueRole<TValue> where TValue : class
   {
     void SetElement(TValue value, int[] indices);
+
+    /// <summary>
+    /// The elements in index order, each named by its indices.
+    /// </summary>
+    IEnumerable<IValueReference<TValue>> GetElementReferences();
   }
 
   public interface IPointerLikeValueRole<TValue> : IValueRole<TValue> where TValue : class
