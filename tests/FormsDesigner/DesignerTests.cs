@@ -3,6 +3,15 @@ using Xunit;
 
 namespace Tests.FormsDesigner
 {
+  /// <summary>
+  /// The designer's windows are driven on a virtual display; they run alone, so that no other test's load or process environment reaches them.
+  /// </summary>
+  [CollectionDefinition(nameof(DesignerTests), DisableParallelization = true)]
+  public class DesignerCollection
+  {
+  }
+
+  [Collection(nameof(DesignerTests))]
   public class DesignerTests
   {
     private const string VsComparabilityMessage = "one or more controls are using Visual Studio related assemblies";
