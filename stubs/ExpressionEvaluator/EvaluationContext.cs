@@ -110,7 +110,7 @@ namespace Microsoft.CodeAnalysis.CSharp.ExpressionEvaluator
     internal List<(ITypeSymbol Type, bool ByRef)> DecodeLocals(int localSignatureToken)
     {
       var locals = new List<(ITypeSymbol, bool)>();
-      if (localSignatureToken == 0)
+      if ((localSignatureToken & 0xFFFFFF) == 0)
         return locals;
       var reader = myModule.GetMetadata().GetMetadataReader();
       var blob = reader.GetBlobReader(reader.GetStandaloneSignature((StandaloneSignatureHandle) MetadataTokens.EntityHandle(localSignatureToken)).Signature);

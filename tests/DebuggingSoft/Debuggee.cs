@@ -37,7 +37,7 @@ namespace Tests.DebuggingSoft
     private readonly DebuggerModuleMetadata myModule;
     private readonly IManagedSymbolReader mySymbols;
 
-    private class Module : ISymbolModuleInfo
+    private class SymbolModule : ISymbolModuleInfo
     {
       public string ModulePath { get; init; }
     }
@@ -45,12 +45,12 @@ namespace Tests.DebuggingSoft
     public Debuggee(string source, string name, SoftDebuggerSessionOptions options = null)
     {
       myDll = Target.Compile(source, name);
-      Assembly = System.Reflection.Assembly.LoadFrom(myDll);
       VirtualMachine = new VirtualMachine();
       Session = new SoftDebuggerSession(myLifetime.Lifetime, VirtualMachine, options ?? new SoftDebuggerSessionOptions(), Logger.GetLogger(typeof(Debuggee)));
+      Assembly = System.Reflection.Assembly.LoadFrom(myDll);
       myModule = new DebuggerModuleMetadata(MetadataLoader.LoadFrom(FileSystemPath.Parse(myDll)), File.ReadAllBytes(myDll), true, FileSystemPath.Parse(myDll));
       mySymbols = SymManagedReader.Create(new PortablePdbSymReader(File.OpenRead(Path.ChangeExtension(myDll, ".pdb"))), new PathResolutionManager(), DebugInfoType.PortablePdb, () => null,
-        myLifetime.Lifetime, Logger.GetLogger(typeof(Debuggee)), new Module {ModulePath = myDll});
+        myLifetime.Lifetime, Logger.GetLogger(typeof(Debuggee)), new SymbolModule {ModulePath = myDll});
     }
 
     public Assembly Assembly { get; }
@@ -64,8 +64,9 @@ namespace Tests.DebuggingSoft
     /// </summary>
     public Debuggee Stop(string type, string method, object thisObject, object[] arguments, params object[] locals)
     {
-      var info = Assembly.GetType(type).GetMethod(method, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
-      var methodMirror = Domain.GetType(info.DeclaringType).GetMethods().Single(candidate => candidate.Name == method);
+      var info = Assembly.GetType(type).GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
+        .Single(candidate => candidate.Name == method && candidate.GetParameters().Length == arguments.Length);
+      var methodMirror = Domain.GetType(info.DeclaringType).GetMethods().Single(candidate => candidate.Name == method && candidate.GetParameters().Length == arguments.Length);
       var localTypes = info.GetMethodBody().LocalVariables.Select(local => local.LocalType).ToArray();
       var frame = new StackFrame(new ThreadMirror(VirtualMachine, 1, "Main Thread"), methodMirror, 0, thisObject == null ? null : Domain.Wrap(thisObject),
         info.GetParameters().Select((parameter, i) => Domain.Wrap(arguments[i], parameter.ParameterType)).ToArray(),
@@ -74,6 +75,8 @@ namespace Tests.DebuggingSoft
       Frame = new SoftStackFrame(frame);
       return this;
     }
+
+    public DebuggerModuleMetadata Module => myModule;
 
     /// <summary>
     /// The expression's value, or the compiler's error as a failed result.

@@ -56,7 +56,17 @@ namespace Mono.Debugging.Client
       get
       {
         var innerExceptions = ObjectRole.GetInstancePropertyReference("InnerExceptions", shouldBeIterable: false);
-        return new();
+        var result = new List<ExceptionInfo>();
+        // The collection is walked with its enumerator, whose calls take no arguments.
+        var enumerator = innerExceptions?.AsObjectSafe(myOptions)?.GetInstanceMethodInvocationReference(MethodSelectors.ByName("GetEnumerator"));
+        while (enumerator?.AsObjectSafe(myOptions)?.GetInstanceMethodInvocationReference(MethodSelectors.ByName("MoveNext"))?.GetPrimaryRole(myOptions) is IPrimitiveValueRole {} moved && (bool) moved.GetPrimitive())
+        {
+          // Each item is read while the enumerator stands on it.
+          var current = enumerator.AsObjectSafe(myOptions).GetInstancePropertyReference("Current");
+          if (current?.AsObjectSafe(myOptions) != null)
+            result.Add(new ExceptionInfo(current, myOptions));
+        }
+        return result;
       }
     }
 

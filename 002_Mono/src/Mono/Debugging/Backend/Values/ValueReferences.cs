@@ -127,6 +127,9 @@ namespace Mono.Debugging.Backend.Values.ValueReferences
     public abstract IMetadataEntityLite Entity { get; }
   }
 
+  /// <summary>
+  /// A property of an instance.
+  /// </summary>
   public class InstancePropertyValueReference<TValue> : InstanceMemberValueReference<TValue> where TValue : class
   {
     private readonly Func<IValueFetchOptions, TValue> myRead;
@@ -140,7 +143,13 @@ namespace Mono.Debugging.Backend.Values.ValueReferences
     public IMetadataPropertyLite Property { get; }
     public override IMetadataEntityLite Entity => Property;
     public override string DefaultName => Property.Name;
-    public override TValue GetValue(IValueFetchOptions options) => myRead(options);
+
+    /// <summary>
+    /// The getter runs once; the reference keeps what it gave.
+    /// </summary>
+    public override TValue GetValue(IValueFetchOptions options) => myValue ??= myRead(options);
+
+    private TValue myValue;
   }
 
   public class InstanceFieldValueReference<TValue> : InstanceMemberValueReference<TValue> where TValue : class
