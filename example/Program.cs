@@ -83,6 +83,10 @@ namespace Example
           return Debugging.Attributes(args[1], args[2]);
         case "nearest-path" when args.Length == 3:
           return Debugging.NearestPath(args[1], args[2]);
+        case "evaluate" when args.Length >= 5:
+          return DebuggingSoft.Evaluate(Path.GetFullPath(args[1]), args[2], int.Parse(args[3]), args[4], args.Skip(5).ToArray());
+        case "children" when args.Length == 3:
+          return DebuggingSoft.Children(args[1], args[2]);
         case "kinds":
           foreach (var kind in Enum.GetValues<ApplicationKind>().Where(k => k < ApplicationKind.ASPWebApplication))
             Console.WriteLine($"{kind}: {ApplicationKindHelper.GetName(kind)}, icons {ApplicationKindHelper.GetIcon(kind, false)}, {ApplicationKindHelper.GetSmallIcon(kind, true)}");
@@ -98,7 +102,8 @@ namespace Example
                                   "  | solution-filters <solutionFile> <settingsFile> <module;version;class;function>\n" +
                                   "  | tree [<search>] | filter-texts <module;version;class;function>...\n" +
                                   "  | target <folder> | symbols <dll> <type> <method> | mvid <dll> | pathmap <from>=<to>\n" +
-                                  "  | arithmetic <opcode> <value>... | attributes <dll> <type> | nearest-path <directory> <path>");
+                                  "  | arithmetic <opcode> <value>... | attributes <dll> <type> | nearest-path <directory> <path>\n" +
+                                  "  | evaluate <target.dll> <Type.Method> <ilOffset> <expression> [<argument>]... | children <target.dll> <type>");
           return 2;
       }
     }

@@ -42,6 +42,7 @@ namespace Target
     public override int Size => 2;
     public new string Label => ""derived"";
     [DebuggerBrowsable(DebuggerBrowsableState.Never)] public int Hidden = 3;
+    [DebuggerBrowsable(DebuggerBrowsableState.Collapsed)] private int myFolded = 9;
     [DebuggerBrowsable(DebuggerBrowsableState.RootHidden)] public int[] Items => new[] { 10, 20 };
     public static int Instances = 4;
   }
@@ -51,6 +52,14 @@ namespace Target
   {
     public int[] Content = { 5, 6 };
   }
+
+  [DebuggerTypeProxy(typeof(NoView))]
+  public class Odd
+  {
+    public int Plain = 1;
+  }
+
+  public class NoView { }
 
   public class BagView
   {
@@ -137,14 +146,20 @@ namespace Target
 
       Assert.Equal(new[]
       {
-        "[0]=10", "[1]=20", "Label=derived", "Label (Base)=base", "Shared=2", "Shared (Base)=1", "Size=2", "Non-public members[mySecret=7]",
+        "[0]=10", "[1]=20", "Label=derived", "Label (Base)=base", "Shared=2", "Shared (Base)=1", "Size=2", "Non-public members[myFolded=9, mySecret=7]",
         "Static members[Instances=4, Non-public members[]]"
       }, Names(derived, options));
-      Assert.Equal(new[] {"base=Target.Base", "[0]=10", "[1]=20", "Label=derived", "Shared=2", "Size=2", "Non-public members[mySecret=7]", "Static members[Instances=4, Non-public members[]]"},
-        Names(derived, options.WithOverridden(o => o.FlattenHierarchy = false)));
+      Assert.Equal(new[] {"base=Target.Base", "[0]=10", "[1]=20", "Label=derived", "Shared=2", "Size=2", "Non-public members[myFolded=9]", "Static members[Instances=4, Non-public members[]]"},
+        Names(derived, options.WithOverridden(o =>
+        {
+          o.FlattenHierarchy = false;
+          o.NonPublicMembers = false;
+        })));
 
       var bag = ValueOf(debuggee, debuggee.Domain.Wrap(Activator.CreateInstance(debuggee.Assembly.GetType("Target.Bag"))));
       Assert.Equal(new[] {"Count=2", "Raw View[Content=int[], Non-public members[]]"}, Names(bag, options));
+      var odd = ValueOf(debuggee, debuggee.Domain.Wrap(Activator.CreateInstance(debuggee.Assembly.GetType("Target.Odd"))));
+      Assert.Equal(new[] {"Raw View[Plain=1, Non-public members[]]"}, Names(odd, options));
     }
   }
 }
