@@ -74,15 +74,13 @@ namespace Mono.Debugging.Backend.Values.Render.ChildrenRenderers
 
 
       var proxyValue = CreateProxyInstance(proxyType, valueRole.ValueReference, ValueServices, Invocator, Logger);
-      if (proxyValue == null)
-        yield break;
       // Non-public members are turned off for the proxy's own children, so only its public surface
       // is listed.
-      foreach (var valueEntity in proxyValue.GetChildren(options.WithOverridden(opts =>
+      foreach (var valueEntity in proxyValue?.GetChildren(options.WithOverridden(opts =>
                                                                                 {
                                                                                   opts.NonPublicMembers = false;
                                                                                   opts.GroupPrivateMembers = false;
-                                                                                }), token))
+                                                                                }), token) ?? Enumerable.Empty<IValueEntity>())
       {
         token.ThrowIfCancellationRequested();
         yield return valueEntity;
@@ -122,7 +120,7 @@ namespace Mono.Debugging.Backend.Values.Render.ChildrenRenderers
       if (ctor == null)
       {
         logger.Trace($"Cannot find constructor on proxy type {proxyType.FullName}");
-        // Null is returned here, and GetChildren then shows no children for the proxy.
+        // Null is returned here, and GetChildren then shows only the raw view.
         return null;
       }
 
