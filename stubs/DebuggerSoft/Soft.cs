@@ -380,7 +380,7 @@ namespace Mono.Debugger.Soft
 
     public LocalVariable[] GetLocals() => Method.GetMethodBody()?.LocalVariables.Select(local => new LocalVariable(this, local.LocalIndex, DeclaringType.Domain.GetType(local.LocalType))).ToArray() ?? new LocalVariable[0];
 
-    public TypeMirror[] GetGenericArguments() => Method.GetGenericArguments().Select(DeclaringType.Domain.GetType).ToArray();
+    public TypeMirror[] GetGenericArguments() => Method.IsGenericMethod ? Method.GetGenericArguments().Select(DeclaringType.Domain.GetType).ToArray() : new TypeMirror[0];
 
     public MethodMirror MakeGenericMethod(TypeMirror[] arguments) => new MethodMirror(DeclaringType, ((MethodInfo) Method).MakeGenericMethod(arguments.Select(argument => argument.Type).ToArray()));
 

@@ -43,6 +43,27 @@ namespace Tests.CoverageIdeCore
       }
     }
 
+    /// <summary>
+    /// Creates its workspace only once the gate opens, so that a close can come while the binding still runs.
+    /// </summary>
+    private class GatedFactory : IWorkspaceFactory
+    {
+      private readonly IWorkspaceFactory myFactory;
+
+      public GatedFactory(IWorkspaceFactory factory)
+      {
+        myFactory = factory;
+      }
+
+      public System.Threading.ManualResetEventSlim Gate { get; } = new System.Threading.ManualResetEventSlim();
+
+      public bool CreateWorkspace(object[] contextComponents, out LifetimeDefinition storageLifetimeDefinition, out IWorkspace workspace)
+      {
+        Gate.Wait();
+        return myFactory.CreateWorkspace(contextComponents, out storageLifetimeDefinition, out workspace);
+      }
+    }
+
     [Fact]
     public async Task TheSolutionsWorkspaceIsBoundPublishedAndClosedWithTheSolution()
     {
@@ -85,8 +106,11 @@ namespace Tests.CoverageIdeCore
       var bound = new List<IWorkspace>();
       controller.BoundToWorkspace.Advise(shell.Lifetime, bound.Add);
 
-      var binding = controller.BindToWorkspaceAsync(shell.Get<SolutionCoverageWorkspaceFactory>());
-      await controller.CloseWorkspaceAsync();
+      var factory = new GatedFactory(shell.Get<SolutionCoverageWorkspaceFactory>());
+      var binding = controller.BindToWorkspaceAsync(factory);
+      var closing = controller.CloseWorkspaceAsync();
+      factory.Gate.Set();
+      await closing;
       await binding;
       Assert.True(Shell.WaitFor(() => !registry.Workspaces.Any()));
       Assert.Empty(bound);

@@ -60,6 +60,8 @@ namespace Tests.DebuggingSoft
       Assert.Equal("x", Evaluate(debuggee, "Shape.Echo<string>(\"x\")"));
       Assert.Equal(8, Evaluate(debuggee, "maybe.HasValue ? maybe.Value : -1"));
       Assert.Equal(true, Evaluate(debuggee, "a < b && shape != null"));
+      Assert.Equal(7, Evaluate(debuggee, "new[] {1, 2, 3, 4}[2] + a"));
+      Assert.Equal(2, Evaluate(debuggee, "new System.Collections.Generic.List<int> {a, b}.Count"));
     }
 
     [Fact]

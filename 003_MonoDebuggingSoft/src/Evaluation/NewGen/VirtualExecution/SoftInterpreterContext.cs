@@ -244,13 +244,14 @@ public class SoftInterpreterContext : IInterpreterContext<Value>, IDisposable
   }
 
   /// <summary>
-  /// An exception the debuggee throws is the result of the evaluation.
+  /// An exception the debuggee throws is the result of the evaluation; a void method gives no value.
   /// </summary>
   private static Value Invoke(Func<Value> call)
   {
     try
     {
-      return call();
+      var result = call();
+      return result is PrimitiveValue {Value: null} && result.Type.FullName == "System.Void" ? null : result;
     }
     catch (InvocationException e)
     {
@@ -320,11 +321,44 @@ public class SoftInterpreterContext : IInterpreterContext<Value>, IDisposable
   public Value GetMethodInfo(MethodInstantiation method, IMetadataType genericType, Substitution substitution) =>
     throw InterpreterErrors.NotImplemented("Method handles are not read from a soft debuggee");
 
-  public Value GetFieldInfo(FieldSpecification field, IMetadataType genericType, Substitution substitution) =>
-    throw InterpreterErrors.NotImplemented("Field handles are not read from a soft debuggee");
+  /// <summary>
+  /// The field's reflection object in the debuggee; a field of the compiled expression's own assembly is looked up in that assembly, loaded
+  /// into the debuggee once per context.
+  /// </summary>
+  public Value GetFieldInfo(FieldSpecification field, IMetadataType genericType, Substitution substitution)
+  {
+    var owner = (genericType ?? field.OwnerType).SubstituteGenericArguments(substitution);
+    var typeObject = myLoadedAdditionalAssembly != null && owner is IMetadataClassType {Type: var info} && info.DeclaringAssemblyName?.Name == myLoadedAdditionalAssemblyName
+      ? CallInstance(myLoadedAdditionalAssembly, typeof(System.Reflection.Assembly), nameof(System.Reflection.Assembly.GetType), Domain.CreateString(owner.FullyQualifiedName))
+      : Type(owner, null).GetTypeObject();
+    const System.Reflection.BindingFlags all = System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Instance;
+    return CallInstance((ObjectMirror) typeObject, typeof(System.Type), nameof(System.Type.GetField), Domain.CreateString(field.Field.Name), new PrimitiveValue(all, Domain));
+  }
 
-  public Value GetFieldInfoHandle(FieldSpecification field, IMetadataType genericType, Substitution substitution, bool forceFieldAssemblyLoad = false) =>
-    throw InterpreterErrors.NotImplemented("Field handles are not read from a soft debuggee");
+  public Value GetFieldInfoHandle(FieldSpecification field, IMetadataType genericType, Substitution substitution, bool forceFieldAssemblyLoad = false)
+  {
+    if (forceFieldAssemblyLoad && myAdditionalAssembly != null && myLoadedAdditionalAssembly == null)
+    {
+      var image = Domain.Corlib.GetType(typeof(byte).FullName).NewArray(myAdditionalAssembly.Length);
+      for (var i = 0; i < myAdditionalAssembly.Length; i++)
+        image[i] = new PrimitiveValue(myAdditionalAssembly[i], Domain);
+      myLoadedAdditionalAssembly = (ObjectMirror) CallStatic(typeof(System.Reflection.Assembly), nameof(System.Reflection.Assembly.Load), image);
+      using var reader = new System.Reflection.PortableExecutable.PEReader(new System.IO.MemoryStream(myAdditionalAssembly));
+      var metadata = System.Reflection.Metadata.PEReaderExtensions.GetMetadataReader(reader);
+      myLoadedAdditionalAssemblyName = metadata.GetString(metadata.GetAssemblyDefinition().Name);
+    }
+    return CallInstance((ObjectMirror) GetFieldInfo(field, genericType, substitution), typeof(System.Reflection.FieldInfo), "get_FieldHandle");
+  }
+
+  private ObjectMirror myLoadedAdditionalAssembly;
+  private string myLoadedAdditionalAssemblyName;
+
+  private Value CallInstance(ObjectMirror target, Type type, string name, params Value[] arguments)
+  {
+    var method = Domain.Corlib.GetType(type.FullName).GetMethods().First(candidate => !candidate.IsStatic && candidate.Name == name && candidate.GetParameters().Length == arguments.Length &&
+                                                                                     candidate.GetParameters().Zip(arguments, (parameter, argument) => parameter.ParameterType.IsAssignableFrom(argument.Type)).All(fits => fits));
+    return Invoke(() => target.InvokeMethod(Thread, method, arguments));
+  }
 
   public Value CreateDelegateValue(MethodInstantiation targetMethod, Substitution substitution, IMetadataClassType delegateType, Value targetObjectCanBeNull) =>
     throw InterpreterErrors.NotImplemented("Delegates are not made in a soft debuggee");
