@@ -1,0 +1,94 @@
+// Stand-in for the runtime debugging interfaces' entry points (JetBrains.Debugger.CorApi.ComInterop.CorDebugFactory, Pinvoke.DbgShimInterop):
+// the CLR versions a process or file names are read for real; creating the Windows debugging objects fails clearly.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection.PortableExecutable;
+using System.Runtime.InteropServices;
+using JetBrains.Lifetimes;
+using JetBrains.Util;
+
+namespace JetBrains.Debugger.CorApi.ComInterop
+{
+  public static unsafe class CorDebugFactory
+  {
+    public static IList<string> GetProcessLoadedRuntimeVersions(void* processHandle, uint processId)
+    {
+      var versions = new List<string>();
+      foreach (ProcessModule module in Process.GetProcessById((int) processId).Modules)
+        if (module.ModuleName.Equals("clr.dll", StringComparison.OrdinalIgnoreCase))
+          versions.Add("v" + FileVersionInfo.GetVersionInfo(module.FileName).FileVersion);
+      return versions;
+    }
+
+    public static IList<string> GetProcessLoadedRuntimeVersions(uint processId, out IntPtr processHandle)
+    {
+      processHandle = Process.GetProcessById((int) processId).Handle;
+      return GetProcessLoadedRuntimeVersions((void*) processHandle, processId);
+    }
+
+    /// <summary>
+    /// The runtime version an executable was built for, read from its metadata.
+    /// </summary>
+    public static string GetDebuggerVersionFromFile(FileSystemPath path)
+    {
+      using var reader = new PEReader(File.OpenRead(path.FullPath));
+      return System.Reflection.Metadata.PEReaderExtensions.GetMetadataReader(reader).MetadataVersion;
+    }
+
+    public static IEnumerable<string> GetInstalledRuntimeVersions() =>
+      throw new PlatformNotSupportedException("The installed .NET Framework runtimes are listed by the Windows shim");
+
+    public static ICorDebug CreateFromDebuggeeVersion(string version) =>
+      throw new PlatformNotSupportedException($"The ICorDebug of runtime {version} is created by the Windows shim");
+  }
+
+  public class ICorDebug : CorDebugObject
+  {
+    internal ICorDebug(object native) : base(native)
+    {
+    }
+  }
+
+  public class IMetaDataImport : CorDebugObject
+  {
+    internal IMetaDataImport(object native) : base(native)
+    {
+    }
+  }
+
+  public class IMetaDataTables2 : CorDebugObject
+  {
+    internal IMetaDataTables2(object native) : base(native)
+    {
+    }
+
+    public int GetMetaDataStorage(out IntPtr storage, out uint size)
+    {
+      storage = IntPtr.Zero;
+      size = 0;
+      return HResult.E_NOTIMPL;
+    }
+  }
+}
+
+namespace JetBrains.Debugger.CorApi.Pinvoke
+{
+  /// <summary>
+  /// The runtime's debugging shim library, loaded for the lifetime.
+  /// </summary>
+  public class DbgShimInterop
+  {
+    public DbgShimInterop(Lifetime lifetime, FileSystemPath path)
+    {
+      Handle = NativeLibrary.Load(path.FullPath);
+      lifetime.OnTermination(() => NativeLibrary.Free(Handle));
+    }
+
+    public IntPtr Handle { get; }
+  }
+}
+
+namespace JetBrains.Debugger.CorApi.Pinvoke.Enums { internal static class NamespaceAnchor { } }
+namespace JetBrains.Debugger.CorApi.ExternalValues { internal static class NamespaceAnchor { } }

@@ -1,0 +1,87 @@
+// Stand-in for the runtime debugging interfaces' enumerations and structures (JetBrains.Debugger.CorApi.ComInterop), as the ICorDebug API defines them.
+namespace JetBrains.Debugger.CorApi.ComInterop
+{
+  public enum CorElementType : byte
+  {
+    ELEMENT_TYPE_END = 0x0,
+    ELEMENT_TYPE_VOID = 0x1,
+    ELEMENT_TYPE_BOOLEAN = 0x2,
+    ELEMENT_TYPE_CHAR = 0x3,
+    ELEMENT_TYPE_I1 = 0x4,
+    ELEMENT_TYPE_U1 = 0x5,
+    ELEMENT_TYPE_I2 = 0x6,
+    ELEMENT_TYPE_U2 = 0x7,
+    ELEMENT_TYPE_I4 = 0x8,
+    ELEMENT_TYPE_U4 = 0x9,
+    ELEMENT_TYPE_I8 = 0xa,
+    ELEMENT_TYPE_U8 = 0xb,
+    ELEMENT_TYPE_R4 = 0xc,
+    ELEMENT_TYPE_R8 = 0xd,
+    ELEMENT_TYPE_STRING = 0xe,
+    ELEMENT_TYPE_PTR = 0xf,
+    ELEMENT_TYPE_BYREF = 0x10,
+    ELEMENT_TYPE_VALUETYPE = 0x11,
+    ELEMENT_TYPE_CLASS = 0x12,
+    ELEMENT_TYPE_VAR = 0x13,
+    ELEMENT_TYPE_ARRAY = 0x14,
+    ELEMENT_TYPE_GENERICINST = 0x15,
+    ELEMENT_TYPE_TYPEDBYREF = 0x16,
+    ELEMENT_TYPE_I = 0x18,
+    ELEMENT_TYPE_U = 0x19,
+    ELEMENT_TYPE_FNPTR = 0x1b,
+    ELEMENT_TYPE_OBJECT = 0x1c,
+    ELEMENT_TYPE_SZARRAY = 0x1d,
+    ELEMENT_TYPE_MVAR = 0x1e
+  }
+
+  public enum CorDebugThreadState
+  {
+    THREAD_RUN,
+    THREAD_SUSPEND
+  }
+
+  [System.Flags]
+  public enum CorDebugMappingResult
+  {
+    MAPPING_PROLOG = 0x1,
+    MAPPING_EPILOG = 0x2,
+    MAPPING_NO_INFO = 0x4,
+    MAPPING_UNMAPPED_ADDRESS = 0x8,
+    MAPPING_EXACT = 0x10,
+    MAPPING_APPROXIMATE = 0x20
+  }
+
+  public enum CorDebugInternalFrameType
+  {
+    STUBFRAME_NONE,
+    STUBFRAME_M2U,
+    STUBFRAME_U2M,
+    STUBFRAME_APPDOMAIN_TRANSITION,
+    STUBFRAME_LIGHTWEIGHT_FUNCTION,
+    STUBFRAME_FUNC_EVAL
+  }
+
+  public struct COR_TYPEID
+  {
+    public ulong token1;
+    public ulong token2;
+  }
+
+  public struct COR_ARRAY_LAYOUT
+  {
+    public COR_TYPEID componentID;
+    public CorElementType componentType;
+    public uint firstElementOffset;
+    public uint elementSize;
+    public uint countOffset;
+    public uint rankSize;
+    public uint numRanks;
+    public uint rankOffset;
+  }
+
+  public struct COR_DEBUG_STEP_RANGE
+  {
+    public uint startOffset;
+    public uint endOffset;
+  }
+}

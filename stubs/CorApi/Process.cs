@@ -1,0 +1,542 @@
+// Stand-in for the runtime debugging interfaces' process, threads, frames and evals (JetBrains.Debugger.CorApi.ComInterop): the process is the
+// running one; a thread's frames are given as a method, an IL offset and the values of this, the arguments and the locals; an eval runs the
+// real method or creates the real object, string or array by reflection.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using JetBrains.Debugger.CorApi.SharpGenUtil;
+
+namespace JetBrains.Debugger.CorApi.ComInterop
+{
+  internal sealed class ProcessState
+  {
+    public static readonly ProcessState Instance = new ProcessState();
+    public readonly List<ThreadState> Threads = new List<ThreadState>();
+  }
+
+  internal sealed class ThreadState
+  {
+    public ThreadState(Thread thread)
+    {
+      Thread = thread;
+    }
+
+    public Thread Thread { get; }
+    public uint Id => (uint) Thread.ManagedThreadId;
+    public CorDebugThreadState State { get; set; }
+
+    /// <summary>
+    /// The frames, the active one first.
+    /// </summary>
+    public readonly List<FrameState> Frames = new List<FrameState>();
+  }
+
+  internal sealed class FrameState
+  {
+    public FrameState(ThreadState thread, MethodBase method, int ilOffset, object thisObject, object[] arguments, object[] locals)
+    {
+      Thread = thread;
+      Method = method;
+      ILOffset = ilOffset;
+      This = thisObject;
+      Arguments = arguments;
+      Locals = locals;
+    }
+
+    public ThreadState Thread { get; }
+    public MethodBase Method { get; }
+    public int ILOffset { get; }
+    public object This { get; set; }
+    public object[] Arguments { get; }
+    public object[] Locals { get; }
+  }
+
+  internal sealed class EvalState
+  {
+    public EvalState(ThreadState thread)
+    {
+      Thread = thread;
+    }
+
+    public ThreadState Thread { get; }
+    public Slot Result { get; private set; }
+    public bool HasException { get; private set; }
+
+    /// <summary>
+    /// Runs the evaluation at once; an exception it throws becomes its result.
+    /// </summary>
+    public int Run(Func<object> evaluation, Type resultType)
+    {
+      try
+      {
+        var result = evaluation();
+        Result = resultType == typeof(void) ? ICorDebugVoidValue.Instance.Slot : Slot.Of(result, resultType);
+        HasException = false;
+      }
+      catch (TargetInvocationException e)
+      {
+        Result = Slot.Of(e.InnerException, typeof(Exception));
+        HasException = true;
+      }
+      return HResult.S_OK;
+    }
+
+    public int Call(ICorDebugFunction function, ICorDebugType[] typeArguments, ICorDebugValue[] arguments, bool construct)
+    {
+      var method = function.Method;
+      var declaringType = method.DeclaringType;
+      var typeArgumentCount = declaringType.GetGenericArguments().Length;
+      var types = typeArguments.Select(type => type.Type).ToArray();
+      if (typeArgumentCount > 0)
+        method = MethodBase.GetMethodFromHandle(method.MethodHandle, declaringType.MakeGenericType(types.Take(typeArgumentCount).ToArray()).TypeHandle);
+      if (method is MethodInfo { IsGenericMethodDefinition: true } generic)
+        method = generic.MakeGenericMethod(types.Skip(typeArgumentCount).ToArray());
+      var values = arguments.Select(argument => argument.Slot.Value).ToArray();
+      if (construct)
+        return Run(() => ((ConstructorInfo) method).Invoke(values), method.DeclaringType);
+      var target = method.IsStatic ? null : values[0];
+      return Run(() => method.Invoke(target, values.Skip(method.IsStatic ? 0 : 1).ToArray()), method is MethodInfo info ? info.ReturnType : typeof(void));
+    }
+  }
+
+  public class ICorDebugProcess : CorDebugObject
+  {
+    internal ICorDebugProcess(object native) : base(native)
+    {
+    }
+
+    public static ICorDebugProcess Current => new ICorDebugProcess(ProcessState.Instance);
+
+    internal ProcessState Process => (ProcessState) Native;
+
+    /// <summary>
+    /// The debuggee's thread of the real thread, known from now on.
+    /// </summary>
+    public ICorDebugThread AddThread(Thread thread)
+    {
+      var state = new ThreadState(thread);
+      lock (Process.Threads)
+        Process.Threads.Add(state);
+      return new ICorDebugThread(state);
+    }
+
+    public int GetThread(int threadId, out ICorDebugThread thread)
+    {
+      lock (Process.Threads)
+        thread = Process.Threads.FirstOrDefault(state => state.Id == threadId) is { } state ? new ICorDebugThread(state) : null;
+      return thread == null ? HResult.E_INVALIDARG : HResult.S_OK;
+    }
+
+    public int SetAllThreadsDebugState(CorDebugThreadState state, ICorDebugThread exceptThisThread)
+    {
+      lock (Process.Threads)
+        foreach (var thread in Process.Threads.Where(thread => thread != exceptThisThread?.Native))
+          thread.State = state;
+      return HResult.S_OK;
+    }
+
+    public int Continue(int isOutOfBand) => HResult.S_OK;
+
+    public int ReadMemory(ulong address, int size, IntPtr buffer, out IntPtr read)
+    {
+      read = IntPtr.Zero;
+      return HResult.E_NOTIMPL;
+    }
+  }
+
+  public class ICorDebugProcess5 : CorDebugObject
+  {
+    internal ICorDebugProcess5(object native) : base(native)
+    {
+    }
+
+    public int GetArrayLayout(COR_TYPEID id, out COR_ARRAY_LAYOUT layout)
+    {
+      layout = default;
+      return HResult.E_NOTIMPL;
+    }
+  }
+
+  public class ICorDebugThread : CorDebugObject
+  {
+    internal ICorDebugThread(object native) : base(native)
+    {
+    }
+
+    internal ThreadState Thread => (ThreadState) Native;
+
+    /// <summary>
+    /// The thread reaches a frame of the method, which becomes its active frame.
+    /// </summary>
+    public ICorDebugILFrame Enter(MethodBase method, int ilOffset, object thisObject, object[] arguments, object[] locals)
+    {
+      var frame = new FrameState(Thread, method, ilOffset, thisObject, arguments, locals);
+      Thread.Frames.Insert(0, frame);
+      return new ICorDebugILFrame(frame);
+    }
+
+    public uint GetThreadId() => Thread.Id;
+
+    public int GetDebugState(out CorDebugThreadState state)
+    {
+      state = Thread.State;
+      return HResult.S_OK;
+    }
+
+    public int SetDebugState(CorDebugThreadState state)
+    {
+      Thread.State = state;
+      return HResult.S_OK;
+    }
+
+    public int GetObject(out ICorDebugValue value)
+    {
+      var thread = Thread.Thread;
+      value = new Slot(typeof(Thread), () => thread).View();
+      return HResult.S_OK;
+    }
+
+    public bool IsWorkerThread() => Thread.Thread.IsThreadPoolThread;
+
+    public ICorDebugProcess GetProcess() => ICorDebugProcess.Current;
+
+    public ICorDebugAppDomain GetAppDomain() => new ICorDebugAppDomain(AppDomain.CurrentDomain);
+
+    public ICorDebugEval CreateEval() => new ICorDebugEval(new EvalState(Thread));
+
+    public ICorDebugFrame GetActiveFrame() => Thread.Frames.Count == 0 ? null : new ICorDebugILFrame(Thread.Frames[0]);
+
+    public ICorDebugFrame TryGetActiveFrame() => GetActiveFrame();
+  }
+
+  public class ICorDebugChain : CorDebugObject
+  {
+    internal ICorDebugChain(object native) : base(native)
+    {
+    }
+
+    public ICorDebugThread GetThread() => new ICorDebugThread(Native);
+  }
+
+  public class ICorDebugFrame : CorDebugObject
+  {
+    internal ICorDebugFrame(object native) : base(native)
+    {
+    }
+
+    internal FrameState Frame => (FrameState) Native;
+
+    public int GetFunction(out ICorDebugFunction function)
+    {
+      function = ICorDebugFunction.Of(Frame.Method);
+      return HResult.S_OK;
+    }
+
+    public int GetFunctionToken(out uint token)
+    {
+      token = (uint) Frame.Method.MetadataToken;
+      return HResult.S_OK;
+    }
+
+    public int GetChain(out ICorDebugChain chain)
+    {
+      chain = new ICorDebugChain(Frame.Thread);
+      return HResult.S_OK;
+    }
+
+    public int GetCaller(out ICorDebugFrame frame)
+    {
+      var frames = Frame.Thread.Frames;
+      var index = frames.IndexOf(Frame) + 1;
+      frame = index < frames.Count ? new ICorDebugILFrame(frames[index]) : null;
+      return HResult.S_OK;
+    }
+  }
+
+  public class ICorDebugILFrame : ICorDebugFrame
+  {
+    internal ICorDebugILFrame(object native) : base(native)
+    {
+    }
+
+    public int GetIP(out uint offset, out CorDebugMappingResult mappingResult)
+    {
+      offset = (uint) Frame.ILOffset;
+      mappingResult = CorDebugMappingResult.MAPPING_EXACT;
+      return HResult.S_OK;
+    }
+
+    /// <summary>
+    /// Argument 0 of an instance method is this.
+    /// </summary>
+    public int GetArgument(int index, out ICorDebugValue value)
+    {
+      var frame = Frame;
+      var parameters = frame.Method.GetParameters();
+      var position = frame.Method.IsStatic ? index : index - 1;
+      value = position == -1 ? new Slot(frame.Method.DeclaringType, () => frame.This, v => frame.This = v).View()
+        : position >= 0 && position < parameters.Length ? new Slot(parameters[position].ParameterType, () => frame.Arguments[position], v => frame.Arguments[position] = v).View()
+        : null;
+      return value == null ? HResult.CORDBG_E_IL_VAR_NOT_AVAILABLE : HResult.S_OK;
+    }
+
+    public int GetLocalVariable(int index, out ICorDebugValue value)
+    {
+      var frame = Frame;
+      var locals = frame.Method.GetMethodBody()?.LocalVariables;
+      value = locals != null && index >= 0 && index < locals.Count ? new Slot(locals[index].LocalType, () => frame.Locals[index], v => frame.Locals[index] = v).View() : null;
+      return value == null ? HResult.CORDBG_E_IL_VAR_NOT_AVAILABLE : HResult.S_OK;
+    }
+  }
+
+  public class ICorDebugILFrame3 : CorDebugObject
+  {
+    internal ICorDebugILFrame3(object native) : base(native)
+    {
+    }
+
+    public int GetReturnValueForILOffset(uint ilOffset, out ICorDebugValue value)
+    {
+      value = null;
+      return HResult.E_NOTIMPL;
+    }
+  }
+
+  public class ICorDebugNativeFrame : ICorDebugFrame
+  {
+    internal ICorDebugNativeFrame(object native) : base(native)
+    {
+    }
+
+    public int GetIP(out uint offset)
+    {
+      offset = 0;
+      return HResult.E_NOTIMPL;
+    }
+  }
+
+  public class ICorDebugInternalFrame : ICorDebugFrame
+  {
+    internal ICorDebugInternalFrame(object native) : base(native)
+    {
+    }
+
+    public int GetFrameType(out CorDebugInternalFrameType type)
+    {
+      type = CorDebugInternalFrameType.STUBFRAME_NONE;
+      return HResult.E_NOTIMPL;
+    }
+  }
+
+  public class ICorDebugEval : CorDebugObject
+  {
+    internal ICorDebugEval(object native) : base(native)
+    {
+    }
+
+    internal EvalState Eval => (EvalState) Native;
+
+    public ICorDebugThread GetThread() => new ICorDebugThread(Eval.Thread);
+
+    public int CreateValue(CorElementType elementType, ICorDebugClass @class, out ICorDebugValue value)
+    {
+      var type = ICorDebugType.TypeOf(elementType, @class);
+      value = Slot.Of(type.IsValueType ? Activator.CreateInstance(type) : null, type).View();
+      return HResult.S_OK;
+    }
+
+    public int NewString(string value) => Eval.Run(() => value, typeof(string));
+
+    public int NewArray(CorElementType elementType, ICorDebugClass elementClass, uint rank, uint count, uint lowerBounds) =>
+      Eval.Run(() => Array.CreateInstance(ICorDebugType.TypeOf(elementType, elementClass), count), typeof(Array));
+
+    public int IsActive(out bool active)
+    {
+      active = false;
+      return HResult.S_OK;
+    }
+
+    public int GetResult(out ICorDebugValue result)
+    {
+      result = Eval.Result?.View();
+      return result == null ? HResult.E_FAIL : Eval.HasException ? HResult.CORDBG_S_FUNC_EVAL_HAS_EXCEPTION : HResult.S_OK;
+    }
+  }
+
+  public class ICorDebugEval2 : CorDebugObject
+  {
+    internal ICorDebugEval2(object native) : base(native)
+    {
+    }
+
+    internal EvalState Eval => (EvalState) Native;
+
+    public int NewStringWithLength(string value, uint length) => Eval.Run(() => value.Substring(0, (int) length), typeof(string));
+
+    public int NewParameterizedArray(ICorDebugType elementType, uint rank, uint count, uint lowerBounds) =>
+      Eval.Run(() => Array.CreateInstance(elementType.Type, count), typeof(Array));
+
+    public int CreateValueForType(ICorDebugType type, out ICorDebugValue value)
+    {
+      value = Slot.Of(type.Type.IsValueType ? Activator.CreateInstance(type.Type) : null, type.Type).View();
+      return HResult.S_OK;
+    }
+  }
+
+  public static class ICorDebugEvalEx
+  {
+    public static int CallParameterizedFunction(ICorDebugEval eval, ICorDebugFunction function, ICorDebugType[] typeArguments, ICorDebugValue[] arguments) =>
+      eval.Eval.Call(function, typeArguments, arguments, false);
+
+    public static int NewParameterizedObject(ICorDebugEval eval, ICorDebugFunction constructor, ICorDebugType[] typeArguments, ICorDebugValue[] arguments) =>
+      eval.Eval.Call(constructor, typeArguments, arguments, true);
+
+    /// <summary>
+    /// A new object of the class with its fields zeroed, no constructor run; a struct comes boxed.
+    /// </summary>
+    public static int NewParameterizedObjectNoConstructor(ICorDebugEval eval, ICorDebugClass @class, ICorDebugType[] typeArguments) =>
+      eval.Eval.Run(() => RuntimeHelpers.GetUninitializedObject(typeArguments.Length == 0 ? @class.Type : @class.Type.MakeGenericType(typeArguments.Select(type => type.Type).ToArray())), typeof(object));
+  }
+
+  public static class ICorDebugFrameEx
+  {
+    public enum CorFrameType
+    {
+      MANAGED,
+      NATIVE,
+      INTERNAL
+    }
+
+    public static ICorDebugFunction GetFunction(this ICorDebugFrame frame) =>
+      frame.GetFunction(out var function) == HResult.S_OK ? function : throw new InvalidOperationException("The frame has no function");
+
+    public static ICorDebugFunction GetFunctionSafe(this ICorDebugFrame frame) => frame.GetFunction(out var function) == HResult.S_OK ? function : null;
+
+    public static uint GetFunctionToken(this ICorDebugFrame frame) => frame.TryGetFunctionToken(out var token) ? token : throw new InvalidOperationException("The frame has no function");
+
+    public static bool TryGetFunctionToken(this ICorDebugFrame frame, out uint token) => frame.GetFunctionToken(out token) == HResult.S_OK;
+
+    public static CorFrameType GetFrameType(this ICorDebugFrame frame) =>
+      frame.Is<ICorDebugILFrame>() ? CorFrameType.MANAGED : frame.Is<ICorDebugInternalFrame>() ? CorFrameType.INTERNAL : CorFrameType.NATIVE;
+
+    public static ICorDebugChain GetChain(this ICorDebugFrame frame)
+    {
+      frame.GetChain(out var chain);
+      return chain;
+    }
+
+    public static ICorDebugFrame GetCaller(this ICorDebugFrame frame)
+    {
+      frame.GetCaller(out var caller);
+      return caller;
+    }
+
+    /// <summary>
+    /// The type arguments of the frame's class and then of its method, after the given number of them.
+    /// </summary>
+    public static ICorDebugType[] GetTypeParamEnumWithSkip(this ICorDebugFrame frame, int skip = 0)
+    {
+      var method = frame.Frame.Method;
+      var methodArguments = method.IsGenericMethod ? method.GetGenericArguments() : Type.EmptyTypes;
+      return method.DeclaringType.GetGenericArguments().Concat(methodArguments).Skip(skip).Select(type => new ICorDebugType(type)).ToArray();
+    }
+  }
+
+  public static class ICorDebugILFrameEx
+  {
+    public static (uint, CorDebugMappingResult) GetIPAndMappingResult(this ICorDebugILFrame frame)
+    {
+      frame.GetIP(out var offset, out var mappingResult);
+      return (offset, mappingResult);
+    }
+
+    public static uint GetLocalsCount(this ICorDebugILFrame frame) => (uint) (frame.Frame.Method.GetMethodBody()?.LocalVariables.Count ?? 0);
+
+    public static uint GetArgumentsCount(this ICorDebugILFrame frame) => (uint) (frame.Frame.Method.GetParameters().Length + (frame.Frame.Method.IsStatic ? 0 : 1));
+  }
+
+  public static class ICorDebugFunctionEx
+  {
+    public static ICorDebugModule GetModule(this ICorDebugFunction function)
+    {
+      function.GetModule(out var module);
+      return module;
+    }
+
+    public static uint GetToken(this ICorDebugFunction function)
+    {
+      function.GetToken(out var token);
+      return token;
+    }
+
+    public static uint GetVersionNumber(this ICorDebugFunction function)
+    {
+      function.GetVersionNumber(out var version);
+      return version;
+    }
+
+    public static uint GetCurrentVersionNumber(this ICorDebugFunction function)
+    {
+      function.GetCurrentVersionNumber(out var version);
+      return version;
+    }
+
+    public static ICorDebugCode GetILCode(this ICorDebugFunction function)
+    {
+      function.GetILCode(out var code);
+      return code;
+    }
+
+    public static ICorDebugCode GetNativeCode(this ICorDebugFunction function)
+    {
+      function.GetNativeCode(out var code);
+      return code;
+    }
+  }
+
+  public static class ICorDebugModuleEx
+  {
+    /// <summary>
+    /// The module's file path (or name, for a module made in memory).
+    /// </summary>
+    public static string GetName(this ICorDebugModule module) => module.Module.FullyQualifiedName;
+
+    public static Guid GetMvid(this ICorDebugModule module) => module.Module.ModuleVersionId;
+
+    public static ICorDebugFunction GetFunctionFromToken(this ICorDebugModule module, uint token)
+    {
+      module.GetFunctionFromToken(token, out var function);
+      return function;
+    }
+
+    public static ICorDebugAssembly GetAssembly(this ICorDebugModule module)
+    {
+      module.GetAssembly(out var assembly);
+      return assembly;
+    }
+
+    public static T GetMetadataInterface<T>(this ICorDebugModule module) =>
+      throw new PlatformNotSupportedException($"The runtime's {typeof(T).Name} of a module is a Windows COM object");
+  }
+}
+
+namespace JetBrains.Debugger.CorApi.ComInterop.Eventing
+{
+  public class CorFunctionRemapCompleteEventArgs : EventArgs
+  {
+    public CorFunctionRemapCompleteEventArgs(ICorDebugAppDomain appDomain, ICorDebugThread thread, ICorDebugFunction function)
+    {
+      AppDomain = appDomain;
+      Thread = thread;
+      Function = function;
+    }
+
+    public ICorDebugAppDomain AppDomain { get; }
+    public ICorDebugThread Thread { get; }
+    public ICorDebugFunction Function { get; }
+    public bool Continue { get; set; } = true;
+  }
+}
