@@ -12,6 +12,7 @@ using MetadataLite.Services;
 using Mono.Debugger.Soft;
 using Mono.Debugging.Backend.Values;
 using Mono.Debugging.Backend.Values.ValueReferences;
+using Mono.Debugging.Backend.Values.ValueRoles;
 using Mono.Debugging.Client;
 using Mono.Debugging.Client.HotReload;
 using Mono.Debugging.Client.Values.Render;

@@ -7,6 +7,7 @@ using Marshallable;
 using MetadataLite.API;
 using MetadataLite.Services;
 using Mono.Debugging.Backend.Values.ValueReferences;
+using Mono.Debugging.Backend.Values.ValueRoles;
 using Mono.Debugging.Client.CallStacks;
 using Mono.Debugging.Client.Values.Render;
 using TypeSystem;

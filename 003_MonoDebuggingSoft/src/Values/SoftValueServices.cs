@@ -5,6 +5,7 @@ using MetadataLite.JetMetadataLite;
 using MetadataLite.Services;
 using Mono.Debugger.Soft;
 using Mono.Debugging.Autofac;
+using Mono.Debugging.Backend.Values.ValueRoles;
 using Mono.Debugging.Client.CallStacks;
 using Mono.Debugging.Client.Values.Render;
 using Mono.Debugging.Soft.CallStacks;

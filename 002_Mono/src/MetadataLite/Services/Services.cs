@@ -20,14 +20,6 @@ namespace MetadataLite.Services
   }
 
   /// <summary>
-  /// Tells which role a referenced value plays.
-  /// </summary>
-  public interface IValueRoleFactory<TValue>
-  {
-    IValueRole GetPrimaryRole(IValueReference<TValue> reference, IValueFetchOptions options);
-  }
-
-  /// <summary>
   /// Calls methods in the debuggee; a constructor called with no this object makes a new object.
   /// </summary>
   public interface IMetadataLiteInvocator<TValue>

@@ -175,6 +175,14 @@ namespace Mono.Debugging.Backend.Values.ValueRoles
     IValueReference<TValue> GetInstanceMethodInvocationReference(IMetadataMethodLite method, IValueReference<TValue>[] arguments);
   }
 
+  /// <summary>
+  /// Tells which role a referenced value plays.
+  /// </summary>
+  public interface IValueRoleFactory<TValue>
+  {
+    IValueRole GetPrimaryRole(IValueReference<TValue> reference, IValueFetchOptions options);
+  }
+
   public interface IPrimitiveValueRole : IValueRole
   {
     object GetPrimitive();
