@@ -91,6 +91,38 @@ namespace Example
       return 0;
     }
 
+    /// <summary>
+    /// The type's DebuggerDisplay text with each {expression} hole compiled in the type and evaluated on a new object of it.
+    /// </summary>
+    public static int Display(string dll, string typeName)
+    {
+      using var lifetime = new LifetimeDefinition();
+      var (session, assembly) = Start(lifetime.Lifetime, dll);
+      var type = assembly.GetType(typeName);
+      var module = new DebuggerModuleMetadata(MetadataLoader.LoadFrom(FileSystemPath.Parse(dll)), File.ReadAllBytes(dll), true, FileSystemPath.Parse(dll));
+      var display = JetMetadataToLite.ToLite(module.MetadataAssembly.Internals.GetTypeFromQualifiedName(typeName, false)).GetKnownAttributes().OfType<System.Diagnostics.DebuggerDisplayAttribute>().FirstOrDefault();
+      if (display == null)
+      {
+        Console.WriteLine("no DebuggerDisplay");
+        return 1;
+      }
+      var frame = new SoftStackFrame(new StackFrame(new ThreadMirror(session.VirtualMachine, 1, "Main Thread"),
+        session.VirtualMachine.RootDomain.GetType(typeof(DebuggingSoft)).GetMethods().First(), 0, null, new Value[0], new Value[0]));
+      var target = session.VirtualMachine.RootDomain.Wrap(Activator.CreateInstance(type));
+      var options = session.Options.EvaluationOptions;
+      Console.WriteLine(Regex.Replace(display.Value, "{([^}]*)}", hole =>
+      {
+        if (session.Components.Resolve<CSharpExpressionCompiler>().CompileDisplayString(frame, new TypeInfoForCompilation(module, type.MetadataToken), hole.Groups[1].Value, options) is not SuccessResult compiled)
+          return "<error>";
+        var generated = MetadataLoader.Load(compiled.Assembly);
+        var method = ((IMetadataClassType) generated.Internals.GetTypeFromQualifiedName(compiled.TypeName, false)).Type.GetMethods().Single(candidate => candidate.Name == compiled.MethodName);
+        using var bodies = generated.CreateImageBodyReader();
+        var value = session.Components.Resolve<SoftILCodeExecutor>().ExecuteMethod(frame, new TypeExecutionData<Value>(new MetadataLoader(), method, bodies.GetMethodBody(method), compiled.Assembly, target), options);
+        return ValueOf(session, value, frame, hole.Value).GetValuePresentation(PresentationOptions.Default).ToString();
+      }));
+      return 0;
+    }
+
     private static void Print(IValueEntity entity, IPresentationOptions options, string indent)
     {
       foreach (var child in entity.GetChildren(options))

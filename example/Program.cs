@@ -87,6 +87,8 @@ namespace Example
           return DebuggingSoft.Evaluate(Path.GetFullPath(args[1]), args[2], int.Parse(args[3]), args[4], args.Skip(5).ToArray());
         case "children" when args.Length == 3:
           return DebuggingSoft.Children(args[1], args[2]);
+        case "display" when args.Length == 3:
+          return DebuggingSoft.Display(Path.GetFullPath(args[1]), args[2]);
         case "kinds":
           foreach (var kind in Enum.GetValues<ApplicationKind>().Where(k => k < ApplicationKind.ASPWebApplication))
             Console.WriteLine($"{kind}: {ApplicationKindHelper.GetName(kind)}, icons {ApplicationKindHelper.GetIcon(kind, false)}, {ApplicationKindHelper.GetSmallIcon(kind, true)}");
@@ -103,7 +105,7 @@ namespace Example
                                   "  | tree [<search>] | filter-texts <module;version;class;function>...\n" +
                                   "  | target <folder> | symbols <dll> <type> <method> | mvid <dll> | pathmap <from>=<to>\n" +
                                   "  | arithmetic <opcode> <value>... | attributes <dll> <type> | nearest-path <directory> <path>\n" +
-                                  "  | evaluate <target.dll> <Type.Method> <ilOffset> <expression> [<argument>]... | children <target.dll> <type>");
+                                  "  | evaluate <target.dll> <Type.Method> <ilOffset> <expression> [<argument>]... | children <target.dll> <type> | display <target.dll> <type>");
           return 2;
       }
     }
