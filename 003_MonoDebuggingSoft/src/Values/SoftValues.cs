@@ -16,6 +16,7 @@ using Mono.Debugging.Evaluation;
 using Mono.Debugging.Evaluation.TypeResolution;
 using Mono.Debugging.Soft.CallStacks;
 using Mono.Debugging.Soft.SoftDebuggerAppDomainsInfo;
+using Mono.Debugging.Soft.Utils;
 
 namespace Mono.Debugging.Soft.Values;
 
@@ -57,8 +58,8 @@ public class SoftDebuggingHelper : IDebuggingHelper<Value>
   public Value GetTypeObject(IStackFrame frame, IMetadataType metadataType) => myAppDomainsManager.GetType(frame.GetSoftFrame().Domain, metadataType).GetTypeObject();
 
   public Value MakeArrayType(IStackFrame frame, Value elementTypeObject, int rank) => rank == 1
-    ? Call(frame, (ObjectMirror) elementTypeObject, typeof(Type), nameof(Type.MakeArrayType))
-    : Call(frame, (ObjectMirror) elementTypeObject, typeof(Type), nameof(Type.MakeArrayType), new PrimitiveValue(rank, frame.GetSoftFrame().Domain));
+    ? frame.GetSoftFrame().CallRuntime(typeof(Type), nameof(Type.MakeArrayType), (ObjectMirror) elementTypeObject)
+    : frame.GetSoftFrame().CallRuntime(typeof(Type), nameof(Type.MakeArrayType), (ObjectMirror) elementTypeObject, new PrimitiveValue(rank, frame.GetSoftFrame().Domain));
 
   public Value GCHandleAllocAddress(IStackFrame frame, Value value)
   {
@@ -78,21 +79,7 @@ public class SoftDebuggingHelper : IDebuggingHelper<Value>
   public void LoadAssemblyFromLocation(IStackFrame frame, string location) =>
     CallStatic(frame, typeof(System.Reflection.Assembly), nameof(System.Reflection.Assembly.LoadFrom), frame.GetSoftFrame().Domain.CreateString(location));
 
-  private static TypeMirror Runtime(IStackFrame frame, Type type) => frame.GetSoftFrame().Domain.Corlib.GetType(type.FullName);
-
-  private static Value CallStatic(IStackFrame frame, Type type, string name, params Value[] arguments)
-  {
-    var runtimeType = Runtime(frame, type);
-    var method = runtimeType.GetMethods().First(candidate => candidate.IsStatic && candidate.Name == name && candidate.GetParameters().Length == arguments.Length &&
-                                                             candidate.GetParameters().Zip(arguments, (parameter, argument) => parameter.ParameterType.IsAssignableFrom(argument.Type)).All(fits => fits));
-    return runtimeType.InvokeMethod(frame.GetSoftFrame().Thread, method, arguments);
-  }
-
-  private static Value Call(IStackFrame frame, ObjectMirror target, Type type, string name, params Value[] arguments)
-  {
-    var method = Runtime(frame, type).GetMethods().First(candidate => !candidate.IsStatic && candidate.Name == name && candidate.GetParameters().Length == arguments.Length);
-    return target.InvokeMethod(frame.GetSoftFrame().Thread, method, arguments);
-  }
+  private static Value CallStatic(IStackFrame frame, Type type, string name, params Value[] arguments) => frame.GetSoftFrame().CallRuntime(type, name, null, arguments);
 }
 
 /// <summary>

@@ -33,7 +33,6 @@ public class SoftInterpreterContext : IInterpreterContext<Value>, IDisposable
   private readonly SoftDebuggerAppDomainsManager myAppDomainsManager;
   private readonly ILogger myLogger;
   private readonly SoftSyntheticVariableManager mySyntheticVariables;
-  private Value myLastResult;
 
   public SoftInterpreterContext(IStackFrame frame, IEvaluationOptions options, IClrArithmetic clrArithmetic, MetadataLoader metadataLoader, byte[] additionalAssembly,
     int localsCount, IUserObjects<Value> userObjects, SoftDebuggerAppDomainsManager appDomainsManager, ILogger logger, SoftSyntheticVariableManager syntheticVariables)
@@ -259,13 +258,7 @@ public class SoftInterpreterContext : IInterpreterContext<Value>, IDisposable
     }
   }
 
-  private Value CallStatic(Type type, string name, params Value[] arguments)
-  {
-    var runtimeType = Domain.Corlib.GetType(type.FullName);
-    var method = runtimeType.GetMethods().First(candidate => candidate.IsStatic && candidate.Name == name && candidate.GetParameters().Length == arguments.Length &&
-                                                             candidate.GetParameters().Zip(arguments, (parameter, argument) => parameter.ParameterType.IsAssignableFrom(argument.Type)).All(fits => fits));
-    return Invoke(() => runtimeType.InvokeMethod(Thread, method, arguments));
-  }
+  private Value CallStatic(Type type, string name, params Value[] arguments) => Invoke(() => Frame.CallRuntime(type, name, null, arguments));
 
   /// <summary>
   /// The runtime method of the owner with the metadata method's name and parameter types.
@@ -353,12 +346,7 @@ public class SoftInterpreterContext : IInterpreterContext<Value>, IDisposable
   private ObjectMirror myLoadedAdditionalAssembly;
   private string myLoadedAdditionalAssemblyName;
 
-  private Value CallInstance(ObjectMirror target, Type type, string name, params Value[] arguments)
-  {
-    var method = Domain.Corlib.GetType(type.FullName).GetMethods().First(candidate => !candidate.IsStatic && candidate.Name == name && candidate.GetParameters().Length == arguments.Length &&
-                                                                                     candidate.GetParameters().Zip(arguments, (parameter, argument) => parameter.ParameterType.IsAssignableFrom(argument.Type)).All(fits => fits));
-    return Invoke(() => target.InvokeMethod(Thread, method, arguments));
-  }
+  private Value CallInstance(ObjectMirror target, Type type, string name, params Value[] arguments) => Invoke(() => Frame.CallRuntime(type, name, target, arguments));
 
   public Value CreateDelegateValue(MethodInstantiation targetMethod, Substitution substitution, IMetadataClassType delegateType, Value targetObjectCanBeNull) =>
     throw InterpreterErrors.NotImplemented("Delegates are not made in a soft debuggee");
@@ -373,10 +361,14 @@ public class SoftInterpreterContext : IInterpreterContext<Value>, IDisposable
 
   public (Value value, IMetadataType metadataType) GetSyntheticVariable(string name) => mySyntheticVariables.Get(name);
 
-  public void SaveOrUpdateEvaluationResult(IMetadataType type, Value result) => myLastResult = result;
+  /// <summary>
+  /// The soft back end keeps no evaluation results.
+  /// </summary>
+  public void SaveOrUpdateEvaluationResult(IMetadataType type, Value result)
+  {
+  }
 
   public void Dispose()
   {
-    myLastResult = null;
   }
 }
