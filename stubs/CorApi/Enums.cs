@@ -1,4 +1,12 @@
-// Stand-in for the runtime debugging interfaces' enumerations and structures (JetBrains.Debugger.CorApi.ComInterop), as the ICorDebug API defines them.
+// Stand-in for the runtime debugging interfaces' enumerations, structures and constants (JetBrains.Debugger.CorApi.ComInterop), as the ICorDebug API defines them.
+namespace JetBrains.Debugger.CorApi
+{
+  public static class CorDebuggerConstants
+  {
+    public const int CORDBG_E_IL_VAR_NOT_AVAILABLE = unchecked((int) 0x80131304);
+  }
+}
+
 namespace JetBrains.Debugger.CorApi.ComInterop
 {
   public enum CorElementType : byte
@@ -32,6 +40,15 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     ELEMENT_TYPE_OBJECT = 0x1c,
     ELEMENT_TYPE_SZARRAY = 0x1d,
     ELEMENT_TYPE_MVAR = 0x1e
+  }
+
+  public static class CorElementTypeEx
+  {
+    /// <summary>
+    /// Whether values of the element type are primitives: the numbers, bool, char and the native integers.
+    /// </summary>
+    public static bool IsPrimitive(this CorElementType type) =>
+      type is >= CorElementType.ELEMENT_TYPE_BOOLEAN and <= CorElementType.ELEMENT_TYPE_R8 or CorElementType.ELEMENT_TYPE_I or CorElementType.ELEMENT_TYPE_U;
   }
 
   public enum CorDebugThreadState

@@ -7,7 +7,10 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
+using System.Reflection.Metadata;
 using JetBrains.Debugger.CorApi.SharpGenUtil;
+using JetBrains.Metadata.Access;
+using JetBrains.Metadata.IL;
 
 namespace JetBrains.Debugger.CorApi.ComInterop
 {
@@ -494,6 +497,18 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     {
       function.GetNativeCode(out var code);
       return code;
+    }
+
+    /// <summary>
+    /// The instructions of the function's IL from the start offset up to the end offset; a token operand is a MetadataToken.
+    /// </summary>
+    public static unsafe IEnumerable<Instruction> EnumerateILInstructions(this ICorDebugFunction function, uint start, uint end)
+    {
+      var il = function.Method.GetMethodBody()?.GetILAsByteArray() ?? new byte[0];
+      Instruction[] instructions;
+      fixed (byte* bytes = il)
+        instructions = Instruction.Decode(new BlobReader(bytes, il.Length), token => new MetadataToken((uint) token));
+      return instructions.Where(instruction => instruction.Offset >= start && instruction.Offset < end);
     }
   }
 

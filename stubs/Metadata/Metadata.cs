@@ -186,6 +186,22 @@ namespace JetBrains.Metadata.Reader.API
 
   public interface IMetadataTypeInfo
   {
+    string FullyQualifiedName { get; }
+    string NamespaceName { get; }
+
+    /// <summary>
+    /// The type a nested type is declared in; null for a type that is not nested.
+    /// </summary>
+    IMetadataTypeInfo DeclaringType { get; }
+
+    bool IsSealed { get; }
+    bool IsAbstract { get; }
+
+    /// <summary>
+    /// The assembly defining the type; null for a type known by its name only.
+    /// </summary>
+    IMetadataAssembly Assembly { get; }
+
     IMetadataClassType ToClassType();
     IMetadataMethod[] GetMethods();
     IMetadataField[] GetFields();
@@ -224,6 +240,9 @@ namespace JetBrains.Metadata.Reader.API
     IMetadataAssembly ApplyDelta(ILReaderMetadataAccess delta);
     IImageBodyReader CreateImageBodyReader();
     Guid Mvid { get; }
+    AssemblyNameInfo AssemblyName { get; }
+    IMetadataType GetTypeFromQualifiedName(string qualifiedName, bool searchReferences);
+    IMetadataTypeInfo[] GetTypes();
   }
 
   /// <summary>
@@ -284,6 +303,8 @@ namespace JetBrains.Metadata.Reader.Impl
     public FileSystemPath Location { get; }
     public IMetadataAssemblyInternals Internals => this;
     public Guid Mvid => Reader.GetGuid(Reader.GetModuleDefinition().Mvid);
+    public AssemblyNameInfo AssemblyName => new AssemblyNameInfo(Reader.GetAssemblyDefinition().GetAssemblyName());
+    public IMetadataTypeInfo[] GetTypes() => Reader.TypeDefinitions.Select(handle => (IMetadataTypeInfo) GetTypeInfo(handle)).ToArray();
 
     public IMetadataAssembly ApplyDelta(ILReaderMetadataAccess delta) =>
       new MetadataAssembly(new Generation(myBase, MetadataAccess.Deltas.Append(delta).ToList(), delta), Location == null ? null : Location);

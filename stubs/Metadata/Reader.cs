@@ -19,6 +19,7 @@ namespace JetBrains.Metadata.Reader.API
   {
     IMetadataTypeInfo Type { get; }
     IMetadataType[] Arguments { get; }
+    string AssemblyQualifiedName { get; }
   }
 
   public interface IMetadataArrayType : IMetadataType
@@ -46,6 +47,8 @@ namespace JetBrains.Metadata.Reader.API
   public interface IMetadataField
   {
     string Name { get; }
+    MetadataToken Token { get; }
+    bool IsPrivate { get; }
     IMetadataTypeInfo DeclaringType { get; }
     IMetadataType Type { get; }
     bool IsStatic { get; }
@@ -80,6 +83,7 @@ namespace JetBrains.Metadata.Reader.API
 
   public interface IMetadataParameter
   {
+    string Name { get; }
     IMetadataType Type { get; }
   }
 
@@ -96,6 +100,8 @@ namespace JetBrains.Metadata.Reader.API
   public interface IMetadataMethod
   {
     string Name { get; }
+    MetadataToken Token { get; }
+    IMetadataAssembly Assembly { get; }
     IMetadataTypeInfo DeclaringType { get; }
     bool IsStatic { get; }
     bool IsVirtual { get; }
@@ -163,6 +169,14 @@ namespace JetBrains.Metadata.Reader.API
     {
     }
 
+    public MethodSpecification(IMetadataMethod method) : this(method, new IMetadataType[0])
+    {
+    }
+
+    public MethodSpecification(IMetadataMethod method, IMetadataClassType ownerType) : this(method, ownerType, new IMetadataType[0])
+    {
+    }
+
     public override string ToString() => $"{OwnerType.FullName}.{Method.Name}";
   }
 
@@ -175,7 +189,7 @@ namespace JetBrains.Metadata.Reader.API
   /// </summary>
   public enum ElementType : byte
   {
-    Boolean = 0x02, Char, I1, U1, I2, U2, I4, U4, I8, U8, R4, R8, I = 0x18, U,
+    Boolean = 0x02, Char, I1, U1, I2, U2, I4, U4, I8, U8, R4, R8, ValueType = 0x11, Class, I = 0x18, U,
     SByte = I1, Byte = U1, Int16 = I2, UInt16 = U2, Int32 = I4, UInt32 = U4, Int64 = I8, UInt64 = U8, Single = R4, Double = R8, IntPtr = I, UIntPtr = U
   }
 
@@ -193,7 +207,7 @@ namespace JetBrains.Metadata.Reader.API
       if (name.IsPointer)
         return new PointerType(ToType(name.GetElementType()));
       if (name.IsArray)
-        return new ArrayType(ToType(name.GetElementType()), name.GetArrayRank(), new int[0]);
+        return new MetadataArrayType(ToType(name.GetElementType()), name.GetArrayRank(), new int[0]);
       var definition = name.IsConstructedGenericType ? name.GetGenericTypeDefinition() : name;
       var assembly = definition.AssemblyName == null ? null : new AssemblyNameInfo(definition.AssemblyName.ToAssemblyName());
       return new ClassType(new MetadataTypeInfo(definition.FullName, assembly),
@@ -207,11 +221,14 @@ namespace JetBrains.Metadata.Reader.API
     {
       GenericParameterType parameter => substitution.TryGetValue(parameter.Parameter, out var argument) ? argument : type,
       ClassType { Arguments.Length: > 0 } classType => classType with {Arguments = classType.Arguments.Select(argument => argument.SubstituteGenericArguments(substitution)).ToArray()},
-      ArrayType array => array with {ElementType = array.ElementType.SubstituteGenericArguments(substitution)},
+      MetadataArrayType array => array with {ElementType = array.ElementType.SubstituteGenericArguments(substitution)},
       ReferenceType reference => new ReferenceType(reference.Type.SubstituteGenericArguments(substitution)),
       PointerType pointer => new PointerType(pointer.Type.SubstituteGenericArguments(substitution)),
       _ => type
     };
+
+    public static IMetadataClassType SubstituteGenericArguments(this IMetadataClassType type, IDictionary<IMetadataTypeParameter, IMetadataType> substitution) =>
+      (IMetadataClassType) ((IMetadataType) type).SubstituteGenericArguments(substitution);
 
     /// <summary>
     /// Substitutes the generic parameters of the owner's type with the owner's arguments.
@@ -283,7 +300,7 @@ namespace JetBrains.Metadata.Reader.API
     /// <summary>
     /// The array of the element type: a vector for rank 1.
     /// </summary>
-    public static IMetadataArrayType MakeArrayType(this IMetadataType elementType, int rank) => new ArrayType(elementType, rank, new int[0]);
+    public static IMetadataArrayType MakeArrayType(this IMetadataType elementType, int rank) => new MetadataArrayType(elementType, rank, new int[0]);
 
     public static IMetadataType UnwrapFromReferenceType(this IMetadataType type, out bool isReference)
     {
@@ -292,6 +309,20 @@ namespace JetBrains.Metadata.Reader.API
     }
 
     public static bool IsConstructor(this IMetadataMethod method) => method.Name == ".ctor";
+
+    public static bool IsExtensionMethod(this IMetadataMethod method) => method.IsStatic &&
+      method.CustomAttributes.Any(attribute => attribute.UsedConstructor?.DeclaringType.FullyQualifiedName == "System.Runtime.CompilerServices.ExtensionAttribute");
+
+    /// <summary>
+    /// The element type of a primitive type; ValueType for other value types, Class for the rest.
+    /// </summary>
+    public static ElementType ToElementType(this IMetadataType type) =>
+      type is IMetadataClassType { Arguments.Length: 0 } classType && classType.FullyQualifiedName is { } name && name.StartsWith("System.") &&
+      Enum.TryParse<ElementType>(name.Substring("System.".Length), out var elementType) && elementType is not (ElementType.ValueType or ElementType.Class)
+        ? elementType
+        : type.IsValueType() ? ElementType.ValueType : ElementType.Class;
+
+    public static bool IsSimplePrimitive(this ElementType type) => type is >= ElementType.Boolean and <= ElementType.R8 or ElementType.I or ElementType.U;
 
     private static MetadataTypeInfo Info(IMetadataType type) => (type as IMetadataClassType)?.Type as MetadataTypeInfo;
     private static string BaseName(MetadataTypeInfo info) => (info?.BaseType as IMetadataClassType)?.FullyQualifiedName;
@@ -322,7 +353,7 @@ namespace JetBrains.Metadata.Reader.Impl
 {
   using JetBrains.Metadata.Reader.API;
 
-  internal abstract record TypeBase : IMetadataType
+  public abstract record TypeBase : IMetadataType
   {
     public abstract string FullName { get; }
     public virtual string FullyQualifiedName => FullName;
@@ -335,15 +366,16 @@ namespace JetBrains.Metadata.Reader.Impl
     private MetadataTypeInfo Info => (MetadataTypeInfo) Type;
     public override string FullName => Arguments.Length == 0 ? FullyQualifiedName : $"{FullyQualifiedName}[{string.Join(",", Arguments.Select(argument => argument.FullName))}]";
     public override string FullyQualifiedName => Info.FullyQualifiedName;
+    public string AssemblyQualifiedName => Type.DeclaringAssemblyName == null ? FullName : $"{FullName}, {Type.DeclaringAssemblyName.FullName}";
     public override MetadataToken Token => Info.Token;
     public bool Equals(ClassType other) => other != null && Type.Equals(other.Type) && Arguments.SequenceEqual(other.Arguments);
     public override int GetHashCode() => Type.GetHashCode();
   }
 
-  internal sealed record ArrayType(IMetadataType ElementType, int Rank, int[] LBounds) : TypeBase, IMetadataArrayType
+  public sealed record MetadataArrayType(IMetadataType ElementType, int Rank, int[] LBounds) : TypeBase, IMetadataArrayType
   {
     public override string FullName => $"{ElementType.FullName}[{new string(',', Rank - 1)}]";
-    public bool Equals(ArrayType other) => other != null && ElementType.Equals(other.ElementType) && Rank == other.Rank;
+    public bool Equals(MetadataArrayType other) => other != null && ElementType.Equals(other.ElementType) && Rank == other.Rank;
     public override int GetHashCode() => HashCode.Combine(ElementType, Rank);
   }
 
@@ -372,7 +404,7 @@ namespace JetBrains.Metadata.Reader.Impl
     public override int GetHashCode() => HashCode.Combine(IsMethod, Index);
   }
 
-  internal sealed record MetadataParameter(IMetadataType Type) : IMetadataParameter, IMetadataReturnValue, IMetadataLocalVariable;
+  internal sealed record MetadataParameter(IMetadataType Type, string Name = null) : IMetadataParameter, IMetadataReturnValue, IMetadataLocalVariable;
 
   internal sealed record MethodBody(Instruction[] Instructions, IMetadataLocalVariable[] LocalVariables, int MaxStack) : IMethodBody;
 
@@ -408,6 +440,17 @@ namespace JetBrains.Metadata.Reader.Impl
     public MetadataToken Token => new MetadataToken((uint) System.Reflection.Metadata.Ecma335.MetadataTokens.GetToken(Handle));
     private TypeDefinition Definition => Assembly.Reader.GetTypeDefinition(Handle);
     public TypeAttributes Attributes => Assembly == null ? 0 : Definition.Attributes;
+    public bool IsSealed => (Attributes & TypeAttributes.Sealed) != 0;
+    public bool IsAbstract => (Attributes & TypeAttributes.Abstract) != 0;
+    IMetadataAssembly IMetadataTypeInfo.Assembly => Assembly;
+
+    public IMetadataTypeInfo DeclaringType => Assembly == null || Definition.GetDeclaringType().IsNil ? null : Assembly.GetTypeInfo(Definition.GetDeclaringType());
+
+    /// <summary>
+    /// The namespace of the type, or of the outermost type it is nested in.
+    /// </summary>
+    public string NamespaceName => DeclaringType?.NamespaceName ??
+      (FullyQualifiedName.Split('+')[0].LastIndexOf('.') is var dot and >= 0 ? FullyQualifiedName.Substring(0, dot) : "");
     private GenericContext Context => new GenericContext(TypeParameters, null);
 
     public IMetadataTypeParameter[] TypeParameters => myTypeParameters ??= Assembly == null ? new IMetadataTypeParameter[0] : Assembly.TypeParameters(Definition.GetGenericParameters(), this, false);
@@ -466,6 +509,8 @@ namespace JetBrains.Metadata.Reader.Impl
 
     public MethodDefinitionHandle Handle { get; }
     public MetadataAssembly Assembly => myDeclaringType.Assembly;
+    IMetadataAssembly IMetadataMethod.Assembly => Assembly;
+    public MetadataToken Token => new MetadataToken((uint) System.Reflection.Metadata.Ecma335.MetadataTokens.GetToken(Handle));
     public MethodDefinition Definition => Assembly.Reader.GetMethodDefinition(Handle);
     public GenericContext Context => new GenericContext(myDeclaringType.TypeParameters, TypeParameters);
 
@@ -480,7 +525,10 @@ namespace JetBrains.Metadata.Reader.Impl
 
     public IMetadataTypeParameter[] TypeParameters => myTypeParameters ??= Handle.IsNil ? new IMetadataTypeParameter[0] : Assembly.TypeParameters(Definition.GetGenericParameters(), this, true);
     public MethodSignature Signature => mySignature ??= new MethodSignature(Definition.DecodeSignature(Assembly.Provider, Context));
-    public IMetadataParameter[] Parameters => Signature.ParameterTypes.Select(type => (IMetadataParameter) new MetadataParameter(type)).ToArray();
+    public IMetadataParameter[] Parameters => Signature.ParameterTypes.Select((type, i) => (IMetadataParameter) new MetadataParameter(type, ParameterName(i + 1))).ToArray();
+
+    private string ParameterName(int sequenceNumber) => Handle.IsNil ? null : Definition.GetParameters().Select(Assembly.Reader.GetParameter)
+      .Where(parameter => parameter.SequenceNumber == sequenceNumber).Select(parameter => Assembly.Reader.GetString(parameter.Name)).FirstOrDefault();
     public IMetadataReturnValue ReturnValue => new MetadataParameter(Signature.ReturnType);
     public MethodSpecification[] ImplementedMethods => Handle.IsNil ? new MethodSpecification[0] : myDeclaringType.ImplementationsOf(Handle).ToArray();
 
@@ -509,7 +557,9 @@ namespace JetBrains.Metadata.Reader.Impl
     private MetadataTypeInfo Owner { get; }
     public FieldDefinitionHandle Handle { get; }
     public string Name { get; }
+    public MetadataToken Token => new MetadataToken((uint) System.Reflection.Metadata.Ecma335.MetadataTokens.GetToken(Handle));
     private FieldDefinition Definition => Owner.Assembly.Reader.GetFieldDefinition(Handle);
+    public bool IsPrivate => (Definition.Attributes & FieldAttributes.FieldAccessMask) == FieldAttributes.Private;
     public IMetadataType Type => Definition.DecodeSignature(Owner.Assembly.Provider, new GenericContext(Owner.TypeParameters, null));
     public bool IsStatic => (Definition.Attributes & FieldAttributes.Static) != 0;
     public bool IsPublic => (Definition.Attributes & FieldAttributes.FieldAccessMask) == FieldAttributes.Public;
@@ -535,8 +585,8 @@ namespace JetBrains.Metadata.Reader.Impl
     public IMetadataType GetTypeFromReference(MetadataReader reader, TypeReferenceHandle handle, byte rawTypeKind) => myAssembly.DecodeType(handle, default);
     public IMetadataType GetTypeFromSpecification(MetadataReader reader, GenericContext context, TypeSpecificationHandle handle, byte rawTypeKind) => myAssembly.DecodeType(handle, context);
     public IMetadataType GetGenericInstantiation(IMetadataType genericType, ImmutableArray<IMetadataType> typeArguments) => new ClassType(((IMetadataClassType) genericType).Type, typeArguments.ToArray());
-    public IMetadataType GetArrayType(IMetadataType elementType, ArrayShape shape) => new ArrayType(elementType, shape.Rank, shape.LowerBounds.ToArray());
-    public IMetadataType GetSZArrayType(IMetadataType elementType) => new ArrayType(elementType, 1, new int[0]);
+    public IMetadataType GetArrayType(IMetadataType elementType, ArrayShape shape) => new MetadataArrayType(elementType, shape.Rank, shape.LowerBounds.ToArray());
+    public IMetadataType GetSZArrayType(IMetadataType elementType) => new MetadataArrayType(elementType, 1, new int[0]);
     public IMetadataType GetByReferenceType(IMetadataType elementType) => new ReferenceType(elementType);
     public IMetadataType GetPointerType(IMetadataType elementType) => new PointerType(elementType);
     public IMetadataType GetGenericTypeParameter(GenericContext context, int index) => Parameter(context.Type, false, index);

@@ -121,6 +121,23 @@ namespace JetBrains.Lifetimes
 
     public void Bracket(Action opening, Action closing) => AddBracket(opening, closing);
 
+    /// <summary>
+    /// Opens a resource and closes it when the lifetime ends; nothing is opened, and the default is returned, once it has ended.
+    /// </summary>
+    public T Bracket<T>(Func<T> opening, Action<T> closing)
+    {
+      if (!IsAlive)
+        return default;
+      var resource = opening();
+      Definition.OnTermination(() => closing(resource));
+      return resource;
+    }
+
+    /// <summary>
+    /// Whether the lifetime is alive as the cookie is taken.
+    /// </summary>
+    public ExecuteIfAliveCookie UsingExecuteIfAlive() => new ExecuteIfAliveCookie(IsAlive);
+
     public LifetimeDefinition CreateNested() => new LifetimeDefinition(this);
 
     public static LifetimeDefinition Define(Lifetime parent) => new LifetimeDefinition(parent);
@@ -143,6 +160,17 @@ namespace JetBrains.Lifetimes
 
 namespace JetBrains.Lifetimes
 {
+  public readonly struct ExecuteIfAliveCookie : IDisposable
+  {
+    internal ExecuteIfAliveCookie(bool succeed) => Succeed = succeed;
+
+    public bool Succeed { get; }
+
+    public void Dispose()
+    {
+    }
+  }
+
   /// <summary>
   /// A lifetime nested in another that ends when it is disposed.
   /// </summary>

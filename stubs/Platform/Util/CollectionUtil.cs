@@ -57,6 +57,26 @@ namespace JetBrains.Util
 
     public static IOrderedEnumerable<T> OrderBy<T>(this IEnumerable<T> items, IComparer<T> comparer) => items.OrderBy(item => item, comparer);
 
+    public static IOrderedEnumerable<T> OrderBy<T>(this IEnumerable<T> items) => items.OrderBy(item => item, Comparer<T>.Default);
+
+    /// <summary>
+    /// The only item; when there are several, the first, and the error is logged.
+    /// </summary>
+    public static T SingleOrFirstErr<T>(this IEnumerable<T> items)
+    {
+      var list = items.Take(2).ToList();
+      if (list.Count > 1)
+        Logging.Logger.GetLogger(typeof(CollectionUtil)).Error("More than one item where one was expected");
+      return list.Count > 0 ? list[0] : default;
+    }
+
+    public static TValue GetOrCreateValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, Func<TKey, TValue> create)
+    {
+      if (!dictionary.TryGetValue(key, out var value))
+        dictionary[key] = value = create(key);
+      return value;
+    }
+
     public static IEnumerable<T> Union<T>(this IEnumerable<T> items, T item) => items.Union(new[] {item});
 
     public static TValue TryGetValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key) where TValue : class =>
@@ -65,6 +85,12 @@ namespace JetBrains.Util
     public static System.Text.StringBuilder AppendLine(this System.Text.StringBuilder builder, string format, params object[] args) => builder.AppendFormat(format, args).AppendLine();
 
     public static bool IsNullOrEmpty(this string text) => string.IsNullOrEmpty(text);
+
+    /// <summary>
+    /// The text in double quotes when it is empty or holds a blank or a quote, as a command line needs it.
+    /// </summary>
+    public static string QuoteIfNeeded(this string text) =>
+      text.Length > 0 && text.IndexOfAny(new[] {' ', '\t', '"'}) < 0 ? text : "\"" + text.Replace("\"", "\\\"") + "\"";
 
     public static bool IsNullOrWhitespace(this string text) => string.IsNullOrWhiteSpace(text);
 
@@ -97,6 +123,44 @@ namespace JetBrains.Util
     public static string AggregateString<T>(this IEnumerable<T> items, string separator) => string.Join(separator, items);
 
     public static string PrintToString<T>(this IEnumerable<T> items) => items == null ? "null" : "[" + string.Join(", ", items) + "]";
+  }
+
+  public static class EmptySet<T>
+  {
+    public static readonly ISet<T> Instance = System.Collections.Immutable.ImmutableHashSet<T>.Empty;
+  }
+
+  /// <summary>
+  /// An exception's text for a user: its message and those of the exceptions inside it.
+  /// </summary>
+  public sealed class RenderedException
+  {
+    public RenderedException(string message) => Message = message;
+
+    public string Message { get; }
+
+    public override string ToString() => Message;
+  }
+
+  public static class ExceptionEx
+  {
+    public static RenderedException RenderException(this Exception exception)
+    {
+      var messages = new List<string>();
+      for (var current = exception; current != null; current = current.InnerException)
+        messages.Add(current.Message);
+      return new RenderedException(string.Join(" ---> ", messages));
+    }
+
+    /// <summary>
+    /// Whether the exception is a cancellation, or an aggregate of cancellations only.
+    /// </summary>
+    public static bool IsOperationCanceled(this Exception exception) => exception switch
+    {
+      OperationCanceledException => true,
+      AggregateException aggregate => aggregate.InnerExceptions.Count > 0 && aggregate.InnerExceptions.All(IsOperationCanceled),
+      _ => false
+    };
   }
 
   public static class EmptyList<T>

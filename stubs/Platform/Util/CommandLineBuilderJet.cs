@@ -15,6 +15,15 @@ namespace JetBrains.Util
       return this;
     }
 
+    /// <summary>
+    /// Appends the text as it is, unquoted.
+    /// </summary>
+    public CommandLineBuilderJet AppendSwitch(string text)
+    {
+      myParameters.Add(text);
+      return this;
+    }
+
     public override string ToString() => string.Join(" ", myParameters);
   }
 }

@@ -147,6 +147,15 @@ namespace JetBrains.Util
       }
       return new BinarySearchResult<T>(firstNotBelow, lastNotAbove);
     }
+
+    /// <summary>
+    /// The index of an item at the target in a list sorted by the comparison with it, or a negative number when none is.
+    /// </summary>
+    public static int BinarySearch<T>(this IList<T> list, Func<T, int> compareToTarget)
+    {
+      var result = list.BinarySearchEx(compareToTarget);
+      return result.NearestIndexNotBelowTargetOrCount <= result.NearestIndexNotAboveTargetOrMinus1 ? result.NearestIndexNotBelowTargetOrCount : -1;
+    }
   }
 
   public static class EmptyAction<T>
@@ -454,6 +463,24 @@ namespace JetBrains.Util.DataStructures
     {
       lock (mySet)
         mySet.Clear();
+    }
+  }
+
+  /// <summary>
+  /// Keys to lists of values; a key without values gives an empty list.
+  /// </summary>
+  public class OneToListMap<TKey, TValue>
+  {
+    private readonly System.Collections.Generic.Dictionary<TKey, System.Collections.Generic.List<TValue>> myMap =
+      new System.Collections.Generic.Dictionary<TKey, System.Collections.Generic.List<TValue>>();
+
+    public System.Collections.Generic.IList<TValue> this[TKey key] => myMap.TryGetValue(key, out var values) ? values : new TValue[0];
+
+    public void Add(TKey key, TValue value)
+    {
+      if (!myMap.TryGetValue(key, out var values))
+        myMap[key] = values = new System.Collections.Generic.List<TValue>();
+      values.Add(value);
     }
   }
 

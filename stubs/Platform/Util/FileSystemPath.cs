@@ -98,6 +98,23 @@ namespace JetBrains.Util
 
     public static bool IsNullOrEmpty(this FileSystemPath path) => path == null || path.IsEmpty;
 
+    public static void AssertIsAbsolute(this FileSystemPath path)
+    {
+      if (!Path.IsPathFullyQualified(path.FullPath))
+        throw new InvalidOperationException($"The path {path.QuoteIfNeeded()} is not absolute");
+    }
+
+    /// <summary>
+    /// Throws when the path holds characters this system does not allow in a path.
+    /// </summary>
+    public static void AssertIsOSCompatible(this FileSystemPath path)
+    {
+      if (path.FullPath.IndexOfAny(Path.GetInvalidPathChars()) >= 0)
+        throw new InvalidOperationException($"The path {path.QuoteIfNeeded()} is not valid on this system");
+    }
+
+    public static string QuoteIfNeeded(this FileSystemPath path) => path.FullPath.QuoteIfNeeded();
+
     /// <summary>
     /// The path relative to the prefix, which is one of its parents (or itself).
     /// </summary>

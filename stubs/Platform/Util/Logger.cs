@@ -106,6 +106,8 @@ namespace JetBrains.Util.Logging
       }
     }
 
+    public static void LogException(string message, Exception exception) => GetLogger(typeof(Logger)).Error(exception, message);
+
     public static void LogMessage(LoggingLevel level, string format, params object[] args) => GetLogger(typeof(Logger)).Log(level, string.Format(format, args));
 
     public void Log(LoggingLevel level, string message, Exception exception = null)
@@ -176,11 +178,38 @@ namespace JetBrains.Diagnostics
     public static T NotNull<T>(T value) where T : class => value ?? throw new InvalidOperationException("The value is null");
   }
 
+  public static class AssertionEx
+  {
+    public static T NotNull<T>(this T value) where T : class => Assertion.NotNull(value);
+  }
+
   public static class TraceLogEx
   {
     /// <summary>
     /// Null unless tracing is on, so a message is built only when it is written.
     /// </summary>
     public static TraceLog Trace(this ILogger logger) => logger.IsTraceEnabled() ? new TraceLog(logger) : null;
+
+    /// <summary>
+    /// Traces the time until disposed; nothing when tracing is off.
+    /// </summary>
+    public static IDisposable StopwatchCookie(this TraceLog log, string name)
+    {
+      var stopwatch = Stopwatch.StartNew();
+      return new Disposable(() => log?.Log($"{name} took {stopwatch.ElapsedMilliseconds} ms"));
+    }
+
+    private sealed class Disposable : IDisposable
+    {
+      private Action myAction;
+
+      public Disposable(Action action) => myAction = action;
+
+      public void Dispose()
+      {
+        myAction?.Invoke();
+        myAction = null;
+      }
+    }
   }
 }
