@@ -43,14 +43,6 @@ public class SoftDebuggerSessionOptions
   public EntryPoint EntryPoint { get; init; }
 }
 
-public class EvaluationOptions : IEvaluationOptions
-{
-  public bool AllowTargetInvoke { get; init; } = true;
-  public int EvaluationTimeout { get; init; } = 5000;
-  public IReadOnlyList<string> NamespaceImports { get; init; } = new string[0];
-  public IReadOnlyList<ExtraAssemblyInfo> ExtraAssemblyInfos { get; init; } = new ExtraAssemblyInfo[0];
-}
-
 /// <summary>
 /// A debugger session of a Mono debuggee: its components, created for the soft debugger type with the session, see the virtual machine's
 /// events: type loads go to the runtime events manager, breakpoints to the breakpoint handlers.
@@ -78,6 +70,7 @@ public class SoftDebuggerSession : IDebuggerSession
   public IContainer Components { get; }
   public VirtualMachine VirtualMachine { get; }
   public SoftDebuggerSessionOptions Options { get; }
+  public IEvaluationOptions EvaluationOptions => Options.EvaluationOptions;
   public SoftThreadsManager ThreadsManager => Components.Resolve<SoftThreadsManager>();
   public SoftDebuggerAppDomainsManager AppDomainsManager => Components.Resolve<SoftDebuggerAppDomainsManager>();
   public SoftObjectValueAdaptor Adapter => Components.Resolve<SoftObjectValueAdaptor>();

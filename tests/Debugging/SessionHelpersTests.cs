@@ -136,6 +136,7 @@ namespace Tests.Debugging
     private class Session : IDebuggerSession
     {
       public bool IsCustomNotificationEnabled { get; private set; }
+      public Mono.Debugging.Client.DebuggerOptions.IEvaluationOptions EvaluationOptions => null;
       public void SetEnableCustomNotification(bool enabled) => IsCustomNotificationEnabled = enabled;
     }
 

@@ -30,6 +30,13 @@ namespace Debugger.Common.ManagedSymbols
     bool TryUpdateReader([NotNull] EnCDelta enCDelta);
   }
 
+  /// <summary>
+  /// The place of a source file as the symbols name it.
+  /// </summary>
+  public interface IManagedSymbolUrl
+  {
+  }
+
   public interface IManagedSymbolDocument
   {
     ISymbolUrl Url { get; }

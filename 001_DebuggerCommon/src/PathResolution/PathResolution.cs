@@ -24,7 +24,7 @@ namespace Debugger.Common.PathResolution
   /// <summary>
   /// A document's path as the symbols hold it.
   /// </summary>
-  public interface ISymbolUrl
+  public interface ISymbolUrl : global::Debugger.Common.ManagedSymbols.IManagedSymbolUrl
   {
     string OriginUrl { get; }
     ShortName ShortName { get; }

@@ -570,6 +570,10 @@ namespace Mono.Debugging.Win32.Steppers.Impl
       public IStackFrame OriginatingFrame { get; }
 
       public IDebuggerHierarchyObject Parent => OriginatingFrame;
+
+      public IValueRoleFactory<ICorValue> RoleFactory => myValueRoleFactory;
+
+      public bool HasValue() => true;
     }
 
     /// <summary>

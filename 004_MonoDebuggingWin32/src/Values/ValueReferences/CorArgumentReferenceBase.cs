@@ -83,4 +83,8 @@ public abstract class CorArgumentReferenceBase : ICachedValueReference<ICorValue
     public IValueRole GetPrimaryRole(IValueFetchOptions? options) => myRoleFactory.GetPrimaryRole(this, options);
 
     public IDebuggerHierarchyObject Parent => myFrame;
+
+    public IValueRoleFactory<ICorValue> RoleFactory => myRoleFactory;
+
+    public bool HasValue() => true;
 }

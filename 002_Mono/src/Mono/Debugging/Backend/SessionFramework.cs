@@ -17,18 +17,7 @@ namespace Mono.Debugging.Backend.CallStacks
   public interface IStackFrameInternal : IStackFrame
   {
     object CreateEvaluationContext(IEvaluationOptions options);
-  }
-
-  public abstract class StackFrame<TFrame> : IStackFrameInternal where TFrame : class
-  {
-    protected StackFrame(TFrame frame)
-    {
-      Frame = frame;
-    }
-
-    public TFrame Frame { get; }
-    public abstract object CreateEvaluationContext(IEvaluationOptions options);
-    public override string ToString() => Frame.ToString();
+    IFramePhysicalAdapter PhysicalAdapter { get; }
   }
 }
 

@@ -34,6 +34,14 @@ namespace Mono.Debugging.Client.DebuggerOptions
     IReadOnlyList<string> NamespaceImports { get; }
     IReadOnlyList<ExtraAssemblyInfo> ExtraAssemblyInfos { get; }
   }
+
+  public class EvaluationOptions : IEvaluationOptions
+  {
+    public bool AllowTargetInvoke { get; init; } = true;
+    public int EvaluationTimeout { get; init; } = 5000;
+    public IReadOnlyList<string> NamespaceImports { get; init; } = new string[0];
+    public IReadOnlyList<ExtraAssemblyInfo> ExtraAssemblyInfos { get; init; } = new ExtraAssemblyInfo[0];
+  }
 }
 
 namespace Mono.Debugging.Client.CallStacks
@@ -41,7 +49,9 @@ namespace Mono.Debugging.Client.CallStacks
   /// <summary>
   /// A frame of a paused thread of the debuggee.
   /// </summary>
-  public interface IStackFrame
+  public interface IStackFrame : global::Mono.Debugging.Client.Values.IDebuggerHierarchyObject
   {
+    ICallStack CallStack { get; }
+    IDebuggerSession DebuggerSession { get; }
   }
 }

@@ -19,6 +19,7 @@ namespace Mono.Debugging.Client
   public interface IDebuggerSession
   {
     bool IsCustomNotificationEnabled { get; }
+    global::Mono.Debugging.Client.DebuggerOptions.IEvaluationOptions EvaluationOptions { get; }
     void SetEnableCustomNotification(bool enabled);
   }
 
@@ -41,7 +42,7 @@ namespace Mono.Debugging.Client
       Name = name;
     }
 
-    public long Id { get; }
+    public long? Id { get; }
     public string Name { get; }
   }
 

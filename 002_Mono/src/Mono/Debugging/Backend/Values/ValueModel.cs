@@ -181,11 +181,20 @@ namespace Mono.Debugging.Backend.Values.ValueRoles
   public interface IValueRoleFactory<TValue>
   {
     IValueRole GetPrimaryRole(IValueReference<TValue> reference, IValueFetchOptions options);
+
+    /// <summary>
+    /// Whether a value read before still stands for the debuggee's value.
+    /// </summary>
+    bool IsValid(TValue value) => true;
   }
 
   public interface IPrimitiveValueRole : IValueRole
   {
     object GetPrimitive();
+  }
+
+  public interface IStringValueRole<TValue> : IStringValueRole, IValueRole<TValue> where TValue : class
+  {
   }
 
   public interface IStringValueRole : IValueRole

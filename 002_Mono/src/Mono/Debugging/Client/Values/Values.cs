@@ -1,3 +1,4 @@
+using JetBrains.Annotations;
 using System.Collections.Generic;
 using System.Threading;
 using Mono.Debugging.Backend.Values.ValueRoles;
@@ -5,6 +6,14 @@ using Mono.Debugging.Client.Values.Render;
 
 namespace Mono.Debugging.Client.Values
 {
+  /// <summary>
+  /// An object of the debugger's tree: a frame, a value, and the one it hangs under.
+  /// </summary>
+  public interface IDebuggerHierarchyObject
+  {
+    [CanBeNull] IDebuggerHierarchyObject Parent { get; }
+  }
+
   /// <summary>
   /// A node of the values tree: a value or a group of them.
   /// </summary>
