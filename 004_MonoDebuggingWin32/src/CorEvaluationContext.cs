@@ -6,6 +6,7 @@ using Mono.Debugging.Backend.Threads;
 using Mono.Debugging.Client;
 using Mono.Debugging.Client.CallStacks;
 using Mono.Debugging.Client.DebuggerOptions;
+using Mono.Debugging.Client.Threads;
 using Mono.Debugging.Evaluation;
 using Mono.Debugging.Win32.Values;
 using JetBrains.Annotations;
@@ -16,7 +17,7 @@ namespace Mono.Debugging.Win32 {
   public class CorEvaluationContext : EvaluationContext {
     private readonly IStackFrame<ICorDebugFrame> myStackFrame;
 
-    internal CorEvaluationContext([NotNull] CorDebuggerSession session, [NotNull] IStackFrame<ICorDebugFrame> stackFrame, [NotNull] IEvaluationOptions ops, bool caseSensitive = true) : base(ops, caseSensitive, session) {
+    internal CorEvaluationContext([NotNull] CorDebuggerSession session, [NotNull] IStackFrame<ICorDebugFrame> stackFrame, [NotNull] IEvaluationOptions ops, bool useCaches = true) : base(ops, useCaches, session) {
       myStackFrame = stackFrame;
       Session = session;
       // The frame's call stack must belong to an IThread<ICorDebugThread>, or this cast throws

@@ -46,7 +46,7 @@ namespace Mono.Debugging.Win32
 
             // On an x64 host the path found above may be replaced by one matching this debugger's
             // own runtime; the original is kept when nothing is found.
-            if (PlatformUtil.RuntimePlatform == PlatformUtil.Platform.X64)
+            if (System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture == System.Runtime.InteropServices.Architecture.X64)
             {
                 //In Windows x64, process can load Windows x32 coreclr.dll, so we can try to refind dbgshim library by current runtime properties
                 dbgShimPath = CoreClrDebugFilesUtil.DbgShimLibraryFromCurrentRuntime(CoreClrBinariesLocator) ??

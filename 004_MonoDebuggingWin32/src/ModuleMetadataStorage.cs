@@ -13,6 +13,7 @@ using JetBrains.Util.DataStructures;
 using Mono.Debugging.Tools;
 using Mono.Debugging.Autofac;
 using Mono.Debugging.Win32.Convert;
+using Mono.Debugging.Win32.Utils;
 
 namespace Mono.Debugging.Win32
 {

@@ -49,6 +49,25 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     internal ICorDebug(object native) : base(native)
     {
     }
+
+    /// <summary>
+    /// The process the debugger runs in is the one it can debug; other processes are debugged through the Windows runtime.
+    /// </summary>
+    public int DebugActiveProcess(uint processId, bool win32Attach, out ICorDebugProcess process)
+    {
+      process = processId == (uint) Environment.ProcessId ? ICorDebugProcess.Current : null;
+      return process == null ? HResult.E_NOTIMPL : HResult.S_OK;
+    }
+
+    /// <summary>
+    /// Starting a program under the debugger is done by the Windows runtime.
+    /// </summary>
+    public int CreateProcess(string applicationName, string commandLine, string currentDirectory, IDictionary<string, string> environment, bool redirectOutput,
+      out ICorDebugProcess process)
+    {
+      process = null;
+      return HResult.E_NOTIMPL;
+    }
   }
 
   public class IMetaDataImport : CorDebugObject

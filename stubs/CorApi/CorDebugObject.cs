@@ -34,6 +34,7 @@ namespace JetBrains.Debugger.CorApi.ComInterop
       EvalState => new[] {typeof(ICorDebugEval2), typeof(ICorDebugEval)},
       ProcessState => new[] {typeof(ICorDebugProcess), typeof(ICorDebugProcess5)},
       CodeState => new[] {typeof(ICorDebugCode3), typeof(ICorDebugCode)},
+      AppDomain => new[] {typeof(ICorDebugAppDomain), typeof(ICorDebugAppDomain2)},
       _ => Type.EmptyTypes
     };
 

@@ -143,6 +143,11 @@ namespace JetBrains.Debugger.CorApi.ComInterop
 
     public int Continue(int isOutOfBand) => HResult.S_OK;
 
+    /// <summary>
+    /// The debuggee is the debugger's own process, which the debugger does not end.
+    /// </summary>
+    public int Terminate(uint exitCode) => HResult.E_NOTIMPL;
+
     public int ReadMemory(ulong address, int size, IntPtr buffer, out IntPtr read)
     {
       read = IntPtr.Zero;
@@ -509,6 +514,15 @@ namespace JetBrains.Debugger.CorApi.ComInterop
       fixed (byte* bytes = il)
         instructions = Instruction.Decode(new BlobReader(bytes, il.Length), token => new MetadataToken((uint) token));
       return instructions.Where(instruction => instruction.Offset >= start && instruction.Offset < end);
+    }
+  }
+
+  public static class ICorDebugClassEx
+  {
+    public static ICorDebugModule GetModule(this ICorDebugClass @class)
+    {
+      @class.GetModule(out var module);
+      return module;
     }
   }
 

@@ -62,6 +62,12 @@ namespace JetBrains.Debugger.CorApi.ComInterop
 
     public ICorDebugClass GetClass() => Type.HasElementType ? null : new ICorDebugClass(ICorDebugClass.Definition(Type));
 
+    public int GetRank(out uint rank)
+    {
+      rank = Type.IsArray ? (uint) Type.GetArrayRank() : 0;
+      return Type.IsArray ? HResult.S_OK : HResult.E_INVALIDARG;
+    }
+
     public int GetBase(out ICorDebugType type)
     {
       type = Type.BaseType == null ? null : new ICorDebugType(Type.BaseType);
@@ -207,6 +213,12 @@ namespace JetBrains.Debugger.CorApi.ComInterop
       assembly = new ICorDebugAssembly(Module.Assembly);
       return HResult.S_OK;
     }
+
+    public int GetToken(out uint token)
+    {
+      token = (uint) Module.MetadataToken;
+      return HResult.S_OK;
+    }
   }
 
   public class ICorDebugAssembly : CorDebugObject
@@ -216,6 +228,8 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     }
 
     public ICorDebugAppDomain GetAppDomain() => new ICorDebugAppDomain(AppDomain.CurrentDomain);
+
+    public ICorDebugModule[] EnumerateModules() => ((Assembly) Native).GetModules().Select(module => new ICorDebugModule(module)).ToArray();
   }
 
   public class ICorDebugAppDomain : CorDebugObject
@@ -225,6 +239,36 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     }
 
     public ulong GetID() => (ulong) ((AppDomain) Native).Id;
+
+    /// <summary>
+    /// The assemblies loaded in the domain from files or images; those emitted in memory have no metadata to read.
+    /// </summary>
+    public ICorDebugAssembly[] EnumerateAssemblies() =>
+      ((AppDomain) Native).GetAssemblies().Where(assembly => !assembly.IsDynamic).Select(assembly => new ICorDebugAssembly(assembly)).ToArray();
+  }
+
+  public class ICorDebugAppDomain2 : CorDebugObject
+  {
+    internal ICorDebugAppDomain2(object native) : base(native)
+    {
+    }
+
+    /// <summary>
+    /// The array (a vector for ELEMENT_TYPE_SZARRAY), pointer or by-ref type of the element type.
+    /// </summary>
+    public int GetArrayOrPointerType(CorElementType elementType, uint rank, ICorDebugType typeArgument, out ICorDebugType type)
+    {
+      var element = typeArgument.Type;
+      type = elementType switch
+      {
+        CorElementType.ELEMENT_TYPE_SZARRAY => new ICorDebugType(element.MakeArrayType()),
+        CorElementType.ELEMENT_TYPE_ARRAY => new ICorDebugType(element.MakeArrayType((int) rank)),
+        CorElementType.ELEMENT_TYPE_PTR => new ICorDebugType(element.MakePointerType()),
+        CorElementType.ELEMENT_TYPE_BYREF => new ICorDebugType(element.MakeByRefType()),
+        _ => null
+      };
+      return type == null ? HResult.E_INVALIDARG : HResult.S_OK;
+    }
   }
 
   internal sealed class CodeState
@@ -251,6 +295,15 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     {
       isIL = Code.IsIL;
       return HResult.S_OK;
+    }
+
+    /// <summary>
+    /// The size of the IL in bytes; native sizes are unknown in-process.
+    /// </summary>
+    public int GetSize(out uint size)
+    {
+      size = Code.IsIL ? (uint) (Code.Method.GetMethodBody()?.GetILAsByteArray()?.Length ?? 0) : 0;
+      return Code.IsIL ? HResult.S_OK : HResult.E_NOTIMPL;
     }
 
     /// <summary>

@@ -34,6 +34,8 @@ namespace JetBrains.Metadata.Access
     public static explicit operator MetadataToken(int value) => new MetadataToken((uint) value);
 
     public bool Equals(MetadataToken other) => Value == other.Value;
+    public static bool operator ==(MetadataToken left, MetadataToken right) => left.Equals(right);
+    public static bool operator !=(MetadataToken left, MetadataToken right) => !left.Equals(right);
     public override bool Equals(object obj) => obj is MetadataToken other && Equals(other);
     public override int GetHashCode() => (int) Value;
     public override string ToString() => $"0x{Value:X8}";
@@ -187,6 +189,12 @@ namespace JetBrains.Metadata.Reader.API
   public interface IMetadataTypeInfo
   {
     string FullyQualifiedName { get; }
+
+    /// <summary>
+    /// The type's own name, without its namespace and declaring types.
+    /// </summary>
+    string Name { get; }
+
     string NamespaceName { get; }
 
     /// <summary>

@@ -27,6 +27,11 @@ namespace JetBrains.Metadata.Reader.API
     IMetadataType ElementType { get; }
     int Rank { get; }
     int[] LBounds { get; }
+
+    /// <summary>
+    /// Whether the array is a vector (one dimension, from 0), not a multi-dimensional array of rank 1.
+    /// </summary>
+    bool IsVector { get; }
   }
 
   public interface IMetadataReferenceType : IMetadataType
@@ -42,6 +47,16 @@ namespace JetBrains.Metadata.Reader.API
   public interface IMetadataTypeParameter
   {
     string Name { get; }
+    int Index { get; }
+    bool IsMethod { get; }
+  }
+
+  /// <summary>
+  /// A generic parameter of a type or a method standing for its argument.
+  /// </summary>
+  public interface IMetadataGenericParameterType : IMetadataType
+  {
+    IMetadataTypeParameter Parameter { get; }
   }
 
   public interface IMetadataField
@@ -302,6 +317,10 @@ namespace JetBrains.Metadata.Reader.API
     /// </summary>
     public static IMetadataArrayType MakeArrayType(this IMetadataType elementType, int rank) => new MetadataArrayType(elementType, rank, new int[0]);
 
+    public static IMetadataPointerType MakePointerType(this IMetadataType elementType) => new PointerType(elementType);
+
+    public static IMetadataReferenceType MakeReferenceType(this IMetadataType elementType) => new ReferenceType(elementType);
+
     public static IMetadataType UnwrapFromReferenceType(this IMetadataType type, out bool isReference)
     {
       isReference = type is IMetadataReferenceType;
@@ -375,6 +394,7 @@ namespace JetBrains.Metadata.Reader.Impl
   public sealed record MetadataArrayType(IMetadataType ElementType, int Rank, int[] LBounds) : TypeBase, IMetadataArrayType
   {
     public override string FullName => $"{ElementType.FullName}[{new string(',', Rank - 1)}]";
+    public bool IsVector => Rank == 1 && LBounds.Length == 0;
     public bool Equals(MetadataArrayType other) => other != null && ElementType.Equals(other.ElementType) && Rank == other.Rank;
     public override int GetHashCode() => HashCode.Combine(ElementType, Rank);
   }
@@ -389,7 +409,7 @@ namespace JetBrains.Metadata.Reader.Impl
     public override string FullName => Type.FullName + "*";
   }
 
-  internal sealed record GenericParameterType(IMetadataTypeParameter Parameter) : TypeBase
+  internal sealed record GenericParameterType(IMetadataTypeParameter Parameter) : TypeBase, IMetadataGenericParameterType
   {
     public override string FullName => Parameter.Name;
   }
@@ -436,6 +456,7 @@ namespace JetBrains.Metadata.Reader.Impl
     public MetadataAssembly Assembly { get; }
     public TypeDefinitionHandle Handle { get; }
     public string FullyQualifiedName { get; }
+    public string Name => Assembly == null ? FullyQualifiedName.Substring(Math.Max(FullyQualifiedName.LastIndexOf('.'), FullyQualifiedName.LastIndexOf('+')) + 1) : Assembly.Reader.GetString(Definition.Name);
     public AssemblyNameInfo DeclaringAssemblyName => Assembly == null ? myDeclaringAssemblyName : myDeclaringAssemblyName ??= new AssemblyNameInfo(Assembly.Reader.GetAssemblyDefinition().GetAssemblyName());
     public MetadataToken Token => new MetadataToken((uint) System.Reflection.Metadata.Ecma335.MetadataTokens.GetToken(Handle));
     private TypeDefinition Definition => Assembly.Reader.GetTypeDefinition(Handle);
@@ -585,7 +606,8 @@ namespace JetBrains.Metadata.Reader.Impl
     public IMetadataType GetTypeFromReference(MetadataReader reader, TypeReferenceHandle handle, byte rawTypeKind) => myAssembly.DecodeType(handle, default);
     public IMetadataType GetTypeFromSpecification(MetadataReader reader, GenericContext context, TypeSpecificationHandle handle, byte rawTypeKind) => myAssembly.DecodeType(handle, context);
     public IMetadataType GetGenericInstantiation(IMetadataType genericType, ImmutableArray<IMetadataType> typeArguments) => new ClassType(((IMetadataClassType) genericType).Type, typeArguments.ToArray());
-    public IMetadataType GetArrayType(IMetadataType elementType, ArrayShape shape) => new MetadataArrayType(elementType, shape.Rank, shape.LowerBounds.ToArray());
+    public IMetadataType GetArrayType(IMetadataType elementType, ArrayShape shape) =>
+      new MetadataArrayType(elementType, shape.Rank, shape.LowerBounds.Concat(Enumerable.Repeat(0, shape.Rank - shape.LowerBounds.Length)).ToArray());
     public IMetadataType GetSZArrayType(IMetadataType elementType) => new MetadataArrayType(elementType, 1, new int[0]);
     public IMetadataType GetByReferenceType(IMetadataType elementType) => new ReferenceType(elementType);
     public IMetadataType GetPointerType(IMetadataType elementType) => new PointerType(elementType);

@@ -28,6 +28,7 @@ namespace Tests.DebuggerCommon
       public Document(string url) => Url = ourPaths.CreateSymbolUrl(url);
       public ISymbolUrl Url { get; }
       public IReadOnlyList<IManagedSymbolMethod> GetMethods() => new IManagedSymbolMethod[0];
+      public byte[] Checksum => null;
     }
 
     private class Point : ManagedSequencePoint

@@ -41,6 +41,7 @@ namespace Debugger.Common.ManagedSymbols
   {
     ISymbolUrl Url { get; }
     IReadOnlyList<IManagedSymbolMethod> GetMethods();
+    [CanBeNull] byte[] Checksum { get; }
   }
 
   public interface IManagedSymbolMethod
@@ -123,5 +124,15 @@ namespace Debugger.Common.ManagedSymbols
       method.SequencePoints.Where(point => !point.IsHidden);
 
     public static string GetPresentation(IManagedSymbolMethod method) => $"Method 0x{method.Token:X8}";
+
+    /// <summary>
+    /// The end line, or the start line where the end line is missing or before it.
+    /// </summary>
+    public static int EndLineOrStartLineIfInvalid(this IManagedSequencePoint point) => point.EndLine > 0 && point.EndLine >= point.StartLine ? point.EndLine : point.StartLine;
+
+    /// <summary>
+    /// The end column, or the end of the line where the end column is missing.
+    /// </summary>
+    public static int EndColumnOrMaxValue(this IManagedSequencePoint point) => point.EndColumn > 0 ? point.EndColumn : int.MaxValue;
   }
 }

@@ -10,6 +10,8 @@ namespace Debugger.Common.PathResolution
 {
   public static class DebugPathsUtils
   {
+    private static readonly PathResolutionManager ourPaths = new PathResolutionManager();
+
     /// <summary>
     /// The candidate sharing the longest run of trailing path segments with the path; on a tie the first.
     /// </summary>
@@ -37,6 +39,17 @@ namespace Debugger.Common.PathResolution
         result = result.Parent;
       return result;
     }
+
+    /// <summary>
+    /// The path on this machine of a document the symbols name: a file URL becomes its local path, any other name is taken as it is.
+    /// </summary>
+    public static IUserDebugPath ResolveUserPathOrConvertUrl(this ISymbolUrl url)
+    {
+      var path = Uri.TryCreate(url.OriginUrl, UriKind.Absolute, out var uri) && uri.IsFile ? uri.LocalPath : url.OriginUrl;
+      return ourPaths.CreateUserPathFrom(path);
+    }
+
+    public static bool ExistsOnDebugMachine(this IUserDebugPath path) => !string.IsNullOrEmpty(path.Path) && File.Exists(path.Path);
 
     private static string[] Split(string path) => path.Split(new[] {'/', '\\'}, StringSplitOptions.RemoveEmptyEntries);
 

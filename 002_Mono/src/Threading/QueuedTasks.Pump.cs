@@ -9,7 +9,12 @@ namespace Threading
   {
     UserRequest = 1,
     RuntimeEvent = 2,
-    Default = UserRequest | RuntimeEvent
+    Default = UserRequest | RuntimeEvent,
+
+    /// <summary>
+    /// While an evaluation waits for the debuggee: runtime events only.
+    /// </summary>
+    SuspendEvaluation = 4
   }
 
   /// <summary>
@@ -33,7 +38,7 @@ namespace Threading
     {
       AssertMainThread();
       var queues = type == QueuedDebuggerTaskType.UserRequest ? new[] {myUserRequestsQueue}
-        : type == QueuedDebuggerTaskType.RuntimeEvent ? new[] {myRuntimeEventsQueue}
+        : type is QueuedDebuggerTaskType.RuntimeEvent or QueuedDebuggerTaskType.SuspendEvaluation ? new[] {myRuntimeEventsQueue}
         : new[] {myRuntimeEventsQueue, myUserRequestsQueue};
       myStopWatch.Restart();
       while (!condition())

@@ -129,5 +129,11 @@ namespace Debugger.Common.Ranges
       method.SequencePoints.FirstOrDefault(point => !point.IsHidden && point.StartLine == span.StartLine && point.StartColumn == span.StartColumn &&
                                                     (!exact || point.EndLine == span.EndLine && point.EndColumn == span.EndColumn))
       ?? (exact ? null : method.SequencePoints.FirstOrDefault(point => !point.IsHidden && point.StartLine <= span.StartLine && span.StartLine <= point.EndLine));
+
+    /// <summary>
+    /// The sequence point the IL offset is in: the last one that starts at or before it; with skipHidden, the last visible one.
+    /// </summary>
+    public static IManagedSequencePoint GetSequencePoint(this IManagedSymbolMethod method, uint offset, bool skipHidden = false) =>
+      method.SequencePoints.Where(point => point.Offset <= offset && (!skipHidden || !point.IsHidden)).OrderBy(point => point.Offset).LastOrDefault();
   }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using JetBrains.Debugger.CorApi.ComInterop;
 using JetBrains.Metadata.Reader.API;
 using JetBrains.Metadata.Reader.Impl;
@@ -100,6 +101,16 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
     {
       newThisValue = null;
       return false;
+    }
+
+    /// <summary>
+    /// System.Array.CreateInstance(Type, int), which makes an array of any element type.
+    /// </summary>
+    protected static IMetadataMethod GetArrayCreateInstanceMethod()
+    {
+      var arrayType = (IMetadataClassType) NullType.Instance.MakeArrayType(1).GetBaseType();
+      return arrayType.Type.GetMethods().First(method => method.Name == "CreateInstance" && method.IsStatic && method.Parameters.Length == 2 &&
+                                                         method.Parameters[0].Type.FullName == "System.Type" && method.Parameters[1].Type.FullName == "System.Int32");
     }
 
     public object AsPrimitive(TValue value, ElementType elementType) => ClrArithmetic.Conv(AsPrimitive(value, out _), elementType);

@@ -11,6 +11,7 @@ using Mono.Debugging.Client;
 using Mono.Debugging.Client.CallStacks;
 using Mono.Debugging.Client.DebuggerOptions;
 using Mono.Debugging.Client.Values.Render;
+using Mono.Debugging.Evaluation;
 
 namespace Mono.Debugging.Backend.Values.ValueReferences
 {

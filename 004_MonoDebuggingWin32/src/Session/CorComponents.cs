@@ -12,6 +12,7 @@ using JetBrains.Debugger.CorApi.ComInterop;
 using JetBrains.Lifetimes;
 using JetBrains.Metadata.Reader.API;
 using JetBrains.Metadata.Utils;
+using JetBrains.Metadata.Utils.PE.Directories;
 using JetBrains.Util;
 using MetadataLite.API;
 using Microsoft.DiaSymReader.PortablePdb;

@@ -16,6 +16,7 @@ using JetBrains.Util.Logging;
 using Mono.Debugging.Utils;
 using Mono.Debugging.Win32.Enc;
 using Mono.Debugging.Win32.Threading;
+using Threading;
 
 namespace Mono.Debugging.Win32.Utils
 {

@@ -1,8 +1,11 @@
 using System;
+using System.Linq;
 using JetBrains.Annotations;
 using JetBrains.Debugger.CorApi.ComInterop;
 using JetBrains.Debugger.CorApi.SharpGenUtil;
 using JetBrains.Lifetimes;
+using JetBrains.Metadata.Reader.API;
+using JetBrains.UI.Interop;
 using JetBrains.Util.Logging;
 
 namespace Mono.Debugging.Win32.Utils
@@ -23,6 +26,29 @@ namespace Mono.Debugging.Win32.Utils
       where T : ICorDebugValue
     {
       return PinnedICorDebugValueCookie<T>.Create(value);
+    }
+
+    /// <summary>
+    /// Whether the value, or the object a reference or a box holds, is of an enum type.
+    /// </summary>
+    public static bool IsEnum([NotNull] this ICorDebugValue value, [NotNull] CorEvaluationContext context)
+    {
+      var unwrapped = value.Unwrap();
+      return unwrapped.Type() == CorElementType.ELEMENT_TYPE_VALUETYPE && CorMetadataUtil.GetMetadataType(unwrapped.GetExactType(), context.Session).IsEnum();
+    }
+
+    /// <summary>
+    /// The enum's value as its underlying type: its one instance field.
+    /// </summary>
+    [NotNull]
+    public static ICorDebugValue GetEnumUnderlyingValue([NotNull] this ICorDebugValue value, [NotNull] CorEvaluationContext context)
+    {
+      var objectValue = value.Unwrap().QIStrong<ICorDebugObjectValue>();
+      HResultsEx.AssertSucceeded(objectValue.GetClass(out var corClass), "ICorDebugObjectValue.GetClass");
+      var enumType = (IMetadataClassType) CorMetadataUtil.GetMetadataType(corClass, context.Session);
+      var field = enumType.Type.GetFields().First(candidate => !candidate.IsStatic);
+      HResultsEx.AssertSucceeded(objectValue.GetFieldValue(corClass, field.Token.Value, out var fieldValue), $"ICorDebugObjectValue.GetFieldValue({field.Name})");
+      return fieldValue;
     }
   }
 

@@ -1,5 +1,6 @@
 using JetBrains.Debugger.CorApi.ComInterop;
 using JetBrains.Debugger.CorApi.SharpGenUtil;
+using SharpGen.Runtime;
 
 namespace Mono.Debugging.Win32.Utils
 {

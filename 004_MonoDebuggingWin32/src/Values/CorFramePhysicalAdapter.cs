@@ -5,6 +5,7 @@ using JetBrains.Annotations;
 using JetBrains.Debugger.CorApi.ComInterop;
 using JetBrains.Debugger.CorApi.SharpGenUtil;
 using JetBrains.Interop.WinApi;
+using JetBrains.Metadata.Debug.Pdb.PdbDefinition;
 using JetBrains.Metadata.Reader.API;
 using JetBrains.Metadata.Reader.Impl;
 using JetBrains.Metadata.Reader.Impl.CustomDebugInformation;
@@ -50,6 +51,10 @@ public class CorFramePhysicalAdapter : IFramePhysicalAdapter<ICorValue>
         mySession = session;
         myCorTypeUniverse = (CorTypeUniverse)valueServicesFacade.TypeUniverse;
     }
+
+    internal IStackFrame<ICorDebugFrame> Frame => myFrame;
+
+    internal CorDebuggerSession Session => mySession;
 
     [NotNull]
     public ICorDebugAppDomain AppDomain => myAppDomain ??= myFrame.Frame.GetFunction().GetModule().GetAssembly().GetAppDomain();
@@ -125,7 +130,7 @@ public class CorFramePhysicalAdapter : IFramePhysicalAdapter<ICorValue>
         if (method == null || method.IsStatic)
             return null;
 
-        return new CorThisReference(myFrame, (global::MetadataLite.JetMetadataLite.JetMetadataTypeLite)containingType.MetadataType, myValueServicesFacade.RoleFactory);
+        return new CorThisReference(myFrame, (global::MetadataLite.JetMetadataLite.JetTypeLite)containingType.MetadataType, myValueServicesFacade.RoleFactory);
     }
 
     public IReadOnlyList<global::TypeSystem.IReifiedType> TypeGenericArguments => AllGenericArgs.TypeArgs;

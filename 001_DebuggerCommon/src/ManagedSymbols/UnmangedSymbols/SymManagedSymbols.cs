@@ -24,6 +24,8 @@ namespace Debugger.Common.ManagedSymbols.UnmangedSymbols
 
     public IReadOnlyList<IManagedSymbolMethod> GetMethods() => GetMethodsInternal();
 
+    public byte[] Checksum => myDocument.GetChecksum() is { Length: > 0 } checksum ? checksum : null;
+
     internal IReadOnlyList<SymManagedMethod> GetMethodsInternal() => myReader.GetMethodsForDocument(myDocument);
 
     public override string ToString() => Url.ToString();

@@ -12,7 +12,12 @@ namespace MetadataLite.JetMetadataLite
   /// </summary>
   public static class JetMetadataToLite
   {
-    public static IMetadataTypeLite ToLite(IMetadataType type) => type == null ? null : new JetTypeLite(type);
+    public static IMetadataTypeLite ToLite(this IMetadataType type) => type == null ? null : new JetTypeLite(type);
+
+    /// <summary>
+    /// The lite method as seen from its owner type.
+    /// </summary>
+    public static IMetadataMethodLite ToLite(IMetadataMethod method, IMetadataClassType ownerType) => method == null ? null : new JetMethodLite(method, new JetTypeLite(ownerType));
 
     internal static object ToLiteValue(object value) => value switch
     {

@@ -45,8 +45,5 @@ internal class CorArgumentReference : CorArgumentReferenceBase
 
     public override ValueOriginKind OriginKind => ValueOriginKind.ArgumentVariable;
 
-    /// <summary>
-    /// Reported as read-only even though the base class says writeable and implements SetValue.
-    /// </summary>
-    public override ValueFlags DefaultFlags => ValueFlags.ReadOnly;
+    public override ValueFlags DefaultFlags => ValueFlags.IsReadOnly;
 }

@@ -7,6 +7,7 @@ using Mono.Debugging.Client.Values.Render;
 using Mono.Debugging.Utils;
 using JetBrains.Debugger.CorApi.ComInterop;
 using JetBrains.Interop.WinApi;
+using JetBrains.UI.Interop;
 using JetBrains.Debugger.CorApi.SharpGenUtil;
 using MetadataLite.API;
 

@@ -4,6 +4,7 @@ using JetBrains.Annotations;
 using JetBrains.Util;
 using Mono.Debugging.Backend.Values;
 using Mono.Debugging.Client.CallStacks;
+using Mono.Debugging.Client.Values.Render;
 
 namespace Mono.Debugging.Evaluation
 {
@@ -13,6 +14,30 @@ namespace Mono.Debugging.Evaluation
   public interface IUserObjects<TValue> where TValue : class
   {
     [CanBeNull] TValue GetUserObject(string name);
+  }
+
+  /// <summary>
+  /// An object the user made, by its name: the value is the one stored, whatever the options.
+  /// </summary>
+  public class UserObjectReference<TValue> where TValue : class
+  {
+    private readonly TValue myValue;
+
+    public UserObjectReference(string name, TValue value)
+    {
+      Name = name;
+      myValue = value;
+    }
+
+    public string Name { get; }
+    public TValue GetValue(IValueFetchOptions options) => myValue;
+  }
+
+  public static class UserObjectsEx
+  {
+    [CanBeNull]
+    public static UserObjectReference<TValue> GetObject<TValue>(this IUserObjects<TValue> objects, string name) where TValue : class =>
+      objects.GetUserObject(name) is { } value ? new UserObjectReference<TValue>(name, value) : null;
   }
 }
 

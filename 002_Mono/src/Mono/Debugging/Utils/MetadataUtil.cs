@@ -12,7 +12,7 @@ namespace Mono.Debugging.Utils
     /// The definition of a class type, or of System.Array for an array; null for other types.
     /// </summary>
     [CanBeNull]
-    public static IMetadataTypeInfo GetTypeInfoForMetadataType(IMetadataType type) => type switch
+    public static IMetadataTypeInfo GetTypeInfoForMetadataType(this IMetadataType type) => type switch
     {
       IMetadataClassType classType => classType.Type,
       IMetadataArrayType arrayType => (arrayType.GetBaseType() as IMetadataClassType)?.Type,
@@ -23,5 +23,14 @@ namespace Mono.Debugging.Utils
     /// Whether the type is declared in the runtime's core library.
     /// </summary>
     public static bool IsRuntimeCoreLibType(IMetadataClassType type) => ourCoreLibNames.Contains(type.Type.DeclaringAssemblyName?.Name);
+
+    [CanBeNull]
+    public static IMetadataType[] GetGenericArgumentsForType(IMetadataType type) => MetadataEx.GetGenericArgumentsForType(type);
+
+    /// <summary>
+    /// Whether the method has an attribute of one of the types, matched by full name.
+    /// </summary>
+    public static bool HasAttributeOfTypes(IMetadataMethod method, params System.Type[] attributeTypes) =>
+      method.CustomAttributes.Any(attribute => attributeTypes.Any(type => attribute.UsedConstructor?.DeclaringType.FullyQualifiedName == type.FullName));
   }
 }

@@ -26,6 +26,7 @@ namespace Mono.Debugging.Backend.Values
     IValueFactory<TValue> ValueFactory { get; }
     IReadOnlyList<IValuePresenter<TValue>> Presenters { get; }
     IReadOnlyList<IChildrenRenderer<TValue>> ChildrenRenderers { get; }
+    [CanBeNull] ITypeUniverse TypeUniverse { get; }
   }
 
   [DebuggerSessionComponent]
@@ -44,6 +45,9 @@ namespace Mono.Debugging.Backend.Values
     public IValueFactory<TValue> ValueFactory { get; }
     public IReadOnlyList<IValuePresenter<TValue>> Presenters { get; }
     public IReadOnlyList<IChildrenRenderer<TValue>> ChildrenRenderers { get; }
+
+    [Injected]
+    public ITypeUniverse TypeUniverse { get; protected internal set; }
   }
 
   /// <summary>

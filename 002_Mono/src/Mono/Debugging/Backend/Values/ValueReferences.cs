@@ -38,7 +38,11 @@ namespace Mono.Debugging.Backend.Values.ValueReferences
   public enum ValueOriginKind
   {
     Value,
-    Base
+    Base,
+    ArgumentVariable,
+    LocalVariable,
+    This,
+    ReturnValue
   }
 
   public static class ValueReferenceEx
@@ -46,6 +50,22 @@ namespace Mono.Debugging.Backend.Values.ValueReferences
     [CanBeNull] public static IObjectValueRole AsObjectSafe(this IValueReference reference, IValueFetchOptions options) => reference.GetPrimaryRole(options) as IObjectValueRole;
     [CanBeNull] public static IStringValueRole AsStringSafe(this IValueReference reference, IValueFetchOptions options) => reference.GetPrimaryRole(options) as IStringValueRole;
     public static bool IsNull(this IValueReference reference, IValueFetchOptions options) => reference.GetPrimaryRole(options) is NullReferenceRole;
+
+    /// <summary>
+    /// The object role of the reference's value; null where the value is no object or cannot be read.
+    /// </summary>
+    [CanBeNull]
+    public static IObjectValueRole<TValue> AsObjectNoThrow<TValue>(this IValueReference<TValue> reference, IValueFetchOptions options) where TValue : class
+    {
+      try
+      {
+        return reference.GetPrimaryRole(options) as IObjectValueRole<TValue>;
+      }
+      catch (Exception)
+      {
+        return null;
+      }
+    }
     public static bool HasFrame<TValue>(this IValueReference<TValue> reference) => reference.OriginatingFrame != null;
 
     public static TRole GetExactPrimaryRole<TRole>(this IValueReference reference, IValueFetchOptions options) where TRole : class, IValueRole =>
