@@ -225,6 +225,8 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     }
 
     public ulong GetID() => (ulong) ((AppDomain) Native).Id;
+
+    public ICorDebugProcess GetProcess() => ICorDebugProcess.Current;
   }
 
   internal sealed class CodeState

@@ -54,6 +54,15 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     /// </summary>
     public ICorDebugValue View() => (ICorDebugValue) Activator.CreateInstance(Views[0], BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] {this}, null);
 
+    /// <summary>
+    /// A pointer to a value of the type at the address; a null pointer holds null.
+    /// </summary>
+    public static unsafe Slot Pointer(Type pointeeType, ulong address)
+    {
+      var type = pointeeType.MakePointerType();
+      return new Slot(type, () => address == 0 ? null : System.Reflection.Pointer.Box((void*) address, type));
+    }
+
     public Slot Unboxed()
     {
       var box = Value;
@@ -154,18 +163,33 @@ namespace JetBrains.Debugger.CorApi.ComInterop
 
   public class ICorDebugReferenceValue : ICorDebugValue
   {
+    private readonly Func<ICorDebugValue> myPointee;
+
     internal ICorDebugReferenceValue(object native) : base(native)
     {
+    }
+
+    /// <summary>
+    /// A pointer to the process's memory at the address; what it points to is the value the function gives, or none for null.
+    /// </summary>
+    protected ICorDebugReferenceValue(ICorDebugType pointeeType, ulong address, Func<ICorDebugValue> pointee) : base(Slot.Pointer(pointeeType.Type, address))
+    {
+      myPointee = pointee;
     }
 
     public bool IsNull() => Slot.Value == null;
 
     /// <summary>
-    /// The object's identity stands for its address.
+    /// A pointer's address; for an object, its identity stands for its address.
     /// </summary>
-    public int GetValue(out ulong address)
+    public unsafe int GetValue(out ulong address)
     {
-      address = Slot.Value == null ? 0 : (ulong) PointerOf(Slot.Value);
+      address = Slot.Value switch
+      {
+        null => 0,
+        Pointer pointer => (ulong) Pointer.Unbox(pointer),
+        var value => (ulong) PointerOf(value)
+      };
       return HResult.S_OK;
     }
 
@@ -179,7 +203,7 @@ namespace JetBrains.Debugger.CorApi.ComInterop
 
     public int Dereference(out ICorDebugValue value)
     {
-      value = IsNull() ? null : Slot.Dereference().View();
+      value = IsNull() ? null : myPointee != null ? myPointee() : Slot.Dereference().View();
       return value == null ? HResult.CORDBG_E_BAD_REFERENCE_VALUE : HResult.S_OK;
     }
 

@@ -27,6 +27,11 @@ namespace JetBrains.Metadata.Reader.API
     IMetadataType ElementType { get; }
     int Rank { get; }
     int[] LBounds { get; }
+
+    /// <summary>
+    /// Whether the array is a vector (one dimension from zero) rather than an array of the general shape, even of rank 1.
+    /// </summary>
+    bool IsVector { get; }
   }
 
   public interface IMetadataReferenceType : IMetadataType
@@ -207,7 +212,7 @@ namespace JetBrains.Metadata.Reader.API
       if (name.IsPointer)
         return new PointerType(ToType(name.GetElementType()));
       if (name.IsArray)
-        return new MetadataArrayType(ToType(name.GetElementType()), name.GetArrayRank(), new int[0]);
+        return new MetadataArrayType(ToType(name.GetElementType()), name.GetArrayRank(), new int[0]) {IsVector = name.IsSZArray};
       var definition = name.IsConstructedGenericType ? name.GetGenericTypeDefinition() : name;
       var assembly = definition.AssemblyName == null ? null : new AssemblyNameInfo(definition.AssemblyName.ToAssemblyName());
       return new ClassType(new MetadataTypeInfo(definition.FullName, assembly),
@@ -374,8 +379,9 @@ namespace JetBrains.Metadata.Reader.Impl
 
   public sealed record MetadataArrayType(IMetadataType ElementType, int Rank, int[] LBounds) : TypeBase, IMetadataArrayType
   {
+    public bool IsVector { get; init; } = Rank == 1;
     public override string FullName => $"{ElementType.FullName}[{new string(',', Rank - 1)}]";
-    public bool Equals(MetadataArrayType other) => other != null && ElementType.Equals(other.ElementType) && Rank == other.Rank;
+    public bool Equals(MetadataArrayType other) => other != null && ElementType.Equals(other.ElementType) && Rank == other.Rank && IsVector == other.IsVector;
     public override int GetHashCode() => HashCode.Combine(ElementType, Rank);
   }
 
@@ -585,7 +591,7 @@ namespace JetBrains.Metadata.Reader.Impl
     public IMetadataType GetTypeFromReference(MetadataReader reader, TypeReferenceHandle handle, byte rawTypeKind) => myAssembly.DecodeType(handle, default);
     public IMetadataType GetTypeFromSpecification(MetadataReader reader, GenericContext context, TypeSpecificationHandle handle, byte rawTypeKind) => myAssembly.DecodeType(handle, context);
     public IMetadataType GetGenericInstantiation(IMetadataType genericType, ImmutableArray<IMetadataType> typeArguments) => new ClassType(((IMetadataClassType) genericType).Type, typeArguments.ToArray());
-    public IMetadataType GetArrayType(IMetadataType elementType, ArrayShape shape) => new MetadataArrayType(elementType, shape.Rank, shape.LowerBounds.ToArray());
+    public IMetadataType GetArrayType(IMetadataType elementType, ArrayShape shape) => new MetadataArrayType(elementType, shape.Rank, shape.LowerBounds.ToArray()) {IsVector = false};
     public IMetadataType GetSZArrayType(IMetadataType elementType) => new MetadataArrayType(elementType, 1, new int[0]);
     public IMetadataType GetByReferenceType(IMetadataType elementType) => new ReferenceType(elementType);
     public IMetadataType GetPointerType(IMetadataType elementType) => new PointerType(elementType);

@@ -39,6 +39,7 @@ namespace Mono.Debugging.Client.DebuggerOptions
   {
     public bool AllowTargetInvoke { get; init; } = true;
     public int EvaluationTimeout { get; init; } = 5000;
+    public bool StopOnBreakpoints { get; init; }
     public IReadOnlyList<string> NamespaceImports { get; init; } = new string[0];
     public IReadOnlyList<ExtraAssemblyInfo> ExtraAssemblyInfos { get; init; } = new ExtraAssemblyInfo[0];
   }

@@ -39,5 +39,10 @@ namespace Mono.Debugging.Evaluation
     public static Exception NotImplemented(string message) => new NotSupportedException(message);
     public static Exception VerificationError(string message) => new System.Security.VerificationException(message);
     public static Exception ExpectedException(Exception exception) => new ExpectedInterpreterException(exception);
+    public static Exception InvalidStateError(string message) => new EvaluatorException(message);
+    public static Exception MemoryReadError(long address) => new EvaluatorException($"Cannot read the debuggee's memory at 0x{address:X}");
+    public static Exception LocalVariableAccessError(int index) => new EvaluatorException($"Local variable {index} is not available here");
+    public static Exception ArgumentAccessError(int index) => new EvaluatorException($"Argument {index} is not available here");
+    public static Exception UnsupportedRuntimeError_SizeOf() => new NotSupportedException("The debuggee's runtime cannot tell the size of the type");
   }
 }

@@ -8,6 +8,7 @@ using Mono.Debugging.Client.DebuggerOptions;
 using Mono.Debugging.Evaluation;
 using Mono.Debugging.Evaluation.NewGen.VirtualExecution;
 using Mono.Debugging.Win32.CallStacks;
+using Mono.Debugging.Win32.Utils;
 
 namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
 {

@@ -469,6 +469,23 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
       return corDebugValue;
     }
 
+    /// <summary>
+    /// The core library's Array.CreateInstance(Type, int), found in the library that the frame's class derives from.
+    /// </summary>
+    private IMetadataMethod GetArrayCreateInstanceMethod()
+    {
+      var methodInfo = CorMetadataUtil.GetMethodInfo(Frame.GetFunction(), Session)
+                       ?? throw InterpreterErrors.VerificationError("Failed to locate metadata of current frame method");
+      IMetadataType rootType = methodInfo.OwnerType;
+      while (rootType.GetBaseType() is { } baseType)
+        rootType = baseType;
+      var arrayType = (rootType as IMetadataClassType)?.Type.Assembly?.GetTypeFromQualifiedName(KnownTypes.Array, false) as IMetadataClassType
+                      ?? throw InterpreterErrors.InternalError($"Can't find {KnownTypes.Array} next to {rootType.FullName}");
+      return arrayType.Type.GetMethods().FirstOrDefault(method => method.Name == "CreateInstance" && method.IsStatic && method.Parameters.Length == 2 &&
+                                                                  method.Parameters[0].Type.FullName == KnownTypes.Type && method.Parameters[1].Type.FullName == KnownTypes.Int32)
+             ?? throw InterpreterErrors.InternalError($"Can't find {KnownTypes.Array}.CreateInstance({KnownTypes.Type}, {KnownTypes.Int32})");
+    }
+
     public override uint GetArrayLength(ICorDebugValue arrayValue)
     {
       var corDebugArrayValue = CorValueUtil.GetRealObject<ICorDebugArrayValue>(arrayValue, myEvaluationContext);
@@ -614,7 +631,7 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
         throw InterpreterErrors.InternalError("Can't find metadataClassType for " + KnownTypes.SZArrayHelper + " in $" + (assembly.AssemblyName?.FullName ?? "<null assembly name>"));
       }
       var metadataMethod = methodInstantiation.MethodSpecification.Method;
-      var typeInfo = metadataClassType.GetTypeInfoForMetadataType();
+      var typeInfo = MetadataUtil.GetTypeInfoForMetadataType(metadataClassType);
       if (typeInfo == null)
       {
         throw InterpreterErrors.InternalError("Can't get type info for " + metadataClassType.FullName);
@@ -1022,10 +1039,10 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
     [CanBeNull]
     public override ICorDebugValue GetUserObject(string name)
     {
-      var valueReference = myUserObjects.GetObject(name);
+      var valueReference = myUserObjects.GetUserObject(name);
       if (valueReference == null)
         return null;
-      return valueReference.GetValue(Options).Value;
+      return valueReference.Value;
     }
 
     public override ICorDebugValue DereferenceByRef(ICorDebugValue value)
@@ -1046,7 +1063,7 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
       }
       else if (substitutedType is MetadataArrayType)
       {
-        var corValue = Session.DebuggingHelper.GetDefaultByRef(myStackFrame, substitutedType.ToLite()).Value;
+        var corValue = Session.DebuggingHelper.GetDefaultByRef(myStackFrame, JetMetadataToLite.ToLite(substitutedType)).Value;
         variable = corValue.QI<ICorDebugReferenceValue>().Dereference();
       }
       else
@@ -1144,7 +1161,7 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
 
       ICorDebugValue CreateIfNullByRef()
       {
-        return Session.DebuggingHelper.GetDefaultByRef(myStackFrame, referenceType.Type.ToLite()).Value;
+        return Session.DebuggingHelper.GetDefaultByRef(myStackFrame, JetMetadataToLite.ToLite(referenceType.Type)).Value;
       }
       
       if (referenceType.Type is IMetadataClassType classType)

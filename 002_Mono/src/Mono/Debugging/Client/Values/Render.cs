@@ -14,6 +14,7 @@ namespace Mono.Debugging.Client.Values.Render
   {
     bool AllowTargetInvoke { get; }
     int EvaluationTimeout { get; }
+    bool StopOnBreakpoints { get; }
   }
 
   /// <summary>
@@ -42,6 +43,7 @@ namespace Mono.Debugging.Client.Values.Render
 
     public bool AllowTargetInvoke { get; set; } = true;
     public int EvaluationTimeout { get; set; } = 5000;
+    public bool StopOnBreakpoints { get; set; }
     public bool AllowStringConversionForObjects { get; set; } = true;
     public bool AllowPinToTop { get; set; } = true;
     public bool EllipsizeStrings { get; set; } = true;
