@@ -245,6 +245,8 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     /// </summary>
     public ICorDebugAssembly[] EnumerateAssemblies() =>
       ((AppDomain) Native).GetAssemblies().Where(assembly => !assembly.IsDynamic).Select(assembly => new ICorDebugAssembly(assembly)).ToArray();
+
+    public ICorDebugProcess GetProcess() => ICorDebugProcess.Current;
   }
 
   public class ICorDebugAppDomain2 : CorDebugObject
