@@ -55,8 +55,19 @@ namespace Mono.Debugging.Autofac
         if (type.IsGenericTypeDefinition)
           builder.RegisterGeneric(type).AsSelf().AsImplementedInterfaces().SingleInstance().OnActivated(args => InjectProperties(args.Context, args.Instance));
         else
-          builder.RegisterType(type).AsSelf().AsImplementedInterfaces().SingleInstance().OnActivated(args => InjectProperties(args.Context, args.Instance));
+          builder.RegisterType(type).AsSelf().AsImplementedInterfaces().As(BaseClasses(type)).SingleInstance().OnActivated(args => InjectProperties(args.Context, args.Instance));
       }
+    }
+
+    /// <summary>
+    /// The abstract classes a component derives from, so that a component asked for by its base (a session by its back end's class) is found.
+    /// </summary>
+    private static Type[] BaseClasses(Type type)
+    {
+      var result = new List<Type>();
+      for (var baseType = type.BaseType; baseType != null && baseType.IsAbstract; baseType = baseType.BaseType)
+        result.Add(baseType);
+      return result.ToArray();
     }
 
     private static void InjectProperties(IComponentContext context, object instance)
