@@ -89,6 +89,8 @@ namespace Example
           return DebuggingSoft.Children(args[1], args[2]);
         case "display" when args.Length == 3:
           return DebuggingSoft.Display(Path.GetFullPath(args[1]), args[2]);
+        case "return-values" when args.Length == 4:
+          return DebuggingWin32.ReturnValues(Path.GetFullPath(args[1]), args[2], int.Parse(args[3]));
         case "kinds":
           foreach (var kind in Enum.GetValues<ApplicationKind>().Where(k => k < ApplicationKind.ASPWebApplication))
             Console.WriteLine($"{kind}: {ApplicationKindHelper.GetName(kind)}, icons {ApplicationKindHelper.GetIcon(kind, false)}, {ApplicationKindHelper.GetSmallIcon(kind, true)}");
@@ -105,7 +107,8 @@ namespace Example
                                   "  | tree [<search>] | filter-texts <module;version;class;function>...\n" +
                                   "  | target <folder> | symbols <dll> <type> <method> | mvid <dll> | pathmap <from>=<to>\n" +
                                   "  | arithmetic <opcode> <value>... | attributes <dll> <type> | nearest-path <directory> <path>\n" +
-                                  "  | evaluate <target.dll> <Type.Method> <ilOffset> <expression> [<argument>]... | children <target.dll> <type> | display <target.dll> <type>");
+                                  "  | evaluate <target.dll> <Type.Method> <ilOffset> <expression> [<argument>]... | children <target.dll> <type> | display <target.dll> <type>\n" +
+                                  "  | return-values <target.dll> <Type.Method> <ilOffset>");
           return 2;
       }
     }

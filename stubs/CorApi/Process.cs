@@ -18,6 +18,7 @@ namespace JetBrains.Debugger.CorApi.ComInterop
   {
     public static readonly ProcessState Instance = new ProcessState();
     public readonly List<ThreadState> Threads = new List<ThreadState>();
+    public readonly List<BreakpointState> Breakpoints = new List<BreakpointState>();
   }
 
   internal sealed class ThreadState
@@ -35,6 +36,24 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     /// The frames, the active one first.
     /// </summary>
     public readonly List<FrameState> Frames = new List<FrameState>();
+
+    /// <summary>
+    /// The process as the debugger that knows the thread sees it.
+    /// </summary>
+    public ICorDebugProcess Process { get; set; }
+
+    /// <summary>
+    /// The thread reaches the code where the method's active breakpoints at the offset are: the process stops at each, and its debugger is told.
+    /// </summary>
+    public void Hit(MethodBase method, uint offset)
+    {
+      BreakpointState[] hit;
+      lock (ProcessState.Instance.Breakpoints)
+        hit = ProcessState.Instance.Breakpoints.Where(breakpoint => breakpoint.Active && breakpoint.Offset == offset && breakpoint.Method.Module == method.Module
+          && breakpoint.Method.MetadataToken == method.MetadataToken).ToArray();
+      foreach (var breakpoint in hit)
+        Process?.Stop(new ICorDebugThread(this), new ICorDebugFunctionBreakpoint(breakpoint));
+    }
   }
 
   internal sealed class FrameState
@@ -51,10 +70,15 @@ namespace JetBrains.Debugger.CorApi.ComInterop
 
     public ThreadState Thread { get; }
     public MethodBase Method { get; }
-    public int ILOffset { get; }
+    public int ILOffset { get; set; }
     public object This { get; set; }
     public object[] Arguments { get; }
     public object[] Locals { get; }
+
+    /// <summary>
+    /// What the calls that the frame stepped over returned, by the IL offset of each call.
+    /// </summary>
+    public readonly Dictionary<uint, Slot> ReturnValues = new Dictionary<uint, Slot>();
   }
 
   internal sealed class EvalState
@@ -120,7 +144,7 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     /// </summary>
     public ICorDebugThread AddThread(Thread thread)
     {
-      var state = new ThreadState(thread);
+      var state = new ThreadState(thread) {Process = this};
       lock (Process.Threads)
         Process.Threads.Add(state);
       return new ICorDebugThread(state);
@@ -141,7 +165,30 @@ namespace JetBrains.Debugger.CorApi.ComInterop
       return HResult.S_OK;
     }
 
-    public int Continue(int isOutOfBand) => HResult.S_OK;
+    private bool myRunning = true;
+
+    public int Continue(int isOutOfBand)
+    {
+      myRunning = true;
+      return HResult.S_OK;
+    }
+
+    public int IsRunning(out bool running)
+    {
+      running = myRunning;
+      return HResult.S_OK;
+    }
+
+    /// <summary>
+    /// Tells the debugger of each breakpoint a thread it knows hits; the process stays stopped until it is continued.
+    /// </summary>
+    public event Action<ICorDebugThread, ICorDebugBreakpoint> Breakpoint;
+
+    internal void Stop(ICorDebugThread thread, ICorDebugBreakpoint breakpoint)
+    {
+      myRunning = false;
+      Breakpoint?.Invoke(thread, breakpoint);
+    }
 
     /// <summary>
     /// The debuggee is the debugger's own process, which the debugger does not end.
@@ -209,7 +256,7 @@ namespace JetBrains.Debugger.CorApi.ComInterop
 
     public bool IsWorkerThread() => Thread.Thread.IsThreadPoolThread;
 
-    public ICorDebugProcess GetProcess() => ICorDebugProcess.Current;
+    public ICorDebugProcess GetProcess() => Thread.Process ?? ICorDebugProcess.Current;
 
     public ICorDebugAppDomain GetAppDomain() => new ICorDebugAppDomain(AppDomain.CurrentDomain);
 
@@ -218,6 +265,22 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     public ICorDebugFrame GetActiveFrame() => Thread.Frames.Count == 0 ? null : new ICorDebugILFrame(Thread.Frames[0]);
 
     public ICorDebugFrame TryGetActiveFrame() => GetActiveFrame();
+
+    public int CreateStepper(out ICorDebugStepper stepper)
+    {
+      stepper = new ICorDebugStepper(Thread);
+      return HResult.S_OK;
+    }
+
+    /// <summary>
+    /// The thread returns from its active frame.
+    /// </summary>
+    public void Leave() => Thread.Frames.RemoveAt(0);
+
+    /// <summary>
+    /// The thread reaches the code of the function breakpoint.
+    /// </summary>
+    public void Hit(ICorDebugFunctionBreakpoint breakpoint) => Thread.Hit(breakpoint.Breakpoint.Method, breakpoint.Breakpoint.Offset);
   }
 
   public class ICorDebugChain : CorDebugObject
@@ -306,10 +369,13 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     {
     }
 
+    /// <summary>
+    /// What the call at the IL offset returned when the frame last stepped over it.
+    /// </summary>
     public int GetReturnValueForILOffset(uint ilOffset, out ICorDebugValue value)
     {
-      value = null;
-      return HResult.E_NOTIMPL;
+      value = ((FrameState) Native).ReturnValues.TryGetValue(ilOffset, out var slot) ? slot.View() : null;
+      return value == null ? HResult.E_INVALIDARG : HResult.S_OK;
     }
   }
 

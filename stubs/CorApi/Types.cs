@@ -4,6 +4,7 @@ using System;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using JetBrains.Metadata.IL;
 
 namespace JetBrains.Debugger.CorApi.ComInterop
 {
@@ -309,12 +310,15 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     }
 
     /// <summary>
-    /// A breakpoint at an IL offset; native offsets are unknown in-process.
+    /// A breakpoint at an offset of the code; in-process, a native offset is the IL offset of the same instruction.
     /// </summary>
     public int CreateBreakpoint(uint offset, out ICorDebugFunctionBreakpoint breakpoint)
     {
-      breakpoint = Code.IsIL ? new ICorDebugFunctionBreakpoint(new BreakpointState(Code.Method, offset)) : null;
-      return Code.IsIL ? HResult.S_OK : HResult.E_NOTIMPL;
+      var state = new BreakpointState(Code.Method, offset);
+      lock (ProcessState.Instance.Breakpoints)
+        ProcessState.Instance.Breakpoints.Add(state);
+      breakpoint = new ICorDebugFunctionBreakpoint(state);
+      return HResult.S_OK;
     }
   }
 
@@ -324,10 +328,17 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     {
     }
 
+    /// <summary>
+    /// The native offset where the call at the IL offset has returned: in-process, the call's IL offset.
+    /// </summary>
     public int GetReturnValueLiveOffset(uint ilOffset, uint bufferSize, out uint fetched, uint[] offsets)
     {
-      fetched = 0;
-      return HResult.E_NOTIMPL;
+      var isCall = ICorDebugFunction.Of(Code.Method).EnumerateILInstructions(ilOffset, ilOffset + 1)
+        .Any(instruction => instruction.Code.Value is OpcodeValue.Call or OpcodeValue.Callvirt or OpcodeValue.Calli);
+      fetched = isCall && bufferSize > 0 ? 1u : 0u;
+      if (fetched > 0)
+        offsets[0] = ilOffset;
+      return isCall ? HResult.S_OK : HResult.E_INVALIDARG;
     }
   }
 

@@ -90,7 +90,8 @@ namespace Tests.DebuggingWin32
         Task.FromResult(CallSites);
 
       public bool? CheckHash(FileSystemPath path, byte[] checksum, bool logErrors) =>
-        path.ExistsFile && System.Security.Cryptography.SHA256.HashData(System.IO.File.ReadAllBytes(path.FullPath)).SequenceEqual(checksum);
+        path.ExistsFile && (checksum.Length == 20 ? System.Security.Cryptography.SHA1.HashData(System.IO.File.ReadAllBytes(path.FullPath))
+          : System.Security.Cryptography.SHA256.HashData(System.IO.File.ReadAllBytes(path.FullPath))).SequenceEqual(checksum);
     }
   }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using Autofac;
 using Debugger.Common;
@@ -16,11 +17,13 @@ using Mono.Debugging.Autofac;
 using Mono.Debugging.Client;
 using Mono.Debugging.Client.DebuggerOptions;
 using Mono.Debugging.Client.StartInfos;
+using Mono.Debugging.Client.Steppers;
 using Mono.Debugging.Client.Threads;
 using Mono.Debugging.Client.Values.Render;
 using Mono.Debugging.Win32.CorMethodCalls;
 using Mono.Debugging.Win32.Enc;
 using Mono.Debugging.Win32.RazorPathResolution;
+using Mono.Debugging.Win32.Steppers;
 using Threading;
 using TypeSystem;
 
@@ -90,6 +93,9 @@ namespace Mono.Debugging.Win32
     public void SetICorDebugProcess(ICorDebugProcess process)
     {
       CorProcess = process;
+      Action<ICorDebugThread, ICorDebugBreakpoint> onBreakpoint = (thread, breakpoint) => OnBreakpoint(thread, breakpoint);
+      process.Breakpoint += onBreakpoint;
+      Lifetime.OnTermination(() => process.Breakpoint -= onBreakpoint);
       ResetTimeStampHandlesAndThreads();
     }
 
@@ -160,6 +166,28 @@ namespace Mono.Debugging.Win32
 
     public ICorDebugValue NewObjectNoCtor(ICorDebugClass valueClass, ICorDebugThread thread, [CanBeNull] IValueFetchOptions options) =>
       new CorNewObjectNoConstructorCall(this, valueClass, new ICorDebugType[0], GetThread(thread), options ?? EvaluationOptions, thread.CreateEval()).Invoke();
+
+    /// <summary>
+    /// The debuggee stopped at a breakpoint: the components that set it for themselves take it first; false leaves the stop to the user.
+    /// </summary>
+    public bool OnBreakpoint(ICorDebugThread thread, ICorDebugBreakpoint breakpoint) =>
+      Components.Resolve<IEnumerable<IEarlyBreakpointHandler>>().Any(handler => handler.TryHandleBreakpoint(thread, breakpoint));
+
+    /// <summary>
+    /// Steps the thread over the statement at its IP: what the last step collected is dropped, and the step listeners are told before the
+    /// debuggee runs the statement.
+    /// </summary>
+    public void StepOver(ICorDebugThread thread)
+    {
+      Components.Resolve<Steppers.Impl.ReturnValueManager>().ClearReturnValueInfo();
+      var frame = thread.GetActiveFrame();
+      var context = new CorStepContext(thread, frame, frame == null ? null : CorStepContext.StatementRange(frame, this));
+      foreach (var listener in Components.Resolve<IEnumerable<IStepListener<ICorDebugThread, CorStepContext>>>())
+        listener.BeforeStepOver(context);
+      HResultsEx.AssertSucceeded(thread.CreateStepper(out var stepper), "ICorDebugThread.CreateStepper");
+      var ranges = context.CurrentSequencePoint is { } range ? new[] {range} : new COR_DEBUG_STEP_RANGE[0];
+      HResultsEx.AssertSucceeded(stepper.StepRange(false, ranges, (uint) ranges.Length), "ICorDebugStepper.StepRange");
+    }
 
     private class CorThread : IThread<ICorDebugThread>
     {

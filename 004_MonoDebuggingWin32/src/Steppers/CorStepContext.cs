@@ -1,8 +1,10 @@
 using System.Linq;
 using JetBrains.Annotations;
 using JetBrains.Debugger.CorApi.ComInterop;
+using JetBrains.Debugger.CorApi.SharpGenUtil;
 using JetBrains.Metadata.Access;
 using JetBrains.Metadata.Reader.API;
+using JetBrains.UI.Interop;
 
 namespace Mono.Debugging.Win32.Steppers
 {
@@ -21,6 +23,21 @@ namespace Mono.Debugging.Win32.Steppers
     public ICorDebugThread Thread { get; }
     [CanBeNull] public ICorDebugFrame Frame { get; }
     public COR_DEBUG_STEP_RANGE? CurrentSequencePoint { get; }
+
+    /// <summary>
+    /// The IL range of the statement at the frame's IP: from its sequence point to the next one, or on to the method's end; none without
+    /// symbols.
+    /// </summary>
+    public static COR_DEBUG_STEP_RANGE? StatementRange(ICorDebugFrame frame, CorDebuggerSession session)
+    {
+      var points = frame.GetFunction().GetSymbolMethod(session)?.SequencePoints;
+      HResultsEx.AssertSucceeded(frame.QIStrong<ICorDebugILFrame>().GetIP(out var ip, out _), "ICorDebugILFrame.GetIP");
+      var start = points?.LastOrDefault(point => point.Offset <= ip);
+      if (start == null)
+        return null;
+      var next = points.FirstOrDefault(point => point.Offset > ip);
+      return new COR_DEBUG_STEP_RANGE {startOffset = (uint) start.Offset, endOffset = next == null ? uint.MaxValue : (uint) next.Offset};
+    }
   }
 
   /// <summary>

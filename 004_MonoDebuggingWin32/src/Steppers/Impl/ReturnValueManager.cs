@@ -143,10 +143,13 @@ namespace Mono.Debugging.Win32.Steppers.Impl
           }
 
           var activeFrame = thread.GetActiveFrame();
-          // Without a frame there is nothing to read; break still falls through to resume and
-          // report the breakpoint as handled.
+          // Without a frame there is nothing to read; the breakpoint is still taken and the process
+          // resumed.
           if (activeFrame == null)
-            break;
+          {
+            thread.GetProcess().ContinueAllThreadsWithTimeStamp(mySession);
+            return true;
+          }
 
           var function = retValBreakpoint.Breakpoint.GetFunction();
           var module = function.GetModule();

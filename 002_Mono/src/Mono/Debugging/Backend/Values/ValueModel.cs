@@ -82,6 +82,8 @@ namespace Mono.Debugging.Backend.Values
       myServices = services;
     }
 
+    public IValueReference<TValue> Reference => myReference;
+
     public IValueRole GetPrimaryRole(IValueFetchOptions options) => myReference.GetPrimaryRole(options);
 
     public override KeyPresentation GetKeyPresentation(IPresentationOptions options, CancellationToken token = default) => new KeyPresentation(myReference.DefaultName);
