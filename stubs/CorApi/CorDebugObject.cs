@@ -30,7 +30,8 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     internal static Type[] ViewsOf(object native) => native switch
     {
       Slot slot => slot.Views,
-      FrameState => new[] {typeof(ICorDebugILFrame), typeof(ICorDebugILFrame3)},
+      FrameState frame => frame.InternalType != null ? new[] {typeof(ICorDebugInternalFrame)} : frame.NativeIP != null ? new[] {typeof(ICorDebugNativeFrame)}
+        : new[] {typeof(ICorDebugILFrame), typeof(ICorDebugILFrame3)},
       EvalState => new[] {typeof(ICorDebugEval2), typeof(ICorDebugEval)},
       ProcessState => new[] {typeof(ICorDebugProcess), typeof(ICorDebugProcess5)},
       CodeState => new[] {typeof(ICorDebugCode3), typeof(ICorDebugCode)},
@@ -62,6 +63,7 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     public const int CORDBG_E_IL_VAR_NOT_AVAILABLE = unchecked((int) 0x80131304);
     public const int CORDBG_E_BAD_REFERENCE_VALUE = unchecked((int) 0x80131305);
     public const int CORDBG_E_FIELD_NOT_AVAILABLE = unchecked((int) 0x80131306);
+    public const int CORDBG_E_CODE_NOT_AVAILABLE = unchecked((int) 0x80131309);
   }
 }
 

@@ -55,6 +55,15 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     public object This { get; set; }
     public object[] Arguments { get; }
     public object[] Locals { get; }
+
+    /// <summary>
+    /// The native code address of a frame without IL, or the stub kind of a runtime-internal frame; neither is set for an IL frame.
+    /// </summary>
+    public uint? NativeIP { get; init; }
+    public CorDebugInternalFrameType? InternalType { get; init; }
+
+    public ICorDebugFrame View() =>
+      (ICorDebugFrame) Activator.CreateInstance(CorDebugObject.ViewsOf(this)[0], BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] {this}, null);
   }
 
   internal sealed class EvalState
@@ -186,6 +195,16 @@ namespace JetBrains.Debugger.CorApi.ComInterop
       return new ICorDebugILFrame(frame);
     }
 
+    /// <summary>
+    /// The thread reaches a frame of native code at the address, or a runtime-internal frame of the stub kind, which becomes its active frame.
+    /// </summary>
+    public ICorDebugFrame EnterNative(uint ip, CorDebugInternalFrameType? stub = null)
+    {
+      var frame = new FrameState(Thread, null, 0, null, new object[0], new object[0]) {NativeIP = ip, InternalType = stub};
+      Thread.Frames.Insert(0, frame);
+      return frame.View();
+    }
+
     public uint GetThreadId() => Thread.Id;
 
     public int GetDebugState(out CorDebugThreadState state)
@@ -215,7 +234,7 @@ namespace JetBrains.Debugger.CorApi.ComInterop
 
     public ICorDebugEval CreateEval() => new ICorDebugEval(new EvalState(Thread));
 
-    public ICorDebugFrame GetActiveFrame() => Thread.Frames.Count == 0 ? null : new ICorDebugILFrame(Thread.Frames[0]);
+    public ICorDebugFrame GetActiveFrame() => Thread.Frames.Count == 0 ? null : Thread.Frames[0].View();
 
     public ICorDebugFrame TryGetActiveFrame() => GetActiveFrame();
   }
@@ -239,14 +258,14 @@ namespace JetBrains.Debugger.CorApi.ComInterop
 
     public int GetFunction(out ICorDebugFunction function)
     {
-      function = ICorDebugFunction.Of(Frame.Method);
-      return HResult.S_OK;
+      function = Frame.Method == null ? null : ICorDebugFunction.Of(Frame.Method);
+      return function == null ? HResult.CORDBG_E_CODE_NOT_AVAILABLE : HResult.S_OK;
     }
 
     public int GetFunctionToken(out uint token)
     {
-      token = (uint) Frame.Method.MetadataToken;
-      return HResult.S_OK;
+      token = (uint) (Frame.Method?.MetadataToken ?? 0);
+      return Frame.Method == null ? HResult.CORDBG_E_CODE_NOT_AVAILABLE : HResult.S_OK;
     }
 
     public int GetChain(out ICorDebugChain chain)
@@ -259,7 +278,7 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     {
       var frames = Frame.Thread.Frames;
       var index = frames.IndexOf(Frame) + 1;
-      frame = index < frames.Count ? new ICorDebugILFrame(frames[index]) : null;
+      frame = index < frames.Count ? frames[index].View() : null;
       return HResult.S_OK;
     }
   }
@@ -321,8 +340,8 @@ namespace JetBrains.Debugger.CorApi.ComInterop
 
     public int GetIP(out uint offset)
     {
-      offset = 0;
-      return HResult.E_NOTIMPL;
+      offset = Frame.NativeIP ?? 0;
+      return Frame.NativeIP == null ? HResult.E_NOTIMPL : HResult.S_OK;
     }
   }
 
@@ -334,8 +353,8 @@ namespace JetBrains.Debugger.CorApi.ComInterop
 
     public int GetFrameType(out CorDebugInternalFrameType type)
     {
-      type = CorDebugInternalFrameType.STUBFRAME_NONE;
-      return HResult.E_NOTIMPL;
+      type = Frame.InternalType ?? CorDebugInternalFrameType.STUBFRAME_NONE;
+      return HResult.S_OK;
     }
   }
 

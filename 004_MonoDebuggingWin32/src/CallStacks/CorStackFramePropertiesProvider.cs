@@ -205,7 +205,7 @@ namespace Mono.Debugging.Win32.CallStacks
           break;
       }
       var sourceLocation = new SourceLocation(methodName, sourceFile, startLine, startColumn, endLine, endColumn, null);
-      var framePropertiesValue = new StackFrameProperties(origin, sourceLocation, ip, languageName, isInsideAsyncFunctionMain, isInsideAsyncFunctionMoveNext, hiddenFrame, isExternalCode, moduleName, methodName, typeName, namespaceName, frameKind, hasDebugInformation, value);
+      var framePropertiesValue = new StackFrameProperties(origin, sourceLocation, ip, languageName, subOffsetAvailable: true, isExternalCode, isUserUnhandledExceptionHandler: false, hasDebugInformation, moduleName, methodName, typeName, namespaceName, frameKind, hiddenFrame, value) {IsInsideAsyncFunctionMain = isInsideAsyncFunctionMain, IsInsideAsyncFunctionMoveNext = isInsideAsyncFunctionMoveNext};
       // Extra values are evaluated only for managed frames, since they need a frame cast to
       // IStackFrameInternal with live values.
       if (frameKind == StackFrameKind.Managed)

@@ -45,7 +45,19 @@ namespace Mono.Debugging.Win32
     public List<ICorDebugType> GetMethodGenericTypes(IMetadataMethod method, ICorDebugFrame frame) =>
       frame.GetTypeParamEnumWithSkip(method.DeclaringType.TypeParameters.Length).Take(method.TypeParameters.Length).ToList();
 
-    public ICorDebugType GetEnclosingTypeForILFrame(ICorDebugFunction function, ICorDebugFrame frame) => throw new NotImplementedException();
+    /// <summary>
+    /// The function's class, instantiated with the frame's type arguments that belong to it: its first ones.
+    /// </summary>
+    public ICorDebugType GetEnclosingTypeForILFrame(ICorDebugFunction function, ICorDebugFrame frame)
+    {
+      var declaringType = Utils.CorMetadataUtil.GetMethodInfo(function, Session)?.Method.DeclaringType ??
+                          throw new InvalidOperationException($"No metadata for the function 0x{function.GetToken():X8}");
+      var elementType = declaringType.IsValueType() ? CorElementType.ELEMENT_TYPE_VALUETYPE : CorElementType.ELEMENT_TYPE_CLASS;
+      JetBrains.UI.Interop.HResultsEx.AssertSucceeded(function.GetClass(out var corClass), "ICorDebugFunction.GetClass");
+      JetBrains.UI.Interop.HResultsEx.AssertSucceeded(corClass.GetParameterizedType(elementType,
+        frame.GetTypeParamEnumWithSkip().Take(declaringType.TypeParameters.Length).ToArray(), out var type), "ICorDebugClass.GetParameterizedType");
+      return type;
+    }
 
     /// <summary>
     /// The state machine's type arguments that belong to the kickoff method: its last ones.
