@@ -143,6 +143,8 @@ namespace JetBrains.Debugger.CorApi.ComInterop
 
     public int Continue(int isOutOfBand) => HResult.S_OK;
 
+    public ICorDebugAppDomain[] EnumerateAppDomains() => new[] {new ICorDebugAppDomain(AppDomain.CurrentDomain)};
+
     /// <summary>
     /// The debuggee is the debugger's own process, which the debugger does not end.
     /// </summary>

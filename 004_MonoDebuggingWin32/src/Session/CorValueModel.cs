@@ -12,7 +12,17 @@ using Mono.Debugging.Backend.Values.ValueReferences;
 using Mono.Debugging.Client;
 using Mono.Debugging.Client.CallStacks;
 using Mono.Debugging.Client.Values.Render;
+using Autofac;
+using JetBrains.Debugger.CorApi.SharpGenUtil;
+using JetBrains.UI.Interop;
+using MetadataLite.JetMetadataLite;
+using MetadataLite.Services;
+using Mono.Debugging.Backend.Values.ValueRoles;
+using Mono.Debugging.Evaluation;
+using Mono.Debugging.Win32.CallStacks;
 using Mono.Debugging.Win32.TypeSystem;
+using Mono.Debugging.Win32.Utils;
+using Mono.Debugging.Win32.Values;
 using TypeSystem;
 
 namespace Mono.Debugging.Win32
@@ -105,28 +115,180 @@ namespace Mono.Debugging.Win32.TypeSystem
 
     public ICorDebugType CorType { get; }
     public IMetadataTypeLite MetadataType { get; }
-    public IReifiedType Base => throw new NotImplementedException();
-    public IEnumerable<IValueReference> GetStaticProperties(IStackFrame frame, Func<IMetadataPropertyLite, bool> filter) => throw new NotImplementedException();
-    public IEnumerable<IValueReference> GetStaticFields(IStackFrame frame, Func<IMetadataFieldLite, bool> filter) => throw new NotImplementedException();
-    public ICorValue GetTypeObject(IStackFrame frame, IValueFetchOptions options) => throw new NotImplementedException();
+
+    public IReifiedType Base => CorType.GetBase(out var baseType) == 0 && baseType != null ? new CorReifiedType(baseType, MetadataType.BaseType) : null;
+
+    private static CorDebuggerSession Session(IStackFrame frame) => (CorDebuggerSession) frame.DebuggerSession;
+
+    public IEnumerable<IValueReference> GetStaticProperties(IStackFrame frame, Func<IMetadataPropertyLite, bool> filter)
+    {
+      var session = Session(frame);
+      var invocator = session.Components.Resolve<IMetadataLiteInvocator<ICorValue>>();
+      return MetadataType.GetProperties().Where(property => property.Getter is {IsStatic: true} && property.Getter.Parameters.Length == 0 && filter(property))
+        .Select(property => new StaticMemberReference(frame, session.Components.Resolve<IValueRoleFactory<ICorValue>>(), property,
+          options => invocator.CallMethod(frame, options, MetadataType, property.Getter, new IMetadataTypeLite[0], null)));
+    }
+
+    /// <summary>
+    /// The static fields, read after the class constructor has run.
+    /// </summary>
+    public IEnumerable<IValueReference> GetStaticFields(IStackFrame frame, Func<IMetadataFieldLite, bool> filter)
+    {
+      var session = Session(frame);
+      return MetadataType.GetFields().Where(field => field.IsStatic && filter(field))
+        .Select(field => new StaticMemberReference(frame, session.Components.Resolve<IValueRoleFactory<ICorValue>>(), field, options =>
+        {
+          ((CorTypeUniverse) session.TypeUniverse).RunClassInitializer(this, frame, options);
+          HResultsEx.AssertSucceeded(CorType.GetStaticFieldValue(((JetFieldLite) field).Field.Token.Value, frame.CorFrame(), out var value), $"ICorDebugType.GetStaticFieldValue({field.Name})");
+          return SimpleCorValue.Create(value);
+        }));
+    }
+
+    public ICorValue GetTypeObject(IStackFrame frame, IValueFetchOptions options) => Session(frame).DebuggingHelper.GetTypeObject(frame, ((JetTypeLite) MetadataType).MetadataType);
+
+    public override string ToString() => MetadataType.FullName;
+
+    private class StaticMemberReference : ValueReferenceBase<ICorValue>, IMetadataEntityValueReference
+    {
+      private readonly Func<IValueFetchOptions, ICorValue> myRead;
+
+      public StaticMemberReference(IStackFrame frame, IValueRoleFactory<ICorValue> roleFactory, IMetadataEntityLite member, Func<IValueFetchOptions, ICorValue> read) : base(frame, roleFactory)
+      {
+        Entity = member;
+        myRead = read;
+      }
+
+      public IMetadataEntityLite Entity { get; }
+      public override string DefaultName => Entity.Name;
+      public override ICorValue GetValue(IValueFetchOptions options) => myRead(options);
+    }
   }
 
   /// <summary>
   /// The types of the debuggee's app domains.
   /// </summary>
   [DebuggerSessionComponent(typeof(CorDebuggerType))]
-  public class CorTypeUniverse : ITypeUniverse
+  public class CorTypeUniverse : ITypeUniverse, IKnownTypesServices<ICorValue>
   {
     private readonly CorDebuggerSession mySession;
+    private readonly HashSet<ICorDebugType> myInitialized = new HashSet<ICorDebugType>();
 
     public CorTypeUniverse(CorDebuggerSession session)
     {
       mySession = session;
     }
 
-    public IMetadataTypeLite GetTypeByAssemblyQualifiedName(IStackFrame frame, IMetadataClassType typeName) => throw new NotImplementedException();
-    public CorReifiedType GetReifiedType(ICorDebugType type) => throw new NotImplementedException();
-    [CanBeNull] public CorReifiedType GetReifiedType(ulong appDomainId, IMetadataTypeLite type) => throw new NotImplementedException();
-    public void RunClassInitializer(CorReifiedType type, IStackFrame frame, IValueFetchOptions options) => throw new NotImplementedException();
+    public IValueFactory<ICorValue> ValueFactory => mySession.Components.Resolve<IValueFactory<ICorValue>>();
+    public IValueRoleFactory<ICorValue> RoleFactory => mySession.Components.Resolve<IValueRoleFactory<ICorValue>>();
+    public IMetadataLiteInvocator<ICorValue> Invocator => mySession.Components.Resolve<IMetadataLiteInvocator<ICorValue>>();
+
+    private IMetadataTypeLite Lite(ICorDebugType type) => CorMetadataUtil.GetMetadataType(type, mySession).ToLite();
+
+    /// <summary>
+    /// The type of the name among the modules of the frame's app domain, of the named assembly where the name gives one.
+    /// </summary>
+    public IMetadataTypeLite GetTypeByAssemblyQualifiedName(IStackFrame frame, IMetadataClassType typeName) =>
+      FindClass(frame.CorFrame().GetFunction().GetModule().GetAssembly().GetAppDomain(), typeName.FullyQualifiedName, typeName.Type.DeclaringAssemblyName?.Name) is { } corClass
+        ? CorMetadataUtil.GetMetadataType(corClass, mySession).ToLite()
+        : null;
+
+    public CorReifiedType GetReifiedType(ICorDebugType type) => new CorReifiedType(type, Lite(type));
+
+    /// <summary>
+    /// The debuggee's type of a lite type in the app domain of the id; null where the domain does not define it.
+    /// </summary>
+    [CanBeNull]
+    public CorReifiedType GetReifiedType(ulong appDomainId, IMetadataTypeLite type)
+    {
+      var appDomain = mySession.CorProcess?.EnumerateAppDomains().FirstOrDefault(domain => domain.GetID() == appDomainId);
+      var corType = appDomain == null ? null : ConstructCorType(appDomain, ((JetTypeLite) type).MetadataType);
+      return corType == null ? null : new CorReifiedType(corType, type);
+    }
+
+    /// <summary>
+    /// Runs the type's class constructor in the debuggee, once, through the runtime's own helper, which runs it only where it has not run yet.
+    /// </summary>
+    public void RunClassInitializer(CorReifiedType type, IStackFrame frame, IValueFetchOptions options)
+    {
+      if (type.MetadataType.GetMethods().All(method => !(method.IsConstructor && method.IsStatic)))
+        return;
+      lock (myInitialized)
+        if (myInitialized.Contains(type.CorType))
+          return;
+      var typeObject = type.GetTypeObject(frame, options);
+      var handle = Call(frame, options, "System.Type", "get_TypeHandle", typeObject);
+      Call(frame, options, "System.Runtime.CompilerServices.RuntimeHelpers", "RunClassConstructor", null, handle);
+      lock (myInitialized)
+        myInitialized.Add(type.CorType);
+    }
+
+    /// <summary>
+    /// Calls a method of a type of the runtime library in the debuggee: the one of the name that takes as many arguments.
+    /// </summary>
+    internal ICorValue Call(IStackFrame frame, IValueFetchOptions options, string typeName, string methodName, [CanBeNull] ICorValue thisObject, params ICorValue[] arguments) =>
+      Call(frame, options, typeName, method => method.Name == methodName && method.Parameters.Length == arguments.Length, thisObject, arguments);
+
+    internal ICorValue Call(IStackFrame frame, IValueFetchOptions options, string typeName, Func<IMetadataMethodLite, bool> selector, [CanBeNull] ICorValue thisObject, params ICorValue[] arguments)
+    {
+      var type = GetTypeByAssemblyQualifiedName(frame, (IMetadataClassType) TypeNamesUtil.ParseTypeName(typeName)) ?? throw new EvaluatorException($"The debuggee has no type {typeName}");
+      var method = type.GetMethods().FirstOrDefault(candidate => candidate.IsStatic == (thisObject == null) && selector(candidate))
+                   ?? throw new MissingMethodException(typeName, "a method chosen");
+      return Invocator.CallMethod(frame, options, type, method, new IMetadataTypeLite[0], thisObject, arguments);
+    }
+
+    public IDomainKnownTypes<ICorValue> GetDomainKnownTypes(IStackFrame frame) => new DomainKnownTypes<ICorValue>(this, name =>
+      GetTypeByAssemblyQualifiedName(frame, (IMetadataClassType) TypeNamesUtil.ParseTypeName(name)) is { } type ? GetReifiedType(frame.CorFrame().GetFunction().GetModule().GetAssembly().GetAppDomain().GetID(), type) : null);
+
+    [CanBeNull]
+    private ICorDebugClass FindClass(ICorDebugAppDomain appDomain, string fullyQualifiedName, [CanBeNull] string assemblyName, Guid mvid = default)
+    {
+      foreach (var module in appDomain.EnumerateAssemblies().SelectMany(assembly => assembly.EnumerateModules()))
+      {
+        if (mvid != Guid.Empty && module.GetMvid() != mvid)
+          continue;
+        var metadata = mySession.GetMetadataForModule(module);
+        if (metadata?.GetTypeFromQualifiedName(fullyQualifiedName, false) is IMetadataClassType classType && classType.Type.Assembly?.Mvid == module.GetMvid() &&
+            (assemblyName == null || classType.Type.Assembly.AssemblyName?.Name == assemblyName))
+        {
+          HResultsEx.AssertSucceeded(module.GetClassFromToken(classType.Token.Value, out var corClass), $"ICorDebugModule.GetClassFromToken({fullyQualifiedName})");
+          return corClass;
+        }
+      }
+      return null;
+    }
+
+    [CanBeNull]
+    private ICorDebugType ConstructCorType(ICorDebugAppDomain appDomain, IMetadataType type)
+    {
+      switch (type)
+      {
+        case IMetadataArrayType array:
+          return ArrayOrPointer(appDomain, array.Rank == 1 ? CorElementType.ELEMENT_TYPE_SZARRAY : CorElementType.ELEMENT_TYPE_ARRAY, (uint) array.Rank, array.ElementType);
+        case IMetadataPointerType pointer:
+          return ArrayOrPointer(appDomain, CorElementType.ELEMENT_TYPE_PTR, 0, pointer.Type);
+        case IMetadataReferenceType reference:
+          return ArrayOrPointer(appDomain, CorElementType.ELEMENT_TYPE_BYREF, 0, reference.Type);
+        case IMetadataClassType classType:
+          var corClass = FindClass(appDomain, classType.FullyQualifiedName, null, classType.Type.Assembly?.Mvid ?? Guid.Empty);
+          var arguments = classType.Arguments.Select(argument => ConstructCorType(appDomain, argument)).ToArray();
+          if (corClass == null || arguments.Contains(null))
+            return null;
+          HResultsEx.AssertSucceeded(corClass.GetParameterizedType(classType.IsValueType() ? CorElementType.ELEMENT_TYPE_VALUETYPE : CorElementType.ELEMENT_TYPE_CLASS, arguments, out var corType),
+            $"ICorDebugClass.GetParameterizedType({classType.FullName})");
+          return corType;
+        default:
+          return null;
+      }
+    }
+
+    [CanBeNull]
+    private ICorDebugType ArrayOrPointer(ICorDebugAppDomain appDomain, CorElementType elementType, uint rank, IMetadataType argument)
+    {
+      var corArgument = ConstructCorType(appDomain, argument);
+      if (corArgument == null)
+        return null;
+      HResultsEx.AssertSucceeded(appDomain.QIStrong<ICorDebugAppDomain2>().GetArrayOrPointerType(elementType, rank, corArgument, out var type), "ICorDebugAppDomain2.GetArrayOrPointerType");
+      return type;
+    }
   }
 }
