@@ -129,7 +129,7 @@ namespace Mono.Debugging.Win32.CallStacks.Async
                   offsetToSearch = AsyncUtils.GetAwaitILOffset(holder.State, asyncMethod, corCode);
                 }
 
-                var sequencePoint = method.GetSequencePoint((uint) offsetToSearch);
+                var sequencePoint = method.GetSequencePoint((uint) offsetToSearch, true);
                 if (sequencePoint != null)
                 {
                   startLine = sequencePoint.StartLine;
