@@ -89,6 +89,10 @@ namespace Example
           return DebuggingSoft.Children(args[1], args[2]);
         case "display" when args.Length == 3:
           return DebuggingSoft.Display(Path.GetFullPath(args[1]), args[2]);
+        case "cor-frames" when args.Length == 4:
+          return DebuggingWin32.Frames(Path.GetFullPath(args[1]), args[2], int.Parse(args[3]));
+        case "cor-async-frames" when args.Length == 4:
+          return DebuggingWin32.AsyncFrames(Path.GetFullPath(args[1]), args[2], int.Parse(args[3]));
         case "kinds":
           foreach (var kind in Enum.GetValues<ApplicationKind>().Where(k => k < ApplicationKind.ASPWebApplication))
             Console.WriteLine($"{kind}: {ApplicationKindHelper.GetName(kind)}, icons {ApplicationKindHelper.GetIcon(kind, false)}, {ApplicationKindHelper.GetSmallIcon(kind, true)}");
@@ -105,7 +109,8 @@ namespace Example
                                   "  | tree [<search>] | filter-texts <module;version;class;function>...\n" +
                                   "  | target <folder> | symbols <dll> <type> <method> | mvid <dll> | pathmap <from>=<to>\n" +
                                   "  | arithmetic <opcode> <value>... | attributes <dll> <type> | nearest-path <directory> <path>\n" +
-                                  "  | evaluate <target.dll> <Type.Method> <ilOffset> <expression> [<argument>]... | children <target.dll> <type> | display <target.dll> <type>");
+                                  "  | evaluate <target.dll> <Type.Method> <ilOffset> <expression> [<argument>]... | children <target.dll> <type> | display <target.dll> <type>\n" +
+                                  "  | cor-frames <target.dll> <Type.Method> <ilOffset> | cor-async-frames <target.dll> <Type.AsyncMethod> <moveNextILOffset>");
           return 2;
       }
     }

@@ -102,8 +102,12 @@ namespace Target
         Describe(Properties(debuggee, debuggee.Enter(count.GetType().GetMethod("MoveNext", All), 0, count, new object[0]))));
       Assert.Equal("Hidden Target.Box<string> Target Frames.dll Worker.cs:20 Managed External Managed hidden",
         Describe(Properties(debuggee, debuggee.Enter(box.GetMethod("Hidden"), 0, null, new object[0]))));
-      Assert.Equal("[Native frame]    :0 Native External Other", Describe(Properties(debuggee, debuggee.Frame(debuggee.Thread.EnterNative(0x1234), 0))));
-      Assert.Equal((uint) 0x1234, Properties(debuggee, debuggee.Frame(debuggee.Thread.GetActiveFrame(), 0)).Offset);
+      var native = debuggee.Frame(debuggee.Thread.EnterNative(0x1234), 0);
+      Assert.Equal("[Native frame]    :0 Native External Other", Describe(Properties(debuggee, native)));
+      Assert.Equal((uint) 0x1234, Properties(debuggee, native).Offset);
+#pragma warning disable CS0612
+      Assert.Same(native.CallerFrame, ((Mono.Debugging.Win32.CorEvaluationContext) native.CreateEvaluationContext(debuggee.Session.EvaluationOptions)).StackFrame);
+#pragma warning restore CS0612
     }
 
     [Theory]

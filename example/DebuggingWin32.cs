@@ -1,0 +1,120 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using Autofac;
+using Debugger.Common;
+using JetBrains.Debugger.CorApi.ComInterop;
+using JetBrains.Lifetimes;
+using JetBrains.Util;
+using JetBrains.Util.Logging;
+using Mono.Debugging.Autofac;
+using Mono.Debugging.Backend.CallStacks;
+using Mono.Debugging.Client;
+using Mono.Debugging.Client.CallStacks;
+using Mono.Debugging.Win32;
+using Mono.Debugging.Win32.CallStacks;
+using Mono.Debugging.Win32.CallStacks.Async;
+using Mono.Debugging.Win32.RazorPathResolution;
+
+namespace Example
+{
+  /// <summary>
+  /// The ICorDebug back end's jobs over a target assembly loaded into this process as the debuggee, whose session the container creates
+  /// as the host does.
+  /// </summary>
+  public static class DebuggingWin32
+  {
+    private const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+
+    private class Host : IExpressionRangeProvider, ISourceHashCheckerProvider, ITypeDebugInfoProvider, IRazorFilePathResolverManager, IStackWalkerFactory
+    {
+      public Task<IReadOnlyList<ExpressionCallSite>> GetExpressionListForRangeAsync(string filePath, int startLine, int startColumn, int endLine, int endColumn) =>
+        Task.FromResult<IReadOnlyList<ExpressionCallSite>>(new ExpressionCallSite[0]);
+
+      public bool? CheckHash(FileSystemPath path, byte[] checksum, bool logErrors) => null;
+    }
+
+    private static (IContainer, CorDebuggerSession, ICorDebugThread) Start(Lifetime lifetime)
+    {
+      var builder = new ContainerBuilder();
+      builder.RegisterComponents(typeof(GenericCoreClrDebuggerType), new[] {typeof(DebuggerType).Assembly, typeof(CorDebuggerSession).Assembly});
+      builder.Register(_ => lifetime);
+      builder.RegisterInstance(Logger.GetLogger(typeof(DebuggingWin32)));
+      builder.RegisterInstance(new Host()).AsImplementedInterfaces();
+      var components = builder.Build();
+      lifetime.OnTermination(components.Dispose);
+      var session = components.Resolve<CorDebuggerSession>();
+      session.SetICorDebugProcess(ICorDebugProcess.Current);
+      return (components, session, session.CorProcess.AddThread(System.Threading.Thread.CurrentThread));
+    }
+
+    private static StackFrame<ICorDebugFrame> Frame(IContainer components, CorDebuggerSession session, ICorDebugThread thread, ICorDebugFrame corFrame, int index) =>
+      new StackFrame<ICorDebugFrame>(corFrame, index, new CallStack(session.GetThread(thread)), session, corFrame.GetCaller() is { } caller ? Frame(components, session, thread, caller, index + 1) : null,
+        components.Resolve<IEnumerable<IFrameValuesProvider<ICorDebugFrame>>>(), components.Resolve<IFramePhysicalAdapterFactory<ICorDebugFrame>>());
+
+    private static void Print(IStackFrameProperties p) =>
+      Console.WriteLine($"{p.Name} | type {p.TypeSignature} | namespace {p.TypeNamespace} | module {System.IO.Path.GetFileName(p.ModuleName)} | " +
+                        $"{p.SourceLocation.FileName?.ToString() ?? "no source"}:{p.SourceLocation.Line}:{p.SourceLocation.Column} | offset {p.Offset} | {p.Origin} {p.Kind} {p.Language}" +
+                        $"{(p.IsHidden ? " hidden" : "")}{(p.IsInsideAsyncFunctionMain ? " async-main" : "")}{(p.IsInsideAsyncFunctionMoveNext ? " async-movenext" : "")}");
+
+    /// <summary>
+    /// The thread enters native code, crosses into managed code and stops in the method (generic parameters taken as int) at the IL
+    /// offset; each frame's properties, the top first.
+    /// </summary>
+    public static int Frames(string dll, string typeAndMethod, int ilOffset)
+    {
+      using var lifetime = new LifetimeDefinition();
+      var (components, session, thread) = Start(lifetime.Lifetime);
+      var typeName = typeAndMethod.Substring(0, typeAndMethod.LastIndexOf('.'));
+      var type = Assembly.LoadFrom(dll).GetType(typeName) ?? throw new ArgumentException($"No type {typeName}");
+      type = type.IsGenericTypeDefinition ? type.MakeGenericType(type.GetGenericArguments().Select(_ => typeof(int)).ToArray()) : type;
+      var method = type.GetMethods(All).First(candidate => candidate.Name == typeAndMethod.Substring(typeName.Length + 1));
+      method = method.IsGenericMethodDefinition ? method.MakeGenericMethod(method.GetGenericArguments().Select(_ => typeof(int)).ToArray()) : method;
+      thread.EnterNative(0x1000);
+      thread.EnterNative(0, CorDebugInternalFrameType.STUBFRAME_U2M);
+      var corFrame = thread.Enter(method, ilOffset, method.IsStatic ? null : Activator.CreateInstance(type),
+        method.GetParameters().Select(parameter => parameter.ParameterType.IsValueType ? Activator.CreateInstance(parameter.ParameterType) : null).ToArray(),
+        method.GetMethodBody()?.LocalVariables.Select(local => local.LocalType.IsValueType ? Activator.CreateInstance(local.LocalType) : null).ToArray() ?? new object[0]);
+      var provider = components.Resolve<CorStackFramePropertiesProvider>();
+      for (IStackFrame<ICorDebugFrame> frame = Frame(components, session, thread, corFrame, 0); frame != null; frame = frame.CallerFrame)
+        Print(provider.GetFrameProperties(frame, FramePropertiesCalculationOptions.Default));
+      return 0;
+    }
+
+    /// <summary>
+    /// Runs the async method on a new object of its type until the innermost method of its chain waits on a task source of that object;
+    /// the thread then stops in that method's MoveNext at the IL offset. The frame's properties, then those of the async frames waiting on it.
+    /// </summary>
+    public static int AsyncFrames(string dll, string typeAndMethod, int ilOffset)
+    {
+      using var lifetime = new LifetimeDefinition();
+      var (components, session, thread) = Start(lifetime.Lifetime);
+      var typeName = typeAndMethod.Substring(0, typeAndMethod.LastIndexOf('.'));
+      var target = Activator.CreateInstance(Assembly.LoadFrom(dll).GetType(typeName) ?? throw new ArgumentException($"No type {typeName}"));
+      var task = (Task) target.GetType().GetMethod(typeAndMethod.Substring(typeName.Length + 1), All).Invoke(target, null);
+      var source = target.GetType().GetFields(All).Select(field => field.GetValue(target)).Single(value => value?.GetType().Name == "TaskCompletionSource`1");
+      var waiting = FieldOf((Task) source.GetType().GetProperty("Task").GetValue(source), "m_continuationObject");
+      var stateMachine = FieldOf(waiting, "StateMachine") ?? throw new InvalidOperationException("Nothing waits on the task source");
+      var frame = Frame(components, session, thread, thread.Enter(stateMachine.GetType().GetMethod("MoveNext", All), ilOffset, stateMachine, new object[0],
+        new object[stateMachine.GetType().GetMethod("MoveNext", All).GetMethodBody().LocalVariables.Count]), 0);
+      Print(components.Resolve<CorStackFramePropertiesProvider>().GetFrameProperties(frame, FramePropertiesCalculationOptions.Default));
+      foreach (var asyncFrame in components.Resolve<CorAsyncFramesProvider>().GetAsyncFrames(frame))
+        Print(components.Resolve<CorAsyncFramePropertiesProvider>().GetFrameProperties(asyncFrame, FramePropertiesCalculationOptions.Default));
+      Console.WriteLine($"chain done: {task.IsCompleted}");
+      return 0;
+    }
+
+    /// <summary>
+    /// A field of the object's type or of its bases: the runtime keeps an awaiting state machine in a box that continues the task.
+    /// </summary>
+    private static object FieldOf(object target, string name)
+    {
+      for (var type = target?.GetType(); type != null; type = type.BaseType)
+        if (type.GetField(name, All) is { } field)
+          return field.GetValue(target);
+      return null;
+    }
+  }
+}
