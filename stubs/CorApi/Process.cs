@@ -79,6 +79,14 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     /// What the calls that the frame stepped over returned, by the IL offset of each call.
     /// </summary>
     public readonly Dictionary<uint, Slot> ReturnValues = new Dictionary<uint, Slot>();
+
+    /// The native code address of a frame without IL, or the stub kind of a runtime-internal frame; neither is set for an IL frame.
+    /// </summary>
+    public uint? NativeIP { get; init; }
+    public CorDebugInternalFrameType? InternalType { get; init; }
+
+    public ICorDebugFrame View() =>
+      (ICorDebugFrame) Activator.CreateInstance(CorDebugObject.ViewsOf(this)[0], BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] {this}, null);
   }
 
   internal sealed class EvalState
@@ -190,6 +198,8 @@ namespace JetBrains.Debugger.CorApi.ComInterop
       Breakpoint?.Invoke(thread, breakpoint);
     }
 
+    public ICorDebugAppDomain[] EnumerateAppDomains() => new[] {new ICorDebugAppDomain(AppDomain.CurrentDomain)};
+
     /// <summary>
     /// The debuggee is the debugger's own process, which the debugger does not end.
     /// </summary>
@@ -233,6 +243,16 @@ namespace JetBrains.Debugger.CorApi.ComInterop
       return new ICorDebugILFrame(frame);
     }
 
+    /// <summary>
+    /// The thread reaches a frame of native code at the address, or a runtime-internal frame of the stub kind, which becomes its active frame.
+    /// </summary>
+    public ICorDebugFrame EnterNative(uint ip, CorDebugInternalFrameType? stub = null)
+    {
+      var frame = new FrameState(Thread, null, 0, null, new object[0], new object[0]) {NativeIP = ip, InternalType = stub};
+      Thread.Frames.Insert(0, frame);
+      return frame.View();
+    }
+
     public uint GetThreadId() => Thread.Id;
 
     public int GetDebugState(out CorDebugThreadState state)
@@ -262,7 +282,7 @@ namespace JetBrains.Debugger.CorApi.ComInterop
 
     public ICorDebugEval CreateEval() => new ICorDebugEval(new EvalState(Thread));
 
-    public ICorDebugFrame GetActiveFrame() => Thread.Frames.Count == 0 ? null : new ICorDebugILFrame(Thread.Frames[0]);
+    public ICorDebugFrame GetActiveFrame() => Thread.Frames.Count == 0 ? null : Thread.Frames[0].View();
 
     public ICorDebugFrame TryGetActiveFrame() => GetActiveFrame();
 
@@ -302,14 +322,14 @@ namespace JetBrains.Debugger.CorApi.ComInterop
 
     public int GetFunction(out ICorDebugFunction function)
     {
-      function = ICorDebugFunction.Of(Frame.Method);
-      return HResult.S_OK;
+      function = Frame.Method == null ? null : ICorDebugFunction.Of(Frame.Method);
+      return function == null ? HResult.CORDBG_E_CODE_NOT_AVAILABLE : HResult.S_OK;
     }
 
     public int GetFunctionToken(out uint token)
     {
-      token = (uint) Frame.Method.MetadataToken;
-      return HResult.S_OK;
+      token = (uint) (Frame.Method?.MetadataToken ?? 0);
+      return Frame.Method == null ? HResult.CORDBG_E_CODE_NOT_AVAILABLE : HResult.S_OK;
     }
 
     public int GetChain(out ICorDebugChain chain)
@@ -322,7 +342,7 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     {
       var frames = Frame.Thread.Frames;
       var index = frames.IndexOf(Frame) + 1;
-      frame = index < frames.Count ? new ICorDebugILFrame(frames[index]) : null;
+      frame = index < frames.Count ? frames[index].View() : null;
       return HResult.S_OK;
     }
   }
@@ -387,8 +407,8 @@ namespace JetBrains.Debugger.CorApi.ComInterop
 
     public int GetIP(out uint offset)
     {
-      offset = 0;
-      return HResult.E_NOTIMPL;
+      offset = Frame.NativeIP ?? 0;
+      return Frame.NativeIP == null ? HResult.E_NOTIMPL : HResult.S_OK;
     }
   }
 
@@ -400,8 +420,8 @@ namespace JetBrains.Debugger.CorApi.ComInterop
 
     public int GetFrameType(out CorDebugInternalFrameType type)
     {
-      type = CorDebugInternalFrameType.STUBFRAME_NONE;
-      return HResult.E_NOTIMPL;
+      type = Frame.InternalType ?? CorDebugInternalFrameType.STUBFRAME_NONE;
+      return HResult.S_OK;
     }
   }
 
