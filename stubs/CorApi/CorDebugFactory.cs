@@ -6,6 +6,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection.PortableExecutable;
 using System.Runtime.InteropServices;
+using System.Linq;
+using JetBrains.Debugger.CorApi.ComInterop;
 using JetBrains.Lifetimes;
 using JetBrains.Util;
 
@@ -83,11 +85,15 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     {
     }
 
-    public int GetMetaDataStorage(out IntPtr storage, out uint size)
+    /// <summary>
+    /// The module's metadata where the runtime keeps it in memory.
+    /// </summary>
+    public unsafe int GetMetaDataStorage(out IntPtr storage, out uint size)
     {
-      storage = IntPtr.Zero;
-      size = 0;
-      return HResult.E_NOTIMPL;
+      var loaded = System.Reflection.Metadata.AssemblyExtensions.TryGetRawMetadata(((System.Reflection.Module) Native).Assembly, out var blob, out var length);
+      storage = loaded ? (IntPtr) blob : IntPtr.Zero;
+      size = loaded ? (uint) length : 0;
+      return loaded ? HResult.S_OK : HResult.E_FAIL;
     }
   }
 }
@@ -106,6 +112,33 @@ namespace JetBrains.Debugger.CorApi.Pinvoke
     }
 
     public IntPtr Handle { get; }
+
+    /// <summary>
+    /// The runtime modules the process has loaded: none until its runtime has started.
+    /// </summary>
+    public int EnumerateCLRs(uint processId, out string[] runtimeModules)
+    {
+      try
+      {
+        runtimeModules = System.Diagnostics.Process.GetProcessById((int) processId).Modules.Cast<System.Diagnostics.ProcessModule>()
+          .Where(module => module.ModuleName is "coreclr.dll" or "libcoreclr.so" or "libcoreclr.dylib").Select(module => module.FileName).ToArray();
+        return 0;
+      }
+      catch (Exception e) when (e is ArgumentException or InvalidOperationException or System.ComponentModel.Win32Exception)
+      {
+        runtimeModules = new string[0];
+        return e.HResult;
+      }
+    }
+
+    /// <summary>
+    /// The debugger object for a runtime the process has loaded; only the runtime of the debugger's own process can be debugged in-process.
+    /// </summary>
+    public int CreateDebuggingInterface(uint processId, string runtimeModule, out ICorDebug corDebug)
+    {
+      corDebug = processId == (uint) Environment.ProcessId ? new ICorDebug(ProcessState.Instance) : null;
+      return corDebug == null ? HResult.E_NOTIMPL : HResult.S_OK;
+    }
   }
 }
 

@@ -547,7 +547,10 @@ namespace JetBrains.Debugger.CorApi.ComInterop
       return assembly;
     }
 
-    public static T GetMetadataInterface<T>(this ICorDebugModule module) =>
+    /// <summary>
+    /// The module's metadata tables over its loaded metadata; other metadata interfaces are the runtime's COM objects.
+    /// </summary>
+    public static T GetMetadataInterface<T>(this ICorDebugModule module) => typeof(T) == typeof(IMetaDataTables2) ? (T) (object) new IMetaDataTables2(module.Module) :
       throw new PlatformNotSupportedException($"The runtime's {typeof(T).Name} of a module is a Windows COM object");
   }
 }

@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.Threading;
 using System.Threading.Tasks;
 using JetBrains.Debugger.CorApi.ComInterop;
 using JetBrains.Debugger.CorApi.Pinvoke;
@@ -25,7 +27,21 @@ namespace Mono.Debugging.Win32.CorDebugThreadTools
     /// Waits, up to the timeout, for the process's runtime to be started, then hands the debugger object the shim
     /// made for it to the callback.
     /// </summary>
-    public static Task AttachDebuggerToProcess(DbgShimInterop dbgShim, uint processId, TimeSpan timeout, Action<CoreClrDebugger> callback) =>
-      throw new NotImplementedException();
+    public static Task AttachDebuggerToProcess(DbgShimInterop dbgShim, uint processId, TimeSpan timeout, Action<CoreClrDebugger> callback) => Task.Run(() =>
+    {
+      var waiting = Stopwatch.StartNew();
+      string[] runtimes;
+      while (dbgShim.EnumerateCLRs(processId, out runtimes) != 0 || runtimes.Length == 0)
+      {
+        if (waiting.Elapsed >= timeout)
+          throw new DebuggerStartupException($"The runtime of process {processId} was not loaded within {timeout.TotalSeconds} s");
+        Thread.Sleep(50);
+      }
+
+      var result = dbgShim.CreateDebuggingInterface(processId, runtimes[0], out var corDebug);
+      if (result != 0)
+        throw new DebuggerStartupException($"Failed to create the debugger for the runtime {runtimes[0]} of process {processId}: HRESULT 0x{result:X8}");
+      callback(new CoreClrDebugger(corDebug));
+    });
   }
 }
