@@ -30,6 +30,7 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     internal static Type[] ViewsOf(object native) => native switch
     {
       Slot slot => slot.Views,
+      FrameState { Method: null } => new[] {typeof(ICorDebugNativeFrame)},
       FrameState => new[] {typeof(ICorDebugILFrame), typeof(ICorDebugILFrame3)},
       EvalState => new[] {typeof(ICorDebugEval2), typeof(ICorDebugEval)},
       ProcessState => new[] {typeof(ICorDebugProcess), typeof(ICorDebugProcess5)},

@@ -215,9 +215,20 @@ namespace JetBrains.Debugger.CorApi.ComInterop
 
     public ICorDebugEval CreateEval() => new ICorDebugEval(new EvalState(Thread));
 
-    public ICorDebugFrame GetActiveFrame() => Thread.Frames.Count == 0 ? null : new ICorDebugILFrame(Thread.Frames[0]);
+    public ICorDebugFrame GetActiveFrame() => Thread.Frames.Count == 0 ? null
+      : Thread.Frames[0].Method == null ? new ICorDebugNativeFrame(Thread.Frames[0]) : new ICorDebugILFrame(Thread.Frames[0]);
 
     public ICorDebugFrame TryGetActiveFrame() => GetActiveFrame();
+
+    /// <summary>
+    /// The thread enters native code, whose frame has no method and becomes its active frame.
+    /// </summary>
+    public ICorDebugNativeFrame EnterNative()
+    {
+      var frame = new FrameState(Thread, null, 0, null, new object[0], new object[0]);
+      Thread.Frames.Insert(0, frame);
+      return new ICorDebugNativeFrame(frame);
+    }
   }
 
   public class ICorDebugChain : CorDebugObject

@@ -35,6 +35,11 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     public bool Heap { get; }
     public bool Handle { get; }
     public object Value => myGet();
+
+    /// <summary>
+    /// Frees what a handle holds; null for other places.
+    /// </summary>
+    public Action Release { get; init; }
     public void Set(object value) => (mySet ?? throw new InvalidOperationException("The value cannot be written"))(value);
     public bool IsReference => !Heap && !Type.IsValueType;
     public Type ExactType => IsReference && !Type.IsPointer && !Type.IsByRef || Heap ? Value?.GetType() ?? Type : Type;
@@ -119,7 +124,8 @@ namespace JetBrains.Debugger.CorApi.ComInterop
       if (!Slot.IsReference && !Slot.Heap)
         return null;
       var target = Slot.Value;
-      return new ICorDebugHandleValue(new Slot(Slot.IsReference ? Slot.Type : target.GetType(), () => target, handle: true));
+      var handle = GCHandle.Alloc(target);
+      return new ICorDebugHandleValue(new Slot(Slot.IsReference ? Slot.Type : target.GetType(), () => handle.Target, handle: true) {Release = () => { if (handle.IsAllocated) handle.Free(); }});
     }
 
     public void CopyTo(ICorDebugValue destination, bool forceReferenceCopy = false) => destination.Slot.Set(Slot.Value);
@@ -216,7 +222,14 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     {
     }
 
-    public new int Dispose() => HResult.S_OK;
+    /// <summary>
+    /// Frees the handle, so its object may be collected again.
+    /// </summary>
+    public new int Dispose()
+    {
+      Slot.Release?.Invoke();
+      return HResult.S_OK;
+    }
   }
 
   public class ICorDebugObjectValue : ICorDebugValue

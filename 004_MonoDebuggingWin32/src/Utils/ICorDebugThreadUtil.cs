@@ -65,9 +65,9 @@ namespace Mono.Debugging.Win32.Utils
     /// </summary>
     public static (ICorDebugILFrame activeFrame, IManagedSymbolMethod met) GetActiveFrameInformation(this ICorDebugThread thread, CorDebuggerSession session)
     {
-      var corDebugFrame = thread.NotNull().GetActiveFrame();
-      var activeIlFrame = corDebugFrame.QI<ICorDebugILFrame>() ??
+      var corDebugFrame = thread.NotNull().GetActiveFrame() ??
                           throw new NotSupportedException("There is no active frame on the stack");
+      var activeIlFrame = corDebugFrame.QI<ICorDebugILFrame>();
       if (activeIlFrame == null)
       {
         throw new NotSupportedException("The active frame is not a managed function");
