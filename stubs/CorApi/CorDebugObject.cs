@@ -31,7 +31,7 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     {
       Slot slot => slot.Views,
       FrameState { Method: null } => new[] {typeof(ICorDebugNativeFrame)},
-      FrameState => new[] {typeof(ICorDebugILFrame), typeof(ICorDebugILFrame3)},
+      FrameState => new[] {typeof(ICorDebugILFrame), typeof(ICorDebugILFrame2), typeof(ICorDebugILFrame3)},
       EvalState => new[] {typeof(ICorDebugEval2), typeof(ICorDebugEval)},
       ProcessState => new[] {typeof(ICorDebugProcess), typeof(ICorDebugProcess5)},
       CodeState => new[] {typeof(ICorDebugCode3), typeof(ICorDebugCode)},

@@ -11,6 +11,7 @@ using System.Reflection.Metadata;
 using JetBrains.Debugger.CorApi.SharpGenUtil;
 using JetBrains.Metadata.Access;
 using JetBrains.Metadata.IL;
+using JetBrains.Debugger.CorApi.ComInterop.Eventing;
 
 namespace JetBrains.Debugger.CorApi.ComInterop
 {
@@ -18,6 +19,8 @@ namespace JetBrains.Debugger.CorApi.ComInterop
   {
     public static readonly ProcessState Instance = new ProcessState();
     public readonly List<ThreadState> Threads = new List<ThreadState>();
+    public readonly List<(Action<CorFunctionRemapOpportunityEventArgs> Opportunity, Action<CorFunctionRemapCompleteEventArgs> Complete)> RemapHandlers =
+      new List<(Action<CorFunctionRemapOpportunityEventArgs>, Action<CorFunctionRemapCompleteEventArgs>)>();
   }
 
   internal sealed class ThreadState
@@ -51,10 +54,15 @@ namespace JetBrains.Debugger.CorApi.ComInterop
 
     public ThreadState Thread { get; }
     public MethodBase Method { get; }
-    public int ILOffset { get; }
+    public int ILOffset { get; set; }
     public object This { get; set; }
     public object[] Arguments { get; }
     public object[] Locals { get; }
+
+    /// <summary>
+    /// The version of the method's body that the frame runs.
+    /// </summary>
+    public uint Version { get; set; }
   }
 
   internal sealed class EvalState
@@ -116,13 +124,16 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     internal ProcessState Process => (ProcessState) Native;
 
     /// <summary>
-    /// The debuggee's thread of the real thread, known from now on.
+    /// The debuggee's thread of the real thread, known from now on in place of any earlier one of it.
     /// </summary>
     public ICorDebugThread AddThread(Thread thread)
     {
       var state = new ThreadState(thread);
       lock (Process.Threads)
+      {
+        Process.Threads.RemoveAll(known => known.Thread == thread);
         Process.Threads.Add(state);
+      }
       return new ICorDebugThread(state);
     }
 
@@ -141,7 +152,41 @@ namespace JetBrains.Debugger.CorApi.ComInterop
       return HResult.S_OK;
     }
 
-    public int Continue(int isOutOfBand) => HResult.S_OK;
+    /// <summary>
+    /// The running threads go on; one whose top frame runs an old version of its method reaches a remap point there: the debugger is
+    /// offered to move the frame to the current version, and told when it has moved.
+    /// </summary>
+    public int Continue(int isOutOfBand)
+    {
+      List<ThreadState> threads;
+      lock (Process.Threads)
+        threads = Process.Threads.Where(thread => thread.State == CorDebugThreadState.THREAD_RUN && thread.Frames.Count > 0 && thread.Frames[0].Method != null).ToList();
+      foreach (var thread in threads)
+      {
+        var frame = thread.Frames[0];
+        var current = ICorDebugFunction.Of(frame.Method);
+        if (frame.Version == current.GetCurrentVersionNumber())
+          continue;
+        var appDomain = new ICorDebugAppDomain(AppDomain.CurrentDomain);
+        var opportunity = new CorFunctionRemapOpportunityEventArgs(appDomain, new ICorDebugThread(thread), ICorDebugFunction.Of(frame.Method, frame.Version), current, (uint) frame.ILOffset);
+        foreach (var handler in Process.RemapHandlers.ToList())
+          handler.Opportunity(opportunity);
+        if (frame.Version == current.GetCurrentVersionNumber())
+          foreach (var handler in Process.RemapHandlers.ToList())
+            handler.Complete(new CorFunctionRemapCompleteEventArgs(appDomain, new ICorDebugThread(thread), current));
+      }
+      return HResult.S_OK;
+    }
+
+    /// <summary>
+    /// The debugger's handlers of remap points, for the lifetime.
+    /// </summary>
+    public void AdviseFunctionRemap(JetBrains.Lifetimes.Lifetime lifetime, Action<CorFunctionRemapOpportunityEventArgs> opportunity, Action<CorFunctionRemapCompleteEventArgs> complete)
+    {
+      var handler = (opportunity, complete);
+      Process.RemapHandlers.Add(handler);
+      lifetime.OnTermination(() => Process.RemapHandlers.Remove(handler));
+    }
 
     /// <summary>
     /// The debuggee is the debugger's own process, which the debugger does not end.
@@ -181,7 +226,7 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     /// </summary>
     public ICorDebugILFrame Enter(MethodBase method, int ilOffset, object thisObject, object[] arguments, object[] locals)
     {
-      var frame = new FrameState(Thread, method, ilOffset, thisObject, arguments, locals);
+      var frame = new FrameState(Thread, method, ilOffset, thisObject, arguments, locals) {Version = ICorDebugFunction.Of(method).GetCurrentVersionNumber()};
       Thread.Frames.Insert(0, frame);
       return new ICorDebugILFrame(frame);
     }
@@ -250,7 +295,7 @@ namespace JetBrains.Debugger.CorApi.ComInterop
 
     public int GetFunction(out ICorDebugFunction function)
     {
-      function = ICorDebugFunction.Of(Frame.Method);
+      function = ICorDebugFunction.Of(Frame.Method, Frame.Version);
       return HResult.S_OK;
     }
 
@@ -308,6 +353,27 @@ namespace JetBrains.Debugger.CorApi.ComInterop
       var locals = frame.Method.GetMethodBody()?.LocalVariables;
       value = locals != null && index >= 0 && index < locals.Count ? new Slot(locals[index].LocalType, () => frame.Locals[index], v => frame.Locals[index] = v).View() : null;
       return value == null ? HResult.CORDBG_E_IL_VAR_NOT_AVAILABLE : HResult.S_OK;
+    }
+  }
+
+  public class ICorDebugILFrame2 : CorDebugObject
+  {
+    internal ICorDebugILFrame2(object native) : base(native)
+    {
+    }
+
+    /// <summary>
+    /// At a remap point the frame moves to the current version of its method, at the IL offset given; elsewhere it cannot.
+    /// </summary>
+    public int RemapFunction(uint newILOffset)
+    {
+      var frame = (FrameState) Native;
+      var current = ICorDebugFunction.Of(frame.Method).GetCurrentVersionNumber();
+      if (frame.Version == current)
+        return HResult.E_FAIL;
+      frame.ILOffset = (int) newILOffset;
+      frame.Version = current;
+      return HResult.S_OK;
     }
   }
 
@@ -568,6 +634,24 @@ namespace JetBrains.Debugger.CorApi.ComInterop
 
 namespace JetBrains.Debugger.CorApi.ComInterop.Eventing
 {
+  public class CorFunctionRemapOpportunityEventArgs : EventArgs
+  {
+    public CorFunctionRemapOpportunityEventArgs(ICorDebugAppDomain appDomain, ICorDebugThread thread, ICorDebugFunction oldFunction, ICorDebugFunction newFunction, uint oldILOffset)
+    {
+      AppDomain = appDomain;
+      Thread = thread;
+      OldFunction = oldFunction;
+      NewFunction = newFunction;
+      OldILOffset = oldILOffset;
+    }
+
+    public ICorDebugAppDomain AppDomain { get; }
+    public ICorDebugThread Thread { get; }
+    public ICorDebugFunction OldFunction { get; }
+    public ICorDebugFunction NewFunction { get; }
+    public uint OldILOffset { get; }
+  }
+
   public class CorFunctionRemapCompleteEventArgs : EventArgs
   {
     public CorFunctionRemapCompleteEventArgs(ICorDebugAppDomain appDomain, ICorDebugThread thread, ICorDebugFunction function)

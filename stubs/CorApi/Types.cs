@@ -1,6 +1,7 @@
 // Stand-in for the runtime debugging interfaces' types, classes, functions, modules, code and breakpoints (JetBrains.Debugger.CorApi.ComInterop):
 // those of the real types, methods and assemblies loaded in the running process, read by reflection.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -137,6 +138,42 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     /// </summary>
     internal static ICorDebugFunction Of(MethodBase method) => new ICorDebugFunction(method.Module.ResolveMethod(method.MetadataToken));
 
+    /// <summary>
+    /// The current version of each method's body whose body was edited; the others are at version 1.
+    /// </summary>
+    private static readonly Dictionary<(Module, int), uint> ourVersions = new Dictionary<(Module, int), uint>();
+
+    private uint? myVersion;
+
+    /// <summary>
+    /// The function as one version of its body.
+    /// </summary>
+    internal static ICorDebugFunction Of(MethodBase method, uint version)
+    {
+      var function = Of(method);
+      function.myVersion = version;
+      return function;
+    }
+
+    private uint CurrentVersion
+    {
+      get
+      {
+        lock (ourVersions)
+          return ourVersions.TryGetValue((Method.Module, Method.MetadataToken), out var version) ? version : 1;
+      }
+    }
+
+    /// <summary>
+    /// An edit of the function's body is applied: a new version of it becomes current, and the frames that run an older one keep it
+    /// until they are remapped.
+    /// </summary>
+    public uint ApplyEdit()
+    {
+      lock (ourVersions)
+        return ourVersions[(Method.Module, Method.MetadataToken)] = CurrentVersion + 1;
+    }
+
     public int GetToken(out uint token)
     {
       token = (uint) Method.MetadataToken;
@@ -163,11 +200,15 @@ namespace JetBrains.Debugger.CorApi.ComInterop
 
     public int GetVersionNumber(out uint version)
     {
-      version = 1;
+      version = myVersion ?? CurrentVersion;
       return HResult.S_OK;
     }
 
-    public int GetCurrentVersionNumber(out uint version) => GetVersionNumber(out version);
+    public int GetCurrentVersionNumber(out uint version)
+    {
+      version = CurrentVersion;
+      return HResult.S_OK;
+    }
 
     public int GetILCode(out ICorDebugCode code)
     {

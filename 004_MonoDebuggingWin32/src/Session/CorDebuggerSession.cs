@@ -91,6 +91,7 @@ namespace Mono.Debugging.Win32
     {
       CorProcess = process;
       ResetTimeStampHandlesAndThreads();
+      process.AdviseFunctionRemap(Lifetime, e => ActiveStatementsRemappingManager.OnFunctionRemapOpportunity(this, e), EventProcessor.OnFunctionRemapCompleteCalled.Fire);
     }
 
     protected void CorDebugAttachPid(uint processId)
