@@ -89,6 +89,16 @@ namespace Example
           return DebuggingSoft.Children(args[1], args[2]);
         case "display" when args.Length == 3:
           return DebuggingSoft.Display(Path.GetFullPath(args[1]), args[2]);
+        case "coreclr-dir" when args.Length == 2:
+          return DebuggingWin32.CoreClrDir(int.Parse(args[1]));
+        case "cor-methods" when args.Length >= 2:
+          return DebuggingWin32.Methods(Path.GetFullPath(args[1]), args.Skip(2).ToArray());
+        case "cor-thread-name":
+          return DebuggingWin32.ThreadName(args.Skip(1).ToArray());
+        case "cor-breakpoints" when args.Length == 4:
+          return DebuggingWin32.Breakpoints(Path.GetFullPath(args[1]), args[2], int.Parse(args[3]));
+        case "cor-enc" when args.Length == 6:
+          return DebuggingWin32.Enc(Path.GetFullPath(args[1]), Path.GetFullPath(args[2]), args[3], int.Parse(args[4]), int.Parse(args[5]));
         case "kinds":
           foreach (var kind in Enum.GetValues<ApplicationKind>().Where(k => k < ApplicationKind.ASPWebApplication))
             Console.WriteLine($"{kind}: {ApplicationKindHelper.GetName(kind)}, icons {ApplicationKindHelper.GetIcon(kind, false)}, {ApplicationKindHelper.GetSmallIcon(kind, true)}");
@@ -105,7 +115,9 @@ namespace Example
                                   "  | tree [<search>] | filter-texts <module;version;class;function>...\n" +
                                   "  | target <folder> | symbols <dll> <type> <method> | mvid <dll> | pathmap <from>=<to>\n" +
                                   "  | arithmetic <opcode> <value>... | attributes <dll> <type> | nearest-path <directory> <path>\n" +
-                                  "  | evaluate <target.dll> <Type.Method> <ilOffset> <expression> [<argument>]... | children <target.dll> <type> | display <target.dll> <type>");
+                                  "  | evaluate <target.dll> <Type.Method> <ilOffset> <expression> [<argument>]... | children <target.dll> <type> | display <target.dll> <type>\n" +
+                                  "  | coreclr-dir <pid> | cor-methods <dll> [<name>]... | cor-thread-name [<name>]... | cor-breakpoints <dll> <Type.Method> <ilOffset>\n" +
+                                  "  | cor-enc <old.dll> <new.dll> <Type.Method> <ilOffset> <newLine>");
           return 2;
       }
     }
