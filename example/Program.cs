@@ -95,6 +95,16 @@ namespace Example
           return DebuggingWin32.Frames(Path.GetFullPath(args[1]), args[2], int.Parse(args[3]));
         case "cor-async-frames" when args.Length == 4:
           return DebuggingWin32.AsyncFrames(Path.GetFullPath(args[1]), args[2], int.Parse(args[3]));
+        case "coreclr-dir" when args.Length == 2:
+          return DebuggingWin32.CoreClrDir(int.Parse(args[1]));
+        case "cor-methods" when args.Length >= 2:
+          return DebuggingWin32.Methods(Path.GetFullPath(args[1]), args.Skip(2).ToArray());
+        case "cor-thread-name":
+          return DebuggingWin32.ThreadName(args.Skip(1).ToArray());
+        case "cor-breakpoints" when args.Length == 4:
+          return DebuggingWin32.Breakpoints(Path.GetFullPath(args[1]), args[2], int.Parse(args[3]));
+        case "cor-enc" when args.Length == 6:
+          return DebuggingWin32.Enc(Path.GetFullPath(args[1]), Path.GetFullPath(args[2]), args[3], int.Parse(args[4]), int.Parse(args[5]));
         case "kinds":
           foreach (var kind in Enum.GetValues<ApplicationKind>().Where(k => k < ApplicationKind.ASPWebApplication))
             Console.WriteLine($"{kind}: {ApplicationKindHelper.GetName(kind)}, icons {ApplicationKindHelper.GetIcon(kind, false)}, {ApplicationKindHelper.GetSmallIcon(kind, true)}");
@@ -113,7 +123,9 @@ namespace Example
                                   "  | arithmetic <opcode> <value>... | attributes <dll> <type> | nearest-path <directory> <path>\n" +
                                   "  | evaluate <target.dll> <Type.Method> <ilOffset> <expression> [<argument>]... | children <target.dll> <type> | display <target.dll> <type>\n" +
                                   "  | return-values <target.dll> <Type.Method> <ilOffset>\n" +
-                                  "  | cor-frames <target.dll> <Type.Method> <ilOffset> | cor-async-frames <target.dll> <Type.AsyncMethod> <moveNextILOffset>");
+                                  "  | cor-frames <target.dll> <Type.Method> <ilOffset> | cor-async-frames <target.dll> <Type.AsyncMethod> <moveNextILOffset>\n" +
+                                  "  | coreclr-dir <pid> | cor-methods <dll> [<name>]... | cor-thread-name [<name>]... | cor-breakpoints <dll> <Type.Method> <ilOffset>\n" +
+                                  "  | cor-enc <old.dll> <new.dll> <Type.Method> <ilOffset> <newLine>");
           return 2;
       }
     }

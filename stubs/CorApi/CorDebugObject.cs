@@ -30,8 +30,8 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     internal static Type[] ViewsOf(object native) => native switch
     {
       Slot slot => slot.Views,
-      FrameState frame => frame.InternalType != null ? new[] {typeof(ICorDebugInternalFrame)} : frame.NativeIP != null ? new[] {typeof(ICorDebugNativeFrame)}
-        : new[] {typeof(ICorDebugILFrame), typeof(ICorDebugILFrame3)},
+      FrameState frame => frame.InternalType != null ? new[] {typeof(ICorDebugInternalFrame)} : frame.NativeIP != null || frame.Method == null ? new[] {typeof(ICorDebugNativeFrame)}
+        : new[] {typeof(ICorDebugILFrame), typeof(ICorDebugILFrame2), typeof(ICorDebugILFrame3)},
       EvalState => new[] {typeof(ICorDebugEval2), typeof(ICorDebugEval)},
       ProcessState => new[] {typeof(ICorDebugProcess), typeof(ICorDebugProcess5)},
       CodeState => new[] {typeof(ICorDebugCode3), typeof(ICorDebugCode)},

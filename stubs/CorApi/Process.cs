@@ -11,6 +11,7 @@ using System.Reflection.Metadata;
 using JetBrains.Debugger.CorApi.SharpGenUtil;
 using JetBrains.Metadata.Access;
 using JetBrains.Metadata.IL;
+using JetBrains.Debugger.CorApi.ComInterop.Eventing;
 
 namespace JetBrains.Debugger.CorApi.ComInterop
 {
@@ -19,6 +20,8 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     public static readonly ProcessState Instance = new ProcessState();
     public readonly List<ThreadState> Threads = new List<ThreadState>();
     public readonly List<BreakpointState> Breakpoints = new List<BreakpointState>();
+    public readonly List<(Action<CorFunctionRemapOpportunityEventArgs> Opportunity, Action<CorFunctionRemapCompleteEventArgs> Complete)> RemapHandlers =
+      new List<(Action<CorFunctionRemapOpportunityEventArgs>, Action<CorFunctionRemapCompleteEventArgs>)>();
   }
 
   internal sealed class ThreadState
@@ -80,6 +83,7 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     /// </summary>
     public readonly Dictionary<uint, Slot> ReturnValues = new Dictionary<uint, Slot>();
 
+    /// <summary>
     /// The native code address of a frame without IL, or the stub kind of a runtime-internal frame; neither is set for an IL frame.
     /// </summary>
     public uint? NativeIP { get; init; }
@@ -87,6 +91,11 @@ namespace JetBrains.Debugger.CorApi.ComInterop
 
     public ICorDebugFrame View() =>
       (ICorDebugFrame) Activator.CreateInstance(CorDebugObject.ViewsOf(this)[0], BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] {this}, null);
+
+    /// <summary>
+    /// The version of the method's body that the frame runs.
+    /// </summary>
+    public uint Version { get; set; }
   }
 
   internal sealed class EvalState
@@ -148,13 +157,16 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     internal ProcessState Process => (ProcessState) Native;
 
     /// <summary>
-    /// The debuggee's thread of the real thread, known from now on.
+    /// The debuggee's thread of the real thread, known from now on in place of any earlier one of it.
     /// </summary>
     public ICorDebugThread AddThread(Thread thread)
     {
       var state = new ThreadState(thread) {Process = this};
       lock (Process.Threads)
+      {
+        Process.Threads.RemoveAll(known => known.Thread == thread);
         Process.Threads.Add(state);
+      }
       return new ICorDebugThread(state);
     }
 
@@ -175,9 +187,30 @@ namespace JetBrains.Debugger.CorApi.ComInterop
 
     private bool myRunning = true;
 
+    /// <summary>
+    /// The running threads go on; one whose top frame runs an old version of its method reaches a remap point there: the debugger is
+    /// offered to move the frame to the current version, and told when it has moved.
+    /// </summary>
     public int Continue(int isOutOfBand)
     {
       myRunning = true;
+      List<ThreadState> threads;
+      lock (Process.Threads)
+        threads = Process.Threads.Where(thread => thread.State == CorDebugThreadState.THREAD_RUN && thread.Frames.Count > 0 && thread.Frames[0].Method != null).ToList();
+      foreach (var thread in threads)
+      {
+        var frame = thread.Frames[0];
+        var current = ICorDebugFunction.Of(frame.Method);
+        if (frame.Version == current.GetCurrentVersionNumber())
+          continue;
+        var appDomain = new ICorDebugAppDomain(AppDomain.CurrentDomain);
+        var opportunity = new CorFunctionRemapOpportunityEventArgs(appDomain, new ICorDebugThread(thread), ICorDebugFunction.Of(frame.Method, frame.Version), current, (uint) frame.ILOffset);
+        foreach (var handler in Process.RemapHandlers.ToList())
+          handler.Opportunity(opportunity);
+        if (frame.Version == current.GetCurrentVersionNumber())
+          foreach (var handler in Process.RemapHandlers.ToList())
+            handler.Complete(new CorFunctionRemapCompleteEventArgs(appDomain, new ICorDebugThread(thread), current));
+      }
       return HResult.S_OK;
     }
 
@@ -199,6 +232,16 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     }
 
     public ICorDebugAppDomain[] EnumerateAppDomains() => new[] {new ICorDebugAppDomain(AppDomain.CurrentDomain)};
+
+    /// <summary>
+    /// The debugger's handlers of remap points, for the lifetime.
+    /// </summary>
+    public void AdviseFunctionRemap(JetBrains.Lifetimes.Lifetime lifetime, Action<CorFunctionRemapOpportunityEventArgs> opportunity, Action<CorFunctionRemapCompleteEventArgs> complete)
+    {
+      var handler = (opportunity, complete);
+      Process.RemapHandlers.Add(handler);
+      lifetime.OnTermination(() => Process.RemapHandlers.Remove(handler));
+    }
 
     /// <summary>
     /// The debuggee is the debugger's own process, which the debugger does not end.
@@ -238,7 +281,7 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     /// </summary>
     public ICorDebugILFrame Enter(MethodBase method, int ilOffset, object thisObject, object[] arguments, object[] locals)
     {
-      var frame = new FrameState(Thread, method, ilOffset, thisObject, arguments, locals);
+      var frame = new FrameState(Thread, method, ilOffset, thisObject, arguments, locals) {Version = ICorDebugFunction.Of(method).GetCurrentVersionNumber()};
       Thread.Frames.Insert(0, frame);
       return new ICorDebugILFrame(frame);
     }
@@ -322,7 +365,7 @@ namespace JetBrains.Debugger.CorApi.ComInterop
 
     public int GetFunction(out ICorDebugFunction function)
     {
-      function = Frame.Method == null ? null : ICorDebugFunction.Of(Frame.Method);
+      function = Frame.Method == null ? null : ICorDebugFunction.Of(Frame.Method, Frame.Version);
       return function == null ? HResult.CORDBG_E_CODE_NOT_AVAILABLE : HResult.S_OK;
     }
 
@@ -380,6 +423,27 @@ namespace JetBrains.Debugger.CorApi.ComInterop
       var locals = frame.Method.GetMethodBody()?.LocalVariables;
       value = locals != null && index >= 0 && index < locals.Count ? new Slot(locals[index].LocalType, () => frame.Locals[index], v => frame.Locals[index] = v).View() : null;
       return value == null ? HResult.CORDBG_E_IL_VAR_NOT_AVAILABLE : HResult.S_OK;
+    }
+  }
+
+  public class ICorDebugILFrame2 : CorDebugObject
+  {
+    internal ICorDebugILFrame2(object native) : base(native)
+    {
+    }
+
+    /// <summary>
+    /// At a remap point the frame moves to the current version of its method, at the IL offset given; elsewhere it cannot.
+    /// </summary>
+    public int RemapFunction(uint newILOffset)
+    {
+      var frame = (FrameState) Native;
+      var current = ICorDebugFunction.Of(frame.Method).GetCurrentVersionNumber();
+      if (frame.Version == current)
+        return HResult.E_FAIL;
+      frame.ILOffset = (int) newILOffset;
+      frame.Version = current;
+      return HResult.S_OK;
     }
   }
 
@@ -633,13 +697,34 @@ namespace JetBrains.Debugger.CorApi.ComInterop
       return assembly;
     }
 
-    public static T GetMetadataInterface<T>(this ICorDebugModule module) =>
+    /// <summary>
+    /// The module's metadata tables over its loaded metadata; other metadata interfaces are the runtime's COM objects.
+    /// </summary>
+    public static T GetMetadataInterface<T>(this ICorDebugModule module) => typeof(T) == typeof(IMetaDataTables2) ? (T) (object) new IMetaDataTables2(module.Module) :
       throw new PlatformNotSupportedException($"The runtime's {typeof(T).Name} of a module is a Windows COM object");
   }
 }
 
 namespace JetBrains.Debugger.CorApi.ComInterop.Eventing
 {
+  public class CorFunctionRemapOpportunityEventArgs : EventArgs
+  {
+    public CorFunctionRemapOpportunityEventArgs(ICorDebugAppDomain appDomain, ICorDebugThread thread, ICorDebugFunction oldFunction, ICorDebugFunction newFunction, uint oldILOffset)
+    {
+      AppDomain = appDomain;
+      Thread = thread;
+      OldFunction = oldFunction;
+      NewFunction = newFunction;
+      OldILOffset = oldILOffset;
+    }
+
+    public ICorDebugAppDomain AppDomain { get; }
+    public ICorDebugThread Thread { get; }
+    public ICorDebugFunction OldFunction { get; }
+    public ICorDebugFunction NewFunction { get; }
+    public uint OldILOffset { get; }
+  }
+
   public class CorFunctionRemapCompleteEventArgs : EventArgs
   {
     public CorFunctionRemapCompleteEventArgs(ICorDebugAppDomain appDomain, ICorDebugThread thread, ICorDebugFunction function)

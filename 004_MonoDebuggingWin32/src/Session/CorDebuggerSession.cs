@@ -97,6 +97,7 @@ namespace Mono.Debugging.Win32
       process.Breakpoint += onBreakpoint;
       Lifetime.OnTermination(() => process.Breakpoint -= onBreakpoint);
       ResetTimeStampHandlesAndThreads();
+      process.AdviseFunctionRemap(Lifetime, e => ActiveStatementsRemappingManager.OnFunctionRemapOpportunity(this, e), EventProcessor.OnFunctionRemapCompleteCalled.Fire);
     }
 
     protected void CorDebugAttachPid(uint processId)
