@@ -89,6 +89,8 @@ namespace Example
           return DebuggingSoft.Children(args[1], args[2]);
         case "display" when args.Length == 3:
           return DebuggingSoft.Display(Path.GetFullPath(args[1]), args[2]);
+        case "cor-evaluate" when args.Length == 5:
+          return DebuggingWin32.Evaluate(Path.GetFullPath(args[1]), args[2], int.Parse(args[3]), args[4]);
         case "kinds":
           foreach (var kind in Enum.GetValues<ApplicationKind>().Where(k => k < ApplicationKind.ASPWebApplication))
             Console.WriteLine($"{kind}: {ApplicationKindHelper.GetName(kind)}, icons {ApplicationKindHelper.GetIcon(kind, false)}, {ApplicationKindHelper.GetSmallIcon(kind, true)}");

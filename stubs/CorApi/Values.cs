@@ -69,12 +69,19 @@ namespace JetBrains.Debugger.CorApi.ComInterop
       return new Slot(box.GetType(), () => box, box.CopyInto);
     }
 
+    /// <summary>
+    /// A nullable is held boxed as its value or null: its flag tells whether there is one, its value field is the value or the default.
+    /// </summary>
+    private Slot NullableField(FieldInfo field, Type underlying) => field.FieldType == typeof(bool)
+      ? new Slot(typeof(bool), () => Value != null, value => { if (!(bool) value) Set(null); })
+      : new Slot(underlying, () => Value ?? Activator.CreateInstance(underlying), Set);
+
     public Slot Dereference() => Type.IsByRef ? new Slot(Type.GetElementType(), myGet, mySet) : new Slot(ExactType, myGet, heap: true);
 
     /// <summary>
     /// A field of the object or struct; writing a struct's field writes the struct back.
     /// </summary>
-    public Slot Field(FieldInfo field) => new Slot(field.FieldType, () => field.GetValue(field.IsStatic ? null : Value), value =>
+    public Slot Field(FieldInfo field) => !field.IsStatic && Nullable.GetUnderlyingType(field.DeclaringType) is { } underlying ? NullableField(field, underlying) : new Slot(field.FieldType, () => field.GetValue(field.IsStatic ? null : Value), value =>
     {
       var owner = field.IsStatic ? null : Value;
       field.SetValue(owner, value);

@@ -77,6 +77,29 @@ namespace Tests.DebuggingWin32
         Components.Resolve<IEnumerable<IFrameValuesProvider<ICorDebugFrame>>>(), Components.Resolve<IFramePhysicalAdapterFactory<ICorDebugFrame>>());
     }
 
+    /// <summary>
+    /// The expression compiled in the frame and run by the session's executor, or the compiler's error as a failed result.
+    /// </summary>
+    public (ICorValue Value, Mono.Debugging.Evaluation.NewGen.Compilation.FailedResult Error) Evaluate(StackFrame<ICorDebugFrame> frame, string expression)
+    {
+      var function = frame.Frame.GetFunction();
+      var token = function.GetToken();
+      var module = new Debugger.Common.MetadataAndPdb.DebuggerModuleMetadata(JetBrains.Metadata.Reader.API.MetadataLoader.LoadFrom(FileSystemPath.Parse(Dll)), System.IO.File.ReadAllBytes(Dll), true, FileSystemPath.Parse(Dll));
+      var symbols = Session.GetReaderForModule(function.GetModule());
+      ((ICorDebugILFrame) frame.Frame).GetIP(out var ilOffset, out _);
+      var options = Session.EvaluationOptions;
+      var method = new Mono.Debugging.Evaluation.NewGen.Compilation.MethodInfoForCompilation(module, (int) token, 1, (int) ilOffset, null, symbols, symbols.GetMethod(token), new Mono.Debugging.Evaluation.NewGen.Compilation.UserObjectInfo[0]);
+      var result = Components.Resolve<Mono.Debugging.Evaluation.NewGen.Compilation.CSharpExpressionCompiler>().CompileExpression(frame, method, expression, options);
+      if (result is Mono.Debugging.Evaluation.NewGen.Compilation.FailedResult failed)
+        return (null, failed);
+      var compiled = (Mono.Debugging.Evaluation.NewGen.Compilation.SuccessResult) result;
+      var generated = JetBrains.Metadata.Reader.API.MetadataLoader.Load(compiled.Assembly);
+      var generatedMethod = ((JetBrains.Metadata.Reader.API.IMetadataClassType) generated.Internals.GetTypeFromQualifiedName(compiled.TypeName, false)).Type.GetMethods().Single(candidate => candidate.Name == compiled.MethodName);
+      using var bodies = generated.CreateImageBodyReader();
+      var data = new Mono.Debugging.Evaluation.NewGen.VirtualExecution.MethodExecutionData(new JetBrains.Metadata.Reader.API.MetadataLoader(), generatedMethod, bodies.GetMethodBody(generatedMethod), compiled.Assembly, module, (int) token);
+      return (Components.Resolve<Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution.CorILCodeExecutor>().ExecuteMethod(frame, data, options), null);
+    }
+
     public void Dispose() => myLifetime.Terminate();
 
     /// <summary>

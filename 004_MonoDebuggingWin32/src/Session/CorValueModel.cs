@@ -42,12 +42,34 @@ namespace Mono.Debugging.Win32
 
     public IInvocator<CorEvaluationContext, ICorDebugType, ICorValue> Invocator => this;
 
-    public ICorValue CreateValue(CorEvaluationContext context, object value) => throw new NotImplementedException();
+    /// <summary>
+    /// A value of the debuggee holding the host value: a string, null or a primitive.
+    /// </summary>
+    public ICorValue CreateValue(CorEvaluationContext context, object value) => value switch
+    {
+      null => SimpleCorValue.Create(context.Eval.CreateValue(CorElementType.ELEMENT_TYPE_CLASS, null, out var nullValue) == 0 ? nullValue : throw new EvaluatorException("Cannot make a null value")),
+      string text => SimpleCorValue.Create(Session.NewString(context, text)),
+      _ => SimpleCorValue.Create(context.NewPrimitive(value))
+    };
 
-    public Task<ICorValue> InvokeStaticMethod(CorEvaluationContext context, ICorDebugType type, string methodName, params ICorValue[] arguments) =>
-      throw new NotImplementedException();
+    /// <summary>
+    /// The type's static method of the name that takes as many arguments, run by the evaluator; a call that outlasts the context's timeout fails.
+    /// </summary>
+    public Task<ICorValue> InvokeStaticMethod(CorEvaluationContext context, ICorDebugType type, string methodName, params ICorValue[] arguments)
+    {
+      var metadataType = CorMetadataUtil.GetMetadataType(type, Session).ToLite();
+      var method = metadataType.GetMethods().FirstOrDefault(candidate => candidate.IsStatic && candidate.Name == methodName && candidate.Parameters.Length == arguments.Length)
+                   ?? throw new MissingMethodException(metadataType.FullName, methodName);
+      var invocator = Session.Components.Resolve<IMetadataLiteInvocator<ICorValue>>();
+      var call = Task.Run(() => invocator.CallMethod(context.StackFrame, context.Options, metadataType, method, new IMetadataTypeLite[0], null, arguments));
+      return call.Wait(context.Options.EvaluationTimeout) ? call : Task.FromException<ICorValue>(new TimeoutException($"{metadataType.FullName}.{methodName} did not return in {context.Options.EvaluationTimeout} ms"));
+    }
 
-    public bool IsPrimitive(CorEvaluationContext context, ICorValue value) => throw new NotImplementedException();
+    /// <summary>
+    /// Whether the value (a box or a reference seen through) is a primitive or a string.
+    /// </summary>
+    public bool IsPrimitive(CorEvaluationContext context, ICorValue value) => value.Value.GetRealObject(context, false).Type() is
+      >= CorElementType.ELEMENT_TYPE_BOOLEAN and <= CorElementType.ELEMENT_TYPE_STRING or CorElementType.ELEMENT_TYPE_I or CorElementType.ELEMENT_TYPE_U;
 
     /// <summary>
     /// The frame's type arguments that belong to the method: those after the declaring type's.
@@ -83,20 +105,162 @@ namespace Mono.Debugging.Win32
       mySession = session;
     }
 
-    public ICorValue GetTypeObject(IStackFrame frame, IMetadataType metadataType) => throw new NotImplementedException();
-    public ICorValue GetTypeObject(IMetadataType metadataType, IDictionary<IMetadataTypeParameter, IMetadataType> substitution, IStackFrame frame) =>
-      GetTypeObject(frame, metadataType.SubstituteGenericArguments(substitution));
-    public ICorValue MakeArrayType(IStackFrame frame, ICorValue elementTypeObject, int rank) => throw new NotImplementedException();
-    public ICorValue GCHandleAllocAddress(IStackFrame frame, ICorValue value) => throw new NotImplementedException();
-    public ICorValue GCHandleFreeByAddress(IStackFrame frame, ICorValue address) => throw new NotImplementedException();
-    public void LoadAssemblyFromLocation(IStackFrame frame, string location) => throw new NotImplementedException();
-    public ICorValue LoadAssembly(IStackFrame frame, byte[] assembly, [CanBeNull] byte[] symbols) => throw new NotImplementedException();
-    public ICorValue GetMethodInfo(IStackFrame frame, MethodInstantiation method, IMetadataType genericType, IDictionary<IMetadataTypeParameter, IMetadataType> substitution) => throw new NotImplementedException();
-    public ICorValue GetFieldInfo(IStackFrame frame, FieldSpecification field, IMetadataType genericType, IDictionary<IMetadataTypeParameter, IMetadataType> substitution) => throw new NotImplementedException();
-    public ICorValue GetFieldHandle(IStackFrame frame, FieldSpecification field, IMetadataType genericType, IDictionary<IMetadataTypeParameter, IMetadataType> substitution) => throw new NotImplementedException();
-    public ICorValue GetMethodFunctionPointer(IStackFrame frame, string assemblyName, string typeName, int methodToken) => throw new NotImplementedException();
-    public ICorValue CreateDelegateForMethod(IStackFrame frame, MethodInstantiation targetMethod, IMetadataClassType delegateType, IDictionary<IMetadataTypeParameter, IMetadataType> substitution, ICorValue target) => throw new NotImplementedException();
-    public ICorValue GetDefaultByRef(IStackFrame frame, IMetadataTypeLite type) => throw new NotImplementedException();
+    private readonly Dictionary<Guid, ICorValue> myLoadedAssemblies = new Dictionary<Guid, ICorValue>();
+
+    private CorTypeUniverse Universe => (CorTypeUniverse) mySession.TypeUniverse;
+    private IValueFetchOptions Options => mySession.EvaluationOptions;
+
+    private ICorValue Call(IStackFrame frame, string typeName, string methodName, [CanBeNull] ICorValue thisObject, params ICorValue[] arguments) =>
+      Universe.Call(frame, Options, typeName, methodName, thisObject, arguments);
+
+    private ICorValue Call(IStackFrame frame, string typeName, string methodName, string[] parameterTypes, [CanBeNull] ICorValue thisObject, params ICorValue[] arguments) =>
+      Universe.Call(frame, Options, typeName, method => method.Name == methodName && method.Parameters.Select(parameter => parameter.Type.FullName).SequenceEqual(parameterTypes), thisObject, arguments);
+
+    private ICorValue String(IStackFrame frame, string value) => SimpleCorValue.Create(mySession.NewString(frame.CorContext(Options), value));
+    private ICorValue Primitive(IStackFrame frame, object value) => SimpleCorValue.Create(frame.CorContext(Options).NewPrimitive(value));
+
+    /// <summary>
+    /// The debuggee's System.Type of the type: a class by its assembly-qualified name, made generic, array, pointer or by-ref from its parts.
+    /// </summary>
+    public ICorValue GetTypeObject(IStackFrame frame, IMetadataType metadataType)
+    {
+      switch (metadataType)
+      {
+        case IMetadataArrayType array:
+          return MakeArrayType(frame, GetTypeObject(frame, array.ElementType), array.Rank);
+        case IMetadataPointerType pointer:
+          return Call(frame, "System.Type", "MakePointerType", GetTypeObject(frame, pointer.Type));
+        case IMetadataReferenceType reference:
+          return Call(frame, "System.Type", "MakeByRefType", GetTypeObject(frame, reference.Type));
+        case IMetadataClassType classType:
+          var name = classType.Type.Assembly?.AssemblyName is { } assembly ? $"{classType.FullyQualifiedName}, {assembly.FullName}" : classType.FullyQualifiedName;
+          var definition = classType.Type.Assembly is { } declaring && myLoadedAssemblies.TryGetValue(declaring.Mvid, out var loaded)
+            ? Call(frame, "System.Reflection.Assembly", "GetType", new[] {"System.String", "System.Boolean"}, loaded, String(frame, classType.FullyQualifiedName), Primitive(frame, true))
+            : Call(frame, "System.Type", "GetType", new[] {"System.String", "System.Boolean"}, null, String(frame, name), Primitive(frame, true));
+          if (classType.Arguments.Length == 0)
+            return definition;
+          var arguments = NewArray(frame, "System.Type", classType.Arguments.Select(argument => GetTypeObject(frame, argument)).ToArray());
+          return Call(frame, "System.Type", "MakeGenericType", definition, arguments);
+        default:
+          throw new EvaluatorException($"No type object for {metadataType.FullName}");
+      }
+    }
+
+    private ICorValue NewArray(IStackFrame frame, string elementTypeName, ICorValue[] elements)
+    {
+      var context = frame.CorContext(Options);
+      var elementType = Universe.GetReifiedType(context.AppDomain.GetID(), Universe.GetTypeByAssemblyQualifiedName(frame, (IMetadataClassType) TypeNamesUtil.ParseTypeName(elementTypeName)));
+      var array = mySession.NewParametrizedArray(context, elementType.CorType, elements.Length);
+      var arrayValue = array.GetRealObject<ICorDebugArrayValue>(context);
+      for (var i = 0; i < elements.Length; i++)
+        elements[i].Value.CopyTo(arrayValue.GetElement(i));
+      return SimpleCorValue.Create(array);
+    }
+
+    public ICorValue MakeArrayType(IStackFrame frame, ICorValue elementTypeObject, int rank) => rank == 1
+      ? Call(frame, "System.Type", "MakeArrayType", elementTypeObject)
+      : Call(frame, "System.Type", "MakeArrayType", elementTypeObject, Primitive(frame, rank));
+
+    public ICorValue GCHandleAllocAddress(IStackFrame frame, ICorValue value)
+    {
+      var handle = Call(frame, "System.Runtime.InteropServices.GCHandle", "Alloc", new[] {"System.Object"}, null, value);
+      return Call(frame, "System.Runtime.InteropServices.GCHandle", "ToIntPtr", (ICorValue) null, handle);
+    }
+
+    public ICorValue GCHandleFreeByAddress(IStackFrame frame, ICorValue address)
+    {
+      var pointer = address.Value.QI<ICorDebugGenericValue>()?.GetValue() is long value ? Primitive(frame, new IntPtr(value)) : address;
+      var handle = Call(frame, "System.Runtime.InteropServices.GCHandle", "FromIntPtr", (ICorValue) null, pointer);
+      return Call(frame, "System.Runtime.InteropServices.GCHandle", "Free", handle);
+    }
+
+    public void LoadAssemblyFromLocation(IStackFrame frame, string location) =>
+      Call(frame, "System.Reflection.Assembly", "LoadFrom", new[] {"System.String"}, null, String(frame, location));
+
+    public ICorValue LoadAssembly(IStackFrame frame, byte[] assembly, [CanBeNull] byte[] symbols)
+    {
+      var image = Bytes(frame, assembly);
+      var loaded = symbols == null
+        ? Call(frame, "System.Reflection.Assembly", "Load", new[] {"System.Byte[]"}, null, image)
+        : Call(frame, "System.Reflection.Assembly", "Load", new[] {"System.Byte[]", "System.Byte[]"}, null, image, Bytes(frame, symbols));
+      using var reader = new System.Reflection.PortableExecutable.PEReader(new System.IO.MemoryStream(assembly));
+      var metadata = System.Reflection.Metadata.PEReaderExtensions.GetMetadataReader(reader);
+      myLoadedAssemblies[metadata.GetGuid(metadata.GetModuleDefinition().Mvid)] = loaded;
+      return loaded;
+    }
+
+    private ICorValue Bytes(IStackFrame frame, byte[] bytes)
+    {
+      var context = frame.CorContext(Options);
+      var array = mySession.NewArray(context, CorElementType.ELEMENT_TYPE_U1, null, bytes.Length);
+      var arrayValue = array.GetRealObject<ICorDebugArrayValue>(context);
+      for (var i = 0; i < bytes.Length; i++)
+        arrayValue.GetElement(i).QIStrong<ICorDebugGenericValue>().SetValue(bytes[i]);
+      return SimpleCorValue.Create(array);
+    }
+
+    /// <summary>
+    /// The member of the owner type's module by its token, bound to the owner type where it is generic.
+    /// </summary>
+    private ICorValue OwnerModule(IStackFrame frame, IMetadataType ownerType, out ICorValue typeObject)
+    {
+      typeObject = GetTypeObject(frame, ownerType);
+      return Call(frame, "System.Type", "get_Module", typeObject);
+    }
+
+    public ICorValue GetMethodInfo(IStackFrame frame, MethodInstantiation method, IMetadataType genericType, IDictionary<IMetadataTypeParameter, IMetadataType> substitution)
+    {
+      var ownerType = (genericType ?? method.MethodSpecification.OwnerType).SubstituteGenericArguments(substitution);
+      var module = OwnerModule(frame, ownerType, out var typeObject);
+      var methodBase = Call(frame, "System.Reflection.Module", "ResolveMethod", new[] {"System.Int32"}, module, Primitive(frame, (int) method.MethodSpecification.Method.Token.Value));
+      if (ownerType is IMetadataClassType {Arguments.Length: > 0})
+        methodBase = Call(frame, "System.Reflection.MethodBase", "GetMethodFromHandle", new[] {"System.RuntimeMethodHandle", "System.RuntimeTypeHandle"}, null,
+          Call(frame, "System.Reflection.MethodBase", "get_MethodHandle", methodBase), Call(frame, "System.Type", "get_TypeHandle", typeObject));
+      if (method.GenericArguments.Length == 0)
+        return methodBase;
+      var arguments = NewArray(frame, "System.Type", method.GenericArguments.Select(argument => GetTypeObject(frame, argument.SubstituteGenericArguments(substitution))).ToArray());
+      return Call(frame, "System.Reflection.MethodInfo", "MakeGenericMethod", methodBase, arguments);
+    }
+
+    public ICorValue GetFieldInfo(IStackFrame frame, FieldSpecification field, IMetadataType genericType, IDictionary<IMetadataTypeParameter, IMetadataType> substitution)
+    {
+      var ownerType = (genericType ?? field.OwnerType).SubstituteGenericArguments(substitution);
+      var module = OwnerModule(frame, ownerType, out var typeObject);
+      var fieldInfo = Call(frame, "System.Reflection.Module", "ResolveField", new[] {"System.Int32"}, module, Primitive(frame, (int) field.Field.Token.Value));
+      return ownerType is IMetadataClassType {Arguments.Length: > 0}
+        ? Call(frame, "System.Reflection.FieldInfo", "GetFieldFromHandle", new[] {"System.RuntimeFieldHandle", "System.RuntimeTypeHandle"}, null,
+          Call(frame, "System.Reflection.FieldInfo", "get_FieldHandle", fieldInfo), Call(frame, "System.Type", "get_TypeHandle", typeObject))
+        : fieldInfo;
+    }
+
+    public ICorValue GetFieldHandle(IStackFrame frame, FieldSpecification field, IMetadataType genericType, IDictionary<IMetadataTypeParameter, IMetadataType> substitution) =>
+      Call(frame, "System.Reflection.FieldInfo", "get_FieldHandle", GetFieldInfo(frame, field, genericType, substitution));
+
+    public ICorValue GetMethodFunctionPointer(IStackFrame frame, string assemblyName, string typeName, int methodToken)
+    {
+      var typeObject = Call(frame, "System.Type", "GetType", new[] {"System.String", "System.Boolean"}, null, String(frame, $"{typeName}, {assemblyName}"), Primitive(frame, true));
+      var method = Call(frame, "System.Reflection.Module", "ResolveMethod", new[] {"System.Int32"}, Call(frame, "System.Type", "get_Module", typeObject), Primitive(frame, methodToken));
+      return Call(frame, "System.RuntimeMethodHandle", "GetFunctionPointer", Call(frame, "System.Reflection.MethodBase", "get_MethodHandle", method));
+    }
+
+    public ICorValue CreateDelegateForMethod(IStackFrame frame, MethodInstantiation targetMethod, IMetadataClassType delegateType, IDictionary<IMetadataTypeParameter, IMetadataType> substitution, ICorValue target)
+    {
+      var method = GetMethodInfo(frame, targetMethod, null, substitution);
+      var type = GetTypeObject(frame, delegateType.SubstituteGenericArguments(substitution));
+      return target.Value.QI<ICorDebugReferenceValue>() is { } reference && reference.IsNull()
+        ? Call(frame, "System.Delegate", "CreateDelegate", new[] {"System.Type", "System.Reflection.MethodInfo"}, null, type, method)
+        : Call(frame, "System.Delegate", "CreateDelegate", new[] {"System.Type", "System.Object", "System.Reflection.MethodInfo"}, null, type, target, method);
+    }
+
+    /// <summary>
+    /// A place of the debuggee holding the type's default value: the element of a new one-element array.
+    /// </summary>
+    public ICorValue GetDefaultByRef(IStackFrame frame, IMetadataTypeLite type)
+    {
+      var context = frame.CorContext(Options);
+      var array = mySession.NewParametrizedArray(context, CorMetadataUtil.ConstructCorType(type.Metadata(), context), 1);
+      return SimpleCorValue.Create(array.GetRealObject<ICorDebugArrayValue>(context).GetElement(0));
+    }
   }
 }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using JetBrains.Annotations;
 using JetBrains.Debugger.CorApi.ComInterop;
@@ -175,14 +176,17 @@ namespace Mono.Debugging.Win32.Utils
     }
 
     /// <summary>
-    /// The class of the name in the module of the given assembly (matched by MVID), or in any module of the app domain that defines it.
+    /// The class of the name in the module of the given assembly (matched by MVID), or, where an assembly of its name is loaded (one that
+    /// forwards its types), in any module of the app domain that defines it.
     /// </summary>
     [CanBeNull]
     private static ICorDebugClass FindClass(string fullyQualifiedName, [CanBeNull] IMetadataAssembly assembly, CorDebuggerSession session, ICorDebugAppDomain appDomain)
     {
       var modules = appDomain.EnumerateAssemblies().SelectMany(corAssembly => corAssembly.EnumerateModules()).ToList();
       if (assembly != null)
-        modules = modules.Where(module => module.GetMvid() == assembly.Mvid).DefaultIfEmpty().Concat(modules).Where(module => module != null).ToList();
+        modules = modules.Where(module => module.GetMvid() == assembly.Mvid).DefaultIfEmpty()
+          .Concat(modules.Any(module => System.IO.Path.GetFileNameWithoutExtension(module.GetName()) == assembly.AssemblyName?.Name) ? modules : new List<ICorDebugModule>())
+          .Where(module => module != null).ToList();
       foreach (var module in modules)
       {
         var type = session.GetMetadataForModule(module)?.GetTypeFromQualifiedName(fullyQualifiedName, false);

@@ -1,0 +1,83 @@
+using System;
+using JetBrains.Debugger.CorApi.ComInterop;
+using Mono.Debugging.Win32;
+using Xunit;
+
+namespace Tests.DebuggingWin32
+{
+  public class EvaluationTests
+  {
+    private const string Source = @"namespace Target
+{
+  public class Shape
+  {
+    public static int Created = Init();
+    public int Size = 3;
+    public string Name { get; set; } = ""box"";
+    public int Area(int scale) => Size * Size * scale;
+    public static T Echo<T>(T value) => value;
+    private static int Init() => 11;
+  }
+
+  public class Worker
+  {
+    private int myCount = 5;
+    public int Count => myCount * 2;
+
+    public int Compute(int a, int b, Shape shape, int[] items, object boxed, int? maybe)
+    {
+      var local = a * 10;
+      return local + b;
+    }
+  }
+}
+";
+
+    internal static object Read(ICorValue value)
+    {
+      var real = value.Value.Unwrap();
+      return real switch
+      {
+        ICorDebugStringValue text => text.GetLength(out var length) == 0 ? ReadString(text, length) : null,
+        ICorDebugGenericValue primitive => primitive.GetValue(),
+        _ => real
+      };
+    }
+
+    private static unsafe string ReadString(ICorDebugStringValue text, uint length)
+    {
+      var buffer = new char[length];
+      fixed (char* chars = buffer)
+        text.GetString(length, out _, (IntPtr) chars);
+      return new string(buffer);
+    }
+
+    [Fact]
+    public void ExpressionsOverTheFramesArgumentsLocalsThisAndStaticsRunInTheDebuggee()
+    {
+      using var debuggee = new CorDebuggee(Source, "CorEvaluated");
+      var worker = Activator.CreateInstance(debuggee.Assembly.GetType("Target.Worker"));
+      var shape = Activator.CreateInstance(debuggee.Assembly.GetType("Target.Shape"));
+      var frame = debuggee.Enter(debuggee.Method("Target.Worker", "Compute"), 0, worker, new object[] {4, 7, shape, new[] {10, 20, 30}, 41, 8}, 40);
+
+      object Evaluate(string expression)
+      {
+        var (value, error) = debuggee.Evaluate(frame, expression);
+        Assert.Null(error);
+        return Read(value);
+      }
+
+      Assert.Equal(48, Evaluate("local + a * 2"));
+      Assert.Equal(15, Evaluate("myCount + Count"));
+      Assert.Equal(18, Evaluate("shape.Area(2)"));
+      Assert.Equal("box!", Evaluate("shape.Name + \"!\""));
+      Assert.Equal(20, Evaluate("items[1]"));
+      Assert.Equal(42, Evaluate("(int) boxed + 1"));
+      Assert.Equal("x", Evaluate("Shape.Echo<string>(\"x\")"));
+      Assert.Equal(8, Evaluate("maybe.HasValue ? maybe.Value : -1"));
+      Assert.Equal(12, Evaluate("Shape.Created + 1"));
+      Assert.Equal(7L, Evaluate("(long) b"));
+      Assert.Equal(36, Evaluate("new System.Func<int, int>(shape.Area)(a)"));
+    }
+  }
+}
