@@ -98,6 +98,8 @@ namespace JetBrains.Debugger.CorApi.ComInterop
       if (method is MethodInfo { IsGenericMethodDefinition: true } generic)
         method = generic.MakeGenericMethod(types.Skip(typeArgumentCount).ToArray());
       var values = arguments.Select(argument => argument.Slot.Value).ToArray();
+      if (construct && method.IsStatic)
+        return Run(() => method.Invoke(null, values), typeof(void));
       if (construct)
         return Run(() => ((ConstructorInfo) method).Invoke(values), method.DeclaringType);
       var target = method.IsStatic ? null : values[0];
