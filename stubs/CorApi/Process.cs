@@ -152,10 +152,14 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     /// </summary>
     public int Terminate(uint exitCode) => HResult.E_NOTIMPL;
 
-    public int ReadMemory(ulong address, int size, IntPtr buffer, out IntPtr read)
+    /// <summary>
+    /// Copies the process's memory at the address; the caller keeps what is there in place while it reads.
+    /// </summary>
+    public unsafe int ReadMemory(ulong address, int size, IntPtr buffer, out IntPtr read)
     {
-      read = IntPtr.Zero;
-      return HResult.E_NOTIMPL;
+      Buffer.MemoryCopy((void*) address, (void*) buffer, size, size);
+      read = new IntPtr(size);
+      return HResult.S_OK;
     }
   }
 
@@ -165,10 +169,34 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     {
     }
 
-    public int GetArrayLayout(COR_TYPEID id, out COR_ARRAY_LAYOUT layout)
+    /// <summary>
+    /// The type of the object at the address: its method table, which the object starts with.
+    /// </summary>
+    public unsafe int GetTypeID(ulong address, out COR_TYPEID id)
+    {
+      id = new COR_TYPEID {token1 = *(ulong*) address};
+      return HResult.S_OK;
+    }
+
+    /// <summary>
+    /// The layout of strings, measured on a string pinned in place: its count precedes its first character.
+    /// </summary>
+    public unsafe int GetArrayLayout(COR_TYPEID id, out COR_ARRAY_LAYOUT layout)
     {
       layout = default;
-      return HResult.E_NOTIMPL;
+      if (Type.GetTypeFromHandle(RuntimeTypeHandle.FromIntPtr((IntPtr) (long) id.token1)) != typeof(string))
+        return HResult.E_INVALIDARG;
+      var probe = new string('x', 1);
+      fixed (char* first = probe)
+      {
+        var offset = (uint) ((byte*) first - (byte*) *(IntPtr*) Unsafe.AsPointer(ref probe));
+        layout = new COR_ARRAY_LAYOUT
+        {
+          componentType = CorElementType.ELEMENT_TYPE_CHAR, firstElementOffset = offset, elementSize = sizeof(char), countOffset = offset - sizeof(int), rankSize = sizeof(int), numRanks = 1,
+          rankOffset = offset - sizeof(int)
+        };
+      }
+      return HResult.S_OK;
     }
   }
 

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace JetBrains.Debugger.CorApi.ComInterop
@@ -33,6 +34,11 @@ namespace JetBrains.Debugger.CorApi.ComInterop
 
     public Type Type { get; }
     public bool Heap { get; }
+
+    /// <summary>
+    /// The pinning handle of a handle to a string or an array of plain values, which keeps its object at its address until it is disposed.
+    /// </summary>
+    public GCHandle Pin { get; set; }
     public bool Handle { get; }
     public object Value => myGet();
     public void Set(object value) => (mySet ?? throw new InvalidOperationException("The value cannot be written"))(value);
@@ -126,7 +132,10 @@ namespace JetBrains.Debugger.CorApi.ComInterop
       if (!Slot.IsReference && !Slot.Heap)
         return null;
       var target = Slot.Value;
-      return new ICorDebugHandleValue(new Slot(Slot.IsReference ? Slot.Type : target.GetType(), () => target, handle: true));
+      var handle = new Slot(Slot.IsReference ? Slot.Type : target.GetType(), () => target, handle: true);
+      if (target is string || target is Array array && array.GetType().GetElementType().IsPrimitive)
+        handle.Pin = GCHandle.Alloc(target, GCHandleType.Pinned);
+      return new ICorDebugHandleValue(handle);
     }
 
     public void CopyTo(ICorDebugValue destination, bool forceReferenceCopy = false) => destination.Slot.Set(Slot.Value);
@@ -187,14 +196,16 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     public bool IsNull() => Slot.Value == null;
 
     /// <summary>
-    /// A pointer's address; for an object, its identity stands for its address.
+    /// A pointer's address; a pinned object's own address; for any other object, its identity stands for its address.
     /// </summary>
     public unsafe int GetValue(out ulong address)
     {
-      address = Slot.Value switch
+      var target = Slot.Value;
+      address = target switch
       {
         null => 0,
         Pointer pointer => (ulong) Pointer.Unbox(pointer),
+        _ when Slot.Pin.IsAllocated => (ulong) *(IntPtr*) Unsafe.AsPointer(ref target),
         var value => (ulong) PointerOf(value)
       };
       return HResult.S_OK;
@@ -223,7 +234,12 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     {
     }
 
-    public new int Dispose() => HResult.S_OK;
+    public new int Dispose()
+    {
+      if (Slot.Pin.IsAllocated)
+        Slot.Pin.Free();
+      return HResult.S_OK;
+    }
   }
 
   public class ICorDebugObjectValue : ICorDebugValue
