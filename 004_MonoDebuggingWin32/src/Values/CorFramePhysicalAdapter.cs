@@ -221,8 +221,8 @@ public class CorFramePhysicalAdapter : IFramePhysicalAdapter<ICorValue>
             return true;
 
         var scope = scopes.Scopes[fieldScopeIndex0Based];
-        // Both bounds are inclusive: a scope from 10 to 20 matches IPs 10 through 20.
-        return ip >= scope.StartOffset && ip <= scope.EndOffset;
+        // The end is exclusive: a scope from 10 of length 10 matches IPs 10 through 19.
+        return ip >= scope.StartOffset && ip < scope.EndOffset;
     }
 
     IEnumerable<IValueReference> IFramePhysicalAdapter.GetLocalVariables()
