@@ -23,7 +23,14 @@ using Mono.Debugging.Client.Values.Render;
 using Mono.Debugging.Evaluation.NewGen.Compilation;
 using Mono.Debugging.Evaluation.NewGen.VirtualExecution;
 using Mono.Debugging.Win32;
+using JetBrains.Debugger.CorApi.SharpGenUtil;
+using MetadataLite.Services;
+using Mono.Debugging.Win32.CorMethodCalls;
 using Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution;
+using Mono.Debugging.Win32.HeapView;
+using Mono.Debugging.Win32.TypeSystem;
+using Mono.Debugging.Win32.Utils;
+using Mono.Debugging.Win32.Values;
 using Mono.Debugging.Win32.RazorPathResolution;
 
 namespace Example
@@ -41,30 +48,49 @@ namespace Example
       public bool? CheckHash(FileSystemPath path, byte[] checksum, bool logErrors) => null;
     }
 
+    private static (IContainer Components, CorDebuggerSession Session, ICorDebugThread Thread) Start(Lifetime lifetime)
+    {
+      var builder = new ContainerBuilder();
+      builder.RegisterComponents(typeof(GenericCoreClrDebuggerType), new[] {typeof(DebuggerType).Assembly, typeof(CorDebuggerSession).Assembly});
+      builder.Register(_ => lifetime);
+      builder.RegisterInstance(Logger.GetLogger(typeof(DebuggingWin32)));
+      builder.RegisterInstance(new Host()).AsImplementedInterfaces();
+      var components = builder.Build();
+      lifetime.OnTermination(components.Dispose);
+      var session = components.Resolve<CorDebuggerSession>();
+      session.SetICorDebugProcess(ICorDebugProcess.Current);
+      return (components, session, session.CorProcess.AddThread(System.Threading.Thread.CurrentThread));
+    }
+
+    private static object Default(Type type) => type.IsValueType ? Activator.CreateInstance(type) : null;
+
+    /// <summary>
+    /// The session's frame of the method at the IL offset, entered with a new this, default arguments and locals.
+    /// </summary>
+    private static (StackFrame<ICorDebugFrame> Frame, MethodInfo Method) Enter(IContainer components, CorDebuggerSession session, ICorDebugThread thread, string dll, string typeAndMethod, int ilOffset)
+    {
+      var assembly = Assembly.LoadFrom(dll);
+      var typeName = typeAndMethod.Substring(0, typeAndMethod.LastIndexOf('.'));
+      var info = assembly.GetType(typeName).GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+        .First(method => method.Name == typeAndMethod.Substring(typeName.Length + 1));
+      var corFrame = thread.Enter(info, ilOffset, info.IsStatic ? null : Activator.CreateInstance(info.DeclaringType), info.GetParameters().Select(parameter => Default(parameter.ParameterType)).ToArray(),
+        info.GetMethodBody().LocalVariables.Select(local => Default(local.LocalType)).ToArray());
+      return (new StackFrame<ICorDebugFrame>(corFrame, 0, new CallStack(session.GetThread(thread)), session, null,
+        components.Resolve<IEnumerable<IFrameValuesProvider<ICorDebugFrame>>>(), components.Resolve<IFramePhysicalAdapterFactory<ICorDebugFrame>>()), info);
+    }
+
+    private static string Present(IContainer components, IValueReference<ICorValue> reference) =>
+      new ReferenceBasedValue<ICorValue>(reference, components.Resolve<IValueServicesFacade<ICorValue>>()).GetValuePresentation(PresentationOptions.Default).ToString();
+
     /// <summary>
     /// Stops in the method at the IL offset with default arguments and locals, evaluates the expression and prints its presentation.
     /// </summary>
     public static int Evaluate(string dll, string typeAndMethod, int ilOffset, string expression)
     {
       using var lifetime = new LifetimeDefinition();
-      var builder = new ContainerBuilder();
-      builder.RegisterComponents(typeof(GenericCoreClrDebuggerType), new[] {typeof(DebuggerType).Assembly, typeof(CorDebuggerSession).Assembly});
-      builder.Register(_ => lifetime.Lifetime);
-      builder.RegisterInstance(Logger.GetLogger(typeof(DebuggingWin32)));
-      builder.RegisterInstance(new Host()).AsImplementedInterfaces();
-      using var components = builder.Build();
-      var session = components.Resolve<CorDebuggerSession>();
-      session.SetICorDebugProcess(ICorDebugProcess.Current);
-      var thread = session.CorProcess.AddThread(System.Threading.Thread.CurrentThread);
-      var assembly = Assembly.LoadFrom(dll);
-      var typeName = typeAndMethod.Substring(0, typeAndMethod.LastIndexOf('.'));
-      var info = assembly.GetType(typeName).GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-        .First(method => method.Name == typeAndMethod.Substring(typeName.Length + 1));
-      object Default(Type type) => type.IsValueType ? Activator.CreateInstance(type) : null;
-      var corFrame = thread.Enter(info, ilOffset, info.IsStatic ? null : Activator.CreateInstance(info.DeclaringType), info.GetParameters().Select(parameter => Default(parameter.ParameterType)).ToArray(),
-        info.GetMethodBody().LocalVariables.Select(local => Default(local.LocalType)).ToArray());
-      var frame = new StackFrame<ICorDebugFrame>(corFrame, 0, new CallStack(session.GetThread(thread)), session, null,
-        components.Resolve<IEnumerable<IFrameValuesProvider<ICorDebugFrame>>>(), components.Resolve<IFramePhysicalAdapterFactory<ICorDebugFrame>>());
+      var (components, session, thread) = Start(lifetime.Lifetime);
+      var (frame, info) = Enter(components, session, thread, dll, typeAndMethod, ilOffset);
+      var corFrame = frame.Frame;
       var module = new DebuggerModuleMetadata(MetadataLoader.LoadFrom(FileSystemPath.Parse(dll)), File.ReadAllBytes(dll), true, FileSystemPath.Parse(dll));
       var symbols = session.GetReaderForModule(corFrame.GetFunction().GetModule());
       var options = session.EvaluationOptions;
@@ -80,8 +106,53 @@ namespace Example
       var method = ((IMetadataClassType) generated.Internals.GetTypeFromQualifiedName(compiled.TypeName, false)).Type.GetMethods().Single(candidate => candidate.Name == compiled.MethodName);
       using var bodies = generated.CreateImageBodyReader();
       var value = components.Resolve<CorILCodeExecutor>().ExecuteMethod(frame, new MethodExecutionData(new MetadataLoader(), method, bodies.GetMethodBody(method), compiled.Assembly, module, info.MetadataToken), options);
-      var reference = new SimpleValueReference<ICorValue>(value, frame, components.Resolve<IValueRoleFactory<ICorValue>>(), expression);
-      Console.WriteLine(new ReferenceBasedValue<ICorValue>(reference, components.Resolve<IValueServicesFacade<ICorValue>>()).GetValuePresentation(PresentationOptions.Default));
+      Console.WriteLine(Present(components, new SimpleValueReference<ICorValue>(value, frame, components.Resolve<IValueRoleFactory<ICorValue>>(), expression)));
+      return 0;
+    }
+
+    /// <summary>
+    /// The frame's this, arguments and the locals in scope at the IL offset, each with its presentation.
+    /// </summary>
+    public static int Values(string dll, string typeAndMethod, int ilOffset)
+    {
+      using var lifetime = new LifetimeDefinition();
+      var (components, session, thread) = Start(lifetime.Lifetime);
+      var adapter = (CorFramePhysicalAdapter) ((IStackFrameInternal) Enter(components, session, thread, dll, typeAndMethod, ilOffset).Frame).PhysicalAdapter;
+      foreach (var reference in new[] {adapter.GetThis()}.Where(self => self != null).Concat(adapter.GetArguments()).Concat(adapter.GetLocalVariables()))
+        Console.WriteLine($"{reference.DefaultName} = {Present(components, reference)}");
+      return 0;
+    }
+
+    /// <summary>
+    /// Calls the static method with the integer arguments through the evaluator and prints the call's log text and its result.
+    /// </summary>
+    public static int Call(string dll, string typeAndMethod, int[] arguments)
+    {
+      using var lifetime = new LifetimeDefinition();
+      var (components, session, thread) = Start(lifetime.Lifetime);
+      var (frame, info) = Enter(components, session, thread, dll, typeAndMethod, 0);
+      var values = arguments.Select(argument => components.Resolve<IValueFactory<ICorValue>>().CreatePrimitive(frame, session.EvaluationOptions, argument).Value).ToArray();
+      var call = new CorParameterizedMethodCall(session, frame.Frame.GetFunction(), new ICorDebugType[0], values, session.GetThread(thread), session.EvaluationOptions, thread.CreateEval());
+      Console.WriteLine(call.Description);
+      Console.WriteLine(Present(components, new SimpleValueReference<ICorValue>(SimpleCorValue.Create(call.Invoke()), frame, components.Resolve<IValueRoleFactory<ICorValue>>())));
+      return 0;
+    }
+
+    /// <summary>
+    /// A string of the debuggee, pinned, read from its memory by the string layout: its length, contents and a substring.
+    /// </summary>
+    public static int HeapString(string text, int start, int length)
+    {
+      using var lifetime = new LifetimeDefinition();
+      var (components, session, thread) = Start(lifetime.Lifetime);
+      var corFrame = thread.Enter(typeof(string).GetMethod(nameof(string.IsNullOrEmpty)), 0, null, new object[] {new string(text.ToCharArray())}, new object[0]);
+      ((ICorDebugILFrame) corFrame).GetArgument(0, out var value);
+      using var pinned = value.GetPinnedValueCookie();
+      var reference = new CorHeapValueReference(SimpleCorValue.Create(pinned.Value), components.Resolve<IValueRoleFactory<ICorValue>>());
+      var process = session.CorProcess.QIStrong<ICorDebugProcess5>();
+      process.GetTypeID(reference.ExactValueAddress, out var typeId);
+      var role = new CorStringHeapRole(((CorTypeUniverse) session.TypeUniverse).GetReifiedType(value.GetExactType()), typeId, reference, process, session.EvaluationOptions);
+      Console.WriteLine($"{reference.DefaultName}: length {role.Length}, \"{role.GetString()}\", [{start}, {start + length}) \"{role.GetSubstring(start, length)}\"");
       return 0;
     }
   }

@@ -91,6 +91,12 @@ namespace Example
           return DebuggingSoft.Display(Path.GetFullPath(args[1]), args[2]);
         case "cor-evaluate" when args.Length == 5:
           return DebuggingWin32.Evaluate(Path.GetFullPath(args[1]), args[2], int.Parse(args[3]), args[4]);
+        case "cor-values" when args.Length == 4:
+          return DebuggingWin32.Values(Path.GetFullPath(args[1]), args[2], int.Parse(args[3]));
+        case "cor-call" when args.Length >= 3:
+          return DebuggingWin32.Call(Path.GetFullPath(args[1]), args[2], args.Skip(3).Select(int.Parse).ToArray());
+        case "cor-string" when args.Length == 4:
+          return DebuggingWin32.HeapString(args[1], int.Parse(args[2]), int.Parse(args[3]));
         case "kinds":
           foreach (var kind in Enum.GetValues<ApplicationKind>().Where(k => k < ApplicationKind.ASPWebApplication))
             Console.WriteLine($"{kind}: {ApplicationKindHelper.GetName(kind)}, icons {ApplicationKindHelper.GetIcon(kind, false)}, {ApplicationKindHelper.GetSmallIcon(kind, true)}");

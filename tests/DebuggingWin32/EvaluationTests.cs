@@ -1,5 +1,6 @@
 using System;
 using JetBrains.Debugger.CorApi.ComInterop;
+using Mono.Debugging.Evaluation;
 using Mono.Debugging.Win32;
 using Xunit;
 
@@ -78,6 +79,21 @@ namespace Tests.DebuggingWin32
       Assert.Equal(12, Evaluate("Shape.Created + 1"));
       Assert.Equal(7L, Evaluate("(long) b"));
       Assert.Equal(36, Evaluate("new System.Func<int, int>(shape.Area)(a)"));
+    }
+  
+    [Fact]
+    public void ACompileErrorAndAnExceptionOfTheDebuggeeAreTheResult()
+    {
+      using var debuggee = new CorDebuggee(Source, "CorFailing");
+      var frame = debuggee.Enter(debuggee.Method("Target.Worker", "Compute"), 0, Activator.CreateInstance(debuggee.Assembly.GetType("Target.Worker")), new object[] {4, 7, null, null, null, null}, 40);
+
+      Assert.Contains("nosuch", debuggee.Evaluate(frame, "nosuch + 1").Error.ErrorMessage);
+      var divided = Assert.Throws<ExpectedInterpreterException>(() => debuggee.Evaluate(frame, "a / (b - b)"));
+      Assert.IsType<DivideByZeroException>(divided.Exception);
+      var thrown = Assert.Throws<ExpectedInterpreterException>(() => debuggee.Evaluate(frame, "shape.Area(1)"));
+      Assert.IsType<NullReferenceException>(thrown.Exception);
+      var called = Assert.Throws<ExpectedInterpreterException>(() => debuggee.Evaluate(frame, "items.Length"));
+      Assert.IsType<NullReferenceException>(called.Exception);
     }
   }
 }

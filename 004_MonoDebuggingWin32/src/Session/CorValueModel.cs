@@ -226,11 +226,27 @@ namespace Mono.Debugging.Win32
     {
       var ownerType = (genericType ?? field.OwnerType).SubstituteGenericArguments(substitution);
       var module = OwnerModule(frame, ownerType, out var typeObject);
-      var fieldInfo = Call(frame, "System.Reflection.Module", "ResolveField", new[] {"System.Int32"}, module, Primitive(frame, (int) field.Field.Token.Value));
+      const int declaredMembers = (int) (System.Reflection.BindingFlags.DeclaredOnly | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static |
+                                         System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
       return ownerType is IMetadataClassType {Arguments.Length: > 0}
-        ? Call(frame, "System.Reflection.FieldInfo", "GetFieldFromHandle", new[] {"System.RuntimeFieldHandle", "System.RuntimeTypeHandle"}, null,
-          Call(frame, "System.Reflection.FieldInfo", "get_FieldHandle", fieldInfo), Call(frame, "System.Type", "get_TypeHandle", typeObject))
-        : fieldInfo;
+        ? Call(frame, "System.Type", "GetField", new[] {"System.String", "System.Reflection.BindingFlags"}, typeObject, String(frame, field.Field.Name),
+          Enum(frame, "System.Reflection.BindingFlags", declaredMembers))
+        : Call(frame, "System.Reflection.Module", "ResolveField", new[] {"System.Int32"}, module, Primitive(frame, (int) field.Field.Token.Value));
+    }
+
+    /// <summary>
+    /// A value of the enum made in the debuggee without a constructor, its value field set to the number.
+    /// </summary>
+    private ICorValue Enum(IStackFrame frame, string enumTypeName, int value)
+    {
+      var context = frame.CorContext(Options);
+      var enumType = Universe.GetReifiedType(context.AppDomain.GetID(), Universe.GetTypeByAssemblyQualifiedName(frame, (IMetadataClassType) TypeNamesUtil.ParseTypeName(enumTypeName)));
+      var enumClass = enumType.CorType.GetClass();
+      var enumValue = mySession.NewObjectNoCtor(enumClass, context.Thread, Options).GetRealObject<ICorDebugObjectValue>(context);
+      var valueField = (JetFieldLite) enumType.MetadataType.GetFields().First(candidate => !candidate.IsStatic);
+      HResultsEx.AssertSucceeded(enumValue.GetFieldValue(enumClass, valueField.Field.Token.Value, out var number), $"ICorDebugObjectValue.GetFieldValue({valueField.Name})");
+      number.QIStrong<ICorDebugGenericValue>().SetValue(value);
+      return SimpleCorValue.Create(enumValue);
     }
 
     public ICorValue GetFieldHandle(IStackFrame frame, FieldSpecification field, IMetadataType genericType, IDictionary<IMetadataTypeParameter, IMetadataType> substitution) =>
