@@ -193,7 +193,7 @@ namespace JetBrains.Debugger.CorApi.ComInterop
       myPointee = pointee;
     }
 
-    public bool IsNull() => Slot.Value == null;
+    public bool IsNull() => !Slot.Type.IsByRef && Slot.Value == null;
 
     /// <summary>
     /// A pointer's address; a pinned object's own address; for any other object, its identity stands for its address.

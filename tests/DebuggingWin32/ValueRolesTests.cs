@@ -123,6 +123,9 @@ namespace Tests.DebuggingWin32
       Assert.NotEqual(IntPtr.Zero, EvaluationTests.Read(helper.GetMethodFunctionPointer(frame, debuggee.Assembly.FullName, "Target.Shape", debuggee.Assembly.GetType("Target.Shape").GetMethod("Twice").MetadataToken)));
       var loaded = helper.LoadAssembly(frame, System.IO.File.ReadAllBytes(Tests.DebuggerCommon.Target.Compile("namespace Loaded { public class Any { } }", "CorLoaded")), null);
       Assert.StartsWith("CorLoaded, Version=0.0.0.0", Text(loaded));
+      var place = helper.GetDefaultByRef(frame, MetadataLite.JetMetadataLite.JetMetadataToLite.ToLite(JetBrains.Metadata.Reader.API.MetadataEx.MakeArrayType(stringType, 1))).Value;
+      Assert.Equal(CorElementType.ELEMENT_TYPE_BYREF, place.Type());
+      Assert.True(((ICorDebugReferenceValue) place).Dereference().QIStrong<ICorDebugReferenceValue>().IsNull());
     }
   }
 }

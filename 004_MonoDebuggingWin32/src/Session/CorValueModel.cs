@@ -269,13 +269,16 @@ namespace Mono.Debugging.Win32
     }
 
     /// <summary>
-    /// A place of the debuggee holding the type's default value: the element of a new one-element array.
+    /// A by-ref to a place of the debuggee holding the type's default value: the first element of a new one-element array, as the runtime's
+    /// MemoryMarshal.GetArrayDataReference gives it.
     /// </summary>
     public ICorValue GetDefaultByRef(IStackFrame frame, IMetadataTypeLite type)
     {
       var context = frame.CorContext(Options);
-      var array = mySession.NewParametrizedArray(context, CorMetadataUtil.ConstructCorType(type.Metadata(), context), 1);
-      return SimpleCorValue.Create(array.GetRealObject<ICorDebugArrayValue>(context).GetElement(0));
+      var array = SimpleCorValue.Create(mySession.NewParametrizedArray(context, CorMetadataUtil.ConstructCorType(type.Metadata(), context), 1));
+      var marshal = Universe.GetTypeByAssemblyQualifiedName(frame, (IMetadataClassType) TypeNamesUtil.ParseTypeName("System.Runtime.InteropServices.MemoryMarshal"));
+      var dataReference = marshal.GetMethods().First(method => method.Name == "GetArrayDataReference" && method.IsGenericMethod);
+      return Universe.Invocator.CallMethod(frame, Options, marshal, dataReference, new[] {type}, null, array);
     }
   }
 }
