@@ -56,6 +56,7 @@ namespace JetBrains.Debugger.CorApi.ComInterop
   {
     public const int S_OK = 0;
     public const int CORDBG_S_FUNC_EVAL_HAS_EXCEPTION = 0x0013182C;
+    public const int CORDBG_S_FUNC_EVAL_HAS_NO_RESULT = 0x0013182E;
     public const int E_NOTIMPL = unchecked((int) 0x80004001);
     public const int E_FAIL = unchecked((int) 0x80004005);
     public const int E_INVALIDARG = unchecked((int) 0x80070057);

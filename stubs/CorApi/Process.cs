@@ -401,8 +401,9 @@ namespace JetBrains.Debugger.CorApi.ComInterop
 
     public int GetResult(out ICorDebugValue result)
     {
-      result = Eval.Result?.View();
-      return result == null ? HResult.E_FAIL : Eval.HasException ? HResult.CORDBG_S_FUNC_EVAL_HAS_EXCEPTION : HResult.S_OK;
+      result = Eval.Result == ICorDebugVoidValue.Instance.Slot ? null : Eval.Result?.View();
+      return Eval.Result == ICorDebugVoidValue.Instance.Slot ? HResult.CORDBG_S_FUNC_EVAL_HAS_NO_RESULT
+        : result == null ? HResult.E_FAIL : Eval.HasException ? HResult.CORDBG_S_FUNC_EVAL_HAS_EXCEPTION : HResult.S_OK;
     }
   }
 

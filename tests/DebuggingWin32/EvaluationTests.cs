@@ -79,6 +79,7 @@ namespace Tests.DebuggingWin32
       Assert.Equal(12, Evaluate("Shape.Created + 1"));
       Assert.Equal(7L, Evaluate("(long) b"));
       Assert.Equal(36, Evaluate("new System.Func<int, int>(shape.Area)(a)"));
+      Assert.Equal(2, Evaluate("new System.Collections.Generic.List<int> {a, b}.Count"));
     }
   
     [Fact]

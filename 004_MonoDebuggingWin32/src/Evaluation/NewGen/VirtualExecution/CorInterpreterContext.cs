@@ -552,7 +552,7 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
 
       var methodResult = myEvaluationContext.Session.RuntimeInvoke(myEvaluationContext, methodCall);
 
-      return methodResult;
+      return methodResult == ICorDebugVoidValue.Instance ? null : methodResult;
     }
 
     private ICorDebugValue[] PrepareArguments(MethodSpecification specification, IMetadataType[] methodInstantiationArgs, IDictionary<IMetadataTypeParameter, IMetadataType> substitution, ICorDebugValue[] argsExceptThis)
