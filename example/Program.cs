@@ -105,6 +105,14 @@ namespace Example
           return DebuggingWin32.Breakpoints(Path.GetFullPath(args[1]), args[2], int.Parse(args[3]));
         case "cor-enc" when args.Length == 6:
           return DebuggingWin32.Enc(Path.GetFullPath(args[1]), Path.GetFullPath(args[2]), args[3], int.Parse(args[4]), int.Parse(args[5]));
+        case "cor-evaluate" when args.Length == 5:
+          return DebuggingWin32.Evaluate(Path.GetFullPath(args[1]), args[2], int.Parse(args[3]), args[4]);
+        case "cor-values" when args.Length == 4:
+          return DebuggingWin32.Values(Path.GetFullPath(args[1]), args[2], int.Parse(args[3]));
+        case "cor-call" when args.Length >= 3:
+          return DebuggingWin32.Call(Path.GetFullPath(args[1]), args[2], args.Skip(3).Select(int.Parse).ToArray());
+        case "cor-string" when args.Length == 4:
+          return DebuggingWin32.HeapString(args[1], int.Parse(args[2]), int.Parse(args[3]));
         case "kinds":
           foreach (var kind in Enum.GetValues<ApplicationKind>().Where(k => k < ApplicationKind.ASPWebApplication))
             Console.WriteLine($"{kind}: {ApplicationKindHelper.GetName(kind)}, icons {ApplicationKindHelper.GetIcon(kind, false)}, {ApplicationKindHelper.GetSmallIcon(kind, true)}");
@@ -125,7 +133,9 @@ namespace Example
                                   "  | return-values <target.dll> <Type.Method> <ilOffset>\n" +
                                   "  | cor-frames <target.dll> <Type.Method> <ilOffset> | cor-async-frames <target.dll> <Type.AsyncMethod> <moveNextILOffset>\n" +
                                   "  | coreclr-dir <pid> | cor-methods <dll> [<name>]... | cor-thread-name [<name>]... | cor-breakpoints <dll> <Type.Method> <ilOffset>\n" +
-                                  "  | cor-enc <old.dll> <new.dll> <Type.Method> <ilOffset> <newLine>");
+                                  "  | cor-enc <old.dll> <new.dll> <Type.Method> <ilOffset> <newLine>\n" +
+                                  "  | cor-evaluate <target.dll> <Type.Method> <ilOffset> <expression> | cor-values <target.dll> <Type.Method> <ilOffset>\n" +
+                                  "  | cor-call <target.dll> <Type.Method> [<int argument>]... | cor-string <text> <start> <length>");
           return 2;
       }
     }

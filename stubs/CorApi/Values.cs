@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace JetBrains.Debugger.CorApi.ComInterop
@@ -33,6 +34,11 @@ namespace JetBrains.Debugger.CorApi.ComInterop
 
     public Type Type { get; }
     public bool Heap { get; }
+
+    /// <summary>
+    /// The pinning handle of a handle to a string or an array of plain values, which keeps its object at its address until it is disposed.
+    /// </summary>
+    public GCHandle Pin { get; set; }
     public bool Handle { get; }
     public object Value => myGet();
 
@@ -74,12 +80,19 @@ namespace JetBrains.Debugger.CorApi.ComInterop
       return new Slot(box.GetType(), () => box, box.CopyInto);
     }
 
+    /// <summary>
+    /// A nullable is held boxed as its value or null: its flag tells whether there is one, its value field is the value or the default.
+    /// </summary>
+    private Slot NullableField(FieldInfo field, Type underlying) => field.FieldType == typeof(bool)
+      ? new Slot(typeof(bool), () => Value != null, value => { if (!(bool) value) Set(null); })
+      : new Slot(underlying, () => Value ?? Activator.CreateInstance(underlying), Set);
+
     public Slot Dereference() => Type.IsByRef ? new Slot(Type.GetElementType(), myGet, mySet) : new Slot(ExactType, myGet, heap: true);
 
     /// <summary>
     /// A field of the object or struct; writing a struct's field writes the struct back.
     /// </summary>
-    public Slot Field(FieldInfo field) => new Slot(field.FieldType, () => field.GetValue(field.IsStatic ? null : Value), value =>
+    public Slot Field(FieldInfo field) => !field.IsStatic && Nullable.GetUnderlyingType(field.DeclaringType) is { } underlying ? NullableField(field, underlying) : new Slot(field.FieldType, () => field.GetValue(field.IsStatic ? null : Value), value =>
     {
       var owner = field.IsStatic ? null : Value;
       field.SetValue(owner, value);
@@ -124,8 +137,12 @@ namespace JetBrains.Debugger.CorApi.ComInterop
       if (!Slot.IsReference && !Slot.Heap)
         return null;
       var target = Slot.Value;
-      var handle = GCHandle.Alloc(target);
-      return new ICorDebugHandleValue(new Slot(Slot.IsReference ? Slot.Type : target.GetType(), () => handle.Target, handle: true) {Release = () => { if (handle.IsAllocated) handle.Free(); }});
+      var pinned = target is string || target is Array array && array.GetType().GetElementType().IsPrimitive;
+      var handle = GCHandle.Alloc(target, pinned ? GCHandleType.Pinned : GCHandleType.Normal);
+      var slot = new Slot(Slot.IsReference ? Slot.Type : target.GetType(), () => handle.Target, handle: true) {Release = () => { if (handle.IsAllocated) handle.Free(); }};
+      if (pinned)
+        slot.Pin = handle;
+      return new ICorDebugHandleValue(slot);
     }
 
     public void CopyTo(ICorDebugValue destination, bool forceReferenceCopy = false) => destination.Slot.Set(Slot.Value);
@@ -183,17 +200,19 @@ namespace JetBrains.Debugger.CorApi.ComInterop
       myPointee = pointee;
     }
 
-    public bool IsNull() => Slot.Value == null;
+    public bool IsNull() => !Slot.Type.IsByRef && Slot.Value == null;
 
     /// <summary>
-    /// A pointer's address; for an object, its identity stands for its address.
+    /// A pointer's address; a pinned object's own address; for any other object, its identity stands for its address.
     /// </summary>
     public unsafe int GetValue(out ulong address)
     {
-      address = Slot.Value switch
+      var target = Slot.Value;
+      address = target switch
       {
         null => 0,
         Pointer pointer => (ulong) Pointer.Unbox(pointer),
+        _ when Slot.Pin.IsAllocated => (ulong) *(IntPtr*) Unsafe.AsPointer(ref target),
         var value => (ulong) PointerOf(value)
       };
       return HResult.S_OK;

@@ -89,23 +89,9 @@ public class Worker
 
     private static CorDebuggee Debuggee(out IStackFrame frame)
     {
-      var debuggee = new CorDebuggee(Source, "ReturnValues" + System.Threading.Interlocked.Increment(ref ourTargets), Unrendered);
+      var debuggee = new CorDebuggee(Source, "ReturnValues" + System.Threading.Interlocked.Increment(ref ourTargets));
       frame = debuggee.Enter(debuggee.Method("Worker", "Run"), 1, debuggee.Assembly.CreateInstance("Worker"), new object[0]);
       return debuggee;
-    }
-
-    /// <summary>
-    /// The value roles and the value factory are another part's; here the values are read through their references, not rendered.
-    /// </summary>
-    internal static void Unrendered(ContainerBuilder builder)
-    {
-      builder.Register(_ => DispatchProxy.Create<IValueRoleFactory<ICorValue>, NotRendered>()).PreserveExistingDefaults();
-      builder.Register(_ => DispatchProxy.Create<IValueFactory<ICorValue>, NotRendered>()).PreserveExistingDefaults();
-    }
-
-    public class NotRendered : DispatchProxy
-    {
-      protected override object Invoke(MethodInfo method, object[] args) => throw new System.NotSupportedException($"{method.Name} renders values");
     }
 
     private static bool Running(CorDebuggee debuggee)
