@@ -216,7 +216,7 @@ namespace Example
       var (session, _) = Start(lifetime.Lifetime);
       var assembly = Assembly.Load(File.ReadAllBytes(dll));
       var thread = session.CorProcess.AddThread(Thread.CurrentThread);
-      var module = Enter(thread, assembly.GetTypes().SelectMany(type => type.GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.DeclaredOnly)).First(), 0).GetFunction().GetModule();
+      var module = Enter(thread, assembly.GetTypes().SelectMany(type => type.GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance | BindingFlags.DeclaredOnly)).OrderBy(method => !method.IsStatic).First(), 0).GetFunction().GetModule();
       Console.WriteLine($"metadata of {module.GetName()}: {session.MetadataStorage.GetModuleMetadata(module).Bytes.Length} bytes");
       var table = session.MetadataStorage.GetMethodTableForModule(module);
       foreach (var name in names)
