@@ -107,7 +107,7 @@ namespace Tests.DebuggingWin32
       var factory = debuggee.Components.Resolve<IValueRoleFactory<ICorValue>>();
       string Text(ICorValue value) => ((IStringValueRole) ((IObjectValueRole<ICorValue>) new SimpleValueReference<ICorValue>(value, frame, factory).GetPrimaryRole(session.EvaluationOptions))
         .GetInstanceMethodInvocationReference(method => method.Name == "ToString").GetPrimaryRole(session.EvaluationOptions)).GetString();
-      var boxType = (JetBrains.Metadata.Reader.API.IMetadataClassType) ((MetadataLite.JetMetadataLite.JetTypeLite) ((Mono.Debugging.Win32.Values.CorFramePhysicalAdapter) ((Mono.Debugging.Backend.CallStacks.IStackFrameInternal) frame).PhysicalAdapter).ContainingType.MetadataType).MetadataType;
+      var boxType = (JetBrains.Metadata.Reader.API.IMetadataClassType) ((MetadataLite.JetMetadataLite.JetMetadataTypeLite) ((Mono.Debugging.Win32.Values.CorFramePhysicalAdapter) ((Mono.Debugging.Backend.CallStacks.IStackFrameInternal) frame).PhysicalAdapter).ContainingType.MetadataType).MetadataType;
       var pick = frame.Frame.GetFunction().GetMethodInfo(session);
       var noSubstitution = new System.Collections.Generic.Dictionary<JetBrains.Metadata.Reader.API.IMetadataTypeParameter, JetBrains.Metadata.Reader.API.IMetadataType>();
       var stringType = JetBrains.Metadata.Reader.API.TypeNamesUtil.ParseTypeName("System.String");

@@ -34,7 +34,7 @@ public class SoftValueFactory : IValueFactory<Value>
   public Value CreateNullReference(IStackFrame frame, IValueFetchOptions options, IMetadataTypeLite type) => CreateNullReference(frame, options);
 
   public Value CreateSzArray(IStackFrame frame, IValueFetchOptions options, IMetadataTypeLite elementType, int length) =>
-    myAppDomainsManager.GetType(frame.GetSoftFrame().Domain, ((JetTypeLite) elementType).MetadataType).NewArray(length);
+    myAppDomainsManager.GetType(frame.GetSoftFrame().Domain, ((JetMetadataTypeLite) elementType).MetadataType).NewArray(length);
 }
 
 /// <summary>
@@ -54,12 +54,12 @@ public class SoftMetadataLiteInvocator : IMetadataLiteInvocator<Value>
     Value thisObject, params Value[] arguments)
   {
     var softFrame = frame.GetSoftFrame();
-    var type = myAppDomainsManager.GetType(softFrame.Domain, ((JetTypeLite) constructedType).MetadataType);
+    var type = myAppDomainsManager.GetType(softFrame.Domain, ((JetMetadataTypeLite) constructedType).MetadataType);
     var parameters = method.Parameters.Select(parameter => parameter.Type.FullName).ToArray();
     var target = type.GetMethods().First(candidate => candidate.Name == method.Name && candidate.IsStatic == method.IsStatic &&
                                                       candidate.GetParameters().Select(parameter => myAppDomainsManager.GetMetadataType(parameter.ParameterType).FullName).SequenceEqual(parameters));
     if (methodGenericArguments.Length > 0)
-      target = target.MakeGenericMethod(methodGenericArguments.Select(argument => myAppDomainsManager.GetType(softFrame.Domain, ((JetTypeLite) argument).MetadataType)).ToArray());
+      target = target.MakeGenericMethod(methodGenericArguments.Select(argument => myAppDomainsManager.GetType(softFrame.Domain, ((JetMetadataTypeLite) argument).MetadataType)).ToArray());
     return thisObject switch
     {
       null when method.IsConstructor => type.NewInstance(softFrame.Thread, target, arguments),

@@ -339,7 +339,7 @@ namespace Mono.Debugging.Win32.TypeSystem
         }));
     }
 
-    public ICorValue GetTypeObject(IStackFrame frame, IValueFetchOptions options) => Session(frame).DebuggingHelper.GetTypeObject(frame, ((JetTypeLite) MetadataType).MetadataType);
+    public ICorValue GetTypeObject(IStackFrame frame, IValueFetchOptions options) => Session(frame).DebuggingHelper.GetTypeObject(frame, ((JetMetadataTypeLite) MetadataType).MetadataType);
 
     public override string ToString() => MetadataType.FullName;
 
@@ -396,7 +396,7 @@ namespace Mono.Debugging.Win32.TypeSystem
     public CorReifiedType GetReifiedType(ulong appDomainId, IMetadataTypeLite type)
     {
       var appDomain = mySession.CorProcess?.EnumerateAppDomains().FirstOrDefault(domain => domain.GetID() == appDomainId);
-      var corType = appDomain == null ? null : ConstructCorType(appDomain, ((JetTypeLite) type).MetadataType);
+      var corType = appDomain == null ? null : ConstructCorType(appDomain, ((JetMetadataTypeLite) type).MetadataType);
       return corType == null ? null : new CorReifiedType(corType, type);
     }
 

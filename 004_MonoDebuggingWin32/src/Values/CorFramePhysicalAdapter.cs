@@ -130,7 +130,7 @@ public class CorFramePhysicalAdapter : IFramePhysicalAdapter<ICorValue>
         if (method == null || method.IsStatic)
             return null;
 
-        return new CorThisReference(myFrame, (global::MetadataLite.JetMetadataLite.JetTypeLite)containingType.MetadataType, myValueServicesFacade.RoleFactory);
+        return new CorThisReference(myFrame, (global::MetadataLite.JetMetadataLite.JetMetadataTypeLite)containingType.MetadataType, myValueServicesFacade.RoleFactory);
     }
 
     public IReadOnlyList<global::TypeSystem.IReifiedType> TypeGenericArguments => AllGenericArgs.TypeArgs;

@@ -28,7 +28,7 @@ namespace Mono.Debugging.Win32.Values
       return (CorEvaluationContext) ((IStackFrameInternal) frame).CreateEvaluationContext(options is IEvaluationOptions evaluationOptions ? evaluationOptions : session.EvaluationOptions.Apply(options));
     }
 
-    internal static IMetadataType Metadata(this IMetadataTypeLite type) => ((JetTypeLite) type).MetadataType;
+    internal static IMetadataType Metadata(this IMetadataTypeLite type) => ((JetMetadataTypeLite) type).MetadataType;
 
     /// <summary>
     /// A primitive of the debuggee made by the evaluator, holding the host value.

@@ -12,12 +12,12 @@ namespace MetadataLite.JetMetadataLite
   /// </summary>
   public static class JetMetadataToLite
   {
-    public static IMetadataTypeLite ToLite(this IMetadataType type) => type == null ? null : new JetTypeLite(type);
+    public static IMetadataTypeLite ToLite(this IMetadataType type) => type == null ? null : new JetMetadataTypeLite(type);
 
     /// <summary>
     /// The lite method as seen from its owner type.
     /// </summary>
-    public static IMetadataMethodLite ToLite(IMetadataMethod method, IMetadataClassType ownerType) => method == null ? null : new JetMethodLite(method, new JetTypeLite(ownerType));
+    public static IMetadataMethodLite ToLite(IMetadataMethod method, IMetadataClassType ownerType) => method == null ? null : new JetMethodLite(method, new JetMetadataTypeLite(ownerType));
 
     internal static object ToLiteValue(object value) => value switch
     {
@@ -43,9 +43,9 @@ namespace MetadataLite.JetMetadataLite
     public override string AssemblyQualifiedName => LiteType.AssemblyQualifiedName;
   }
 
-  public sealed class JetTypeLite : IMetadataTypeLite
+  public sealed class JetMetadataTypeLite : IMetadataTypeLite
   {
-    public JetTypeLite(IMetadataType type)
+    public JetMetadataTypeLite(IMetadataType type)
     {
       MetadataType = type;
     }
@@ -69,10 +69,10 @@ namespace MetadataLite.JetMetadataLite
     public IMetadataTypeLite[] GenericArguments => ((MetadataType as IMetadataClassType)?.Arguments ?? new IMetadataType[0]).Select(JetMetadataToLite.ToLite).ToArray();
     public IReadOnlyList<IMetadataCustomAttributeLite> CustomAttributes => Info?.CustomAttributes.Select(attribute => (IMetadataCustomAttributeLite) new AttributeLite(attribute)).ToList() ?? new List<IMetadataCustomAttributeLite>();
 
-    public IMetadataTypeLite GetGenericTypeDefinition() => Info == null ? this : new JetTypeLite(Info.ToClassType());
+    public IMetadataTypeLite GetGenericTypeDefinition() => Info == null ? this : new JetMetadataTypeLite(Info.ToClassType());
 
     public IMetadataTypeLite MakeGenericType(IMetadataTypeLite[] arguments) =>
-      new JetTypeLite(Info.ToClassType().SubstituteGenericArguments(Info.TypeParameters.Zip(arguments, (parameter, argument) => (parameter, ((JetTypeLite) argument).MetadataType))
+      new JetMetadataTypeLite(Info.ToClassType().SubstituteGenericArguments(Info.TypeParameters.Zip(arguments, (parameter, argument) => (parameter, ((JetMetadataTypeLite) argument).MetadataType))
         .ToDictionary(pair => pair.parameter, pair => pair.Item2)));
 
     public IReadOnlyList<IMetadataMethodLite> GetMethods() => Info?.GetMethods().Select(method => (IMetadataMethodLite) new JetMethodLite(method, this)).ToList() ?? new List<IMetadataMethodLite>();
@@ -82,7 +82,7 @@ namespace MetadataLite.JetMetadataLite
     public IReadOnlyList<(string, object)> GetEnumElements() =>
       Info?.GetFields().Where(field => field.IsStatic && field.ConstantValue != null).Select(field => (field.Name, field.ConstantValue)).ToList() ?? new List<(string, object)>();
 
-    public override bool Equals(object obj) => obj is JetTypeLite other && MetadataType.Equals(other.MetadataType);
+    public override bool Equals(object obj) => obj is JetMetadataTypeLite other && MetadataType.Equals(other.MetadataType);
     public override int GetHashCode() => MetadataType.GetHashCode();
     public override string ToString() => FullName;
 
@@ -99,10 +99,10 @@ namespace MetadataLite.JetMetadataLite
 
   public sealed class JetMethodLite : IMetadataMethodLite
   {
-    private readonly JetTypeLite myOwner;
+    private readonly JetMetadataTypeLite myOwner;
     private readonly IMetadataType[] myGenericArguments;
 
-    public JetMethodLite(IMetadataMethod method, JetTypeLite owner, IMetadataType[] genericArguments = null)
+    public JetMethodLite(IMetadataMethod method, JetMetadataTypeLite owner, IMetadataType[] genericArguments = null)
     {
       Method = method;
       myOwner = owner;
@@ -126,7 +126,7 @@ namespace MetadataLite.JetMetadataLite
     public IMetadataParameterLite[] Parameters =>
       Method.Parameters.Select(parameter => (IMetadataParameterLite) new ParameterLite(JetMetadataToLite.ToLite(parameter.Type.SubstituteGenericArguments(myOwner.MetadataType)))).ToArray();
 
-    public IMetadataMethodLite GetGenericDefinition() => new JetMethodLite(Method, (JetTypeLite) myOwner.GetGenericTypeDefinition());
+    public IMetadataMethodLite GetGenericDefinition() => new JetMethodLite(Method, (JetMetadataTypeLite) myOwner.GetGenericTypeDefinition());
 
     public override bool Equals(object obj) => obj is JetMethodLite other && Method.Equals(other.Method) && myOwner.Equals(other.myOwner);
     public override int GetHashCode() => Method.GetHashCode();
@@ -146,9 +146,9 @@ namespace MetadataLite.JetMetadataLite
 
   public sealed class JetFieldLite : IMetadataFieldLite
   {
-    private readonly JetTypeLite myOwner;
+    private readonly JetMetadataTypeLite myOwner;
 
-    public JetFieldLite(IMetadataField field, JetTypeLite owner)
+    public JetFieldLite(IMetadataField field, JetMetadataTypeLite owner)
     {
       Field = field;
       myOwner = owner;
@@ -167,9 +167,9 @@ namespace MetadataLite.JetMetadataLite
   public sealed class JetPropertyLite : IMetadataPropertyLite
   {
     private readonly IMetadataProperty myProperty;
-    private readonly JetTypeLite myOwner;
+    private readonly JetMetadataTypeLite myOwner;
 
-    public JetPropertyLite(IMetadataProperty property, JetTypeLite owner)
+    public JetPropertyLite(IMetadataProperty property, JetMetadataTypeLite owner)
     {
       myProperty = property;
       myOwner = owner;
@@ -191,7 +191,7 @@ namespace MetadataLite.JetMetadataLite
       myAttribute = attribute;
     }
 
-    public IMetadataMethodLite UsedConstructor => new JetMethodLite(myAttribute.UsedConstructor, new JetTypeLite(myAttribute.UsedConstructor.DeclaringType.ToClassType()));
+    public IMetadataMethodLite UsedConstructor => new JetMethodLite(myAttribute.UsedConstructor, new JetMetadataTypeLite(myAttribute.UsedConstructor.DeclaringType.ToClassType()));
 
     public IReadOnlyList<MetadataAttributeValueLite> ConstructorArguments =>
       myAttribute.ConstructorArguments.Select(argument => new MetadataAttributeValueLite(JetMetadataToLite.ToLiteValue(argument))).ToList();

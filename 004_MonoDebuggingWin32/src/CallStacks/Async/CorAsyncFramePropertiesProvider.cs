@@ -78,7 +78,7 @@ namespace Mono.Debugging.Win32.CallStacks.Async
 
       if (stateMachine != null)
       {
-        var stateMachineClassType = (((stateMachine.Type as JetTypeLite)?.MetadataType) as IMetadataClassType);
+        var stateMachineClassType = (((stateMachine.Type as JetMetadataTypeLite)?.MetadataType) as IMetadataClassType);
         // The state machine type is resolved to its MoveNext method because the sequence points
         // and await offsets live there, not in the kickoff method.
         var moveNextMethod = stateMachineClassType?.Type.GetMethods().FirstOrDefault(candidateMethod => candidateMethod.Name == "MoveNext");

@@ -13,9 +13,9 @@ namespace Mono.Debugging.Win32.Values.ValueReferences;
 /// </summary>
 internal class CorThisReference : CorArgumentReferenceBase
 {
-    private readonly JetTypeLite myContainingType;
+    private readonly JetMetadataTypeLite myContainingType;
 
-    public CorThisReference(IStackFrame<ICorDebugFrame> frame, JetTypeLite containingType, IValueRoleFactory<ICorValue> roleFactory)
+    public CorThisReference(IStackFrame<ICorDebugFrame> frame, JetMetadataTypeLite containingType, IValueRoleFactory<ICorValue> roleFactory)
         : base(frame, roleFactory)
     {
         myContainingType = containingType;
