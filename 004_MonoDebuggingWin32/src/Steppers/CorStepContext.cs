@@ -66,7 +66,8 @@ namespace Mono.Debugging.Win32.Steppers
       var method = Token == 0 ? null : metadata?.GetMethodFromToken(new MetadataToken(Token))?.Method;
       if (method == null)
         return ($"0x{Token:X8}", null);
-      return ($"{method.DeclaringType.Name}.{method.Name}", method.Name);
+      var typeName = method.DeclaringType.Name;
+      return ($"{(typeName.Contains('`') ? typeName.Substring(0, typeName.IndexOf('`')) : typeName)}.{method.Name}", method.Name);
     }
   }
 }
