@@ -205,13 +205,12 @@ namespace JetBrains.Debugger.CorApi.ComInterop
         var current = ICorDebugFunction.Of(frame.Method);
         if (frame.Version == current.GetCurrentVersionNumber())
           continue;
-        var appDomain = new ICorDebugAppDomain(AppDomain.CurrentDomain);
-        var opportunity = new CorFunctionRemapOpportunityEventArgs(appDomain, new ICorDebugThread(thread), ICorDebugFunction.Of(frame.Method, frame.Version), current, (uint) frame.ILOffset);
+        var opportunity = new CorFunctionRemapOpportunityEventArgs(new ICorDebugThread(thread), ICorDebugFunction.Of(frame.Method, frame.Version), (uint) frame.ILOffset);
         foreach (var handler in Process.RemapHandlers.ToList())
           handler.Opportunity(opportunity);
         if (frame.Version == current.GetCurrentVersionNumber())
           foreach (var handler in Process.RemapHandlers.ToList())
-            handler.Complete(new CorFunctionRemapCompleteEventArgs(appDomain, new ICorDebugThread(thread), current));
+            handler.Complete(new CorFunctionRemapCompleteEventArgs(new ICorDebugThread(thread), current));
       }
       return HResult.S_OK;
     }
@@ -740,32 +739,26 @@ namespace JetBrains.Debugger.CorApi.ComInterop.Eventing
 {
   public class CorFunctionRemapOpportunityEventArgs : EventArgs
   {
-    public CorFunctionRemapOpportunityEventArgs(ICorDebugAppDomain appDomain, ICorDebugThread thread, ICorDebugFunction oldFunction, ICorDebugFunction newFunction, uint oldILOffset)
+    public CorFunctionRemapOpportunityEventArgs(ICorDebugThread thread, ICorDebugFunction oldFunction, uint oldILOffset)
     {
-      AppDomain = appDomain;
       Thread = thread;
       OldFunction = oldFunction;
-      NewFunction = newFunction;
       OldILOffset = oldILOffset;
     }
 
-    public ICorDebugAppDomain AppDomain { get; }
     public ICorDebugThread Thread { get; }
     public ICorDebugFunction OldFunction { get; }
-    public ICorDebugFunction NewFunction { get; }
     public uint OldILOffset { get; }
   }
 
   public class CorFunctionRemapCompleteEventArgs : EventArgs
   {
-    public CorFunctionRemapCompleteEventArgs(ICorDebugAppDomain appDomain, ICorDebugThread thread, ICorDebugFunction function)
+    public CorFunctionRemapCompleteEventArgs(ICorDebugThread thread, ICorDebugFunction function)
     {
-      AppDomain = appDomain;
       Thread = thread;
       Function = function;
     }
 
-    public ICorDebugAppDomain AppDomain { get; }
     public ICorDebugThread Thread { get; }
     public ICorDebugFunction Function { get; }
     public bool Continue { get; set; } = true;

@@ -44,10 +44,7 @@ namespace Mono.Debugging.Win32.ClrDebugging
   {
     public ClrDebugging(DesktopClrDebuggingFactory factory)
     {
-      Factory = factory;
     }
-
-    public DesktopClrDebuggingFactory Factory { get; }
   }
 
   public static class ClrDebuggingUtil

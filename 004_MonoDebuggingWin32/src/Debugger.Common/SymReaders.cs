@@ -12,27 +12,24 @@ namespace Debugger.Common.SymReaders
   public interface IMetadataImportHolder
   {
     Guid Mvid { get; }
-    [CanBeNull] IMetadataImport MetadataImport { get; }
     [CanBeNull] IMetadataAssembly MetadataAssembly { get; }
   }
 
   public class MetadataImportHolder : IMetadataImportHolder
   {
-    public static readonly IMetadataImportHolder Empty = new MetadataImportHolder(null, null, Guid.Empty);
+    public static readonly IMetadataImportHolder Empty = new MetadataImportHolder(null, Guid.Empty);
 
-    private MetadataImportHolder([CanBeNull] IMetadataImport metadataImport, [CanBeNull] IMetadataAssembly metadataAssembly, Guid mvid)
+    private MetadataImportHolder([CanBeNull] IMetadataAssembly metadataAssembly, Guid mvid)
     {
-      MetadataImport = metadataImport;
       MetadataAssembly = metadataAssembly;
       Mvid = mvid;
     }
 
-    public MetadataImportHolder(Lifetime lifetime, IMetadataImport metadataImport, Guid mvid) : this(metadataImport, null, mvid)
+    public MetadataImportHolder(Lifetime lifetime, IMetadataImport metadataImport, Guid mvid) : this(null, mvid)
     {
     }
 
     public Guid Mvid { get; }
-    public IMetadataImport MetadataImport { get; }
     public IMetadataAssembly MetadataAssembly { get; }
 
     /// <summary>
@@ -41,7 +38,7 @@ namespace Debugger.Common.SymReaders
     public static IMetadataImportHolder Create(Lifetime lifetime, byte[] bytes, bool isFullAssembly)
     {
       var assembly = MetadataLoader.Load(bytes);
-      return new MetadataImportHolder(null, assembly, assembly.Mvid);
+      return new MetadataImportHolder(assembly, assembly.Mvid);
     }
   }
 }

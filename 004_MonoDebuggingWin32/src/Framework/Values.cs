@@ -73,8 +73,6 @@ namespace Mono.Debugging.Backend.SyntheticVariable
       myRoleFactory = roleFactory;
     }
 
-    public IEnumerable<SyntheticVariable<TValue>> Variables => myVariables.Values;
-
     public void Add(TValue value, IMetadataType type, string name, IStackFrame frame) =>
       myVariables[name] = new SyntheticVariable<TValue>(name, type, value, frame, myRoleFactory);
 
@@ -127,17 +125,14 @@ namespace Mono.Debugging.Evaluation
     protected EvaluationContext(IEvaluationOptions options, bool caseSensitive, IDebuggerSession session)
     {
       Options = options;
-      CaseSensitive = caseSensitive;
     }
 
     public IEvaluationOptions Options { get; private set; }
-    public bool CaseSensitive { get; private set; }
     public abstract IStackFrame StackFrame { get; }
 
     public virtual void CopyFrom(EvaluationContext ctx)
     {
       Options = ctx.Options;
-      CaseSensitive = ctx.CaseSensitive;
     }
   }
 }

@@ -42,13 +42,11 @@ namespace Mono.Debugging.Win32.HeapView
       CorReifiedType = reifiedType;
       HeapReference = valueReference;
       CorDebugProcess = corDebugProcess;
-      CreationOptions = creationOptions;
     }
 
     protected CorReifiedType CorReifiedType { get; }
     protected CorHeapValueReferenceBase HeapReference { get; }
     protected ICorDebugProcess5 CorDebugProcess { get; }
-    protected IValueFetchOptions CreationOptions { get; }
     public IMetadataTypeLite Type => CorReifiedType.MetadataType;
     public IReifiedType ReifiedType => CorReifiedType;
     public IValueReference<ICorValue> ValueReference => HeapReference;

@@ -41,20 +41,14 @@ namespace Mono.Debugging.Win32
     {
       Lifetime = lifetime;
       Logger = logger;
-      ExpressionRangeProvider = expressionRangeProvider;
       HashChecker = hashCheckerProvider;
-      RazorPathResolverManager = razorPathResolverManager;
-      StackWalkerFactory = stackWalkerFactory;
       QueuedTasks = new QueuedTasks(lifetime, logger);
       EventProcessor = new CorEventProcessor(lifetime);
     }
 
     public Lifetime Lifetime { get; }
     public ILogger Logger { get; }
-    public IExpressionRangeProvider ExpressionRangeProvider { get; }
     public ISourceHashCheckerProvider HashChecker { get; }
-    public IRazorFilePathResolverManager RazorPathResolverManager { get; }
-    public IStackWalkerFactory StackWalkerFactory { get; }
     public QueuedTasks QueuedTasks { get; }
     public CorEventProcessor EventProcessor { get; }
     public IEvaluationOptions EvaluationOptions { get; set; } = new EvaluationOptions();
@@ -131,7 +125,6 @@ namespace Mono.Debugging.Win32
 
     public void Run([NotNull] DebuggerStartInfo startInfo) => OnRun(startInfo);
     public void AttachToProcess([NotNull] ProcessInfo processInfo) => OnAttachToProcess(processInfo);
-    public void DebugDump([NotNull] DebugDumpStartInfo startInfo) => OnDebugDump(startInfo);
 
     protected virtual void OnRun(DebuggerStartInfo startInfo) => throw new NotSupportedException($"{GetType().Name} does not start programs");
 

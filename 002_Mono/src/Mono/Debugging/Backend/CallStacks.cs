@@ -78,22 +78,14 @@ namespace Mono.Debugging.Client.CallStacks
   {
     public SourceLocation(string methodName, [CanBeNull] IManagedSymbolUrl fileName, int line, int column, int endLine, int endColumn, [CanBeNull] byte[] fileHash = null)
     {
-      MethodName = methodName;
       FileName = fileName;
       Line = line;
       Column = column;
-      EndLine = endLine;
-      EndColumn = endColumn;
-      FileHash = fileHash;
     }
 
-    public string MethodName { get; }
     [CanBeNull] public IManagedSymbolUrl FileName { get; }
     public int Line { get; }
     public int Column { get; }
-    public int EndLine { get; }
-    public int EndColumn { get; }
-    [CanBeNull] public byte[] FileHash { get; }
   }
 
   public interface IStackFrameProperties
@@ -102,7 +94,6 @@ namespace Mono.Debugging.Client.CallStacks
     SourceLocation SourceLocation { get; }
     uint Offset { get; }
     string Language { get; }
-    bool IsExternalCode { get; }
     bool IsHidden { get; }
     string ModuleName { get; }
     string Name { get; }
@@ -126,34 +117,24 @@ namespace Mono.Debugging.Client.CallStacks
       SourceLocation = location;
       Offset = offset;
       Language = language;
-      SubOffsetAvailable = subOffsetAvailable;
-      IsExternalCode = isExternalCode;
-      IsUserUnhandledExceptionHandler = isUserUnhandledExceptionHandler;
-      HasDebuggingInformation = hasDebuggingInformation;
       ModuleName = moduleName;
       Name = name;
       TypeSignature = typeSignature;
       TypeNamespace = typeNamespace;
       Kind = kind;
       IsHidden = isHidden;
-      FunctionToken = functionToken;
     }
 
     public StackFrameOrigin Origin { get; }
     public SourceLocation SourceLocation { get; }
     public uint Offset { get; }
     public string Language { get; }
-    public bool SubOffsetAvailable { get; }
-    public bool IsExternalCode { get; }
-    public bool IsUserUnhandledExceptionHandler { get; }
-    public bool HasDebuggingInformation { get; }
     public string ModuleName { get; }
     public string Name { get; }
     public string TypeSignature { get; }
     public string TypeNamespace { get; }
     public StackFrameKind Kind { get; }
     public bool IsHidden { get; }
-    public uint FunctionToken { get; }
     public bool IsInsideAsyncFunctionMain { get; set; }
     public bool IsInsideAsyncFunctionMoveNext { get; set; }
     [CanBeNull] public IValuePresentation ExtraPresentation { get; set; }
