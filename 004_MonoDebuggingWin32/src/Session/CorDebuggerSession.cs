@@ -191,7 +191,6 @@ namespace Mono.Debugging.Win32
       }
 
       public ICorDebugThread Thread { get; }
-      public long Id => Thread.GetThreadId();
     }
   }
 

@@ -167,11 +167,7 @@ namespace Mono.Debugging.Client.Steppers
   /// </summary>
   public interface IStepListener<TThread, TStepContext>
   {
-    void BeforeStepInto(TStepContext stepContext);
-    void BeforeStepOut(TStepContext stepContext);
     void BeforeStepOver(TStepContext stepContext);
-    void BeforeSmartStepInto(SmartStepIntoInfo smartStepIntoInfo);
-    void OnDebuggerBreak();
   }
 
   /// <summary>

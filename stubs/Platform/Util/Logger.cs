@@ -137,7 +137,7 @@ namespace JetBrains.Util.Logging
         return calculation();
     }
 
-    private sealed class Disposable : IDisposable
+    internal sealed class Disposable : IDisposable
     {
       private Action myAction;
 
@@ -196,20 +196,7 @@ namespace JetBrains.Diagnostics
     public static IDisposable StopwatchCookie(this TraceLog log, string name)
     {
       var stopwatch = Stopwatch.StartNew();
-      return new Disposable(() => log?.Log($"{name} took {stopwatch.ElapsedMilliseconds} ms"));
-    }
-
-    private sealed class Disposable : IDisposable
-    {
-      private Action myAction;
-
-      public Disposable(Action action) => myAction = action;
-
-      public void Dispose()
-      {
-        myAction?.Invoke();
-        myAction = null;
-      }
+      return new JetBrains.Util.Logging.LoggerCookieEx.Disposable(() => log?.Log($"{name} took {stopwatch.ElapsedMilliseconds} ms"));
     }
   }
 }

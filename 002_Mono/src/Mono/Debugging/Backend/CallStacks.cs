@@ -21,7 +21,6 @@ namespace Mono.Debugging.Client.Threads
   /// </summary>
   public interface IThread
   {
-    long Id { get; }
   }
 
   public interface IThread<out TThread> : IThread
@@ -38,7 +37,6 @@ namespace Mono.Debugging.Client.CallStacks
   public interface ICallStack
   {
     IThread Thread { get; }
-    IReadOnlyList<IStackFrame> Frames { get; }
   }
 
   /// <summary>
@@ -46,16 +44,12 @@ namespace Mono.Debugging.Client.CallStacks
   /// </summary>
   public class CallStack : ICallStack
   {
-    private readonly List<IStackFrame> myFrames = new List<IStackFrame>();
-
     public CallStack(IThread thread)
     {
       Thread = thread;
     }
 
     public IThread Thread { get; }
-    public IReadOnlyList<IStackFrame> Frames => myFrames;
-    public void Add(IStackFrame frame) => myFrames.Add(frame);
   }
 
   public enum StackFrameOrigin
@@ -171,9 +165,6 @@ namespace Mono.Debugging.Backend.CallStacks
     [CanBeNull] global::TypeSystem.IReifiedType ContainingType { get; }
     IReadOnlyList<global::TypeSystem.IReifiedType> TypeGenericArguments { get; }
     IReadOnlyList<global::TypeSystem.IReifiedType> MethodGenericArguments { get; }
-    int IP { get; }
-    ulong AppDomainId { get; }
-    bool IsManaged { get; }
     IEnumerable<IValueReference> GetArguments();
     IEnumerable<IValueReference> GetLocalVariables();
     [CanBeNull] IValueReference GetThis();
@@ -296,9 +287,6 @@ namespace Mono.Debugging.Backend.CallStacks
   /// </summary>
   public interface IStackFramePropertiesProvider<TFrame>
   {
-    bool IsApplicable(IStackFrame<TFrame> frame);
-    IStackFrameProperties GetFrameProperties(IStackFrame<TFrame> frame, FramePropertiesCalculationOptions options);
-    global::Debugger.Common.Ranges.PositionSpan? GetFrameRange(IStackFrame<TFrame> frame, FramePropertiesCalculationOptions options);
   }
 
   public static class FrameValuesUtil
