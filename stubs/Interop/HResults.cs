@@ -11,8 +11,6 @@ namespace JetBrains.Interop.WinApi
   /// </summary>
   public enum HResults
   {
-    S_OK = 0,
-    S_FALSE = 1,
     E_NOTIMPL = unchecked((int) 0x80004001),
     E_NOINTERFACE = unchecked((int) 0x80004002),
     E_FAIL = unchecked((int) 0x80004005),

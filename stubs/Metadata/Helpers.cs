@@ -1,5 +1,4 @@
 // Stand-in for the IDE platform's metadata helpers (JetBrains.Metadata.Reader.API, JetBrains.Metadata.Reader.Impl): class types made from a definition, type comparison, and a method body's local variables decoded from their signature
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection.Metadata.Ecma335;

@@ -1,4 +1,3 @@
-using System;
 using JetBrains.Annotations;
 using JetBrains.Debugger.CorApi.ComInterop;
 using JetBrains.UI.Interop;

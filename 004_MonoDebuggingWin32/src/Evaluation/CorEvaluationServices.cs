@@ -8,7 +8,6 @@ using Mono.Debugging.Client.AppDomainsInfo;
 using Mono.Debugging.Client.CallStacks;
 using Mono.Debugging.Client.DebuggerOptions;
 using Mono.Debugging.Evaluation;
-using Mono.Debugging.Evaluation.NewGen.Compilation;
 using Mono.Debugging.Evaluation.TypeResolution;
 using Mono.Debugging.Win32.CallStacks;
 

@@ -1,7 +1,5 @@
-using JetBrains.Annotations;
 using JetBrains.Debugger.CorApi.ComInterop;
 using MetadataLite.API;
-using Mono.Debugging.Backend.Values;
 using Mono.Debugging.Backend.Values.ValueReferences;
 using Mono.Debugging.Backend.Values.ValueRoles;
 using Mono.Debugging.Client.CallStacks;

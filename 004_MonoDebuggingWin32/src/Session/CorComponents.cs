@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Threading.Tasks;
 using Debugger.Common.ManagedSymbols;
 using Debugger.Common.ManagedSymbols.UnmangedSymbols;
@@ -10,16 +9,12 @@ using Debugger.Common.Utils;
 using JetBrains.Annotations;
 using JetBrains.Debugger.CorApi.ComInterop;
 using JetBrains.Lifetimes;
-using JetBrains.Metadata.Reader.API;
 using JetBrains.Metadata.Utils;
 using JetBrains.Metadata.Utils.PE.Directories;
 using JetBrains.Util;
-using MetadataLite.API;
 using Microsoft.DiaSymReader.PortablePdb;
 using Mono.Debugging.Autofac;
-using Mono.Debugging.Backend.Values;
 using Mono.Debugging.Client;
-using Mono.Debugging.Client.CallStacks;
 using Mono.Debugging.Evaluation;
 
 namespace Mono.Debugging.Win32

@@ -9,7 +9,6 @@ using JetBrains.Annotations;
 using JetBrains.Debugger.CorApi.ComInterop;
 using JetBrains.Debugger.CorApi.ComInterop.Eventing;
 using JetBrains.Lifetimes;
-using JetBrains.Metadata.Access;
 using JetBrains.Metadata.Reader.API;
 using JetBrains.UI.Interop;
 using JetBrains.Util;
@@ -123,7 +122,6 @@ namespace Mono.Debugging.Win32
         throw new InvalidOperationException("ICorDebug is used from a multithreaded apartment only.");
     }
 
-    public void Run([NotNull] DebuggerStartInfo startInfo) => OnRun(startInfo);
     public void AttachToProcess([NotNull] ProcessInfo processInfo) => OnAttachToProcess(processInfo);
 
     protected virtual void OnRun(DebuggerStartInfo startInfo) => throw new NotSupportedException($"{GetType().Name} does not start programs");

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using JetBrains.Annotations;
@@ -7,7 +6,6 @@ using JetBrains.Lifetimes;
 using JetBrains.Util;
 using Microsoft.Diagnostics.Runtime;
 using Mono.Debugging.Client.CallStacks;
-using Mono.Debugging.Client.DebuggerOptions;
 using Mono.Debugging.Client.Values;
 
 namespace Debugger.Common

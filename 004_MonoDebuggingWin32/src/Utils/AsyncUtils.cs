@@ -1,4 +1,3 @@
-using JetBrains.Annotations;
 using JetBrains.Debugger.CorApi.ComInterop;
 using JetBrains.Metadata.Debug.Pdb.PdbDefinition;
 

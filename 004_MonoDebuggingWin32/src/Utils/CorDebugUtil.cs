@@ -1,4 +1,3 @@
-using JetBrains.Annotations;
 using JetBrains.Debugger.CorApi.ComInterop;
 
 namespace Mono.Debugging.Win32.Utils

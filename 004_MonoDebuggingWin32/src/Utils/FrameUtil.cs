@@ -3,7 +3,6 @@ using Debugger.Common.Ranges;
 using JetBrains.Annotations;
 using JetBrains.Debugger.CorApi.ComInterop;
 using JetBrains.Debugger.CorApi.SharpGenUtil;
-using Mono.Debugging.Backend.CallStacks;
 using Mono.Debugging.Client;
 using Mono.Debugging.Client.CallStacks;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using JetBrains.Debugger.CorApi.ComInterop;
 using JetBrains.Debugger.CorApi.SharpGenUtil;
-using JetBrains.Metadata.Reader.API;
 using JetBrains.UI.Interop;
 using MetadataLite.API;
 using MetadataLite.JetMetadataLite;

@@ -6,7 +6,6 @@ using Mono.Debugging.Autofac;
 using Mono.Debugging.Backend.Values.ValueReferences;
 using Mono.Debugging.Backend.Values.ValueRoles;
 using Mono.Debugging.Client;
-using Mono.Debugging.Client.CallStacks;
 using Mono.Debugging.Client.DebuggerOptions;
 using Mono.Debugging.Client.Values.Render;
 
