@@ -8,7 +8,6 @@ namespace JetBrains.Metadata.Reader.API
 {
   public interface IMethodBodyLocalVariable
   {
-    int Index { get; }
     IMetadataType Type { get; }
   }
 
@@ -73,9 +72,9 @@ namespace JetBrains.Metadata.Reader.Impl
         return new IMethodBodyLocalVariable[0];
       var signature = metadataAssembly.Reader.GetStandaloneSignature(MetadataTokens.StandaloneSignatureHandle((int) (localVarSigToken & 0x00FFFFFF)));
       return signature.DecodeLocalSignature(metadataAssembly.Provider, context.Context)
-        .Select((type, index) => (IMethodBodyLocalVariable) new MethodBodyLocalVariable(index, type)).ToArray();
+        .Select(type => (IMethodBodyLocalVariable) new MethodBodyLocalVariable(type)).ToArray();
     }
 
-    private sealed record MethodBodyLocalVariable(int Index, IMetadataType Type) : IMethodBodyLocalVariable;
+    private sealed record MethodBodyLocalVariable(IMetadataType Type) : IMethodBodyLocalVariable;
   }
 }

@@ -44,10 +44,8 @@ namespace Debugger.Common.EnC
   [Flags]
   public enum ActiveStatementFlags
   {
-    None = 0,
     LeafFrame = 1,
     PartiallyExecuted = 2,
-    NonUserCode = 4,
     MethodUpToDate = 8,
     NonLeafFrame = 16,
     Stale = 32

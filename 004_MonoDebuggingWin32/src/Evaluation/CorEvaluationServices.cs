@@ -21,8 +21,6 @@ namespace Mono.Debugging.Win32.Evaluation
   {
     private readonly Dictionary<string, ICorValue> myObjects = new Dictionary<string, ICorValue>();
 
-    public void Add(string name, ICorValue value) => myObjects[name] = value;
-
     public ICorValue GetUserObject(string name) => myObjects.TryGetValue(name, out var value) ? value : null;
   }
 

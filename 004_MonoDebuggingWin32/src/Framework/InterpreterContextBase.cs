@@ -22,15 +22,11 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
       StackFrame = stackFrame;
       Options = options;
       ClrArithmetic = clrArithmetic;
-      MetadataLoader = metadataLoader;
-      RuntimeHandlesManager = runtimeHandlesManager;
     }
 
     public IStackFrame StackFrame { get; }
     public IValueFetchOptions Options { get; }
     public IClrArithmetic ClrArithmetic { get; }
-    public MetadataLoader MetadataLoader { get; }
-    public RuntimeHandlesManager<TValue> RuntimeHandlesManager { get; }
     public bool TargetIs64Bit => IntPtr.Size == 8;
 
     public void AssertTargetInvokeAllowed()

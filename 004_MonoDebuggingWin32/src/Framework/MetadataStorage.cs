@@ -29,7 +29,6 @@ namespace Mono.Debugging.Win32
 
   public interface IModuleMetadataStorage
   {
-    [CanBeNull] IMetadataAssemblyInternals GetMetadataForModule(JetBrains.Debugger.CorApi.ComInterop.ICorDebugModule module);
   }
 
   /// <summary>
@@ -44,13 +43,11 @@ namespace Mono.Debugging.Win32
     {
       Logger = logger;
       Lifetime = lifetime;
-      Session = session;
       myModules = new Dictionary<TModule, DebuggerModuleMetadata>(comparer);
     }
 
     protected ILogger Logger { get; }
     protected Lifetime Lifetime { get; }
-    protected CorDebuggerSession Session { get; }
     protected ReaderWriterLockSlim MetadataLock { get; } = new ReaderWriterLockSlim(LockRecursionPolicy.SupportsRecursion);
 
     protected abstract string GetModulePathImpl(TModule module);
