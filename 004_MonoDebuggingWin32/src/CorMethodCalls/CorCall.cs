@@ -1,4 +1,3 @@
-using JetBrains.Annotations;
 using JetBrains.Debugger.CorApi.ComInterop;
 using JetBrains.UI.Interop;
 using JetBrains.Util;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using JetBrains.Debugger.CorApi.ComInterop;
 using JetBrains.Metadata.Reader.API;
-using JetBrains.Metadata.Utils;
 using Mono.Debugging.Client.CallStacks;
 using Mono.Debugging.Client.Values.Render;
 using Mono.Debugging.Evaluation.RuntimeHandlesManager;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Threading.Tasks;
 using Debugger.Common.ManagedSymbols;
 using Debugger.Common.ManagedSymbols.UnmangedSymbols;
 using Debugger.Common.PathResolution;
@@ -15,7 +14,6 @@ using JetBrains.Util;
 using Microsoft.DiaSymReader.PortablePdb;
 using Mono.Debugging.Autofac;
 using Mono.Debugging.Client;
-using Mono.Debugging.Evaluation;
 
 namespace Mono.Debugging.Win32
 {
