@@ -9,6 +9,7 @@ using Xunit;
 
 namespace Tests.DebuggingWin32
 {
+  [Collection(nameof(CorDebuggee))]
   public class BreakpointTests
   {
     private const string Source = "public class Worker { public int Add(int a, int b) { var sum = a + b; return sum; } public int Sub(int a, int b) { return a - b; } }";

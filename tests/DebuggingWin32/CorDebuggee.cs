@@ -16,9 +16,18 @@ using Mono.Debugging.Client.CallStacks;
 using Mono.Debugging.Win32;
 using Mono.Debugging.Win32.RazorPathResolution;
 using Tests.DebuggerCommon;
+using Xunit;
 
 namespace Tests.DebuggingWin32
 {
+  /// <summary>
+  /// The debuggee stand-in is this one process, whose threads, breakpoints and remap handlers all sessions see: its tests run one at a time.
+  /// </summary>
+  [CollectionDefinition(nameof(CorDebuggee), DisableParallelization = true)]
+  public class CorDebuggeeCollection
+  {
+  }
+
   /// <summary>
   /// A target assembly loaded into this process as the debuggee of an ICorDebug session that the component container creates, as the
   /// host does; the test's thread is the debuggee's thread, and frames are entered in the target's methods.

@@ -8,6 +8,7 @@ using Xunit;
 
 namespace Tests.DebuggingWin32
 {
+  [Collection(nameof(CorDebuggee))]
   public class CorUtilTests
   {
     /// <summary>

@@ -17,6 +17,7 @@ using Xunit;
 
 namespace Tests.DebuggingWin32
 {
+  [Collection(nameof(CorDebuggee))]
   public class CoreClrTests
   {
     private static readonly string ourRuntimeFolder = Path.GetDirectoryName(typeof(object).Assembly.Location);

@@ -14,6 +14,7 @@ using Xunit;
 
 namespace Tests.DebuggingWin32
 {
+  [Collection(nameof(CorDebuggee))]
   public class EncTests
   {
     private const string Old = @"public class Worker

@@ -6,6 +6,7 @@ using Xunit;
 
 namespace Tests.DebuggingWin32
 {
+  [Collection(nameof(CorDebuggee))]
   public class EvaluationTests
   {
     private const string Source = @"namespace Target

@@ -10,6 +10,7 @@ using Xunit;
 
 namespace Tests.DebuggingWin32
 {
+  [Collection(nameof(CorDebuggee))]
   public class FrameValuesTests
   {
     private const string Source = @"namespace Target

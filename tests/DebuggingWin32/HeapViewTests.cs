@@ -11,6 +11,7 @@ using Xunit;
 
 namespace Tests.DebuggingWin32
 {
+  [Collection(nameof(CorDebuggee))]
   public class HeapViewTests
   {
     private const string Source = @"namespace Target

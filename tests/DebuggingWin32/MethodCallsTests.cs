@@ -7,6 +7,7 @@ using Xunit;
 
 namespace Tests.DebuggingWin32
 {
+  [Collection(nameof(CorDebuggee))]
   public class MethodCallsTests
   {
     private const string Source = @"namespace Target

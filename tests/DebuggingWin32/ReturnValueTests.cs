@@ -17,6 +17,7 @@ using Xunit;
 
 namespace Tests.DebuggingWin32
 {
+  [Collection(nameof(CorDebuggee))]
   public class ReturnValueTests
   {
     private const string Source = @"

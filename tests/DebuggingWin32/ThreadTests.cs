@@ -8,6 +8,7 @@ using Xunit;
 
 namespace Tests.DebuggingWin32
 {
+  [Collection(nameof(CorDebuggee))]
   public class ThreadTests
   {
     private const string Source = "public class Worker { public int Add(int a, int b) { return a + b; } }";

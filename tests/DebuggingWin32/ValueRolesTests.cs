@@ -13,6 +13,7 @@ using Xunit;
 
 namespace Tests.DebuggingWin32
 {
+  [Collection(nameof(CorDebuggee))]
   public class ValueRolesTests
   {
     private const string Source = @"namespace Target

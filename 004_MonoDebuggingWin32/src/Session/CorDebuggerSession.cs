@@ -122,7 +122,9 @@ namespace Mono.Debugging.Win32
         throw new InvalidOperationException("ICorDebug is used from a multithreaded apartment only.");
     }
 
+    public void Run([NotNull] DebuggerStartInfo startInfo) => OnRun(startInfo);
     public void AttachToProcess([NotNull] ProcessInfo processInfo) => OnAttachToProcess(processInfo);
+    public void DebugDump([NotNull] DebugDumpStartInfo startInfo) => OnDebugDump(startInfo);
 
     protected virtual void OnRun(DebuggerStartInfo startInfo) => throw new NotSupportedException($"{GetType().Name} does not start programs");
 
