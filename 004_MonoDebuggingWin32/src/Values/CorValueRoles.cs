@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.InteropServices;
 using JetBrains.Debugger.CorApi.ComInterop;
 using JetBrains.Debugger.CorApi.SharpGenUtil;
 using JetBrains.UI.Interop;
+using JetBrains.Util.Interop;
 using MetadataLite.API;
 using MetadataLite.JetMetadataLite;
 using MetadataLite.Services;
@@ -120,20 +120,7 @@ namespace Mono.Debugging.Win32.Values
       }
     }
 
-    public string GetString()
-    {
-      var length = Length;
-      var buffer = Marshal.AllocHGlobal((length + 1) * sizeof(char));
-      try
-      {
-        HResultsEx.AssertSucceeded(myValue.GetString((uint) length, out var fetched, buffer), "ICorDebugStringValue.GetString");
-        return Marshal.PtrToStringUni(buffer, (int) Math.Min(fetched, (uint) length));
-      }
-      finally
-      {
-        Marshal.FreeHGlobal(buffer);
-      }
-    }
+    public string GetString() => LpwstrHelper.GetString(myValue.GetString, "ICorDebugStringValue.GetString", false);
 
     public string GetSubstring(int start, int length) => GetString().Substring(start, length);
   }
