@@ -51,6 +51,20 @@ namespace Tests.CoverageIdePlugin
       Assert.Equal(new[] {"Gen;*;*;*"}, Texts(accessor.GetCoverageFilters().ExcludeFilters));
     }
 
+    [Fact]
+    public void AnExcludeOfAnOpenSolutionIsReadBackFromTheSolutionsSettingsFileAfterARestart()
+    {
+      var solutionFile = FileSystemPath.Parse(System.IO.Path.Combine(System.IO.Directory.CreateTempSubdirectory().FullName, "Shop.sln"));
+      using (var shell = PluginShell.Create())
+      {
+        shell.OpenSolution(new Solution(solutionFile, new IProject[0]));
+        shell.Get<IFilterSettingsAccessor>().AddExcludeCoverageFilters(new[] {new CoverageFilter("Shop.Tests")});
+      }
+      using var restarted = PluginShell.Create();
+      restarted.OpenSolution(new Solution(solutionFile, new IProject[0]));
+      Assert.Equal(new[] {"Shop.Tests;*;*;*"}, Texts(restarted.Get<IFilterSettingsAccessor>().GetCoverageFilters().ExcludeFilters));
+    }
+
     private static IEnumerable<BeControl> All(IEnumerable<BeControl> controls) =>
       controls.SelectMany(control => new[] {control}.Concat(control is BeGrid grid ? All(grid.Children) : Enumerable.Empty<BeControl>()));
 

@@ -51,6 +51,16 @@ namespace Tests.CoverageInteractiveCore
     }
 
     [Fact]
+    public void AnEntryStoredWithoutAValueReadsAsItsDefault()
+    {
+      var file = FileSystemPath.Parse(Path.Combine(Directory.CreateTempSubdirectory().FullName, "settings.xml"));
+      File.WriteAllText(file.FullPath, $"<Settings><Entry Key=\"{Key}AppliedDefaultAttributeFilterString\" /></Settings>");
+
+      using var shell = new CoverageShell(new SettingsStore(file));
+      Assert.Contains("System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverageAttribute", shell.Get<IFilterSettingsAccessor>().GetAttributeFilters().ExcludeFilters.Select(f => f.ClassMask));
+    }
+
+    [Fact]
     public void ExcludesAreAddedOnceAndADisabledDuplicateIsReplacedInPlace()
     {
       var settings = new SettingsStore();

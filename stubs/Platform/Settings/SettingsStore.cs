@@ -92,7 +92,15 @@ namespace JetBrains.Application.Settings
 
   public class SettingsIndexedEntry : SettingsSchemaItem
   {
-    public SettingsIndexedEntry(string name) : base(name) { }
+    public SettingsIndexedEntry(string name, Type indexType, Type valueType) : base(name)
+    {
+      IndexType = indexType;
+      ValueType = valueType;
+    }
+
+    public Type IndexType { get; }
+
+    public Type ValueType { get; }
   }
 
   public class SettingsSchema
@@ -102,7 +110,7 @@ namespace JetBrains.Application.Settings
     public SettingsEntry GetScalarEntry<TKey, TValue>(Expression<Func<TKey, TValue>> entry) => new SettingsEntry(SettingsStore.NameOf(entry.Body));
 
     public SettingsIndexedEntry GetIndexedEntry<TKey, TIndex, TValue>(Expression<Func<TKey, IIndexedEntry<TIndex, TValue>>> entry) =>
-      new SettingsIndexedEntry(SettingsStore.NameOf(entry.Body));
+      new SettingsIndexedEntry(SettingsStore.NameOf(entry.Body), typeof(TIndex), typeof(TValue));
   }
 
   public interface IContextBoundSettingsStore
@@ -148,7 +156,7 @@ namespace JetBrains.Application.Settings
 
   /// <summary>
   /// Keeps what is written, application-wide or in the layer of one mount point, and tells who advised a change.
-  /// Given a file, it reads the application-wide values from it and writes them back on each change.
+  /// Given a file, it reads the application-wide values from it and writes them back on each change; so does the layer of a mount point that names a file in an existing folder.
   /// </summary>
   [ShellComponent]
   public class SettingsStore : ISettingsStore, IContextBoundSettingsStoreLive, ISettingsSchema
@@ -205,7 +213,10 @@ namespace JetBrains.Application.Settings
         if (id == DefaultsMountPoint.Id)
           return myFamily.Defaults;
         if (!myFamily.MountPointLayers.TryGetValue(id, out var layer))
-          myFamily.MountPointLayers[id] = layer = new Layer();
+        {
+          var file = JetBrains.Util.FileSystemPath.Parse(System.IO.Path.GetFullPath(id));
+          myFamily.MountPointLayers[id] = layer = file.Parent.ExistsDirectory ? Layer.Load(file) : new Layer();
+        }
         return new SettingsStore(layer, myFamily, fallback);
       }
     }
@@ -237,7 +248,7 @@ namespace JetBrains.Application.Settings
       lock (myLayer)
       {
         if (myLayer.Values.TryGetValue(NameOf(entry.Body), out var value))
-          return value is string text && typeof(TValue) != typeof(string) ? (TValue) Convert.ChangeType(text, typeof(TValue), System.Globalization.CultureInfo.InvariantCulture) : (TValue) value;
+          return (TValue) Read(value, typeof(TValue));
       }
       if (myFallback != null)
         return myFallback.GetValue(entry);
@@ -275,7 +286,7 @@ namespace JetBrains.Application.Settings
     }
 
     public TValue GetIndexedValue<TKey, TIndex, TValue>(Expression<Func<TKey, IIndexedEntry<TIndex, TValue>>> entry, TIndex index) =>
-      EnumIndexedValues(new SettingsIndexedEntry(NameOf(entry.Body))).TryGetValue(index, out var value) ? (TValue) value : default;
+      EnumIndexedValues(Schema.GetIndexedEntry(entry)).TryGetValue(index, out var value) ? (TValue) value : default;
 
     public void SetIndexedValue<TKey, TIndex, TValue>(Expression<Func<TKey, IIndexedEntry<TIndex, TValue>>> entry, TIndex index, TValue value)
     {
@@ -283,14 +294,14 @@ namespace JetBrains.Application.Settings
       lock (myLayer)
       {
         if (!myLayer.Indexed.TryGetValue(name, out var values))
-          myLayer.Indexed[name] = values = new Dictionary<object, object>();
-        values[index] = value;
+          myLayer.Indexed[name] = values = new Dictionary<string, object>();
+        values[Convert.ToString(index, System.Globalization.CultureInfo.InvariantCulture)] = value;
       }
       FireChanged(name);
     }
 
     /// <summary>
-    /// The entry's values of this layer over those of the layers under it.
+    /// The entry's values of this layer over those of the layers under it; indices are kept as text, and each is converted to the entry's types when read.
     /// </summary>
     public IDictionary<object, object> EnumIndexedValues(SettingsIndexedEntry entry)
     {
@@ -301,7 +312,7 @@ namespace JetBrains.Application.Settings
       {
         if (myLayer.Indexed.TryGetValue(entry.Name, out var values))
           foreach (var pair in values)
-            result[pair.Key] = pair.Value;
+            result[Read(pair.Key, entry.IndexType)] = Read(pair.Value, entry.ValueType);
       }
       return result;
     }
@@ -334,6 +345,9 @@ namespace JetBrains.Application.Settings
         if (item.Covers(changed))
           onChange();
       });
+
+    private static object Read(object value, Type type) =>
+      value is string text && type != typeof(string) ? Convert.ChangeType(text, type, System.Globalization.CultureInfo.InvariantCulture) : value;
 
     private static MemberInfo GetMember(Expression body) =>
       (body as MemberExpression)?.Member ?? throw new ArgumentException("A settings entry must be a field or property of the settings key");
@@ -382,29 +396,43 @@ namespace JetBrains.Application.Settings
     private class Layer
     {
       public readonly Dictionary<string, object> Values = new Dictionary<string, object>();
-      public readonly Dictionary<string, Dictionary<object, object>> Indexed = new Dictionary<string, Dictionary<object, object>>();
+      public readonly Dictionary<string, Dictionary<string, object>> Indexed = new Dictionary<string, Dictionary<string, object>>();
       public readonly Signal<string> Changed = new Signal<string>("SettingsStore.Changed");
 
       /// <summary>
-      /// The values of the file, as text: each is converted to its entry's type when read.
+      /// The values of the file, as text: each is converted to its entry's type when read. An entry with an index belongs to an indexed entry;
+      /// one without a value is left out, so it reads as the entry's default.
       /// </summary>
       public static Layer Load(JetBrains.Util.FileSystemPath file)
       {
         var layer = new Layer();
         if (file.ExistsFile)
         {
-          foreach (var entry in System.Xml.Linq.XDocument.Load(file.FullPath).Root.Elements("Entry"))
-            layer.Values[(string) entry.Attribute("Key")] = (string) entry.Attribute("Value");
+          foreach (var entry in System.Xml.Linq.XDocument.Load(file.FullPath).Root.Elements("Entry").Where(entry => entry.Attribute("Value") != null))
+          {
+            var key = (string) entry.Attribute("Key");
+            if (entry.Attribute("Index") == null)
+              layer.Values[key] = (string) entry.Attribute("Value");
+            else
+            {
+              if (!layer.Indexed.TryGetValue(key, out var values))
+                layer.Indexed[key] = values = new Dictionary<string, object>();
+              values[(string) entry.Attribute("Index")] = (string) entry.Attribute("Value");
+            }
+          }
         }
         layer.Changed.Advise(Lifetime.Eternal, _ =>
         {
           lock (layer)
-            new System.Xml.Linq.XDocument(new System.Xml.Linq.XElement("Settings", layer.Values.Select(pair =>
-              new System.Xml.Linq.XElement("Entry", new System.Xml.Linq.XAttribute("Key", pair.Key),
-                new System.Xml.Linq.XAttribute("Value", Convert.ToString(pair.Value, System.Globalization.CultureInfo.InvariantCulture)))))).Save(file.FullPath);
+            new System.Xml.Linq.XDocument(new System.Xml.Linq.XElement("Settings", layer.Values.Select(pair => Entry(pair.Key, null, pair.Value)),
+              layer.Indexed.SelectMany(indexed => indexed.Value.Select(pair => Entry(indexed.Key, pair.Key, pair.Value))))).Save(file.FullPath);
         });
         return layer;
       }
+
+      private static System.Xml.Linq.XElement Entry(string key, string index, object value) =>
+        new System.Xml.Linq.XElement("Entry", new System.Xml.Linq.XAttribute("Key", key), index == null ? null : new System.Xml.Linq.XAttribute("Index", index),
+          new System.Xml.Linq.XAttribute("Value", Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture)));
     }
   }
 }
