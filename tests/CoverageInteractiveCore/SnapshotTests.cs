@@ -111,6 +111,19 @@ namespace Tests.CoverageInteractiveCore
     }
 
     [Fact]
+    public void TheTargetFrameworkSelectionOutlivesASnapshotReload()
+    {
+      using var shell = new CoverageShell();
+      var workspace = shell.OpenWorkspace();
+      var presentation = shell.Get<IWorkspacePresentationFactory>().CreatePresentation(shell.Lifetime, workspace, new object[0]);
+      var net8 = TargetFrameworkId.Create("net8.0");
+      presentation.GetComponent<ITargetFrameworkFilterFeaturePresenter>().SelectedItems.Add(net8);
+      workspace.LoadSnapshot(CoverageShell.SampleTree());
+      Assert.Equal(new[] {net8}, presentation.GetComponent<ITargetFrameworkFilterFeaturePresenter>().SelectedItems);
+      Assert.Equal(new[] {TargetFrameworkId.Create("net48")}, workspace.SnapshotContainer.Value.GetComponent<TargetFrameworkFilterConfigurator>().GetExcludedTargetFrameworks());
+    }
+
+    [Fact]
     public void ReportsGoToTheChosenFileWhichCanBeOpenedAfterwards()
     {
       var opener = Directory.CreateTempSubdirectory().FullName;

@@ -77,6 +77,26 @@ namespace Tests.ProfilerIdeCore
     }
 
     [Fact]
+    public void EachExportedSnapshotGetsItsOwnArchiveWhichALaterExportReplaces()
+    {
+      var store = Shell.NewFolder();
+      using var shell = Shell.WithStore(Shell.NewFolder(), store);
+      var snapshots = StoreWithSnapshots(shell, store, 2);
+      foreach (var snapshot in snapshots)
+        File.SetCreationTimeUtc(snapshot.Path.FullPath, new System.DateTime(2026, 1, 1));
+      var solution = shell.OpenSolution(new Solution(store.Combine("A.sln"), new IProject[0]));
+      var context = new DataContext(solution).With(DotTraceIdeDataConstants.Artefacts, snapshots);
+      var exportFolder = Shell.NewFolder();
+      shell.Get<FileSaveDialog>().Folder = exportFolder;
+
+      Assert.True(Run(new ExportSnapshot(), context));
+      Assert.True(Run(new ExportSnapshot(), context));
+      foreach (var snapshot in snapshots)
+        using (var archive = ZipFile.OpenRead(exportFolder.Combine(snapshot.CreateExportFileName()).FullPath))
+          Assert.Equal(new[] {snapshot.Path.Name, snapshot.Path.Name + ".0000"}, archive.Entries.Select(e => e.Name).OrderBy(n => n));
+    }
+
+    [Fact]
     public void ActionsAreDisabledWithoutSnapshotsAndManySnapshotsAskFirst()
     {
       var store = Shell.NewFolder();

@@ -8,11 +8,11 @@ namespace JetBrains.Profiler.ProfilingSessions.Sessions
   public static class ArtefactEx
   {
     /// <summary>
-    /// The archive name an exported snapshot gets: its process and the time it was taken.
+    /// The archive name an exported snapshot gets: its process, the time it was taken and its own file name.
     /// </summary>
     public static string CreateExportFileName(this IArtefact artefact)
     {
-      return $"{Path.GetFileNameWithoutExtension(artefact.ProcessName)}_{artefact.CreationTimeUtc.ToLocalTime():yyyy-MM-dd_HH-mm-ss}.zip";
+      return $"{Path.GetFileNameWithoutExtension(artefact.ProcessName)}_{artefact.CreationTimeUtc.ToLocalTime():yyyy-MM-dd_HH-mm-ss}_{artefact.Path.NameWithoutExtension}.zip";
     }
 
     /// <summary>

@@ -1,6 +1,6 @@
 using JetBrains.DataFlow;
 using JetBrains.dotCover.Interactive.Core.PresentationState.Model.Interface;
-using JetBrains.dotCover.Interactive.Core.SnapshotCore.WorkspacePresentation;
+using JetBrains.dotCover.Workspace;
 using JetBrains.Lifetimes;
 using JetBrains.Util;
 using JetBrains.Util.Dotnet.TargetFrameworkIds;
@@ -10,7 +10,7 @@ namespace JetBrains.dotCover.Interactive.Core.PresentationState.Model
   /// <summary>
   /// How the snapshot is shown: the namespaces flattened or not, and the target frameworks left out.
   /// </summary>
-  [SnapshotPresentationComponent]
+  [WorkspaceComponent]
   internal class SnapshotPresentationState : ISnapshotPresentationState
   {
     public SnapshotPresentationState(Lifetime lifetime)
