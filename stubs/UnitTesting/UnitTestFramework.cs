@@ -87,6 +87,7 @@ namespace JetBrains.ReSharper.UnitTestFramework
     public UnitTestElementId Id { get; }
     public string ShortName { get; }
     public IEnumerable<IUnitTestElement> Children { get; }
+    public IUnitTestRunStrategy RunStrategy { get; init; }
 
     public override string ToString() => Id.PersistentId.Id;
   }
@@ -264,6 +265,46 @@ namespace JetBrains.ReSharper.UnitTestFramework
     bool SuppressBuild();
     ITaskRunnerHostController CreateHostController(IUnitTestLaunch launch);
   }
+
+  /// <summary>
+  /// The framework's own host, which runs tests in a runner process of this machine; keeps each run it prepared.
+  /// </summary>
+  [SolutionComponent]
+  public class RunHostProvider : IHostProvider
+  {
+    public List<IUnitTestRun> PreparedRuns { get; } = new List<IUnitTestRun>();
+    public string ID => "Run";
+    public HostProviderAvailability GetAvailability() => HostProviderAvailability.Available;
+    public HostProviderAvailability GetAvailability(IUnitTestElement element) => HostProviderAvailability.Available;
+    public bool SuppressBuild() => false;
+    public ITaskRunnerHostController CreateHostController(IUnitTestLaunch launch) => new Controller(this);
+
+    private class Controller : ITaskRunnerHostController
+    {
+      private readonly RunHostProvider myProvider;
+
+      public Controller(RunHostProvider provider) => myProvider = provider;
+
+      public string HostId => myProvider.ID;
+      public void SupplementContainer(ComponentContainer container) { }
+      public Type[] GetSupplementaryContainerAttributeTypes() => new Type[0];
+      public Task AfterLaunchStarted() => Task.CompletedTask;
+      public Task BeforeLaunchFinished() => Task.CompletedTask;
+      public ClientControllerInfo GetClientControllerInfo(IUnitTestRun run) => new ClientControllerInfo();
+
+      public Task PrepareForRun(IUnitTestRun run)
+      {
+        lock (myProvider.PreparedRuns)
+          myProvider.PreparedRuns.Add(run);
+        return Task.CompletedTask;
+      }
+
+      public Task CleanupAfterRun(IUnitTestRun run) => Task.CompletedTask;
+      public void Cancel(IUnitTestRun run) { }
+      public void Abort(IUnitTestRun run) { }
+      public IPreparedProcess StartProcess(ProcessStartInfo startInfo, IUnitTestRun run, ILogger logger) => throw new NotImplementedException();
+    }
+  }
 }
 
 namespace JetBrains.ReSharper.UnitTestFramework.ContinuousTesting
@@ -282,6 +323,14 @@ namespace JetBrains.ReSharper.UnitTestFramework.ContinuousTesting
     public string PresentableName { get; }
 
     public override string ToString() => PresentableName;
+  }
+
+  /// <summary>
+  /// Gives a launch of a session in continuous testing the host provider it runs with, made around the regular one.
+  /// </summary>
+  public interface IContinuousTestingHostProviderFactory
+  {
+    IHostProvider GetHostProvider(JetBrains.ReSharper.UnitTestFramework.Session.IUnitTestSession session, IHostProvider hostProvider);
   }
 }
 
@@ -328,6 +377,21 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
     IUnitTestRunStrategy RunStrategy { get; }
   }
 
+  /// <summary>
+  /// The tests of a launch that run with one strategy.
+  /// </summary>
+  public class UnitTestRun : IUnitTestRun
+  {
+    public UnitTestRun(IUnitTestRunStrategy runStrategy, IUnitTestElement[] elements)
+    {
+      RunStrategy = runStrategy;
+      Elements = elements;
+    }
+
+    public IUnitTestRunStrategy RunStrategy { get; }
+    public IUnitTestElement[] Elements { get; }
+  }
+
   public class ClientControllerInfo
   {
   }
@@ -370,11 +434,26 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
     void Abort();
   }
 
+  /// <summary>
+  /// A launch of some tests, one run per run strategy; keeps the stages it ran, in order.
+  /// </summary>
   public class UnitTestLaunch : IUnitTestLaunch
   {
+    private readonly CancellationTokenSource myCancellation = new CancellationTokenSource();
+
+    public UnitTestLaunch(IUnitTestElement[] elements)
+    {
+      Elements = elements;
+      Runs = elements.GroupBy(element => (element as UnitTestElement)?.RunStrategy).Select(run => new UnitTestRun(run.Key, run.ToArray())).ToArray();
+    }
+
+    public IUnitTestElement[] Elements { get; }
+    public UnitTestRun[] Runs { get; }
+    public List<Stages.IUnitTestLaunchStage> Stages { get; } = new List<Stages.IUnitTestLaunchStage>();
+    public Task Completion { get; internal set; } = Task.CompletedTask;
+    public CancellationToken Cancellation => myCancellation.Token;
     public LaunchSettings Settings { get; } = new LaunchSettings();
-    public bool Aborted { get; private set; }
-    public void Abort() => Aborted = true;
+    public void Abort() => myCancellation.Cancel();
   }
 }
 
@@ -388,15 +467,72 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
   [SolutionComponent]
   public class UnitTestLaunchManager
   {
+    private readonly Lifetime myLifetime;
+    private readonly ComponentContainer mySolution;
+    private readonly JetBrains.Application.Catalogs.IPartCatalogSet myCatalogs;
+
+    public UnitTestLaunchManager(Lifetime lifetime, ComponentContainer solution, JetBrains.Application.Catalogs.IPartCatalogSet catalogs)
+    {
+      myLifetime = lifetime;
+      mySolution = solution;
+      myCatalogs = catalogs;
+    }
+
     public List<(IUnitTestSession Session, IUnitTestElement[] Elements, string HostProviderId)> Launched { get; } = new List<(IUnitTestSession, IUnitTestElement[], string)>();
 
-    public void Launch(IUnitTestSession session, IEnumerable<IUnitTestElement> elements, string hostProviderId) =>
-      Launched.Add((session, elements.ToArray(), hostProviderId));
+    /// <summary>
+    /// Runs the launch when the solution has a host provider of that id; a session in continuous testing gets its host provider from continuous testing.
+    /// </summary>
+    public UnitTestLaunch Launch(IUnitTestSession session, IEnumerable<IUnitTestElement> elements, string hostProviderId)
+    {
+      var launch = new UnitTestLaunch(elements.ToArray());
+      Launched.Add((session, launch.Elements, hostProviderId));
+      var hostProvider = mySolution.GetComponent<IEnumerable<IHostProvider>>().SingleOrDefault(provider => provider.ID == hostProviderId);
+      if (hostProvider != null && session.ContinuousTestingIsOn.Value)
+        hostProvider = mySolution.GetComponent<IContinuousTestingHostProviderFactory>().GetHostProvider(session, hostProvider);
+      if (hostProvider != null)
+        launch.Completion = Run(launch, hostProvider);
+      return launch;
+    }
+
+    /// <summary>
+    /// Composes the launch's components with those of the attributes its host controller names, then runs its stages in order.
+    /// </summary>
+    private async Task Run(UnitTestLaunch launch, IHostProvider hostProvider)
+    {
+      using var lifetime = new LifetimeDefinition(myLifetime);
+      var controller = hostProvider.CreateHostController(launch);
+      var container = new ComponentContainer(lifetime.Lifetime, "Launch");
+      container.ChainTo(mySolution);
+      container.Register(launch);
+      container.Register(hostProvider);
+      container.Register(controller);
+      container.Register<Stages.RefreshProjectPropertiesStage>();
+      container.Register<Stages.DiscoveryStage>();
+      container.Register<Stages.BuildPipelineStage>();
+      container.Register<Stages.ApplyRulesStage>();
+      container.Register<Stages.RunTestsStage>();
+      container.Register<Stages.FinishLaunchStage>();
+      container.Register<Stages.DefaultUnitTestLaunchStagesProvider>();
+      controller.SupplementContainer(container);
+      foreach (var attributeType in controller.GetSupplementaryContainerAttributeTypes())
+        container.RegisterCatalog(attributeType, myCatalogs);
+      container.Compose();
+      await controller.AfterLaunchStarted();
+      foreach (var stage in container.GetComponent<Stages.DefaultUnitTestLaunchStagesProvider>().GetStages(launch))
+      {
+        launch.Stages.Add(stage);
+        await stage.Run(launch.Cancellation);
+      }
+      await controller.BeforeLaunchFinished();
+    }
   }
 }
 
 namespace JetBrains.ReSharper.UnitTestFramework.Launch.Stages
 {
+  using JetBrains.ProjectModel.Features.SolutionBuilders;
+
   public interface IUnitTestLaunchStage
   {
     Task Run(CancellationToken cancellationToken);
@@ -412,10 +548,70 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch.Stages
 
   public class RefreshProjectPropertiesStage : UnitTestLaunchStage { }
   public class DiscoveryStage : UnitTestLaunchStage { }
-  public class BuildPipelineStage : UnitTestLaunchStage { }
   public class ApplyRulesStage : UnitTestLaunchStage { }
-  public class RunTestsStage : UnitTestLaunchStage { }
   public class FinishLaunchStage : UnitTestLaunchStage { }
+
+  /// <summary>
+  /// Builds the projects of the launch's tests, unless its host provider builds them its own way.
+  /// </summary>
+  public class BuildPipelineStage : UnitTestLaunchStage
+  {
+    private readonly UnitTestLaunch myLaunch;
+    private readonly IHostProvider myHostProvider;
+    private readonly ISolutionBuilder mySolutionBuilder;
+
+    public BuildPipelineStage(UnitTestLaunch launch, IHostProvider hostProvider, ISolutionBuilder solutionBuilder)
+    {
+      myLaunch = launch;
+      myHostProvider = hostProvider;
+      mySolutionBuilder = solutionBuilder;
+    }
+
+    public override async Task Run(CancellationToken cancellationToken)
+    {
+      if (myHostProvider.SuppressBuild())
+        return;
+      var request = mySolutionBuilder.CreateBuildRequest(BuildSessionTarget.Build, myLaunch.Elements.Select(element => element.Id.Project).Distinct().ToArray(),
+        SolutionBuilderRequestSilentMode.Silent, new SolutionBuilderRequestAdvancedSettings());
+      var finished = new TaskCompletionSource<bool>();
+      request.ContinueWith(request.Lifetime, built => finished.TrySetResult(!built.IsAborted));
+      mySolutionBuilder.ExecuteBuildRequest(request);
+      if (!await finished.Task)
+        throw new OperationCanceledException("The build was aborted");
+    }
+  }
+
+  /// <summary>
+  /// Prepares each run of the launch in its host and cleans up after it; the tests of a run that the host refuses fail with its message.
+  /// </summary>
+  public class RunTestsStage : UnitTestLaunchStage
+  {
+    private readonly UnitTestLaunch myLaunch;
+    private readonly ITaskRunnerHostController myHostController;
+    private readonly UnitTestResultManager myResults;
+
+    public RunTestsStage(UnitTestLaunch launch, ITaskRunnerHostController hostController, UnitTestResultManager results)
+    {
+      myLaunch = launch;
+      myHostController = hostController;
+      myResults = results;
+    }
+
+    public override async Task Run(CancellationToken cancellationToken)
+    {
+      foreach (var run in myLaunch.Runs)
+        try
+        {
+          await myHostController.PrepareForRun(run);
+          await myHostController.CleanupAfterRun(run);
+        }
+        catch (NotSupportedException e)
+        {
+          foreach (var element in run.Elements)
+            myResults.SetResult(element, UnitTestResultStatus.Failed, e.Message);
+        }
+    }
+  }
 
   /// <summary>
   /// The stages of a launch, in order, from the launch's container.

@@ -1,17 +1,13 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using JetBrains.Application.Catalogs;
 using JetBrains.Application.Components;
 using JetBrains.Application.UI.Components;
 using JetBrains.Application.Settings;
 using JetBrains.dotCover.ClientCore.Workspaces.Model.Interface;
 using JetBrains.dotCover.Ide.Core.UnitTesting.Model;
-using JetBrains.dotCover.Ide.Core.UnitTesting.Model.ContinuousTesting.HostProvider;
-using JetBrains.dotCover.Ide.Core.UnitTesting.Model.ContinuousTesting.HostProvider.LaunchStages;
 using JetBrains.dotCover.Ide.Core.UnitTesting.Model.ContinuousTesting.HostProvider.LaunchStages.Build;
 using JetBrains.dotCover.Ide.Core.UnitTesting.Model.HostProvider;
 using JetBrains.dotCover.Ide.Core.UnitTesting.Model.ContinuousTesting.PsiBasedAffectedTestsDetection;
@@ -27,7 +23,6 @@ using JetBrains.dotCover.Workspace.Contract.UnitTesting;
 using JetBrains.Lifetimes;
 using JetBrains.ProjectModel;
 using JetBrains.ProjectModel.Features.SolutionBuilders;
-using JetBrains.ReSharper.TaskRunnerFramework;
 using JetBrains.ReSharper.UnitTestFramework;
 using JetBrains.ReSharper.UnitTestFramework.Launch;
 using JetBrains.ReSharper.UnitTestFramework.Launch.Stages;
@@ -123,7 +118,7 @@ namespace Tests.CoverageIdeCore
     }
 
     [Fact]
-    public async Task TheBuildOfContinuousTestingPicksItsProjectsWaitsForARunningBuildAndStartsOnce()
+    public async Task TheBuildOfAContinuousTestingLaunchPicksItsProjectsWaitsForARunningBuildAndIsAbortedWithTheLaunch()
     {
       using var shell = new CoverageShell();
       var (tests, app, other) = (new Project("Tests", false, FileSystemPath.Parse("/o/Tests.dll")), new Project("App", false, FileSystemPath.Parse("/o/App.dll")),
@@ -132,118 +127,74 @@ namespace Tests.CoverageIdeCore
         project.TargetFrameworks.Add(JetBrains.Util.Dotnet.TargetFrameworkIds.TargetFrameworkId.Create("net8.0"));
       var solution = shell.OpenSolution(new Solution(FileSystemPath.Parse("/s/A.sln"), new IProject[] {tests, app, other}));
       var session = new UnitTestSession(shell.Lifetime, "S", new UnitTestElement("T1", tests));
+      session.ContinuousTestingIsOn.Value = true;
       var builder = solution.GetComponent<SolutionBuilder>();
       var ownBuilds = solution.GetComponent<IContinuousTestingOwnBuildsRegistry>();
       shell.Threading.Dispatcher.Invoke("exclude", () => shell.Get<JetBrains.dotCover.Interactive.Core.FilterManagement.Model.Interface.IFilterSettingsAccessor>()
         .AddExcludeCoverageFilters(new[] {new JetBrains.dotCover.Workspace.Contract.Filtering.CoverageFilter("Oth*")}));
-      BuildStarter Starter() => new BuildStarter(shell.Lifetime, solution.GetComponent<ISolution>(), new IUnitTestSession[] {session},
-        solution.GetComponent<IUnitTestingFiltersProvider>(), builder, new SolutionBuilderRequestAdvancedSettings(), ownBuilds,
-        new IContinuousTestingBuildHelper[0], solution.GetComponent<ISolutionCoverageMissingCoverageInfoTracker>(), shell.Settings, shell.Get<JetBrains.Application.Threading.IShellLocks>(), null);
-      Task<IProject[]> Build(BuildStarter starter) => starter.GetOrCreateStartBuildTask().ContinueWith(t =>
+      UnitTestLaunch Launch() => solution.GetComponent<UnitTestLaunchManager>().Launch(session, session.Elements, "Run");
+      async Task<IProject[]> Build()
       {
-        t.Result.Finish();
-        return t.Result.Projects;
-      });
+        var count = builder.Executed.Count;
+        var launch = Launch();
+        Assert.True(Shell.WaitFor(() => builder.Executed.Count > count));
+        var build = builder.Executed.Last();
+        build.Finish();
+        await launch.Completion.WaitAsync(TimeSpan.FromSeconds(10));
+        return build.Projects;
+      }
 
       // Without coverage info and without a covering session only the test projects are built.
-      Assert.Equal(new[] {tests}, await Build(Starter()));
+      Assert.Equal(new[] {tests}, await Build());
       session.ContinuousTestingMode.Value = DotCoverContinuousTestingModes.CoverNewAndOutdated;
-      Assert.Equal(new[] {"App", "Tests"}, (await Build(Starter())).Select(p => p.Name).OrderBy(n => n));
+      Assert.Equal(new[] {"App", "Tests"}, (await Build()).Select(p => p.Name).OrderBy(n => n));
       shell.Settings.SetValue((ContinuousTestingSettings s) => s.BuildMode, ContinuousTestingBuildMode.TestProjects);
-      Assert.Equal(new[] {tests}, await Build(Starter()));
+      Assert.Equal(new[] {tests}, await Build());
 
       shell.Settings.SetValue((ContinuousTestingSettings s) => s.BuildMode, ContinuousTestingBuildMode.WholeSolution);
       var running = builder.CreateBuildRequest(BuildSessionTarget.Build, null, SolutionBuilderRequestSilentMode.Silent, new SolutionBuilderRequestAdvancedSettings());
       builder.ExecuteBuildRequest(running);
-      var starter = Starter();
-      var started = starter.GetOrCreateStartBuildTask();
+      var launch = Launch();
       Thread.Sleep(100);
-      Assert.False(started.IsCompleted);
+      Assert.Same(running, builder.Executed.Last());
       running.Finish();
-      var own = await started.WaitAsync(TimeSpan.FromSeconds(10));
+      Assert.True(Shell.WaitFor(() => builder.Executed.Last() != running));
+      var own = builder.Executed.Last();
       Assert.Null(own.Projects);
-      Assert.Same(started, starter.GetOrCreateStartBuildTask());
       Assert.True(ownBuilds.IsOwnBuild(own) && !ownBuilds.IsOwnBuild(running));
-      Assert.Equal(new[] {running, own}, builder.Executed.Skip(builder.Executed.Count - 2));
 
-      // A launch cancelled while its build runs aborts that build.
-      using var cancellation = new CancellationTokenSource();
-      var stage = new BuildingContinuousTestingBuildStage(new UnitTestLaunch(), starter, builder, shell.Threading);
-      var waiting = stage.Run(cancellation.Token);
-      cancellation.Cancel();
-      await Assert.ThrowsAsync<OperationCanceledException>(() => waiting.WaitAsync(TimeSpan.FromSeconds(10)));
+      // A launch aborted while its build runs aborts that build.
+      launch.Abort();
+      await Assert.ThrowsAsync<OperationCanceledException>(() => launch.Completion.WaitAsync(TimeSpan.FromSeconds(10)));
       Assert.True(own.IsAborted);
     }
 
-    private class Strategy : IMsTestMetroStrategy { }
-
-    private class Run : IUnitTestRun
-    {
-      public IUnitTestRunStrategy RunStrategy { get; init; }
-    }
-
-    private class Host : IHostProvider, ITaskRunnerHostController
-    {
-      public List<string> Calls { get; } = new List<string>();
-      public string ID => "Cover";
-      public HostProviderAvailability GetAvailability() => HostProviderAvailability.Available;
-      public HostProviderAvailability GetAvailability(IUnitTestElement element) => HostProviderAvailability.Nonexistent;
-      public bool SuppressBuild() => false;
-      public ITaskRunnerHostController CreateHostController(IUnitTestLaunch launch) => this;
-      public string HostId => "CoverHost";
-      public void SupplementContainer(ComponentContainer container) { }
-      public Type[] GetSupplementaryContainerAttributeTypes() => new Type[0];
-      public Task AfterLaunchStarted() => Task.CompletedTask;
-      public Task BeforeLaunchFinished() => Task.CompletedTask;
-      public ClientControllerInfo GetClientControllerInfo(IUnitTestRun run) => null;
-      public Task PrepareForRun(IUnitTestRun run) { Calls.Add("prepare"); return Task.CompletedTask; }
-      public Task CleanupAfterRun(IUnitTestRun run) => Task.CompletedTask;
-      public void Cancel(IUnitTestRun run) { }
-      public void Abort(IUnitTestRun run) { }
-      public IPreparedProcess StartProcess(ProcessStartInfo startInfo, IUnitTestRun run, ILogger logger) => null;
-    }
+    private class WindowsStoreStrategy : IMsTestMetroStrategy { }
 
     [Fact]
-    public async Task TheContinuousTestingHostWaitsForTheBuildBeforeTheOtherStagesAndRefusesWindowsStoreRuns()
+    public async Task AContinuousTestingLaunchBuildsOnceBeforeItsOtherStagesAndRefusesWindowsStoreRuns()
     {
       using var shell = new CoverageShell();
-      var solution = shell.OpenSolution(new Solution(FileSystemPath.Parse("/s/A.sln"), new IProject[0]));
-      var inner = new Host();
-      var provider = new ContinuousTestingHostProvider(inner, shell.Settings, null, null);
-      var launch = new UnitTestLaunch();
-      var host = provider.CreateHostController(launch);
-      Assert.True(provider.SuppressBuild());
-      Assert.Equal(("Cover", "CoverHost"), (provider.ID, host.HostId));
-
-      var launchContainer = new ComponentContainer(shell.Lifetime, "Launch");
-      launchContainer.ChainTo(solution);
-      launchContainer.Register(launch);
-      foreach (var stage in new[] {typeof(RefreshProjectPropertiesStage), typeof(DiscoveryStage), typeof(BuildPipelineStage), typeof(ApplyRulesStage), typeof(RunTestsStage), typeof(FinishLaunchStage)})
-        typeof(ComponentContainer).GetMethod(nameof(ComponentContainer.Register), new Type[0]).MakeGenericMethod(stage).Invoke(launchContainer, null);
-      host.SupplementContainer(launchContainer);
-      Assert.Equal(new[] {typeof(ContinuousTestingLaunchComponentAttribute)}, host.GetSupplementaryContainerAttributeTypes());
-      launchContainer.RegisterCatalog<ContinuousTestingLaunchComponentAttribute>(shell.Get<IPartCatalogSet>());
-      launchContainer.Compose();
-      var stages = launchContainer.GetComponent<ContinuousTestingLaunchStagesProvider>().GetStages(launch).ToList();
-      Assert.Equal(new[] {typeof(TrackingContinuousTestingBuildStage), typeof(RefreshProjectPropertiesStage), typeof(DiscoveryStage), typeof(BuildPipelineStage),
-        typeof(ApplyRulesStage), typeof(RunTestsStage), typeof(FinishLaunchStage)}, stages.Select(stage => stage.GetType()));
-
-      // The build stage waits for the running build and fails when it is aborted.
-      var builder = solution.GetComponent<SolutionBuilder>();
-      var build = builder.CreateBuildRequest(BuildSessionTarget.Build, new IProject[0], SolutionBuilderRequestSilentMode.Silent, new SolutionBuilderRequestAdvancedSettings());
-      builder.ExecuteBuildRequest(build);
-      var waiting = stages[0].Run(CancellationToken.None);
-      Assert.False(waiting.IsCompleted);
-      build.Abort();
-      await Assert.ThrowsAsync<OperationCanceledException>(() => waiting);
-      await stages[0].Run(CancellationToken.None);
-
+      var project = new Project("Tests", false);
+      var solution = shell.OpenSolution(new Solution(FileSystemPath.Parse("/s/A.sln"), new IProject[] {project}));
+      var (t1, t2) = (new UnitTestElement("T1", project), new UnitTestElement("T2", project) {RunStrategy = new WindowsStoreStrategy()});
+      var session = new UnitTestSession(shell.Lifetime, "S", t1, t2);
+      session.ContinuousTestingIsOn.Value = true;
       shell.Settings.SetValue((ContinuousTestingSettings s) => s.ShadowCopyAllFiles, true);
-      await host.AfterLaunchStarted();
+      var builder = solution.GetComponent<SolutionBuilder>();
+
+      var launch = solution.GetComponent<UnitTestLaunchManager>().Launch(session, session.Elements, "Run");
+
+      Assert.True(Shell.WaitFor(() => builder.Executed.Count == 1));
+      Assert.Single(launch.Stages);
+      builder.Executed.Single().Finish();
+      await launch.Completion.WaitAsync(TimeSpan.FromSeconds(10));
+      Assert.Equal(new[] {typeof(BuildingContinuousTestingBuildStage), typeof(RefreshProjectPropertiesStage), typeof(DiscoveryStage), typeof(BuildPipelineStage),
+        typeof(ApplyRulesStage), typeof(RunTestsStage), typeof(FinishLaunchStage)}, launch.Stages.Select(stage => stage.GetType()));
+      Assert.Single(builder.Executed);
       Assert.Equal(ShadowCopyOption.External, launch.Settings.TestRunner.ShadowCopy.Value);
-      await host.PrepareForRun(new Run());
-      await Assert.ThrowsAsync<NotSupportedException>(() => host.PrepareForRun(new Run {RunStrategy = new Strategy()}));
-      Assert.Equal(new[] {"prepare"}, inner.Calls);
+      Assert.Equal(new[] {t1}, solution.GetComponent<RunHostProvider>().PreparedRuns.Cast<UnitTestRun>().SelectMany(run => run.Elements));
+      Assert.Equal("Windows Store tests are not supported by Continuous Testing", solution.GetComponent<UnitTestResultManager>().GetResult(t2, session).ShortMessage);
     }
   }
 }

@@ -55,7 +55,7 @@ namespace JetBrains.Application.Components
 
     public void RegisterCatalog<TAttribute>(IPartCatalogSet catalogs) where TAttribute : Attribute => RegisterCatalog(typeof(TAttribute), catalogs);
 
-    private void RegisterCatalog(Type level, IPartCatalogSet catalogs)
+    public void RegisterCatalog(Type level, IPartCatalogSet catalogs)
     {
       myAssemblies = myAssemblies.Concat(catalogs.Assemblies).Distinct().ToArray();
       myTypes.AddRange(catalogs.Assemblies.Distinct()
