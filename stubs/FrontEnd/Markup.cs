@@ -159,6 +159,8 @@ namespace JetBrains.ReSharper.Host.Features.Daemon
     IDocument Document { get; }
     T GetExtension<T>(Key<T> key) where T : class;
     IHighlighter GetHighlighter(long id);
+    long AddHighlighter(IHighlighter highlighter);
+    void RemoveHighlighter(long id);
   }
 
   /// <summary>
@@ -194,6 +196,12 @@ namespace JetBrains.ReSharper.Host.Features.Daemon
         myHighlighters[++myLastId] = highlighter;
         return myLastId;
       }
+    }
+
+    public void RemoveHighlighter(long id)
+    {
+      lock (myHighlighters)
+        myHighlighters.Remove(id);
     }
 
     public IList<IHighlighter> Highlighters

@@ -3,10 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using JetBrains.DocumentModel;
+using JetBrains.dotCover.ClientCore.Workspaces.Model.Interface;
 using JetBrains.dotCover.Ide.Core.DocumentsMarkup.Model.Interface;
 using JetBrains.dotCover.Ide.Core.DocumentsMarkup.Model.Interface.UnitTesting;
 using JetBrains.dotCover.Ide.Core.Highlighting;
 using JetBrains.dotCover.RiderPlugin.Backend.Highlighting.Background;
+using JetBrains.dotCover.Workspace.Contract.DocumentsMarkup;
 using JetBrains.Lifetimes;
 using JetBrains.ProjectModel;
 using JetBrains.ReSharper.Host.Features.Daemon;
@@ -15,8 +17,9 @@ using JetBrains.ReSharper.UnitTestFramework.Session;
 using JetBrains.Rider.Model;
 using JetBrains.TextControl.Data;
 using JetBrains.TextControl.DocumentMarkup;
-using JetBrains.UI.RichText;
 using JetBrains.Util;
+using Tests.CoverageInteractiveCore;
+using Tests.ProfilingSessions;
 using Xunit;
 
 namespace Tests.CoverageIdePlugin
@@ -65,12 +68,11 @@ namespace Tests.CoverageIdePlugin
       Pair<IUnitTestElement, IUnitTestSession>[] In(IEnumerable<IUnitTestElement> tests) => tests.Select(test => Pair.Of(test, (IUnitTestSession) session)).ToArray();
 
       var document = new Document("a();\nb();\n");
-      var adapter = new RiderMarkupModelAdapter(document, typeof(RdDotCoverLineMarkerCoveringTestsProviderModel), typeof(TooltipProviderModel));
+      var adapter = new RiderMarkupModelAdapter(document, typeof(RdDotCoverLineMarkerCoveringTestsProviderModel));
       solution.GetComponent<RiderMarkupHost>().MarkupAdapters.Add(adapter);
       var registry = shell.Get<IHighlightingAttributeRegistry>();
       RiderCoverageLineMarkerHighlighter Marker(params IStatementCoverageDetails[] details) =>
-        new RiderCoverageLineMarkerHighlighter(registry, new RangeMarker(shell.Lifetime, document, new TextRange(0, 4)), HighlighterIds.CoveredByFailedTestsMarker, details,
-          () => { var block = new RichTextBlock(); block.Add(new RichText("2", new TextStyle {FontStyle = System.Drawing.FontStyle.Bold}).Append(" tests <passed>")); return block; });
+        new RiderCoverageLineMarkerHighlighter(registry, new RangeMarker(shell.Lifetime, document, new TextRange(0, 4)), HighlighterIds.CoveredByFailedTestsMarker, details, () => null);
 
       var line = adapter.AddHighlighter(Marker(new Covered(() => In(new[] {passed, outdated, other})), new Covered(() => In(new[] {passed, failed}))));
       var first = Request(adapter, line, 0);
@@ -87,26 +89,41 @@ namespace Tests.CoverageIdePlugin
       var broken = adapter.AddHighlighter(Marker(new Covered(() => throw new InvalidOperationException("the session is gone"))));
       Assert.Empty(Request(adapter, broken, 0).Tests);
       Assert.ThrowsAny<Exception>(() => Request(adapter, adapter.AddHighlighter(new RiderCoverageBackgroundHighlighter(registry, new RangeMarker(shell.Lifetime, document, new TextRange(0, 1)))), 0));
-
-      var tooltip = adapter.GetExtension(new Key<TooltipProviderModel>("tooltip")).GetTooltip;
-      Assert.Equal("<b>2</b> tests &lt;passed&gt;", ((HtmlStringTooltipModel) tooltip.Start(line).Result).Html);
-      Assert.Null(((HtmlStringTooltipModel) tooltip.Start(99).Result).Html);
     }
 
     [Fact]
-    public void TheBackgroundHighlighterTakesItsStatesColoursAndFollowsEdits()
+    public async Task AnOpenedDocumentShowsTheActiveSnapshotsCoverageUntilItCloses()
     {
       using var shell = PluginShell.Create();
-      var document = new Document("a();\nb();\n");
-      var highlighter = new RiderCoverageBackgroundHighlighter(shell.Get<IHighlightingAttributeRegistry>(), new RangeMarker(shell.Lifetime, document, new TextRange(5, 9)));
+      var project = new Project("App", false);
+      var solution = shell.OpenSolution(new Solution(FileSystemPath.Parse("/s/A.sln"), new IProject[] {project}));
+      var snapshot = (await shell.BindSolutionWorkspace(solution)).LoadSnapshot(CoverageShell.SampleTree());
+      ((DocumentStatementsProvider) snapshot.GetComponent<IDocumentStatementsProvider>()).Documents["/src/Calc.cs"] = new List<DocumentStatement>
+      {
+        new DocumentStatement(new StatementId("M", 0), new PdbRange(1, 1, 1, 5), true, null),
+        new DocumentStatement(new StatementId("M", 1), new PdbRange(1, 6, 1, 10), true, null),
+        new DocumentStatement(new StatementId("M", 2), new PdbRange(2, 1, 2, 5), false, null)
+      };
+      var document = new Document("a(); b();\nc();\n", new ProjectFile(project, FileSystemPath.Parse("/src/Calc.cs")));
+      var adapter = new RiderMarkupModelAdapter(document, typeof(TooltipProviderModel));
+      var adapters = solution.GetComponent<RiderMarkupHost>().MarkupAdapters;
 
-      Assert.Same(HighlighterAttributes.UNDEFINED, highlighter.Attributes);
-      highlighter.AttributeId = HighlighterIds.UncoveredCode;
-      Assert.Equal(("#D8D8D8", "#4D4D49"), (highlighter.Attributes.BackgroundColor, highlighter.Attributes.DarkBackgroundColor));
+      adapters.Add(adapter);
+      Assert.True(Shell.WaitFor(() => adapter.Highlighters.Count == 5));
+      var backgrounds = adapter.Highlighters.OfType<RiderCoverageBackgroundHighlighter>().OrderBy(h => h.Range.StartOffset).ToList();
+      Assert.Equal(new[] {(new TextRange(0, 4), HighlighterIds.CoveredCode), (new TextRange(5, 9), HighlighterIds.CoveredCode), (new TextRange(10, 14), HighlighterIds.UncoveredCode)},
+        backgrounds.Select(h => (h.Range, h.AttributeId)));
+      Assert.Equal(("#D8D8D8", "#4D4D49"), (backgrounds[2].Attributes.BackgroundColor, backgrounds[2].Attributes.DarkBackgroundColor));
+      var tooltip = adapter.GetExtension(new Key<TooltipProviderModel>("tooltip")).GetTooltip;
+      Assert.Equal(new[] {(HighlighterIds.CoveredMarker, 2, "<b>2</b> statements covered"), (HighlighterIds.UncoveredMarker, 1, "Statement uncovered")},
+        Enumerable.Range(1, 5).Select(id => (id, marker: adapter.GetHighlighter(id) as RiderCoverageLineMarkerHighlighter)).Where(m => m.marker != null)
+          .Select(m => (m.marker.AttributeId, m.marker.StatementsCoverageDetails.Count, ((HtmlStringTooltipModel) tooltip.Start(m.id).Result).Html)));
+      Assert.Null(((HtmlStringTooltipModel) tooltip.Start(99).Result).Html);
       document.ReplaceText(0, 0, "x");
-      document.ReplaceText(7, 0, "yy");
-      Assert.Equal(new TextRange(6, 12), highlighter.Range);
-      Assert.Null(((IHighlighter) highlighter).TryGetTooltip(HighlighterTooltipKind.ErrorStripe));
+      Assert.Equal(new TextRange(11, 15), backgrounds[2].Range);
+
+      adapters.Remove(adapter);
+      Assert.Empty(adapter.Highlighters);
     }
   }
 }
