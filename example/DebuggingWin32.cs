@@ -29,6 +29,7 @@ using Mono.Debugging.Client;
 using Mono.Debugging.Client.CallStacks;
 using Mono.Debugging.Client.Steppers;
 using Mono.Debugging.Client.Values.Render;
+using Mono.Debugging.Evaluation;
 using Mono.Debugging.Evaluation.NewGen.Compilation;
 using Mono.Debugging.Evaluation.NewGen.VirtualExecution;
 using Mono.Debugging.Win32;
@@ -334,8 +335,15 @@ namespace Example
       var generated = MetadataLoader.Load(compiled.Assembly);
       var method = ((IMetadataClassType) generated.Internals.GetTypeFromQualifiedName(compiled.TypeName, false)).Type.GetMethods().Single(candidate => candidate.Name == compiled.MethodName);
       using var bodies = generated.CreateImageBodyReader();
-      var value = components.Resolve<CorILCodeExecutor>().ExecuteMethod(frame, new MethodExecutionData(new MetadataLoader(), method, bodies.GetMethodBody(method), compiled.Assembly, module, info.MetadataToken), options);
-      Console.WriteLine(Present(components, new SimpleValueReference<ICorValue>(value, frame, components.Resolve<IValueRoleFactory<ICorValue>>(), expression)));
+      try
+      {
+        var value = components.Resolve<CorILCodeExecutor>().ExecuteMethod(frame, new MethodExecutionData(new MetadataLoader(), method, bodies.GetMethodBody(method), compiled.Assembly, module, info.MetadataToken), options);
+        Console.WriteLine(Present(components, new SimpleValueReference<ICorValue>(value, frame, components.Resolve<IValueRoleFactory<ICorValue>>(), expression)));
+      }
+      catch (ExpectedInterpreterException e)
+      {
+        Console.WriteLine($"exception: {e.Exception.GetType().FullName}: {e.Exception.Message}");
+      }
       return 0;
     }
 

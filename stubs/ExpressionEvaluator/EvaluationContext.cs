@@ -249,10 +249,15 @@ namespace Microsoft.CodeAnalysis.CSharp.ExpressionEvaluator
     {
       var allScopes = ArrayBuilder<ISymUnmanagedScope>.GetInstance();
       var containingScopes = ArrayBuilder<ISymUnmanagedScope>.GetInstance();
+      var imports = ImmutableArray<ImportRecord>.Empty;
       if (symReader.GetMethodByVersion(methodToken, methodVersion) is { } method)
+      {
         PdbHelpers.GetAllScopes(method, allScopes, containingScopes, ilOffset, false);
+        imports = method.GetRootScope().GetNamespaces().Select(ns => ns.GetName()).Where(name => name.StartsWith("U"))
+          .Select(name => new ImportRecord(ImportTargetKind.Namespace, null, null, name.Substring(1), null, null)).ToImmutableArray();
+      }
       return CreateMethodContext(compilation, moduleVersionId, methodToken, methodVersion, ilOffset, localSignatureToken, _ =>
-        new MethodDebugInfo<TypeSymbol, LocalSymbol>(default, ImmutableArray<ImmutableArray<ImportRecord>>.Empty, default, null, null, "",
+        new MethodDebugInfo<TypeSymbol, LocalSymbol>(default, ImmutableArray.Create(imports), default, null, null, "",
           containingScopes.GetLocalNames(), default, ILSpan.MaxValue));
     }
 

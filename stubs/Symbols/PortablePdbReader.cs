@@ -520,7 +520,18 @@ namespace Microsoft.DiaSymReader.PortablePdb
 
     public int GetLocals(int bufferLength, out int count, ISymUnmanagedVariable[] locals) => HResult.Fill(Locals(), bufferLength, out count, locals);
 
-    public int GetNamespaces(int bufferLength, out int count, ISymUnmanagedNamespace[] namespaces) => HResult.Fill(new ISymUnmanagedNamespace[0], bufferLength, out count, namespaces);
+    /// <summary>
+    /// The namespace imports of the method's import scope and the scopes around it, each marked as a Windows PDB marks a using.
+    /// </summary>
+    public int GetNamespaces(int bufferLength, out int count, ISymUnmanagedNamespace[] namespaces)
+    {
+      var imports = new List<ISymUnmanagedNamespace>();
+      var scope = myHasScope ? myScope : Children.Cast<PortablePdbScope>().FirstOrDefault()?.myScope;
+      for (var handle = scope?.ImportScope ?? default; !handle.IsNil; handle = myReader.GetImportScope(handle).Parent)
+        imports.AddRange(myReader.GetImportScope(handle).GetImports().Where(import => import.Kind == ImportDefinitionKind.ImportNamespace)
+          .Select(import => new PortablePdbNamespace("U" + System.Text.Encoding.UTF8.GetString(myReader.GetBlobBytes(import.TargetNamespace)))));
+      return HResult.Fill(imports, bufferLength, out count, namespaces);
+    }
 
     public int GetConstantCount(out int count)
     {
@@ -529,6 +540,20 @@ namespace Microsoft.DiaSymReader.PortablePdb
     }
 
     public int GetConstants(int bufferLength, out int count, ISymUnmanagedConstant[] constants) => HResult.Fill(Constants(), bufferLength, out count, constants);
+  }
+
+  internal class PortablePdbNamespace : ISymUnmanagedNamespace
+  {
+    private readonly string myName;
+
+    public PortablePdbNamespace(string name)
+    {
+      myName = name;
+    }
+
+    public int GetName(int bufferLength, out int count, char[] name) => HResult.FillString(myName, bufferLength, out count, name);
+    public int GetNamespaces(int bufferLength, out int count, ISymUnmanagedNamespace[] namespaces) { count = 0; return HResult.E_NOTIMPL; }
+    public int GetVariables(int bufferLength, out int count, ISymUnmanagedVariable[] variables) { count = 0; return HResult.E_NOTIMPL; }
   }
 
   internal class PortablePdbVariable : ISymUnmanagedVariable

@@ -76,5 +76,23 @@ namespace Tests.DebuggingSoft
       var thrown = Assert.Throws<ExpectedInterpreterException>(() => debuggee.Evaluate("shape.Area(1)"));
       Assert.IsType<NullReferenceException>(thrown.Exception);
     }
+
+    [Fact]
+    public void AnIndexOutOfRangeIsTheDebuggeesException()
+    {
+      using var debuggee = new Debuggee(Source, "OutOfRange");
+      debuggee.Stop("Target.Worker", "Compute", Activator.CreateInstance(debuggee.Assembly.GetType("Target.Worker")), new object[] {4, 7, null, new[] {10, 20, 30}, null, null}, 40);
+
+      Assert.IsType<IndexOutOfRangeException>(Assert.Throws<ExpectedInterpreterException>(() => debuggee.Evaluate("items[5]")).Exception);
+    }
+
+    [Fact]
+    public void TheMethodsUsingsAreInScope()
+    {
+      using var debuggee = new Debuggee("using System.Text;\nnamespace Target { public class Imported { public int Run(int a) => new StringBuilder().Append(a).Length; } }", "Imported");
+      debuggee.Stop("Target.Imported", "Run", Activator.CreateInstance(debuggee.Assembly.GetType("Target.Imported")), new object[] {5});
+
+      Assert.Equal("x5", Evaluate(debuggee, "new StringBuilder(\"x\").Append(a).ToString()"));
+    }
   }
 }

@@ -61,6 +61,23 @@ namespace Target
 
   public class NoView { }
 
+  public class Faulty
+  {
+    public int Bad => throw new InvalidOperationException();
+    public int Good = 1;
+  }
+
+  [DebuggerTypeProxy(typeof(BrokenView))]
+  public class Broken
+  {
+    public int Plain = 1;
+  }
+
+  public class BrokenView
+  {
+    public BrokenView(Broken broken) { throw new InvalidOperationException(); }
+  }
+
   public class BagView
   {
     private readonly Bag myBag;
@@ -160,6 +177,20 @@ namespace Target
       Assert.Equal(new[] {"Count=2", "Raw View[Content=int[], Non-public members[]]"}, Names(bag, options));
       var odd = ValueOf(debuggee, debuggee.Domain.Wrap(Activator.CreateInstance(debuggee.Assembly.GetType("Target.Odd"))));
       Assert.Equal(new[] {"Raw View[Plain=1, Non-public members[]]"}, Names(odd, options));
+    }
+
+    [Fact]
+    public void AMemberThatThrowsShowsItsErrorAndTheOtherChildrenStay()
+    {
+      using var debuggee = Start("Throwing");
+      var options = PresentationOptions.Default;
+      var faulty = ValueOf(debuggee, debuggee.Domain.Wrap(Activator.CreateInstance(debuggee.Assembly.GetType("Target.Faulty"))));
+      var bad = ((IValue) faulty.GetChildren(options).First()).GetValuePresentation(options);
+
+      Assert.Equal((ValueResultKind.Error, true), (bad.ResultKind, bad.ToString().Contains("System.InvalidOperationException")));
+      Assert.Equal(new[] {"Good=1", "Non-public members[]"}, Names(faulty, options).Skip(1));
+      var broken = ValueOf(debuggee, debuggee.Domain.Wrap(Activator.CreateInstance(debuggee.Assembly.GetType("Target.Broken"))));
+      Assert.Equal(new[] {"Raw View[Plain=1, Non-public members[]]"}, Names(broken, options));
     }
   }
 }

@@ -8,6 +8,7 @@ using Mono.Debugging.Autofac;
 using Mono.Debugging.Backend.Values.ValueRoles;
 using Mono.Debugging.Client.CallStacks;
 using Mono.Debugging.Client.Values.Render;
+using Mono.Debugging.Evaluation;
 using Mono.Debugging.Soft.CallStacks;
 using Mono.Debugging.Soft.SoftDebuggerAppDomainsInfo;
 using TypeSystem;
@@ -60,14 +61,21 @@ public class SoftMetadataLiteInvocator : IMetadataLiteInvocator<Value>
                                                       candidate.GetParameters().Select(parameter => myAppDomainsManager.GetMetadataType(parameter.ParameterType).FullName).SequenceEqual(parameters));
     if (methodGenericArguments.Length > 0)
       target = target.MakeGenericMethod(methodGenericArguments.Select(argument => myAppDomainsManager.GetType(softFrame.Domain, ((JetMetadataTypeLite) argument).MetadataType)).ToArray());
-    return thisObject switch
+    try
     {
-      null when method.IsConstructor => type.NewInstance(softFrame.Thread, target, arguments),
-      null => type.InvokeMethod(softFrame.Thread, target, arguments),
-      StructMirror structValue => structValue.InvokeMethod(softFrame.Thread, target, arguments),
-      PrimitiveValue primitive => primitive.InvokeMethod(softFrame.Thread, target, arguments),
-      _ => ((ObjectMirror) thisObject).InvokeMethod(softFrame.Thread, target, arguments)
-    };
+      return thisObject switch
+      {
+        null when method.IsConstructor => type.NewInstance(softFrame.Thread, target, arguments),
+        null => type.InvokeMethod(softFrame.Thread, target, arguments),
+        StructMirror structValue => structValue.InvokeMethod(softFrame.Thread, target, arguments),
+        PrimitiveValue primitive => primitive.InvokeMethod(softFrame.Thread, target, arguments),
+        _ => ((ObjectMirror) thisObject).InvokeMethod(softFrame.Thread, target, arguments)
+      };
+    }
+    catch (InvocationException e)
+    {
+      throw InterpreterErrors.ExpectedException(e);
+    }
   }
 }
 

@@ -190,10 +190,22 @@ public class SoftInterpreterContext : IInterpreterContext<Value>, IDisposable
 
   public Value NewSzArray(IMetadataType elementType, Substitution substitution, int size) => Type(elementType, substitution).NewArray(size);
   public uint GetArrayLength(Value arrayValue) => (uint) ((ArrayMirror) arrayValue).Length;
-  public Value GetArrayElement(Value arrayReference, params int[] indices) => Array(arrayReference)[indices];
-  public void SetArrayElement(Value arrayReference, Value newValue, params int[] indices) => Array(arrayReference)[indices] = newValue;
+  public Value GetArrayElement(Value arrayReference, params int[] indices) => InBounds(() => Array(arrayReference)[indices]);
+  public void SetArrayElement(Value arrayReference, Value newValue, params int[] indices) => InBounds(() => Array(arrayReference)[indices] = newValue);
 
   private static ArrayMirror Array(Value value) => value as ArrayMirror ?? throw InterpreterErrors.ExpectedException(new NullReferenceException());
+
+  private static Value InBounds(Func<Value> access)
+  {
+    try
+    {
+      return access();
+    }
+    catch (IndexOutOfRangeException e)
+    {
+      throw InterpreterErrors.ExpectedException(e);
+    }
+  }
 
   /// <summary>
   /// A value of a value type becomes an object (a Nullable its value, or null); a primitive boxed as an enum becomes that enum.

@@ -13,6 +13,7 @@ using Mono.Debugging.Backend.Values.ValueRoles;
 using Mono.Debugging.Client.CallStacks;
 using Mono.Debugging.Client.Values;
 using Mono.Debugging.Client.Values.Render;
+using Mono.Debugging.Evaluation;
 using TypeSystem;
 
 namespace Mono.Debugging.Backend.Values
@@ -88,9 +89,20 @@ namespace Mono.Debugging.Backend.Values
 
     public override KeyPresentation GetKeyPresentation(IPresentationOptions options, CancellationToken token = default) => new KeyPresentation(myReference.DefaultName);
 
+    /// <summary>
+    /// A value whose evaluation failed, e.g. a getter that threw, is shown as the error.
+    /// </summary>
     protected override IValuePresentation Present(IPresentationOptions options, IUserDataHolder dataHolder, CancellationToken token)
     {
-      var role = GetPrimaryRole(options);
+      IValueRole role;
+      try
+      {
+        role = GetPrimaryRole(options);
+      }
+      catch (EvaluatorException e)
+      {
+        return SimplePresentation.Create(new[] {ValuePresentationPart.Default(e.Message)}, ValueResultKind.Error, ValueFlags.NoChildren, null);
+      }
       foreach (var presenter in myServices.Presenters)
       {
         token.ThrowIfCancellationRequested();
@@ -102,7 +114,15 @@ namespace Mono.Debugging.Backend.Values
 
     public override IEnumerable<IValueEntity> GetChildren(IPresentationOptions options, CancellationToken token = default)
     {
-      var role = GetPrimaryRole(options);
+      IValueRole role;
+      try
+      {
+        role = GetPrimaryRole(options);
+      }
+      catch (EvaluatorException)
+      {
+        return EmptyList<IValueEntity>.Instance;
+      }
       var dataHolder = new UserDataHolder();
       var renderer = myServices.ChildrenRenderers.FirstOrDefault(candidate => candidate.IsApplicable(role, role.Type, options, dataHolder));
       if (renderer != null)
