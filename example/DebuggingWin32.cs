@@ -344,6 +344,10 @@ namespace Example
       {
         Console.WriteLine($"exception: {e.Exception.GetType().FullName}: {e.Exception.Message}");
       }
+      catch (ArgumentException e)
+      {
+        Console.WriteLine("error: " + e.Message);
+      }
       return 0;
     }
 

@@ -340,6 +340,8 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     public ICorDebugValue GetElement(params int[] indices)
     {
       var array = Array;
+      if (indices.Where((index, dimension) => (uint) index >= (uint) array.GetLength(dimension)).Any())
+        throw new ArgumentException("The index is outside the array's bounds (E_INVALIDARG)");
       return new Slot(array.GetType().GetElementType(), () => array.GetValue(indices), value => array.SetValue(value, indices)).View();
     }
   }

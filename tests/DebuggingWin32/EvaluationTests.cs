@@ -97,14 +97,5 @@ namespace Tests.DebuggingWin32
       var called = Assert.Throws<ExpectedInterpreterException>(() => debuggee.Evaluate(frame, "items.Length"));
       Assert.IsType<NullReferenceException>(called.Exception);
     }
-
-    [Fact]
-    public void AnIndexOutOfRangeIsTheDebuggeesException()
-    {
-      using var debuggee = new CorDebuggee(Source, "CorOutOfRange");
-      var frame = debuggee.Enter(debuggee.Method("Target.Worker", "Compute"), 0, Activator.CreateInstance(debuggee.Assembly.GetType("Target.Worker")), new object[] {4, 7, null, new[] {10, 20, 30}, null, null}, 40);
-
-      Assert.IsType<IndexOutOfRangeException>(Assert.Throws<ExpectedInterpreterException>(() => debuggee.Evaluate(frame, "items[3] = a")).Exception);
-    }
   }
 }

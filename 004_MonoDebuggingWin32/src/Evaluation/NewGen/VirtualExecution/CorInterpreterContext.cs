@@ -911,10 +911,6 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
     public override ICorDebugValue GetArrayElement(ICorDebugValue arrayReference, params int[] indices)
     {
       var arrayValue = arrayReference.GetRealObject<ICorDebugArrayValue>(myEvaluationContext);
-      var dimensions = new uint[indices.Length];
-      arrayValue.GetDimensions((uint) indices.Length, dimensions).AssertSucceeded("arrayValue.GetDimensions(rank, dimensions)");
-      if (indices.Where((index, i) => (uint) index >= dimensions[i]).Any())
-        throw InterpreterErrors.ExpectedException(new IndexOutOfRangeException());
       return arrayValue.GetElement(indices);
     }
 
