@@ -125,6 +125,7 @@ namespace Mono.Debugger.Soft
     public string Location => Assembly.Location;
     public AssemblyName GetName() => Assembly.GetName();
     public TypeMirror GetType(string fullName) => Domain.GetType(Assembly.GetType(fullName));
+    public ObjectMirror GetAssemblyObject() => (ObjectMirror) Domain.Wrap(Assembly, typeof(Assembly));
     public override bool Equals(object obj) => obj is AssemblyMirror other && Assembly == other.Assembly;
     public override int GetHashCode() => Assembly.GetHashCode();
   }

@@ -309,6 +309,14 @@ namespace Microsoft.CodeAnalysis.CSharp.ExpressionEvaluator
       var type = model.GetSpeculativeTypeInfo(body.SpanStart, rewritten, SpeculativeBindingOption.BindAsExpression).Type;
 
       tree = Generate(rewritten.ToFullString(), Name(type), usings);
+      model = myCompilation.AddSyntaxTrees(tree).GetSemanticModel(tree);
+      body = Body(tree);
+      var flow = model.AnalyzeDataFlow(body);
+      var captured = flow.Succeeded ? flow.Captured.Except(flow.VariablesDeclared, SymbolEqualityComparer.Default).ToList() : new List<ISymbol>();
+      if (captured.Count > 0)
+        tree = Generate(body.ReplaceNodes(body.DescendantNodesAndSelf().OfType<IdentifierNameSyntax>().Where(name => captured.Contains(model.GetSymbolInfo(name).Symbol, SymbolEqualityComparer.Default)),
+          (node, _) => SyntaxFactory.IdentifierName("__copy_" + node.Identifier.ValueText).WithTriviaFrom(node)).ToFullString(), Name(type), usings,
+          string.Concat(captured.Select(symbol => $"var __copy_{symbol.Name} = @{symbol.Name}; ")));
       using var image = new MemoryStream();
       using var pdb = new MemoryStream();
       var result = myCompilation.AddSyntaxTrees(tree).Emit(image, pdb, options: new EmitOptions(debugInformationFormat: DebugInformationFormat.PortablePdb));
@@ -334,7 +342,11 @@ namespace Microsoft.CodeAnalysis.CSharp.ExpressionEvaluator
       return aliases.Any(alias => alias.Name == name.Identifier.ValueText) ? aliasValue(name.Identifier.ValueText) : null;
     }
 
-    private SyntaxTree Generate(string expression, string returnType, List<string> usings)
+    /// <summary>
+    /// The method over the frame: the frame's locals come first, and the expression's own variables (a lambda's closure, the copies of the
+    /// frame's variables that lambdas capture) live in a block after them.
+    /// </summary>
+    private SyntaxTree Generate(string expression, string returnType, List<string> usings, string copies = "")
     {
       var typeParameters = CSharpEESymbolProvider.AllTypeParameters(myType);
       var methodTypeParameters = myMethod?.TypeParameters ?? ImmutableArray<ITypeParameterSymbol>.Empty;
@@ -345,13 +357,16 @@ unsafe class {GeneratedTypeName}{TypeParameterList(typeParameters)}{Constraints(
   static {returnType} {GeneratedMethodName}{TypeParameterList(methodTypeParameters)}({string.Join(", ", myParameters)}){Constraints(methodTypeParameters)}
   {{
     {string.Join("\n    ", myLocals)}
-    {(returnType == "void" ? "" : "return ")}{expression};
+    {{ {copies}{(returnType == "void" ? "" : "return ")}{expression}; }}
   }}
 }}", (CSharpParseOptions) myCompilation.SyntaxTrees.FirstOrDefault()?.Options);
     }
 
-    private static ExpressionSyntax Body(SyntaxTree tree) => tree.GetRoot().DescendantNodes().OfType<MethodDeclarationSyntax>().Single().Body.Statements.Last() switch
+    private static ExpressionSyntax Body(SyntaxTree tree) => Body(tree.GetRoot().DescendantNodes().OfType<MethodDeclarationSyntax>().Single().Body);
+
+    private static ExpressionSyntax Body(BlockSyntax block) => block.Statements.Last() switch
     {
+      BlockSyntax inner => Body(inner),
       ReturnStatementSyntax statement => statement.Expression,
       var statement => ((ExpressionStatementSyntax) statement).Expression,
     };
@@ -365,11 +380,14 @@ unsafe class {GeneratedTypeName}{TypeParameterList(typeParameters)}{Constraints(
       var method = metadata.MethodDefinitions.Single(handle => metadata.GetString(metadata.GetMethodDefinition(handle).Name) == GeneratedMethodName);
       pdb.Position = 0;
       using var symbols = MetadataReaderProvider.FromPortablePdbStream(pdb);
-      var end = symbols.GetMetadataReader().GetMethodDebugInformation(method).GetSequencePoints().First(point => point.StartLine == line).Offset;
+      var points = symbols.GetMetadataReader().GetMethodDebugInformation(method).GetSequencePoints().ToList();
       var rva = metadata.GetMethodDefinition(method).RelativeVirtualAddress;
       var section = reader.PEHeaders.SectionHeaders.First(header => rva >= header.VirtualAddress && rva < header.VirtualAddress + header.VirtualSize);
       var start = rva - section.VirtualAddress + section.PointerToRawData;
-      Array.Fill(image, (byte) 0, start + (image[start + 1] >> 4) * 4, end);
+      var code = start + (image[start + 1] >> 4) * 4;
+      for (var i = 0; i + 1 < points.Count; i++)
+        if (!points[i].IsHidden && points[i].StartLine >= line - myLocals.Count && points[i].StartLine < line)
+          Array.Fill(image, (byte) 0, code + points[i].Offset, points[i + 1].Offset - points[i].Offset);
       return image;
     }
 

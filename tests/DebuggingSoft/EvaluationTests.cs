@@ -65,6 +65,16 @@ namespace Tests.DebuggingSoft
     }
 
     [Fact]
+    public void ALambdaCapturingTheFramesVariablesAndAnAnonymousTypeAreMadeInTheDebuggee()
+    {
+      using var debuggee = new Debuggee(Source, "Lambdas");
+      debuggee.Stop("Target.Worker", "Compute", Activator.CreateInstance(debuggee.Assembly.GetType("Target.Worker")), new object[] {4, 7, null, new[] {10, 20, 30}, null, null}, 15);
+
+      Assert.Equal(2, Evaluate(debuggee, "System.Linq.Enumerable.Count(items, x => x > local + a)"));
+      Assert.Equal(7, Evaluate(debuggee, "new { a, b }.b"));
+    }
+
+    [Fact]
     public void ACompileErrorAndAnExceptionOfTheDebuggeeAreTheResult()
     {
       using var debuggee = new Debuggee(Source, "Failing");

@@ -82,6 +82,16 @@ namespace Tests.DebuggingWin32
       Assert.Equal(36, Evaluate("new System.Func<int, int>(shape.Area)(a)"));
       Assert.Equal(2, Evaluate("new System.Collections.Generic.List<int> {a, b}.Count"));
     }
+
+    [Fact]
+    public void ALambdaCapturingTheFramesVariablesAndAnAnonymousTypeAreMadeInTheDebuggee()
+    {
+      using var debuggee = new CorDebuggee(Source, "CorLambdas");
+      var frame = debuggee.Enter(debuggee.Method("Target.Worker", "Compute"), 0, Activator.CreateInstance(debuggee.Assembly.GetType("Target.Worker")), new object[] {4, 7, null, new[] {10, 20, 30}, null, null}, 15);
+
+      Assert.Equal(2, Read(debuggee.Evaluate(frame, "System.Linq.Enumerable.Count(items, x => x > local + a)").Value));
+      Assert.Equal(7, Read(debuggee.Evaluate(frame, "new { a, b }.b").Value));
+    }
   
     [Fact]
     public void ACompileErrorAndAnExceptionOfTheDebuggeeAreTheResult()

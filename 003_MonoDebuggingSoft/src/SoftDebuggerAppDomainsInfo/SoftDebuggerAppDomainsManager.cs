@@ -17,6 +17,8 @@ public class SoftDebuggerAppDomainsManager
 {
   private readonly VirtualMachine myVirtualMachine;
   private readonly ConcurrentDictionary<string, IMetadataAssembly> myMetadata = new ConcurrentDictionary<string, IMetadataAssembly>();
+  private readonly ConcurrentDictionary<Guid, AssemblyMirror> myLoadedImages = new ConcurrentDictionary<Guid, AssemblyMirror>();
+  private readonly ConcurrentDictionary<AssemblyMirror, IMetadataAssembly> myImageMetadata = new ConcurrentDictionary<AssemblyMirror, IMetadataAssembly>();
 
   public SoftDebuggerAppDomainsManager(VirtualMachine virtualMachine)
   {
@@ -25,7 +27,17 @@ public class SoftDebuggerAppDomainsManager
 
   public IReadOnlyList<AppDomainMirror> Domains => new[] {myVirtualMachine.RootDomain};
 
-  public IMetadataAssembly GetMetadata(AssemblyMirror assembly) => myMetadata.GetOrAdd(assembly.Location, location => MetadataLoader.LoadFrom(FileSystemPath.Parse(location)));
+  public IMetadataAssembly GetMetadata(AssemblyMirror assembly) => myImageMetadata.TryGetValue(assembly, out var image) ? image
+    : myMetadata.GetOrAdd(assembly.Location, location => MetadataLoader.LoadFrom(FileSystemPath.Parse(location)));
+
+  /// <summary>
+  /// An assembly the debuggee has loaded from an image (a compiled expression's): the types of that image are taken from it.
+  /// </summary>
+  public void AddLoadedImage(AssemblyMirror assembly, IMetadataAssembly metadata)
+  {
+    myImageMetadata[assembly] = metadata;
+    myLoadedImages[metadata.Mvid] = assembly;
+  }
 
   /// <summary>
   /// The runtime type of a metadata type, its generic parameters substituted first.
@@ -45,7 +57,8 @@ public class SoftDebuggerAppDomainsManager
       case IMetadataClassType classType:
         var assemblies = domain.GetAssemblies();
         var assemblyName = classType.Type.DeclaringAssemblyName?.Name;
-        var definition = assemblies.Where(assembly => assembly.GetName().Name == assemblyName).Select(assembly => assembly.GetType(classType.FullyQualifiedName)).FirstOrDefault(found => found != null)
+        var definition = (classType.Type.Assembly is { } declaring && myLoadedImages.TryGetValue(declaring.Mvid, out var image) ? image.GetType(classType.FullyQualifiedName) : null)
+                         ?? assemblies.Where(assembly => assembly.GetName().Name == assemblyName).Select(assembly => assembly.GetType(classType.FullyQualifiedName)).FirstOrDefault(found => found != null)
                          ?? assemblies.Select(assembly => assembly.GetType(classType.FullyQualifiedName)).FirstOrDefault(found => found != null)
                          ?? throw new InvalidOperationException($"The debuggee has no type {classType.FullName}");
         return classType.Arguments.Zip(classType.Type.TypeParameters, (argument, parameter) => argument.FullName == parameter.Name).All(isOwnParameter => isOwnParameter)

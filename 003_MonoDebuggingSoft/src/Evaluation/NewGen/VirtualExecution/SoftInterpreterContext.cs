@@ -28,6 +28,7 @@ public class SoftInterpreterContext : IInterpreterContext<Value>, IDisposable
   private readonly IEvaluationOptions myOptions;
   private readonly MetadataLoader myMetadataLoader;
   private readonly byte[] myAdditionalAssembly;
+  private readonly IMetadataAssembly myAdditionalAssemblyMetadata;
   private readonly int myLocalsCount;
   private readonly IUserObjects<Value> myUserObjects;
   private readonly SoftDebuggerAppDomainsManager myAppDomainsManager;
@@ -42,6 +43,7 @@ public class SoftInterpreterContext : IInterpreterContext<Value>, IDisposable
     ClrArithmetic = clrArithmetic;
     myMetadataLoader = metadataLoader;
     myAdditionalAssembly = additionalAssembly;
+    myAdditionalAssemblyMetadata = additionalAssembly == null ? null : MetadataLoader.Load(additionalAssembly);
     myLocalsCount = localsCount;
     myUserObjects = userObjects;
     myAppDomainsManager = appDomainsManager;
@@ -62,7 +64,35 @@ public class SoftInterpreterContext : IInterpreterContext<Value>, IDisposable
       throw new EvaluatorException("Calling methods of the debuggee is turned off");
   }
 
-  private TypeMirror Type(IMetadataType type, Substitution substitution) => myAppDomainsManager.GetType(Domain, type, substitution);
+  /// <summary>
+  /// A type that names one of the compiled expression's own assembly is looked up once that assembly is loaded into the debuggee.
+  /// </summary>
+  private TypeMirror Type(IMetadataType type, Substitution substitution)
+  {
+    if (myAdditionalAssemblyMetadata != null && myLoadedAdditionalAssembly == null && IsOfAdditionalAssembly(type.SubstituteGenericArguments(substitution)))
+      LoadAdditionalAssembly();
+    return myAppDomainsManager.GetType(Domain, type, substitution);
+  }
+
+  private bool IsOfAdditionalAssembly(IMetadataType type) => type switch
+  {
+    IMetadataClassType classType => classType.Type.Assembly?.Mvid == myAdditionalAssemblyMetadata.Mvid || classType.Arguments.Any(IsOfAdditionalAssembly),
+    IMetadataArrayType array => IsOfAdditionalAssembly(array.ElementType),
+    _ => false
+  };
+
+  /// <summary>
+  /// The compiled expression's assembly loaded into the debuggee from its image by the runtime's Assembly.Load.
+  /// </summary>
+  private void LoadAdditionalAssembly()
+  {
+    AssertTargetInvokeAllowed();
+    var image = Domain.Corlib.GetType(typeof(byte).FullName).NewArray(myAdditionalAssembly.Length);
+    for (var i = 0; i < myAdditionalAssembly.Length; i++)
+      image[i] = new PrimitiveValue(myAdditionalAssembly[i], Domain);
+    myLoadedAdditionalAssembly = (ObjectMirror) CallStatic(typeof(System.Reflection.Assembly), nameof(System.Reflection.Assembly.Load), image);
+    myAppDomainsManager.AddLoadedImage(Domain.GetAssemblies().Single(assembly => assembly.GetAssemblyObject().Equals(myLoadedAdditionalAssembly)), myAdditionalAssemblyMetadata);
+  }
 
   private IMetadataType[] MetadataTypes(IEnumerable<TypeMirror> types) => types.Select(myAppDomainsManager.GetMetadataType).ToArray();
 
@@ -311,45 +341,54 @@ public class SoftInterpreterContext : IInterpreterContext<Value>, IDisposable
 
   public Value GetTypeObject(IMetadataType metadataType, Substitution substitution) => Type(metadataType, substitution).GetTypeObject();
 
-  public Value GetMethodInfo(MethodInstantiation method, IMetadataType genericType, Substitution substitution) =>
-    throw InterpreterErrors.NotImplemented("Method handles are not read from a soft debuggee");
+  /// <summary>
+  /// The method's reflection object in the debuggee: resolved by its token in its owner type's module, bound to the owner type and made
+  /// generic with the method's type arguments.
+  /// </summary>
+  public Value GetMethodInfo(MethodInstantiation method, IMetadataType genericType, Substitution substitution)
+  {
+    var typeObject = Type(genericType ?? method.MethodSpecification.OwnerType, substitution).GetTypeObject();
+    var definition = (ObjectMirror) CallInstance((ObjectMirror) CallInstance(typeObject, typeof(Type), "get_Module"), typeof(System.Reflection.Module),
+      nameof(System.Reflection.Module.ResolveMethod), new PrimitiveValue((int) method.MethodSpecification.Method.Token.Value, Domain));
+    var methodBase = CallStatic(typeof(System.Reflection.MethodBase), nameof(System.Reflection.MethodBase.GetMethodFromHandle),
+      CallInstance(definition, typeof(System.Reflection.MethodBase), "get_MethodHandle"), CallInstance(typeObject, typeof(Type), "get_TypeHandle"));
+    if (method.GenericArguments.Length == 0)
+      return methodBase;
+    var arguments = Domain.Corlib.GetType(typeof(Type).FullName).NewArray(method.GenericArguments.Length);
+    for (var i = 0; i < method.GenericArguments.Length; i++)
+      arguments[i] = Type(method.GenericArguments[i], substitution).GetTypeObject();
+    return CallInstance((ObjectMirror) methodBase, typeof(System.Reflection.MethodInfo), nameof(System.Reflection.MethodInfo.MakeGenericMethod), arguments);
+  }
 
   /// <summary>
-  /// The field's reflection object in the debuggee; a field of the compiled expression's own assembly is looked up in that assembly, loaded
-  /// into the debuggee once per context.
+  /// The field's reflection object in the debuggee.
   /// </summary>
   public Value GetFieldInfo(FieldSpecification field, IMetadataType genericType, Substitution substitution)
   {
-    var owner = (genericType ?? field.OwnerType).SubstituteGenericArguments(substitution);
-    var typeObject = myLoadedAdditionalAssembly != null && owner is IMetadataClassType {Type: var info} && info.DeclaringAssemblyName?.Name == myLoadedAdditionalAssemblyName
-      ? CallInstance(myLoadedAdditionalAssembly, typeof(System.Reflection.Assembly), nameof(System.Reflection.Assembly.GetType), Domain.CreateString(owner.FullyQualifiedName))
-      : Type(owner, null).GetTypeObject();
+    var typeObject = Type(genericType ?? field.OwnerType, substitution).GetTypeObject();
     const System.Reflection.BindingFlags all = System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Instance;
-    return CallInstance((ObjectMirror) typeObject, typeof(System.Type), nameof(System.Type.GetField), Domain.CreateString(field.Field.Name), new PrimitiveValue(all, Domain));
+    return CallInstance(typeObject, typeof(System.Type), nameof(System.Type.GetField), Domain.CreateString(field.Field.Name), new PrimitiveValue(all, Domain));
   }
 
-  public Value GetFieldInfoHandle(FieldSpecification field, IMetadataType genericType, Substitution substitution, bool forceFieldAssemblyLoad = false)
-  {
-    if (forceFieldAssemblyLoad && myAdditionalAssembly != null && myLoadedAdditionalAssembly == null)
-    {
-      var image = Domain.Corlib.GetType(typeof(byte).FullName).NewArray(myAdditionalAssembly.Length);
-      for (var i = 0; i < myAdditionalAssembly.Length; i++)
-        image[i] = new PrimitiveValue(myAdditionalAssembly[i], Domain);
-      myLoadedAdditionalAssembly = (ObjectMirror) CallStatic(typeof(System.Reflection.Assembly), nameof(System.Reflection.Assembly.Load), image);
-      using var reader = new System.Reflection.PortableExecutable.PEReader(new System.IO.MemoryStream(myAdditionalAssembly));
-      var metadata = System.Reflection.Metadata.PEReaderExtensions.GetMetadataReader(reader);
-      myLoadedAdditionalAssemblyName = metadata.GetString(metadata.GetAssemblyDefinition().Name);
-    }
-    return CallInstance((ObjectMirror) GetFieldInfo(field, genericType, substitution), typeof(System.Reflection.FieldInfo), "get_FieldHandle");
-  }
+  public Value GetFieldInfoHandle(FieldSpecification field, IMetadataType genericType, Substitution substitution, bool forceFieldAssemblyLoad = false) =>
+    CallInstance((ObjectMirror) GetFieldInfo(field, genericType, substitution), typeof(System.Reflection.FieldInfo), "get_FieldHandle");
 
   private ObjectMirror myLoadedAdditionalAssembly;
-  private string myLoadedAdditionalAssemblyName;
 
   private Value CallInstance(ObjectMirror target, Type type, string name, params Value[] arguments) => Invoke(() => Frame.CallRuntime(type, name, target, arguments));
 
-  public Value CreateDelegateValue(MethodInstantiation targetMethod, Substitution substitution, IMetadataClassType delegateType, Value targetObjectCanBeNull) =>
-    throw InterpreterErrors.NotImplemented("Delegates are not made in a soft debuggee");
+  /// <summary>
+  /// A delegate made in the debuggee by the runtime's Delegate.CreateDelegate over the method's reflection object, bound to the target where
+  /// there is one.
+  /// </summary>
+  public Value CreateDelegateValue(MethodInstantiation targetMethod, Substitution substitution, IMetadataClassType delegateType, Value targetObjectCanBeNull)
+  {
+    var method = GetMethodInfo(targetMethod, null, substitution);
+    var type = GetTypeObject(delegateType, substitution);
+    return targetObjectCanBeNull.IsNull()
+      ? CallStatic(typeof(Delegate), nameof(Delegate.CreateDelegate), type, method)
+      : CallStatic(typeof(Delegate), nameof(Delegate.CreateDelegate), type, targetObjectCanBeNull, method);
+  }
 
   public Value GetUserObject(string name) => myUserObjects.GetUserObject(name);
 
