@@ -30,16 +30,11 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     ELEMENT_TYPE_BYREF = 0x10,
     ELEMENT_TYPE_VALUETYPE = 0x11,
     ELEMENT_TYPE_CLASS = 0x12,
-    ELEMENT_TYPE_VAR = 0x13,
     ELEMENT_TYPE_ARRAY = 0x14,
-    ELEMENT_TYPE_GENERICINST = 0x15,
-    ELEMENT_TYPE_TYPEDBYREF = 0x16,
     ELEMENT_TYPE_I = 0x18,
     ELEMENT_TYPE_U = 0x19,
-    ELEMENT_TYPE_FNPTR = 0x1b,
     ELEMENT_TYPE_OBJECT = 0x1c,
-    ELEMENT_TYPE_SZARRAY = 0x1d,
-    ELEMENT_TYPE_MVAR = 0x1e
+    ELEMENT_TYPE_SZARRAY = 0x1d
   }
 
   public static class CorElementTypeEx
@@ -60,12 +55,9 @@ namespace JetBrains.Debugger.CorApi.ComInterop
   [System.Flags]
   public enum CorDebugMappingResult
   {
-    MAPPING_PROLOG = 0x1,
-    MAPPING_EPILOG = 0x2,
     MAPPING_NO_INFO = 0x4,
     MAPPING_UNMAPPED_ADDRESS = 0x8,
-    MAPPING_EXACT = 0x10,
-    MAPPING_APPROXIMATE = 0x20
+    MAPPING_EXACT = 0x10
   }
 
   public enum CorDebugInternalFrameType

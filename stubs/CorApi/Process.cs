@@ -333,12 +333,6 @@ namespace JetBrains.Debugger.CorApi.ComInterop
       return HResult.S_OK;
     }
 
-    public int SetDebugState(CorDebugThreadState state)
-    {
-      Thread.State = state;
-      return HResult.S_OK;
-    }
-
     public int GetObject(out ICorDebugValue value)
     {
       var thread = Thread.Thread;

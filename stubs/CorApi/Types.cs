@@ -424,11 +424,5 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     }
 
     public ICorDebugFunction GetFunction() => ICorDebugFunction.Of(Breakpoint.Method);
-
-    public int GetOffset(out uint offset)
-    {
-      offset = Breakpoint.Offset;
-      return HResult.S_OK;
-    }
   }
 }

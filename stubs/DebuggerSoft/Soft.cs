@@ -104,6 +104,7 @@ namespace Mono.Debugger.Soft
         string text => new StringMirror(this, text),
         Array array => new ArrayMirror(this, array),
         Pointer pointer => new PointerValue(this, type, PointerValue.AddressOf(pointer)),
+        IntPtr address => new PrimitiveValue(address.ToInt64(), this, typeof(IntPtr)),
         _ when type.IsPrimitive && value.GetType().IsPrimitive => new PrimitiveValue(value, this),
         _ when type.IsEnum || value.GetType().IsEnum && type.IsValueType && Nullable.GetUnderlyingType(type) == null => new EnumMirror(this, value),
         _ when type.IsValueType => new StructMirror(this, value, type),
@@ -161,8 +162,8 @@ namespace Mono.Debugger.Soft
 
     public object Value { get; }
     public override TypeMirror Type => Domain.GetType(myType);
-    internal override object Unwrap() => Value;
-    public Value InvokeMethod(ThreadMirror thread, MethodMirror method, IList<Value> arguments) => method.Invoke(Value, arguments);
+    internal override object Unwrap() => myType == typeof(IntPtr) && Value is long address ? new IntPtr(address) : Value;
+    public Value InvokeMethod(ThreadMirror thread, MethodMirror method, IList<Value> arguments) => method.Invoke(Unwrap(), arguments);
     public override string ToString() => Value?.ToString() ?? "null";
   }
 
@@ -289,7 +290,6 @@ namespace Mono.Debugger.Soft
     }
 
     public object Value => Convert.ChangeType(Boxed, Enum.GetUnderlyingType(Boxed.GetType()));
-    public string StringValue => Boxed.ToString();
   }
 
   public class TypeMirror : Mirror

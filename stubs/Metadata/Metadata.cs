@@ -11,7 +11,6 @@ using JetBrains.Metadata.Access;
 using JetBrains.Metadata.IL;
 using JetBrains.Metadata.Reader.API;
 using JetBrains.Metadata.Reader.Impl;
-using JetBrains.Metadata.Utils;
 using AssemblyNameInfo = JetBrains.Metadata.Utils.AssemblyNameInfo;
 using MethodSpecification = JetBrains.Metadata.Reader.API.MethodSpecification;
 using JetBrains.Util;
@@ -47,8 +46,7 @@ namespace JetBrains.Metadata.Utils.PE.Directories
   public enum DebugInfoType
   {
     CodeView,
-    PortablePdb,
-    EmbeddedPortablePdb
+    PortablePdb
   }
 }
 

@@ -1,8 +1,6 @@
 // Stand-in for the profiler core's host callbacks and their event arguments (JetBrains.Profiler.Host, JetBrains.ProfilingInstance)
-using JetBrains.Lifetimes;
 using JetBrains.Profiler.Host;
 using JetBrains.Profiler.Identities;
-using JetBrains.Profiler.Profile;
 using JetBrains.Util;
 
 namespace JetBrains.Profiler.Host
@@ -46,16 +44,10 @@ namespace JetBrains.ProfilingInstance
 {
   public interface IProfilerResultsHandler
   {
-    void OnHostAlert(AlertEventArgs args);
-    void OnCoreAlert(AlertEventArgs args, int processId, string executable);
     void OnCoreConnected(CoreIdentity coreIdentity, ProfileeProcessInfo profileeProcessInfo);
-    void OnLogDone(LogDoneEventArgs args, ProfileeProcessInfo processInfo);
     void OnSnapshotDone(SnapshotDoneEventArgs args, ProfileeProcessInfo processInfo);
     void OnProfilingFinished(ExitCodeGetter exitCodeGetter);
   }
 
-  public interface ICustomProfilingViewer
-  {
-    void BeforeProfilingStarted(Lifetime profilerLifetime, IHostProfileSubscription hostProfileSubscription);
-  }
+  public interface ICustomProfilingViewer { }
 }

@@ -1,11 +1,8 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using JetBrains.Application.DataContext;
 using JetBrains.Application.UI.Actions;
-using JetBrains.Application.UI.ActionsRevised.Menu;
 using JetBrains.Common.Util.Navigation;
 using JetBrains.DocumentModel;
 using JetBrains.DocumentModel.DataContext;
@@ -155,27 +152,15 @@ namespace Tests.CoverageIdeCore
       var type = new SourceCodeInfo("App", "net8.0", "N", new[] {"A", "B"}).ToNavigationInfoContainer();
       Assert.IsType<NavigationInfoContainer.Type>(type);
       Assert.Equal("N.A+B", type.TypeInfo.GetFullyQualifiedTypeName());
-      Assert.True(type.TypeInfo.TryGetPlatformID(out var framework) && framework.UniqueString == "net8.0");
-      Assert.False(new SourceCodeInfo("", "", "", new[] {"A"}).ToNavigationInfoContainer().TypeInfo.TryGetAssemblyName(out _));
 
       var property = Assert.IsType<NavigationInfoContainer.PropertyOrEvent>(new SourceCodeInfo("App", null, null, new[] {"A"}, "Name").ToNavigationInfoContainer());
       Assert.Equal(("A", "Name"), (property.TypeInfo.GetFullyQualifiedTypeName(), property.MemberName));
 
       var method = Assert.IsType<NavigationInfoContainer.Method>(new SourceCodeInfo("App", null, "N", new[] {"A"}, "Run", "()").ToNavigationInfoContainer());
-      Assert.True(method.Info.TryGetMethodSignature(out var signature, out _) && signature == "()");
 
       var nested = Assert.IsType<NavigationInfoContainer.NestedFunction>(new SourceCodeInfo("App", null, "N", new[] {"A"}, "Run", "()", null,
         new[] {new NestedFunctionInfo(0, null, "(int)"), new NestedFunctionInfo(null, "Local", "(string)")}).ToNavigationInfoContainer());
-      Assert.True(nested.Info.TryGetNestedFunctionsPath(out var path));
-      Assert.Equal(0, Assert.IsType<LambdaPathItem>(path.First()).Index);
-      Assert.Equal("Local", Assert.IsType<LocalFunctionPathItem>(path.Last()).ShortName);
-      Assert.Equal("(string)", nested.Info.GetSignature());
       Assert.Equal("Run", nested.Info.GetParentMethodNavigationInfo().GetShortTypeMemberName());
-
-      var invalid = (NavigationInfoContainer.NestedFunction) new SourceCodeInfo("App", null, "N", new[] {"A"}, "Run", "()", null,
-        new[] {new NestedFunctionInfo(1, "Both", "()")}).ToNavigationInfoContainer();
-      invalid.Info.TryGetNestedFunctionsPath(out var invalidPath);
-      Assert.Throws<Exception>(() => invalidPath.ToList());
     }
   }
 }

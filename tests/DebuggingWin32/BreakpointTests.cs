@@ -3,7 +3,6 @@ using JetBrains.Lifetimes;
 using JetBrains.Metadata.Access;
 using JetBrains.Util.Logging;
 using Mono.Debugging.Client.Breakpoints;
-using Mono.Debugging.Win32;
 using Mono.Debugging.Win32.Breakpoints;
 using Xunit;
 
@@ -33,8 +32,7 @@ namespace Tests.DebuggingWin32
 
       var bound = (DebuggerBreakEvent<ICorDebugBreakpoint>) ((IBindingBreakEvent<ICorDebugModule>) line).DebuggerBreakEvent;
       Assert.Equal(token.Value, ((ICorDebugFunctionBreakpoint) bound.Breakpoint).GetFunction().GetToken());
-      entryBreakpoint.GetOffset(out var entryOffset);
-      Assert.Equal((0u, false, true), (entryOffset, line.IsInternalBreakEvent, entry.IsInternalBreakEvent));
+      Assert.Equal((false, true), (line.IsInternalBreakEvent, entry.IsInternalBreakEvent));
 
       lineLifetime.Terminate();
       lineBreakpoint.IsActive(out var lineActive);

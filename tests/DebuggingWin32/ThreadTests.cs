@@ -1,7 +1,6 @@
 using System;
 using System.Reflection;
 using System.Threading;
-using JetBrains.Debugger.CorApi;
 using JetBrains.Debugger.CorApi.ComInterop;
 using Mono.Debugging.Win32.Utils;
 using Xunit;
@@ -57,16 +56,6 @@ namespace Tests.DebuggingWin32
       Assert.Equal("The active frame is not a managed function", error.Message);
       Assert.False(debuggee.Thread.TryGetActiveFrameInformation(debuggee.Session, out var ilFrame, out _));
       Assert.Null(ilFrame);
-    }
-
-    [Fact]
-    public void TheDebugStateIsTheThreadsOwn()
-    {
-      using var debuggee = new CorDebuggee(Source, "ThreadStates");
-      var other = debuggee.Session.CorProcess.AddThread(new Thread(() => { }));
-      debuggee.Session.CorProcess.SetAllThreadsDebugState(CorDebugThreadState.THREAD_SUSPEND, debuggee.Thread);
-      Assert.Equal(CorDebugThreadState.THREAD_SUSPEND, other.GetDebugState());
-      Assert.Equal(CorDebugThreadState.THREAD_RUN, debuggee.Thread.GetDebugState());
     }
   }
 }

@@ -200,9 +200,9 @@ public class SoftHotReloadManager : HotReloadManagerBase<SoftEvaluationContext, 
         var actualParameters = method.GetParameters().Select(x => x.ParameterType.FullName).ToJetHashSet();
         // This is true when an expected parameter type is missing from the method, so overloads
         // that lack one are skipped. Extra parameters and parameter order are not checked.
-        var parametersMismatch = parameters.Any(x => !actualParameters.Contains(x));
+        var parametersMatch = parameters.Any(x => !actualParameters.Contains(x));
 
-        if (parametersMismatch)
+        if (parametersMatch)
         {
           var expectedParameters = parameters.Join(", ");
           var actual = actualParameters.Join(", ");

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using JetBrains.Metadata.Reader.API;
 using MetadataLite.API;
 using MetadataLite.JetMetadataLite;
 using MetadataLite.Services;
@@ -106,7 +105,7 @@ public class SoftPointerRole : IPointerLikeValueRole<Value>
 /// An object (or a struct, or a box) seen as one of its types: its members are those that type declares, its base the same object seen as
 /// the base type.
 /// </summary>
-public class SoftObjectRole : IObjectValueRole<Value>
+public class SoftObjectRole : ObjectValueRoleBase<Value>
 {
   private readonly Value myValue;
   private readonly TypeMirror myLevel;
@@ -114,74 +113,28 @@ public class SoftObjectRole : IObjectValueRole<Value>
   private readonly IMetadataLiteInvocator<Value> myInvocator;
 
   public SoftObjectRole(IValueReference<Value> reference, Value value, TypeMirror level, SoftValueRoleFactory factory, IMetadataLiteInvocator<Value> invocator)
+    : base(reference, factory.Lite(level))
   {
-    ValueReference = reference;
     myValue = value;
     myLevel = level;
     myFactory = factory;
     myInvocator = invocator;
-    Type = factory.Lite(level);
   }
 
-  public IMetadataTypeLite Type { get; }
-  public IValueReference<Value> ValueReference { get; }
-  public IReifiedType ReifiedType => new SoftReifiedType(myLevel, myFactory);
-  public IObjectValueRole<Value> Base => myLevel.BaseType is { } baseType ? new SoftObjectRole(ValueReference, myValue, baseType, myFactory, myInvocator) : null;
-  public long UniqueId => myValue is ObjectMirror target ? target.Id : 0;
-  public object GetEnumValue(IValueFetchOptions options) => ((EnumMirror) (myValue is ObjectMirror boxed ? boxed.Unbox() : myValue)).Value;
+  public override IReifiedType ReifiedType => new SoftReifiedType(myLevel, myFactory);
+  public override IObjectValueRole<Value> Base => myLevel.BaseType is { } baseType ? new SoftObjectRole(ValueReference, myValue, baseType, myFactory, myInvocator) : null;
+  public override long UniqueId => myValue is ObjectMirror target ? target.Id : 0;
+  public override object GetEnumValue(IValueFetchOptions options) => ((EnumMirror) (myValue is ObjectMirror boxed ? boxed.Unbox() : myValue)).Value;
 
-  private Value Read(IMetadataFieldLite field) => myValue switch
+  protected override Value ReadField(IMetadataFieldLite field) => myValue switch
   {
     StructMirror structValue => structValue[field.Name],
     ObjectMirror target => target.GetValue(myLevel.GetFields().Single(candidate => candidate.Name == field.Name)),
     _ => throw new InvalidOperationException($"{field.Name} of a non-object")
   };
 
-  private Value Call(IValueFetchOptions options, IMetadataMethodLite method, IValueReference<Value>[] arguments) =>
+  protected override Value Call(IValueFetchOptions options, IMetadataMethodLite method, IValueReference<Value>[] arguments) =>
     myInvocator.CallMethod(ValueReference.OriginatingFrame, options, method.OwnerType, method, method.GenericArguments, myValue, arguments.Select(argument => argument.GetValue(options)).ToArray());
-
-  public IEnumerable<InstancePropertyValueReference<Value>> GetInstancePropertyReferences(Func<IMetadataPropertyLite, bool> filter) =>
-    Type.GetProperties().Where(property => property.Getter is {IsStatic: false} && filter(property))
-      .Select(property => new InstancePropertyValueReference<Value>(this, property, options => Call(options, property.Getter, new IValueReference<Value>[0])));
-
-  public IEnumerable<IValueReference<Value>> GetInstanceFieldReferences(Func<IMetadataFieldLite, bool> filter) =>
-    Type.GetFields().Where(field => !field.IsStatic && filter(field)).Select(field => new InstanceFieldValueReference<Value>(this, field, _ => Read(field)));
-
-  public IValueReference<Value> GetInstanceMethodInvocationReference(IMetadataMethodLite method, IValueReference<Value>[] arguments) =>
-    new InvocationReference(ValueReference.OriginatingFrame, ValueReference.RoleFactory, method.Name + "()", options => Call(options, method, arguments));
-
-  public IValueReference GetInstancePropertyReference(string name, bool shouldBeIterable = true)
-  {
-    for (var level = (IObjectValueRole<Value>) this; level != null; level = level.Base)
-      if (level.GetInstancePropertyReferences(property => property.Name == name).FirstOrDefault() is { } property)
-        return property;
-    return null;
-  }
-
-  public IValueReference GetInstanceMethodInvocationReference(Func<IMetadataMethodLite, bool> selector) =>
-    Type.GetMethodsThroughHierarchy().FirstOrDefault(method => !method.IsStatic && !method.IsConstructor && method.Parameters.Length == 0 && selector(method)) is { } found
-      ? GetInstanceMethodInvocationReference(found, new IValueReference<Value>[0])
-      : null;
-
-  public override string ToString() => $"{Type.FullName} role of {ValueReference.DefaultName}";
-
-  /// <summary>
-  /// The result of a call, made once when first read.
-  /// </summary>
-  private class InvocationReference : ValueReferenceBase<Value>
-  {
-    private readonly Func<IValueFetchOptions, Value> myCall;
-    private Value myResult;
-
-    public InvocationReference(IStackFrame frame, IValueRoleFactory<Value> roleFactory, string name, Func<IValueFetchOptions, Value> call) : base(frame, roleFactory)
-    {
-      DefaultName = name;
-      myCall = call;
-    }
-
-    public override string DefaultName { get; }
-    public override Value GetValue(IValueFetchOptions options) => myResult ??= myCall(options);
-  }
 }
 
 public class SoftArrayRole : SoftObjectRole, IArrayValueRole<Value>

@@ -124,7 +124,6 @@ namespace Mono.Debugging.Win32
 
     public void Run([NotNull] DebuggerStartInfo startInfo) => OnRun(startInfo);
     public void AttachToProcess([NotNull] ProcessInfo processInfo) => OnAttachToProcess(processInfo);
-    public void DebugDump([NotNull] DebugDumpStartInfo startInfo) => OnDebugDump(startInfo);
 
     protected virtual void OnRun(DebuggerStartInfo startInfo) => throw new NotSupportedException($"{GetType().Name} does not start programs");
 

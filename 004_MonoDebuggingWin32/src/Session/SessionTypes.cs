@@ -133,7 +133,6 @@ namespace Mono.Debugging.Client.Breakpoints
     [CanBeNull] IDebuggerBreakEvent DebuggerBreakEvent { get; }
     bool IsInternalBreakEvent { get; }
     bool Equals(IBindingBreakEvent<TModule> bindingBreakEvent);
-    bool ModuleEquals(TModule module);
   }
 
   /// <summary>

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using JetBrains.Debugger.CorApi.ComInterop;
@@ -11,7 +10,6 @@ using MetadataLite.Services;
 using Mono.Debugging.Autofac;
 using Mono.Debugging.Backend.Values.ValueReferences;
 using Mono.Debugging.Backend.Values.ValueRoles;
-using Mono.Debugging.Client.CallStacks;
 using Mono.Debugging.Client.Values.Render;
 using Mono.Debugging.Win32.TypeSystem;
 using Mono.Debugging.Win32.Utils;
@@ -94,90 +92,85 @@ namespace Mono.Debugging.Win32.Values
     public object GetPrimitive() => myValue.GetValue();
   }
 
-  public class CorStringRole : IStringValueRole<ICorValue>
+  /// <summary>
+  /// A role over one value, of the value's exact type.
+  /// </summary>
+  public abstract class CorValueRole<T> : IValueRole<ICorValue> where T : ICorDebugValue
   {
-    private readonly ICorDebugStringValue myValue;
     private readonly CorValueRoleFactory myFactory;
 
-    public CorStringRole(IValueReference<ICorValue> reference, ICorDebugStringValue value, CorValueRoleFactory factory)
+    protected CorValueRole(IValueReference<ICorValue> reference, T value, CorValueRoleFactory factory)
     {
       ValueReference = reference;
-      myValue = value;
+      Value = value;
       myFactory = factory;
       Type = factory.Lite(value.GetExactType());
     }
 
+    protected T Value { get; }
     public IMetadataTypeLite Type { get; }
     public IValueReference<ICorValue> ValueReference { get; }
-    public global::TypeSystem.IReifiedType ReifiedType => myFactory.Reified(myValue.GetExactType());
+    public global::TypeSystem.IReifiedType ReifiedType => myFactory.Reified(Value.GetExactType());
+  }
+
+  public class CorStringRole : CorValueRole<ICorDebugStringValue>, IStringValueRole<ICorValue>
+  {
+    public CorStringRole(IValueReference<ICorValue> reference, ICorDebugStringValue value, CorValueRoleFactory factory) : base(reference, value, factory)
+    {
+    }
 
     public int Length
     {
       get
       {
-        HResultsEx.AssertSucceeded(myValue.GetLength(out var length), "ICorDebugStringValue.GetLength");
+        HResultsEx.AssertSucceeded(Value.GetLength(out var length), "ICorDebugStringValue.GetLength");
         return (int) length;
       }
     }
 
-    public string GetString() => LpwstrHelper.GetString(myValue.GetString, "ICorDebugStringValue.GetString", false);
+    public string GetString() => LpwstrHelper.GetString(Value.GetString, "ICorDebugStringValue.GetString", false);
 
     public string GetSubstring(int start, int length) => GetString().Substring(start, length);
   }
 
-  public class CorPointerRole : IPointerLikeValueRole<ICorValue>
+  public class CorPointerRole : CorValueRole<ICorDebugReferenceValue>, IPointerLikeValueRole<ICorValue>
   {
-    private readonly ICorDebugReferenceValue myValue;
-    private readonly CorValueRoleFactory myFactory;
-
-    public CorPointerRole(IValueReference<ICorValue> reference, ICorDebugReferenceValue value, CorValueRoleFactory factory)
+    public CorPointerRole(IValueReference<ICorValue> reference, ICorDebugReferenceValue value, CorValueRoleFactory factory) : base(reference, value, factory)
     {
-      ValueReference = reference;
-      myValue = value;
-      myFactory = factory;
-      Type = factory.Lite(value.GetExactType());
     }
-
-    public IMetadataTypeLite Type { get; }
-    public IValueReference<ICorValue> ValueReference { get; }
-    public global::TypeSystem.IReifiedType ReifiedType => myFactory.Reified(myValue.GetExactType());
 
     public long Address
     {
       get
       {
-        HResultsEx.AssertSucceeded(myValue.GetValue(out var address), "ICorDebugReferenceValue.GetValue");
+        HResultsEx.AssertSucceeded(Value.GetValue(out var address), "ICorDebugReferenceValue.GetValue");
         return (long) address;
       }
     }
 
-    public bool IsManagedPointer => myValue.Type() == CorElementType.ELEMENT_TYPE_BYREF;
+    public bool IsManagedPointer => Value.Type() == CorElementType.ELEMENT_TYPE_BYREF;
   }
 
   /// <summary>
   /// An object (or a struct, or a box) seen as one of its types: its members are those that type declares, its base the same object seen as
   /// the base type.
   /// </summary>
-  public class CorObjectRole : IObjectValueRole<ICorValue>
+  public class CorObjectRole : ObjectValueRoleBase<ICorValue>
   {
     private readonly ICorDebugValue myValue;
     private readonly ICorDebugType myLevel;
     private readonly CorValueRoleFactory myFactory;
 
-    public CorObjectRole(IValueReference<ICorValue> reference, ICorDebugValue value, ICorDebugType level, CorValueRoleFactory factory)
+    public CorObjectRole(IValueReference<ICorValue> reference, ICorDebugValue value, ICorDebugType level, CorValueRoleFactory factory) : base(reference, factory.Lite(level))
     {
-      ValueReference = reference;
       myValue = value;
       myLevel = level;
       myFactory = factory;
-      Type = factory.Lite(level);
     }
 
-    public IMetadataTypeLite Type { get; }
-    public IValueReference<ICorValue> ValueReference { get; }
-    public global::TypeSystem.IReifiedType ReifiedType => new CorReifiedType(myLevel, Type);
+    public override global::TypeSystem.IReifiedType ReifiedType => new CorReifiedType(myLevel, Type);
 
-    public IObjectValueRole<ICorValue> Base
+    public override IObjectValueRole<ICorValue> Base
     {
       get
       {
@@ -186,9 +179,9 @@ namespace Mono.Debugging.Win32.Values
       }
     }
 
-    public long UniqueId => myValue.GetStrongHandleValue() is { } handle && handle.GetValue(out var address) == 0 ? (long) address : 0;
+    public override long UniqueId => myValue.GetStrongHandleValue() is { } handle && handle.GetValue(out var address) == 0 ? (long) address : 0;
 
-    public object GetEnumValue(IValueFetchOptions options)
+    public override object GetEnumValue(IValueFetchOptions options)
     {
       var field = Type.GetFields().First(candidate => !candidate.IsStatic);
       return CorValueRoleFactory.Dereference(Read(field)).QIStrong<ICorDebugGenericValue>().GetValue();
@@ -202,53 +195,11 @@ namespace Mono.Debugging.Win32.Values
       return fieldValue;
     }
 
-    private ICorValue Call(IValueFetchOptions options, IMetadataMethodLite method, IValueReference<ICorValue>[] arguments) =>
+    protected override ICorValue ReadField(IMetadataFieldLite field) => SimpleCorValue.Create(Read(field));
+
+    protected override ICorValue Call(IValueFetchOptions options, IMetadataMethodLite method, IValueReference<ICorValue>[] arguments) =>
       myFactory.Invocator.CallMethod(ValueReference.OriginatingFrame, options, method.OwnerType, method, method.GenericArguments, ValueReference.GetValue(options),
         arguments.Select(argument => argument.GetValue(options)).ToArray());
-
-    public IEnumerable<InstancePropertyValueReference<ICorValue>> GetInstancePropertyReferences(Func<IMetadataPropertyLite, bool> filter) =>
-      Type.GetProperties().Where(property => property.Getter is {IsStatic: false} && property.Getter.Parameters.Length == 0 && filter(property))
-        .Select(property => new InstancePropertyValueReference<ICorValue>(this, property, options => Call(options, property.Getter, new IValueReference<ICorValue>[0])));
-
-    public IEnumerable<IValueReference<ICorValue>> GetInstanceFieldReferences(Func<IMetadataFieldLite, bool> filter) =>
-      Type.GetFields().Where(field => !field.IsStatic && filter(field))
-        .Select(field => new InstanceFieldValueReference<ICorValue>(this, field, _ => SimpleCorValue.Create(Read(field))));
-
-    public IValueReference<ICorValue> GetInstanceMethodInvocationReference(IMetadataMethodLite method, IValueReference<ICorValue>[] arguments) =>
-      new InvocationReference(ValueReference.OriginatingFrame, ValueReference.RoleFactory, method.Name + "()", options => Call(options, method, arguments));
-
-    public IValueReference GetInstancePropertyReference(string name, bool shouldBeIterable = true)
-    {
-      for (var level = (IObjectValueRole<ICorValue>) this; level != null; level = level.Base)
-        if (level.GetInstancePropertyReferences(property => property.Name == name).FirstOrDefault() is { } property)
-          return property;
-      return null;
-    }
-
-    public IValueReference GetInstanceMethodInvocationReference(Func<IMetadataMethodLite, bool> selector) =>
-      Type.GetMethodsThroughHierarchy().FirstOrDefault(method => !method.IsStatic && !method.IsConstructor && method.Parameters.Length == 0 && selector(method)) is { } found
-        ? GetInstanceMethodInvocationReference(found, new IValueReference<ICorValue>[0])
-        : null;
-
-    public override string ToString() => $"{Type.FullName} role of {ValueReference.DefaultName}";
-
-    /// <summary>
-    /// The result of a call, made once when first read.
-    /// </summary>
-    private class InvocationReference : ValueReferenceBase<ICorValue>
-    {
-      private readonly Func<IValueFetchOptions, ICorValue> myCall;
-      private ICorValue myResult;
-
-      public InvocationReference(IStackFrame frame, IValueRoleFactory<ICorValue> roleFactory, string name, Func<IValueFetchOptions, ICorValue> call) : base(frame, roleFactory)
-      {
-        DefaultName = name;
-        myCall = call;
-      }
-
-      public override string DefaultName { get; }
-      public override ICorValue GetValue(IValueFetchOptions options) => myResult ??= myCall(options);
-    }
   }
 
   public class CorArrayRole : CorObjectRole, IArrayValueRole<ICorValue>

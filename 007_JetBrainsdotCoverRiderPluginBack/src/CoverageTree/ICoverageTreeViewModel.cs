@@ -20,7 +20,6 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.CoverageTree
     ISimpleSignal CoverageDetailsChanged { get; }
     void Navigate(CoverageNodeId nodeId);
     ISource<IEnumerable<CoverageNodeId>> Select { get; }
-    Task WaitForAsyncUpdateFinished(Lifetime lifetime);
   }
 
   /// <summary>

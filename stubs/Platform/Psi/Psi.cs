@@ -119,10 +119,7 @@ namespace JetBrains.IDE
 
 namespace JetBrains.ReSharper.Feature.Services.Navigation
 {
-  public interface IContextSearch
-  {
-    bool IsAvailable(IDataContext context);
-  }
+  public interface IContextSearch { }
 
   public interface IDeclaredElementNavigationService
   {

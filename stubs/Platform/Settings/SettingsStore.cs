@@ -107,7 +107,6 @@ namespace JetBrains.Application.Settings
   {
     public SettingsKey GetKey<TKey>() => new SettingsKey(typeof(TKey).FullName);
 
-    public SettingsEntry GetScalarEntry<TKey, TValue>(Expression<Func<TKey, TValue>> entry) => new SettingsEntry(SettingsStore.NameOf(entry.Body));
 
     public SettingsIndexedEntry GetIndexedEntry<TKey, TIndex, TValue>(Expression<Func<TKey, IIndexedEntry<TIndex, TValue>>> entry) =>
       new SettingsIndexedEntry(SettingsStore.NameOf(entry.Body), typeof(TIndex), typeof(TValue));

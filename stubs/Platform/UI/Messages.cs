@@ -86,7 +86,6 @@ namespace JetBrains.Application.UI.Controls.JetPopupMenu
   {
     public enum ShowWhen
     {
-      AutoExecuteIfSingleItem,
       WithoutItems
     }
 

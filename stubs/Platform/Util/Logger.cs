@@ -6,8 +6,6 @@ namespace JetBrains.Util
 {
   public enum LoggingLevel
   {
-    OFF,
-    FATAL,
     ERROR,
     WARN,
     INFO,

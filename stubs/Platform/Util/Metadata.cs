@@ -21,10 +21,8 @@ namespace JetBrains.Metadata.Access
 {
   public enum TargetPlatform
   {
-    AnyCpu,
     X86,
-    X64,
-    Arm64
+    X64
   }
 }
 

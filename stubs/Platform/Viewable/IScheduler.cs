@@ -7,6 +7,5 @@ namespace JetBrains.Collections.Viewable
   {
     void Queue(Action action);
     bool IsActive { get; }
-    bool OutOfOrderExecution { get; }
   }
 }

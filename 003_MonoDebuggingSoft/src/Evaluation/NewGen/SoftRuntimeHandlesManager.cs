@@ -64,7 +64,7 @@ public class SoftRuntimeHandlesManager : RuntimeHandlesManager<Value>
       if (handle is not PrimitiveValue primitiveHandle)
         throw new InvalidOperationException("Primitive handle  type expected");
 
-      var v = primitiveHandle.Value is IntPtr pointer ? pointer.ToInt64() : Convert.ToInt64(primitiveHandle.Value);
+      var v = (long)primitiveHandle.Value;
       HandleAddresses.Add(v);
 
       if (requiresRelease)

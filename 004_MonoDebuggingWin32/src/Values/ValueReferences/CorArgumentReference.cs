@@ -45,5 +45,8 @@ internal class CorArgumentReference : CorArgumentReferenceBase
 
     public override ValueOriginKind OriginKind => ValueOriginKind.ArgumentVariable;
 
+    /// <summary>
+    /// Reported as read-only even though the base class says writeable and implements SetValue.
+    /// </summary>
     public override ValueFlags DefaultFlags => ValueFlags.IsReadOnly;
 }

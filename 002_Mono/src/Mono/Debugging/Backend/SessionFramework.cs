@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Threading;
 using JetBrains.Annotations;
 using JetBrains.Lifetimes;
 using JetBrains.Util;
-using Mono.Debugging.Client;
 using Mono.Debugging.Client.CallStacks;
 using Mono.Debugging.Client.DebuggerOptions;
-using Mono.Debugging.Client.Values;
 
 namespace Mono.Debugging.Backend.CallStacks
 {
@@ -40,12 +37,7 @@ namespace Mono.Debugging.Client.MemoryView
   /// <summary>
   /// The objects on the debuggee's heap, by type; a runtime that cannot list them says it is not supported.
   /// </summary>
-  public interface IHeapView
-  {
-    bool IsSupported { get; }
-    IEnumerable<ManagedHeapTypeInfo> GetHeapTypeInformation(CancellationToken token);
-    IEnumerable<IValue> GetInstances(string clrTypeName, int startIndex, int count, CancellationToken token);
-  }
+  public interface IHeapView { }
 }
 
 namespace Mono.Debugging.Client.HotReload

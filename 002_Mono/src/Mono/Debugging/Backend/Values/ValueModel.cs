@@ -202,6 +202,70 @@ namespace Mono.Debugging.Backend.Values.ValueRoles
   }
 
   /// <summary>
+  /// An object seen as one of its types, whose fields and methods a back end reads and calls: its members are those that type declares.
+  /// </summary>
+  public abstract class ObjectValueRoleBase<TValue> : IObjectValueRole<TValue> where TValue : class
+  {
+    protected ObjectValueRoleBase(IValueReference<TValue> reference, IMetadataTypeLite type)
+    {
+      ValueReference = reference;
+      Type = type;
+    }
+
+    public IMetadataTypeLite Type { get; }
+    public IValueReference<TValue> ValueReference { get; }
+    public abstract IReifiedType ReifiedType { get; }
+    public abstract IObjectValueRole<TValue> Base { get; }
+    public abstract long UniqueId { get; }
+    public abstract object GetEnumValue(IValueFetchOptions options);
+    protected abstract TValue ReadField(IMetadataFieldLite field);
+    protected abstract TValue Call(IValueFetchOptions options, IMetadataMethodLite method, IValueReference<TValue>[] arguments);
+
+    public IEnumerable<InstancePropertyValueReference<TValue>> GetInstancePropertyReferences(Func<IMetadataPropertyLite, bool> filter) =>
+      Type.GetProperties().Where(property => property.Getter is {IsStatic: false} && property.Getter.Parameters.Length == 0 && filter(property))
+        .Select(property => new InstancePropertyValueReference<TValue>(this, property, options => Call(options, property.Getter, new IValueReference<TValue>[0])));
+
+    public IEnumerable<IValueReference<TValue>> GetInstanceFieldReferences(Func<IMetadataFieldLite, bool> filter) =>
+      Type.GetFields().Where(field => !field.IsStatic && filter(field)).Select(field => new InstanceFieldValueReference<TValue>(this, field, _ => ReadField(field)));
+
+    public IValueReference<TValue> GetInstanceMethodInvocationReference(IMetadataMethodLite method, IValueReference<TValue>[] arguments) =>
+      new InvocationReference(ValueReference.OriginatingFrame, ValueReference.RoleFactory, method.Name + "()", options => Call(options, method, arguments));
+
+    public IValueReference GetInstancePropertyReference(string name, bool shouldBeIterable = true)
+    {
+      for (var level = (IObjectValueRole<TValue>) this; level != null; level = level.Base)
+        if (level.GetInstancePropertyReferences(property => property.Name == name).FirstOrDefault() is { } property)
+          return property;
+      return null;
+    }
+
+    public IValueReference GetInstanceMethodInvocationReference(Func<IMetadataMethodLite, bool> selector) =>
+      Type.GetMethodsThroughHierarchy().FirstOrDefault(method => !method.IsStatic && !method.IsConstructor && method.Parameters.Length == 0 && selector(method)) is { } found
+        ? GetInstanceMethodInvocationReference(found, new IValueReference<TValue>[0])
+        : null;
+
+    public override string ToString() => $"{Type.FullName} role of {ValueReference.DefaultName}";
+
+    /// <summary>
+    /// The result of a call, made once when first read.
+    /// </summary>
+    private class InvocationReference : ValueReferenceBase<TValue>
+    {
+      private readonly Func<IValueFetchOptions, TValue> myCall;
+      private TValue myResult;
+
+      public InvocationReference(IStackFrame frame, IValueRoleFactory<TValue> roleFactory, string name, Func<IValueFetchOptions, TValue> call) : base(frame, roleFactory)
+      {
+        DefaultName = name;
+        myCall = call;
+      }
+
+      public override string DefaultName { get; }
+      public override TValue GetValue(IValueFetchOptions options) => myResult ??= myCall(options);
+    }
+  }
+
+  /// <summary>
   /// Tells which role a referenced value plays.
   /// </summary>
   public interface IValueRoleFactory<TValue>

@@ -22,15 +22,11 @@ namespace Mono.Debugging.Evaluation.NewGen.Compilation
 {
   public interface IDebuggerExpressionCompiler
   {
-    bool CanCompile(IStackFrame frame);
     ICompilationResult CompileExpression(IStackFrame frame, MethodInfoForCompilation methodInfo, string exp, IEvaluationOptions options);
     ICompilationResult CompileDisplayString(IStackFrame frame, TypeInfoForCompilation typeInfoForCompilation, string exp, IEvaluationOptions options);
   }
 
-  public interface ICompilationResult
-  {
-    bool Succeeded { get; }
-  }
+  public interface ICompilationResult { }
 
   /// <summary>
   /// The compiled expression: an assembly whose type holds the method that computes it.
@@ -45,7 +41,6 @@ namespace Mono.Debugging.Evaluation.NewGen.Compilation
       FormatSpecifiers = formatSpecifiers;
     }
 
-    public bool Succeeded => true;
     public byte[] Assembly { get; }
     public string MethodName { get; }
     public string TypeName { get; }
@@ -60,7 +55,6 @@ namespace Mono.Debugging.Evaluation.NewGen.Compilation
       MissingAssemblies = missingAssemblies;
     }
 
-    public bool Succeeded => false;
     public string ErrorMessage { get; }
     public ImmutableArray<AssemblyIdentity> MissingAssemblies { get; }
   }
