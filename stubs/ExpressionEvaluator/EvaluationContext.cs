@@ -314,17 +314,21 @@ namespace Microsoft.CodeAnalysis.CSharp.ExpressionEvaluator
       var type = model.GetSpeculativeTypeInfo(body.SpanStart, rewritten, SpeculativeBindingOption.BindAsExpression).Type;
 
       tree = Generate(rewritten.ToFullString(), Name(type), usings);
-      model = myCompilation.AddSyntaxTrees(tree).GetSemanticModel(tree);
+      var compilation = myCompilation.AddSyntaxTrees(tree);
+      model = compilation.GetSemanticModel(tree);
       body = Body(tree);
       var flow = model.AnalyzeDataFlow(body);
       var captured = flow.Succeeded ? flow.Captured.Except(flow.VariablesDeclared, SymbolEqualityComparer.Default).ToList() : new List<ISymbol>();
       if (captured.Count > 0)
+      {
         tree = Generate(body.ReplaceNodes(body.DescendantNodesAndSelf().OfType<IdentifierNameSyntax>().Where(name => captured.Contains(model.GetSymbolInfo(name).Symbol, SymbolEqualityComparer.Default)),
           (node, _) => SyntaxFactory.IdentifierName("__copy_" + node.Identifier.ValueText).WithTriviaFrom(node)).ToFullString(), Name(type), usings,
           string.Concat(captured.Select(symbol => $"var __copy_{symbol.Name} = @{symbol.Name}; ")));
+        compilation = myCompilation.AddSyntaxTrees(tree);
+      }
       using var image = new MemoryStream();
       using var pdb = new MemoryStream();
-      var result = myCompilation.AddSyntaxTrees(tree).Emit(image, pdb, options: new EmitOptions(debugInformationFormat: DebugInformationFormat.PortablePdb));
+      var result = compilation.Emit(image, pdb, options: new EmitOptions(debugInformationFormat: DebugInformationFormat.PortablePdb));
       diagnostics.AddRange(result.Diagnostics);
       if (!result.Success)
         return null;
