@@ -83,19 +83,14 @@ namespace Example
     }
 
     /// <summary>
-    /// Steps over the statement at the IL offset of a new object's method and prints the values its calls returned.
+    /// Steps over the statement at the IL offset of the method, entered with default arguments and locals, and prints the values its calls returned.
     /// </summary>
     public static int ReturnValues(string dll, string typeAndMethod, int ilOffset)
     {
       using var lifetime = new LifetimeDefinition();
       var (session, components) = Start(lifetime.Lifetime);
-      var typeName = typeAndMethod.Substring(0, typeAndMethod.LastIndexOf('.'));
-      var method = Assembly.LoadFrom(dll).GetType(typeName).GetMethod(typeAndMethod.Substring(typeName.Length + 1));
       var thread = session.CorProcess.AddThread(Thread.CurrentThread);
-      var corFrame = thread.Enter(method, ilOffset, method.IsStatic ? null : Activator.CreateInstance(method.DeclaringType), new object[0],
-        new object[method.GetMethodBody().LocalVariables.Count]);
-      var frame = new StackFrame<ICorDebugFrame>(corFrame, 0, new CallStack(session.GetThread(thread)), session, null,
-        components.Resolve<IEnumerable<IFrameValuesProvider<ICorDebugFrame>>>(), components.Resolve<IFramePhysicalAdapterFactory<ICorDebugFrame>>());
+      var (frame, _) = EnterWithDefaults(components, session, thread, dll, typeAndMethod, ilOffset);
       session.StepOver(thread);
       foreach (var value in components.Resolve<IEnumerable<IAdditionalValuesProvider>>().SelectMany(provider => provider.GetAdditionalLocals(frame)))
       {

@@ -1,5 +1,5 @@
 // Stand-in for the runtime debugging interfaces' stepper (JetBrains.Debugger.CorApi.ComInterop.ICorDebugStepper): a step over a range of the
-// active frame's IL runs at once, its loads, stores and calls done for real on the frame's values; a call that returns hits the breakpoints
+// active frame's IL runs at once, its loads, stores, binary arithmetic, comparisons and calls done for real on the frame's values; a call that returns hits the breakpoints
 // set where it returns, with its result kept as the frame's return value at that call.
 using System;
 using System.Collections.Generic;
@@ -90,9 +90,44 @@ namespace JetBrains.Debugger.CorApi.ComInterop
           frame.ReturnValues[(uint) instruction.Offset] = returnType == typeof(void) ? ICorDebugVoidValue.Instance.Slot : Slot.Of(result, returnType);
           Thread.Hit(frame.Method, (uint) instruction.Offset);
           break;
+        case >= OpcodeValue.Add and <= OpcodeValue.Xor or >= OpcodeValue.Ceq and <= OpcodeValue.Clt_Un:
+          var right = stack.Pop();
+          stack.Push(Binary(code, stack.Pop(), right));
+          break;
         default:
           throw new NotSupportedException($"The stand-in does not step over {instruction}");
       }
+    }
+
+    /// <summary>
+    /// A binary arithmetic or comparison opcode on primitive values, widened as the evaluation stack does: to a float, a 64-bit or a 32-bit integer.
+    /// </summary>
+    private static object Binary(OpcodeValue code, object left, object right)
+    {
+      if (left is float or double || right is float or double)
+      {
+        double a = Convert.ToDouble(left), b = Convert.ToDouble(right);
+        return code switch
+        {
+          OpcodeValue.Add => a + b, OpcodeValue.Sub => a - b, OpcodeValue.Mul => a * b, OpcodeValue.Div => a / b, OpcodeValue.Rem => a % b,
+          OpcodeValue.Ceq => a == b ? 1 : 0, OpcodeValue.Cgt => a > b ? 1 : 0, OpcodeValue.Cgt_Un => a <= b ? 0 : 1,
+          OpcodeValue.Clt => a < b ? 1 : 0, OpcodeValue.Clt_Un => a >= b ? 0 : 1,
+          _ => throw new NotSupportedException($"The stand-in does not run {code} on floats")
+        };
+      }
+      var wide = left is long or ulong || right is long or ulong;
+      long x = left is ulong ux ? unchecked((long) ux) : Convert.ToInt64(left), y = right is ulong uy ? unchecked((long) uy) : Convert.ToInt64(right);
+      ulong unsignedX = wide ? unchecked((ulong) x) : unchecked((uint) x), unsignedY = wide ? unchecked((ulong) y) : unchecked((uint) y);
+      var result = code switch
+      {
+        OpcodeValue.Add => x + y, OpcodeValue.Sub => x - y, OpcodeValue.Mul => x * y, OpcodeValue.Div => x / y, OpcodeValue.Rem => x % y,
+        OpcodeValue.Div_Un => unchecked((long) (unsignedX / unsignedY)), OpcodeValue.Rem_Un => unchecked((long) (unsignedX % unsignedY)),
+        OpcodeValue.And => x & y, OpcodeValue.Or => x | y, OpcodeValue.Xor => x ^ y,
+        OpcodeValue.Ceq => x == y ? 1 : 0, OpcodeValue.Cgt => x > y ? 1 : 0, OpcodeValue.Cgt_Un => unsignedX > unsignedY ? 1 : 0,
+        OpcodeValue.Clt => x < y ? 1 : 0, OpcodeValue.Clt_Un => unsignedX < unsignedY ? 1 : 0,
+        _ => throw new NotSupportedException($"The stand-in does not run {code}")
+      };
+      return wide && code < OpcodeValue.Ceq ? result : (object) unchecked((int) result);
     }
   }
 }

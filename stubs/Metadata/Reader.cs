@@ -327,7 +327,7 @@ namespace JetBrains.Metadata.Reader.API
       return (type as IMetadataReferenceType)?.Type ?? type;
     }
 
-    public static bool IsConstructor(this IMetadataMethod method) => method.Name == ".ctor";
+    public static bool IsConstructor(this IMetadataMethod method) => method.Name is ".ctor" or ".cctor";
 
     public static bool IsExtensionMethod(this IMetadataMethod method) => method.IsStatic &&
       method.CustomAttributes.Any(attribute => attribute.UsedConstructor?.DeclaringType.FullyQualifiedName == "System.Runtime.CompilerServices.ExtensionAttribute");

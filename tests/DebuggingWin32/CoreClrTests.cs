@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using Autofac;
 using JetBrains.Debugger.CorApi.ComInterop;
@@ -23,17 +24,27 @@ namespace Tests.DebuggingWin32
     private static readonly string ourRuntimeFolder = Path.GetDirectoryName(typeof(object).Assembly.Location);
 
     /// <summary>
-    /// A dotnet process running a program that waits until it is killed.
+    /// A dotnet process of a copy of this machine's dotnet, whose runtime folder holds a file named as the debugger shim, running a
+    /// program that waits until it is killed.
     /// </summary>
-    private static Process StartDotnet()
+    private static Process StartDotnetWithShim(out string runtimeFolder)
     {
-      var dll = Path.Combine(Directory.CreateTempSubdirectory().FullName, "Waiter.dll");
+      var root = Directory.CreateTempSubdirectory().FullName;
+      var installed = Path.GetFullPath(Path.Combine(ourRuntimeFolder, "..", "..", ".."));
+      foreach (var file in new[] {"host", Path.GetRelativePath(installed, ourRuntimeFolder)}.SelectMany(folder => Directory.EnumerateFiles(Path.Combine(installed, folder), "*", SearchOption.AllDirectories)).Append(Path.Combine(installed, "dotnet")))
+      {
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, Path.GetRelativePath(installed, file))));
+        File.Copy(file, Path.Combine(root, Path.GetRelativePath(installed, file)));
+      }
+      runtimeFolder = Path.Combine(root, Path.GetRelativePath(installed, ourRuntimeFolder));
+      File.Copy(Path.Combine(runtimeFolder, "libSystem.Native.so"), Path.Combine(runtimeFolder, CoreClrDebugFiles.DbgShimLibraryName));
+      var dll = Path.Combine(root, "Waiter.dll");
       var compilation = CSharpCompilation.Create("Waiter", new[] {CSharpSyntaxTree.ParseText("static class Program { static void Main() => System.Threading.Thread.Sleep(-1); }")},
         Target.References(), new CSharpCompilationOptions(OutputKind.ConsoleApplication));
       Assert.True(compilation.Emit(dll).Success);
       File.WriteAllText(Path.ChangeExtension(dll, ".runtimeconfig.json"),
         $"{{\"runtimeOptions\": {{\"tfm\": \"net10.0\", \"framework\": {{\"name\": \"Microsoft.NETCore.App\", \"version\": \"{Environment.Version}\"}}}}}}");
-      return Process.Start(new ProcessStartInfo("dotnet", dll));
+      return Process.Start(new ProcessStartInfo(Path.Combine(root, "dotnet"), dll));
     }
 
     private static DbgShimInterop Shim(CorDebuggee debuggee) =>
@@ -41,21 +52,25 @@ namespace Tests.DebuggingWin32
       new DbgShimInterop(debuggee.Lifetime, FileSystemPath.Parse(Path.Combine(ourRuntimeFolder, "libSystem.Native.so")));
 
     [Fact]
-    public async Task AttachWaitsForTheRuntimeOfADotnetProcessWhoseFolderHoldsTheShim()
+    public void AttachToADotnetProcessWhoseRuntimeFolderHoldsTheShimFailsWithTheShimsRefusal()
     {
       using var debuggee = new CorDebuggee("class C {}", "CoreClrWaits");
-      using var dotnet = StartDotnet();
+      using var dotnet = StartDotnetWithShim(out var runtimeFolder);
       try
       {
-        var error = await Assert.ThrowsAsync<DebuggerStartupException>(() =>
-          CoreClrDebuggerUtil.AttachDebuggerToProcess(Shim(debuggee), (uint) dotnet.Id, TimeSpan.FromSeconds(30), _ => { }));
-        Assert.StartsWith("Failed to create the debugger for the runtime " + Path.Combine(ourRuntimeFolder, "libcoreclr.so"), error.Message);
-        var folder = debuggee.Components.Resolve<ICoreClrBinariesLocator>().GetCoreClrBinariesDirectoryForProcess(dotnet.Id);
-        Assert.Equal(ourRuntimeFolder, folder.FullPath);
+        var locator = debuggee.Components.Resolve<ICoreClrBinariesLocator>();
+        var waiting = Stopwatch.StartNew();
+        while (locator.GetCoreClrBinariesDirectoryForProcess(dotnet.Id) == null && waiting.Elapsed < TimeSpan.FromSeconds(30))
+          System.Threading.Thread.Sleep(50);
+        Assert.Equal(runtimeFolder, locator.GetCoreClrBinariesDirectoryForProcess(dotnet.Id).FullPath);
+        var error = Assert.Throws<DebuggerStartupException>(() => debuggee.Session.AttachToProcess(new ProcessInfo(dotnet.Id, "dotnet")));
+        Assert.StartsWith("Failed to create the debugger for the runtime " + Path.Combine(runtimeFolder, "libcoreclr.so"), error.Message);
       }
       finally
       {
         dotnet.Kill();
+        dotnet.WaitForExit();
+        Directory.Delete(Path.GetFullPath(Path.Combine(runtimeFolder, "..", "..", "..")), true);
       }
     }
 
@@ -89,7 +104,7 @@ namespace Tests.DebuggingWin32
     }
 
     [Fact]
-    public async Task AProcessWithoutARuntimeHasNoFolderAndTheAttachTimesOut()
+    public void AProcessWithoutARuntimeHasNoFolderAndTheAttachTimesOut()
     {
       using var debuggee = new CorDebuggee("class C {}", "CoreClrNoRuntime");
       using var sleep = Process.Start("sleep", "30");
@@ -97,8 +112,8 @@ namespace Tests.DebuggingWin32
       {
         Assert.Null(debuggee.Components.Resolve<ICoreClrBinariesLocator>().GetCoreClrBinariesDirectoryForProcess(sleep.Id));
         var waiting = Stopwatch.StartNew();
-        var error = await Assert.ThrowsAsync<DebuggerStartupException>(() =>
-          CoreClrDebuggerUtil.AttachDebuggerToProcess(Shim(debuggee), (uint) sleep.Id, TimeSpan.FromMilliseconds(300), _ => { }));
+        var error = Assert.Throws<DebuggerStartupException>(() =>
+          CoreClrDebuggerUtil.AttachDebuggerToProcess(Shim(debuggee), (uint) sleep.Id, TimeSpan.FromMilliseconds(300), _ => { }).Wait());
         Assert.InRange(waiting.ElapsedMilliseconds, 300, 10000);
         Assert.Equal($"The runtime of process {sleep.Id} was not loaded within 0.3 s", error.Message);
       }

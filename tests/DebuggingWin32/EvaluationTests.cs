@@ -2,6 +2,7 @@ using System;
 using JetBrains.Debugger.CorApi.ComInterop;
 using Mono.Debugging.Evaluation;
 using Mono.Debugging.Win32;
+using Mono.Debugging.Win32.TypeSystem;
 using Xunit;
 
 namespace Tests.DebuggingWin32
@@ -91,6 +92,21 @@ namespace Tests.DebuggingWin32
 
       Assert.Equal(2, Read(debuggee.Evaluate(frame, "System.Linq.Enumerable.Count(items, x => x > local + a)").Value));
       Assert.Equal(7, Read(debuggee.Evaluate(frame, "new { a, b }.b").Value));
+    }
+
+    [Fact]
+    public void TheClassConstructorOfATypeNotTouchedYetIsRunOnce()
+    {
+      const string late = "public static class Log { public static System.Collections.Generic.List<string> Entries = new System.Collections.Generic.List<string>(); }\n" +
+                          "public class Late { public static int Value; static Late() { Value = 99; Log.Entries.Add(\"Late.cctor\"); } public static void Stop() { } }";
+      using var debuggee = new CorDebuggee(late, "CorLate");
+      var frame = debuggee.Enter(debuggee.Method("Late", "Stop"), 0, null, new object[0]);
+      var universe = (CorTypeUniverse) debuggee.Session.TypeUniverse;
+      var type = universe.GetReifiedType((ulong) AppDomain.CurrentDomain.Id,
+        universe.GetTypeByAssemblyQualifiedName(frame, (JetBrains.Metadata.Reader.API.IMetadataClassType) JetBrains.Metadata.Reader.API.TypeNamesUtil.ParseTypeName("Late, CorLate")));
+      universe.RunClassInitializer(type, frame, debuggee.Session.EvaluationOptions);
+      universe.RunClassInitializer(type, frame, debuggee.Session.EvaluationOptions);
+      Assert.Equal(new[] {"Late.cctor"}, (System.Collections.Generic.List<string>) debuggee.Assembly.GetType("Log").GetField("Entries").GetValue(null));
     }
   
     [Fact]

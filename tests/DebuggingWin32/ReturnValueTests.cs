@@ -33,6 +33,12 @@ public class Worker
     var nothing = Nothing();
     return text;
   }
+
+  public int Sum(int a, int b)
+  {
+    var x = Twice(Twice(a) + Twice(b) * 3 % 5 - a);
+    return x;
+  }
 }
 ";
 
@@ -46,6 +52,15 @@ public class Worker
 
       debuggee.Session.StepOver(debuggee.Thread);
       Assert.Equal(new object[] {"Worker.Nothing", null}, Values(debuggee, frame).SelectMany(value => new[] {value.Name, value.Value}));
+    }
+
+    [Fact]
+    public void AStatementWithArgumentsAndArithmeticIsSteppedOver()
+    {
+      using var debuggee = new CorDebuggee(Source, "ReturnValues" + System.Threading.Interlocked.Increment(ref ourTargets));
+      var frame = debuggee.Enter(debuggee.Method("Worker", "Sum"), 1, debuggee.Assembly.CreateInstance("Worker"), new object[] {3, 4});
+      debuggee.Session.StepOver(debuggee.Thread);
+      Assert.Equal(new object[] {"Worker.Twice", 6, "Worker.Twice", 8, "Worker.Twice", 14}, Values(debuggee, frame).SelectMany(value => new[] {value.Name, value.Value}));
     }
 
     [Theory]

@@ -25,9 +25,9 @@ namespace Mono.Debugging.Win32.CorDebugThreadTools
   {
     /// <summary>
     /// Waits, up to the timeout, for the process's runtime to be started, then hands the debugger object the shim
-    /// made for it to the callback.
+    /// made for it to the callback; a failure is thrown to the caller itself.
     /// </summary>
-    public static Task AttachDebuggerToProcess(DbgShimInterop dbgShim, uint processId, TimeSpan timeout, Action<CoreClrDebugger> callback) => Task.Run(() =>
+    public static Task AttachDebuggerToProcess(DbgShimInterop dbgShim, uint processId, TimeSpan timeout, Action<CoreClrDebugger> callback)
     {
       var waiting = Stopwatch.StartNew();
       string[] runtimes;
@@ -42,6 +42,7 @@ namespace Mono.Debugging.Win32.CorDebugThreadTools
       if (result != 0)
         throw new DebuggerStartupException($"Failed to create the debugger for the runtime {runtimes[0]} of process {processId}: HRESULT 0x{result:X8}");
       callback(new CoreClrDebugger(corDebug));
-    });
+      return Task.CompletedTask;
+    }
   }
 }

@@ -412,7 +412,7 @@ namespace Mono.Debugging.Win32.TypeSystem
           return;
       var typeObject = type.GetTypeObject(frame, options);
       var handle = Call(frame, options, "System.Type", "get_TypeHandle", typeObject);
-      Call(frame, options, "System.Runtime.CompilerServices.RuntimeHelpers", "RunClassConstructor", null, handle);
+      Call(frame, options, "System.Runtime.CompilerServices.RuntimeHelpers", method => method.Name == "RunClassConstructor" && method.IsPublic, null, handle);
       lock (myInitialized)
         myInitialized.Add(type.CorType);
     }
