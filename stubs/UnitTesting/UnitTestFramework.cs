@@ -267,13 +267,12 @@ namespace JetBrains.ReSharper.UnitTestFramework
   }
 
   /// <summary>
-  /// The framework's own host, which runs tests in a runner process of this machine; keeps each run it prepared.
+  /// A host that runs tests in a runner process of this machine; keeps each run it prepared.
   /// </summary>
-  [SolutionComponent]
-  public class RunHostProvider : IHostProvider
+  public abstract class PreparingHostProvider : IHostProvider
   {
     public List<IUnitTestRun> PreparedRuns { get; } = new List<IUnitTestRun>();
-    public string ID => "Run";
+    public abstract string ID { get; }
     public HostProviderAvailability GetAvailability() => HostProviderAvailability.Available;
     public HostProviderAvailability GetAvailability(IUnitTestElement element) => HostProviderAvailability.Available;
     public bool SuppressBuild() => false;
@@ -281,9 +280,9 @@ namespace JetBrains.ReSharper.UnitTestFramework
 
     private class Controller : ITaskRunnerHostController
     {
-      private readonly RunHostProvider myProvider;
+      private readonly PreparingHostProvider myProvider;
 
-      public Controller(RunHostProvider provider) => myProvider = provider;
+      public Controller(PreparingHostProvider provider) => myProvider = provider;
 
       public string HostId => myProvider.ID;
       public void SupplementContainer(ComponentContainer container) { }
@@ -304,6 +303,24 @@ namespace JetBrains.ReSharper.UnitTestFramework
       public void Abort(IUnitTestRun run) { }
       public IPreparedProcess StartProcess(ProcessStartInfo startInfo, IUnitTestRun run, ILogger logger) => throw new NotImplementedException();
     }
+  }
+
+  /// <summary>
+  /// The framework's own host.
+  /// </summary>
+  [SolutionComponent]
+  public class RunHostProvider : PreparingHostProvider
+  {
+    public override string ID => "Run";
+  }
+
+  /// <summary>
+  /// The coverage engine's host, which runs tests under coverage.
+  /// </summary>
+  [SolutionComponent]
+  public class CoverHostProvider : PreparingHostProvider
+  {
+    public override string ID => "Cover";
   }
 }
 
@@ -677,6 +694,7 @@ namespace JetBrains.ProjectModel.Features.SolutionBuilders
   {
     private readonly LifetimeDefinition myLifetime;
     private readonly List<Action<SolutionBuilderRequest>> myContinuations = new List<Action<SolutionBuilderRequest>>();
+    private bool myFinished;
 
     public SolutionBuilderRequest(Lifetime parent, IProject[] projects)
     {
@@ -695,18 +713,30 @@ namespace JetBrains.ProjectModel.Features.SolutionBuilders
       Finish();
     }
 
+    /// <summary>
+    /// Calls the continuation once the request has finished: at once when it already has.
+    /// </summary>
     public void ContinueWith(Lifetime lifetime, Action<SolutionBuilderRequest> continuation)
     {
-      if (!IsRunning && myLifetime.IsAlive == false)
-        continuation(this);
-      else
-        lifetime.AddBracket(() => myContinuations.Add(continuation), () => myContinuations.Remove(continuation));
+      lock (myContinuations)
+        if (!myFinished && (IsRunning || myLifetime.IsAlive))
+        {
+          lifetime.AddBracket(() => myContinuations.Add(continuation), () => { lock (myContinuations) myContinuations.Remove(continuation); });
+          return;
+        }
+      continuation(this);
     }
 
     public void Finish()
     {
       IsRunning = false;
-      foreach (var continuation in myContinuations.ToArray())
+      Action<SolutionBuilderRequest>[] continuations;
+      lock (myContinuations)
+      {
+        myFinished = true;
+        continuations = myContinuations.ToArray();
+      }
+      foreach (var continuation in continuations)
         continuation(this);
       myLifetime.Terminate();
     }

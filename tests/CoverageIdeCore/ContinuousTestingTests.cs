@@ -84,6 +84,14 @@ namespace Tests.CoverageIdeCore
       Assert.StartsWith("Coverage info for some tests in session 'S' is absent or outdated. Without this info", questions.Single());
       Assert.Equal(new IUnitTestElement[] {t2}, launches.Single().Elements);
       Assert.Equal(CoverageHostProviderConstants.ProviderId, launches.Single().HostProviderId);
+
+      // The launch runs through continuous testing's host: it builds, then the coverage host prepares the run of that test.
+      var builder = solution.GetComponent<SolutionBuilder>();
+      Assert.True(Shell.WaitFor(() => builder.Executed.Count == 1));
+      builder.Executed.Single().Finish();
+      var cover = solution.GetComponent<CoverHostProvider>();
+      Assert.True(Shell.WaitFor(() => cover.PreparedRuns.Count == 1));
+      Assert.Equal(new IUnitTestElement[] {t2}, cover.PreparedRuns.Cast<UnitTestRun>().SelectMany(run => run.Elements));
     }
 
     [Fact]
@@ -167,6 +175,33 @@ namespace Tests.CoverageIdeCore
       launch.Abort();
       await Assert.ThrowsAsync<OperationCanceledException>(() => launch.Completion.WaitAsync(TimeSpan.FromSeconds(10)));
       Assert.True(own.IsAborted);
+    }
+
+    [Fact]
+    public async Task EveryContinuousTestingLaunchEndsWhenItsBuildFinishesAsItHooksOn()
+    {
+      using var shell = new CoverageShell();
+      var project = new Project("Tests", false);
+      var solution = shell.OpenSolution(new Solution(FileSystemPath.Parse("/s/A.sln"), new IProject[] {project}));
+      var session = new UnitTestSession(shell.Lifetime, "S", new UnitTestElement("T1", project));
+      session.ContinuousTestingIsOn.Value = true;
+      var builder = solution.GetComponent<SolutionBuilder>();
+      using var stop = new CancellationTokenSource();
+      var finisher = Task.Run(() =>
+      {
+        for (var finished = 0; !stop.IsCancellationRequested;)
+          if (builder.Executed.Count > finished && builder.Executed[finished] is { } build)
+          {
+            // Its finishing takes a moment, while the launch hooks on.
+            build.ContinueWith(shell.Lifetime, _ => Thread.Sleep(10));
+            build.Finish();
+            finished++;
+          }
+      });
+      for (var i = 0; i < 20; i++)
+        await solution.GetComponent<UnitTestLaunchManager>().Launch(session, session.Elements, "Run").Completion.WaitAsync(TimeSpan.FromSeconds(10));
+      stop.Cancel();
+      await finisher;
     }
 
     private class WindowsStoreStrategy : IMsTestMetroStrategy { }

@@ -189,6 +189,31 @@ namespace Tests.CoverageIdeCore
     }
 
     [Fact]
+    public async Task SolutionCoverageForAnEndedLifetimeIsCanceledWithoutAnError()
+    {
+      using var shell = new CoverageShell();
+      var solution = shell.OpenSolution(new Solution(FileSystemPath.Parse("/s/A.sln"), new IProject[0]));
+      var snapshot = Snapshot(shell, true);
+      var ended = new JetBrains.Lifetimes.LifetimeDefinition();
+      ended.Terminate();
+      var errors = new StringWriter();
+      var console = System.Console.Error;
+      System.Console.SetError(TextWriter.Synchronized(errors));
+      try
+      {
+        Task<IStatementsCoverageDetailsCollection> building = null;
+        shell.Threading.Dispatcher.Invoke("test", () => building = solution.GetComponent<IDocumentStatementsCoverageInfoBuilder>().BuildCoverageInfoAsync(ended.Lifetime, FileSystemPath.Parse(Path), snapshot));
+        await Assert.ThrowsAnyAsync<System.OperationCanceledException>(() => building);
+        Thread.Sleep(200);
+      }
+      finally
+      {
+        System.Console.SetError(console);
+      }
+      Assert.DoesNotContain("UnitTestsCoverageInfoBuilder", errors.ToString());
+    }
+
+    [Fact]
     public async Task OtherCoverageMarksEachStatementCoveredOrNot()
     {
       using var shell = new CoverageShell();

@@ -240,11 +240,10 @@ namespace JetBrains.Application.Threading.Tasks
     /// </summary>
     public Task<T> StartNew<T>(Lifetime lifetime, Scheduling scheduling, Func<T> function)
     {
-      var task = new Task<T>(() => lifetime.IsAlive ? function() : throw new OperationCanceledException());
-      if (scheduling == Scheduling.MainGuard)
-        task.Start(GuardedMainThreadScheduler);
-      else
-        Start(task);
+      var task = Task.Factory.StartNew(function, lifetime, TaskCreationOptions.None, scheduling == Scheduling.MainGuard ? GuardedMainThreadScheduler : TaskScheduler.Default);
+      if (scheduling != Scheduling.MainGuard)
+        lock (myStarted)
+          myStarted.Add(task);
       return task;
     }
 
