@@ -33,8 +33,9 @@ namespace Tests.DebuggingWin32
       var installed = Path.GetFullPath(Path.Combine(ourRuntimeFolder, "..", "..", ".."));
       foreach (var file in new[] {"host", Path.GetRelativePath(installed, ourRuntimeFolder)}.SelectMany(folder => Directory.EnumerateFiles(Path.Combine(installed, folder), "*", SearchOption.AllDirectories)).Append(Path.Combine(installed, "dotnet")))
       {
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, Path.GetRelativePath(installed, file))));
-        File.Copy(file, Path.Combine(root, Path.GetRelativePath(installed, file)));
+        var copy = Path.Combine(root, Path.GetRelativePath(installed, file));
+        Directory.CreateDirectory(Path.GetDirectoryName(copy));
+        File.Copy(file, copy);
       }
       runtimeFolder = Path.Combine(root, Path.GetRelativePath(installed, ourRuntimeFolder));
       File.Copy(Path.Combine(runtimeFolder, "libSystem.Native.so"), Path.Combine(runtimeFolder, CoreClrDebugFiles.DbgShimLibraryName));
