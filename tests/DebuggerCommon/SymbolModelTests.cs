@@ -103,7 +103,7 @@ namespace Tests.DebuggerCommon
       composite.MergeSequencePoint(Extended(new Point(document, 1, 0xFEEFEE, 0, 0xFEEFEE, 0, true), 1));
 
       Assert.False(composite.IsHidden);
-      Assert.Equal((9, 5, 11, 20, 2), (composite.StartLine, composite.StartColumn, composite.EndLine, composite.EndColumn, composite.Offset));
+      Assert.Equal((9, 9, 11, 3, 2), (composite.StartLine, composite.StartColumn, composite.EndLine, composite.EndColumn, composite.Offset));
       Assert.Equal(new[] {2, 4, 6, 8}, composite.Instructions.Select(instruction => instruction.Instruction.Offset));
       Assert.Throws<InvalidOperationException>(() => composite.MergeSequencePoint(Extended(new Point(other, 3, 1, 1, 1, 2), 3)));
     }

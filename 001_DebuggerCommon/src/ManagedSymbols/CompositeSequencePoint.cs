@@ -48,12 +48,13 @@ namespace Debugger.Common.ManagedSymbols
       if (IsHidden) Copy(sequencePoint);
       else
       {
-        // Lines and columns are minimised or maximised independently. For example, spans 3:10-3:20
-        // and 5:2-5:8 give 3:2-5:20.
-        myStartLine = Math.Min(sequencePoint.SequencePoint.StartLine, myStartLine);
-        myStartColumn = Math.Min(sequencePoint.SequencePoint.StartColumn, StartColumn);
-        myEndLine = Math.Max(sequencePoint.SequencePoint.EndLine, EndLine);
-        myEndColumn = Math.Max(sequencePoint.SequencePoint.EndColumn, EndColumn);
+        // The earlier start and the later end are taken, each with its own column. For example, spans
+        // 3:10-3:20 and 5:2-5:8 give 3:10-5:8.
+        var point = sequencePoint.SequencePoint;
+        if (point.StartLine < myStartLine || point.StartLine == myStartLine && point.StartColumn < myStartColumn)
+          (myStartLine, myStartColumn) = (point.StartLine, point.StartColumn);
+        if (point.EndLine > myEndLine || point.EndLine == myEndLine && point.EndColumn > myEndColumn)
+          (myEndLine, myEndColumn) = (point.EndLine, point.EndColumn);
         AddInstructions(sequencePoint.Instructions);
       }
 

@@ -219,7 +219,7 @@ namespace Debugger.Common.ManagedSymbols.UnmangedSymbols
     }
 
     /// <summary>
-    /// The blob is a run of (start, end) pairs of 4-byte ints. The do-while reads one pair before
+    /// The blob is a run of (start, length) pairs of 4-byte ints. The do-while reads one pair before
     /// checking, so an empty blob throws on the first read.
     /// </summary>
     private static StateMachineHoistedLocalScope[] DecodeHoistedLocalScopes(BlobReader reader)
@@ -228,8 +228,8 @@ namespace Debugger.Common.ManagedSymbols.UnmangedSymbols
       do
       {
         var startOffset = reader.ReadInt32();
-        var endOffset = reader.ReadInt32();
-        list.Add(new StateMachineHoistedLocalScope(startOffset, endOffset));
+        var length = reader.ReadInt32();
+        list.Add(new StateMachineHoistedLocalScope(startOffset, length));
       } while (reader.RemainingBytes > 0);
 
       return list.ToArray();
