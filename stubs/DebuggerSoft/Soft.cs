@@ -346,7 +346,7 @@ namespace Mono.Debugger.Soft
     /// <summary>
     /// A new object of the type with its fields zeroed, no constructor run.
     /// </summary>
-    public Value NewInstance() => Domain.Wrap(RuntimeHelpers.GetUninitializedObject(Type), Type);
+    public Value NewInstance() => Domain.Wrap(Nullable.GetUnderlyingType(Type) == null ? RuntimeHelpers.GetUninitializedObject(Type) : null, Type);
 
     public ArrayMirror NewArray(int length) => (ArrayMirror) Domain.Wrap(Array.CreateInstance(Type, length));
 

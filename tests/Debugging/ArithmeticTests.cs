@@ -51,6 +51,8 @@ namespace Tests.Debugging
       Assert.Equal(3.0, Arithmetic.Conv(Op(OpcodeValue.Conv_R8), 3));
       Assert.Equal(4294967295.0, Arithmetic.Conv(Op(OpcodeValue.Conv_R_Un), -1));
       Assert.Equal('A', Arithmetic.Conv(65, ElementType.Char));
+      Assert.Equal((4294967295L, 4294967295.0, 1.8446744073709552E19, 4294967296f), (Arithmetic.Conv(uint.MaxValue, ElementType.I8), Arithmetic.Conv(uint.MaxValue, ElementType.R8),
+        Arithmetic.Conv(ulong.MaxValue, ElementType.R8), Arithmetic.Conv(uint.MaxValue, ElementType.R4)));
       Assert.Equal((byte) 200, Arithmetic.Conv(Op(OpcodeValue.Conv_Ovf_U1), 200));
 
       Assert.Throws<OverflowException>(() => Arithmetic.Conv(Op(OpcodeValue.Conv_Ovf_U1), 300));

@@ -21,6 +21,7 @@ namespace Tests.DebuggingSoft
   {
     private int myCount = 5;
     public int Count => myCount * 2;
+    public int[,] Grid = new int[2, 3];
 
     public int Compute(int a, int b, Shape shape, int[] items, object boxed, int? maybe)
     {
@@ -59,6 +60,8 @@ namespace Tests.DebuggingSoft
       Assert.Equal(42, Evaluate(debuggee, "(int) boxed + 1"));
       Assert.Equal("x", Evaluate(debuggee, "Shape.Echo<string>(\"x\")"));
       Assert.Equal(8, Evaluate(debuggee, "maybe.HasValue ? maybe.Value : -1"));
+      Assert.Equal((8, 9), (Evaluate(debuggee, "maybe.GetValueOrDefault(9)"), Evaluate(debuggee, "((int?) null).GetValueOrDefault(9)")));
+      Assert.Equal(12, Evaluate(debuggee, "(Grid[1, 2] = 6) + Grid[1, 2]"));
       Assert.Equal(true, Evaluate(debuggee, "a < b && shape != null"));
       Assert.Equal(7, Evaluate(debuggee, "new[] {1, 2, 3, 4}[2] + a"));
       Assert.Equal(2, Evaluate(debuggee, "new System.Collections.Generic.List<int> {a, b}.Count"));

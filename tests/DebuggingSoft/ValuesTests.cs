@@ -164,9 +164,9 @@ namespace Target
       Assert.Equal(new[]
       {
         "[0]=10", "[1]=20", "Label=derived", "Label (Base)=base", "Shared=2", "Shared (Base)=1", "Size=2", "Non-public members[myFolded=9, mySecret=7]",
-        "Static members[Instances=4, Non-public members[]]"
+        "Static members[Instances=4]"
       }, Names(derived, options));
-      Assert.Equal(new[] {"base=Target.Base", "[0]=10", "[1]=20", "Label=derived", "Shared=2", "Size=2", "Non-public members[myFolded=9]", "Static members[Instances=4, Non-public members[]]"},
+      Assert.Equal(new[] {"base=Target.Base", "[0]=10", "[1]=20", "Label=derived", "Shared=2", "Size=2", "Non-public members[myFolded=9]", "Static members[Instances=4]"},
         Names(derived, options.WithOverridden(o =>
         {
           o.FlattenHierarchy = false;
@@ -174,9 +174,9 @@ namespace Target
         })));
 
       var bag = ValueOf(debuggee, debuggee.Domain.Wrap(Activator.CreateInstance(debuggee.Assembly.GetType("Target.Bag"))));
-      Assert.Equal(new[] {"Count=2", "Raw View[Content=int[], Non-public members[]]"}, Names(bag, options));
+      Assert.Equal(new[] {"Count=2", "Raw View[Content=int[]]"}, Names(bag, options));
       var odd = ValueOf(debuggee, debuggee.Domain.Wrap(Activator.CreateInstance(debuggee.Assembly.GetType("Target.Odd"))));
-      Assert.Equal(new[] {"Raw View[Plain=1, Non-public members[]]"}, Names(odd, options));
+      Assert.Equal(new[] {"Raw View[Plain=1]"}, Names(odd, options));
     }
 
     [Fact]
@@ -188,9 +188,9 @@ namespace Target
       var bad = ((IValue) faulty.GetChildren(options).First()).GetValuePresentation(options);
 
       Assert.Equal((ValueResultKind.Error, true), (bad.ResultKind, bad.ToString().Contains("System.InvalidOperationException")));
-      Assert.Equal(new[] {"Good=1", "Non-public members[]"}, Names(faulty, options).Skip(1));
+      Assert.Equal(new[] {"Good=1"}, Names(faulty, options).Skip(1));
       var broken = ValueOf(debuggee, debuggee.Domain.Wrap(Activator.CreateInstance(debuggee.Assembly.GetType("Target.Broken"))));
-      Assert.Equal(new[] {"Raw View[Plain=1, Non-public members[]]"}, Names(broken, options));
+      Assert.Equal(new[] {"Raw View[Plain=1]"}, Names(broken, options));
     }
   }
 }

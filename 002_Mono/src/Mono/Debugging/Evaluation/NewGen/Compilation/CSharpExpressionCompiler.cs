@@ -275,7 +275,8 @@ namespace Mono.Debugging.Evaluation.NewGen.Compilation
 						// ToReadOnlyAndFree returns the bag to its pool, so the bag must not be
 						// used again after this line; a fresh bag is taken on every pass of the
 						// loop.
-						var firstError = diagnosticBag.ToReadOnlyAndFree().First(x => x.Severity == DiagnosticSeverity.Error);
+						var diagnostics = diagnosticBag.ToReadOnlyAndFree();
+						var firstError = diagnostics.First(x => x.Severity == DiagnosticSeverity.Error);
 						
 						var argumentList =
 							EvaluationContext.GetMissingAssemblyIdentitiesHelper((Microsoft.CodeAnalysis.CSharp.ErrorCode) firstError.Code,
@@ -300,9 +301,7 @@ namespace Mono.Debugging.Evaluation.NewGen.Compilation
 							continue;
 						}
 
-						// The bag has already been freed above, so this trace does not list the
-						// diagnostics.
-						myLogger.Trace("Compilation errors: {0}", diagnosticBag);
+						myLogger.Trace("Compilation errors: {0}", string.Join(", ", diagnostics));
 
 						return new FailedResult(firstError.GetMessage(),
 												argumentList.IsDefault ? ImmutableArray<AssemblyIdentity>.Empty : argumentList);

@@ -39,7 +39,7 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
         {
             // Boolean and Char both map to conv.i4 here, but the boxed result type still comes
             // from toType, so a Char target boxes as char.
-            var convOpcode = GetConvOpcodeUnsafe(toType);
+            var convOpcode = GetConvOpcodeUnsafe(toType, value is byte or ushort or char or uint or ulong or UIntPtr);
             var targetConvElementType = MapElementTypeToType(toType);
 
             var convDelegate = myConvHolder.GetMethod((value.GetType(), targetConvElementType, convOpcode));
@@ -147,7 +147,7 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
         }
 
         [NotNull]
-        private static OpCode GetConvOpcodeUnsafe(ElementType toType)
+        private static OpCode GetConvOpcodeUnsafe(ElementType toType, bool fromUnsigned)
         {
             switch (toType)
             {
@@ -169,15 +169,15 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
                 case ElementType.UInt32:
                     return OpCodes.Conv_U4;
                 case ElementType.Int64:
-                    return OpCodes.Conv_I8;
+                    return fromUnsigned ? OpCodes.Conv_U8 : OpCodes.Conv_I8;
                 case ElementType.UInt64:
                     return OpCodes.Conv_U8;
                 case ElementType.Single:
-                    return OpCodes.Conv_R4;
+                    return fromUnsigned ? OpCodes.Conv_R_Un : OpCodes.Conv_R4;
                 case ElementType.Double:
-                    return OpCodes.Conv_R8;
+                    return fromUnsigned ? OpCodes.Conv_R_Un : OpCodes.Conv_R8;
                 case ElementType.IntPtr:
-                    return OpCodes.Conv_I;
+                    return fromUnsigned ? OpCodes.Conv_U : OpCodes.Conv_I;
                 case ElementType.UIntPtr:
                     return OpCodes.Conv_U;
                 default:

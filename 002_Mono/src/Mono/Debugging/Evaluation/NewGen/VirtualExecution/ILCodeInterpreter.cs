@@ -1650,6 +1650,11 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
               var fieldValue = myInterpreterContext.GetFieldValue(
                 new FieldSpecification(valueField, owner), mySubstitution,
                 ownerValue);
+              var hasValueField = owner.Type.GetFields().FirstOrDefault(field =>
+                field.Name == "hasValue" || field.Name == "has_value");
+              if (args.Length == 1 && hasValueField != null && !AsPrimitive<bool>(myInterpreterContext.GetFieldValue(
+                    new FieldSpecification(hasValueField, owner), mySubstitution, ownerValue), ElementType.Boolean))
+                fieldValue = args[0];
               PushValue(fieldValue);
               return true;
             }
@@ -1671,8 +1676,8 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
             case "Get":
             {
               var array = PopStackValue();
-              // Array accessor parameters are the indexes; for Set the stored value is popped
-              // separately.
+              // Array accessor parameters are the indexes; for Set the stored value is the last
+              // of them.
               var indexes = AsPrimitives<int>(args, ElementType.I4);
               var result = myInterpreterContext.GetArrayElement(array.Value, indexes);
               PushValue(result);
@@ -1680,10 +1685,10 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
             }
             case "Set":
             {
-              var valueToStore = PopStackValue();
+              var valueToStore = args[args.Length - 1];
               var array = PopStackValue();
-              var indexes = AsPrimitives<int>(args, ElementType.I4);
-              myInterpreterContext.SetArrayElement(array.Value, valueToStore.Value, indexes);
+              var indexes = AsPrimitives<int>(args.Take(args.Length - 1).ToArray(), ElementType.I4);
+              myInterpreterContext.SetArrayElement(array.Value, valueToStore, indexes);
               return true;
             }
           }

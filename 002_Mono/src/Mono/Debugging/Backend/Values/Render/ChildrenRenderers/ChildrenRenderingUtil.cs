@@ -36,7 +36,7 @@ namespace Mono.Debugging.Backend.Values.Render.ChildrenRenderers
     {
       // Walks the whole hierarchy, so each name shows once, with its base members as hidden
       // entries, and nothing is nested under a base node.
-      var valueReferences = CollectMembersByOverridingRules(valueRole);
+      var valueReferences = CollectMembersByOverridingRules(valueRole, token);
 
       foreach (var valueEntity in RenderReferencesWithVisibilityGroups(valueReferences.OrderBy(ByNameReferenceComparer<TValue>.Instance), options, token, valueServices))
       {
@@ -96,9 +96,10 @@ namespace Mono.Debugging.Backend.Values.Render.ChildrenRenderers
           yield return entity;
         }
 
-        // The group is yielded even when it is empty, and its children are rendered lazily when
-        // the group is expanded.
-        yield return new SimpleEntityGroup("Non-public members", RenderReferencesAccordingToBrowsableState(nonPublicMembers, options, token, valueServices));
+        // The group is left out when no member is non-public, and its children are rendered lazily
+        // when the group is expanded.
+        if (nonPublicMembers.Count > 0)
+          yield return new SimpleEntityGroup("Non-public members", RenderReferencesAccordingToBrowsableState(nonPublicMembers, options, token, valueServices));
       }
       else
       {

@@ -59,14 +59,13 @@ namespace Mono.Debugging.Backend.Values.Render.ValuePresenters
 
       if (hasFlags)
       {
-        if (remainder != 0)
+        if (remainder != 0 || matchingEnumNames.Count == 0)
         {
           // Unnamed leftover bits are shown as a number, e.g. 0x5 with only 0x1 defined gives "A |
-          // 4".
+          // 4", and a value of 0 with no zero member gives "0".
           matchingEnumNames.Add(PresentationUtil.PrimitiveToString(remainder, options));
         }
 
-        // A flags value of 0 with no zero member gives an empty join.
         return SimplePresentation.CreateSuccess(PresentationBuilder.New().Join(ValuePresentationPart.SpecialSymbol(" | "), StringPresentationKind.Default, matchingEnumNames.ToArray()), ValueFlags.IsEnum, instanceType, enumValue);
       }
 
