@@ -68,8 +68,8 @@ namespace Mono.Debugging.Win32
     }
 
     /// <summary>
-    /// Returns the live set for the app domain, which later table builds keep adding to; null once
-    /// the lifetime has ended.
+    /// Returns a copy of the app domain's set as it stands, since later table builds keep adding to
+    /// the set itself; null once the lifetime has ended.
     /// </summary>
     [CanBeNull]
     public ISet<string> GetExtensionMethodNamespacesForAppDomain(ICorDebugAppDomain appDomain)
@@ -83,7 +83,7 @@ namespace Mono.Debugging.Win32
       // A write lock is used because the call may add a new entry to the dictionary.
       using (MetadataLock.UsingWriteLock())
       {
-        return GetOrCreateExMethodNamespacesForAppDomain(appDomain);
+        return new HashSet<string>(GetOrCreateExMethodNamespacesForAppDomain(appDomain));
       }
     }
 

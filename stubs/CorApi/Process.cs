@@ -140,7 +140,7 @@ namespace JetBrains.Debugger.CorApi.ComInterop
         method = generic.MakeGenericMethod(types.Skip(typeArgumentCount).ToArray());
       var values = arguments.Select(argument => argument.Slot.Value).ToArray();
       if (construct && method.IsStatic)
-        return Run(() => method.Invoke(null, values), typeof(void));
+        return HResult.E_INVALIDARG;
       if (construct)
         return Run(() => ((ConstructorInfo) method).Invoke(values), method.DeclaringType);
       var target = method.IsStatic ? null : values[0];

@@ -85,5 +85,20 @@ namespace Tests.DebuggingWin32
       Assert.Equal(((uint) newSum.Offset, 2u), (remapped.GetIPAndMappingResult().Item1, remapped.GetFunction().GetVersionNumber()));
       Assert.False(debuggee.Thread.UpdateTopFrameIfChanged(debuggee.Session));
     }
+
+    [Fact]
+    public void AnUpdateOfAnOffsetChangesOnlyTheStatementThatHoldsIt()
+    {
+      var manager = new ActiveOffsetsMappingManager();
+      manager.Add(new ActiveOffsetsMapper(true, new OffsetsPair(0, 9), new OffsetsAndSources(new OffsetsPair(0, 9), new PositionSpan(1, 1, 1, 9))));
+      manager.Add(new ActiveOffsetsMapper(true, new OffsetsPair(10, 20), new OffsetsAndSources(new OffsetsPair(10, 20), new PositionSpan(2, 1, 2, 9))));
+      manager.Update(15, new OffsetsAndSources(new OffsetsPair(30, 40), new PositionSpan(5, 1, 5, 9)));
+
+      Assert.True(manager.TryGetNewRemappingData(5, out var first));
+      Assert.True(manager.TryGetNewPositionSpan(5, out var firstSpan));
+      Assert.Equal((5, new PositionSpan(1, 1, 1, 9)), (first.NewOffset, firstSpan));
+      Assert.True(manager.TryGetNewRemappingData(15, out var second));
+      Assert.Equal(35, second.NewOffset);
+    }
   }
 }

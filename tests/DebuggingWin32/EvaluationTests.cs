@@ -20,12 +20,19 @@ namespace Tests.DebuggingWin32
     public int Area(int scale) => Size * Size * scale;
     public static T Echo<T>(T value) => value;
     private static int Init() => 11;
+    public static int Bump(ref Point point) => point.X += 5;
+  }
+
+  public struct Point
+  {
+    public int X;
   }
 
   public class Worker
   {
     private int myCount = 5;
     public int Count => myCount * 2;
+    public Point Spot;
 
     public int Compute(int a, int b, Shape shape, int[] items, object boxed, int? maybe)
     {
@@ -82,6 +89,7 @@ namespace Tests.DebuggingWin32
       Assert.Equal(7L, Evaluate("(long) b"));
       Assert.Equal(36, Evaluate("new System.Func<int, int>(shape.Area)(a)"));
       Assert.Equal(2, Evaluate("new System.Collections.Generic.List<int> {a, b}.Count"));
+      Assert.Equal(5, Evaluate("Shape.Bump(ref Spot)"));
     }
 
     [Fact]

@@ -170,6 +170,18 @@ namespace Target
     }
 
     [Fact]
+    public void AsyncFramesOfAModuleWithoutSymbolsHaveNoSourceLocation()
+    {
+      using var debuggee = new CorDebuggee(Source, "FramesWithoutSymbols");
+      System.IO.File.Delete(System.IO.Path.ChangeExtension(debuggee.Dll, ".pdb"));
+      var inner = StartChain(debuggee, null, _ => { });
+      var moveNext = debuggee.Enter(inner.GetType().GetMethod("MoveNext", All), 15, inner, new object[0]);
+      var properties = debuggee.Components.Resolve<CorAsyncFramePropertiesProvider>();
+      Assert.Equal(new[] {"   FramesWithoutSymbols.dll :0  User Unknown", "   FramesWithoutSymbols.dll :0  User Unknown"},
+        debuggee.Components.Resolve<CorAsyncFramesProvider>().GetAsyncFrames(moveNext).Select(frame => Describe(properties.GetFrameProperties(frame, FramePropertiesCalculationOptions.Default))));
+    }
+
+    [Fact]
     public void NoAsyncFramesOutsideAsyncMoveNext()
     {
       var debuggee = ourDebuggee.Value;

@@ -44,7 +44,7 @@ namespace Mono.Debugging.Win32.CorMethodCalls
   /// <summary>
   /// Calls a static constructor, which takes no argument values, so an empty array is passed.
   /// </summary>
-  public class CorStaticConstructorCall : CorParameterizedConstructorMethodCall
+  public class CorStaticConstructorCall : CorParameterizedMethodCall
   {
     public CorStaticConstructorCall(CorDebuggerSession session, [NotNull] ICorDebugFunction function, [NotNull] ICorDebugType[] typeArgs, IThread thread,
       IValueFetchOptions evaluationOptions, ICorDebugEval eval)

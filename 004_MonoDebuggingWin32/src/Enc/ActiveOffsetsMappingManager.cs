@@ -55,10 +55,8 @@ namespace Mono.Debugging.Win32.Enc
 
     public void Update(int oldOffset, OffsetsAndSources newOffsets)
     {
-      // Every mapper whose baseline starts at or before the old offset gets the new offsets, not
-      // only the one containing it.
-      foreach (var tuple in myValues.Where(x => x.Key <= oldOffset))
-        tuple.Value.Update(newOffsets);
+      // Only the mapper whose baseline contains the old offset gets the new offsets.
+      TryGetActiveFrameValue(oldOffset)?.Update(newOffsets);
     }
 
     private ActiveOffsetsMapper TryGetActiveFrameValue(int oldOffset)

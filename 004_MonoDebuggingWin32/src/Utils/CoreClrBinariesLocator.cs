@@ -66,7 +66,7 @@ namespace Mono.Debugging.Win32.Utils
         RedirectStandardError = true,
       };
 
-      var process = Process.Start(startInfo);
+      using var process = Process.Start(startInfo);
       if (process == null)
       {
         return null;
@@ -112,7 +112,7 @@ namespace Mono.Debugging.Win32.Utils
 
     private FileSystemPath GetCoreClrDirectoryWindows(int processId, ILogger logger)
     {
-      var process = Process.GetProcessById(processId);
+      using var process = Process.GetProcessById(processId);
 
       FileSystemPath coreClrDirectory = null;
       // Keeps scanning while the candidate directory is missing, so a later coreclr.dll match can

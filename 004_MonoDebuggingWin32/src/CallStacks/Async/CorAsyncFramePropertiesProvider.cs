@@ -91,7 +91,7 @@ namespace Mono.Debugging.Win32.CallStacks.Async
             moduleName = corModule.GetName();
 
             var reader = Session.GetReaderForModule(corModule, options.CanGetDebugInfoFromHost);
-            var method = reader.GetMethod(moveNextMethod.Token.Value);
+            var method = reader?.GetMethod(moveNextMethod.Token.Value);
             if(method != null)
             {
               var asyncMethod = method.AsyncMethodSteppingInformation;

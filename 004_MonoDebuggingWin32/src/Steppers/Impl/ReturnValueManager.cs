@@ -413,15 +413,14 @@ namespace Mono.Debugging.Win32.Steppers.Impl
                 // With usePsi the running index counts calls in the stepped range; otherwise the
                 // caller's precomputed index is used for every breakpoint.
                 myReturnValueBreakpoints.Add(new ReturnValueBreakpoint(breakpoint, (uint)instruction.Offset, token, usePsi ? callIndex : predefinedCallIndex));
-                // Incremented per breakpoint, not per IL call, so a call with several native
-                // return points advances the index more than once.
-                callIndex++;
               }
 
               if (onlyFirst)
                 return;
             }
 
+            // Incremented per IL call, so every native return point of a call shares its index.
+            callIndex++;
             break;
         }
       }

@@ -1160,7 +1160,7 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
             return boxedValue;
           }
     
-          return NewObjectNoConstructor(type, substitution);
+          return NewObjectNoConstructor(referenceType.Type, substitution);
         }
         // A null reference is replaced with a default by-ref of the target type, so the callee has
         // storage it can write into.
