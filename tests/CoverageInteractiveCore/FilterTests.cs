@@ -61,6 +61,22 @@ namespace Tests.CoverageInteractiveCore
     }
 
     [Fact]
+    public void ADefaultAttributeFilterAlreadyStoredStaysAwayOnceRemoved()
+    {
+      var file = FileSystemPath.Parse(Path.Combine(Directory.CreateTempSubdirectory().FullName, "settings.xml"));
+      var filtersXml = "<data><ExcludeFilters><Filter ClassMask=\"System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverageAttribute\" IsEnabled=\"True\" /></ExcludeFilters></data>";
+      File.WriteAllText(file.FullPath, $"<Settings><Entry Key=\"{Key}AttributeFilterXml\" Value=\"{System.Security.SecurityElement.Escape(filtersXml)}\" /></Settings>");
+
+      using var shell = new CoverageShell(new SettingsStore(file));
+      var accessor = shell.Get<IPerScopeFilterSettingsAccessor>();
+      accessor.TryGetAttributeFiltersForScope(FilterScope.Solution, out var attributes);
+      accessor.SetAttributeFiltersForScope(FilterScope.Solution, new AttributeFilterSet(attributes.ExcludeFilters.Skip(1)));
+      accessor.TryGetAttributeFiltersForScope(FilterScope.Solution, out attributes);
+      Assert.Equal(new[] {"System.CodeDom.Compiler.GeneratedCodeAttribute", "System.Runtime.CompilerServices.CompilerGeneratedAttribute"},
+        attributes.ExcludeFilters.Select(f => f.ClassMask));
+    }
+
+    [Fact]
     public void ExcludesAreAddedOnceAndADisabledDuplicateIsReplacedInPlace()
     {
       var settings = new SettingsStore();

@@ -92,10 +92,10 @@ namespace JetBrains.dotCover.Interactive.Core.FilterManagement.Model
     }
 
     /// <summary>
-    /// Adds each default or generated-code attribute filter once. A mask already listed as applied,
-    /// or already present as a filter, is skipped. New masks are appended to the applied list
-    /// before the filters are set, because setting them re-enters this method through the change
-    /// handler.
+    /// Adds each default or generated-code attribute filter once. A mask already listed as applied
+    /// is skipped; one already present as a filter is listed as applied but not added again. New
+    /// masks are appended to the applied list before the filters are set, because setting them
+    /// re-enters this method through the change handler.
     /// </summary>
     private void SetDefaultGlobalAttributeFilterSettingsIfNeeded()
     {
@@ -110,6 +110,9 @@ namespace JetBrains.dotCover.Interactive.Core.FilterManagement.Model
       if (excludeAttributes.IsEmpty())
         return;
 
+      appliedDefaultAttributeFilters.AddRange(excludeAttributes);
+      myAppliedDefaultAttributeFilters.Value = appliedDefaultAttributeFilters.AggregateString(";");
+
       if (myGlobalAttributeFilters.Value != null)
       {
         foreach (var filter in myGlobalAttributeFilters.Value.ExcludeFilters)
@@ -117,9 +120,6 @@ namespace JetBrains.dotCover.Interactive.Core.FilterManagement.Model
       }
       if (excludeAttributes.IsEmpty())
         return;
-
-      appliedDefaultAttributeFilters.AddRange(excludeAttributes);
-      myAppliedDefaultAttributeFilters.Value = appliedDefaultAttributeFilters.AggregateString(";");
 
       var attributeFilters = excludeAttributes.Select(classMask => new AttributeFilter(classMask, true));
       if (myGlobalAttributeFilters.Value == null)

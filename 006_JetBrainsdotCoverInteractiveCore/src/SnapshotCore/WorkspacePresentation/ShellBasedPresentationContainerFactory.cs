@@ -73,7 +73,7 @@ namespace JetBrains.dotCover.Interactive.Core.SnapshotCore.WorkspacePresentation
       myThreading.Dispatcher.Invoke("ComponentContainer.Compose", () =>
       {
         container = new ComponentContainer(
-          lifetime,
+          lifetimeDefinition.Lifetime,
           $"ShellBasedPresentationContainersFactory{Guid.NewGuid().ToUpperCurlyString()}");
         // Only parts marked with TAttribute are picked up, which separates workspace-level from
         // snapshot-level components.
