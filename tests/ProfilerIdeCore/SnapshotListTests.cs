@@ -113,6 +113,9 @@ namespace Tests.ProfilerIdeCore
 
       var all = new DataContext(solution).With(DotTraceIdeDataConstants.Artefacts, snapshots);
       Assert.False(Run(new CopySnapshotPathToClipboardAction(), all));
+      var nextCopied = false;
+      new CopySnapshotPathToClipboardAction().Execute(all, () => nextCopied = true);
+      Assert.True(nextCopied);
       var exportFolder = Shell.NewFolder();
       shell.Get<FileSaveDialog>().Folder = exportFolder;
       MessageBox.YesNoAnswer = _ => false;

@@ -25,8 +25,13 @@ namespace JetBrains.DotTrace.Ide.Core.Common.Actions.SnapshotList
     public void Execute(IDataContext context, DelegateExecute nextExecute)
     {
       var artefact = context.TryGetSingleArtefact();
-      // Rechecks because the selection may change between Update and Execute.
-      if (artefact == null) return;
+      // Rechecks because the selection may change between Update and Execute; without a single
+      // artefact the next handler runs, as Update deferred to it.
+      if (artefact == null)
+      {
+        nextExecute();
+        return;
+      }
 
       var components = context.GetComponent<Clipboard>();
       
