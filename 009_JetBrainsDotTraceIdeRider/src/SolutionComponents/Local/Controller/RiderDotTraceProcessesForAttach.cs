@@ -89,10 +89,11 @@ namespace JetBrains.DotTrace.Ide.Rider.SolutionComponents.Local.Controller
       {
         IEnumerable<ProcessInfo> processesToAttach = host.GetProcessesToAttach();
         // Only the first runtime of each process is reported; a process with no runtimes makes
-        // First throw, and the catch below then empties the whole list.
+        // First throw, and the catch below then empties the whole list. The list is made here, so
+        // what enumerating throws is caught too.
         return processesToAttach.SelectNotNull(p => new RdProfilingCore(p.GetPresentableName(),
           p.CommandLine, p.ProcessId, "", p.Runtimes.First().Type + "/" + p.Runtimes.First().Version?.ToString(),
-          p.UserInfo?.Name ?? string.Empty));
+          p.UserInfo?.Name ?? string.Empty)).ToList();
       }
       catch
       {

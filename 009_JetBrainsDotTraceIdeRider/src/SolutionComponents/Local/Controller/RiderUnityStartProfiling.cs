@@ -125,7 +125,7 @@ namespace JetBrains.DotTrace.Ide.Rider.SolutionComponents.Local.Controller
 
     private string GetUnityExePath(int pid)
     {
-      var process = Process.GetProcessById(pid);
+      using var process = Process.GetProcessById(pid);
       // StartInfo is known only for processes started by this instance, so the path is the main
       // module's.
       var path = process.MainModule.FileName;
