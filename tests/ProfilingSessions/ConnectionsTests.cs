@@ -36,6 +36,7 @@ namespace Tests.ProfilingSessions
       second.MeasureState.Value = MeasureCoreHostProfileStates.RUNNING;
       Assert.False(manager.AllCoresStates(state => state == MeasureCoreHostProfileStates.COMPLETED));
       subscription.Connections.Remove(second);
+      Assert.False(manager.ContainsCore(12));
       second.MeasureState.Value = MeasureCoreHostProfileStates.DISCONNECTED;
 
       Assert.Equal(new[] {"started 11", "finished 11", "started 12", "dropped 12"}, events);

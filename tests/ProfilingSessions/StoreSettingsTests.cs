@@ -26,7 +26,7 @@ namespace Tests.ProfilingSessions
         shell.Get<SessionStorage>().SnapshotStorageFolder.Value = second;
         using var restarted = new Shell(root, shell.Settings);
         Assert.Equal(second, restarted.Get<ISessionsSettingsProvider>().CurrentSnapshotsStore.Value);
-        Assert.Equal(new[] {first, second}, restarted.Get<SessionStorage>().GetAllStorePaths());
+        Assert.Equal(new[] {second, first}, restarted.Get<SessionStorage>().GetAllStorePaths());
 
         var before = DateTime.Now;
         var folder = restarted.Get<SessionStorage>().CreateSessionFolder(new RecordingErrorsHandler());

@@ -93,6 +93,8 @@ namespace JetBrains.Profiler.ProfilingSessions.Sessions
         OnCoreStateChanged(perfCore, perfCore.MeasureState.Value, MeasureCoreHostProfileStates.INACTIVE);
       }
       myCoreLifetimes[perfCore].Terminate();
+      myCoreLifetimes.Remove(perfCore);
+      myLiveCoresStates.Remove(perfCore);
 
       myThreading.ExecuteOrQueue("CoreRemoved", Executed);
     }

@@ -40,9 +40,8 @@ namespace JetBrains.Profiler.ProfilingSessions.ShellComponents.Sessions {
     /// All paths are distinct.
     /// </remarks>
     public IEnumerable<FileSystemPath> GetAllStorePaths() {
-      // The current store is appended last, so it is not the first element despite the summary;
-      // Distinct keeps one copy if it also appears among old paths.
-      return mySettingsProvider.OldStorePaths.Concat(mySettingsProvider.CurrentSnapshotsStore.Value).Distinct();
+      // The current store comes first; Distinct keeps one copy if it also appears among old paths.
+      return new[] {mySettingsProvider.CurrentSnapshotsStore.Value}.Concat(mySettingsProvider.OldStorePaths).Distinct();
     }
 
     /// <summary>
