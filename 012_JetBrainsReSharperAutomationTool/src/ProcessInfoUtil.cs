@@ -252,13 +252,11 @@ namespace JetBrains.ReSharperAutomationTools.ReSharperHost.MsClrProcessEnumerato
         for (var lineNumber = 1; lineNumber < lines.Length; ++lineNumber)
         {
           var procLine = lines[lineNumber].Trim();
-          // Splitting on single spaces keeps only the first token after the pid, so the stored
-          // value is the executable and not the full argument list. Any extra space between the
-          // pid and the command gives an empty string.
-          var pidCmdLine = procLine.Split(' ');
+          // Only the first space splits, so the stored value is the whole command line after the pid.
+          var pidCmdLine = procLine.Split(new[] {' '}, 2);
           if (!pidCmdLine.IsEmpty() && int.TryParse(pidCmdLine[0], out var pid))
           {
-            var cmdLine = pidCmdLine.Length >= 2 ? pidCmdLine[1] : "";
+            var cmdLine = pidCmdLine.Length >= 2 ? pidCmdLine[1].Trim() : "";
             processCommand[pid] = cmdLine;
           }
         }
@@ -385,9 +383,8 @@ namespace JetBrains.ReSharperAutomationTools.ReSharperHost.MsClrProcessEnumerato
 
     private static bool IsUWPApp(Process process, string commandLine)
     {
-      // A command line that is null, which WMI reports for inaccessible processes, makes Contains
-      // throw. GetProcessInfo's catch then turns the whole result into null.
-      return commandLine.Contains("-ServerName:");
+      // A command line that is null, which WMI reports for inaccessible processes, is no UWP app's.
+      return commandLine?.Contains("-ServerName:") == true;
     }
 
     /// <summary>
@@ -400,7 +397,7 @@ namespace JetBrains.ReSharperAutomationTools.ReSharperHost.MsClrProcessEnumerato
       try
       {
         Advapi32Dll.OpenProcessToken(hProcess, (uint) TokenAccess.TOKEN_QUERY, &hToken);
-        var windowsIdentity = new WindowsIdentity((IntPtr)hToken);
+        using var windowsIdentity = new WindowsIdentity((IntPtr)hToken);
         return windowsIdentity.Name;
       }
       catch (Exception ex)

@@ -42,6 +42,23 @@ namespace Tests.AutomationTools
     }
 
     [Fact]
+    public void TheCommandLineFromPsKeepsItsArguments()
+    {
+      var dotnet = Path.Combine(Directory.CreateTempSubdirectory().FullName, "dotnet");
+      File.Copy("/bin/sleep", dotnet);
+      File.SetUnixFileMode(dotnet, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+      using var process = Process.Start(dotnet, "30 1");
+      try
+      {
+        Assert.Equal(dotnet + " 30 1", ((GenericProcessInfo) ProcessInfoUtil.GetMacOsProcessInfo(process, new JetBrains.Util.UserDataHolder())).CommandLine);
+      }
+      finally
+      {
+        process.Kill();
+      }
+    }
+
+    [Fact]
     public void ExitedProcessGivesNoInformation()
     {
       using var process = Process.Start("true");
