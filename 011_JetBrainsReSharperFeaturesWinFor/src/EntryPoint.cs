@@ -36,6 +36,7 @@ public static class EntryPoint
     if (endpoint == null)
       return 1;
 
+    var exitCode = 0;
     try
     {
       endpoint.Start(path, property);
@@ -43,6 +44,7 @@ public static class EntryPoint
     catch (Exception e)
     {
       Console.WriteLine(e);
+      exitCode = 1;
     }
 
     try
@@ -63,6 +65,6 @@ public static class EntryPoint
       Console.WriteLine(e);
     }
 
-    return 0;
+    return exitCode;
   }
 }
