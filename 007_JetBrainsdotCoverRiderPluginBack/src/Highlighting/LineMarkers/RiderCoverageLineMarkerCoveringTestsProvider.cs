@@ -90,8 +90,8 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.Highlighting.LineMarkers
           HighlighterCoveringTestsLoader loader;
           if (!myCoveringTestsLoaders.TryGetValue(highlighter, out loader))
           {
-            // The loader is bound to the adapter lifetime, so its delayed cache removal is skipped
-            // once the adapter goes away.
+            // The loader is bound to the adapter lifetime, so it is removed and disposed once the
+            // adapter goes away, even before its delayed cache removal.
             loader = CreateCoveringTestsLoader(adapterLifetime, highlighter);
             myCoveringTestsLoaders[highlighter] = loader;
           }
@@ -116,6 +116,11 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.Highlighting.LineMarkers
             myCoveringTestsLoaders.Remove(highlighter);
             loader.Dispose();
           }));
+      lifetime.OnTermination(() =>
+      {
+        myCoveringTestsLoaders.Remove(highlighter);
+        coveringTestsLoader.Dispose();
+      });
 
       return coveringTestsLoader;
     }
