@@ -1614,6 +1614,8 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
       private bool TryHookNullableMethods(MethodInstantiation methodInstantiation, TValue[] args, bool virtualCall)
       {
         var owner = methodInstantiation.MethodSpecification.OwnerType;
+        IMetadataField FindHasValueField() => owner.Type.GetFields().FirstOrDefault(field =>
+          field.Name == "hasValue" || field.Name == "has_value");
         if (MetadataUtil.IsRuntimeCoreLibType(owner) && owner.IsNullable())
         {
           switch (methodInstantiation.MethodSpecification.Method.Name)
@@ -1622,8 +1624,7 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
             {
               // The field name differs between runtimes; if neither exists, the call goes to the
               // target.
-              var hasValueField = owner.Type.GetFields().FirstOrDefault(field =>
-                field.Name == "hasValue" || field.Name == "has_value");
+              var hasValueField = FindHasValueField();
               if (hasValueField == null)
               {
                 return false;
@@ -1650,8 +1651,7 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
               var fieldValue = myInterpreterContext.GetFieldValue(
                 new FieldSpecification(valueField, owner), mySubstitution,
                 ownerValue);
-              var hasValueField = owner.Type.GetFields().FirstOrDefault(field =>
-                field.Name == "hasValue" || field.Name == "has_value");
+              var hasValueField = FindHasValueField();
               if (args.Length == 1 && hasValueField != null && !AsPrimitive<bool>(myInterpreterContext.GetFieldValue(
                     new FieldSpecification(hasValueField, owner), mySubstitution, ownerValue), ElementType.Boolean))
                 fieldValue = args[0];
