@@ -75,8 +75,7 @@ namespace Debugger.Common.MetadataAndPdb
       {
         var md = peReader.GetMetadataReader();
         var mvidHandle = md.GetModuleDefinition().Mvid;
-        var buildId = md.GetGuid(mvidHandle);
-        return buildId;
+        return md.GetGuid(mvidHandle);
       }
     }
 
@@ -110,12 +109,7 @@ namespace Debugger.Common.MetadataAndPdb
 
       // Additional modules of a multi-module assembly are resolved by name from the main file's
       // directory, under the same lifetime.
-      var metadata = new AssemblyMetadata(main, moduleName =>
-      {
-        var f = path.Directory / moduleName;
-        var result = CreateModuleMetadata(lifetime, f);
-        return result;
-      });
+      var metadata = new AssemblyMetadata(main, moduleName => CreateModuleMetadata(lifetime, path.Directory / moduleName));
 
       return metadata.WithLifetime(lifetime);
     }
@@ -159,7 +153,7 @@ namespace Debugger.Common.MetadataAndPdb
     [CanBeNull]
     private AssemblyMetadata GetMetadataAssembly(Lifetime lifetime, [NotNull] FileSystemPath path)
     {
-      return myCache.GetOrCreate(lifetime, path, (lf, p) => { return CreateAssemblyMetadata(lf, p); });
+      return myCache.GetOrCreate(lifetime, path, CreateAssemblyMetadata);
     }
 
     [CanBeNull]

@@ -81,7 +81,7 @@ namespace Debugger.Common.ManagedSymbols.UnmangedSymbols
     /// The namespaces the root scope uses; a Windows PDB marks a using with a leading 'U'.
     /// </summary>
     public IReadOnlyList<IManagedImport> GetImports() => myMethod.GetRootScope().GetNamespaces()
-      .Select(ns => ns.GetName()).Select(name => (IManagedImport) new NamespaceImport(name.StartsWith("U") ? name.Substring(1) : name)).ToList();
+      .Select(ns => ns.GetName()).Select(name => new NamespaceImport(name.StartsWith("U") ? name.Substring(1) : name)).ToList();
 
     private class NamespaceImport : IManagedImport
     {
@@ -214,8 +214,7 @@ namespace Debugger.Common.ManagedSymbols.UnmangedSymbols
       }
 
       var blobReader = reader.GetBlobReader(customDebugInfo.Value);
-      var scopes = DecodeHoistedLocalScopes(blobReader);
-      return scopes;
+      return DecodeHoistedLocalScopes(blobReader);
     }
 
     /// <summary>
@@ -272,8 +271,7 @@ namespace Debugger.Common.ManagedSymbols.UnmangedSymbols
     /// </summary>
     private static MethodDefinitionHandle GetDeltaRelativeMethodDefinitionHandle(MetadataReader reader, int methodToken)
     {
-      var abstractHandle = MetadataTokens.EntityHandle(methodToken);
-      var methodHandle = (MethodDefinitionHandle) abstractHandle;
+      var methodHandle = (MethodDefinitionHandle) MetadataTokens.EntityHandle(methodToken);
       // The map is empty in a non-delta image, so the token's own row is used directly.
       if (reader.GetTableRowCount(TableIndex.EncMap) == 0)
       {

@@ -75,11 +75,11 @@ namespace Debugger.Common.ManagedSymbols.UnmangedSymbols
     public int StartOffset => myScope.GetStartOffset();
     public int EndOffset => myScope.GetEndOffset();
 
-    public IReadOnlyList<IManagedLocalVariable> Locals => myScope.GetLocals().Select(local => (IManagedLocalVariable) new Local(local.GetName(), local.GetSlot())).ToList();
+    public IReadOnlyList<IManagedLocalVariable> Locals => myScope.GetLocals().Select(local => new Local(local.GetName(), local.GetSlot())).ToList();
 
-    public IReadOnlyList<IManagedConstant> Constants => myScope.GetConstants().Select(constant => (IManagedConstant) new Constant(constant.GetName(), constant.GetValue())).ToList();
+    public IReadOnlyList<IManagedConstant> Constants => myScope.GetConstants().Select(constant => new Constant(constant.GetName(), constant.GetValue())).ToList();
 
-    public IReadOnlyList<IManagedLocalScope> Children => myScope.GetChildren().Select(child => (IManagedLocalScope) new SymManagedScope(child, myMethod)).ToList();
+    public IReadOnlyList<IManagedLocalScope> Children => myScope.GetChildren().Select(child => new SymManagedScope(child, myMethod)).ToList();
 
     private class Local : IManagedLocalVariable
     {
