@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Reflection;
 using Autofac;
-using JetBrains.Lifetimes;
 using JetBrains.Metadata.IL;
 using JetBrains.Metadata.Reader.API;
 using JetBrains.Util;
@@ -66,7 +65,6 @@ namespace Example
 
     public static int NearestPath(string directory, string path)
     {
-      using var lifetime = new LifetimeDefinition();
       var builder = new ContainerBuilder();
       builder.RegisterComponents(typeof(DebuggerType), new[] {typeof(DebuggerType).Assembly});
       builder.RegisterInstance(Logger.GetLogger(typeof(Debugging))).As<ILogger>();

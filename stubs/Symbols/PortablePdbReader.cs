@@ -582,7 +582,7 @@ namespace Microsoft.DiaSymReader.PortablePdb
     }
 
     public int GetSignature(int bufferLength, out int count, byte[] signature) => HResult.Fill(new byte[0], bufferLength, out count, signature);
-    public int GetAddressKind(out int kind) { kind = 1; return HResult.S_OK; }
+    public int GetAddressKind(out int kind) { kind = (int) System.Diagnostics.SymbolStore.SymAddressKind.ILOffset; return HResult.S_OK; }
     public int GetAddressField2(out int value) { value = 0; return HResult.S_OK; }
     public int GetAddressField3(out int value) { value = 0; return HResult.S_OK; }
     public int GetStartOffset(out int offset) { offset = 0; return HResult.E_NOTIMPL; }

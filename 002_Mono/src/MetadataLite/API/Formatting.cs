@@ -21,9 +21,9 @@ namespace MetadataLite.API.Formatting
     {
       if (ourKeywords.TryGetValue(type.FullName, out var keyword))
         return keyword;
-      var array = type.FullName.IndexOf('[');
-      if (array > 0 && type.FullName.EndsWith("]") && !type.FullName.Contains('`') && ourKeywords.TryGetValue(type.FullName.Substring(0, array), out var elementKeyword))
-        return elementKeyword + type.FullName.Substring(array);
+      var bracket = type.FullName.IndexOf('[');
+      if (bracket > 0 && type.FullName.EndsWith("]") && !type.FullName.Contains('`') && ourKeywords.TryGetValue(type.FullName.Substring(0, bracket), out var elementKeyword))
+        return elementKeyword + type.FullName.Substring(bracket);
       var name = type.FullName.Replace('+', '.');
       var tick = name.IndexOf('`');
       if (tick < 0)

@@ -58,12 +58,12 @@ namespace MetadataLite.JetMetadataLite
             case "Target":
               // A Target value that is not a metadata type is skipped instead of failing the
               // conversion.
-              if (!(propertyInitialization.Value.Value is IMetadataTypeLite value1))
+              if (!(propertyInitialization.Value.Value is IMetadataTypeLite target))
                 continue;
-              proxyAttribute.Target = new MetadataLiteTypeWrapper(value1);
+              proxyAttribute.Target = new MetadataLiteTypeWrapper(target);
               break;
-            case "TargetTypeName" when (propertyInitialization.Value.Value is string value2):
-              proxyAttribute.TargetTypeName = value2;
+            case "TargetTypeName" when (propertyInitialization.Value.Value is string targetTypeName):
+              proxyAttribute.TargetTypeName = targetTypeName;
               break;
           }
         }
@@ -199,8 +199,7 @@ namespace MetadataLite.JetMetadataLite
     public static IReadOnlyList<Attribute> GetKnownAttributes([NotNull] this IMetadataEntityLite metadataEntity)
     {
       var result = new List<Attribute>();
-      var customAttributes = metadataEntity.CustomAttributes;
-      foreach (var metadataCustomAttributeLite in customAttributes)
+      foreach (var metadataCustomAttributeLite in metadataEntity.CustomAttributes)
       {
         if(metadataCustomAttributeLite.TryParseKnownAttribute() is {} attribute)
           result.Add(attribute);

@@ -14,7 +14,7 @@ namespace MetadataLite.Services
       IMetadataTypeLite constructedType,
       IMetadataMethodLite method, TValue thisObject, params TValue[] arguments)
     {
-      IMetadataTypeLite[] typeGenericArguments;
+      IMetadataTypeLite[] methodGenericArguments;
       if (method.IsGenericMethod)
       {
         // An open generic definition cannot be invoked, because its type parameters are still
@@ -23,15 +23,15 @@ namespace MetadataLite.Services
         {
           throw new InvalidOperationException("Generic method must have generic arguments. Use .MakeGenericMethod() to create instantiated method");
         }
-        typeGenericArguments = method.GenericArguments;
+        methodGenericArguments = method.GenericArguments;
       }
       else
       {
         // Non-generic methods get an empty argument list, never null.
-        typeGenericArguments = Array.Empty<IMetadataTypeLite>();
+        methodGenericArguments = Array.Empty<IMetadataTypeLite>();
       }
 
-      return invocator.CallMethod(frame, options, constructedType, method, typeGenericArguments, thisObject, arguments);
+      return invocator.CallMethod(frame, options, constructedType, method, methodGenericArguments, thisObject, arguments);
     }
   }
 }

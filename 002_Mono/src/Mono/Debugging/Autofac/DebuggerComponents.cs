@@ -47,10 +47,10 @@ namespace Mono.Debugging.Autofac
     {
       foreach (var type in assemblies.SelectMany(assembly => assembly.GetTypes()).Where(type => type.IsClass && !type.IsAbstract))
       {
-        var session = type.GetCustomAttribute<DebuggerSessionComponentAttribute>();
-        if (session == null && type.GetCustomAttribute<DebuggerGlobalComponentAttribute>() == null)
+        var sessionAttribute = type.GetCustomAttribute<DebuggerSessionComponentAttribute>();
+        if (sessionAttribute == null && type.GetCustomAttribute<DebuggerGlobalComponentAttribute>() == null)
           continue;
-        if (session?.DebuggerType != null && !session.DebuggerType.IsAssignableFrom(debuggerType))
+        if (sessionAttribute?.DebuggerType != null && !sessionAttribute.DebuggerType.IsAssignableFrom(debuggerType))
           continue;
         if (type.IsGenericTypeDefinition)
           builder.RegisterGeneric(type).AsSelf().AsImplementedInterfaces().SingleInstance().OnActivated(args => InjectProperties(args.Context, args.Instance));

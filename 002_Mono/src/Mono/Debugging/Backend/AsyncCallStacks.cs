@@ -119,8 +119,8 @@ namespace Mono.Debugging.Backend.CallStacks.Async
     [CanBeNull]
     private static IValueReference<TValue> FieldReference([NotNull] IObjectValueRole<TValue> role, string name)
     {
-      for (var type = role; type != null; type = type.Base)
-        if (type.GetInstanceFieldReferences(field => field.Name == name).FirstOrDefault() is { } field)
+      for (var level = role; level != null; level = level.Base)
+        if (level.GetInstanceFieldReferences(field => field.Name == name).FirstOrDefault() is { } field)
           return field;
       return null;
     }

@@ -23,15 +23,14 @@ namespace Mono.Debugging.Client
         var ranks = new List<int>();
         // For example, int[][] unwraps to int with ranks 1 and 1, and int[,] to int with rank 2; the
         // loop below rebuilds them from the innermost array out.
-        while (elementType is IMetadataArrayType elType)
+        while (elementType is IMetadataArrayType innerArrayType)
         { 
-          elementType = elType.ElementType;
-          ranks.Add(elType.Rank);
+          elementType = innerArrayType.ElementType;
+          ranks.Add(innerArrayType.Rank);
         }
 
         elementType = elementType.SubstituteGenericArguments(substitution);
-        var elementTypeObject = debuggingHelper.GetTypeObject(stackFrame, elementType);
-        var arrayObject = elementTypeObject;
+        var arrayObject = debuggingHelper.GetTypeObject(stackFrame, elementType);
         for (int i = ranks.Count - 1; i >= 0; i--)
           arrayObject = debuggingHelper.MakeArrayType(stackFrame, arrayObject, ranks[i]);
         return arrayObject;

@@ -15,10 +15,10 @@ namespace Mono.Debugging.Client
   /// <typeparam name="TType">The type on which the information retrieval is performed.</typeparam>
   public abstract class ExternalCodeInfoProvider<TFrame, TType> where TFrame: class where TType: class
   {
+    private readonly ILogger myLogger;
     /// <summary>
     /// Ordered by descending priority so higher-priority providers are asked first.
     /// </summary>
-    private readonly ILogger myLogger;
     private readonly ICustomExternalCodeInfoProvider[] myProviders;
 
     protected ExternalCodeInfoProvider(IEnumerable<ICustomExternalCodeInfoProvider> providers, ILogger logger)

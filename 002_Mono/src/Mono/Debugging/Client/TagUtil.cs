@@ -10,8 +10,7 @@ namespace Mono.Debugging.Client
   {
     public static string GetTag(this IMetadataTypeLite type)
     {
-      var identifier = type.GetGenericTypeDefinition().FullName;
-      return TagFromTypeFqn(identifier);
+      return TagFromTypeFqn(type.GetGenericTypeDefinition().FullName);
     }
 
     public static string TagFromTypeFqn(string typeFqn) => $"Type#{typeFqn}";

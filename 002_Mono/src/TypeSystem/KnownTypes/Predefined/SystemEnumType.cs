@@ -31,10 +31,10 @@ namespace TypeSystem.KnownTypes.Predefined
     public ICallable<TValue> ToObject(IReifiedType<TValue> enumType, string name)
     {
       IValueFactory<TValue> factory = DomainTypes.KnownTypes.ValueFactory;
-      var valueType = enumType.MetadataType.GetEnumElements().First(x => x.Item1 == name).Item2;
+      var elementValue = enumType.MetadataType.GetEnumElements().First(x => x.Item1 == name).Item2;
       // Widens the underlying value to long so one ToObject overload covers every enum base type.
-      var ours = Convert.ToInt64(valueType);
-      return Get(MethodSelectors.ByName("ToObject"), ValueMarshallers.TypeObjectValue(factory, enumType), ValueMarshallers.Long(factory, ours));
+      var longValue = Convert.ToInt64(elementValue);
+      return Get(MethodSelectors.ByName("ToObject"), ValueMarshallers.TypeObjectValue(factory, enumType), ValueMarshallers.Long(factory, longValue));
     }
   }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics.SymbolStore;
 using System.Linq;
 using Debugger.Common.ManagedSymbols;
 using Microsoft.DiaSymReader;
@@ -121,7 +122,7 @@ namespace Mono.Debugging.Client.ManagedSymbols.PdbSymbols.Roslyn
 
       public int GetAddressKind(out int kind)
       {
-        kind = 1;
+        kind = (int) SymAddressKind.ILOffset;
         return S_OK;
       }
 

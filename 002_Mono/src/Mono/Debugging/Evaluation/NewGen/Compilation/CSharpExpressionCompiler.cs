@@ -49,11 +49,10 @@ namespace Mono.Debugging.Evaluation.NewGen.Compilation
 	public class CSharpExpressionCompiler : IDebuggerExpressionCompiler
 	{
 		/// <summary>
-		/// Casting Int32.MaxValue to LanguageVersion selects the newest language version that this
-		/// Roslyn build supports.
+		/// The latest language version that this Roslyn build supports.
 		/// </summary>
 		private static readonly CSharpParseOptions ourCSharpParseOptions = CSharpParseOptions.Default
-			.WithLanguageVersion((Microsoft.CodeAnalysis.CSharp.LanguageVersion) Int32.MaxValue);
+			.WithLanguageVersion(Microsoft.CodeAnalysis.CSharp.LanguageVersion.Latest);
 		
 		/// <summary>
 		/// These stubs give the compiler signatures for debugger intrinsics; the bodies are never
@@ -108,7 +107,7 @@ namespace Mono.Debugging.Evaluation.NewGen.Compilation
 
 		[CanBeNull] private AssemblyMetadata myIntrinsicsAssembly;
 		
-		private static CSharpCompilationOptions myCompilationOptions = new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary)
+		private static CSharpCompilationOptions ourCompilationOptions = new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary)
 			.WithOptimizationLevel(OptimizationLevel.Release)
 			.WithMetadataImportOptions(MetadataImportOptions.All)
 			.WithReferencesSupersedeLowerVersions(true)
@@ -377,14 +376,12 @@ namespace Mono.Debugging.Evaluation.NewGen.Compilation
 			return false;
 		}
 
-		private static int GetLocalSigToken(Microsoft.CodeAnalysis.CSharp.Symbols.ModuleSymbol module, int methodHandle)
+		private static int GetLocalSigToken(Microsoft.CodeAnalysis.CSharp.Symbols.ModuleSymbol module, int methodToken)
 		{
 			var moduleMetadata = module.GetMetadata();
-			var methodBlock = moduleMetadata.Module.GetMethodBodyOrThrow((MethodDefinitionHandle) MetadataTokens.EntityHandle(methodHandle));
+			var methodBlock = moduleMetadata.Module.GetMethodBodyOrThrow((MethodDefinitionHandle) MetadataTokens.EntityHandle(methodToken));
 			var localSignatureHandle = methodBlock.LocalSignature;
-			var localSigToken = MetadataTokens.GetToken(moduleMetadata.MetadataReader, localSignatureHandle);
-
-			return localSigToken;
+			return MetadataTokens.GetToken(moduleMetadata.MetadataReader, localSignatureHandle);
 		}
 
 		private MethodDebugInfo<TypeSymbol, LocalSymbol> CreateMethodDebugInfo(
@@ -408,21 +405,19 @@ namespace Mono.Debugging.Evaluation.NewGen.Compilation
 			// file level
 			var importList = new List<ImportRecord>();
 
-			var strings = myNamespacesProvider.GetImports(frame, options);
+			var namespaces = myNamespacesProvider.GetImports(frame, options);
 			
-			importList.AddRange(strings.Select(ns => new ImportRecord(ImportTargetKind.Namespace, null, null, ns, null, null)).ToImmutableArray());
+			importList.AddRange(namespaces.Select(ns => new ImportRecord(ImportTargetKind.Namespace, null, null, ns, null, null)).ToImmutableArray());
 
 			if (symbolMethod != null)
 			{
-				var imports = symbolMethod?.GetImports();
+				var imports = symbolMethod.GetImports();
 				
 				importList.AddRange(imports.Select(import =>
 				{
-					var importTargetKind = ImportTargetKind.Namespace;
-
 					var targetNamespace = import.TargetNamespace ?? "";
 
-					return new ImportRecord(importTargetKind, import.Alias, null, targetNamespace, null, null);
+					return new ImportRecord(ImportTargetKind.Namespace, import.Alias, null, targetNamespace, null, null);
 				}).ToImmutableArray());
 			}
 
@@ -444,9 +439,7 @@ namespace Mono.Debugging.Evaluation.NewGen.Compilation
 
 			if (symbolMethod != null)
 			{
-				var managedMethodAdapter = new ManagedMethodAdapter(symbolMethod);
-				
-				PdbHelpers.GetAllScopes(managedMethodAdapter, scopes, allScopes, ilOffset, isVbMethod);
+				PdbHelpers.GetAllScopes(new ManagedMethodAdapter(symbolMethod), scopes, allScopes, ilOffset, isVbMethod);
 			}
 			
 			// The reuse span is computed from the scopes that contain ilOffset, which lets the
@@ -456,7 +449,7 @@ namespace Mono.Debugging.Evaluation.NewGen.Compilation
 
 			var localNames = allScopes.GetLocalNames();
 
-			var methodDebugInfo = new MethodDebugInfo<TypeSymbol, LocalSymbol>(hoistedLocalScopes,
+			return new MethodDebugInfo<TypeSymbol, LocalSymbol>(hoistedLocalScopes,
 				importGroupBuilder.ToImmutable(),
 				ImmutableArray<ExternAliasRecord>.Empty,
 				null,
@@ -465,8 +458,6 @@ namespace Mono.Debugging.Evaluation.NewGen.Compilation
 				localNames,
 				ImmutableArray<LocalSymbol>.Empty,
 				reuseSpan);
-
-			return methodDebugInfo;
 		}
 
 		/// <summary>
@@ -540,7 +531,7 @@ namespace Mono.Debugging.Evaluation.NewGen.Compilation
 				"___GeneratedEvaluationAssembly___RoslynExpressionCompiler",
 				new[] {IgnoresAccessChecks},
 				metadataReferencesForRoslyn,
-				myCompilationOptions);
+				ourCompilationOptions);
 			
 			// One IgnoresAccessChecksTo attribute is emitted per referenced assembly name. The
 			// @-quoted string leaves names unescaped, so this relies on assembly names never
@@ -562,9 +553,7 @@ namespace Mono.Debugging.Evaluation.NewGen.Compilation
 
 			compilation = compilation.AddReferences(intrinsicsRuntimeAssemblyReference);
 
-			var syntaxTree = ParseSyntaxTree(sb.ToString());
-
-			return compilation.AddSyntaxTrees(syntaxTree);
+			return compilation.AddSyntaxTrees(ParseSyntaxTree(sb.ToString()));
 		}
 		
 		private static SyntaxTree ParseSyntaxTree(string text) => SyntaxFactory.ParseSyntaxTree(text, options: ourCSharpParseOptions);
@@ -585,7 +574,7 @@ namespace Mono.Debugging.Evaluation.NewGen.Compilation
 				"intrinsicsRuntimeAssembly",
 				new[] {Intrinsics}, 
 				references, 
-				myCompilationOptions);
+				ourCompilationOptions);
 
 			var memoryStream = new MemoryStream();
 

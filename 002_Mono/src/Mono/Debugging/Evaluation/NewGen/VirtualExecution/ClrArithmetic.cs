@@ -40,9 +40,9 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
             // Boolean and Char both map to conv.i4 here, but the boxed result type still comes
             // from toType, so a Char target boxes as char.
             var convOpcode = GetConvOpcodeUnsafe(toType, value is byte or ushort or char or uint or ulong or UIntPtr);
-            var targetConvElementType = MapElementTypeToType(toType);
+            var targetClrType = MapElementTypeToType(toType);
 
-            var convDelegate = myConvHolder.GetMethod((value.GetType(), targetConvElementType, convOpcode));
+            var convDelegate = myConvHolder.GetMethod((value.GetType(), targetClrType, convOpcode));
             return convDelegate(value);
         }
 
@@ -72,25 +72,25 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
 
             // Operand order matters: value1 is pushed first, matching the IL stack order for sub,
             // div, rem and shifts.
-            var unaryDelegate = myBinaryHolder.GetMethod((value1.GetType(), value2.GetType(), emitOpcode, signed));
-            return unaryDelegate(value1, value2);
+            var binaryDelegate = myBinaryHolder.GetMethod((value1.GetType(), value2.GetType(), emitOpcode, signed));
+            return binaryDelegate(value1, value2);
         }
 
         public int Compare(Opcode opcode, object value1, object value2)
         {
-            var opCode = opcode.ToEmitOpcode();
+            var emitOpcode = opcode.ToEmitOpcode();
 
             // The emitted ceq/cgt/clt leaves 0 or 1 on the stack, which is returned as the int.
-            var compareDelegate = myComparisonHolder.GetMethod((opCode, value1.GetType(), value2.GetType()));
+            var compareDelegate = myComparisonHolder.GetMethod((emitOpcode, value1.GetType(), value2.GetType()));
             return compareDelegate(value1, value2);
         }
 
         public bool ShouldBranch(Opcode branchInstruction, object value1, object value2)
         {
-            var opCode = branchInstruction.ToEmitOpcode();
+            var emitOpcode = branchInstruction.ToEmitOpcode();
 
             // Throws if value1 or value2 is null, because GetType is called on both.
-            var compareDelegate = myBranchesHolder.GetMethod((opCode, value1.GetType(), value2.GetType()));
+            var compareDelegate = myBranchesHolder.GetMethod((emitOpcode, value1.GetType(), value2.GetType()));
             return compareDelegate(value1, value2);
         }
 
@@ -242,7 +242,7 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
                 return dynamicMethod;
             }
 
-            protected override string GetName((Type @from, Type to, OpCode opCode) input)
+            protected override string GetName((Type from, Type to, OpCode opCode) input)
             {
                 var (fromArgType, toArgType, opCode) = input;
                 // Uses short Type.Name, e.g. "Int322Int64_conv.i8"; two types with the same short

@@ -986,19 +986,15 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
       {
         var index = PopNativeInt();
         var array = PopValue();
-        var value = myInterpreterContext.GetArrayElement(array, index);
-        return value;
+        return myInterpreterContext.GetArrayElement(array, index);
       }
 
       private void EvaluateBinary(Instruction instruction, bool signed)
       {
-        var (value1D, value2D) = Pop2();
+        var (right, left) = Pop2();
 
-        // EvaluateBinary pops the right operand first, so value2D is the left operand and value1D
-        // the right; the names are swapped here so that value1 is the left-hand side passed to the
-        // arithmetic.
-        object value1 = myInterpreterContext.AsPrimitive(value2D, out var value1IsReference);
-        object value2 = myInterpreterContext.AsPrimitive(value1D, out var value2IsReference);
+        object value1 = myInterpreterContext.AsPrimitive(left, out _);
+        object value2 = myInterpreterContext.AsPrimitive(right, out _);
 
         var val1ElementType = MetadataEx.ToElementType(value1.GetType());
         var val2ElementType = MetadataEx.ToElementType(value2.GetType());
@@ -1055,15 +1051,15 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
         bool throwOnFail)
       {
         asType = asType.SubstituteGenericArguments(substitution);
-        var morphVal = PopValue();
-        if (myInterpreterContext.IsNull(morphVal))
+        var value = PopValue();
+        if (myInterpreterContext.IsNull(value))
         {
           var nullValue = myInterpreterContext.CreateNullReference(asType, mySubstitution);
           PushValue(nullValue);
         }
-        else if (IsInstanceOf(morphVal, asType, out var valueMetadataType))
+        else if (IsInstanceOf(value, asType, out var valueMetadataType))
         {
-          PushValue(morphVal);
+          PushValue(value);
         }
         else
         {
@@ -1090,10 +1086,8 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
           var argsAndFunctionPtr = PopStackValues(argsCount);
           if (argsAndFunctionPtr[1] is FunctionPointerValue methodPtrVal)
           {
-            var newObject =
-              myInterpreterContext.CreateDelegateValue(methodPtrVal.MethodInstantiation, mySubstitution,
-                methodSpecification.OwnerType, argsAndFunctionPtr[0].Value);
-            return newObject;
+            return myInterpreterContext.CreateDelegateValue(methodPtrVal.MethodInstantiation, mySubstitution,
+              methodSpecification.OwnerType, argsAndFunctionPtr[0].Value);
           }
 
           throw InterpreterErrors.VerificationError(
@@ -1194,9 +1188,9 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
               if (TopStackValue() is LdtokenOperandValue)
               {
                 var ldtokenOperandValue = (LdtokenOperandValue) PopStackValue();
-                if (ldtokenOperandValue.Operand is MethodInstantiation methodInfo)
+                if (ldtokenOperandValue.Operand is MethodInstantiation methodOperand)
                 {
-                  var method = myInterpreterContext.GetMethodInfo(methodInfo, typeToken, mySubstitution);
+                  var method = myInterpreterContext.GetMethodInfo(methodOperand, typeToken, mySubstitution);
                   PushValue(method);
                   return;
                 }
@@ -1225,11 +1219,11 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
           throw InterpreterErrors.NotImplemented(
             $"Unsupported call {methodInstantiation.MethodSpecification.Method} on ldtoken method operand");
         }
-        else if (operandValue.Operand is FieldSpecification fieldValue)
+        else if (operandValue.Operand is FieldSpecification fieldOperand)
         {
           if (methodInstantiation.MethodSpecification.Method.Name == "GetFieldFromHandle")
           {
-            var fieldInfo = myInterpreterContext.GetFieldInfo(fieldValue, null, mySubstitution);
+            var fieldInfo = myInterpreterContext.GetFieldInfo(fieldOperand, null, mySubstitution);
             PushValue(fieldInfo);
 
             return;
@@ -1263,7 +1257,7 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
         // Every call that reaches the target must pass this check first, even one that only reads.
         myInterpreterContext.AssertTargetInvokeAllowed();
         TValue[] arguments;
-        TValue valueType = null;
+        TValue unboxedThisValue = null;
         var isInstanceCall = methodInstantiation.MethodSpecification.Method.Signature.HasThis;
         if (isInstanceCall)
         {
@@ -1314,7 +1308,7 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
           if (methodInstantiation.MethodSpecification.OwnerType.IsValueType() &&
               methodInstantiation.MethodSpecification.Method.IsVirtual || isByConstrainedReference)
           {
-            valueType = thisValue;
+            unboxedThisValue = thisValue;
             thisValue = myInterpreterContext.BoxThis(thisValue, constrainedTo, mySubstitution);
           }
 
@@ -1343,9 +1337,9 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
 
         // The possibly changed boxed receiver is copied back into the original value-type storage,
         // where the context supports this.
-        if (valueType != null && myInterpreterContext.IsCopyToSupported())
+        if (unboxedThisValue != null && myInterpreterContext.IsCopyToSupported())
         {
-          myInterpreterContext.CopyTo(arguments[0], valueType);
+          myInterpreterContext.CopyTo(arguments[0], unboxedThisValue);
         }
 
         if (returnValue != null)
@@ -1387,7 +1381,7 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
           var outParameter = outParameters[index];
           if (paramType is IMetadataReferenceType)
           {
-            var byRef = outParameter is IPossibleManagerPointer ptr && ptr.IsByRef;
+            var byRef = outParameter is IPossibleManagedPointer ptr && ptr.IsByRef;
             if (myInterpreterContext.TryReAssignParameterAfterMethodCall(originalArg, paramType, mySubstitution,
               byRef, out var newValue))
             {
@@ -1552,21 +1546,19 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
               if (args.Length != 1)
                 throw InterpreterErrors.InternalError("Unexpected argument count for intrinsic " +
                                                       methodSpecification.Method.Name);
-              var intrinsicArg1 = args[0];
 
               //For >2016 visual studio usages we should handle $exception properly
-              var valueAsString = myInterpreterContext.AsString(intrinsicArg1);
+              var valueAsString = myInterpreterContext.AsString(args[0]);
               var userObject = myInterpreterContext.GetUserObject(valueAsString);
-              var valueExceptionUserObject = userObject ?? myInterpreterContext.GetSyntheticVariable(valueAsString).Item1;
-              PushValue(valueExceptionUserObject);
+              var objectByAlias = userObject ?? myInterpreterContext.GetSyntheticVariable(valueAsString).value;
+              PushValue(objectByAlias);
               break;
             case "GetObjectAtAddress":
               if (args.Length != 1)
                 throw InterpreterErrors.InternalError("Unexpected argument count for intrinsic " +
                                                       methodSpecification.Method.Name);
 
-              var intrinsicArg0 = args[0];
-              var address = (ulong) myInterpreterContext.AsPrimitive(intrinsicArg0, ElementType.U8);
+              var address = (ulong) myInterpreterContext.AsPrimitive(args[0], ElementType.U8);
               var referenceFromAddress = myInterpreterContext.GetReferenceFromAddress((long) address);
               PushValue(referenceFromAddress);
               break;
@@ -1598,7 +1590,7 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
                                                         methodSpecification.Method.Name);
                 var name = myInterpreterContext.AsString(args[0]);
                 var synthetic = myInterpreterContext.GetSyntheticVariable(name);
-                PushValueAddress(new SyntheticVariable(synthetic.Item1, name, synthetic.Item2));
+                PushValueAddress(new SyntheticVariable(synthetic.value, name, synthetic.metadataType));
                 break;
               }
             default:
@@ -1720,11 +1712,11 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
 
         // The field token is popped only after its handle is obtained; the array below it is
         // passed together with that handle.
-        var typeValue = myInterpreterContext.GetFieldInfoHandle(fieldSpecification, null, mySubstitution, true);
+        var fieldHandle = myInterpreterContext.GetFieldInfoHandle(fieldSpecification, null, mySubstitution, true);
 
         var runtimeHandle = PopStackValue();
         var arrayValue = PopStackValue();
-        myInterpreterContext.CallMethod(methodInstantiation, mySubstitution, arrayValue.Value, typeValue);
+        myInterpreterContext.CallMethod(methodInstantiation, mySubstitution, arrayValue.Value, fieldHandle);
 
         return true;
       }
@@ -1743,11 +1735,11 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
         if (variableIndex < generatedLocalsCount)
         {
           var extraLocalIndex = variableIndex - OriginFrameLocalsCount;
-          var ownerLocal = extraLocals[extraLocalIndex];
-          if (ownerLocal == null)
-            ownerLocal = extraLocals[extraLocalIndex] = new ExtraLocalValue();
+          var extraLocal = extraLocals[extraLocalIndex];
+          if (extraLocal == null)
+            extraLocal = extraLocals[extraLocalIndex] = new ExtraLocalValue();
 
-          return ownerLocal;
+          return extraLocal;
         }
 
         throw InterpreterErrors.VerificationError(
@@ -1770,10 +1762,10 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
         if (variableIndex < generatedLocalsCount)
         {
           var extraLocalIndex = variableIndex - OriginFrameLocalsCount;
-          var owner = extraLocals[extraLocalIndex];
-          if (owner != null)
+          var extraLocal = extraLocals[extraLocalIndex];
+          if (extraLocal != null)
           {
-            owner.Value = value.Value;
+            extraLocal.Value = value.Value;
             return;
           }
 
@@ -1834,7 +1826,7 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
           switch (stackValue)
           {
             // A slot that already holds a managed pointer is passed through unchanged.
-            case IPossibleManagerPointer {IsByRef: true}:
+            case IPossibleManagedPointer {IsByRef: true}:
               values[i] = (stackValue, stackValue.Value);
               continue;
             case TargetAddressValue targetAddress:
@@ -1906,8 +1898,7 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
         var primitive = myInterpreterContext.AsPrimitive(value, out var _);
         toType = toType.ResolveNativeInt(myInterpreterContext.TargetIs64Bit);
         var converted = myClrArithmetic.Conv(primitive, toType);
-        var convertedValue = myInterpreterContext.CreatePrimitiveValue(converted);
-        return convertedValue;
+        return myInterpreterContext.CreatePrimitiveValue(converted);
       }
 
       /// <summary>
@@ -1929,8 +1920,7 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
         where T : struct
       {
         var value = PopValue();
-        var index = AsPrimitive<T>(value, elementType);
-        return index;
+        return AsPrimitive<T>(value, elementType);
       }
 
       private TValue PopValue()
@@ -2002,34 +1992,34 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
         }
       }
 
-      private (object, object) Pop2PrimitivesForOp(JetBrains.Metadata.IL.Opcode opcode, bool referencesAllowed)
+      private (object, object) Pop2PrimitivesForOp(Opcode opcode, bool referencesAllowed)
       {
-        var (value1_, value2_) = Pop2();
-        var value2IsReference = myInterpreterContext.IsReferenceValue(value2_);
-        var value1IsReference = myInterpreterContext.IsReferenceValue(value1_);
+        var (right, left) = Pop2();
+        var leftIsReference = myInterpreterContext.IsReferenceValue(left);
+        var rightIsReference = myInterpreterContext.IsReferenceValue(right);
 
         dynamic value1, value2;
         // Two references are compared by their addresses in the debuggee, which is how Beq and Ceq
         // test object identity.
-        if (value2IsReference && value1IsReference)
+        if (leftIsReference && rightIsReference)
         {
-          value1 = myInterpreterContext.GetReferenceAddress(value2_);
-          value2 = myInterpreterContext.GetReferenceAddress(value1_);
+          value1 = myInterpreterContext.GetReferenceAddress(left);
+          value2 = myInterpreterContext.GetReferenceAddress(right);
         }
         else
         {
           // Mixing one reference with one primitive is rejected instead of guessing how to compare
           // them.
-          if (value2IsReference ^ value1IsReference)
+          if (leftIsReference ^ rightIsReference)
           {
             throw InterpreterErrors.VerificationError($"Instruction '{opcode}' cannot be applied to a reference and non-reference");
           }
 
-          value1 = myInterpreterContext.AsPrimitive(value2_, out var isValueSigned1);
-          value2 = myInterpreterContext.AsPrimitive(value1_, out var isValueSigned2);
-          // If either side is signed, both are widened to int64, so an int32 of -1 compared with a
-          // uint16 of 1 compares as -1 and 1, not as a large unsigned number.
-          if (isValueSigned1 || isValueSigned2)
+          value1 = myInterpreterContext.AsPrimitive(left, out var leftIsPointer);
+          value2 = myInterpreterContext.AsPrimitive(right, out var rightIsPointer);
+          // If either side is a pointer address, both are widened to int64, so the address and the
+          // other value compare at one width.
+          if (leftIsPointer || rightIsPointer)
           {
             value1 = myClrArithmetic.Conv(value1, ElementType.I8);
             value2 = myClrArithmetic.Conv(value2, ElementType.I8);
@@ -2043,28 +2033,27 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
 
       private void Branch2(Instruction instruction, bool referencesAllowed)
       {
-        var (value1_, value2_) = Pop2PrimitivesForOp(instruction.Code, referencesAllowed);
+        var (right, left) = Pop2PrimitivesForOp(instruction.Code, referencesAllowed);
 
-        bool elapsed = myClrArithmetic.ShouldBranch(instruction.Code, value2_, value1_);
+        bool shouldBranch = myClrArithmetic.ShouldBranch(instruction.Code, left, right);
 
-        if (elapsed)
+        if (shouldBranch)
         {
           ip = instruction.GetBranchTargetInstructionIndex(instructions);
         }
       }
 
-      private void Compare2AndPushResult(JetBrains.Metadata.IL.Opcode opcode, bool referencesAllowed)
+      private void Compare2AndPushResult(Opcode opcode, bool referencesAllowed)
       {
         var compareResult = Compare2(opcode, referencesAllowed);
         PushValue(myInterpreterContext.CreatePrimitiveValue(compareResult));
       }
 
-      private int Compare2(JetBrains.Metadata.IL.Opcode opcode, bool referencesAllowed)
+      private int Compare2(Opcode opcode, bool referencesAllowed)
       {
-        var (value1_, value2_) = Pop2PrimitivesForOp(opcode, referencesAllowed);
+        var (right, left) = Pop2PrimitivesForOp(opcode, referencesAllowed);
 
-        int value = myClrArithmetic.Compare(opcode, value2_, value1_);
-        return value;
+        return myClrArithmetic.Compare(opcode, left, right);
       }
 
       /// <summary>
@@ -2083,8 +2072,8 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
         var stackValue = UnwrapOriginValue(maybeTargetAddressValue);
         if (IsByRefValue(stackValue))
         {
-          var byRef = myInterpreterContext.DereferenceByRef(stackValue.Value);
-          PushValue(byRef);
+          var dereferencedValue = myInterpreterContext.DereferenceByRef(stackValue.Value);
+          PushValue(dereferencedValue);
           return;
         }
 
@@ -2117,9 +2106,9 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
 
       private void StInd(ElementType elementType)
       {
-        StValue((adress, value) =>
+        StValue((address, value) =>
         {
-          myInterpreterContext.CopyValueToMemory(adress, value,
+          myInterpreterContext.CopyValueToMemory(address, value,
             elementType.ResolveNativeInt(myInterpreterContext.TargetIs64Bit));
         });
       }
@@ -2160,9 +2149,9 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
           return;
         }
 
-        var longAdress = AsAddress(address.Value);
+        var rawAddress = AsAddress(address.Value);
 
-        storeByAddress(longAdress, value.Value);
+        storeByAddress(rawAddress, value.Value);
       }
 
       /// <summary>
@@ -2181,7 +2170,7 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
       private bool IsByRefValue(IDebuggerStackValue value)
       {
         return myInterpreterContext.IsByRef(value.Value) ||
-               value is IPossibleManagerPointer { IsByRef: true };
+               value is IPossibleManagedPointer { IsByRef: true };
       }
 
       private void AssertStateChangeAllowed()
@@ -2294,7 +2283,7 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
       }
     }
 
-    public class ArgValue : IDebuggerStackValue, IPossibleManagerPointer
+    public class ArgValue : IDebuggerStackValue, IPossibleManagedPointer
     {
       private readonly int myIndex;
       private readonly IInterpreterContext<TValue> myInterpreterContext;
@@ -2315,7 +2304,7 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
       }
     }
 
-    public class LocalVarValue : IDebuggerStackValue, IPossibleManagerPointer
+    public class LocalVarValue : IDebuggerStackValue, IPossibleManagedPointer
     {
       private readonly int myIndex;
       private readonly IInterpreterContext<TValue> myInterpreterContext;
@@ -2357,7 +2346,7 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
     /// </summary>
     private class FieldValue : IDebuggerStackValue
     {
-      private readonly IInterpreterContext<TValue> myInterpreter;
+      private readonly IInterpreterContext<TValue> myInterpreterContext;
       private readonly FieldSpecification myFieldSpecification;
 
       private readonly IDictionary<IMetadataTypeParameter, IMetadataType> mySubstitution;
@@ -2365,11 +2354,11 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
       [CanBeNull]
       private readonly TValue myOwner;
 
-      public FieldValue(IInterpreterContext<TValue> interpreter, FieldSpecification fieldSpecification,
+      public FieldValue(IInterpreterContext<TValue> interpreterContext, FieldSpecification fieldSpecification,
         IDictionary<IMetadataTypeParameter, IMetadataType> substitution,
         [CanBeNull] TValue owner)
       {
-        myInterpreter = interpreter;
+        myInterpreterContext = interpreterContext;
         myFieldSpecification = fieldSpecification;
         mySubstitution = substitution;
         myOwner = owner;
@@ -2382,23 +2371,23 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
         get
         {
           return IsStatic
-            ? myInterpreter.GetStaticFieldValue(myFieldSpecification, mySubstitution)
-            : myInterpreter.GetFieldValue(myFieldSpecification, mySubstitution, myOwner);
+            ? myInterpreterContext.GetStaticFieldValue(myFieldSpecification, mySubstitution)
+            : myInterpreterContext.GetFieldValue(myFieldSpecification, mySubstitution, myOwner);
         }
         set
         {
           if (IsStatic)
           {
-            myInterpreter.SetStaticFieldValue(myFieldSpecification, mySubstitution, value);
+            myInterpreterContext.SetStaticFieldValue(myFieldSpecification, mySubstitution, value);
             return;
           }
 
-          myInterpreter.SetFieldValue(myFieldSpecification, mySubstitution, myOwner, value);
+          myInterpreterContext.SetFieldValue(myFieldSpecification, mySubstitution, myOwner, value);
         }
       }
     }
 
-    public interface IPossibleManagerPointer
+    public interface IPossibleManagedPointer
     {
       bool IsByRef { get; }
     }

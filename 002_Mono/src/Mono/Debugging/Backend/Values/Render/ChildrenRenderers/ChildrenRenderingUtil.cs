@@ -222,9 +222,7 @@ namespace Mono.Debugging.Backend.Values.Render.ChildrenRenderers
                                 .Cast<IValueReference<TValue>>();
         var fields = current.GetStaticFields(frame, p => true)
                             .Cast<IValueReference<TValue>>();
-        var all = properties.Concat(fields);
-
-        foreach (var valueReference in all)
+        foreach (var valueReference in properties.Concat(fields))
         {
           token.ThrowIfCancellationRequested();
           var key = valueReference.DefaultName;
@@ -340,11 +338,11 @@ namespace Mono.Debugging.Backend.Values.Render.ChildrenRenderers
             token.ThrowIfCancellationRequested();
             // Only the last entry added under the name, the nearest level already seen, is
             // compared with this base property.
-            var prop = subclassPropertiesAndFields[property.DefaultName].Last().member;
-            switch (prop)
+            var derivedMember = subclassPropertiesAndFields[property.DefaultName].Last().member;
+            switch (derivedMember)
             {
-              case InstancePropertyValueReference<TValue> p:
-                var childPropertyGetter = p.Property.Getter;
+              case InstancePropertyValueReference<TValue> derivedProperty:
+                var childPropertyGetter = derivedProperty.Property.Getter;
                 var basePropertyGetter = property.Property.Getter;
                 // If either getter is missing, the base property is dropped entirely rather than
                 // kept as hidden.
@@ -389,14 +387,12 @@ namespace Mono.Debugging.Backend.Values.Render.ChildrenRenderers
       foreach (var pair in subclassPropertiesAndFields)
       {
         token.ThrowIfCancellationRequested();
-        var allSame = pair.Value;
+        var sameNameEntries = pair.Value;
         // Goes backwards so each name lists the base entries before the derived one; the final
         // order is set later by sorting.
-        for (int i = allSame.Count - 1; i >= 0; i--)
+        for (int i = sameNameEntries.Count - 1; i >= 0; i--)
         {
-          var currentArr = allSame[i];
-          var valueReference = currentArr.member;
-          var shouldHideBase = currentArr.shouldHideBase;
+          var (valueReference, shouldHideBase) = sameNameEntries[i];
           if (!shouldHideBase)
             finalMembers.Add(valueReference);
         }

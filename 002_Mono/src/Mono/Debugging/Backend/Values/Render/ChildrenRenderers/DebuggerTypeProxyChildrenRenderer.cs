@@ -125,8 +125,7 @@ namespace Mono.Debugging.Backend.Values.Render.ChildrenRenderers
       }
 
       var reference = new DebuggerTypeProxyValueReference<TValue>(proxyType, ctor, originalValueReference, valueServices, invocator);
-      var value = reference.ToValue(valueServices);
-      return value;
+      return reference.ToValue(valueServices);
     }
 
     /// <summary>

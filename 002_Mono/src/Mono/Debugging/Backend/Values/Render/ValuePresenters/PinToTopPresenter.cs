@@ -177,8 +177,7 @@ namespace Mono.Debugging.Backend.Values.Render.ValuePresenters
       }
       
       presentationBuilder.ClosedBrace();
-      var presentationsArray = presentationBuilder.Result();
-      return presentationsArray;
+      return presentationBuilder.Result();
     }
 
     /// <summary>

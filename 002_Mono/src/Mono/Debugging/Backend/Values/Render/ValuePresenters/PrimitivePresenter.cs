@@ -18,8 +18,8 @@ namespace Mono.Debugging.Backend.Values.Render.ValuePresenters
     public override IValuePresentation PresentValue(IPrimitiveValueRole valueRole, IMetadataTypeLite instanceType, IPresentationOptions options, IUserDataHolder dataHolder, CancellationToken token)
     {
       var primitive = valueRole.GetPrimitive();
-      var formattingString = PresentationUtil.PrimitiveToString(primitive, options);
-      ValuePresentationPart valuePart = instanceType.IsBoolean() ? ValuePresentationPart.Keyword(formattingString) : ValuePresentationPart.Numerical(formattingString);
+      var text = PresentationUtil.PrimitiveToString(primitive, options);
+      ValuePresentationPart valuePart = instanceType.IsBoolean() ? ValuePresentationPart.Keyword(text) : ValuePresentationPart.Numerical(text);
       return SimplePresentation.CreateSuccess(valuePart, ValueFlags.IsPrimitive | ValueFlags.NoChildren, instanceType, primitive);
     }
   }

@@ -32,9 +32,9 @@ namespace Mono.Debugging.Backend.Values.Render.ValuePresenters
     /// A role of the wrong type is never applicable, which is what makes the cast in the untyped
     /// PresentValue hold.
     /// </summary>
-    public bool IsApplicable(IValueRole param, IMetadataTypeLite instanceType, IPresentationOptions options, IUserDataHolder dataHolder)
+    public bool IsApplicable(IValueRole role, IMetadataTypeLite instanceType, IPresentationOptions options, IUserDataHolder dataHolder)
     {
-      return param is TRole role && IsApplicable(role, instanceType, options, dataHolder);
+      return role is TRole typedRole && IsApplicable(typedRole, instanceType, options, dataHolder);
     }
 
     public virtual bool IsApplicable(TRole role, IMetadataTypeLite instanceType, IPresentationOptions options, IUserDataHolder dataHolder)
@@ -52,8 +52,7 @@ namespace Mono.Debugging.Backend.Values.Render.ValuePresenters
     /// </summary>
     public IValuePresentation PresentValue(IValueRole valueRole, IMetadataTypeLite instanceType, IPresentationOptions options, IUserDataHolder dataHolder, CancellationToken token)
     {
-      var role = (TRole) valueRole;
-      return PresentValue(role, instanceType, options, dataHolder, token);
+      return PresentValue((TRole) valueRole, instanceType, options, dataHolder, token);
     }
   }
 }
