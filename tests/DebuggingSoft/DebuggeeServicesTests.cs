@@ -85,13 +85,13 @@ namespace Services
       Assert.Equal(new[] {"5", "\"text\"", "1.5", "null"}.Select(text => text.Trim('"')),
         new object[] {5, "text", 1.5m, null}.Select(host => Show(debuggee, factory.CreateSimple(debuggee.Frame, Options, host))));
       Assert.Throws<ArgumentException>(() => factory.CreateSimple(debuggee.Frame, Options, DateTime.Now));
-      var size = ((IMetadataClassType) debuggee.Module.MetadataAssembly.Internals.GetTypeFromQualifiedName("Services.Shape", false)).Type.GetFields().Single(field => field.Name == "Size").Type;
-      var array = (ArrayMirror) factory.CreateArray(debuggee.Frame, Options, roles, JetMetadataToLite.ToLite(size), new PrimitiveValue(7, debuggee.Domain), new PrimitiveValue(8, debuggee.Domain));
+      var intType = ((IMetadataClassType) debuggee.Module.MetadataAssembly.Internals.GetTypeFromQualifiedName("Services.Shape", false)).Type.GetFields().Single(field => field.Name == "Size").Type;
+      var array = (ArrayMirror) factory.CreateArray(debuggee.Frame, Options, roles, JetMetadataToLite.ToLite(intType), new PrimitiveValue(7, debuggee.Domain), new PrimitiveValue(8, debuggee.Domain));
       Assert.Equal((2, 8), (array.Length, ((PrimitiveValue) array[1]).Value));
 
       var helper = debuggee.Session.Components.Resolve<IDebuggingHelper<Value>>();
       var box = (IMetadataClassType) debuggee.Module.MetadataAssembly.Internals.GetTypeFromQualifiedName("Services.Box`1", false);
-      var substitution = new Dictionary<IMetadataTypeParameter, IMetadataType> {[box.Type.TypeParameters[0]] = size};
+      var substitution = new Dictionary<IMetadataTypeParameter, IMetadataType> {[box.Type.TypeParameters[0]] = intType};
       Assert.Equal("System.Int32[,]", Show(debuggee, helper.GetTypeObject(box.Type.GetFields().Single(field => field.Name == "Grid").Type, substitution, debuggee.Frame)));
       Assert.Equal("System.Collections.Generic.List`1[System.Int32][]", Show(debuggee, helper.GetTypeObject(box.Type.GetFields().Single(field => field.Name == "Lists").Type, substitution, debuggee.Frame)));
 

@@ -7,5 +7,5 @@ namespace Mono.Debugging.Soft.Breakpoints;
 /// </summary>
 public interface IBreakpointHandler
 {
-  bool HandleBreakpoint(BreakpointEvent request);
+  bool HandleBreakpoint(BreakpointEvent breakpointEvent);
 }

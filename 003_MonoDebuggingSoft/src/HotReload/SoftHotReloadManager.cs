@@ -59,12 +59,12 @@ public class SoftHotReloadManager : HotReloadManagerBase<SoftEvaluationContext, 
   /// Once the agent has been injected, every later hit of the entry point breakpoint is still
   /// claimed here, so it is not reported as a user breakpoint; other breakpoints fall through.
   /// </summary>
-  public bool HandleBreakpoint(BreakpointEvent request)
+  public bool HandleBreakpoint(BreakpointEvent breakpointEvent)
   {
     if (myAlreadyProcessed)
-      return request.Request == myRequest;
+      return breakpointEvent.Request == myRequest;
 
-    var success = DoHandleBreakpoint(request);
+    var success = DoHandleBreakpoint(breakpointEvent);
 
     if (success)
       mySoftHotReloadOperations.OnStart(mySession.Options.HotReload.Id);
@@ -75,7 +75,7 @@ public class SoftHotReloadManager : HotReloadManagerBase<SoftEvaluationContext, 
     return success;
   }
 
-  private bool DoHandleBreakpoint(BreakpointEvent request)
+  private bool DoHandleBreakpoint(BreakpointEvent breakpointEvent)
   {
     if (!mySession.Options.HotReload.IsEnabled)
       return false;
@@ -92,21 +92,21 @@ public class SoftHotReloadManager : HotReloadManagerBase<SoftEvaluationContext, 
 
     // The method and the request are both checked because another breakpoint can be set in the
     // same entry point method.
-    if (request.Method.Id != entryPointMethod.Id)
+    if (breakpointEvent.Method.Id != entryPointMethod.Id)
     {
-      Logger.Info($"Received break event, but for another method: {request.Method.Name}. Skip");
+      Logger.Info($"Received break event, but for another method: {breakpointEvent.Method.Name}. Skip");
       return false;
     }
 
-    if (request.Request != myRequest)
+    if (breakpointEvent.Request != myRequest)
     {
-      Logger.Info($"Received unexpected break event request for method: {request.Method.Name}. Skip");
+      Logger.Info($"Received unexpected break event request for method: {breakpointEvent.Method.Name}. Skip");
       return false;
     }
 
     Logger.Info("Received expected entry point breakpoint");
 
-    var thread = mySession.ThreadsManager.GetThread(request.Thread);
+    var thread = mySession.ThreadsManager.GetThread(breakpointEvent.Thread);
     var frame = thread.CallStack.TopFrame;
 
     if (frame == null)
@@ -130,7 +130,7 @@ public class SoftHotReloadManager : HotReloadManagerBase<SoftEvaluationContext, 
     var typeName = Assertion.NotNull(typeof(JetBrains.HotReloadAgent.HotReloadAgent).FullName);
     // The type is loaded on demand and the call waits until its types are loaded, because the
     // agent assembly may not be loaded in the debuggee yet.
-    var types = Mono.Debugging.Soft.Utils.TypeMirrorUtil.ForceGetTypesForName(mySession.AppDomainsManager, typeName, forceLoadType: true, waitUntilTypesAreaLoaded: true).ToArray();
+    var types = TypeMirrorUtil.ForceGetTypesForName(mySession.AppDomainsManager, typeName, forceLoadType: true, waitUntilTypesAreaLoaded: true).ToArray();
     var type = types.FirstOrDefault();
 
     if (type == null)
@@ -149,11 +149,11 @@ public class SoftHotReloadManager : HotReloadManagerBase<SoftEvaluationContext, 
       var hosts = mySession.Adapter.CreateValue(context, mySession.Options.HotReload.HostAddresses);
       // The call is limited to 10000 milliseconds so a stuck agent constructor cannot block the
       // stopped debuggee forever.
-      var singleValue = mySession.Adapter.Invocator
+      var agent = mySession.Adapter.Invocator
         .InvokeStaticMethod(context.WithTimeout(10000), type, "Create", port, hosts)
         .Result;
 
-      if (singleValue == null)
+      if (agent == null)
       {
         Logger.Error($"Failed to initialize {typeName}");
         return false;
@@ -176,8 +176,7 @@ public class SoftHotReloadManager : HotReloadManagerBase<SoftEvaluationContext, 
   /// </summary>
   protected override void SetEntryPoint(EntryPoint entryPoint, Func<SoftEvaluationContext, bool> onBreakpoint)
   {
-    var virtualMachine = mySession.VirtualMachine;
-    var newRequest = virtualMachine.CreateTypeLoadRequest();
+    var newRequest = mySession.VirtualMachine.CreateTypeLoadRequest();
     var (type, methodName, parameters) = entryPoint;
     newRequest.TypeNameFilter = type.WrapInArray();
     newRequest.Enable();
@@ -200,9 +199,9 @@ public class SoftHotReloadManager : HotReloadManagerBase<SoftEvaluationContext, 
         var actualParameters = method.GetParameters().Select(x => x.ParameterType.FullName).ToJetHashSet();
         // This is true when an expected parameter type is missing from the method, so overloads
         // that lack one are skipped. Extra parameters and parameter order are not checked.
-        var parametersMatch = parameters.Any(x => !actualParameters.Contains(x));
+        var parametersMismatch = parameters.Any(x => !actualParameters.Contains(x));
 
-        if (parametersMatch)
+        if (parametersMismatch)
         {
           var expectedParameters = parameters.Join(", ");
           var actual = actualParameters.Join(", ");

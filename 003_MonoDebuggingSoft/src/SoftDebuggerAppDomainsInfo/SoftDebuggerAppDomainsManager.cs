@@ -80,7 +80,7 @@ public class SoftDebuggerAppDomainsManager
     var metadata = GetMetadata(definition.Assembly).Internals.GetTypeFromQualifiedName(definition.FullName, true);
     if (!type.IsGenericType || metadata is not IMetadataClassType classType)
       return metadata;
-    return classType.SubstituteGenericArguments(classType.Type.TypeParameters.Zip(type.GetGenericArguments(), (parameter, argument) => (parameter, GetMetadataType(argument)))
-      .ToDictionary(pair => pair.parameter, pair => pair.Item2));
+    return classType.SubstituteGenericArguments(classType.Type.TypeParameters.Zip(type.GetGenericArguments(), (parameter, argument) => (parameter, type: GetMetadataType(argument)))
+      .ToDictionary(pair => pair.parameter, pair => pair.type));
   }
 }

@@ -64,11 +64,11 @@ public class SoftRuntimeHandlesManager : RuntimeHandlesManager<Value>
       if (handle is not PrimitiveValue primitiveHandle)
         throw new InvalidOperationException("Primitive handle  type expected");
 
-      var v = (long)primitiveHandle.Value;
-      HandleAddresses.Add(v);
+      var address = (long)primitiveHandle.Value;
+      HandleAddresses.Add(address);
 
       if (requiresRelease)
-        IdToAddress.Add(objectId, v);
+        IdToAddress.Add(objectId, address);
     }
     catch (Exception e)
     {
@@ -85,7 +85,6 @@ public class SoftRuntimeHandlesManager : RuntimeHandlesManager<Value>
     // This cast assumes the frame belongs to the soft debugger; the address is rebuilt in that
     // frame's domain before it is freed.
     var frame = (StackFrame<StackFrame>)stackFrame;
-    var value = new PrimitiveValue(address, frame.Frame.Domain);
-    myDebuggingHelper.GCHandleFreeByAddress(stackFrame, value);
+    myDebuggingHelper.GCHandleFreeByAddress(stackFrame, new PrimitiveValue(address, frame.Frame.Domain));
   }
 }

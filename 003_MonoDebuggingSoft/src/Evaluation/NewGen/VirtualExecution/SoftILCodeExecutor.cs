@@ -112,7 +112,7 @@ public class SoftILCodeExecutor : IILCodeExecutor<Value>
       throw InterpreterErrors.InternalError("Module metadata doesn't contain PE header");
 
     var contextMethodContainingAssemblyMetadata = contextMethodDebuggerModule.MetadataAssembly;
-    using var rdr = contextMethodDebuggerModule.CreateImageBodyReader();
+    using var imageBodyReader = contextMethodDebuggerModule.CreateImageBodyReader();
     var contextMethodSpecification =
       contextMethodContainingAssemblyMetadata.Internals.GetMethodFromToken(
         (MetadataToken)methodExecutionData.ContextMethodToken);
@@ -123,7 +123,7 @@ public class SoftILCodeExecutor : IILCodeExecutor<Value>
         $"Cannot find context method with token {methodExecutionData.ContextMethodToken}");
     }
 
-    var contextMethodReader = rdr.Reader;
+    var contextMethodReader = imageBodyReader.Reader;
 
     if (contextMethodReader == null)
     {
