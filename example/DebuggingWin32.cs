@@ -177,7 +177,7 @@ namespace Example
     }
 
     private static MethodBase Method(Assembly assembly, string typeAndMethod) => assembly.GetType(typeAndMethod.Substring(0, typeAndMethod.LastIndexOf('.')))
-      .GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+      .GetMethods(All)
       .Single(method => method.Name == typeAndMethod.Substring(typeAndMethod.LastIndexOf('.') + 1));
 
     private static ICorDebugILFrame Enter(ICorDebugThread thread, MethodBase method, int ilOffset) =>
@@ -295,7 +295,7 @@ namespace Example
     {
       var assembly = Assembly.LoadFrom(dll);
       var typeName = typeAndMethod.Substring(0, typeAndMethod.LastIndexOf('.'));
-      var info = assembly.GetType(typeName).GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+      var info = assembly.GetType(typeName).GetMethods(All)
         .First(method => method.Name == typeAndMethod.Substring(typeName.Length + 1));
       var corFrame = thread.Enter(info, ilOffset, info.IsStatic ? null : Activator.CreateInstance(info.DeclaringType), info.GetParameters().Select(parameter => Default(parameter.ParameterType)).ToArray(),
         info.GetMethodBody().LocalVariables.Select(local => Default(local.LocalType)).ToArray());

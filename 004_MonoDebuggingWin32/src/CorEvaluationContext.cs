@@ -17,12 +17,12 @@ namespace Mono.Debugging.Win32 {
   public class CorEvaluationContext : EvaluationContext {
     private readonly IStackFrame<ICorDebugFrame> myStackFrame;
 
-    internal CorEvaluationContext([NotNull] CorDebuggerSession session, [NotNull] IStackFrame<ICorDebugFrame> stackFrame, [NotNull] IEvaluationOptions ops, bool useCaches = true) : base(ops, useCaches, session) {
+    internal CorEvaluationContext([NotNull] CorDebuggerSession session, [NotNull] IStackFrame<ICorDebugFrame> stackFrame, [NotNull] IEvaluationOptions options, bool useCaches = true) : base(options, useCaches, session) {
       myStackFrame = stackFrame;
       Session = session;
       // The frame's call stack must belong to an IThread<ICorDebugThread>, or this cast throws
       // InvalidCastException.
-      Thread = ((IThread<ICorDebugThread>) ((Mono.Debugging.Client.CallStacks.IStackFrame) stackFrame).CallStack.Thread).Thread;
+      Thread = ((IThread<ICorDebugThread>) stackFrame.CallStack.Thread).Thread;
       // One evaluator is created per context, on the thread that owns the frame.
       Eval = Thread.CreateEval();
     }
@@ -56,9 +56,9 @@ namespace Mono.Debugging.Win32 {
       base.CopyFrom(ctx);
       // Throws InvalidCastException unless ctx is a CorEvaluationContext. Only Thread and Session
       // are taken from it; Eval and the stack frame keep their values from construction.
-      var c = (CorEvaluationContext) ctx;
-      Thread = c.Thread;
-      Session = c.Session;
+      var other = (CorEvaluationContext) ctx;
+      Thread = other.Thread;
+      Session = other.Session;
     }
   }
 }

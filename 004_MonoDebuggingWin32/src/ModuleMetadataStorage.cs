@@ -125,11 +125,11 @@ namespace Mono.Debugging.Win32
             " not found in cache. Trying to build");
 
         MethodTable result = null;
-        var rawMetadata = base.GetOrCreateMetadataAssembly(module);
+        var moduleMetadata = base.GetOrCreateMetadataAssembly(module);
 
-        if (rawMetadata != null)
+        if (moduleMetadata != null)
         {
-          result = BuildExtensionsTable(rawMetadata.MetadataAssembly, module);
+          result = BuildExtensionsTable(moduleMetadata.MetadataAssembly, module);
         }
 
         // A null result is also cached, so a module with no metadata is not retried.

@@ -24,8 +24,7 @@ namespace Mono.Debugging.Win32.CallStacks
     /// </summary>
     protected override CorEvaluationContext CreateEvaluationContextGeneric(IStackFrame<ICorDebugFrame> frame, IEvaluationOptions options)
     {
-      var corFrame = frame.CallerFrame ?? frame;
-      return new CorEvaluationContext(mySession, corFrame, options, true);
+      return new CorEvaluationContext(mySession, frame.CallerFrame ?? frame, options, true);
     }
   }
 }

@@ -55,7 +55,6 @@ namespace Mono.Debugging.Win32.CallStacks
       IStackFrame<ICorDebugFrame> frame,
       FramePropertiesCalculationOptions options)
     {
-      var corFrame = frame.Frame;
       return CreateFrameProperties(mySession, frame, frame.Index, options.CanGetDebugInfoFromHost, options.ForGetExternalReader);
     }
 
@@ -82,10 +81,9 @@ namespace Mono.Debugging.Win32.CallStacks
       ICorDebugModule module = null;
       // The token is read best-effort; if it cannot be obtained the default value is passed to the
       // properties.
-      corFrame.TryGetFunctionToken(out var value);
-      var corDebugFrameType = corFrame.GetFrameType();
+      corFrame.TryGetFunctionToken(out var functionToken);
       var frameKind = StackFrameKind.Other;
-      switch (corDebugFrameType)
+      switch (corFrame.GetFrameType())
       {
         case ICorDebugFrameEx.CorFrameType.MANAGED:
         {
@@ -144,8 +142,8 @@ namespace Mono.Debugging.Win32.CallStacks
                 type = MetadataTypeFactory.CreateClassType(metadataClassType.Type.DeclaringType, genericArguments.Take(genericArguments.Length - methodGenericTypes.Count).ToArray(), null, false);
               }
             typeName = type.RenderToCSharp(true);
-            if (type is IMetadataClassType metadataClassType2)
-              namespaceName = metadataClassType2.Type.NamespaceName;
+            if (type is IMetadataClassType classType)
+              namespaceName = classType.Type.NamespaceName;
             // Only the top frame (index 0) is at its exact IP; outer frames sit at return
             // addresses, which is why the flag differs.
             var sequencePoint = corFrame.GetSequencePoint(index == 0, session, canGetDebugInfoFromHost, true, forceGetExternalReader);
@@ -205,15 +203,14 @@ namespace Mono.Debugging.Win32.CallStacks
           break;
       }
       var sourceLocation = new SourceLocation(methodName, sourceFile, startLine, startColumn, endLine, endColumn, null);
-      var framePropertiesValue = new StackFrameProperties(origin, sourceLocation, ip, languageName, subOffsetAvailable: true, isExternalCode, isUserUnhandledExceptionHandler: false, hasDebugInformation, moduleName, methodName, typeName, namespaceName, frameKind, hiddenFrame, value) {IsInsideAsyncFunctionMain = isInsideAsyncFunctionMain, IsInsideAsyncFunctionMoveNext = isInsideAsyncFunctionMoveNext};
+      var properties = new StackFrameProperties(origin, sourceLocation, ip, languageName, subOffsetAvailable: true, isExternalCode, isUserUnhandledExceptionHandler: false, hasDebugInformation, moduleName, methodName, typeName, namespaceName, frameKind, hiddenFrame, functionToken) {IsInsideAsyncFunctionMain = isInsideAsyncFunctionMain, IsInsideAsyncFunctionMoveNext = isInsideAsyncFunctionMoveNext};
       // Extra values are evaluated only for managed frames, since they need a frame cast to
       // IStackFrameInternal with live values.
       if (frameKind == StackFrameKind.Managed)
       {
-        var extraPresentation = FrameValuesUtil.GetFrameExtraPresentation((IStackFrameInternal) stackFrame, PrioritizedMembersManager, ValueServicesFacade);
-        framePropertiesValue.ExtraPresentation = extraPresentation;
+        properties.ExtraPresentation = FrameValuesUtil.GetFrameExtraPresentation((IStackFrameInternal) stackFrame, PrioritizedMembersManager, ValueServicesFacade);
       }
-      return framePropertiesValue;
+      return properties;
     }
 
     private static string FormatMethodWithGenericArguments(CorDebuggerSession session, IMetadataMethod method, List<ICorDebugType> genericArguments)
@@ -228,15 +225,15 @@ namespace Mono.Debugging.Win32.CallStacks
     public PositionSpan? GetFrameRange(IStackFrame<ICorDebugFrame> frame, FramePropertiesCalculationOptions options)
     {
       // Frames without a function, such as native or internal ones, have no range.
-      var functionSafe = frame.Frame.GetFunctionSafe();
-      if (functionSafe == null) return null;
-      var moduleEx = ICorDebugFunctionEx.GetModule(functionSafe);
-      var token = functionSafe.GetToken();
-      var readerForModule = mySession.GetReaderForModule(moduleEx, options.CanGetDebugInfoFromHost);
+      var function = frame.Frame.GetFunctionSafe();
+      if (function == null) return null;
+      var module = ICorDebugFunctionEx.GetModule(function);
+      var token = function.GetToken();
+      var readerForModule = mySession.GetReaderForModule(module, options.CanGetDebugInfoFromHost);
       var managedSymbolMethod = readerForModule?.GetMethod(token);
       // The range covers all sequence points of the method, taken from the token as-is without
       // kickoff substitution.
-      return managedSymbolMethod != null ? managedSymbolMethod.SequencePoints.GetMethodRange() : (PositionSpan?) null;
+      return managedSymbolMethod != null ? managedSymbolMethod.SequencePoints.GetMethodRange() : null;
     }
   }
 }

@@ -31,9 +31,9 @@ namespace Mono.Debugging.Win32.CorMethodCalls
       Function = corDebugFunction;
     }
 
-    protected IEnumerable<string> GetTypeNames(ICorDebugType[] type)
+    protected IEnumerable<string> GetTypeNames(ICorDebugType[] types)
     {
-      return GetTypeNames(Session, type);
+      return GetTypeNames(Session, types);
     }
 
     /// <summary>

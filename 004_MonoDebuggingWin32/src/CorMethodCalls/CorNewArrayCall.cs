@@ -41,8 +41,8 @@ namespace Mono.Debugging.Win32.CorMethodCalls
     protected override string GetDescription()
     {
       // The element class may be null, for primitive element types, and then prints as "null".
-      var corElemClass = myCorElemClass?.GetMetadataType(Session).FullName ?? "null";
-      return $"NewArray size: {mySize}, myCorElemClass: {corElemClass}, elemType: {myElemType}";
+      var elemClassName = myCorElemClass?.GetMetadataType(Session).FullName ?? "null";
+      return $"NewArray size: {mySize}, myCorElemClass: {elemClassName}, elemType: {myElemType}";
     }
   }
 }

@@ -36,8 +36,7 @@ namespace Mono.Debugging.Win32.CorMethodCalls
     {
       var typeNames = CorMethodCall.GetTypeNames(Session, myTypeArgs);
       var fullName = myClassWithDefaultCtor.GetMetadataType(Session, myTypeArgs).FullName;
-      var description = $"default constructor {fullName}{CorMethodCall.FormatGenerics(typeNames)}::.ctor()";
-      return description;
+      return $"default constructor {fullName}{CorMethodCall.FormatGenerics(typeNames)}::.ctor()";
     }
   }
 

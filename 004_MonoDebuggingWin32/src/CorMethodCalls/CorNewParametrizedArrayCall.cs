@@ -33,8 +33,8 @@ namespace Mono.Debugging.Win32.CorMethodCalls
 
     protected override string GetDescription()
     {
-      var corElemClass = myElemType.GetMetadataType(Session).FullName;
-      return $"NewParametrizedArray size: {mySize}, myElemType:{corElemClass}";
+      var elemTypeName = myElemType.GetMetadataType(Session).FullName;
+      return $"NewParametrizedArray size: {mySize}, myElemType:{elemTypeName}";
     }
   }
 }

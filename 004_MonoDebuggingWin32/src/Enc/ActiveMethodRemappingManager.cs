@@ -59,15 +59,15 @@ namespace Mono.Debugging.Win32.Enc
     {
       // A leaf frame stopped away from a sequence point start (Stale) is mapped to the last offset
       // before the next point, e.g. next point at 20 gives the pair (19, 20).
-      OffsetsPair CalcNewOffsets(IManagedSequencePoint managedSequencePoint,
-        IManagedSequencePoint nextSequencePoint1)
+      OffsetsPair CalcNewOffsets(IManagedSequencePoint point,
+        IManagedSequencePoint nextPoint)
       {
         if ((delta.Flags & ActiveStatementFlags.Stale) == 0)
         {
-          return new OffsetsPair(managedSequencePoint.Offset, nextSequencePoint1.Offset);
+          return new OffsetsPair(point.Offset, nextPoint.Offset);
         }
 
-        return new OffsetsPair(nextSequencePoint1.Offset - 1, nextSequencePoint1.Offset);
+        return new OffsetsPair(nextPoint.Offset - 1, nextPoint.Offset);
       }
 
       var oldInstructionId = delta.OldInstructionId;
@@ -101,8 +101,7 @@ namespace Mono.Debugging.Win32.Enc
 
       // The baseline is the old instruction's range from its IL offset up to the next IL offset.
       var baseLineOffsets = new OffsetsPair(oldInstructionId.IlOffset, oldInstructionId.NextIlOffset);
-      var value = new ActiveOffsetsMapper(delta.Flags.IsLeafFrame(), baseLineOffsets, newOffsets);
-      activeOffsetsMappingManager.Add(value);
+      activeOffsetsMappingManager.Add(new ActiveOffsetsMapper(delta.Flags.IsLeafFrame(), baseLineOffsets, newOffsets));
       return true;
     }
 

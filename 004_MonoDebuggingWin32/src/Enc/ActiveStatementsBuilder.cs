@@ -103,7 +103,7 @@ namespace Mono.Debugging.Win32.Enc
       myInstructionId = new InstructionId(instructionActiveMethod, (int)myIp);
       // The statement counts as at its start only when the IP equals the sequence point offset
       // exactly.
-      ActiveStatementFlags flags = GetActiveStatementFlags((long)myIp == mySequencePoint.Offset);
+      ActiveStatementFlags flags = GetActiveStatementFlags(myIp == mySequencePoint.Offset);
       if (!TryGetPositionSpan(out var positionSpan))
       {
         return default;
@@ -158,9 +158,8 @@ namespace Mono.Debugging.Win32.Enc
       {
         var mvid = myModuleInfo.Mvid;
 
-        if (mySession.ActiveStatementsRemappingManager.TryGetNewPositionSpan(mvid, myFunctionToken, myThreadId, (int)myIp, (int)myVersionNumber, out var result))
+        if (mySession.ActiveStatementsRemappingManager.TryGetNewPositionSpan(mvid, myFunctionToken, myThreadId, (int)myIp, (int)myVersionNumber, out span))
         {
-          span = result;
           return true;
         }
 

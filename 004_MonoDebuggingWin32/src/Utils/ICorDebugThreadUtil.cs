@@ -73,8 +73,7 @@ namespace Mono.Debugging.Win32.Utils
         throw new NotSupportedException("The active frame is not a managed function");
       }
 
-      var cordf = corDebugFrame.GetFunction();
-      var met = CorSymbolUtil.GetSymbolMethod(cordf, session);
+      var met = CorSymbolUtil.GetSymbolMethod(corDebugFrame.GetFunction(), session);
       if (met == null)
       {
         throw new NotSupportedException("The active frame does not support moving of an instruction pointer");
@@ -102,9 +101,7 @@ namespace Mono.Debugging.Win32.Utils
       var mvid = session.AppDomainsManager.GetOrCreateModuleInfo(corModule).Mvid;
       var token = met.Token;
 
-      var ipAndResult = activeIlFrame.GetIPAndMappingResult();
-
-      var offset = ipAndResult.Item1;
+      var offset = activeIlFrame.GetIPAndMappingResult().Item1;
       var versionNumber = corDebugFunction.GetVersionNumber();
       var currentVersionNumber = corDebugFunction.GetCurrentVersionNumber();
 
@@ -217,8 +214,7 @@ namespace Mono.Debugging.Win32.Utils
           return false;
         }
 
-        var val = referenceValue.Dereference();
-        var objectValue = val.QI<ICorDebugObjectValue>();
+        var objectValue = referenceValue.Dereference().QI<ICorDebugObjectValue>();
 
         if (objectValue != null)
         {
@@ -250,8 +246,7 @@ namespace Mono.Debugging.Win32.Utils
                     var referenceFieldValue = fieldValue.QueryInterface<ICorDebugReferenceValue>();
                     if (!referenceFieldValue.IsNull())
                     {
-                      var genericFieldValue = referenceFieldValue.Dereference();
-                      var stringValue = genericFieldValue.QueryInterface<ICorDebugStringValue>();
+                      var stringValue = referenceFieldValue.Dereference().QueryInterface<ICorDebugStringValue>();
 
                       threadName = LpwstrHelper.GetString(stringValue.GetString,
                         "Could not get the Thread Name string.", false);
@@ -306,8 +301,7 @@ namespace Mono.Debugging.Win32.Utils
           return false;
         }
 
-        var val = referenceValue.Dereference();
-        var objectValue = val.QI<ICorDebugObjectValue>();
+        var objectValue = referenceValue.Dereference().QI<ICorDebugObjectValue>();
 
         if (objectValue != null)
         {

@@ -191,8 +191,7 @@ public class CorFramePhysicalAdapter : IFramePhysicalAdapter<ICorValue>
         if (methodInfo != null)
         {
             corDebugFunction.GetLocalVarSigToken(out var localVarSigToken).AssertSucceeded("corDebugFunction.GetLocalVarSigToken(out localVarSigToken)");
-            var bodyLocalVariables = MethodBodyUtil.DecodeLocalVariables(localVarSigToken, methodInfo.Method, methodInfo.Method.Assembly, TypeDecodeContext.CreateContextFromMethod(methodInfo.Method));
-            return bodyLocalVariables;
+            return MethodBodyUtil.DecodeLocalVariables(localVarSigToken, methodInfo.Method, methodInfo.Method.Assembly, TypeDecodeContext.CreateContextFromMethod(methodInfo.Method));
         }
 
         return null;
@@ -261,14 +260,14 @@ public class CorFramePhysicalAdapter : IFramePhysicalAdapter<ICorValue>
             throw new InvalidOperationException($"Cannot get reified type for {metadataTypeLite}");
     }
 
-    private (IReadOnlyList<global::TypeSystem.IReifiedType> TypeArgs, IReadOnlyList<global::TypeSystem.IReifiedType> MethodArgs) AllGenericArgs => myGenericArguments ??= GetAllArgsArguments();
+    private (IReadOnlyList<global::TypeSystem.IReifiedType> TypeArgs, IReadOnlyList<global::TypeSystem.IReifiedType> MethodArgs) AllGenericArgs => myGenericArguments ??= GetAllGenericArguments();
 
-    private (IReadOnlyList<global::TypeSystem.IReifiedType> TypeArgs, IReadOnlyList<global::TypeSystem.IReifiedType> MethodArgs) GetAllArgsArguments()
+    private (IReadOnlyList<global::TypeSystem.IReifiedType> TypeArgs, IReadOnlyList<global::TypeSystem.IReifiedType> MethodArgs) GetAllGenericArguments()
     {
         // The frame's type parameters come as one flat list: first the declaring type's arguments,
         // then the method's. For a method with one type parameter inside a class with two, the
         // first 2 entries are type arguments and the last 1 is the method argument.
-        var skip0TypeParams = myFrame.Frame.GetTypeParamEnumWithSkip(0);
+        var frameTypeArguments = myFrame.Frame.GetTypeParamEnumWithSkip(0);
         var corDebugFunction = myFrame.Frame.GetFunctionSafe();
         if (corDebugFunction != null)
         {
@@ -279,8 +278,8 @@ public class CorFramePhysicalAdapter : IFramePhysicalAdapter<ICorValue>
                 // split is correct only if that count covers every class-level entry the frame
                 // reports.
                 var genericParametersCount = methodInfo.Method.DeclaringType.TypeParameters.Length;
-                var typeArgTypes = skip0TypeParams.Take(genericParametersCount);
-                var methodArgTypes = skip0TypeParams.Skip(genericParametersCount);
+                var typeArgTypes = frameTypeArguments.Take(genericParametersCount);
+                var methodArgTypes = frameTypeArguments.Skip(genericParametersCount);
                 var typeArgs = typeArgTypes.Select(corDebugType => myCorTypeUniverse.GetReifiedType(corDebugType)).ToArray();
                 var methodArgs = methodArgTypes.Select(corDebugType => myCorTypeUniverse.GetReifiedType(corDebugType)).ToArray();
                 return (typeArgs, methodArgs);

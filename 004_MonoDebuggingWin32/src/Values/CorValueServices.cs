@@ -60,8 +60,7 @@ namespace Mono.Debugging.Win32.Values
 
     public ICorValue CreateString(IStackFrame frame, IValueFetchOptions options, string value)
     {
-      var context = frame.CorContext(options);
-      return SimpleCorValue.Create(mySession.NewString(context, value));
+      return SimpleCorValue.Create(mySession.NewString(frame.CorContext(options), value));
     }
 
     /// <summary>

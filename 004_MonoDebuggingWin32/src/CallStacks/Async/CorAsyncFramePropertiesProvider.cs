@@ -84,10 +84,10 @@ namespace Mono.Debugging.Win32.CallStacks.Async
         var moveNextMethod = stateMachineClassType?.Type.GetMethods().FirstOrDefault(candidateMethod => candidateMethod.Name == "MoveNext");
         if (moveNextMethod != null)
         {
-          var firstFunction = frame.Frame.GetFunctionSafe();
-          if (firstFunction != null)
+          var function = frame.Frame.GetFunctionSafe();
+          if (function != null)
           {
-            var corModule = firstFunction.GetModule();
+            var corModule = function.GetModule();
             moduleName = corModule.GetName();
 
             var reader = Session.GetReaderForModule(corModule, options.CanGetDebugInfoFromHost);
@@ -97,8 +97,8 @@ namespace Mono.Debugging.Win32.CallStacks.Async
               var asyncMethod = method.AsyncMethodSteppingInformation;
               if (asyncMethod != null)
               {
-                var kickoffMethod = method.KickoffMethod;
-                if (kickoffMethod == null)
+                var kickoffMethodToken = method.KickoffMethod;
+                if (kickoffMethodToken == null)
                 {
                   return null;
                 }
@@ -109,9 +109,9 @@ namespace Mono.Debugging.Win32.CallStacks.Async
                   return null;
                 }
 
-                var kickoffMethodValue =
-                  metadata.GetMethodFromToken(new MetadataToken(kickoffMethod.Value)).Method;
-                if (kickoffMethodValue == null)
+                var kickoffMethod =
+                  metadata.GetMethodFromToken(new MetadataToken(kickoffMethodToken.Value)).Method;
+                if (kickoffMethod == null)
                 {
                   return null;
                 }
@@ -142,15 +142,15 @@ namespace Mono.Debugging.Win32.CallStacks.Async
 
                   // The hidden check is made on the kickoff method, since that is what the user
                   // wrote, rather than on the compiler-generated MoveNext.
-                  bool hasDebuggerHidden = kickoffMethodValue.IsDebuggerHidden(Session);
+                  bool hasDebuggerHidden = kickoffMethod.IsDebuggerHidden(Session);
                   origin = frame.Frame.GetFrameOrigin(sequencePoint, hasDebuggerHidden, myExternalCodeInfoProvider);
                 }
 
                 // Unlike the earlier read, full invokes are allowed here because the exact runtime
                 // type is needed to recover generic arguments.
                 var stateMachineEvaluatedValue = stateMachineReference.GetValue(Session.EvaluationOptions.AllowFullInvokes(true)).Value;
-                name = FormatMethodWithGenericArguments(Session, kickoffMethodValue,
-                  Session.Adapter.GetAsyncMethodGenericTypesFromStateMachine(kickoffMethodValue,
+                name = FormatMethodWithGenericArguments(Session, kickoffMethod,
+                  Session.Adapter.GetAsyncMethodGenericTypesFromStateMachine(kickoffMethod,
                     stateMachineEvaluatedValue));
                 var type = stateMachineEvaluatedValue?.GetExactType().GetMetadataType(Session);
                 var classType = type as IMetadataClassType;
@@ -160,7 +160,7 @@ namespace Mono.Debugging.Win32.CallStacks.Async
                 if (classType != null)
                 {
                   type = MetadataTypeFactory.CreateClassType(classType.Type.DeclaringType,
-                                         DropSuffix(MetadataUtil.GetGenericArgumentsForType(type), kickoffMethodValue.TypeParameters.Length),
+                                         DropSuffix(MetadataUtil.GetGenericArgumentsForType(type), kickoffMethod.TypeParameters.Length),
                                          null, false);
                 }
 
@@ -226,14 +226,14 @@ namespace Mono.Debugging.Win32.CallStacks.Async
     /// </summary>
     public PositionSpan? GetFrameRange(IStackFrame<ICorDebugFrame> frame, FramePropertiesCalculationOptions options)
     {
-      var firstFunction = frame.Frame.GetFunctionSafe();
-      if (firstFunction == null)
+      var function = frame.Frame.GetFunctionSafe();
+      if (function == null)
       {
         return null;
       }
 
-      var corModule = firstFunction.GetModule();
-      var token = firstFunction.GetToken();
+      var corModule = function.GetModule();
+      var token = function.GetToken();
 
       var reader = Session.GetReaderForModule(corModule, options.CanGetDebugInfoFromHost);
       IManagedSymbolMethod symbolsMethod = reader?.GetMethod(token);

@@ -29,8 +29,8 @@ namespace Mono.Debugging.Win32.CallStacks.Async
     /// </summary>
     protected override bool IsFrameMoveNextMethod(StackFrame<ICorDebugFrame> frame)
     {
-      var firstFunction = frame.Frame.GetFunctionSafe();
-      return firstFunction != null && firstFunction.IsStateMachineMoveNextMethod(Session);
+      var function = frame.Frame.GetFunctionSafe();
+      return function != null && function.IsStateMachineMoveNextMethod(Session);
     }
 
     /// <summary>

@@ -299,13 +299,13 @@ namespace Mono.Debugging.Win32.Steppers.Impl
       {
         var currentFunction = activeframe.GetFunction();
         var nativeCode = currentFunction.GetNativeCode();
-        var nativeCode2 = nativeCode.QIStrong<ICorDebugCode3>();
+        var nativeCode3 = nativeCode.QIStrong<ICorDebugCode3>();
         // An end offset of uint.MaxValue means the step leaves the method, so values are captured
         // in the caller like a step out.
         if (range.endOffset == uint.MaxValue)
           SetReturnValueBreakpointsOut(corDebugThread, activeframe);
         else
-          SetReturnValueBreakpoints(corDebugThread, range.startOffset, range.endOffset, currentFunction, nativeCode2, usePsi: true, predefinedCallIndex: -1);
+          SetReturnValueBreakpoints(corDebugThread, range.startOffset, range.endOffset, currentFunction, nativeCode3, usePsi: true, predefinedCallIndex: -1);
       }
       catch (Exception ex)
       {
@@ -323,9 +323,9 @@ namespace Mono.Debugging.Win32.Steppers.Impl
 
         var ilFrame = callerFrame.QIStrong<ICorDebugILFrame>();
         ilFrame.GetIP(out var eip, out _).AssertSucceeded("Could not get ip from IL frame");
-        var callerFunction = ((ICorDebugFrame)ilFrame).GetFunction();
+        var callerFunction = ilFrame.GetFunction();
         var nativeCode = callerFunction.GetNativeCode();
-        var nativeCode2 = nativeCode.QIStrong<ICorDebugCode3>();
+        var nativeCode3 = nativeCode.QIStrong<ICorDebugCode3>();
         var reader = mySession.GetReaderForModule(callerFunction.GetModule());
         var managedMethod = reader?.GetMethod(callerFunction.GetToken());
 
@@ -351,7 +351,7 @@ namespace Mono.Debugging.Win32.Steppers.Impl
 
         // Only the call being returned from is needed, so onlyFirst stops after the first call at
         // or past the return IP.
-        SetReturnValueBreakpoints(corDebugThread, eip, uint.MaxValue, callerFunction, nativeCode2, onlyFirst: true, usePsi: false, predefinedCallIndex: index);
+        SetReturnValueBreakpoints(corDebugThread, eip, uint.MaxValue, callerFunction, nativeCode3, onlyFirst: true, usePsi: false, predefinedCallIndex: index);
       }
       catch (Exception ex)
       {

@@ -44,7 +44,7 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
             .ExecuteMethod(executionData.Method, executionData.MethodBody, methodExecutionData.ContextMethod);
           // A null result from the interpreter means a void method, so it is wrapped as the shared
           // void value rather than returned as null.
-          return returnValue is null ? SimpleCorValue.Create(JetBrains.Debugger.CorApi.SharpGenUtil.ICorDebugVoidValue.Instance) : SimpleCorValue.Create(returnValue);
+          return returnValue is null ? SimpleCorValue.Create(ICorDebugVoidValue.Instance) : SimpleCorValue.Create(returnValue);
         }
 
         if (executionData is TypeExecutionData<ICorValue> typeExecutionData)
@@ -62,7 +62,7 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
 
           var returnValue = new ILCodeInterpreter<ICorDebugValue>(context, executionData.MetadataLoader)
             .ExecuteMethodInTypeContext(executionData.Method, executionData.MethodBody, thisObject);
-          return returnValue is null ? SimpleCorValue.Create(JetBrains.Debugger.CorApi.SharpGenUtil.ICorDebugVoidValue.Instance) : SimpleCorValue.Create(returnValue);
+          return returnValue is null ? SimpleCorValue.Create(ICorDebugVoidValue.Instance) : SimpleCorValue.Create(returnValue);
         }
       }
 

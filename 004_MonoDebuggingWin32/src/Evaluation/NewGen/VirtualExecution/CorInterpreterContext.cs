@@ -114,7 +114,7 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
       // The callback runs only when the type cannot be resolved in the target. It loads the
       // generated assembly into the debuggee, and that needs a target invocation, so it is refused
       // when no generated assembly bytes were supplied.
-      var corType = CorMetadataUtil.ConstructCorType(metadataType, myGenericTypeArguments, myGenericMethodArguments, myEvaluationContext, type =>
+      return CorMetadataUtil.ConstructCorType(metadataType, myGenericTypeArguments, myGenericMethodArguments, myEvaluationContext, type =>
       {
         if (myGeneratedAssembly == null)
         {
@@ -127,9 +127,8 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
 
         var adapter = myEvaluationContext.Session.Adapter;
         var helper = adapter.Session.DebuggingHelper;
-        var assemblyObj = helper.LoadAssembly(StackFrame, myGeneratedAssembly, null);
+        helper.LoadAssembly(StackFrame, myGeneratedAssembly, null);
       });
-      return corType;
     }
 
     /// <summary>
@@ -139,7 +138,7 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
     private void ForceLoadType(IMetadataClassType classType)
     {
       var helper = myEvaluationContext.Session.DebuggingHelper;
-      var typeObj = helper.GetTypeObject(StackFrame, classType);
+      helper.GetTypeObject(StackFrame, classType);
     }
 
     public override IMetadataType[] GetFrameGenericTypeArguments() => myMetadataGenericTypeArguments;
@@ -307,12 +306,12 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
       var genericValue = CorValueUtil.GetRealObject<ICorDebugGenericValue>(value, myEvaluationContext);
       // A failed read from target memory, for example at an unmapped address, is reported as a
       // memory read error before the assertion line is reached.
-      var hrwResult = genericValue.ReadFromMemory(process, address);
-      if (hrwResult.FAILED())
+      var hresult = genericValue.ReadFromMemory(process, address);
+      if (hresult.FAILED())
       {
         throw InterpreterErrors.MemoryReadError(address);
       }
-      hrwResult.AssertSucceeded("process.ReadMemory()");
+      hresult.AssertSucceeded("process.ReadMemory()");
       return value;
     }
 
@@ -323,12 +322,12 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
       // contents are then overwritten with the bytes at the address.
       var corValue = NewObjectNoConstructor(corType);
       var genericValue = CorValueUtil.GetRealObject<ICorDebugGenericValue>(corValue, myEvaluationContext);
-      var hrwResult = genericValue.ReadFromMemory(myEval.GetThread().GetProcess(), address);
-      if (hrwResult.FAILED())
+      var hresult = genericValue.ReadFromMemory(myEval.GetThread().GetProcess(), address);
+      if (hresult.FAILED())
       {
         throw InterpreterErrors.MemoryReadError(address);
       }
-      hrwResult.AssertSucceeded("process.ReadMemory()");
+      hresult.AssertSucceeded("process.ReadMemory()");
       return corValue;
     }
 
@@ -375,8 +374,7 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
     public override ICorDebugValue NewObject(MethodSpecification ctor, IDictionary<IMetadataTypeParameter, IMetadataType> substitution,
       ICorDebugValue[] args)
     {
-      var corReferenceValue = DoCallMethod(ctor, substitution, EmptyArray<IMetadataType>.Instance, args);
-      return corReferenceValue;
+      return DoCallMethod(ctor, substitution, EmptyArray<IMetadataType>.Instance, args);
     }
 
     public override ICorDebugValue GetFieldValue(FieldSpecification fieldSpecification, IDictionary<IMetadataTypeParameter, IMetadataType> substitution, ICorDebugValue objRef)
@@ -422,16 +420,16 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
       // The class initializer runs first so that a static read never sees fields that are still
       // uninitialized.
       typeUniverse.RunClassInitializer(reifiedType, myStackFrame, Options);
-      var hreult = corType.GetStaticFieldValue(fieldSpecification.Field.Token.Value, Frame, out var staticFieldValue);
+      var hresult = corType.GetStaticFieldValue(fieldSpecification.Field.Token.Value, Frame, out var staticFieldValue);
       // The retry uses the same corType after the force load. Only one retry is made.
-      if (hreult.IsOneOfHResults(HResults.CORDBG_E_CLASS_NOT_LOADED, HResults.E_FAIL, HResults.CORDBG_E_STATIC_VAR_NOT_AVAILABLE))
+      if (hresult.IsOneOfHResults(HResults.CORDBG_E_CLASS_NOT_LOADED, HResults.E_FAIL, HResults.CORDBG_E_STATIC_VAR_NOT_AVAILABLE))
       {
         ForceLoadType(metadataType);
-        hreult = corType.GetStaticFieldValue(fieldSpecification.Field.Token.Value, Frame, out staticFieldValue);
+        hresult = corType.GetStaticFieldValue(fieldSpecification.Field.Token.Value, Frame, out staticFieldValue);
       }
-      hreult.ThrowIfFailed("Failed to read static field", InterpreterErrors.InvalidStateError);
+      hresult.ThrowIfFailed("Failed to read static field", InterpreterErrors.InvalidStateError);
 
-      hreult.AssertSucceeded("corDebugClass.GetStaticFieldValue(fieldSpecification.Field.Token.Value, myFrame, out staticFieldValue)");
+      hresult.AssertSucceeded("corDebugClass.GetStaticFieldValue(fieldSpecification.Field.Token.Value, myFrame, out staticFieldValue)");
       return staticFieldValue;
     }
 
@@ -464,9 +462,8 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
       var arrayCreateMethod = GetArrayCreateInstanceMethod();
       var arrayElementType = Session.DebuggingHelper.GetTypeObject(StackFrame, elementType).Value;
       var arraySize = CreatePrimitiveValue(size);
-      var corDebugValue = DoCallMethod(new MethodSpecification(arrayCreateMethod), substitution, EmptyArray<IMetadataType>.Instance,
+      return DoCallMethod(new MethodSpecification(arrayCreateMethod), substitution, EmptyArray<IMetadataType>.Instance,
         new[] {arrayElementType, arraySize});
-      return corDebugValue;
     }
 
     public override uint GetArrayLength(ICorDebugValue arrayValue)
@@ -488,7 +485,7 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
       var metadataType = specification.OwnerType.SubstituteGenericArguments(substitution);
       // This query is lazy. Owner type arguments are turned into runtime types only when
       // typeArguments is built below.
-      var endClassGenericArguments = metadataType.Arguments.Select(ConstructTypeForceLoadAssembly);
+      var ownerTypeArguments = metadataType.Arguments.Select(ConstructTypeForceLoadAssembly);
 
       var corType = ConstructTypeForceLoadAssembly(metadataType);
 
@@ -541,7 +538,7 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
         .Select(type => ConstructTypeForceLoadAssembly(type.SubstituteGenericArguments(substitution))).ToArray();
       // Owner type arguments must come before method arguments, in the same order the frame
       // enumeration uses in the constructor.
-      var typeArguments = endClassGenericArguments.Concat(methodInstantiationArgsArray).ToArray();
+      var typeArguments = ownerTypeArguments.Concat(methodInstantiationArgsArray).ToArray();
 
       var isCtorCall = CorMetadataUtil.IsCtorCall(corDebugFunction, Session);
       var methodCall = isCtorCall
@@ -643,9 +640,9 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
         }
         else
         {
-          var corElementType = reinterpretAsType.SubstituteGenericArguments(substitution);
+          var targetType = reinterpretAsType.SubstituteGenericArguments(substitution);
           ICorDebugValue boxed;
-          var converted = ConvertIfNeeded(genericValue, corElementType, out boxed);
+          var converted = ConvertIfNeeded(genericValue, targetType, out boxed);
           return boxed ?? CorValueUtil.Box(converted, myEvaluationContext.Session.Adapter, myEvaluationContext);
         }
       }
@@ -753,7 +750,7 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
 
           // The conversion follows CLR conv semantics for the target element type, which for an
           // enum target is its underlying type.
-          var converted = myClrArithmetic.Conv(nativeValue, (ElementType) (byte) expectedElementType);
+          var converted = myClrArithmetic.Conv(nativeValue, (ElementType) expectedElementType);
           var valueAsEnum = targetValue.GetRealObject<ICorDebugGenericValue>(myEvaluationContext);
           // For an enum target the callback writes into the underlying value field instead of the
           // enum wrapper.
@@ -880,8 +877,8 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
           throw InterpreterErrors.NotImplemented($"Unexpected type of value for element type {corType}");
         case CorElementType.ELEMENT_TYPE_BYREF:
           isPointerAddress = true;
-          value.GetAddress(out var address2).AssertSucceeded(nameof(value) + "." + nameof(value.GetAddress) + "(&address)");
-          return (long) address2;
+          value.GetAddress(out var byRefAddress).AssertSucceeded(nameof(value) + "." + nameof(value.GetAddress) + "(&address)");
+          return (long) byRefAddress;
         default:
           throw InterpreterErrors.VerificationError($"Cannot get a value of element type {corType} as primitive");
       }
@@ -930,9 +927,7 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
     public override ICorDebugValue Unbox(IMetadataType metadataType, IDictionary<IMetadataTypeParameter, IMetadataType> substitution, ICorDebugValue value)
     {
       // The value is only dereferenced. metadataType and substitution are not used.
-      var corDebugValue = value.GetRealObject(myEvaluationContext, false);
-
-      return corDebugValue;
+      return value.GetRealObject(myEvaluationContext, false);
     }
 
     public override bool IsCopyToSupported()
@@ -1001,11 +996,9 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
     public override ICorDebugValue CreateDelegateValue(MethodInstantiation targetMethod, IDictionary<IMetadataTypeParameter, IMetadataType> substitution,
       IMetadataClassType delegateType, ICorDebugValue targetObjectCanBeNull)
     {
-      var createDelegate =
-        myEvaluationContext.Session.DebuggingHelper.CreateDelegateForMethod(StackFrame, targetMethod, delegateType,
+      return myEvaluationContext.Session.DebuggingHelper.CreateDelegateForMethod(StackFrame, targetMethod, delegateType,
           substitution,
-          SimpleCorValue.Create(targetObjectCanBeNull));
-      return createDelegate.Value;
+          SimpleCorValue.Create(targetObjectCanBeNull)).Value;
     }
 
     public override uint SizeOf(IMetadataClassType metadataType, Dictionary<IMetadataTypeParameter, IMetadataType> substitution)
@@ -1066,7 +1059,7 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
         var converted = ConvertIfNeeded(genericValue, metadataClassType, out boxed);
 
         // A converted enum keeps its boxed form, so its type survives in the stored variable.
-        value = (ICorDebugValue)boxed ?? converted;
+        value = boxed ?? converted;
       }
       // The stored value must be a handle so it stays valid after the debuggee resumes. Values are
       // boxed first, and null references become a typed null instead of a handle.
@@ -1156,8 +1149,7 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
           if (classType.ToElementType().IsSimplePrimitive())
           {
             var genValue = value.GetRealObject<ICorDebugGenericValue>(myEvaluationContext);
-            var boxedValue = Box(genValue, referenceType.Type, substitution);
-            return boxedValue;
+            return Box(genValue, referenceType.Type, substitution);
           }
     
           return NewObjectNoConstructor(referenceType.Type, substitution);
@@ -1215,8 +1207,7 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
       // When the value cannot be dereferenced, the value at its address is copied out of memory as
       // the declared type.
       var newValueAddress = (long) value.GetAddress();
-      var result = CopyValueFromMemory(newValueAddress, type, substitution);
-      return result;
+      return CopyValueFromMemory(newValueAddress, type, substitution);
     }
 
     #region CanBeTreatedAsAddress
@@ -1256,8 +1247,7 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
 
     private ICorDebugValue NewObjectNoConstructor(ICorDebugType corType)
     {
-      var evaluationContext = myEvaluationContext;
-      return CorDebugTypeUtil.NewObjectNoConstructor(corType, evaluationContext);
+      return CorDebugTypeUtil.NewObjectNoConstructor(corType, myEvaluationContext);
     }
 
     #endregion    
