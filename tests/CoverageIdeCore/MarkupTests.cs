@@ -144,7 +144,7 @@ namespace Tests.CoverageIdeCore
       File.WriteAllText(file.FullPath, "old");
       var saved = new List<SavedStateChangedEventArgs>();
       shell.Get<IFileSystemTracker>().AdviseDirectoryChanges(shell.Lifetime, FileSystemPath.Parse(folder.FullName), false);
-      solution.GetComponent<IDocumentSavedStatesProvider>().AdviceSavedStateChanges(shell.Lifetime, file, args => { lock (saved) saved.Add(args); });
+      solution.GetComponent<IDocumentSavedStatesProvider>().AdviseSavedStateChanges(shell.Lifetime, file, args => { lock (saved) saved.Add(args); });
 
       File.WriteAllText(other, "other");
       File.WriteAllText(file.FullPath, "class A {}");

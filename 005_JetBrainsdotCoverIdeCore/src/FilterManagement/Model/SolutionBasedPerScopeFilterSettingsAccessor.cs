@@ -125,8 +125,7 @@ namespace JetBrains.dotCover.Ide.Core.FilterManagement.Model
       if (mySolutionStateTracker.Solution != null)
       {
         // The solution-local scope is offered only while a solution is open.
-        var filterScopes = base.GetAvailableScopes().Concat(FilterScope.SolutionLocal).ToArray();
-        return filterScopes;
+        return base.GetAvailableScopes().Concat(FilterScope.SolutionLocal).ToArray();
       }
 
       return base.GetAvailableScopes();

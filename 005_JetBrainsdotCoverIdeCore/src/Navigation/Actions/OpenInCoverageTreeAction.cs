@@ -25,7 +25,7 @@ namespace JetBrains.dotCover.Ide.Core.Navigation.Actions
     [ReSharper.Feature.Services.Navigation.ContextNavigation.ContextNavigationProvider]
     public class LocateInCoverageTreeProvider : ReSharper.Feature.Services.Navigation.ContextNavigation.INavigateFromHereProvider
     {
-        public System.Collections.Generic.IEnumerable<ReSharper.Feature.Services.Navigation.ContextNavigation.ContextNavigation> CreateWorkflow(JetBrains.Application.DataContext.IDataContext dataContext)
+        public System.Collections.Generic.IEnumerable<ReSharper.Feature.Services.Navigation.ContextNavigation.ContextNavigation> CreateWorkflow(IDataContext dataContext)
         {
             // Nothing is offered when no snapshot is loaded, no editor is active, or the caret
             // maps to no node.
@@ -33,13 +33,13 @@ namespace JetBrains.dotCover.Ide.Core.Navigation.Actions
                 yield return new ReSharper.Feature.Services.Navigation.ContextNavigation.ContextNavigation("Coverage Tree", null, JetBrains.ReSharper.Feature.Services.Navigation.ContextNavigation.NavigationActionGroup.Other, () => LocateInCoverageTree(dataContext));
         }
 
-        private static bool CanLocateInCoverageTree(JetBrains.Application.DataContext.IDataContext context) => TryGetCoverageNodeId(context, out CoverageNodeId _);
+        private static bool CanLocateInCoverageTree(IDataContext context) => TryGetCoverageNodeId(context, out CoverageNodeId _);
 
         /// <summary>
         /// The node id is looked up again on execution because the snapshot or caret may have
         /// changed since the menu was built.
         /// </summary>
-        private static void LocateInCoverageTree(JetBrains.Application.DataContext.IDataContext context)
+        private static void LocateInCoverageTree(IDataContext context)
         {
             if (!TryGetCoverageNodeId(context, out CoverageNodeId nodeId))
                 return;
@@ -52,21 +52,19 @@ namespace JetBrains.dotCover.Ide.Core.Navigation.Actions
         /// <summary>
         /// Fails without a loaded snapshot in the active workspace or without an editor context.
         /// </summary>
-        private static bool TryGetCoverageNodeId(JetBrains.Application.DataContext.IDataContext context, out CoverageNodeId nodeId)
+        private static bool TryGetCoverageNodeId(IDataContext context, out CoverageNodeId nodeId)
         {
             nodeId = null;
-            IActiveWorkspaceTracker component = context.GetComponent<IActiveWorkspaceTracker>();
-            ILightContainer lightContainer = component.ActiveWorkspace.Value?.SnapshotContainer.Value;
-            if (lightContainer == null)
+            ILightContainer snapshotContainer = context.GetComponent<IActiveWorkspaceTracker>().ActiveWorkspace.Value?.SnapshotContainer.Value;
+            if (snapshotContainer == null)
                 return false;
-            DocumentEditorContext data = context.GetData(DocumentModelDataConstants.EDITOR_CONTEXT);
-            if (data == null)
+            DocumentEditorContext editorContext = context.GetData(DocumentModelDataConstants.EDITOR_CONTEXT);
+            if (editorContext == null)
                 return false;
-            IDocumentToCoverageTreeMapper documentToCoverageTreeMapper = context.GetComponent<IDocumentToCoverageTreeMapper>();
-            return documentToCoverageTreeMapper.TryGetCoverageNodeIdByDocumentOffset(data.CaretOffset, lightContainer, out nodeId);
+            return context.GetComponent<IDocumentToCoverageTreeMapper>().TryGetCoverageNodeIdByDocumentOffset(editorContext.CaretOffset, snapshotContainer, out nodeId);
         }
 
-        private static IWorkspacePresentation GetWorkspacePresentation(JetBrains.Application.DataContext.IDataContext context)
+        private static IWorkspacePresentation GetWorkspacePresentation(IDataContext context)
         {
             // Returns null when there is no active workspace, it has no id, or no presentation is
             // registered for that id.

@@ -32,12 +32,9 @@ namespace JetBrains.dotCover.Ide.Core.Navigation.Model
             if (string.IsNullOrEmpty(sourceCodeInfo.TypeMemberName))
                 return new NavigationInfoContainer.Type(typeNavigationInfo);
 
-            PropertyOrEventNavigationInfo propertyOrEventNavigationInfo;
-
             if (string.IsNullOrEmpty(sourceCodeInfo.MethodSignature))
             {
-                propertyOrEventNavigationInfo = new PropertyOrEventNavigationInfo(typeNavigationInfo, sourceCodeInfo.TypeMemberName, sourceCodeInfo.ExplicitlyImplementedInterfaceSignature);
-                return new NavigationInfoContainer.PropertyOrEvent(propertyOrEventNavigationInfo);
+                return new NavigationInfoContainer.PropertyOrEvent(new PropertyOrEventNavigationInfo(typeNavigationInfo, sourceCodeInfo.TypeMemberName, sourceCodeInfo.ExplicitlyImplementedInterfaceSignature));
             }
 
             MethodNavigationInfo methodNavigationInfo = new MethodNavigationInfo(
@@ -64,8 +61,7 @@ namespace JetBrains.dotCover.Ide.Core.Navigation.Model
                 throw new System.Exception("Invalid NestedFunctionInfo: " + info);
             });
             
-            NestedFunctionNavigationInfo navigationInfo = new NestedFunctionNavigationInfo(methodNavigationInfo, items);
-            return new NavigationInfoContainer.NestedFunction(navigationInfo);
+            return new NavigationInfoContainer.NestedFunction(new NestedFunctionNavigationInfo(methodNavigationInfo, items));
         }
 
         /// <summary>

@@ -42,8 +42,8 @@ namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model.SolutionCoverage
 
     public bool TestCoverageInfoIsMissing(IUnitTestSession session, IUnitTestElement element)
     {
-      var coveringTests = GetReverseCoverage();
-      return coveringTests == null || !coveringTests.CoveringTests.Values.Any(tests => tests.Any(test => Equals(test.PersistentElementId, element.Id.PersistentId)));
+      var reverseCoverage = GetReverseCoverage();
+      return reverseCoverage == null || !reverseCoverage.CoveringTests.Values.Any(tests => tests.Any(test => Equals(test.PersistentElementId, element.Id.PersistentId)));
     }
 
     public Task WhenIdle() => Task.CompletedTask;

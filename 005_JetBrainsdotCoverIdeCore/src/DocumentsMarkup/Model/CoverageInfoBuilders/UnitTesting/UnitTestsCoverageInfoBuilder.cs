@@ -104,7 +104,7 @@ namespace JetBrains.dotCover.Ide.Core.DocumentsMarkup.Model.CoverageInfoBuilders
 
 						// Faults of the collection task are logged here, because the caller only
 						// sees the unwrapped task.
-						collectionTask.ContinueWith(cct => myLogger.LogAggregatedException(cct.Exception), TaskContinuationOptions.OnlyOnFaulted);
+						collectionTask.ContinueWith(faultedTask => myLogger.LogAggregatedException(faultedTask.Exception), TaskContinuationOptions.OnlyOnFaulted);
 						return collectionTask;
 					}, 
 					CancellationToken.None,

@@ -33,7 +33,7 @@ namespace JetBrains.dotCover.Ide.Core.DocumentsMarkup.Model.StatementRangesBuild
     /// Calls handler with a fresh SHA-1 checksum each time the file at filePath is reported as
     /// changed on disk, until lifetime ends.
     /// </summary>
-    public virtual void AdviceSavedStateChanges(Lifetime lifetime, FileSystemPath filePath, Action<SavedStateChangedEventArgs> handler)
+    public virtual void AdviseSavedStateChanges(Lifetime lifetime, FileSystemPath filePath, Action<SavedStateChangedEventArgs> handler)
     {
       myFileSystemTracker.RegisterPrioritySink(lifetime, change =>
       {

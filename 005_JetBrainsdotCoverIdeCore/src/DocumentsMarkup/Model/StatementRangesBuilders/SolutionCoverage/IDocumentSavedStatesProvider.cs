@@ -9,7 +9,7 @@ namespace JetBrains.dotCover.Ide.Core.DocumentsMarkup.Model.StatementRangesBuild
   /// </summary>
   public interface IDocumentSavedStatesProvider
   {
-    void AdviceSavedStateChanges(
+    void AdviseSavedStateChanges(
       Lifetime lifetime,
       FileSystemPath filePath,
       Action<SavedStateChangedEventArgs> handler);

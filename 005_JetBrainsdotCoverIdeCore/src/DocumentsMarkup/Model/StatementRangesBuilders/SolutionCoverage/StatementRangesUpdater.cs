@@ -129,9 +129,9 @@ namespace JetBrains.dotCover.Ide.Core.DocumentsMarkup.Model.StatementRangesBuild
       else
       {
         // change overlapping statements -> merge them into one range
-        var isToMergeWithFirstStatementIsMerged =
+        var changeStartsInFirstStatement =
           changedTextRange.StartOffset >= sortedStatementRangesList[firstRangeIndex].TextRange.StartOffset;
-        var statementId = isToMergeWithFirstStatementIsMerged
+        var statementId = changeStartsInFirstStatement
           ? sortedStatementRangesList[firstRangeIndex].StatementId
           : new StatementId(null, getNextSyntheticStatementIndex());
         var startOffset = Math.Min(changedTextRange.StartOffset,
@@ -147,10 +147,10 @@ namespace JetBrains.dotCover.Ide.Core.DocumentsMarkup.Model.StatementRangesBuild
       sortedStatementRangesList.Insert(firstRangeIndex, statementTextRangeToInsert);
       // It glues first with the previous range. If that happened the new range moved to
       // firstRangeIndex-1, so the second try uses that index to glue with the next range.
-      var stickedWithPrevSyntheticSingleLineStatement =
+      var stuckToPreviousRange =
         TryStickSyntheticRanges(sortedStatementRangesList, firstRangeIndex - 1, affectedStatements);
       TryStickSyntheticRanges(sortedStatementRangesList,
-        stickedWithPrevSyntheticSingleLineStatement ? firstRangeIndex - 1 : firstRangeIndex, affectedStatements);
+        stuckToPreviousRange ? firstRangeIndex - 1 : firstRangeIndex, affectedStatements);
     }
 
     private static BinarySearchResult<StatementTextRange> FindRange(IList<StatementTextRange> sortedStatementRangesList, int position)

@@ -38,14 +38,14 @@ namespace JetBrains.dotCover.Ide.Core.Highlighting.Model.MarkerTooltipBuilders.U
             {
                 // Statements with New status have no previous coverage, so they are left out of
                 // the previous-state summary.
-                var statementsAreNew = statementsCoverageInfo.Where(statementInfo => statementInfo.StatementInfo.RangeStatus != StatementRangeStatus.New).AsList();
+                var nonNewStatements = statementsCoverageInfo.Where(statementInfo => statementInfo.StatementInfo.RangeStatus != StatementRangeStatus.New).AsList();
                 // Document outranks Code, and Code outranks Method. If only the tests tree is
                 // outdated, the message reads "Method ... coverage analysis".
                 var message = documentWasModified ? "Document" : methodOrCodeWasModified ? "Code" : "Method";
                 var additionalMessage = documentWasModified || methodOrCodeWasModified ? "build" : "coverage analysis";
                 result.Add(new RichText($"{message} has been changed since the last {additionalMessage}."));
                 result.Add(" ");
-                result.Add(new RichText("Previous state: ", ourBoldTextStyle).Append(CreateCoverageSummaryText(statementsAreNew)));
+                result.Add(new RichText("Previous state: ", ourBoldTextStyle).Append(CreateCoverageSummaryText(nonNewStatements)));
             }
             else
             {
@@ -119,9 +119,9 @@ namespace JetBrains.dotCover.Ide.Core.Highlighting.Model.MarkerTooltipBuilders.U
             }
             else
             {
-                var uncoveredStatementsCount = statements.Count(st => st.CoverageDetails.TotalTestsCount > 0);
-                var coveredStatementsCount = statements.Count(st => st.CoverageDetails.TotalTestsCount == 0);
-                var word = coveredStatementsCount == 0 ? "covered" : uncoveredStatementsCount == 0 ? "uncovered" : "partly covered";
+                var coveredStatementsCount = statements.Count(st => st.CoverageDetails.TotalTestsCount > 0);
+                var uncoveredStatementsCount = statements.Count(st => st.CoverageDetails.TotalTestsCount == 0);
+                var word = uncoveredStatementsCount == 0 ? "covered" : coveredStatementsCount == 0 ? "uncovered" : "partly covered";
                 result.Append(statements.Count().ToString(), ourBoldTextStyle).Append(" statements ", TextStyle.Default).Append(word);
             }
             result.Append(" by tests");

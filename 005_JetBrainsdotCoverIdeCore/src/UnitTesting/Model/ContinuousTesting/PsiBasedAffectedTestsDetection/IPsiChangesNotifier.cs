@@ -8,6 +8,6 @@ namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model.ContinuousTesting.PsiBas
   /// </summary>
   public interface IPsiChangesNotifier
   {
-    void Advice(Lifetime lifetime, Action<PsiChange> onChange);
+    void Advise(Lifetime lifetime, Action<PsiChange> onChange);
   }
 }

@@ -69,7 +69,7 @@ namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model.ContinuousTesting.PsiBas
       {
         usePsiBasedChangesDetection.WhenTrue(workspaceLifetime, changesDetectionLifetime =>
         {
-          psiChangesNotifier.Advice(changesDetectionLifetime, change =>
+          psiChangesNotifier.Advise(changesDetectionLifetime, change =>
           {
             foreach (var sourceCodeInfo in change.ChangedCodeInfo)
               OnPsiChangeDetected(sourceCodeInfo);

@@ -18,7 +18,7 @@ namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model.ContinuousTesting.PsiBas
       myChanged = new Signal<PsiChange>(lifetime, "PsiChangesNotifier.Changed");
     }
 
-    public void Advice(Lifetime lifetime, Action<PsiChange> onChange) => myChanged.Advise(lifetime, onChange);
+    public void Advise(Lifetime lifetime, Action<PsiChange> onChange) => myChanged.Advise(lifetime, onChange);
 
     public void OnPsiChanged(PsiChange change) => myChanged.Fire(change);
   }

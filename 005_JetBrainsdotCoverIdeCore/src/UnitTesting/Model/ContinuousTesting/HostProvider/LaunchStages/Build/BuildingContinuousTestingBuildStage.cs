@@ -40,7 +40,7 @@ namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model.ContinuousTesting.HostPr
         // In a working case (initially cancellationToken is not cancelled) when cancellationToken is cancelled,
         // registered action will be called and if requestToCancel is current builder running request - we'll cancel the build.
         // Otherwise (if build request has already been finished) we'll just do nothing - we won't interrupt other build.
-        var __ = buildRequest.Lifetime.AddDispose(cancellationToken.Register(() =>
+        buildRequest.Lifetime.AddDispose(cancellationToken.Register(() =>
           myThreading.Tasks.StartNew(buildRequest.Lifetime, Scheduling.MainGuard, () =>
           {
             // Aborts only when this request is still the running one, so another build that has
