@@ -52,7 +52,7 @@ namespace JetBrains.dotCover.Interactive.Core.FilterManagement.Model
       // present and false.
       return filterList.OfType<XmlElement>().Select(filterElement => new AttributeFilter(
         filterElement.HasAttribute(ClassMaskAttributeName) ? filterElement.GetAttribute(ClassMaskAttributeName) : "*",
-        !filterElement.HasAttribute(IsEnabled) || filterElement.GetAttribute<bool>(IsEnabled) != false));
+        !filterElement.HasAttribute(IsEnabled) || filterElement.GetAttribute<bool>(IsEnabled)));
     }
 
     private static void WriteFilters(IEnumerable<AttributeFilter> filters, XmlElement element, string filtersElementName)

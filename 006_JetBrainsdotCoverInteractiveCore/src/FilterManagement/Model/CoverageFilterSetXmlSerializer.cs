@@ -64,7 +64,7 @@ namespace JetBrains.dotCover.Interactive.Core.FilterManagement.Model
         filterElement.HasAttribute(ModuleVersionMaskAttributeName) ? filterElement.GetAttribute(ModuleVersionMaskAttributeName) : "*",
         filterElement.HasAttribute(ClassMaskAttributeName) ? filterElement.GetAttribute(ClassMaskAttributeName) : "*",
         filterElement.HasAttribute(FunctionMaskAttributeName) ? filterElement.GetAttribute(FunctionMaskAttributeName) : "*",
-        !filterElement.HasAttribute(IsEnabled) || filterElement.GetAttribute<bool>(IsEnabled) != false));
+        !filterElement.HasAttribute(IsEnabled) || filterElement.GetAttribute<bool>(IsEnabled)));
     }
 
     /// <summary>

@@ -83,11 +83,11 @@ namespace JetBrains.dotCover.Interactive.Core.FilterManagement.Model
         PropertyBinding.CreateBidirectional(myLifetime, coverageSetting, myGlobalCoverageFilters, ParseCoverageFilters, SaveCoverageFilters);
         coverageSetting.Change.Advise_NoAcknowledgement(myLifetime, FireFilterSettingsChanged);
       }
-      var interactionSetting = myGlobalSettingsProvider.GetValueProperty(myLifetime, (GlobalFilterSettingsManagerSettings key) => key.AttributeFilterXml);
-      if (interactionSetting != null)
+      var attributeSetting = myGlobalSettingsProvider.GetValueProperty(myLifetime, (GlobalFilterSettingsManagerSettings key) => key.AttributeFilterXml);
+      if (attributeSetting != null)
       {
-        PropertyBinding.CreateBidirectional(myLifetime, interactionSetting, myGlobalAttributeFilters, ParseAttributeFilters, SaveAttributeFilters);
-        interactionSetting.Change.Advise_NoAcknowledgement(myLifetime, FireFilterSettingsChanged);
+        PropertyBinding.CreateBidirectional(myLifetime, attributeSetting, myGlobalAttributeFilters, ParseAttributeFilters, SaveAttributeFilters);
+        attributeSetting.Change.Advise_NoAcknowledgement(myLifetime, FireFilterSettingsChanged);
       }
     }
 

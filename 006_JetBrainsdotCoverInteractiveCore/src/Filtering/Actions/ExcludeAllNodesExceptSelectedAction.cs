@@ -33,8 +33,7 @@ namespace JetBrains.dotCover.Interactive.Core.Filtering.Actions
         return;
 
       // Runs asynchronously; progress is shown for the returned task.
-      var task = configurator.ExcludeAllNodesExcept(nodeIds);
-      ShowProgress(context, task);
+      ShowProgress(context, configurator.ExcludeAllNodesExcept(nodeIds));
     }
   }
 }

@@ -25,9 +25,7 @@ namespace JetBrains.dotCover.Interactive.Core.Filtering.Actions
     protected CoverageNodeId[] GetActiveNodeIds(IDataContext context)
     {
       // Null when the context has no selection; callers treat null as "nothing to do".
-      var actionNodeIds = context.GetData(CoverageTreeDataConstant.SELECTED_NODES)?.ToArray();
-
-      return actionNodeIds;
+      return context.GetData(CoverageTreeDataConstant.SELECTED_NODES)?.ToArray();
     }
 
     protected ILightContainer GetSnapshotContainer(IDataContext context)

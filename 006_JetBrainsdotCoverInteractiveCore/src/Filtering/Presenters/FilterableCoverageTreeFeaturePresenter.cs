@@ -124,10 +124,10 @@ namespace JetBrains.dotCover.Interactive.Core.Filtering.Presenters
 
     private void UpdateDocumentsFilter([NotNull] IContextBoundSettingsStore contextBoundSettingsStore)
     {
-      var filterExpression = contextBoundSettingsStore.Schema.GetIndexedEntry(FilteringSettings.FileMasksExpression);
+      var fileMasksEntry = contextBoundSettingsStore.Schema.GetIndexedEntry(FilteringSettings.FileMasksExpression);
       // Only masks whose indexed flag is true are passed on; disabled masks stay in settings but
       // do not filter.
-      var documentMasks = contextBoundSettingsStore.EnumIndexedValues(filterExpression).Where(p => (bool)p.Value).Select(p => (string)p.Key).ToArray();
+      var documentMasks = contextBoundSettingsStore.EnumIndexedValues(fileMasksEntry).Where(p => (bool)p.Value).Select(p => (string)p.Key).ToArray();
       myDocumentsFilterConfigurator.SetFilteredDocumentMasks(documentMasks);
     }
 

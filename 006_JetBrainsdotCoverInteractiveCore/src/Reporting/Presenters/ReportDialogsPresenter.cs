@@ -36,7 +36,7 @@ namespace JetBrains.dotCover.Interactive.Core.Reporting.Presenters
       MessageBox.ShowError(errorMessage, Caption);
     }
 
-    public string ShowExportDialog(string presentName, string initFilename, string initDirectory, string defaultExtension)
+    public string ShowExportDialog(string presentableFormatName, string initFilename, string initDirectory, string defaultExtension)
     {
       return myFileSaveDialog.ChooseFile(initFilename + defaultExtension, initDirectory)?.FullPath;
     }

@@ -62,7 +62,7 @@ namespace JetBrains.dotCover.Interactive.Core.Settings.Model
         mySettingsStore.SetIndexedValue(getterExpression, index++, value);
     }
 
-    public void AdviceChange(Lifetime lifetime, SettingsEntry entry, Action onChange) =>
+    public void AdviseChange(Lifetime lifetime, SettingsEntry entry, Action onChange) =>
       mySettingsStore.AdviseChange(lifetime, entry, onChange);
   }
 }

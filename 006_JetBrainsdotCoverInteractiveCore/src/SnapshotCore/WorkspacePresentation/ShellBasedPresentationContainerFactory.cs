@@ -62,7 +62,7 @@ namespace JetBrains.dotCover.Interactive.Core.SnapshotCore.WorkspacePresentation
       // The definition is rooted in Eternal, not in the given lifetime, so its termination can be
       // marshalled to the dispatcher thread instead of happening wherever the caller's lifetime
       // ends.
-      var lifetimeDefinition = Lifetime.Define(JetBrains.Lifetimes.Lifetime.Eternal);
+      var lifetimeDefinition = Lifetime.Define(Lifetime.Eternal);
       lifetime.OnTermination(() => myThreading.Dispatcher.Invoke(
         "ComponentContainer.Dispose",
         lifetimeDefinition.Terminate));

@@ -10,7 +10,7 @@ namespace JetBrains.dotCover.Interactive.Core.Reporting.Presenters.Interface
     /// Returns the chosen path as a string, starting from the given file name, directory and
     /// extension.
     /// </summary>
-    string ShowExportDialog(string presentName, string initFilename, string initDirectory, string defaultExtension);
+    string ShowExportDialog(string presentableFormatName, string initFilename, string initDirectory, string defaultExtension);
     /// <summary>
     /// The action receives the progress indicator, and the taskCancelable is supplied with it.
     /// </summary>

@@ -47,7 +47,7 @@ namespace JetBrains.dotCover.Interactive.Core.Settings.Model.Interface
     /// <summary>
     /// The onChange callback stays registered only while the lifetime is alive.
     /// </summary>
-    void AdviceChange(Lifetime lifetime, SettingsEntry entry, Action onChange);
+    void AdviseChange(Lifetime lifetime, SettingsEntry entry, Action onChange);
   }
 
   public interface ISnapshotSettingsProvider : ISettingsProvider
