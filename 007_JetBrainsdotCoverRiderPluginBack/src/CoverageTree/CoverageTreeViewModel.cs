@@ -162,9 +162,8 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.CoverageTree
         public ISignal<bool> SearchIsFinished { get; }
         public void Navigate(CoverageNodeId nodeId)
         {
-            var popupWindowContext = new PopupWindowContextSource(lt =>
-                RiderMainWindowCenteredPopupWindowContextStub.Instance);
-            myCoverageTreeNavigationService.TryLocateCoverageNodeInCodeAsync(nodeId, popupWindowContext);
+            myCoverageTreeNavigationService.TryLocateCoverageNodeInCodeAsync(nodeId, new PopupWindowContextSource(lt =>
+                RiderMainWindowCenteredPopupWindowContextStub.Instance));
         }
 
         public ISource<IEnumerable<CoverageNodeId>> Select => mySelect;
@@ -205,9 +204,9 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.CoverageTree
         /// </summary>
         private Task<TimeSpan> GetSearchWaitTime(Lifetime lifetime)
         {
-            const int ShortStringLength = 1000;
-            const int LongStringLength = 50000;
-            const double MsForLongString = 500.0;
+            const int SmallTreeNodesCount = 1000;
+            const int LargeTreeNodesCount = 50000;
+            const double MsForLargeTree = 500.0;
 
             var task = myShellLocks.Tasks.StartNew(lifetime, Scheduling.FreeThreaded, () =>
             {
@@ -225,16 +224,15 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.CoverageTree
 
                 // Trees under 1000 nodes are searched with no delay, and trees over 50000 wait a
                 // fixed 500 ms.
-                if (nodesCount < ShortStringLength)
+                if (nodesCount < SmallTreeNodesCount)
                     return TimeSpan.Zero;
 
-                if (nodesCount > LongStringLength)
-                    return TimeSpan.FromMilliseconds(MsForLongString);
+                if (nodesCount > LargeTreeNodesCount)
+                    return TimeSpan.FromMilliseconds(MsForLargeTree);
 
                 // Between the bounds the delay is one millisecond per hundred nodes, so 20000
                 // nodes wait 200 ms; integer division drops the remainder.
-                var time = nodesCount / 100;
-                return TimeSpan.FromMilliseconds(time);
+                return TimeSpan.FromMilliseconds(nodesCount / 100);
             }, lifetime, myShellLocks.Tasks.Scheduler);
         }
 

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using JetBrains.Application;
 using JetBrains.Application.Components;
 using JetBrains.Application.Settings;
@@ -45,8 +46,8 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.FilterManagement
 
     public CoverageFilterSet GetCoverageFilters()
     {
-      var includedCoverageFilters = new System.Collections.Generic.List<CoverageFilter>();
-      var excludedCoverageFilters = new System.Collections.Generic.List<CoverageFilter>();
+      var includedCoverageFilters = new List<CoverageFilter>();
+      var excludedCoverageFilters = new List<CoverageFilter>();
 
       foreach (var keyValue in myContextBoundSettingsStore.EnumIndexedValues(myIncludeCoverageFiltersSettingsEntry,
         null))
@@ -75,7 +76,7 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.FilterManagement
 
     public AttributeFilterSet GetAttributeFilters()
     {
-      var attributeFilters = new System.Collections.Generic.List<AttributeFilter>();
+      var attributeFilters = new List<AttributeFilter>();
 
       foreach (var keyValue in myContextBoundSettingsStore.EnumIndexedValues(myExcludeAttributeFiltersSettingsEntry,
         null))
@@ -83,11 +84,11 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.FilterManagement
         var (key, value) = keyValue;
         if (!(bool)value) continue;
 
-        var keyStr = (string)key;
+        var classMask = (string)key;
         // An empty attribute name would form no usable filter, so it is ignored.
-        if (keyStr.Length == 0) continue;
+        if (classMask.Length == 0) continue;
 
-        attributeFilters.Add(new AttributeFilter(keyStr, true));
+        attributeFilters.Add(new AttributeFilter(classMask, true));
       }
 
       return new AttributeFilterSet(attributeFilters);

@@ -153,9 +153,9 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.FilterManagement.Options
       // The value passed to the data factory is the selected item's value, or null when adding; an
       // unparsable or null value leaves all masks at "*".
       myDialogHost.Show(lt => GetEditDialog(lt,
-        (lt1, value) =>
+        (lifetime, value) =>
         {
-          var data = new EditCoverageFilterDialogData(lt1);
+          var data = new EditCoverageFilterDialogData(lifetime);
 
           if (CoverageFilterSettingsStringParser.TryParse(value, out var filter))
           {
@@ -197,7 +197,7 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.FilterManagement.Options
       // An empty or null starting value is replaced with "*", so the Add dialog opens with a
       // wildcard instead of an empty box that would fail validation at once.
       myDialogHost.Show(lt => GetEditDialog(lt,
-        (lt1, value) => (IProperty<string>) new Property<string>(lt1, "StringDialog.Data",
+        (lifetime, value) => (IProperty<string>) new Property<string>(lifetime, "StringDialog.Data",
           StringUtil.IsNullOrEmpty(value) ? "*" : value),
         (lifetime, data) => EditFilterDialogs.GetSimpleStringDialogContent(lifetime, data, valueDescription,
           emptyValueError),

@@ -51,7 +51,7 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.Highlighting.Background
 
     public ErrorStripeAttributes ErrorStripeAttributes => ErrorStripeAttributes.Empty;
 
-    RichTextBlock IHighlighter.TryGetTooltip(HighlighterTooltipKind @where)
+    RichTextBlock IHighlighter.TryGetTooltip(HighlighterTooltipKind where)
     {
       return null;
     }

@@ -201,7 +201,7 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.UnitTesting.SolutionCoverage
         {
           // A session of another kind has no tree selection to follow, so the session group is set
           // without a session id.
-          var task = unitTestsCoverageTreeConfigurator.SetUnitTestSessionTotalGroupAsActiveAsync((string?)null);
+          var task = unitTestsCoverageTreeConfigurator.SetUnitTestSessionTotalGroupAsActiveAsync(null);
           task.ContinueWith(t => myLogger.LogAggregatedException(t.Exception, false), TaskContinuationOptions.OnlyOnFaulted);
           return;
         }
@@ -245,7 +245,7 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.UnitTesting.SolutionCoverage
         // one recomputation instead of one per click.
         selection.FlowIntoViaGroupingEvent(activeSessionLifetime, rarelyChangingSelection, selectionChangedGroupingEvent);
 
-        void RarelyChangingSelectionDependency(Lifetime c, List<int>? selection)
+        void RarelyChangingSelectionDependency(Lifetime valueLifetime, List<int>? selection)
         {
           Sync(selection);
         }
