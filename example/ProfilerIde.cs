@@ -68,10 +68,12 @@ namespace Example
       shell.GetComponent<ShellThreading>().WaitUntilIdle();
       foreach (var opened in shell.GetComponent<OpenSnapshotUtil>().Opened)
         Console.WriteLine($"opened in viewer: {opened.First} ({opened.Second})");
-      foreach (var artefact in artefacts.Where(a => action == "export"))
-        Console.WriteLine("exported: " + FileSystemPath.Parse(Environment.CurrentDirectory).Combine(artefact.CreateExportFileName()));
-      foreach (var artefact in artefacts.Where(a => action == "delete"))
-        Console.WriteLine($"{artefact.Path.Name}: {(artefact.Path.ExistsFile ? "kept" : "deleted")}");
+      if (action == "export")
+        foreach (var artefact in artefacts)
+          Console.WriteLine("exported: " + FileSystemPath.Parse(Environment.CurrentDirectory).Combine(artefact.CreateExportFileName()));
+      if (action == "delete")
+        foreach (var artefact in artefacts)
+          Console.WriteLine($"{artefact.Path.Name}: {(artefact.Path.ExistsFile ? "kept" : "deleted")}");
       if (action == "copy-path")
         Console.WriteLine("clipboard: " + shell.GetComponent<Clipboard>().Text);
     }

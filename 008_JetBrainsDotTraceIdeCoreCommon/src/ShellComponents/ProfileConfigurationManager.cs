@@ -12,12 +12,12 @@ namespace JetBrains.DotTrace.Ide.Core.Common.ShellComponents
   [ShellComponent]
   public class ProfileConfigurationManager : IProfileConfigurationManager
   {
-    public ProfileConfiguration PrepareProfileConfiguration(ConfigurationSource tests, ShowArgumentsMode showArgumentsMode, string windowTitle)
+    public ProfileConfiguration PrepareProfileConfiguration(ConfigurationSource source, ShowArgumentsMode showArgumentsMode, string windowTitle)
     {
       throw new NotSupportedException("The front end prepares profile configurations");
     }
 
-    public ProfileConfiguration EditProfileConfiguration(ConfigurationSource tests, IdeProfilingConfiguration ideConfiguration, string windowTitle)
+    public ProfileConfiguration EditProfileConfiguration(ConfigurationSource source, IdeProfilingConfiguration ideConfiguration, string windowTitle)
     {
       throw new NotSupportedException("The front end edits profile configurations");
     }
@@ -25,7 +25,7 @@ namespace JetBrains.DotTrace.Ide.Core.Common.ShellComponents
     /// <summary>
     /// Fills the given configuration, or a new one, with the argument to profile.
     /// </summary>
-    public ProfileConfiguration BuildProfileConfiguration(ConfigurationSource tests, ProfileConfiguration clone, IdeProfilingConfiguration configuration)
+    public ProfileConfiguration BuildProfileConfiguration(ConfigurationSource source, ProfileConfiguration clone, IdeProfilingConfiguration configuration)
     {
       var result = clone ?? new ProfileConfiguration();
       result.Argument = configuration.Argument;

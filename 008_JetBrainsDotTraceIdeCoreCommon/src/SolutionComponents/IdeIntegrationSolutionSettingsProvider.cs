@@ -27,13 +27,13 @@ namespace JetBrains.DotTrace.Ide.Core.Common.SolutionComponents
     {
       // Binding only to the personal solution mount point makes reads and writes of this option
       // stay per user and per solution.
-      IContextBoundSettingsStore settingsStore = environment.Settings.BindToMountPoints((IEnumerable<ISettingsStorageMountPoint>) new ISettingsStorageMountPoint[1]
+      IContextBoundSettingsStore settingsStore = environment.Settings.BindToMountPoints(new ISettingsStorageMountPoint[1]
       {
         solutionSettings.MountPoint
       });
       // The controller is tied to the component lifetime, so it stops tracking the store when the
       // solution closes.
-      FilterSnapshotsBySolution = settingsStore.GetValueController<IdeIntegrationViewOptions, bool>(lifetime, (Expression<Func<IdeIntegrationViewOptions, bool>>) (s => s.FilterSnapshotsBySolution));
+      FilterSnapshotsBySolution = settingsStore.GetValueController<IdeIntegrationViewOptions, bool>(lifetime, s => s.FilterSnapshotsBySolution);
     }
 
     public IDataController<bool> FilterSnapshotsBySolution { get; }

@@ -49,7 +49,7 @@ namespace JetBrains.DotTrace.Ide.Core.Common.SolutionComponents
       myAllSessions = sessionsCollection.Sessions;
       // Project data is read only after solution load is done, on a background task; subscriptions
       // wait for that task so filtering never runs against unset project outputs.
-      scheduler.EnqueueTask(new SolutionLoadTask("SolutionSessionsProvider", SolutionLoadTaskKinds.Done, (Action) (() => threading.Tasks.Queue(lifetime, (Action) (() => this.UpdateSolutionData()), TaskPriority.Default).ContinueWith(new Action<Task>(this.ScheduleSessionAddSubscription)))));
+      scheduler.EnqueueTask(new SolutionLoadTask("SolutionSessionsProvider", SolutionLoadTaskKinds.Done, () => threading.Tasks.Queue(lifetime, () => this.UpdateSolutionData(), TaskPriority.Default).ContinueWith(ScheduleSessionAddSubscription)));
     }
 
     /// <summary>

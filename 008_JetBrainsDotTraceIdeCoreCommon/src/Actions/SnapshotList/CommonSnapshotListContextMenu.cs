@@ -9,7 +9,7 @@ namespace JetBrains.DotTrace.Ide.Core.Common.Actions.SnapshotList
   [ActionGroup]
   public class CommonSnapshotListContextMenu : IAction
   {
-    public CommonSnapshotListContextMenu(OpenInViewer a1, ExportSnapshot a2, DeleteNodeAction a3) 
+    public CommonSnapshotListContextMenu(OpenInViewer openInViewer, ExportSnapshot exportSnapshot, DeleteNodeAction deleteNode) 
     {
       
     }

@@ -33,10 +33,10 @@ namespace JetBrains.DotTrace.Ide.Core.Common.Actions.SnapshotList
         return;
       }
 
-      var components = context.GetComponent<Clipboard>();
+      var clipboard = context.GetComponent<Clipboard>();
       
       // ReSharper disable once PossibleNullReferenceException
-      components.SetText(artefact.Path.FullPath);
+      clipboard.SetText(artefact.Path.FullPath);
     }
   }
 }

@@ -6,11 +6,10 @@ using JetBrains.DotTrace.DataStructures;
 using JetBrains.DotTrace.Ide.Core.Common.Helpers.Actions;
 using JetBrains.DotTrace.Ide.Core.Common.ShellComponents;
 using JetBrains.Util;
-using ReSharperHelpers = JetBrains.DotTrace.Ide.Core.Common.Helpers.Actions.DotTraceActionText;
 
 namespace JetBrains.DotTrace.Ide.Core.Common.Actions.SnapshotList
 {
-  [Action("DotInstantOpenInViewer", ReSharperHelpers.OpenInViewer)]
+  [Action("DotInstantOpenInViewer", DotTraceActionText.OpenInViewer)]
   public class OpenInViewer : IExecutableAction
   {
     /// <summary>

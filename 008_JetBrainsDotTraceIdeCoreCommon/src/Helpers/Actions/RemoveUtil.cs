@@ -25,7 +25,7 @@ namespace JetBrains.DotTrace.Ide.Core.Common.Helpers.Actions
       }
     }
     
-    public static void TryDeleteSnapshots([NotNull] ISessionRemover remover, [NotNull] IEnumerable<IArtefact> artefact)
+    public static void TryDeleteSnapshots([NotNull] ISessionRemover remover, [NotNull] IEnumerable<IArtefact> artefacts)
     {
       if (!MessageBox.ShowYesNo(UIResources.DeleteSnapshotsConfirmationMessage, DotTraceActionText.ShowSnapshotList)) 
       {
@@ -34,7 +34,7 @@ namespace JetBrains.DotTrace.Ide.Core.Common.Helpers.Actions
 
       // Results are ignored here, so a failed delete in a batch does not stop the rest or show an
       // error.
-      foreach (var snapshot in artefact)
+      foreach (var snapshot in artefacts)
       {
         remover.TryDeleteSnapshot(snapshot);
       }

@@ -137,8 +137,8 @@ namespace JetBrains.DotTrace.Ide.Core.Common.SnapshotComponents.Psi
       if (mySolution == null)
         return EmptyArray<IDeclaredElement>.Instance;
 
-      var result = NavigationInfoContainerBuilder.Build(navigationInfo);
-      return PsiNavigationHelper.GetDeclaredElementsByNavigationInfo(mySolution, result, true).ToArray();
+      var container = NavigationInfoContainerBuilder.Build(navigationInfo);
+      return PsiNavigationHelper.GetDeclaredElementsByNavigationInfo(mySolution, container, true).ToArray();
     }
 
     /// <summary>
