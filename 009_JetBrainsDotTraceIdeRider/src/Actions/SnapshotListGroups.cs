@@ -9,7 +9,7 @@ namespace JetBrains.DotTrace.Ide.Rider.Actions
   [ActionGroup]
   public class RiderSnapshotListContextMenu : IAction
   {
-    public RiderSnapshotListContextMenu(OpenInViewer a1, ExportSnapshot a2, DeleteNodeAction a3, CopySnapshotPathToClipboardAction a4)
+    public RiderSnapshotListContextMenu(OpenInViewer openInViewer, ExportSnapshot exportSnapshot, DeleteNodeAction deleteNode, CopySnapshotPathToClipboardAction copySnapshotPath)
     {
     }
   }
@@ -28,7 +28,7 @@ namespace JetBrains.DotTrace.Ide.Rider.Actions
   [ActionGroup]
   public class RiderControllerSnapshotListContextMenu : IAction
   {
-    public RiderControllerSnapshotListContextMenu(OpenInViewer a1, DeleteNodeAction a2)
+    public RiderControllerSnapshotListContextMenu(OpenInViewer openInViewer, DeleteNodeAction deleteNode)
     {
     }
   }

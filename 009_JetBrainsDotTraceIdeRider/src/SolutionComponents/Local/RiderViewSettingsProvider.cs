@@ -45,11 +45,11 @@ namespace JetBrains.DotTrace.Ide.Rider.SolutionComponents.Local
     {
       var flameGraphText = "Flame graph";
       // The spaces around the text pad the label beside the icon.
-      var flameGraphButtonText =
+      var flameGraphButtonLabel =
         BeCreationExtensions.GetBeLabel(" " + flameGraphText + " ",
                             BeControls.GetIcon(DataStructures.resources.ToolWindow.ThemedIcons.ToolWindowThemedIcons.FlameGraph.Id, iconHostBase));
       var flameGraphButton =
-        BeControls.GetToggleButton(flameGraphButtonText, lifetime, flameGraphText, "");
+        BeControls.GetToggleButton(flameGraphButtonLabel, lifetime, flameGraphText, "");
       riderViewSettingsProvider.ShowFlameGraph
                                .BindTwoWayRd(lifetime, flameGraphButton.IsChecked);
       return flameGraphButton;
@@ -63,11 +63,11 @@ namespace JetBrains.DotTrace.Ide.Rider.SolutionComponents.Local
                                                         IIconHost iconHostBase)
     {
       var topMethodsText = "Top Methods";
-      var topMethodsButtonText =
+      var topMethodsButtonLabel =
         BeCreationExtensions.GetBeLabel(" " + topMethodsText + " ",
                             BeControls.GetIcon(DataStructures.resources.DotTraceCore.ThemedIcons.DotTraceCoreThemedIcons.Methods.Id, iconHostBase));
       var topMethodsButton =
-        BeControls.GetToggleButton(topMethodsButtonText, lifetime, topMethodsText, "");
+        BeControls.GetToggleButton(topMethodsButtonLabel, lifetime, topMethodsText, "");
       riderViewSettingsProvider.ShowTopMethods
                                .BindTwoWayRd(lifetime, topMethodsButton.IsChecked);
       return topMethodsButton;

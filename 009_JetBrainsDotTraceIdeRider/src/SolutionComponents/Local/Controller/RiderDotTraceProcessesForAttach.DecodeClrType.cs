@@ -9,10 +9,10 @@ namespace JetBrains.DotTrace.Ide.Rider.SolutionComponents.Local.Controller
     /// Reads back the "Type/Version" parts that GetActiveProcessesList writes; an empty version
     /// gives null.
     /// </summary>
-    private static void DecodeClrType(string[] version, out RuntimeType runtimeType, out Version runtimeVersion)
+    private static void DecodeClrType(string[] typeAndVersion, out RuntimeType runtimeType, out Version runtimeVersion)
     {
-      runtimeType = (RuntimeType) Enum.Parse(typeof(RuntimeType), version[0]);
-      runtimeVersion = version.Length > 1 && Version.TryParse(version[1], out var parsed) ? parsed : null;
+      runtimeType = (RuntimeType) Enum.Parse(typeof(RuntimeType), typeAndVersion[0]);
+      runtimeVersion = typeAndVersion.Length > 1 && Version.TryParse(typeAndVersion[1], out var parsed) ? parsed : null;
     }
   }
 }

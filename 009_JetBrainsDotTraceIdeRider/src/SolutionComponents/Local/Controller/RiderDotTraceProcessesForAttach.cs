@@ -40,8 +40,7 @@ namespace JetBrains.DotTrace.Ide.Rider.SolutionComponents.Local.Controller
         HostUtil.CreateHost(new LocalHostParameters(), lifetime, hostManager));
       host.RdHost.UpdateProcessesListRequest.Set((_, __) =>
       {
-        List<RdProfilingCore> result = GetActiveProcessesList(localHost.Value).ToList();
-        return RdTask<List<RdProfilingCore>>.Successful(result);
+        return RdTask<List<RdProfilingCore>>.Successful(GetActiveProcessesList(localHost.Value).ToList());
       });
       host.RdHost.AttachRequest.Advise(lifetime, request =>
       {
@@ -62,10 +61,10 @@ namespace JetBrains.DotTrace.Ide.Rider.SolutionComponents.Local.Controller
         return null;
       // Version has the form "Type/Version" as built in GetActiveProcessesList; with a null
       // runtime version the second part is empty.
-      string[] version = process.Version.Split('/');
+      string[] typeAndVersion = process.Version.Split('/');
       RuntimeType runtimeType;
       Version runtimeVersion;
-      DecodeClrType(version, out runtimeType, out runtimeVersion);
+      DecodeClrType(typeAndVersion, out runtimeType, out runtimeVersion);
       var attachArgument = new AttachArgument
       {
         ProcessId = process.Pid,
@@ -73,9 +72,8 @@ namespace JetBrains.DotTrace.Ide.Rider.SolutionComponents.Local.Controller
         RuntimeVersion = runtimeVersion,
         DisplayName = process.ProcessName
       };
-      ProfileConfiguration profileConfiguration = myConfigurationManager.BuildProfileConfiguration(ConfigurationSource.Default,
+      return myConfigurationManager.BuildProfileConfiguration(ConfigurationSource.Default,
         null, IdeProfilingConfiguration.Create(attachArgument));
-      return profileConfiguration;
     }
 
     /// <summary>

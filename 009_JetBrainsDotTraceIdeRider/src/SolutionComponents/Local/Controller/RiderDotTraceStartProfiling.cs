@@ -49,8 +49,8 @@ namespace JetBrains.DotTrace.Ide.Rider.SolutionComponents.Local.Controller
     /// </summary>
     private ProfileConfiguration BuildConfiguration(DotTraceProfileRequest request, [NotNull] OsAndRuntime osAndRuntime)
     {
-      var path = JetBrains.Util.FileSystemPath.Parse(request.Path).ToString();
-      var workDir = JetBrains.Util.FileSystemPath.Parse(request.WorkDir).ToString();
+      var path = FileSystemPath.Parse(request.Path).ToString();
+      var workDir = FileSystemPath.Parse(request.WorkDir).ToString();
       IArgument argument = CreateArgument(request.ProjectProperties, osAndRuntime.Runtime, request.Arguments,
         request.UseExternalConsole, workDir, path);
       var configuration = myConfigurationManager.BuildProfileConfiguration(ConfigurationSource.Source, null,
@@ -120,7 +120,7 @@ namespace JetBrains.DotTrace.Ide.Rider.SolutionComponents.Local.Controller
       }
 
       // Opening a browser is only requested on Windows, whatever the project properties ask for.
-      var platform = PlatformUtil.RuntimePlatform == PlatformUtil.Platform.Windows;
+      var isWindows = PlatformUtil.RuntimePlatform == PlatformUtil.Platform.Windows;
       if (projectProperties != null )
       {
         switch (projectProperties.RunnableProjectKind)
@@ -137,7 +137,7 @@ namespace JetBrains.DotTrace.Ide.Rider.SolutionComponents.Local.Controller
                 WorkingDirectory = workDir,
                 FileName = exePath,
                 UseExternalConsole = useExternalConsole,
-                RunBrowser = platform && projectProperties.RunBrowser,
+                RunBrowser = isWindows && projectProperties.RunBrowser,
                 RunBrowserArgument = IISConfigurationBuilderUtil.GetBrowserArgument(projectProperties.Url),
                 DotNetExecutable = myRiderSolutionToolset?.GetDotNetCoreToolset()?.Cli.ExePath?.FullPath
               };
@@ -154,7 +154,7 @@ namespace JetBrains.DotTrace.Ide.Rider.SolutionComponents.Local.Controller
               return null;
 
             return IISConfigurationBuilderUtil.MakeIISExpressArgument(exePath, standaloneExePath, executableCommandLine,
-                projectProperties.Url, platform && projectProperties.RunBrowser);
+                projectProperties.Url, isWindows && projectProperties.RunBrowser);
           }
         }
       }

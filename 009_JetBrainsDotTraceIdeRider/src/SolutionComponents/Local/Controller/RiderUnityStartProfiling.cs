@@ -119,8 +119,7 @@ namespace JetBrains.DotTrace.Ide.Rider.SolutionComponents.Local.Controller
       if (split.Length < 2)
         throw new ApplicationException("Wrong unity version is received: " + version);
       // Only major and minor are compared; for "2018.3.5f1" the result is 2018.3.
-      Version2 currentVersion = new Version2(uint.Parse(split[0]), uint.Parse(split[1]));
-      return currentVersion;
+      return new Version2(uint.Parse(split[0]), uint.Parse(split[1]));
     }
 
     private string GetUnityExePath(int pid)
@@ -152,7 +151,7 @@ namespace JetBrains.DotTrace.Ide.Rider.SolutionComponents.Local.Controller
 
     private ProfileConfiguration BuildConfiguration(string path, string arguments)
     {
-      var exePath = JetBrains.Util.FileSystemPath.Parse(path).ToString();
+      var exePath = FileSystemPath.Parse(path).ToString();
       
       var argument = CreateArgument(arguments, exePath);
       var configuration = myConfigurationManager.BuildProfileConfiguration(ConfigurationSource.Source, null,

@@ -32,7 +32,6 @@ using JetBrains.Application.UI.CustomHints;
 using JetBrains.Application.UI.SolutionsWindow;
 using JetBrains.Application.UI.TreeView;
 using JetBrains.Build;
-using JetBrains.DataFlow;
 using JetBrains.DotTrace.ActionManagement;
 using JetBrains.DotTrace.Ide.Core.Common;
 using JetBrains.DotTrace.Ide.Core.Common.Settings;
@@ -43,7 +42,6 @@ using JetBrains.DotTrace.Ide.Rider.Activity.ProfileFramework;
 using JetBrains.DotTrace.Ide.Rider.Runners;
 using JetBrains.DotTrace.Ide.Rider.Settings;
 using JetBrains.PlatformServices.Features;
-using JetBrains.ProjectModel;
 using JetBrains.ProjectModel.RdFramework.Impl;
 using JetBrains.Rd;
 using JetBrains.Util.Extension;
@@ -51,18 +49,13 @@ using JetBrains.Profiler.Windows;
 using JetBrains.RdFramework;
 using JetBrains.ReSharper.Host.UI;
 using System.Runtime.CompilerServices;
-using JetBrains.Build;
 using JetBrains.Profiler.Configurations;
 using JetBrains.Profiler.ProfilingSessions.Sessions;
 using JetBrains.IDE.UI.Descriptions;
 using JetBrains.Util.Asserts;
 using JetBrains.DotTrace.ActiveSessionsManager.Interfaces;
 using JetBrains.Platform.RdFramework.Shell.Core.UI.Popups;
-using JetBrains.Build;
-using JetBrains.Build;
-using JetBrains.DataFlow;
 using JetBrains.DotTrace.Common;
-using JetBrains.Profiler.ProfilingSessions.Sessions;
 using JetBrains.ReSharper.Host.Platform.Descriptions;
 using JetBrains.ReSharper.Host.Platform.Icons;
 using JetBrains.Common.Util.Units;
@@ -173,20 +166,20 @@ namespace JetBrains.DotTrace.Ide.Rider.SolutionComponents.Local.Snapshot
         SnapshotsList, (List<string> s) => dataRulesProvider.GetDataRules(s));
     }
 
-    private void OnArtefactAdd(IArtefact obj)
+    private void OnArtefactAdd(IArtefact artefact)
     {
       // The generated id lets the data-rule provider map a UI item back to its artefact.
-      string id = myIdMap.AddAndGenerateId(obj);
-      var item = BuildItem(id, obj);
+      string id = myIdMap.AddAndGenerateId(artefact);
+      var item = BuildItem(id, artefact);
       myGroupingEventForCollection.EnqueueAdd(item);
     }
 
-    private void OnArtefactRemove(IArtefact obj)
+    private void OnArtefactRemove(IArtefact artefact)
     {
       // Items are removed by path, so every queued item with the same full path goes, including
       // duplicates.
-      myIdMap.RemoveByNode(obj);
-      myGroupingEventForCollection.EnqueueRemoveAll(item => obj.Path.FullPath == item.Path);
+      myIdMap.RemoveByNode(artefact);
+      myGroupingEventForCollection.EnqueueRemoveAll(item => artefact.Path.FullPath == item.Path);
     }
 
     private DotTraceSnapshotListItem BuildItem(string id, [NotNull] IArtefact artefact)
@@ -205,9 +198,9 @@ namespace JetBrains.DotTrace.Ide.Rider.SolutionComponents.Local.Snapshot
     }
 
     [NotNull]
-    private IconModel BuildIcon(SessionConfiguration appTypeIcon)
+    private IconModel BuildIcon(SessionConfiguration configuration)
     {
-      return myIconHost.Transform(appTypeIcon.GetSmallAppTypeIcon());
+      return myIconHost.Transform(configuration.GetSmallAppTypeIcon());
     }
   }
 }
