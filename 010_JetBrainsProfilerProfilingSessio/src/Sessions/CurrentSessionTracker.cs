@@ -1,5 +1,4 @@
 using System;
-using System.Xml;
 using JetBrains.Application.Threading;
 using JetBrains.Profiler.Configuration;
 using JetBrains.Profiler.Host;
@@ -37,8 +36,7 @@ namespace JetBrains.Profiler.ProfilingSessions.Sessions
     /// </summary>
     public SessionData StartNewSession(ProfileConfiguration config)
     {
-      XmlNode xmlCfg = config.ToXmlDocument().FirstChild;
-      return mySessionData = SessionData.CreateSession(myThreading, mySessionFolder, xmlCfg);
+      return mySessionData = SessionData.CreateSession(myThreading, mySessionFolder, config.ToXmlDocument().FirstChild);
     }
 
     public bool HasActiveSession
@@ -65,14 +63,14 @@ namespace JetBrains.Profiler.ProfilingSessions.Sessions
       // The move runs before the session check, so a snapshot can land in the store even when the
       // method then throws for a missing session. A failed move is reported but still added under
       // its returned path.
-      var artifactForMove = SessionsUtil.MoveSnapshotToStore(indexFileName, mySessionFolder, out var movedToStorage);
+      var snapshotFile = SessionsUtil.MoveSnapshotToStore(indexFileName, mySessionFolder, out var movedToStorage);
       if (!movedToStorage)
-        myErrorsHandler.MoveToStorageFailed(artifactForMove.FullPath);
+        myErrorsHandler.MoveToStorageFailed(snapshotFile.FullPath);
         
       if (mySessionData == null) 
         throw new InvalidOperationException("Empty session");
 
-      return mySessionData.AddSnapshot(artifactForMove, profilee.Executable, profilee.CommandLine);
+      return mySessionData.AddSnapshot(snapshotFile, profilee.Executable, profilee.CommandLine);
     }
 
     /// <summary>

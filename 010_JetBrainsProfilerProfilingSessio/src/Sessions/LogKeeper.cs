@@ -18,8 +18,7 @@ namespace JetBrains.Profiler.ProfilingSessions.Sessions
         // messages.
         lock (myMessages)
         {
-          MessageInfo[] msgs = myMessages.ToArray();
-          return msgs;
+          return myMessages.ToArray();
         }
       }
     }
@@ -34,7 +33,7 @@ namespace JetBrains.Profiler.ProfilingSessions.Sessions
         }
       }
     }
-    private const string ModMessage = "Unable to profile the application: .NET Framework v1.x/v2.0/v3.x is not supported by the timeline profiling mode. Please use another mode (e.g., sampling) to profile the application.";
+    private const string TimelineUnsupportedMessage = "Unable to profile the application: .NET Framework v1.x/v2.0/v3.x is not supported by the timeline profiling mode. Please use another mode (e.g., sampling) to profile the application.";
 
     /// <summary>
     /// The text is rewritten inside the lock before storing, but the log line above records the
@@ -58,8 +57,8 @@ namespace JetBrains.Profiler.ProfilingSessions.Sessions
     /// </summary>
     private static void DecodeMessage(MessageInfo message)
     {
-      if ((int) message.HResult == unchecked((int) 0xA1CE0001))
-        message.Message = ModMessage;
+      if (message.HResult == unchecked((int) 0xA1CE0001))
+        message.Message = TimelineUnsupportedMessage;
     }
 
     private readonly List<MessageInfo> myMessages = new List<MessageInfo>();

@@ -15,12 +15,11 @@ namespace JetBrains.Profiler.ProfilingSessions.Statistics
     {
       if (stat == null)
         return runAction;
-      Action<T> result = conf =>
+      return conf =>
       {
         stat.RunIntention(runFrom);
         runAction.Invoke(conf);
       };
-      return result;
     }
 
     /// <summary>
@@ -55,9 +54,9 @@ namespace JetBrains.Profiler.ProfilingSessions.Statistics
     /// <summary>
     /// Unlisted meter kinds fall back to the enum member name instead of throwing.
     /// </summary>
-    public static string GetName(this MeterKind profilingType)
+    public static string GetName(this MeterKind meterKind)
     {
-      switch (profilingType)
+      switch (meterKind)
       {
         case MeterKind.None:
           return "none";
@@ -70,16 +69,16 @@ namespace JetBrains.Profiler.ProfilingSessions.Statistics
         case MeterKind.TCT:
           return "tct";
         default:
-          return profilingType.ToString();
+          return meterKind.ToString();
       }
     }
 
     /// <summary>
     /// As with meter kinds, unlisted members fall back to their enum name.
     /// </summary>
-    public static string GetName(this MeasureType profilingType)
+    public static string GetName(this MeasureType measureType)
     {
-      switch (profilingType)
+      switch (measureType)
       {
         case MeasureType.S:
           return "s";
@@ -88,7 +87,7 @@ namespace JetBrains.Profiler.ProfilingSessions.Statistics
         case MeasureType.L:
           return "l";
         default:
-          return profilingType.ToString();
+          return measureType.ToString();
       }
     }
   }

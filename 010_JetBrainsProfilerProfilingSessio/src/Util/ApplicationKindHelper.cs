@@ -132,7 +132,7 @@ namespace JetBrains.Profiler.ProfilingSessions.Util
     /// Derives a short application name from the run options; the source differs per kind. For
     /// example, a standalone display value "C:\apps\Foo.exe" gives "Foo".
     /// </summary>
-    public static string GetAppName(ApplicationKind applicationKind, ApplicationOptions AppOptions)
+    public static string GetAppName(ApplicationKind applicationKind, ApplicationOptions appOptions)
     {
       switch (applicationKind)
       {
@@ -143,27 +143,27 @@ namespace JetBrains.Profiler.ProfilingSessions.Util
         case ApplicationKind.Unity:
           // Display is dereferenced without a null check here, so these kinds require Display to
           // be set.
-          return Path.GetFileNameWithoutExtension(AppOptions.Display.Value);
+          return Path.GetFileNameWithoutExtension(appOptions.Display.Value);
         case ApplicationKind.IISExpressApp:
           // A display named "Site" already holds the site name; otherwise the value is a folder
           // path and its last segment is used.
-          return AppOptions.Display.Name == "Site" ? AppOptions.Display.Value : new DirectoryInfo(AppOptions.Display.Value).Name;
+          return appOptions.Display.Name == "Site" ? appOptions.Display.Value : new DirectoryInfo(appOptions.Display.Value).Name;
         case ApplicationKind.Attach:
           // First throws if there are no discriminants, so an attach session needs at least one.
-          var first = FileSystemPath.Parse(AppOptions.Discriminants.First().Value);
+          var first = FileSystemPath.Parse(appOptions.Discriminants.First().Value);
           // When the first discriminant parses to an empty path, this falls back to the display
           // value, which may be null.
-          return first.IsEmpty ? AppOptions.Display?.Value : first.NameWithoutExtension;
+          return first.IsEmpty ? appOptions.Display?.Value : first.NameWithoutExtension;
         case ApplicationKind.MetroApp:
         case ApplicationKind.IISServer:
         case ApplicationKind.WindowsService:
         case ApplicationKind.AnyProcess:
-          return AppOptions.Display?.Value;
+          return appOptions.Display?.Value;
         case ApplicationKind.UnitTests:
           // A blank or missing display value falls back to a fixed label.
-          return !string.IsNullOrWhiteSpace(AppOptions.Display?.Value) ? AppOptions.Display?.Value : "Unit tests";
+          return !string.IsNullOrWhiteSpace(appOptions.Display?.Value) ? appOptions.Display?.Value : "Unit tests";
         case ApplicationKind.Obsolete:
-          return !string.IsNullOrWhiteSpace(AppOptions.Display?.Value) ? AppOptions.Display?.Value : "Obsolete apps";
+          return !string.IsNullOrWhiteSpace(appOptions.Display?.Value) ? appOptions.Display?.Value : "Obsolete apps";
         default:
           throw new ApplicationException($"Unknown application: {applicationKind}");
       }

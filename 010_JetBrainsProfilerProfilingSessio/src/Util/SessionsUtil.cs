@@ -15,11 +15,11 @@ namespace JetBrains.Profiler.ProfilingSessions.Util
     {
       FileSystemPath sessionFolder;
       var index = 0;
-      var folder = "dt_" + string.Format("{0}", DateTime.Now.ToString("yyMMdd_HHmmss"));
+      var folder = "dt_" + DateTime.Now.ToString("yyMMdd_HHmmss");
       do
       {
-        var sufix = index > 0 ? string.Format(" ({0})", index) : "";
-        sessionFolder = storage.Combine(folder + sufix);
+        var suffix = index > 0 ? string.Format(" ({0})", index) : "";
+        sessionFolder = storage.Combine(folder + suffix);
         index++;
       } while (sessionFolder.ExistsDirectory);
       sessionFolder.CreateDirectory();
@@ -36,17 +36,17 @@ namespace JetBrains.Profiler.ProfilingSessions.Util
     public static FileSystemPath MoveSnapshotToStore(FileSystemPath indexFile, FileSystemPath artefactsStore, out bool succeed)
     {
       var defaultLocationFolder = FileSystemPath.Parse(Environment.GetFolderPath(Environment.SpecialFolder.Personal)).Combine(@"Snapshots");
-      var providedFolder = artefactsStore == null || artefactsStore == FileSystemPath.Empty ? defaultLocationFolder : artefactsStore;
-      if (!providedFolder.ExistsDirectory)
-        providedFolder.CreateDirectory();
+      var storeFolder = artefactsStore == null || artefactsStore == FileSystemPath.Empty ? defaultLocationFolder : artefactsStore;
+      if (!storeFolder.ExistsDirectory)
+        storeFolder.CreateDirectory();
       var destFile =
-        FileSystemDefinition.CreateTemporaryFile(providedFolder, ".tmp", string.Format(ArtefactNameTemplate, DateTime.Now.ToUniversalTime()));
+        FileSystemDefinition.CreateTemporaryFile(storeFolder, ".tmp", string.Format(ArtefactNameTemplate, DateTime.Now.ToUniversalTime()));
       try
       {
         var progressIndicator = NullProgressIndicator.Create();
         // Within the same folder the snapshot is moved; otherwise it is copied and then the source
         // is deleted.
-        if (providedFolder.Equals(indexFile.Directory))
+        if (storeFolder.Equals(indexFile.Directory))
           JetBrains.Profiler.Snapshot.Storage.SnapshotUtil.Move(progressIndicator, indexFile, destFile);
         else
         {

@@ -50,28 +50,28 @@ namespace JetBrains.Profiler.ProfilingSessions.ShellComponents.Sessions {
     /// </summary>
     [NotNull]
     public FileSystemPath CreateSessionFolder(ISessionErrorsHandler errorsHandler) {
-      var snapshotSessionDataPath = SnapshotStorageFolder.Value;
+      var storeFolder = SnapshotStorageFolder.Value;
       try {
-        if (!DirectoryUtil.HasWritePermissionOnDir(snapshotSessionDataPath.FullPath)) {
+        if (!DirectoryUtil.HasWritePermissionOnDir(storeFolder.FullPath)) {
           throw new SessionNoWritePermissionsException();
         }
 
         // A missing directory is routed into the catch below, which tries to create it.
-        if (!snapshotSessionDataPath.ExistsDirectory) {
+        if (!storeFolder.ExistsDirectory) {
           throw new DirectoryNotFoundException();
         }
       }
       catch (DirectoryNotFoundException) {
         // About to fix snapshot location
         try {
-          snapshotSessionDataPath.CreateDirectory();
+          storeFolder.CreateDirectory();
         }
         catch {
           throw new SessionDirectoryDoesNotExistException();
         }
       }
 
-      return SessionsUtil.CreateSessionDirectory(snapshotSessionDataPath);
+      return SessionsUtil.CreateSessionDirectory(storeFolder);
     }
   }
 }

@@ -177,7 +177,7 @@ namespace JetBrains.Profiler.ProfilingSessions.ShellComponents.Sessions {
     /// Stops watching the previous store folder, starts tracking any of the new folder's children
     /// not yet tracked, then watches the new folder itself.
     /// </summary>
-    protected void OnSessionsFolderChanged(DataFlow.PropertyChangedEventArgs<FileSystemPath> obj) {
+    protected void OnSessionsFolderChanged(DataFlow.PropertyChangedEventArgs<FileSystemPath> args) {
       myThreading.ExecuteOrQueue(myLifetime, "SessionsCollection.OnSessionsFolderChanged", () => {
         if (myTrackerCookie != null) {
           myFileTracker.UnadviseChanges(myTrackerCookie);
@@ -185,11 +185,11 @@ namespace JetBrains.Profiler.ProfilingSessions.ShellComponents.Sessions {
 
         // Except skips folders already tracked; TrackFolder would otherwise throw on a duplicate
         // key.
-        foreach (var child in obj.New.GetChildDirectories().Except(TrackedFolders)) {
+        foreach (var child in args.New.GetChildDirectories().Except(TrackedFolders)) {
           TrackFolder(child);
         }
 
-        myTrackerCookie = myFileTracker.AdviseDirectoryChanges(myLifetime, obj.New, false);
+        myTrackerCookie = myFileTracker.AdviseDirectoryChanges(myLifetime, args.New, false);
       });
     }
 
@@ -197,9 +197,9 @@ namespace JetBrains.Profiler.ProfilingSessions.ShellComponents.Sessions {
     /// Each delta is checked both for new folders in the store root and for changes inside tracked
     /// session folders.
     /// </summary>
-    private void OnFileTrackerSignal(FileSystemChange obj) {
+    private void OnFileTrackerSignal(FileSystemChange change) {
       myThreading.ExecuteOrQueue(myLifetime, "SessionsCollection.OnFileTrackerSignal", () => {
-        foreach (var delta in obj.Deltas) {
+        foreach (var delta in change.Deltas) {
           HandleAllSessionsFolder(delta);
           HandleSessionFolders(delta);
         }
@@ -323,7 +323,7 @@ namespace JetBrains.Profiler.ProfilingSessions.ShellComponents.Sessions {
       }
 
       // A folder is only loaded as a session if it contains this index file.
-      var indexPath = folder.Combine("sessionIndex.dtsession");
+      var indexPath = folder.Combine(SessionData.IndexFileName);
       if (indexPath.Exists != FileSystemPath.Existence.File) {
         Logger.LogMessage(LoggingLevel.INFO, "[SessionsCollection] Failed to loaded a session from {0}. Doesn't have index file", folder);
         return false; 

@@ -56,13 +56,13 @@ namespace JetBrains.Profiler.ProfilingSessions.ShellComponents.Sessions {
     /// <summary>
     /// Example: switching from A to B to A leaves old stores {B}, with A current.
     /// </summary>
-    private void OnSnapshotStoreChanged(DataFlow.PropertyChangedEventArgs<FileSystemPath> obj) {
+    private void OnSnapshotStoreChanged(DataFlow.PropertyChangedEventArgs<FileSystemPath> args) {
       // If  you set the store to the path you've previously used - remove it from
       // snapshot stores, otherwise you'd see the same store path twice
-      myOldSnapshotStores.Remove(obj.New);
+      myOldSnapshotStores.Remove(args.New);
       // Remember old snapshot store to find sessions if user changes store path.
-      if (obj.HasOld && obj.Old != null) {
-        myOldSnapshotStores.Add(obj.Old);
+      if (args.HasOld && args.Old != null) {
+        myOldSnapshotStores.Add(args.Old);
       }
       // Every store change is persisted immediately.
       SaveSnapshotsStoreSettings();

@@ -30,20 +30,20 @@ namespace JetBrains.DotTrace.Ide.Rider
 
     public SnapshotsDownloadEvents(Lifetime lifetime, IHostProfileSubscription host)
     {
-      host.Connections.ForEachItemFreeThreaded(lifetime, (lifetime1, bridge) =>
+      host.Connections.ForEachItemFreeThreaded(lifetime, (connectionLifetime, core) =>
       {
-        bridge.Operation.Advise(lifetime1, args =>
+        core.Operation.Advise(connectionLifetime, args =>
         {
           switch (args.Action)
           {
             case StartProgressFinish.Start:
-              AddProgressor(bridge.ProfileeProcessInfo.ProcessId, bridge);
+              AddProgressor(core.ProfileeProcessInfo.ProcessId, core);
               return;
             case StartProgressFinish.Progress:
-              UpdateProgressor(bridge, args.Progress);
+              UpdateProgressor(core, args.Progress);
               return;
             case StartProgressFinish.Finish:
-              RemoveProgressor(bridge);
+              RemoveProgressor(core);
               return;
             default:
               // Any action outside start, progress and finish throws inside the operation
@@ -79,9 +79,9 @@ namespace JetBrains.DotTrace.Ide.Rider
         QueueEnded?.Invoke();
     }
 
-    private void UpdateProgressor(ICoreHostProfile id, double progress)
+    private void UpdateProgressor(ICoreHostProfile core, double progress)
     {
-      SnapshotStateChanged?.Invoke(id, progress);
+      SnapshotStateChanged?.Invoke(core, progress);
     }
   }
 }
