@@ -20,16 +20,15 @@ public static class CodeDomExtensions
   }
 
   [CanBeNull]
-  public static CodeCompileUnit TryGetCompileUnit([NotNull] this byte[] compileUnit)
+  public static CodeCompileUnit TryGetCompileUnit([NotNull] this byte[] bytes)
   {
     var formatter = new BinaryFormatter();
     using var stream = new MemoryStream();
 
-    stream.Write(compileUnit, 0, compileUnit.Length);
+    stream.Write(bytes, 0, bytes.Length);
     stream.Seek(0, SeekOrigin.Begin);
 
-    var deserialize = formatter.Deserialize(stream);
-    return deserialize as CodeCompileUnit;
+    return formatter.Deserialize(stream) as CodeCompileUnit;
   }
 
   public static string GenerateCode([NotNull] CodeCompileUnit unit)
