@@ -120,7 +120,7 @@ namespace JetBrains.ReSharperAutomationTools.ReSharperHost.MsClrProcessEnumerato
         var executablePath = FileSystemPath.TryParse(processFileName);
         if (executablePath.IsEmpty)
           return false;
-        var desDepsJsonPath = IsAssemblyExtension(executablePath)
+        var depsJsonPath = IsAssemblyExtension(executablePath)
                               // xxx.exe or xxx.dll having xxx.deps.json
                               ? executablePath.ChangeExtension("deps.json")
                               // xxx having xxx.deps.json
@@ -132,7 +132,7 @@ namespace JetBrains.ReSharperAutomationTools.ReSharperHost.MsClrProcessEnumerato
         // the first condition is for .net core 2.1 cross-platform apphosts and self contained
         // the second condition is for .net core 2.1 framework-dependent apphosts and self contained
         // in case of framework-dependent apphost, also the global var DOTNET_ROOT is not set
-        return desDepsJsonPath.IsValidAndExistFile() || coreClrPath.IsValidAndExistFile();
+        return depsJsonPath.IsValidAndExistFile() || coreClrPath.IsValidAndExistFile();
       }
       catch (Exception ex)
       {
@@ -455,8 +455,7 @@ namespace JetBrains.ReSharperAutomationTools.ReSharperHost.MsClrProcessEnumerato
       using (var searcher = new ManagementObjectSearcher("SELECT ProcessId, CommandLine FROM Win32_Process"))
       using (var results = searcher.Get())
       {
-        var managementObjects = results.Cast<ManagementBaseObject>();
-        foreach (var managementObject in managementObjects)
+        foreach (var managementObject in results.Cast<ManagementBaseObject>())
         {
           try
           {

@@ -14,8 +14,8 @@ namespace JetBrains.ReSharperAutomationTools.ReSharperHost.MsClrProcessEnumerato
   {
     [BuildStep]
     public static void Run([NotNull] ProductHomeDirArtifact homedir,
-      [NotNull] out CopyFileToOutputRequest[] compileArtifacts, 
-      AllAssembliesOnSources aas)
+      [NotNull] out CopyFileToOutputRequest[] copyRequests, 
+      AllAssembliesOnSources allAssembliesOnSources)
     {
       var reSharperHostSubplatformName = new SubplatformName(RelativePath.Parse(@"ReSharperAutomationTools\src\ReSharperHost"));
       // This local function is only defined here, not called, so homedir is dereferenced only
@@ -25,13 +25,13 @@ namespace JetBrains.ReSharperAutomationTools.ReSharperHost.MsClrProcessEnumerato
         reSharperHostSubplatformName);
       if (homedir == null) throw new ArgumentNullException(nameof(homedir));
       
-      if (!aas.Has(reSharperHostSubplatformName))
+      if (!allAssembliesOnSources.Has(reSharperHostSubplatformName))
       {
-        compileArtifacts = EmptyArray<CopyFileToOutputRequest>.Instance;
+        copyRequests = EmptyArray<CopyFileToOutputRequest>.Instance;
         return;
       }
       
-      compileArtifacts = new[]
+      copyRequests = new[]
       {
         CopyFileToOutputRequest("JetBrains.ReSharperAutomationTools.ReSharperHost.MsClrProcessEnumerator.Worker.runtimeconfig.json"),
       };

@@ -27,7 +27,7 @@ namespace JetBrains.ReSharperAutomationTools.ReSharperHost.MsClrProcessEnumerato
     [BuildStep]
     public static async Task<IReadOnlyCollection<SubplatformFileForPackagingFast>> CreateLaunchers(
       Lifetime lifetime,
-      [NotNull] LauncherInstallHelper launchergen,
+      [NotNull] LauncherInstallHelper launcherInstallHelper,
       [NotNull] ILogger logger)
     {
       var launcherCommandLineBuilder = new LauncherCommandLineBuilder();
@@ -56,8 +56,7 @@ namespace JetBrains.ReSharperAutomationTools.ReSharperHost.MsClrProcessEnumerato
           ;
       
       // Returns the launcher files embedded into the subplatform for packaging.
-      var result = await launchergen.EmbedInSubplatformAsync(lifetime, stuffingParams, logger);
-      return result;
+      return await launcherInstallHelper.EmbedInSubplatformAsync(lifetime, stuffingParams, logger);
     }
   }
 }
