@@ -1998,7 +1998,7 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
         var leftIsReference = myInterpreterContext.IsReferenceValue(left);
         var rightIsReference = myInterpreterContext.IsReferenceValue(right);
 
-        dynamic value1, value2;
+        object value1, value2;
         // Two references are compared by their addresses in the debuggee, which is how Beq and Ceq
         // test object identity.
         if (leftIsReference && rightIsReference)
