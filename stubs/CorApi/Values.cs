@@ -145,7 +145,20 @@ namespace JetBrains.Debugger.CorApi.ComInterop
       return new ICorDebugHandleValue(slot);
     }
 
-    public void CopyTo(ICorDebugValue destination, bool forceReferenceCopy = false) => destination.Slot.Set(Slot.Value);
+    /// <summary>
+    /// A primitive place is set from the raw data of its own size, so that it keeps its own type.
+    /// </summary>
+    public void CopyTo(ICorDebugValue destination, bool forceReferenceCopy = false) =>
+      destination.Slot.Set(!destination.Slot.Heap && destination.Slot.Type.IsPrimitive && Slot.Value is { } value && value.GetType().IsPrimitive
+        ? typeof(ICorDebugValue).GetMethod(nameof(Raw), BindingFlags.Static | BindingFlags.NonPublic).MakeGenericMethod(value.GetType(), destination.Slot.Type).Invoke(null, new[] {value})
+        : Slot.Value);
+
+    private static TDestination Raw<TSource, TDestination>(TSource value)
+    {
+      var data = 0UL;
+      Unsafe.WriteUnaligned(ref Unsafe.As<ulong, byte>(ref data), value);
+      return Unsafe.ReadUnaligned<TDestination>(ref Unsafe.As<ulong, byte>(ref data));
+    }
 
     public ICorDebugValue TryDereferenceByRef() => Slot.Type.IsByRef ? Slot.Dereference().View() : this;
 

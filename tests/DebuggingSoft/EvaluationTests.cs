@@ -21,6 +21,7 @@ namespace Tests.DebuggingSoft
   {
     private int myCount = 5;
     public int Count => myCount * 2;
+    public bool Ready;
     public int[,] Grid = new int[2, 3];
 
     public int Compute(int a, int b, Shape shape, int[] items, object boxed, int? maybe)
@@ -65,6 +66,20 @@ namespace Tests.DebuggingSoft
       Assert.Equal(true, Evaluate(debuggee, "a < b && shape != null"));
       Assert.Equal(7, Evaluate(debuggee, "new[] {1, 2, 3, 4}[2] + a"));
       Assert.Equal(2, Evaluate(debuggee, "new System.Collections.Generic.List<int> {a, b}.Count"));
+    }
+
+    [Fact]
+    public void ABoolOrCharThatTheStackHoldsAsAnIntTakesTheTypeOfTheParameterBoxElementFieldOrReceiver()
+    {
+      using var debuggee = new Debuggee(Source, "Narrowed");
+      debuggee.Stop("Target.Worker", "Compute", Activator.CreateInstance(debuggee.Assembly.GetType("Target.Worker")), new object[] {4, 7, Activator.CreateInstance(debuggee.Assembly.GetType("Target.Shape")), null, null, null}, 40);
+
+      Assert.Equal(1, Evaluate(debuggee, "shape.Name.IndexOf('o')"));
+      Assert.Equal("True", Evaluate(debuggee, "string.Format(\"{0}\", a < b)"));
+      Assert.Equal(true, Evaluate(debuggee, "new bool[] {a < b}[0]"));
+      Assert.Equal(true, Evaluate(debuggee, "Ready = a < b"));
+      Assert.Equal("True", Evaluate(debuggee, "(a < b).ToString()"));
+      Assert.Equal("Monday", Evaluate(debuggee, "System.DayOfWeek.Monday.ToString()"));
     }
 
     [Fact]

@@ -33,6 +33,7 @@ namespace Tests.DebuggingWin32
     private int myCount = 5;
     public int Count => myCount * 2;
     public Point Spot;
+    public bool Ready;
 
     public int Compute(int a, int b, Shape shape, int[] items, object boxed, int? maybe)
     {
@@ -90,6 +91,17 @@ namespace Tests.DebuggingWin32
       Assert.Equal(36, Evaluate("new System.Func<int, int>(shape.Area)(a)"));
       Assert.Equal(2, Evaluate("new System.Collections.Generic.List<int> {a, b}.Count"));
       Assert.Equal(5, Evaluate("Shape.Bump(ref Spot)"));
+    }
+
+    [Fact]
+    public void ABoolThatTheStackHoldsAsAnIntTakesTheTypeOfTheElementFieldOrReceiver()
+    {
+      using var debuggee = new CorDebuggee(Source, "CorNarrowed");
+      var frame = debuggee.Enter(debuggee.Method("Target.Worker", "Compute"), 0, Activator.CreateInstance(debuggee.Assembly.GetType("Target.Worker")), new object[] {4, 7, null, null, null, null}, 40);
+
+      Assert.Equal(true, Read(debuggee.Evaluate(frame, "new bool[] {a < b}[0]").Value));
+      Assert.Equal(true, Read(debuggee.Evaluate(frame, "Ready = a < b").Value));
+      Assert.Equal("True", Read(debuggee.Evaluate(frame, "(a < b).ToString()").Value));
     }
 
     [Fact]

@@ -181,7 +181,8 @@ public class SoftInterpreterContext : IInterpreterContext<Value>, IDisposable
   {
     AssertTargetInvokeAllowed();
     var type = Type(ctor.OwnerType, substitution);
-    return Invoke(() => type.NewInstance(Thread, FindMethod(type, ctor.Method, substitution), args));
+    var method = FindMethod(type, ctor.Method, substitution);
+    return Invoke(() => type.NewInstance(Thread, method, Arguments(method, args)));
   }
 
   public Value NewObjectNoConstructor(IMetadataType metadataType, Substitution substitution) => Type(metadataType, substitution).NewInstance();
@@ -202,10 +203,11 @@ public class SoftInterpreterContext : IInterpreterContext<Value>, IDisposable
     switch (objRef)
     {
       case StructMirror structValue:
-        structValue[fieldSpecification.Field.Name] = valueToSet;
+        structValue[fieldSpecification.Field.Name] = OfType(Field(fieldSpecification, substitution).FieldType, valueToSet);
         break;
       case ObjectMirror target:
-        target.SetValue(Field(fieldSpecification, substitution), valueToSet);
+        var field = Field(fieldSpecification, substitution);
+        target.SetValue(field, OfType(field.FieldType, valueToSet));
         break;
       default:
         throw InterpreterErrors.ExpectedException(new NullReferenceException());
@@ -215,13 +217,16 @@ public class SoftInterpreterContext : IInterpreterContext<Value>, IDisposable
   public Value GetStaticFieldValue(FieldSpecification fieldSpecification, Substitution substitution) =>
     Type(fieldSpecification.OwnerType, substitution).GetValue(Field(fieldSpecification, substitution));
 
-  public void SetStaticFieldValue(FieldSpecification fieldSpecification, Substitution substitution, Value valueToSet) =>
-    Type(fieldSpecification.OwnerType, substitution).SetValue(Field(fieldSpecification, substitution), valueToSet);
+  public void SetStaticFieldValue(FieldSpecification fieldSpecification, Substitution substitution, Value valueToSet)
+  {
+    var field = Field(fieldSpecification, substitution);
+    Type(fieldSpecification.OwnerType, substitution).SetValue(field, OfType(field.FieldType, valueToSet));
+  }
 
   public Value NewSzArray(IMetadataType elementType, Substitution substitution, int size) => Type(elementType, substitution).NewArray(size);
   public uint GetArrayLength(Value arrayValue) => (uint) ((ArrayMirror) arrayValue).Length;
   public Value GetArrayElement(Value arrayReference, params int[] indices) => InBounds(() => Array(arrayReference)[indices]);
-  public void SetArrayElement(Value arrayReference, Value newValue, params int[] indices) => InBounds(() => Array(arrayReference)[indices] = newValue);
+  public void SetArrayElement(Value arrayReference, Value newValue, params int[] indices) => InBounds(() => Array(arrayReference)[indices] = OfType(Array(arrayReference).Type.GetElementType(), newValue));
 
   private static ArrayMirror Array(Value value) => value as ArrayMirror ?? throw InterpreterErrors.ExpectedException(new NullReferenceException());
 
@@ -247,11 +252,11 @@ public class SoftInterpreterContext : IInterpreterContext<Value>, IDisposable
       return Domain.CreateBoxedValue(CallStatic(typeof(Enum), nameof(Enum.ToObject), type.GetTypeObject(), new PrimitiveValue(Convert.ToInt64(primitive.Value), Domain)));
     if (value is StructMirror nullable && reinterpretAsType.SubstituteGenericArguments(substitution).IsNullable())
       return (bool) ((PrimitiveValue) nullable["hasValue"]).Value ? Domain.CreateBoxedValue(nullable["value"]) : CreateNullReference();
-    return value is PrimitiveValue {Value: not null} or StructMirror ? Domain.CreateBoxedValue(value) : value;
+    return value is PrimitiveValue {Value: not null} or StructMirror ? Domain.CreateBoxedValue(OfType(type, value)) : value;
   }
 
   public Value BoxThis(Value thisValue, IMetadataType constrainedTo, Substitution substitution) =>
-    thisValue is PrimitiveValue {Value: not null} or StructMirror ? Domain.CreateBoxedValue(thisValue) : thisValue;
+    constrainedTo != null ? Box(thisValue, constrainedTo, substitution) : thisValue is PrimitiveValue {Value: not null} or StructMirror ? Domain.CreateBoxedValue(thisValue) : thisValue;
 
   public Value Unbox(IMetadataType metadataType, Substitution substitution, Value value) => value switch
   {
@@ -273,8 +278,8 @@ public class SoftInterpreterContext : IInterpreterContext<Value>, IDisposable
     if (methodInstantiation.GenericArguments.Length > 0)
       method = method.MakeGenericMethod(methodInstantiation.GenericArguments.Select(argument => Type(argument, substitution)).ToArray());
     if (method.IsStatic)
-      return Invoke(() => owner.InvokeMethod(Thread, method, args));
-    var arguments = args.Skip(1).ToList();
+      return Invoke(() => owner.InvokeMethod(Thread, method, Arguments(method, args)));
+    var arguments = Arguments(method, args.Skip(1));
     return args[0] switch
     {
       ObjectMirror target => Invoke(() => target.InvokeMethod(Thread, method, arguments)),
@@ -299,6 +304,9 @@ public class SoftInterpreterContext : IInterpreterContext<Value>, IDisposable
       throw InterpreterErrors.ExpectedException(e);
     }
   }
+
+  private IList<Value> Arguments(MethodMirror method, IEnumerable<Value> args) =>
+    args.Zip(method.GetParameters(), (argument, parameter) => OfType(parameter.ParameterType, argument)).ToList();
 
   private Value CallStatic(Type type, string name, params Value[] arguments) => Invoke(() => Frame.CallRuntime(type, name, null, arguments));
 
@@ -331,17 +339,19 @@ public class SoftInterpreterContext : IInterpreterContext<Value>, IDisposable
 
   public MethodInstantiation LookupGenericInterfaceMethodOnArray(MethodInstantiation methodInstantiation) => methodInstantiation;
 
-  /// <summary>
-  /// A primitive returned where another primitive type is declared (an int for a bool, say) becomes that type.
-  /// </summary>
   public Value NormalizeReturnValue(IMetadataType returnType, Substitution substitution, Value returnValue)
   {
     var type = returnType.SubstituteGenericArguments(substitution);
-    if (returnValue is PrimitiveValue {Value: not null and not IntPtr and not UIntPtr} primitive && type is IMetadataClassType && Type(type, null) is {IsPrimitive: true} runtimeType &&
-        runtimeType.FullName != primitive.Type.FullName)
-      return CreatePrimitiveValue(ClrArithmetic.Conv(primitive.Value, Enum.Parse<ElementType>(runtimeType.Name)));
-    return returnValue;
+    return returnValue is PrimitiveValue {Value: not null and not IntPtr and not UIntPtr} && type is IMetadataClassType ? OfType(Type(type, null), returnValue) : returnValue;
   }
+
+  /// <summary>
+  /// A primitive where another primitive type is declared (an int for a bool, say) becomes that type.
+  /// </summary>
+  private Value OfType(TypeMirror type, Value value) =>
+    value is PrimitiveValue {Value: not null and not IntPtr and not UIntPtr} primitive && type.IsPrimitive && type.FullName != primitive.Type.FullName
+      ? CreatePrimitiveValue(ClrArithmetic.Conv(primitive.Value, Enum.Parse<ElementType>(type.Name)))
+      : value;
 
   public Value PrepareManagedReferenceArgBeforeCall(Value value, IMetadataType type, Substitution substitution) => value;
 

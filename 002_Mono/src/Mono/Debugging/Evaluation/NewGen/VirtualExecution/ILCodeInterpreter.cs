@@ -1264,6 +1264,9 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
           var owner = PopStackValue();
           var thisValue = UnwrapOriginValue(owner).Value;
           ThrowIfNullReference(thisValue);
+          // A receiver that the stack holds widened (an int for a bool, say) takes the method's owner type.
+          if (methodInstantiation.MethodSpecification.OwnerType.IsValueType())
+            thisValue = myInterpreterContext.NormalizeReturnValue(methodInstantiation.MethodSpecification.OwnerType, mySubstitution, thisValue);
           if (myInterpreterContext.TryPerformSimplifiedInstanceCall(methodInstantiation, thisValue, typedArgs,
                 virtualCall, out var newThisValue))
           {
