@@ -148,10 +148,14 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     /// <summary>
     /// A primitive place is set from the raw data of its own size, so that it keeps its own type.
     /// </summary>
-    public void CopyTo(ICorDebugValue destination, bool forceReferenceCopy = false) =>
-      destination.Slot.Set(!destination.Slot.Heap && destination.Slot.Type.IsPrimitive && Slot.Value is { } value && value.GetType().IsPrimitive
-        ? typeof(ICorDebugValue).GetMethod(nameof(Raw), BindingFlags.Static | BindingFlags.NonPublic).MakeGenericMethod(value.GetType(), destination.Slot.Type).Invoke(null, new[] {value})
-        : Slot.Value);
+    public void CopyTo(ICorDebugValue destination, bool forceReferenceCopy = false)
+    {
+      var value = Slot.Value;
+      var type = destination.Slot.Type;
+      destination.Slot.Set(!destination.Slot.Heap && type.IsPrimitive && value != null && value.GetType().IsPrimitive && value.GetType() != type
+        ? typeof(ICorDebugValue).GetMethod(nameof(Raw), BindingFlags.Static | BindingFlags.NonPublic).MakeGenericMethod(value.GetType(), type).Invoke(null, new[] {value})
+        : value);
+    }
 
     private static TDestination Raw<TSource, TDestination>(TSource value)
     {
